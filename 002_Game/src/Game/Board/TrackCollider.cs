@@ -1,0 +1,35 @@
+using Game.Context;
+using Game.Person;
+using Game.Placeables;
+using Game.Props;
+using Game.Railroad;
+using JetBrains.Annotations;
+using UnityEngine;
+
+namespace Game.Board
+{
+    /// <summary>
+    /// Builds pick colliders along the owning track's points, placed on the "Tracks" layer so
+    /// raycasts can filter for track clicks.
+    /// </summary>
+    public class TrackCollider : LineCollider
+    {
+        private BoardTrack boardTrack;
+
+        private int tracksLayer;
+
+        public bool CollidersCreated => this.colliders.Count > 0;
+
+        private void Awake()
+        {
+            this.boardTrack = GetComponentInParent<BoardTrack>();
+            this.tracksLayer = LayerMask.NameToLayer("Tracks");
+        }
+
+        public void CreateColliders(BoardTrack boardTrack)
+        {
+            // Uses the layer resolved in Awake, so this must not run before Awake has executed.
+            base.CreateColliders(boardTrack, boardTrack.TrackPoints, 8f, tracksLayer);
+        }
+    }
+}

@@ -1,0 +1,13 @@
+using Game.Railroad;
+
+namespace Game.Building
+{
+    /// <summary>
+    /// The game-logic side of a placed object, linked to its IBoardObject.
+    /// </summary>
+    public interface IModelObject
+    {
+        bool BuiltFromInventory { get; set; }
+        IBoardObject BoardObject { get; }
+    }
+}

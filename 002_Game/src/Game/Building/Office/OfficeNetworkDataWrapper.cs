@@ -1,0 +1,25 @@
+#nullable enable
+
+using System;
+using Game.Railroad;
+
+namespace Game.Building.Office {
+    /// <summary>
+    /// Wraps a <c>SavedOffice</c> so it can be recreated as a model object.
+    /// </summary>
+    [Serializable]
+    public class OfficeNetworkDataWrapper : ISavedModelObjectData {
+        private readonly SavedOffice savedOffice;
+
+        private OfficeNetworkDataWrapper() { }
+
+        public OfficeNetworkDataWrapper(SavedOffice savedOffice) {
+            this.savedOffice = savedOffice;
+        }
+
+        /// <summary>
+        /// Each call loads a new model object from the saved data.
+        /// </summary>
+        public IModelObject Create() => this.savedOffice.Load();
+    }
+}

@@ -1,0 +1,11 @@
+namespace Game.Context
+{
+    /// <summary>
+    /// Selects gameplay or level-editor behaviour.
+    /// </summary>
+    public enum GameMode
+    {
+        Play,
+        Editor
+    }
+}

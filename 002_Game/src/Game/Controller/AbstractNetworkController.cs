@@ -1,0 +1,18 @@
+using Game.Context;
+using Game.Controller.NetworkController;
+using Game.Logging;
+using Game.Tests;
+using Mirror;
+using Serilog;
+using UnityEngine;
+
+namespace Game.Controller {
+    public class AbstractNetworkController : NetworkBehaviour {
+        /// <summary>
+        /// Always reports itself as weaved for Mirror.
+        /// </summary>
+        public override bool Weaved() {
+            return true;
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace Game.Hud.InGame.ConfigurationPanel
+{
+    /// <summary>
+    /// Carries no data of its own.
+    /// </summary>
+    public class OfferedContractsConfigurationPanelModel : ConfigurationPanelModel
+    {
+    }
+}

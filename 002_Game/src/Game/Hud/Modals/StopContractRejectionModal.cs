@@ -1,0 +1,9 @@
+namespace Game.Hud.Modals
+{
+    /// <summary>
+    /// Has no members of its own.
+    /// </summary>
+    public class StopContractRejectionModal : AbstractModal
+    {
+    }
+}

@@ -1,0 +1,13 @@
+using Game.Hud.Notification;
+using Game.Context;
+
+namespace Game.Level
+{
+	/// <summary>
+	/// This is kept only as an empty type marked obsolete.
+	/// </summary>
+	[System.Obsolete]
+	public class BuildTrackTask : Notification
+	{
+	}
+}

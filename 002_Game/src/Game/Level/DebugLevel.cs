@@ -1,0 +1,47 @@
+using Game.Schedule;
+using UnityEngine;
+using Game.Savegame;
+using Game.Export;
+using Game.Context;
+using Game.Time;
+
+namespace Game.Level
+{
+	public class DebugLevel : Level
+	{
+		public DebugLevel()
+		{
+			LevelDefinition = new LevelDefinition(
+				"debug",
+				"debug",
+				null,
+				0,
+				rushHourUnlocked: true,
+				economyUnlocked: true,
+				scoringUnlocked: true,
+				timetablesUnlocked: true,
+				rhEndlessUnlocked: true,
+				rhUnlimitedUnlocked: false,
+				ScoringModel.Economy,
+				0,
+				0d,
+				0,
+				0d,
+				0,
+				0,
+				false,
+				null
+			);
+			LevelScript = new DebugLevelScript();
+		}
+
+		private class DebugLevelScript : LevelScript
+		{
+			protected override void Start()
+			{
+				// Everything on the board is activated at start.
+				Ctx.Deps.GameBoard.ActivateAll();
+			}
+		}
+	}
+}

@@ -1,0 +1,15 @@
+using Game.Configurations.Hardrails;
+
+namespace Game.Level
+{
+  public enum DegradationSpeed
+  {
+    /// <summary>
+    /// Off disables degradation.
+    /// </summary>
+    Off,
+    Slow,
+    Normal,
+    Fast
+  }
+}

@@ -1,0 +1,15 @@
+using Game.Configurations.Hardrails;
+
+namespace Game.Level
+{
+  public enum StartingDegradation
+  {
+    /// <summary>
+    /// Off starts assets with no degradation.
+    /// </summary>
+    Off,
+    Low,
+    Normal,
+    High
+  }
+}

@@ -1,0 +1,10 @@
+namespace Game.Placeables
+{
+    public interface IGameTickReceiver
+    {
+        /// <summary>
+        /// Called on a sparse fixed update.
+        /// </summary>
+        void OnSparseFixedUpdate();
+    }
+}

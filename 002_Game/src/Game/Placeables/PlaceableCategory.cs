@@ -1,0 +1,10 @@
+namespace Game.Placeables
+{
+    public enum PlaceableCategory
+    {
+        /// <summary>
+        /// Hidden is currently the only value.
+        /// </summary>
+        Hidden
+    }
+}

@@ -1,0 +1,42 @@
+using Game.Context;
+using Game.Train;
+using Mirror;
+using Multiplayer.Utils.Extensions;
+
+namespace Multiplayer.Commands.Game.Trains
+{
+    /// <summary>
+    /// Sets the reverse toggle of a train to the sent state.
+    /// </summary>
+    [CommandName("reverseTrain")]
+    public class ReverseTrainCommand : AbstractCommand
+    {
+        public Train Train;
+        public bool State;
+
+        public override void NetworkSerialize(NetworkWriter writer)
+        {
+            writer.WriteTrain(Train);
+            writer.WriteBool(State);
+        }
+
+        public override void NetworkDeserialize(NetworkReader reader)
+        {
+            Train = reader.ReadTrain();
+            State = reader.ReadBool();
+        }
+
+        /// <summary>
+        /// Runs with no check, so the train must resolve on every peer.
+        /// </summary>
+        public override void Run()
+        {
+            Train.ToggleReverse(State);
+        }
+
+        public override string ToString()
+        {
+            return $"{nameof(ReverseTrainCommand)} train={Train.ReportingNumber} state={State}";
+        }
+    }
+}

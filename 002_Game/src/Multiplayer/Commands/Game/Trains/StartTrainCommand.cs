@@ -1,0 +1,39 @@
+using Game.Context;
+using Game.Train;
+using Mirror;
+using Multiplayer.Utils.Extensions;
+
+namespace Multiplayer.Commands.Game.Trains
+{
+    /// <summary>
+    /// Starts a train on every peer.
+    /// </summary>
+    [CommandName("startTrain")]
+    public class StartTrainCommand : AbstractCommand
+    {
+        public Train Train;
+
+        public override void NetworkSerialize(NetworkWriter writer)
+        {
+            writer.WriteTrain(Train);
+        }
+
+        public override void NetworkDeserialize(NetworkReader reader)
+        {
+            Train = reader.ReadTrain();
+        }
+
+        /// <summary>
+        /// No check is made, so the train must exist wherever this runs.
+        /// </summary>
+        public override void Run()
+        {
+            Train.StartLocally();
+        }
+
+        public override string ToString()
+        {
+            return $"{nameof(StartTrainCommand)} train={Train.ReportingNumber}";
+        }
+    }
+}

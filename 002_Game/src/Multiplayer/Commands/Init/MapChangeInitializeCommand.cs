@@ -1,0 +1,19 @@
+using Game;
+using Game.Context;
+using Mirror;
+
+namespace Multiplayer.Commands.Init {
+    [CommandName("mapChange")]
+    public class MapChangeInitializeCommand: AbstractCommand {
+        public override void NetworkSerialize(NetworkWriter writer) {
+        }
+
+        public override void NetworkDeserialize(NetworkReader reader) {
+        }
+
+        public override void Run() {
+            SceneController.Instance.StartCoroutine(SceneController.Instance.ShowLoader());
+            Context.Ctx.Deps.NetworkClientController.StopNetworkSimulation();
+        }
+    }
+}
