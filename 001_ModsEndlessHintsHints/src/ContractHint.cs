@@ -51,7 +51,7 @@ namespace Mods.EndlessHints.Hints
                 return;
             }
 
-            HintsController.ShowHint(Id, force: false);
+            HintsController.ShowHint(Id, priority: false);
         }
     }
 }

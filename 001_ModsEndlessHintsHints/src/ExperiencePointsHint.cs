@@ -55,7 +55,7 @@ namespace Mods.EndlessHints.Hints
         {
             if (Ctx.Deps.GameControllers.Wallet.ResearchPointsPrimary >= 5)
             {
-                HintsController.ShowHint(Id, force: false);
+                HintsController.ShowHint(Id, priority: false);
             }
         }
     }

@@ -48,7 +48,7 @@ namespace Mods.EndlessHints.Hints
         /// </summary>
         private void OnLevelStarted(object[] arg0)
         {
-            if (Ctx.Deps.LevelController.CurrentLevel.LevelDefinition.ScoringModel != ScoringModel.Endless)
+            if (Ctx.Deps.LevelController.CurrentLevel.LevelDefinition.ScoringModel != ScoringModel.Economy)
             {
                 // Skip non Endless campaign levels 
                 return;
@@ -68,7 +68,7 @@ namespace Mods.EndlessHints.Hints
 
             // The flag is set only after showing, so a level that returns early leaves the hint
             // pending for a later start.
-            HintsController.ShowHint(Id, force: true);
+            HintsController.ShowHint(Id, priority: true);
             PlayerSettings.SetHappyPassengersHintShown(true);
         }
     }

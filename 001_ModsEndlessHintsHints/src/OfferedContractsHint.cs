@@ -47,7 +47,7 @@ namespace Mods.EndlessHints.Hints
                 return;
             }
             
-            if (Ctx.Deps.LevelController.CurrentLevel.LevelDefinition.ScoringModel != ScoringModel.Endless)
+            if (Ctx.Deps.LevelController.CurrentLevel.LevelDefinition.ScoringModel != ScoringModel.Economy)
             {
                 // Skip non Endless campaign levels 
                 return;
@@ -62,7 +62,7 @@ namespace Mods.EndlessHints.Hints
 
 
             // Forced, and nothing records it, so it repeats on every matching level start.
-            HintsController.ShowHint(Id, force: true);
+            HintsController.ShowHint(Id, priority: true);
         }
     }
 

@@ -52,7 +52,7 @@ namespace Mods.EndlessHints.Hints
             // MaxCount of 1 marks a one-off contract; recurring contracts skip this hint.
             if (contract.MaxCount == 1)
             {
-                HintsController.ShowHint(Id, force: false);
+                HintsController.ShowHint(Id, priority: false);
             }
         }
     }

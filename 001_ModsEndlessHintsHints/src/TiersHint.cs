@@ -46,7 +46,7 @@ namespace Mods.EndlessHints.Hints
                 return;
             }
 
-            if (Ctx.Deps.LevelController.CurrentLevel.LevelDefinition.ScoringModel != ScoringModel.Endless)
+            if (Ctx.Deps.LevelController.CurrentLevel.LevelDefinition.ScoringModel != ScoringModel.Economy)
             {
                 // Skip non Endless campaign levels 
                 return;
@@ -59,7 +59,7 @@ namespace Mods.EndlessHints.Hints
             }
 
 
-            HintsController.ShowHint(Id, force: true);
+            HintsController.ShowHint(Id, priority: true);
         }
     }
 }

@@ -30,8 +30,8 @@ namespace Mods.EndlessHints.Hints
             // top up secondary tokens to 3 if we are short of that
             if (!Ctx.Deps.ResearchController.IgnoreTierRequirements &&
                 Ctx.Deps.GameControllers.Wallet.ResearchPointsSecondary < 3 &&
-                !Ctx.Deps.ResearchController.HasResearched(ResearchController.Research.KompressorAdUnit) &&
-                !Ctx.Deps.ResearchController.HasResearched(ResearchController.Research.SchienennervCharm))
+                !Ctx.Deps.ResearchController.HasResearched(ResearchController.Research.FreightAdvancedContracts) &&
+                !Ctx.Deps.ResearchController.HasResearched(ResearchController.Research.RegionalContracts))
             {
                 var missingTokens = 3 - Ctx.Deps.GameControllers.Wallet.ResearchPointsSecondary;
                 Ctx.Deps.GameControllers.Wallet.AddResearchPointsSecondary(missingTokens, null);

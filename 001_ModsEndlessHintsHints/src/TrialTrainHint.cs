@@ -42,7 +42,7 @@ namespace Mods.EndlessHints.Hints
 
         private void OnLevelStarted(object[] arg0)
         {
-            if (Ctx.Deps.LevelController.CurrentLevel.LevelDefinition.ScoringModel != ScoringModel.Endless)
+            if (Ctx.Deps.LevelController.CurrentLevel.LevelDefinition.ScoringModel != ScoringModel.Economy)
             {
                 // Skip non Endless campaign levels 
                 return;
@@ -61,7 +61,7 @@ namespace Mods.EndlessHints.Hints
             if (lastPlayedEndlessVersion == string.Empty
                 || StringUtils.CompareVersions(lastPlayedEndlessVersion, "1.17.0") < 0)
             {
-                HintsController.ShowHint(Id, force: true);
+                HintsController.ShowHint(Id, priority: true);
                 return;
             }
 
@@ -78,7 +78,7 @@ namespace Mods.EndlessHints.Hints
             }
 
 
-            HintsController.ShowHint(Id, force: true);
+            HintsController.ShowHint(Id, priority: true);
         }
     }
 

@@ -6,7 +6,6 @@ using FMODUnity;
 using Game;
 using Game.Context;
 using Game.Controller;
-using Helper;
 using InputControl;
 using UnityEngine;
 using UnityEngine.EventSystems;

@@ -10,8 +10,7 @@ using Game.Hud.Contracts;
 using Game.Hud.MainMenu;
 using Game.Hud.Menu;
 using Game.Hud.SystemUpgrades;
-using Game.Meta;
-using Game.ResearchController;
+using static Game.ResearchController;
 using UnityEngine;
 using Object = UnityEngine.Object;
 

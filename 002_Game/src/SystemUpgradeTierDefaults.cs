@@ -1,5 +1,4 @@
 using Game.Contract;
-using Game.Gates;
 using Game.Level;
 using UnityEngine;
 

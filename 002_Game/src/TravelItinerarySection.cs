@@ -1,5 +1,4 @@
 using Game.Context;
-using Game.Map.TrainStation;
 using TMPro;
 using UnityEngine;
 using Utils;

@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using Game.Context;
 using Game.Controller;
-using Game.Enum;
 using Game.Level;
-using Game.Platforms.PlatformManager;
 using Game.Time;
 using Steamworks;
 using Unity.Services.Analytics;
@@ -256,7 +254,7 @@ namespace Game
                     // happy-passenger games would be counted as plain endless play.
                     switch (Deps.LevelController.CurrentLevel.LevelDefinition.ScoringModel)
                     {
-                        case ScoringModel.Timetable:
+                        case ScoringModel.Score:
                             playTimeMode = new TimetablePlayTime();
                             break;
                         case ScoringModel.Economy when Deps.LevelController.StartSettings.HappyPassengersEnabled:

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Cinemachine;
 using Game.Board;
 using Game.Train;
-using Game.GameControllers;
 using Game.Railroad;
 using UnityEngine;
 using UnityEngine.EventSystems;

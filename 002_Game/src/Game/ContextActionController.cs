@@ -1,6 +1,5 @@
 using System.Collections;
 using Game.Board;
-using Game.GameControllers;
 using Game.Hud.ContextActions;
 using Game.Hud.InGame;
 using Game.Hud.InGame.BottomBar;

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using Game.Board;
 using Game.Context;
 using Game.FocusViews;
-using Game.GameControllers;
 using Game.Hud.ContextActions;
 using Game.Hud.InGame;
 using Game.Hud.InGame.BottomBar.Variants;

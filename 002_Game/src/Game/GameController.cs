@@ -5,18 +5,15 @@ using System.Linq;
 using FMODUnity;
 using Game.Achievements;
 using Game.Board.Build;
-using Game.Builder.Inventory;
 using Game.Context;
-using Game.ContextPanel;
 using Game.Controller;
 using Game.Decoration;
 using Game.Hud;
 using Game.Hud.InGame.PanelControllers;
 using Game.Hud.Modals;
 using Game.Level;
-using Game.Level.StorageController;
+using static Game.Level.StorageController;
 using Game.Railroad;
-using Game.Reporting;
 using Game.Schedule;
 using Game.Score;
 using Game.Story;
@@ -24,13 +21,12 @@ using Game.Tasks;
 using Game.Time;
 using Game.Train;
 using InputControl;
-using UI.Pause;
 using UnityEngine;
 using UnityEngine.CrashReportHandler;
-using UnityEngine.PlayerLoop;
 using Utils;
 using Application = UnityEngine.Application;
 using Object = UnityEngine.Object;
+using Mode = Game.Context.GameMode;
 
 namespace Game
 {
@@ -613,7 +609,7 @@ namespace Game
                 CurrentGameMode = GameMode.Routing;
             }
 
-            SavedGame savedGame = new SavedGame();
+            SavedGame savedGame = new SavedGame(null);
             // The flag is cleared before the background save finishes, so a failed save still
             // counts as saved.
             StateMayDifferFromSaved = false;
@@ -661,7 +657,7 @@ namespace Game
 
                 saveName = GetSaveName(saveName, autoSave);
                 doBeforeSave?.Invoke(saveName);
-                var savedGame = new SavedGame();
+                var savedGame = new SavedGame(null);
 
                 Deps.ScreenshotController.CaptureScreenshot(StorageController.GetScreenshotPath(saveName));
 

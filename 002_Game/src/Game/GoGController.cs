@@ -1,7 +1,4 @@
 using Game.Context;
-using Game.Reporting;
-using GalaxyExample;
-using UI.Pause;
 using UnityEngine;
 
 namespace Game

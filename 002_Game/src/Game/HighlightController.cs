@@ -1,8 +1,6 @@
 using Game.Board;
 using Game.Context;
 using Game.Hud;
-using Game.Hud.InGame.GameMenu;
-using Game.Hud.InGame.MessageLog;
 using Game.Hud.InGame.PanelControllers;
 using UnityEngine;
 

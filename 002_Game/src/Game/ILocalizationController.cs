@@ -1,6 +1,5 @@
 using System;
 using Game.Contract;
-using Game.Utils;
 using UnityEngine.Localization.Settings;
 using Utils;
 using UnityEngine.Localization;

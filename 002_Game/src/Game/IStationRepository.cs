@@ -1,7 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
 using Game.Board;
-using Game.Map;
 using Game.Railroad;
 
 namespace Game

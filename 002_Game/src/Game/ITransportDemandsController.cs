@@ -4,7 +4,6 @@ using Game.Building.SurveyOffice;
 using Game.Level;
 using Game.Railroad;
 using Game.TransportDemand;
-using Model;
 using UnityEngine;
 
 namespace Game

@@ -7,8 +7,6 @@ using FMODUnity;
 using Game.Achievements;
 using Game.Context;
 using Game.Hud;
-using Game.Hud.Illustration;
-using Game.Hud.InGame.LevelControls;
 using Game.Narrations;
 using Game.Story.Tutorial;
 using Game.Story.Tutorial.EventBasedChapters;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using Game.Building;
 using Game.Context;
 using Game.Controller;
-using Game.LevelStorage.LevelContent;
+using static Game.LevelStorage.LevelContent;
 using UnityEngine;
 
 namespace Game

@@ -44,7 +44,7 @@ namespace Game
         {
             get
             {
-                if (Deps.CurrentMode != GameMode.Display)
+                if (Deps.CurrentMode != GameMode.Play)
                     return false;
                 if (Deps.MenuController.MenuOpenForFirstTime)
                     return false;

@@ -398,7 +398,7 @@ namespace Game
         {
             Debug.Log($"Localizing station names of {level.LevelDefinition.Name} to {LocalizationSettings.SelectedLocale}");
             
-            LocaleChangeFrame = Time.frameCount;
+            LocaleChangeFrame = UnityEngine.Time.frameCount;
             // The frame is recorded before this return, so editor mode still reports a locale
             // change.
             if (Deps.CurrentMode == GameMode.Editor) return;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Bounce.Singletons;
 using Game.Context;
 using Game.Controller;
 using Game.Railroad;
@@ -77,7 +76,7 @@ namespace Game
             pointOfFailure = null;
             for (int i = 1; i < path.Count; i++)
             {
-                if (!path[i].CanEnter(path[i - 1], false))
+                if (!path[i].CanEnter(path[i - 1], false, false))
                 {
                     pointOfFailure = path[i];
                     return false;

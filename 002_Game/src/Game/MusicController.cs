@@ -1,12 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Data.Runtime;
 using FMOD.Studio;
 using FMODUnity;
 using Game.Context;
 using Game.Music;
-using Game.State;
 using UnityEngine;
 using Utils;
 using Random = UnityEngine.Random;
@@ -326,7 +324,7 @@ namespace Game
             else
             {
                 //check if we should start playing next track
-                if (Time.time > nextCheckForTrack)
+                if (UnityEngine.Time.time > nextCheckForTrack)
                 {
                     ChooseRandomTrack();
                 }
@@ -339,12 +337,12 @@ namespace Game
                 return 0;
             // SoloLayer waits 0 to 59 seconds; other mixes wait 20 to 60 seconds as floats.
             if (CurrentMix == MixType.SoloLayer)
-                return Time.time + UnityEngine.Random.Range(0, PauseBetweenTracks);
+                return UnityEngine.Time.time + UnityEngine.Random.Range(0, PauseBetweenTracks);
 
             
             var time = UnityEngine.Random.Range(PauseBetweenTracks / 3f, PauseBetweenTracks);
             Debug.Log("Next check for music in:" + time);
-            return Time.time + time;
+            return UnityEngine.Time.time + time;
         }
 
         private void ChooseRandomTrack()
@@ -353,7 +351,7 @@ namespace Game
             // moved to now, so the next Update chooses again without a pause.
             if (lastTrack != null) // Replay last track
             {
-                nextCheckForTrack = Time.time;
+                nextCheckForTrack = UnityEngine.Time.time;
                 lastTrackName = lastTrack.TrackName;
                 lastTrack.Clear();
                 lastTrack = null;
@@ -416,7 +414,7 @@ namespace Game
                         default:
                             var silentTime = UnityEngine.Random.Range(0, PauseBetweenTracks);
                             Debug.Log("Silent for " + silentTime + "s.");
-                            nextCheckForTrack = Time.time + silentTime;
+                            nextCheckForTrack = UnityEngine.Time.time + silentTime;
                             ChangeMixTo(MixType.Silent);
                             break;
                     }
@@ -432,7 +430,7 @@ namespace Game
                         case 0:
                             var silentTime = UnityEngine.Random.Range(0, PauseBetweenTracks * 2);
                             Debug.Log("Silent for " + silentTime + "s.");
-                            nextCheckForTrack = Time.time + silentTime;
+                            nextCheckForTrack = UnityEngine.Time.time + silentTime;
                             ChangeMixTo(MixType.Silent);
                             break;
                         default:
@@ -508,13 +506,13 @@ namespace Game
 
         public void Evolve()
         {
-            if (Time.time < cantEvolveBefore)
+            if (UnityEngine.Time.time < cantEvolveBefore)
                 return;
             Debug.Log("Music evolve.");
             ChangeMixTo(MixType.Custom);
             SetLayerIntensities(1);
             // A cooldown of 600 seconds keeps Evolve to once every ten minutes.
-            cantEvolveBefore = Time.time + 600; // Can evolve only once per 10 minutes
+            cantEvolveBefore = UnityEngine.Time.time + 600; // Can evolve only once per 10 minutes
         }
 
         public void SetFocusView(bool enabled) // Change mix focus actions when enabled.

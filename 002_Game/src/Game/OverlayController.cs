@@ -1,5 +1,4 @@
 using DG.Tweening;
-using Game.Audio;
 using Game.Context;
 using Game.Controller;
 using UnityEngine;

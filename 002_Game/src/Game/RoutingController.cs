@@ -9,7 +9,6 @@ using Game.Hud.ContextActions;
 using Game.Placeables;
 using Game.Railroad;
 using Game.Train;
-using InputSystem;
 using UnityEngine;
 using UnityEngine.Events;
 using Utils;
@@ -563,7 +562,7 @@ namespace Game {
             AnimatedHighlightPossibleDestinations();
         }
 
-        public void AddPossibleDestinations(Sensor.AutoSignalSensor sensor, bool allowNonFreeNodes = false) {
+        public void AddPossibleDestinations(Railroad.Sensor.AutoSignalSensor sensor, bool allowNonFreeNodes = false) {
             if (sensor != null)
                 sensor.Semaphores.Where(s => s != null && s.Type == Semaphore.SemaphoreType.Auto)
                     .ForEach(s => { AddPossibleDestinations(s, allowNonFreeNodes); });

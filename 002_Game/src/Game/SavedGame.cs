@@ -83,7 +83,7 @@ namespace Game
             // Outside game mode only the map and level content above is captured, and savedMap
             // marks the snapshot as such. Every field assigned after this return stays null, which
             // is why Load guards many of them with null-conditional calls.
-            if (Ctx.Deps.CurrentMode != GameMode.Game)
+            if (Ctx.Deps.CurrentMode != GameMode.Play)
             {
                 savedMap = true;
                 return;

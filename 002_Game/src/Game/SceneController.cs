@@ -382,7 +382,7 @@ namespace Game
                 var latestStorage = latestLevelDefinition?.Storage;
                 // Steam and GOG maps may still be fetching. Wait up to 10 seconds before resolving
                 // the map.
-                if(latestStorage is Storage.Steam or Storage.GOG)
+                if(latestStorage is Storage.Steam or Storage.ModIo)
                 {
                     yield return new WaitUntilWithTimeout(() => controllers.UgcStorageController.IsFetchFinished(latestLevelDefinition.Storage), 10);
                 }

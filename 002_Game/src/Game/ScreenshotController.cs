@@ -1,6 +1,5 @@
 using System.IO;
 using Game.Controller;
-using Game.Level.Variation;
 using UnityEngine;
 using UnityEngine.Rendering;
 

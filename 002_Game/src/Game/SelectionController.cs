@@ -1,6 +1,6 @@
 using System;
+using Game.Context;
 using Game.Railroad;
-using Game.Storage.Indexes;
 using Game.Train;
 using UnityEngine;
 using Utils;

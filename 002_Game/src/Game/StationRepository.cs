@@ -3,7 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Game.LevelStorage.LevelContent.Stations;
+using static Game.LevelStorage.LevelContent.Stations;
 using Game.Placeables;
 using Game.Railroad;
 using UnityEngine;

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using Game.LevelStorage.LevelContent.Railroad;
 using Game.Railroad;
 using Game.Topology;
 using UnityEngine;

@@ -382,9 +382,9 @@ namespace Game
         .HavingLocomotive()
         .HavingPassengerCars(3)
         .HavingLocomotive()
-        .WithStop(stations.First())
-        .WithTransit()
-        .WithTerminus(stations.Last())
+        .WithStop(stations.First(), -1)
+        .WithTransit(TimeSpan.FromMinutes(10))
+        .WithTerminus(stations.Last(), -1)
         .Build();
       Deps.GameControllers.TrainSpawnController.SpawnTrain(passengerTrain, trackToPut);
       Deps.TrainRepository.AddTrain(passengerTrain);

@@ -10,7 +10,6 @@ using Game.Schedule;
 using Game.Shunting;
 using Game.Time;
 using Game.Train;
-using Game.UI.Notification;
 using JetBrains.Annotations;
 using UnityEngine;
 using Utils;
@@ -306,7 +305,7 @@ namespace Game {
             private readonly List<Vehicle.SavedVehicle> savedVehicles;
             private readonly bool vehiclesInOriginalOrder;
             private readonly bool adHoc;
-            private readonly Train.SavedTrainReference detachmentOf;
+            private readonly Train.Train.SavedTrainReference detachmentOf;
             private readonly bool noBrakingPenalization;
 
             private readonly List<IShuntingCommand.SavedShuntingCommand> shuntingQueue;

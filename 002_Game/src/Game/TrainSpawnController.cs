@@ -10,7 +10,7 @@ using Game.GameIcons.WaitingTrain;
 using Game.Railroad;
 using Game.Shunting;
 using Game.Train;
-using Game.Utils;
+using Utils;
 using UnityEngine;
 
 namespace Game

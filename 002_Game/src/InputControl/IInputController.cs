@@ -1,11 +1,7 @@
 using System;
 using FMODUnity;
-using Game.Messages;
-using Game.State;
-using Helpers;
-using KeybindsConfigs;
 using UIElements;
-using UIElements.KeybindIcons;
+using static UIElements.KeybindIcons;
 using Unity.Services.Analytics;
 using UnityEngine;
 using UnityEngine.EventSystems;

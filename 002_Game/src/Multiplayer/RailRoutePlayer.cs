@@ -7,6 +7,7 @@ using Mirror;
 using TMPro;
 using UnityEngine;
 using Utils;
+using Context = Game.Context;
 
 namespace Multiplayer
 {

@@ -8,7 +8,7 @@ using DG.Tweening.Plugins.Options;
 using FMODUnity;
 using Game.Building;
 using Game.Building.Track;
-using Game.ResearchController;
+using static Game.ResearchController;
 using Game.Railroad;
 using Game.Context;
 using Game.Hud;
@@ -545,8 +545,8 @@ namespace UIElements
             cantChangeInventoryAmountText.SetActiveWithCheck(isInventoryInteractableText);
 
             LabelVisibility = itemCostShown || inventoryAmountShown || isInventoryInteractableText
-                ? LabelVisibilityState.Label
-                : LabelVisibilityState.NoLabel;
+                ? LabelVisibilityState.Bottom
+                : LabelVisibilityState.Hidden;
         }
 
         private void UpdateInventoryCount()

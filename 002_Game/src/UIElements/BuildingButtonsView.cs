@@ -6,19 +6,16 @@ using Game.Building;
 using Game.Building.Track;
 using Game.Context;
 using Game.Controller;
-using Game.Controllers;
 using Game.Hud.Elements;
-using Game.ResearchController;
+using static Game.ResearchController;
 using ModIO.UI;
-using Plugins.Game.Controllers;
-using UI.UIElements;
+using UIElements;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.InputSystem;
 using UnityEngine.UI;
 using UnityEngine.Video;
 using Utils;
-using Logger = Game.Logger;
 
 namespace UIElements
 {

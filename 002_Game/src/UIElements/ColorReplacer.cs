@@ -2,6 +2,7 @@ using Game;
 using Game.Configuration;
 using UnityEngine;
 using UnityEngine.UI;
+using Context = Game.Context;
 
 
 namespace UIElements

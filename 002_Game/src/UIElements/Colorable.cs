@@ -1,8 +1,4 @@
 using FMODUnity;
-using Lazy;
-using Lazy.Utilities;
-using LazyUtilities;
-using Messages;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;

@@ -1,4 +1,4 @@
-using UIElements.KeybindIcons;
+using static UIElements.KeybindIcons;
 using UnityEngine;
 using UnityEngine.InputSystem;
 

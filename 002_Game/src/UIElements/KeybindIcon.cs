@@ -1,7 +1,6 @@
 using Game.Configuration;
 using Game.Context;
 using Game.Controller;
-using Game.InputDevices.Rumble;
 using InputControl;
 using TMPro;
 using UnityEngine;

@@ -1,6 +1,3 @@
-using Game.State;
-using LazyUtilities;
-using Messages;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;

@@ -1,5 +1,5 @@
 using Game.Context;
-using Game.Score.Wallet;
+using static Game.Score.Wallet;
 using UnityEngine;
 
 namespace Utils

@@ -22,7 +22,7 @@ namespace Utils
             return "=" + Convert.ToBase64String(savedMapContent);
         }
 
-        public static Level MapStringToLevel(string mapString)
+        public static Level MapStringToLevel(this string mapString)
         {
             try
             {

@@ -13,13 +13,18 @@ namespace Utils
             return (int)Math.Ceiling(value / range) * range;
         }
 
-        public static float Length(IEnumerable<Vector3> path)
+        public static int Ceiling(this int value, int range)
+        {
+            return Ceiling((double)value, range);
+        }
+
+        public static float Length(this IEnumerable<Vector3> path)
         {
             // Enumerates path twice, so it must be re-enumerable; fewer than two points give 0.
             return path.Zip(path.Skip(1), (v1, v2) => (v1 - v2).magnitude).Sum();
         }
 
-        public static int GridLength(Vector2 v)
+        public static int GridLength(this Vector2 v)
         {
             // Chebyshev distance, truncated: (3.7,-2) gives 3.
             return (int) Math.Max(Math.Abs(v.x), Math.Abs(v.y));
@@ -37,7 +42,7 @@ namespace Utils
             return (int) Math.Round(bytes / 1024 / 1024);
         }
 
-        public static float DecibelToLinear(float dB)
+        public static float DecibelToLinear(this float dB)
         {
             return Mathf.Pow(10.0f, dB / 20.0f);
         }
@@ -149,7 +154,7 @@ namespace Utils
         /// <summary>
         /// Bring vectors into lexicographical order, so they are invariant by mirroring and rotation.
         /// </summary>
-        public static int CompareLexicographically(Vector2 v1, Vector2 v2)
+        public static int CompareLexicographically(this Vector2 v1, Vector2 v2)
         {
             // Orders by x, then by y; returns -1, 0 or 1.
             if (v1.x != v2.x)

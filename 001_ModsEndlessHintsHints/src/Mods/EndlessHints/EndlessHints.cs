@@ -28,7 +28,7 @@ namespace Mods.EndlessHints
             Debug.Log("Context changed: " + dependencies.CurrentMode);
             // The level handler is attached only when the context switches to Endless; other modes
             // leave deps unset and nothing is registered.
-            if (dependencies.CurrentMode == GameMode.Endless)
+            if (dependencies.CurrentMode == GameMode.Play)
             {
                 deps = dependencies;
                 Ctx.Deps.EventManager.BeforeLevelStarted += LevelStarted;
@@ -41,8 +41,8 @@ namespace Mods.EndlessHints
         {
             // BeforeLevelStarted can still fire for campaign levels, so both the scoring model and
             // the current mode are checked before registering anything.
-            if (level.LevelDefinition.ScoringModel != ScoringModel.Endless ||
-                deps.CurrentMode == GameMode.Campaign)
+            if (level.LevelDefinition.ScoringModel != ScoringModel.Economy ||
+                deps.CurrentMode == GameMode.Editor)
             {
                 return;
             }

@@ -5,7 +5,6 @@ using FMODUnity;
 using Game.Context;
 using Game.Hud;
 using Game.Hud.ContextActions;
-using Game.ScriptableObjects;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using Utils;

@@ -1,4 +1,5 @@
 using System.Linq;
+using Game.Context;
 using Game.Railroad;
 using UnityEngine;
 using UnityEngine.EventSystems;

@@ -7,7 +7,6 @@ using Game.Context;
 using Game.FocusViews;
 using Game.Hud;
 using Game.Hud.ContextActions;
-using Game.Localization;
 using Game.Railroad;
 using UnityEngine;
 using UnityEngine.EventSystems;

@@ -1,8 +1,7 @@
 using System;
 using Game.Hud.ContextActions;
-using Game.Hud.DetailPanel;
 using Game.Railroad;
-using Game.Utils;
+using Utils;
 using Game.Context;
 using UnityEngine;
 using UnityEngine.Assertions;

@@ -1,6 +1,5 @@
-using Game.Hud.DetailPanel;
 using Game.Railroad;
-using Game.Utils;
+using Utils;
 using Game.Context;
 using JetBrains.Annotations;
 using UnityEngine;

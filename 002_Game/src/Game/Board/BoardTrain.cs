@@ -14,14 +14,12 @@ using Game.Level;
 using Game.Railroad;
 using Game.Schedule;
 using Game.Train;
-using Game.Utils;
 using JetBrains.Annotations;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
 using UnityEngine.Rendering.Universal;
 using Utils;
-using Logger = Game.Logging.Logger;
 using Object = UnityEngine.Object;
 
 namespace Game.Board

@@ -7,7 +7,6 @@ using Game.Context;
 using Game.Contract;
 
 using STOP_MODE = FMOD.Studio.STOP_MODE;
-using Logger = Game.Logging.Logger;
 
 namespace Game.Board
 {

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using DG.Tweening;
 using Game.Building;
-using Game.Building.Modelation;
 using Game.Building.Wall;
 using Game.Context;
 using UnityEngine;

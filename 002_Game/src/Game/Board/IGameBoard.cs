@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using Game.Board.Build;
 using Game.Decoration;
 using Game.Railroad;
-using Game.Utils;
+using Utils;
 using UnityEngine;
 
 namespace Game.Board

@@ -3,7 +3,6 @@ using DG.Tweening;
 using Game.Context;
 using Pool;
 using TMPro;
-using UI.Colors;
 using UnityEngine;
 
 using Utils;

@@ -12,7 +12,6 @@ using Game.Level;
 using Game.Placeables;
 using Game.Placeables.Items;
 using Game.Railroad;
-using Game.Tutorial.DynamicEvents;
 using DG.Tweening;
 using FMODUnity;
 using UnityEngine;

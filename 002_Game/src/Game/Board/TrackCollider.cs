@@ -1,7 +1,5 @@
 using Game.Context;
-using Game.Person;
 using Game.Placeables;
-using Game.Props;
 using Game.Railroad;
 using JetBrains.Annotations;
 using UnityEngine;

@@ -3,6 +3,7 @@ using DG.Tweening;
 using Game.Context;
 using Game.Hud;
 using Game.Placeables.Items;
+using Game.Railroad;
 using Game.Schedule;
 using Game.Shunting;
 using Game.Time;

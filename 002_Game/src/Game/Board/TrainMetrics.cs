@@ -1,4 +1,3 @@
-using Game.Cargo;
 using UnityEngine;
 
 namespace Game.Board

@@ -9,7 +9,6 @@ using JetBrains.Annotations;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Utils;
-using Logger = Game.Log.Logger;
 
 namespace Game.Building
 {

@@ -1,5 +1,5 @@
 using Game.Context;
-using Game.Utils;
+using Utils;
 
 namespace Game.Building
 {

@@ -4,17 +4,12 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using FMODUnity;
-using Game.Audio;
 using Game.Context;
 using Game.Railroad;
-using Game.Score.Wallet;
-using Game.Tracking;
-using Model.Definition;
-using Model.Definition.Data;
+using static Game.Score.Wallet;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Utils;
-using Logger = Utils.Logger;
 
 namespace Game.Building {
     /**

@@ -4,11 +4,10 @@ using System.Linq;
 using FMODUnity;
 using Game.Context;
 using Game.Railroad;
-using Game.Score.Wallet;
+using static Game.Score.Wallet;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Utils;
-using Logger = Utils.Logger;
 
 namespace Game.Building
 {

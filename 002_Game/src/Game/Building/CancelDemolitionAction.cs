@@ -1,22 +1,14 @@
 using Game.Board;
 using Game.Context;
-using Game.Localization;
 using Game.Placeables;
-using Game.Prefs;
-using Game.Score.Wallet;
-using Game.Audio;
-using Game.Sound.One_Offs.Events;
+using static Game.Score.Wallet;
 using Game.Railroad;
 using System;
-using Game.Railroad.Signals;
-using Game.Railroad.Utilities;
-using Game.Tracks;
 using FMODUnity;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.Serialization;
 using static UnityEngine.InputSystem.InputAction;
-using Game.Stations;
 using Utils;
 
 namespace Game.Building

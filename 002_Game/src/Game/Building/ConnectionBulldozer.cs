@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Game.Building.Track;
 using Game.Context;
-using Game.Utils;
+using Utils;
 using Game.Railroad;
 using Game.Score;
 using UnityEngine;

@@ -3,7 +3,7 @@ using FMODUnity;
 using Game.Context;
 using Game.Placeables;
 using Game.Score;
-using Game.Utils;
+using Utils;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UIElements.ActionWheel;

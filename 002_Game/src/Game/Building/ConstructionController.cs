@@ -7,7 +7,7 @@ using Game.Context;
 using Game.Controller;
 using Game.Placeables;
 using Game.Score;
-using Game.Utils;
+using Utils;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Object = UnityEngine.Object;

@@ -3,7 +3,6 @@ using Game.Building.Wall;
 using Game.Context;
 using Game.Placeables;
 using Game.Placeables.Items;
-using UI;
 using UIElements.ActionWheel;
 using UnityEngine;
 using Utils;

@@ -61,16 +61,16 @@ namespace Game.Building
                 case MaintenanceDepotEntry mde:
                     Add(mde.MaintenanceDepot);
                     break;
-                case MaintenanceDepot md:
+                case global::Game.MaintenanceDepot md:
                     Add(md.Entry);
                     break;
                 case CoachYardEntry cye:
                     Add(cye.CoachYard);
                     break;
-                case CoachYard cy:
+                case global::Game.CoachYard cy:
                     Add(cy.Entry);
                     break;
-                case Tunnel tunnel:
+                case Railroad.Tunnel tunnel:
                     tunnel.TunnelPortals?.ForEach(Add);
                     break;
                 case TunnelPortal tp:
@@ -312,7 +312,7 @@ namespace Game.Building
             {
                 case Point p: return p.GridPoint;
                 case ISpotConnection c: return c.SpotGridPoint;
-                case Tunnel t: return t.TunnelPortals?.FirstOrDefault(p => p != null)?.GridPoint;
+                case Railroad.Tunnel t: return t.TunnelPortals?.FirstOrDefault(p => p != null)?.GridPoint;
                 case IBendingConnection b when b.BendingGridPoints?.Count > 0:
                     // A bending connection uses its middle grid point; with 5 points that is index
                     // 2.

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using Game.Utils;
+using Utils;
 using JetBrains.Annotations;
 using UnityEngine;
 

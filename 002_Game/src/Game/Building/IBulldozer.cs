@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Game.Building.Connector;
-using Game.Utils;
+using Utils;
 using JetBrains.Annotations;
 using UnityEngine;
 

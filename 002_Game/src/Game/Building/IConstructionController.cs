@@ -4,7 +4,7 @@ using Game.Building.Office;
 using Game.Placeables;
 using UnityEngine;
 using Game.Railroad;
-using Game.Utils;
+using Utils;
 
 namespace Game.Building
 {

@@ -32,7 +32,7 @@ namespace Game.Building
         protected abstract int MaxTracks { get; }
         protected abstract int MinTrackEnds { get; }
         protected abstract int MaxTrackEnds { get; }
-        protected abstract Predicate<IList<Track>>? NecessaryTrackLayoutCondition { get; }
+        protected abstract Predicate<IList<Railroad.Track>>? NecessaryTrackLayoutCondition { get; }
         protected abstract Predicate<Node>? AlternativeSufficientCondition { get; }
 
         protected override void EvaluateTopology(out bool canBuildByTopology, out CachedLocalizedString buildingMessageByTopology)
@@ -57,7 +57,7 @@ namespace Game.Building
         {
             // Any point already among the nodes at the cell blocks placement outright.
             if (nodes.OfType<Point>().Any()) return false;
-            var tracks = nodes.OfType<Track>().ToList();
+            var tracks = nodes.OfType<Railroad.Track>().ToList();
             if (tracks.Count < MinTracks) return false;
             if (tracks.Count > MaxTracks) return false;
             int trackEndCount = 0;
@@ -92,11 +92,11 @@ namespace Game.Building
                 return null;
             TModelObject built = ExpandedNode switch
             {
-                Track track => BuildOnTrack(track),
+                Railroad.Track track => BuildOnTrack(track),
                 Semaphore signal => BuildOnSignal(signal),
                 Switch sw => BuildOnSwitch(sw),
                 TrackEnd trackEnd => BuildOnTrackEndAndFixTrains(trackEnd),
-                AutoBlock autoBlock => BuildInAutoBlock(autoBlock),
+                Railroad.AutoBlock autoBlock => BuildInAutoBlock(autoBlock),
                 TrackAccessoryContainer container => BuildInTrackAccessoryContainer(container),
                 null => BuildInEmptySpace(),
                 _ => throw new InvalidOperationException($"Building neither on track nor in autoblock. OnCellEnter omitted?")
@@ -136,7 +136,7 @@ namespace Game.Building
 
         protected virtual TModelObject BuildInEmptySpace() => throw new InvalidOperationException("can not build there");
 
-        protected virtual TModelObject BuildOnTrack(Track track) => throw new InvalidOperationException("can not build there");
+        protected virtual TModelObject BuildOnTrack(Railroad.Track track) => throw new InvalidOperationException("can not build there");
 
         protected virtual TModelObject BuildOnSignal(Semaphore signal) => throw new InvalidOperationException("can not build there");
 
@@ -145,7 +145,7 @@ namespace Game.Building
         protected virtual TModelObject BuildOnTrackEnd(TrackEnd trackEnd) => throw new InvalidOperationException("can not build there");
         protected virtual TModelObject BuildInTrackAccessoryContainer(TrackAccessoryContainer autoBlock) => throw new InvalidOperationException("can not build there");
 
-        protected virtual TModelObject BuildInAutoBlock(AutoBlock autoBlock)
+        protected virtual TModelObject BuildInAutoBlock(Railroad.AutoBlock autoBlock)
         {
             throw new InvalidOperationException("can not build there");
         }

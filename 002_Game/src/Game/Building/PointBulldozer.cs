@@ -1,5 +1,4 @@
 using UnityEngine;
-using static Game.Building.IBulldozable;
 
 namespace Game.Building
 {

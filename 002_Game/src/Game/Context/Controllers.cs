@@ -27,6 +27,7 @@ using InputControl;
 using Unity.Localization;
 using UnityEngine;
 using UnityEngine.InputSystem;
+using DetailPanel = Game.Hud.Detail.DetailPanel;
 
 namespace Game.Context
 {
@@ -152,6 +153,19 @@ namespace Game.Context
         public IRoutingController RoutingController { get; private set; }
         public Hud.InGame.PanelControllers.IInfoPanelsController InfoPanelsController { get; private set; }
         public ITransportDemandsController TransportDemandsController { get; private set; }
+        public Multiplayer.Controllers.ICommandController CommandController { get; private set; }
+        public Multiplayer.Controllers.INetworkServerController NetworkServerController { get; private set; }
+        public Multiplayer.Controllers.INetworkClientController NetworkClientController { get; private set; }
+        public Multiplayer.IRailRouteNetworkManager RailRouteNetworkManager { get; private set; }
+        public Maintenance.IDisruptionSystem DisruptionSystem { get; private set; }
+        public Maintenance.IMaintenanceOverlayController MaintenanceOverlayController { get; private set; }
+        /// <summary>
+        /// The balance asset is held by the maintenance overlay controller; null without one.
+        /// </summary>
+        public Maintenance.MaintenanceBalanceProfile MaintenanceBalanceProfile => MaintenanceOverlayController?.BalanceProfile;
+        public Maintenance.Routes.ServiceRouteController ServiceRouteController { get; private set; }
+        [SerializeField] private Configuration.DelaysBalanceProfile delaysBalance;
+        public Configuration.DelaysBalanceProfile DelaysBalance => delaysBalance;
 
         private void Awake()
         {
@@ -168,7 +182,7 @@ namespace Game.Context
             SceneController = FindObjectOfType<SceneController>();
             // The same GameController instance backs both the current property and the obsolete
             // GameControllers alias.
-            GameControllers = GameController = GetComponentInChildren<GameController>();
+            GameControllers = (Game.GameController) (GameController = GetComponentInChildren<GameController>());
             EditorController = GetComponentInChildren<EditorController>();
             MenuController = GetComponentInChildren<MenuController>();
             // These four are searched only under this object, unlike the scene-wide lookups below.
@@ -221,6 +235,13 @@ namespace Game.Context
             TransportDemandsController = FindObjectOfType<TransportDemandsController>();
             UI = FindObjectOfType<UI>();
             EventManager = FindObjectOfType<EventManager>();
+            CommandController = FindObjectOfType<Multiplayer.Controllers.CommandController>();
+            NetworkServerController = FindObjectOfType<Multiplayer.Controllers.NetworkServerController>();
+            NetworkClientController = FindObjectOfType<Multiplayer.Controllers.NetworkClientController>();
+            RailRouteNetworkManager = FindObjectOfType<Multiplayer.RailRouteNetworkManager>();
+            DisruptionSystem = FindObjectsOfType<MonoBehaviour>().OfType<Maintenance.IDisruptionSystem>().FirstOrDefault();
+            MaintenanceOverlayController = FindObjectOfType<Maintenance.MaintenanceOverlayController>();
+            ServiceRouteController = new Maintenance.Routes.ServiceRouteController();
             // Each panel's EditModeDetail flag decides its role; if several share a flag, the
             // first one found wins, and a missing one leaves that property null.
             var detailPanels = FindObjectsOfType<DetailPanel>();

@@ -162,6 +162,24 @@ namespace Game.Context
 
         IUI UI { get; }
 
+        Multiplayer.Controllers.ICommandController CommandController { get; }
+
+        Multiplayer.Controllers.INetworkServerController NetworkServerController { get; }
+
+        Multiplayer.Controllers.INetworkClientController NetworkClientController { get; }
+
+        Multiplayer.IRailRouteNetworkManager RailRouteNetworkManager { get; }
+
+        Maintenance.IDisruptionSystem DisruptionSystem { get; }
+
+        Maintenance.IMaintenanceOverlayController MaintenanceOverlayController { get; }
+
+        Maintenance.MaintenanceBalanceProfile MaintenanceBalanceProfile { get; }
+
+        Maintenance.Routes.ServiceRouteController ServiceRouteController { get; }
+
+        Configuration.DelaysBalanceProfile DelaysBalance { get; }
+
         /// <summary>
         /// Switching it changes the game between playing and level-editor behaviour.
         /// </summary>

@@ -4,12 +4,9 @@ using System.Linq;
 using System.Runtime.Serialization;
 using System.Xml.Serialization;
 using Game.Context;
-using Game.Prefabs;
 using Game.Railroad;
 using Game.Schedule;
-using Game.Scoring;
 using Game.Train;
-using Game.Utils;
 using UnityEngine;
 using Utils;
 

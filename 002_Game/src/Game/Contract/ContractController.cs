@@ -25,6 +25,8 @@ using UnityEngine.Events;
 using Utils;
 
 namespace Game.Contract {
+    using Time = UnityEngine.Time;
+
     public class ContractController : AbstractController, IContractController {
         public LevelController LevelController;
         public GameButtons GameButtons;

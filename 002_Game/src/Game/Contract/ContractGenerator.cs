@@ -5,9 +5,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Game.Context;
-using Game.RestSchedule;
-using Logic;
-using Logic.Common;
 using Newtonsoft.Json.Linq;
 
 namespace Game.Contract

@@ -1,5 +1,4 @@
 using System;
-using Game.Consist;
 using Serilog;
 using static Game.Contract.Contract;
 using Log = Serilog.Log;

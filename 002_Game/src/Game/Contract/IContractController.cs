@@ -144,6 +144,11 @@ namespace Game.Contract
         /// Accept the given contract. Pass by reference the train prototype, if the contract was awareded and the
         /// contractType is one-off (e.g. Regional).
         void AcceptContract(Contract contract);
+
+        /// <summary>
+        /// Schedules the contract's next instance, one train per leg; null for a rejected contract.
+        /// </summary>
+        List<Train.Train> ScheduleNextInstance(Contract contract);
         /// <summary>
         /// Returns false when no schedule could be computed; overrideSpeed replaces the train speed
         /// for this run.

@@ -3,6 +3,8 @@ using Game.Context;
 using UnityEngine;
 
 namespace Game.Controller {
+    using Time = UnityEngine.Time;
+
     public abstract class AbstractController : MonoBehaviour {
         [HideInInspector]
         public bool TestContext = false;

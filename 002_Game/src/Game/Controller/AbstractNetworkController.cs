@@ -1,7 +1,4 @@
 using Game.Context;
-using Game.Controller.NetworkController;
-using Game.Logging;
-using Game.Tests;
 using Mirror;
 using Serilog;
 using UnityEngine;

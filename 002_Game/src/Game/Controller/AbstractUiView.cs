@@ -6,6 +6,8 @@ using UnityEngine.UI;
 
 namespace Game.Controller
 {
+    using Time = UnityEngine.Time;
+
     // ReSharper disable once InconsistentNaming
     /// <summary>
     /// Base for a MonoBehaviour including visibility GUI canvases.

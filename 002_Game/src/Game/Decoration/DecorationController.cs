@@ -1,11 +1,8 @@
 using System;
 using Game.GameIcons;
-using Game.GameIcons.ActiveDemand;
 using Game.GameIcons.CustomContract;
 using Game.GameIcons.Demand;
 using Game.GameIcons.OfferedContract;
-using Game.GameIcons.Stock;
-using Game.GameIcons.Travel;
 using Game.Placeables;
 using Game.Train;
 using UnityEngine;

@@ -4,18 +4,14 @@ using System.Linq;
 using Extensions;
 using Game.Context;
 using Game.Contract;
-using Game.FocusViews.Data;
 using Game.FocusViews.Placeables;
 using Game.FocusViews.Placeables.OfferedContract;
-using Game.Hud.Footer;
 using Game.Hud.InGame.InfoPanel;
 using Game.Hud.InGame.InfoPanel.Variants;
 using Game.Placeables;
-using Game.Placeables.FactsAndFigures;
 using Game.Placeables.Items;
 using Game.Railroad;
 using Game.Schedule;
-using Game.Tiles;
 using UnityEngine;
 using Utils;
 

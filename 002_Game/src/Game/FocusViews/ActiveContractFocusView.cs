@@ -5,7 +5,6 @@ using DG.Tweening;
 using Game.Building;
 using Game.Context;
 using Game.Contract;
-using Game.Events;
 using Game.FocusViews.Placeables;
 using Game.FocusViews.Placeables.OfferedContract;
 using Game.Hud.InGame.BottomBar;

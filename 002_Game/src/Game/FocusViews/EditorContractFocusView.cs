@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Game.Building;
 using Game.Context;
 using Game.Contract;
-using Game.Events;
 using Game.FocusViews.Placeables;
 using Game.FocusViews.Placeables.OfferedContract;
 using Game.Hud.InGame.BottomBar;

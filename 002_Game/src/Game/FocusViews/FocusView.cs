@@ -1,11 +1,9 @@
 using System;
 using Game.Context;
-using Game.Events;
 using Game.FocusViews.Placeables;
 using Game.Hud.InGame.BottomBar;
 using Game.Hud.InGame.BottomBar.Variants;
 using Game.Placeables;
-using Game.Track.Colors;
 using UnityEngine;
 
 namespace Game.FocusViews {

@@ -4,7 +4,6 @@ using System.Linq;
 using Game.Building;
 using Game.Context;
 using Game.Contract;
-using Game.Events;
 using Game.FocusViews.Placeables;
 using Game.FocusViews.Placeables.OfferedContract;
 using Game.Hud.InGame.BottomBar;
@@ -16,7 +15,6 @@ using Game.Placeables.Items;
 using Game.Railroad;
 using Game.Schedule;
 using UnityEngine;
-using EventManager = Game.Events.EventManager;
 
 namespace Game.FocusViews {
     public class OfferedContractFocusView : AbstractContractFocusView {

@@ -15,7 +15,6 @@ using Game.Maintenance;
 using Game.Shunting;
 using Multiplayer.Commands.Game;
 using UnityEngine;
-using Utils.FocusView;
 
 namespace Game.FocusViews
 {

@@ -9,6 +9,7 @@ using Game.Hud.InGame.InfoPanel.Variants;
 using Game.Placeables;
 using Game.Railroad;
 using Game.Shunting;
+using ShuntingQueue = Game.Train.ShuntingQueue;
 using UnityEngine;
 
 namespace Game.FocusViews

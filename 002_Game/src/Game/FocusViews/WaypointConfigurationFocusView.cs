@@ -1,4 +1,3 @@
-using Common;
 using Game.Board;
 using Game.Board.Build;
 using Game.Building;
@@ -8,10 +7,8 @@ using Game.FocusViews.Placeables;
 using Game.Hud.InGame;
 using Game.Hud.InGame.BottomBar;
 using Game.Hud.InGame.BottomBar.Variants;
-using Game.Localization;
 using Game.Placeables;
 using Game.Placeables.Items;
-using Game.Questing.Dialogs;
 using UnityEngine;
 
 namespace Game.FocusViews

@@ -1,10 +1,7 @@
 using Game.Context;
-using Game.Events;
-using Game.Markets;
 using Game.Placeables;
 using Game.Placeables.Items;
 using Game.Train;
-using Game.Utility;
 using MessagePack;
 using UnityEngine;
 

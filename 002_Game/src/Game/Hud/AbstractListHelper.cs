@@ -1,5 +1,5 @@
 using Game.Hud.LeftPanel;
-using Game.Utils;
+using Utils;
 using UnityEngine;
 
 namespace Game.Hud

@@ -9,6 +9,8 @@ using UnityEngine.UI;
 
 namespace Game.Hud
 {
+    using Time = UnityEngine.Time;
+
     /// <summary>
     /// Base for a scrolling list that keeps one item panel per item, reuses existing panels in
     /// order and creates missing ones, refreshed either at once or spread over frames.

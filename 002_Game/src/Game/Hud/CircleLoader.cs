@@ -2,6 +2,8 @@ using UnityEngine;
 
 namespace Game.Hud
 {
+	using Time = UnityEngine.Time;
+
 	public class CircleLoader : MonoBehaviour
 	{
 		private float rotateSpeed = 200f;

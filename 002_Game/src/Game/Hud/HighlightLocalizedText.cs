@@ -2,7 +2,6 @@ using Game.Hud.Menu;
 using TMPro;
 using UnityEngine;
 using Utils;
-using Logger = Game.Logger;
 
 namespace Game.Hud {
 	/// Component used for displaying highlighted text

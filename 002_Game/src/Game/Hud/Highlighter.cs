@@ -1,10 +1,8 @@
 using System;
-using Base.Utils.Maths;
 using DG.Tweening;
 using Game.Board;
 using Game.Context;
 using Game.Controller;
-using Game.Pool;
 using UnityEngine;
 
 namespace Game.Hud

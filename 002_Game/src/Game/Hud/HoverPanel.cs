@@ -2,7 +2,7 @@ using System;
 using System.Collections;
 using Game.Context;
 using Game.Hud.Menu;
-using Game.Hud.UIElements;
+using UIElements;
 using TMPro;
 using UnityEngine;
 using UnityEngine.InputSystem;

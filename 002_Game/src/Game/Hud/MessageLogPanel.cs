@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Game.Context;
 using Game.Controller;
-using Game.Gameplay;
 using TMPro;
 using UnityEngine;
 

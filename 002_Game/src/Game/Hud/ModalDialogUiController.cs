@@ -1,10 +1,9 @@
 using System;
 using System.Linq;
-using Base.Utils.GameObjects;
 using Game.Context;
 using Game.Hud.Menu;
 using Game.Hud.Modals;
-using Game.Hud.Modals.GenericModal;
+using static Game.Hud.Modals.GenericModal;
 using Game.Score;
 using UnityEngine;
 

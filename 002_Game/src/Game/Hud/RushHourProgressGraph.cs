@@ -2,7 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using Game.Level.Waves;
-using Game.Score.IncreasingScore;
+using static Game.Score.IncreasingScore;
 using UIElements;
 using UnityEngine;
 using Utils;

@@ -6,6 +6,8 @@ using Utils;
 
 namespace Game.Hud
 {
+    using Time = UnityEngine.Time;
+
     public class ScaleWithZoom : MonoBehaviour
     {
         [SerializeField]

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Game.Controller.GameController;
 using Game.Hud.InGame.BottomBar.Variants;
 using Game.Train;
 using JetBrains.Annotations;
@@ -13,6 +12,8 @@ using Game.Context;
 
 namespace Game.Hud
 {
+    using Time = UnityEngine.Time;
+
     [System.Obsolete("Not used anymore, can this be removed?")]
     [RequireComponent(typeof(CanvasGroup))]
     public class ScoreMessagePanel : MonoBehaviour

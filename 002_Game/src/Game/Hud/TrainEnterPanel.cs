@@ -4,8 +4,6 @@ using Game.Train;
 using Game.Contract;
 using Game.Context;
 using Game.Schedule;
-using Game.Serialization;
-using Game.State;
 using JetBrains.Annotations;
 using TMPro;
 using Utils;

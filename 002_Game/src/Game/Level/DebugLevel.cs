@@ -1,7 +1,5 @@
 using Game.Schedule;
 using UnityEngine;
-using Game.Savegame;
-using Game.Export;
 using Game.Context;
 using Game.Time;
 

@@ -1,5 +1,4 @@
 using UnityEngine;
-using Network.API.Responses;
 
 namespace Game.Level
 {

@@ -2,10 +2,9 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Rendania.Tools;
 using Game.Contract;
 using Game.Railroad;
-using Game.Schedule.TrainBuilder;
+using static Game.Schedule.TrainBuilder;
 using UnityEngine;
 using UnityEngine.Localization;
 

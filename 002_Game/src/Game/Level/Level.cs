@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Game.Context;
-using Game.LevelStorage.LevelContent;
-using Game.Schedule.TrainBuilder;
+using static Game.LevelStorage.LevelContent;
+using static Game.Schedule.TrainBuilder;
 using Game.Story.Tutorial;
 using Game.Train;
 

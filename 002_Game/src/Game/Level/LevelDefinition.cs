@@ -79,7 +79,7 @@ namespace Game.Level
                             ScoringModel.RushHour => LevelCategory.Waves,
                             ScoringModel.Economy => LevelCategory.Endless,
                             ScoringModel.Score => LevelCategory.Timetable,
-                            _ => Endless ? LevelCategory.Endless : LevelCategory.Default,
+                            _ => Endless ? LevelCategory.Endless : LevelCategory.PlayNow,
                         };
 
                     case Storage.Tutorial:

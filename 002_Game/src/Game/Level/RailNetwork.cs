@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
-using Game.LevelStorage.LevelContent;
-using Game.LevelStorage.LevelContent.Stations;
+using static Game.LevelStorage.LevelContent;
+using static Game.LevelStorage.LevelContent.Stations;
 
 namespace Game.Level {
     /// <summary>

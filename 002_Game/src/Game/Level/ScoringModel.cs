@@ -1,12 +1,6 @@
-using Core.Meta;
-using Core.Meta.Story;
-using Core.Timetable;
-using Rendania.Services;
-using Rendania.View.Cameras;
-using Rendania.WorldMap;
 using Game.Contract;
 using Game.Railroad;
-using Game.Schedule.TrainBuilder;
+using static Game.Schedule.TrainBuilder;
 using UnityEngine;
 using UnityEngine.Localization;
 using Utils;

@@ -1,4 +1,3 @@
-using Game.Configurations.Hardrails;
 
 namespace Game.Level
 {

@@ -11,7 +11,6 @@ using System.Threading.Tasks;
 using Game.Contract;
 using Game.Context;
 using Game.Controller;
-using Game.Events;
 using Game.LevelStorage;
 using Game.Railroad;
 using Game.Schedule;
@@ -19,14 +18,16 @@ using MessagePack;
 using MessagePack.Resolvers;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Serialization;
 using UnityEngine;
 using UnityEngine.Localization;
 using UnityEngine.Localization.Settings;
 using Utils;
 using Debug = UnityEngine.Debug;
+using Path = System.IO.Path;
 
 namespace Game.Level {
+    using Time = UnityEngine.Time;
+
     public class StorageController : AbstractController, IStorageController {
         public const string ScreenshotExtension = ".png";
         public string SaveDirectory = "saves";
@@ -600,7 +601,7 @@ namespace Game.Level {
         public void DetermineStorage(LevelDefinition levelDefinition) {
             var allCandidateStorages = Storages(null).Concat(Storages(LevelCategory.Tutorial)).Concat(Storages(LevelCategory.Test));
             var potentialStorages = allCandidateStorages.Where(s => GetLevelDefinition(s, levelDefinition.Uuid) != null).ToList();
-            levelDefinition.Storage = potentialStorages.Count > 0 ? potentialStorages.First() : Storage.Missing;
+            levelDefinition.Storage = potentialStorages.Count > 0 ? potentialStorages.First() : Storage.Unknown;
         }
 
         private IEnumerable<LevelDefinition> LevelDefinitions(Storage storage) {

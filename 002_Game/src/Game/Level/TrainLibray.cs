@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Game.Maps;
 using Game.Railroad;
 using Game.Schedule;
 using Game.Train;
@@ -88,9 +87,9 @@ namespace Game.Level
         public static global::Game.Train.Train IndustrialToCoachYard(string reportingNumber, TimeSpan beginTime)
         {
             return new TrainBuilder(reportingNumber, beginTime)
-                .WithStop(industrial)
+                .WithStop(industrial, -1)
                 .WithTransit(new TimeSpan(0, 23, 0))
-                .WithStop(coachYard)
+                .WithStop(coachYard, -1)
                 .HavingLocomotive()
                 .HavingCargoCars(3)
                 .Build();
@@ -99,9 +98,9 @@ namespace Game.Level
         public static global::Game.Train.Train CoachYardToIndustrial(string reportingNumber, TimeSpan beginTime)
         {
             return new TrainBuilder(reportingNumber, beginTime)
-                .WithStop(coachYard)
+                .WithStop(coachYard, -1)
                 .WithTransit(new TimeSpan(0, 18, 0))
-                .WithStop(industrial)
+                .WithStop(industrial, -1)
                 .HavingLocomotive()
                 .HavingCargoCars(3)
                 .Build();
@@ -116,11 +115,11 @@ namespace Game.Level
         {
             return new TrainBuilder(reportingNumber, beginTime)
                 .Origin(manchester)
-                .WithPass(eastEnd)
+                .WithPass(eastEnd, -1)
                 .WithTransit(central2EastDuration)
-                .WithStop(central)
+                .WithStop(central, -1)
                 .WithTransit(west2CentralDuration)
-                .WithPass(westEnd)
+                .WithPass(westEnd, -1)
                 .Destination(liverpool)
                 .HavingLocomotive()
                 .HavingPassengerCars(4)
@@ -209,9 +208,9 @@ namespace Game.Level
             return new TrainBuilder(reportingNumber, beginTime)
                 .WithStop(ironFalls, 2, TimeSpan.FromMinutes(1))
                 .WithTransit(greatDamToIronFalls)
-                .WithStop(greatDam)
+                .WithStop(greatDam, -1)
                 .WithTransit(minestownToGreatDam)
-                .WithTerminus(minestown)
+                .WithTerminus(minestown, -1)
                 .HavingMaxSpeed(80)
                 .HavingLocomotive()
                 .HavingPassengerCars(2)
@@ -238,11 +237,11 @@ namespace Game.Level
         public static global::Game.Train.Train CoachYardToIronFalls(string reportingNumber, TimeSpan beginTime)
         {
             return new TrainBuilder(reportingNumber, beginTime)
-                .WithPass(coachYard)
+                .WithPass(coachYard, -1)
                 .WithTransit(coachYard2CentralDuration)
                 .WithStop(central, 4)
                 .WithTransit(central2IronFallsDuration)
-                .WithStop(ironFalls)
+                .WithStop(ironFalls, -1)
                 .Destination(redmouth)
                 .HavingLocomotive()
                 .HavingPassengerCars(3)
@@ -253,11 +252,11 @@ namespace Game.Level
         public static global::Game.Train.Train EastToCoachYard(string reportingNumber, TimeSpan beginTime)
         {
             return new TrainBuilder(reportingNumber, beginTime)
-                .WithPass(eastEnd)
+                .WithPass(eastEnd, -1)
                 .WithTransit(central2EastDuration)
                 .WithStop(central, 5)
                 .WithTransit(coachYard2CentralDuration)
-                .WithPass(coachYard)
+                .WithPass(coachYard, -1)
                 .HavingLocomotive()
                 .HavingPassengerCars(3)
                 .Build();
@@ -270,11 +269,11 @@ namespace Game.Level
         public static global::Game.Train.Train EastToIronFalls(string reportingNumber, TimeSpan beginTime)
         {
             return new TrainBuilder(reportingNumber, beginTime)
-                .WithStop(eastEnd)
+                .WithStop(eastEnd, -1)
                 .WithTransit(central2EastDuration)
                 .WithStop(central, 4, TimeSpan.FromMinutes(5))
                 .WithTransit(central2IronFallsDuration)
-                .WithStop(ironFalls)
+                .WithStop(ironFalls, -1)
                 .HavingLocomotive()
                 .HavingPassengerCars(2)
                 .Build();
@@ -287,10 +286,10 @@ namespace Game.Level
         public static global::Game.Train.Train IndustrialToIronFalls(string reportingNumber, TimeSpan beginTime)
         {
             return new TrainBuilder(reportingNumber, beginTime)
-                .WithPass(industrial)
+                .WithPass(industrial, -1)
                 .WithPass(greatDam, 2)
                 .WithTransit(greatDamToIronFalls)
-                .WithPass(ironFalls)
+                .WithPass(ironFalls, -1)
                 .Destination(redmouth)
                 .HavingLocomotive()
                 .HavingCargoCars(4)
@@ -304,7 +303,7 @@ namespace Game.Level
                 .WithTransit(west2CentralDuration)
                 .WithStop(central, 6)
                 .WithTransit(central2IronFallsDuration)
-                .WithStop(ironFalls)
+                .WithStop(ironFalls, -1)
                 .Destination(redmouth)
                 .HavingLocomotive()
                 .HavingPassengerCars(2)
@@ -370,11 +369,11 @@ namespace Game.Level
         public static global::Game.Train.Train PortToDejvice(string reportingNumber, TimeSpan beginTime)
         {
             return new TrainBuilder(reportingNumber, beginTime)
-                .WithPass(docks)
+                .WithPass(docks, -1)
                 .WithTransit(dejvice2BubnyDuration)
                 .WithTransit(TimeSpan.FromMinutes(2))
                 .WithTransit(portToBubnyDuration)
-                .WithPass(dejvice)
+                .WithPass(dejvice, -1)
                 .HavingMaxSpeed(80)
                 .HavingCargoCars(5)
                 .HavingLocomotive()

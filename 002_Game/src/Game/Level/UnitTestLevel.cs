@@ -1,7 +1,4 @@
 using Game.Context;
-using Game.Hud.Util;
-using Game.Maps;
-using Game.Game;
 using UnityEngine;
 
 namespace Game.Level

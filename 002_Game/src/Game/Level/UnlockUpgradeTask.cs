@@ -1,12 +1,6 @@
 using System;
 using DG.Tweening;
-using Game.Communication;
 using Game.Context;
-using Game.Graph;
-using Game.Hud.Dialog;
-using Game.Hud.Popups;
-using Game.Hud.Util.TweenAnimation;
-using Game.Map;
 using Game.Railroad;
 using Game.Schedule;
 using TMPro;
@@ -14,9 +8,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.Localization;
 using UnityEngine.Localization.Settings;
-using Game.Localization;
-using Game.Audio;
-using Game.Heroes;
 
 namespace Game.Level
 {

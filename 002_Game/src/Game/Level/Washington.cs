@@ -1,14 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using Game.Context;
-using Game.Game;
-using Game.Graph;
-using Game.Hud.Line;
-using Game.Hud.Popups.GameResult;
-using Game.Hud.Util;
-using Game.LevelSetup.Levels;
-using Game.Map;
-using Game.Plan;
 using Game.Railroad;
 using Game.Train;
 using UnityEngine;

@@ -11,7 +11,7 @@ using Game.Hud.InGame.InfoPanel;
 using Game.Level;
 using Game.LevelEditor.RushHour;
 using Game.Railroad;
-using Game.Schedule.TrainBuilder;
+using static Game.Schedule.TrainBuilder;
 using Game.Time;
 using Game.Train;
 using UnityEngine;

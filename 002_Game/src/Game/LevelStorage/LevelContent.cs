@@ -9,7 +9,7 @@ using Game.Contract;
 using Game.Level;
 using Game.Level.Waves;
 using Game.Railroad;
-using Game.Score.Wallet;
+using static Game.Score.Wallet;
 using Game.Train;
 using UnityEngine;
 

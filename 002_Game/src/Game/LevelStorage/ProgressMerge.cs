@@ -1,8 +1,8 @@
 using System;
 using Game.Score;
-using Game.Score.IWavesScore;
-using Game.Score.IncreasingScore;
-using Game.Score.WavesScore;
+using static Game.Score.IWavesScore;
+using static Game.Score.IncreasingScore;
+using static Game.Score.WavesScore;
 using UnityEngine;
 
 namespace Game.LevelStorage

@@ -1,4 +1,3 @@
-using Game.Configurations.Hardrails;
 using Game.Level;
 using Serilog;
 

@@ -1,4 +1,3 @@
-using Game.Configurations.Hardrails;
 using Game.Maintenance.Incidents;
 using Game.Railroad;
 using Serilog;

@@ -2,8 +2,6 @@ using Game.Building;
 using Game.Configuration;
 using Game.Maintenance.Routes;
 using Game.Railroad;
-using Game.Simulation;
-using Game.Station.ServiceLoco;
 using Multiplayer;
 using Serilog;
 using UnityEngine;

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using Game.Context;
-using Game.Score.Wallet;
+using static Game.Score.Wallet;
 using Game.Train;
 using Multiplayer.Commands.Game;
 using UnityEngine;

@@ -13,6 +13,8 @@ using UnityEngine;
 
 namespace Game.Maintenance
 {
+    using Time = UnityEngine.Time;
+
     /// <summary>
     /// Colours board elements by node condition while the overlay is on. Every element it tints is
     /// recorded in the active lists below, so that hiding or refreshing the overlay can switch each

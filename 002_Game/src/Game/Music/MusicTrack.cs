@@ -5,6 +5,8 @@ using UnityEngine;
 
 namespace Game.Music
 {
+    using Time = UnityEngine.Time;
+
 
     public class MusicTrack : MonoBehaviour
     {

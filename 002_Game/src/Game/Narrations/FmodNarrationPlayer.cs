@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
-using AOT;
 using FMODUnity;
+using AOT;
 using Studio = FMOD.Studio;
 
 namespace Game.Narrations {

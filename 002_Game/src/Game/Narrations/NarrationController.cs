@@ -234,7 +234,7 @@ namespace Game.Narrations {
 
         private void SuppressAllSubtitles()
         {
-            subtitleNotification?.Dismiss(suppress: true);
+            subtitleNotification?.Dismiss(0, playSuccessSound: false);
             StopAllCoroutines();
         }
 
@@ -246,7 +246,7 @@ namespace Game.Narrations {
             if (playingNow != null) {
                 StopPlaying();
             }
-            subtitleNotification?.Dismiss(suppress: true);
+            subtitleNotification?.Dismiss(0, playSuccessSound: false);
             narrationsToPlay.Clear();
             playedNarrationSubtitles.Clear();
         }

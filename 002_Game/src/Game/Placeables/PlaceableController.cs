@@ -14,6 +14,8 @@ using Object = UnityEngine.Object;
 
 namespace Game.Placeables
 {
+    using Time = UnityEngine.Time;
+
     /// <summary>
     /// Owns every placeable on the board: placing, type index, stacking groups, view pooling, build
     /// mode, ticking and save/load.

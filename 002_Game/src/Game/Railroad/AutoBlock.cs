@@ -382,7 +382,7 @@ namespace Game.Railroad
             base.AfterTrainEntered(train);
             // Keeps the shunting flag while marking the node allocated.
             AllocationState = AllocationState == State.Shunting
-                ? State.ShuntingAndAllocated
+                ? State.Shunting
                 : State.Allocated;
 
             // With a single block there is no block change to detect, so automation fires on entry

@@ -17,13 +17,13 @@ namespace Game.Railroad
         /// allowNonFreeNodes and allowInactiveNodes widen the search to occupied or inactive nodes;
         /// shunting picks shunting routes.
         /// </summary>
-        IEnumerable<Path> GetPossiblePaths(Semaphore origin, bool shunting, bool allowNonFreeNodes, bool allowInactiveNodes);
-        IEnumerable<Path> GetPossiblePaths(Semaphore origin, Connection destination, bool shunting, bool allowNonFreeNodes, bool allowInactiveNodes);
-        IEnumerable<Connection> GetPossibleDestinations(Semaphore origin, bool shunting, bool allowNonFreeNodes, bool allowInactiveNodes);
+        IEnumerable<Path> GetPossiblePaths(Semaphore origin, bool shunting = false, bool allowNonFreeNodes = false, bool allowInactiveNodes = false);
+        IEnumerable<Path> GetPossiblePaths(Semaphore origin, Connection destination, bool shunting, bool allowNonFreeNodes = false, bool allowInactiveNodes = false);
+        IEnumerable<Connection> GetPossibleDestinations(Semaphore origin, bool shunting = false, bool allowNonFreeNodes = false, bool allowInactiveNodes = false);
         Path GetPathFrom(Semaphore origin, Node destination, bool shunting, bool allowNonFreeNodes = false);
         IEnumerable<Path> GetPathsTo(Semaphore destination);
         Path CreatePath(Path path, bool shunting);
-        Path CreatePath(Semaphore origin, Connection destination, bool shunting);
+        Path CreatePath(Semaphore origin, Connection destination, bool shunting = false);
 
         [System.Obsolete("Use RoutingController.DeletePathFromSemaphore instead")]
         Path DeallocatePath(Semaphore semaphore);

@@ -49,7 +49,7 @@ namespace Game.Railroad
             }
         }
         
-        public IEnumerable<Path> GetPossiblePaths(Semaphore origin, bool shunting, bool allowNonFreeNodes, bool allowInactiveNodes)
+        public IEnumerable<Path> GetPossiblePaths(Semaphore origin, bool shunting = false, bool allowNonFreeNodes = false, bool allowInactiveNodes = false)
         {
             EnsureKeyWithSearch(origin);
             // The path search runs on demand, so the origin always has a list before the lookup.
@@ -57,12 +57,12 @@ namespace Game.Railroad
                                                         && path.CanUseForRouting(shunting, allowNonFreeNodes, allowInactiveNodes));
         }
 
-        public IEnumerable<Path> GetPossiblePaths(Semaphore origin, Connection destination, bool shunting, bool allowNonFreeNodes, bool allowInactiveNodes)
+        public IEnumerable<Path> GetPossiblePaths(Semaphore origin, Connection destination, bool shunting, bool allowNonFreeNodes = false, bool allowInactiveNodes = false)
         {
             return GetPossiblePaths(origin, shunting, allowNonFreeNodes, allowInactiveNodes).Where(path => path.Destination == destination);
         }
 
-        public IEnumerable<Connection> GetPossibleDestinations(Semaphore origin, bool shunting, bool allowNonFreeNodes, bool allowInactiveNodes)
+        public IEnumerable<Connection> GetPossibleDestinations(Semaphore origin, bool shunting = false, bool allowNonFreeNodes = false, bool allowInactiveNodes = false)
         {
             return GetPossiblePaths(origin, shunting, allowNonFreeNodes, allowInactiveNodes).Select(path => path.Destination).Distinct();
         }
@@ -100,7 +100,7 @@ namespace Game.Railroad
             return null;
         }
 
-        public Path CreatePath(Semaphore origin, Connection destination, bool shunting)
+        public Path CreatePath(Semaphore origin, Connection destination, bool shunting = false)
         {
             var path = GetPathFrom(origin, destination, shunting);
             return CreatePath(path, shunting);

@@ -110,7 +110,8 @@ namespace Game.Railroad
             Free,
             Allocated,
             Occupied,
-            Shunting
+            Shunting,
+            Operational
         }
 
         public abstract string GetNamePrefix();

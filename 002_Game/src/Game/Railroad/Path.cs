@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
-using Core;
 using Game.Context;
-using Game.Signalling.Interlocking;
 using Game.Train;
 using Utils;
 

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Game.Utils;
+using Utils;
 
 namespace Game.Railroad
 {

@@ -8,7 +8,7 @@ using Game.Building.PerpetualCircuit;
 using Game.Building.ShuntingCircuit;
 using Game.Context;
 using Game.Train;
-using Game.Utils;
+using Utils;
 using UnityEngine;
 
 namespace Game.Railroad
@@ -25,6 +25,7 @@ namespace Game.Railroad
             Manual,
             Auto,
             Shunting,
+            Standby,
         }
         
         [Serializable]

@@ -5,9 +5,7 @@ using Game.Board;
 using Game.Building;
 using Game.Contract;
 using Game.Context;
-using Game.Main;
 using Game.Railroad.Sensor;
-using Game.Sound;
 using Game.Train;
 using UnityEngine;
 

@@ -299,7 +299,7 @@ namespace Game.Railroad
         public bool ChangeConnectionForward()
         {
             // The setting can only be changed while no train holds the switch.
-            if (AllocationState != Node.NodeAllocationState.Free) return false;
+            if (AllocationState != Node.State.Free) return false;
 
             // If the current link is not in the list IndexOf gives -1, so forward stepping lands
             // on index 0. Both methods divide by possibleLinks.Count, which is zero when the list
@@ -317,7 +317,7 @@ namespace Game.Railroad
 
         public bool ChangeConnectionBackward()
         {
-            if (AllocationState != Node.NodeAllocationState.Free) return false;
+            if (AllocationState != Node.State.Free) return false;
 
             int indexOfLink = possibleLinks.IndexOf(linked);
             // Adding Count before the modulo keeps the index non-negative; for example, index 0

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using Game.Audio;
 using Game.Board.Build;
 using Game.Building;
 using Game.Building.Placeable;

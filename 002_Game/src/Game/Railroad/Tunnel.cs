@@ -44,7 +44,7 @@ namespace Game.Railroad
         /// </summary>
         public bool LengthOverriden => GeometricLength() != BuildLength;
 
-        public Tunnel(List<Vector2> bendingGridPoints) : base(bendingGridPoints.First(), bendingGridPoints.Last())
+        public Tunnel(List<Vector2> bendingGridPoints) : base(new[] { bendingGridPoints.First(), bendingGridPoints.Last() })
         {
             BendingLine = new BendingLine
             {
@@ -100,7 +100,7 @@ namespace Game.Railroad
                 gridPoint2InOrder = gridPoint1;
             }
 
-            SetName(gridPoint1InOrder.x, gridPoint1InOrder.y, gridPoint2InOrder.x, gridPoint2InOrder.y);
+            SetName(gridPoint1InOrder.x, gridPoint1InOrder.y, gridPoint2InOrder.x, gridPoint2InOrder.y, 0);
         }
 
         public override string GetNamePrefix() => "Tunnel";

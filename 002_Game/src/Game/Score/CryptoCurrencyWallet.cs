@@ -14,7 +14,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using DigitalRuby.CoolBlur;
 using FMODUnity;
 using Cinemachine;
 using TMPro;
@@ -22,10 +21,12 @@ using UnityEngine.Events;
 using UnityEngine.UI;
 using UnityEngine.Localization;
 using Utils;
-using SaveData;
 
 namespace Game.Score
 {
+    using Time = UnityEngine.Time;
+    using Train = Game.Train.Train;
+
     public class CryptoCurrencyWallet : Wallet
     {
         private const int ConnectionBuyUnitPrice = 4000;

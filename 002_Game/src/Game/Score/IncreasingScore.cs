@@ -7,17 +7,12 @@ using Cinemachine;
 using Steamworks.Data;
 using Game.Board;
 using Game.Controller;
-using Game.CreditSequences;
 using Game.Hud;
 using Game.Level;
-using Game.Modio;
 using Game.Railroad;
 using Game.Schedule;
 using Game.Steam;
-using Game.Timeline;
 using Game.Train;
-using Model;
-using UI.Common;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.Networking;
@@ -25,6 +20,8 @@ using Utils;
 
 namespace Game.Score
 {
+    using Time = UnityEngine.Time;
+
     public class IncreasingScore : AbstractController
     {
         private List<PenalizationLogEntry> penalizationLog = new List<PenalizationLogEntry>();

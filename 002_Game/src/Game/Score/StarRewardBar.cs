@@ -8,7 +8,7 @@ using UnityEngine;
 using UnityEngine.Localization.Components;
 using UnityEngine.UI;
 using Utils;
-using static Utils.EventManager;
+using static EventManager;
 using Ease = DG.Tweening.Ease;
 
 namespace Game.Score {

@@ -7,7 +7,6 @@ using FMODUnity;
 using Game.Achievements;
 using Game.Building;
 using Game.Context;
-using Game.Controls;
 using Game.Hud;
 using Game.Hud.MainMenu;
 using Game.Hud.Score;
@@ -16,15 +15,14 @@ using Game.Level.Waves;
 using Game.Railroad;
 using Game.Steam;
 using Game.Train;
-using IncreasingScore;
 using Steamworks;
 using TMPro;
-using UI.MainMenu;
 using UIElements;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.UI;
 using Utils;
+using static Game.Score.IncreasingScore;
 
 namespace Game.Score
 {

@@ -10,7 +10,7 @@ using Game.Achievements;
 using Game.Context;
 using Game.Hud.Modals;
 using Game.Hud.MainMenu;
-using Game.Level.StorageController;
+using static Game.Level.StorageController;
 using Utils;
 
 namespace Game.Score

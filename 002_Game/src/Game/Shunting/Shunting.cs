@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Game.Board;
 using Game.Railroad;
-using Game.Utils;
+using Utils;
 using UnityEngine.Assertions;
 
 namespace Game.Shunting

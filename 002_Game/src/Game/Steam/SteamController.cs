@@ -3,14 +3,10 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Converters;
 using FMODUnity;
-using Game.Common;
 using Game.Controller;
 using Game.Level;
 using Game.Level.Waves;
-using Game.Notification;
-using Project.Utils;
 using Steamworks;
 using Steamworks.Data;
 using Steamworks.Ugc;
@@ -22,11 +18,11 @@ using Utils;
 using FloatArray = System.Collections.ObjectModel.Collection<float>;
 using EndlessLeaderboardEntry = Game.Steam.ISteamController.EndlessLeaderboardEntry;
 using RushHourLeaderboardEntry = Game.Steam.ISteamController.RushHourLeaderboardEntry;
-using Utils.Concurrent;
-using AssetLoader;
 
 namespace Game.Steam
 {
+    using Time = UnityEngine.Time;
+
     public class SteamController : AbstractController, ISteamController
     {
         public const uint MainAppId = 1000001u;

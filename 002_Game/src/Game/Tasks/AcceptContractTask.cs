@@ -55,9 +55,9 @@ namespace Game.Tasks
             ContractLeg firstLeg = contract.Legs.First();
             task.AddSubTask(new ClickOfferedContractIconSubTask(contract, "contracts_open", true, true, false));
             task.AddSubTask(new NoticeTrainVisitsSubTask());
-            task.AddSubTask(new AdjustContractVisitSubTask(firstLeg.Origin.Station, contract, VisitType.Arrive, 1, "contract_adjust_arrival", "subtask_contract_adjust_arrival"));
-            task.AddSubTask(new AdjustContractVisitSubTask(firstLeg.Contracted[1], contract, VisitType.Stop, 0, "contract_adjust_bubny", "subtask_contract_adjust_bubny"));
-            task.AddSubTask(new AdjustContractVisitSubTask(firstLeg.Destination.Station, contract, VisitType.Leave, 0, "contract_adjust_leaving", "subtask_contract_adjust_leaving"));
+            task.AddSubTask(new AdjustContractVisitSubTask(firstLeg.Origin.Station, contract, 1, 1, "contract_adjust_arrival", "subtask_contract_adjust_arrival"));
+            task.AddSubTask(new AdjustContractVisitSubTask(firstLeg.Contracted[1], contract, firstLeg.Schedule.FindIndex(visit => visit.Station == firstLeg.Contracted[1]) + 1, 0, "contract_adjust_bubny", "subtask_contract_adjust_bubny"));
+            task.AddSubTask(new AdjustContractVisitSubTask(firstLeg.Destination.Station, contract, firstLeg.Schedule.Count, 0, "contract_adjust_leaving", "subtask_contract_adjust_leaving"));
             task.AddSubTask(new AcceptContractSubTask(contract, "contract_select", true, true, false, true));
             task.SubTaskIconPosition(0, SubTask.TaskIconPlacement.Below);
             task.SubTaskIconPosition(2, SubTask.TaskIconPlacement.Below);

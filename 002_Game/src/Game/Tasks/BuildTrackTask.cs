@@ -3,7 +3,6 @@ using System.Linq;
 using Game.Board.Build;
 using Game.Building.Track;
 using Game.Context;
-using Game.Debugging;
 using Game.Narrations;
 using Game.Railroad;
 using Game.Tasks.SubTasks;

@@ -1,7 +1,5 @@
-using Game.Automation.Shunting;
 using Game.Context;
 using Game.Railroad;
-using Game.Railroad.Shunting;
 using Game.Tasks.SubTasks;
 using UnityEngine;
 using Utils;

@@ -1,5 +1,4 @@
 using System.Linq;
-using Game.Automation.Shunting;
 using Game.Building.ShuntingSensor;
 using Game.Building.ShuntingSensor.FocusView;
 using Game.Context;

@@ -1,5 +1,4 @@
 using System.Linq;
-using Game.Automation.Shunting;
 using Game.Building.StablingSensor;
 using Game.Building.StablingSensor.FocusView;
 using Game.Context;

@@ -1,9 +1,7 @@
 using System.Linq;
-using Game.Automation.Shunting;
 using Game.Building.ShuntingSensor;
 using Game.Building.ShuntingSensor.FocusView;
 using Game.Context;
-using Game.Entity;
 using Game.Hud.InGame.InfoPanel.Variants;
 using Game.Railroad;
 using Game.Tasks.SubTasks;

@@ -2,12 +2,10 @@ using System;
 using System.Linq;
 using Game.Building.Track;
 using Game.Context;
-using Game.EventTask;
 using Game.Railroad;
 using Game.Tasks.SubTasks;
 using Game.Train;
 using Utils;
-using Utils.Trackbook;
 
 namespace Game.Tasks
 {

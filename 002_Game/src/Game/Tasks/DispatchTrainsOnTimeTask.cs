@@ -24,8 +24,8 @@ namespace Game.Tasks
                 // A null subtaskLsKey falls back to the default sub-task key. waitForDeparture is
                 // passed on as scheduleInterlocking, and arrival is never waited for.
                 result.AddSubTask(subtaskLsKey != null 
-                    ? new DispatchTrainOnTimeSubTask(i + 1, totalCount, startTime, waitForArrival: false, scheduleInterlocking: waitForDeparture, lsKey: subtaskLsKey)
-                    : new DispatchTrainOnTimeSubTask(i + 1, totalCount, startTime, waitForArrival: false, scheduleInterlocking: waitForDeparture, lsKey: "subtask_dispatch_train_ontime")
+                    ? new DispatchTrainOnTimeSubTask(i + 1, totalCount, startTime, waitForDeparture: waitForDeparture, lsKey: subtaskLsKey)
+                    : new DispatchTrainOnTimeSubTask(i + 1, totalCount, startTime, waitForDeparture: waitForDeparture, lsKey: "subtask_dispatch_train_ontime")
                     );
             }
 

@@ -1,5 +1,4 @@
 using Game.Context;
-using Game.EventTask;
 using Game.Railroad;
 using Game.Tasks.SubTasks;
 using Utils;

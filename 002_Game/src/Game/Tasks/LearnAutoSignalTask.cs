@@ -1,6 +1,5 @@
 using System;
 using Game.Context;
-using Game.EventTask;
 using Game.Railroad;
 using Game.Tasks.SubTasks;
 using Utils;
@@ -62,7 +61,7 @@ namespace Game.Tasks
         {
             // The comparison uses the grid point because a rebuilt signal is a new object at the
             // same spot.
-            if (semaphore.GridPoint.Equals(autoSignal.GridPoint) && semaphore.Type == Semaphore.Variant.Manual)
+            if (semaphore.GridPoint.Equals(autoSignal.GridPoint) && semaphore.Type == Semaphore.SemaphoreType.Manual)
             {
                 OnPrincipalGoalFailed();
             }

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using Game.Context;
-using Game.EventTask;
 using Game.Railroad;
 using Game.Tasks.SubTasks;
 using Game.Train;
@@ -45,7 +44,7 @@ namespace Game.Tasks
             // Takes the first signal on the train's track that yields a manual path to the
             // destination platform.
             Path path = train.OccupiedNodes.OfType<Track>().Single().EndPoints.OfType<Semaphore>()
-                .Select(semaphore => Context.Ctx.Deps.Interlocking.GetPathFrom(semaphore, destination.PlatformConnection, manual: true))
+                .Select(semaphore => Context.Ctx.Deps.Interlocking.GetPathFrom(semaphore, destination.PlatformConnection, shunting: false))
                 .FirstOrDefault(ObjectUtils.NotNull);
 
             if (path == null)
@@ -54,7 +53,7 @@ namespace Game.Tasks
                 return;
             }
             
-            if (path.Origin.Type != Semaphore.Variant.Manual)
+            if (path.Origin.Type != Semaphore.SemaphoreType.Manual)
             {
                 Debug.LogWarning("Signal is not manual for ManualRoutingTask");
                 return;

@@ -2,7 +2,6 @@ using System.Linq;
 using Game.Building.StablingSensor;
 using Game.Building.StablingSensor.FocusView;
 using Game.Context;
-using Game.EventTask;
 using Game.Hud.InGame.InfoPanel.Variants;
 using Game.Railroad;
 using Game.Tasks.SubTasks;

@@ -1,6 +1,5 @@
 using System;
 using Game.Context;
-using Game.EventTask;
 using Game.Railroad;
 using Game.Tasks.SubTasks;
 using Utils;

@@ -23,7 +23,7 @@ namespace Game.Tasks
             Utils.CachedLocalizedString description = new Utils.CachedLocalizedString(Ctx.Deps.LocalizationController.TutorialTableReference, "task_reverse_train_text");
             task.SetDescription(description,train);
             task.AddSubTask(withNarrations? new ReverseTrainSubTask(train, headTo,"reverse", true, true) : new ReverseTrainSubTask(train, headTo,"", false, false));
-            task.SubTaskIconPosition(0,SubTask.TaskIconPlacement.BelowRight);
+            task.SubTaskIconPosition(0,SubTask.TaskIconPlacement.Below);
             return task;
         }
 

@@ -1,7 +1,6 @@
 using System;
 using Game.Context;
 using Game.Contract;
-using Game.Heat;
 using Game.Narrations;
 using Game.Tasks.SubTasks;
 using Game.Train;

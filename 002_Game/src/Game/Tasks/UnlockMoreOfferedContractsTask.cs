@@ -1,19 +1,11 @@
 using System;
 using Game.Context;
-using Game.Controllers;
-using Game.Interior;
-using Game.State;
 using Game.Tasks.SubTasks;
-using Game.UI.SlidingBlockMenus;
-using Game.UI.Construction;
-using Game.UI.Construction.SlidingMenus;
-using Game.UIElements;
-using Game.VisitableBuildings;
+using UIElements;
 using UnityEngine;
 using Newtonsoft.Json;
 using UnityEngine.InputSystem;
 using Utils;
-using Game.RoutingAlgorithm;
 
 namespace Game.Tasks {
     /// <summary>

@@ -1,22 +1,14 @@
 using System.Linq;
 using Game.Context;
-using Game.Controllers;
-using Game.Interior;
 using Game.Schedule;
-using Game.State;
 using Game.Tasks.SubTasks;
 using Game.Train;
-using Game.UI.SlidingBlockMenus;
-using Game.UI.Construction;
-using Game.UI.Construction.SlidingMenus;
-using Game.UIElements;
-using Game.VisitableBuildings;
+using UIElements;
 using UnityEngine;
 using Newtonsoft.Json;
 using UnityEngine.InputSystem;
 using Game.Railroad;
 using Utils;
-using Game.RoutingAlgorithm;
 
 namespace Game.Tasks {
     /// <summary>

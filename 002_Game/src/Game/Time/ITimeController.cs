@@ -1,5 +1,4 @@
 using System;
-using Helpers;
 
 namespace Game.Time
 {
@@ -71,5 +70,11 @@ namespace Game.Time
         public void Clear();
 
         public void CycleThroughTime(int direction);
+
+        public float CalculateTimeDelta();
+
+        public void SetTimeDelta(float timeDelta);
+
+        public void SetMultiplier(float multiplier);
     }
 }

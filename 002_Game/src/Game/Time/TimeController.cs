@@ -1,7 +1,6 @@
 using System;
 using Game.Context;
 using Game.Controller;
-using Game.GameplayEvents;
 using UnityEngine;
 using FMODUnity;
 
@@ -443,6 +442,21 @@ namespace Game.Time
             // TimeNormal does nothing if Paused is set in a loaded game, so Clear does not reset
             // the speed then.
             TimeNormal();
+        }
+
+        public float CalculateTimeDelta()
+        {
+            return TimeMultiplier * UnityEngine.Time.deltaTime;
+        }
+
+        public void SetTimeDelta(float timeDelta)
+        {
+            TimeDelta = timeDelta;
+        }
+
+        public void SetMultiplier(float multiplier)
+        {
+            timeMultiplier = multiplier;
         }
 
         public static TimeSpan CeilToNextMinute(TimeSpan baze, TimeSpan offset)

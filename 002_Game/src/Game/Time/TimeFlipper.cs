@@ -1,6 +1,6 @@
 using System.Collections;
 using System.Threading.Tasks;
-using Game.Utils;
+using Utils;
 using UnityEngine;
 
 namespace Game.Time

@@ -1,9 +1,6 @@
 using Game.Board;
 using Game.Board.Build;
-using Game.Control;
-using Game.Board.Build.Catenary;
 using Game.Context;
-using Game.Player;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;

@@ -1,4 +1,3 @@
-using Game.Board.Build.CatenaryVoltageMode;
 using Game.Context;
 using Game.Schedule;
 using System.Collections.Generic;

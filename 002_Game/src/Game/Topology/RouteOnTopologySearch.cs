@@ -1,9 +1,7 @@
 using Game.Board.Build;
 using Game.Context;
-using Game.Control;
 using Game.Railroad;
 using Game.Schedule;
-using Game.SO;
 using System;
 using System.Collections.Generic;
 using System.Linq;

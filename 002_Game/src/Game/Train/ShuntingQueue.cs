@@ -41,13 +41,13 @@ namespace Game.Train
             public readonly int ordinalNumber;
             public readonly IShuntingCommand shuntingCommand;
             public readonly Semaphore executedOn;
-            public readonly Train.Train currentTrain;
+            public readonly Train currentTrain;
             public readonly Semaphore nextSignal;
             public readonly bool noPathToSignalOccured;
             public readonly bool noShuntingCircuitOccured;
             public readonly bool errorOccured;
 
-            public SimulationStep(int ordinalNumber, IShuntingCommand shuntingCommand, Semaphore executedOn, Train.Train currentTrain, Semaphore nextSignal, bool errorOccured, bool noPathToSignalOccured, bool noShuntingCircuitOccured)
+            public SimulationStep(int ordinalNumber, IShuntingCommand shuntingCommand, Semaphore executedOn, Train currentTrain, Semaphore nextSignal, bool errorOccured, bool noPathToSignalOccured, bool noShuntingCircuitOccured)
             {
                 this.errorOccured = errorOccured;
                 this.ordinalNumber = ordinalNumber;
@@ -60,7 +60,7 @@ namespace Game.Train
             }
         }
 
-        public IEnumerable<SimulationStep> Simulate(Semaphore startingPoint, Train.Train train = null)
+        public IEnumerable<SimulationStep> Simulate(Semaphore startingPoint, Train train = null)
         {
             if (CurrentlyExecuted != null && CurrentlyExecutedOn == startingPoint)
             {
@@ -74,7 +74,7 @@ namespace Game.Train
 
             int ordinalNumber = 1;
             
-            Train.Train currentTrain = (train);
+            Train currentTrain = (train);
 
             // A running reuse command has already switched trains, so simulation continues with
             // the next leg's train.

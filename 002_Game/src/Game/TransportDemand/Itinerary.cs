@@ -4,9 +4,7 @@ using System.Linq;
 using Game.Context;
 using Game.Railroad;
 using Game.Schedule;
-using Game.State;
 using Game.Train;
-using Game.Util;
 using Game.Contract;
 
 namespace Game.TransportDemand {

@@ -1,9 +1,7 @@
 using System.Linq;
 using Game.Context;
-using Game.BoardState.State;
 using Game.Placeables;
 using Game.Placeables.Items;
-using Game.Placeables.Items.Cameras.CameraModes;
 using Game.Railroad;
 using Game.Board;
 using UnityEngine;

@@ -1,3 +1,4 @@
+using Game.Context;
 using UnityEngine;
 using UnityEngine.UI;
 using Utils;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Game.Board;
-using Game.BoardState.State;
 using Game.Context;
 using Game.Contract;
 using Game.Railroad;

@@ -1,11 +1,11 @@
 using System.Collections.Generic;
 using Game.Placeables.Items;
+using Game.Placeables;
 using TMPro;
 using UIElements.Layout;
 using UnityEngine;
 using UnityEngine.UI;
 using Utils;
-using Utils.ScrollView;
 
 namespace Game.TransportDemand
 {

@@ -1,13 +1,9 @@
 using System;
 using System.Collections.Generic;
 using Game.Board;
-using Game.BoardState.State;
 using Game.Context;
 using Game.Placeables;
 using Game.Placeables.Items;
-using Game.Placeables.Items.Cameras.CameraModes;
-using Game.Placeables.Items.Groups;
-using Game.Player;
 using TMPro;
 using UIElements.Layout;
 using UnityEngine;

@@ -16,6 +16,8 @@ using UnityEngine;
 
 namespace Game.TransportDemand
 {
+    using Time = UnityEngine.Time;
+
     /// <summary>
     /// Icon for one passenger journey; it sits on the journey's current platform or train and
     /// stacks with other icons that share its GroupId.

@@ -9,6 +9,8 @@ using UnityEngine.EventSystems;
 
 namespace Game.TransportDemand
 {
+    using Time = UnityEngine.Time;
+
     public class TravelView : BoardPlaceable, IPointerEnterHandler, IPointerExitHandler
     {
         [SerializeField]

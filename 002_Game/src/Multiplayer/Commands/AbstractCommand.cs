@@ -1,11 +1,12 @@
 using Game.Context;
 using Mirror;
+using Context = Game.Context;
 
 namespace Multiplayer.Commands {
     public abstract class AbstractCommand: ICommand, INetworkSerializable {
         public RailRoutePlayer Commander { get; set; }
         
-        protected bool IsLocalCommander => !Context.Ctx.Deps.GameController.IsMultiplayer || Commander.isLocalPlayer;
+        protected bool IsLocalCommander => !Context.Ctx.Deps.NetworkClientController.IsMultiplayer() || Commander.isLocalPlayer;
         
         public abstract void NetworkSerialize(NetworkWriter writer);
 

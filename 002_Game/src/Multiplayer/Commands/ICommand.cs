@@ -1,4 +1,3 @@
-using Multiplayer.Commands.Network;
 using Mirror;
 
 namespace Multiplayer.Commands

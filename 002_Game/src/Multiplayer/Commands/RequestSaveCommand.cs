@@ -1,9 +1,8 @@
 using Game;
 using Game.Context;
-using Game.Storage;
-using Model;
 using Mirror;
 using Utils.Extensions;
+using Context = Game.Context;
 
 namespace Multiplayer.Commands {
     [CommandName("requestSave")]

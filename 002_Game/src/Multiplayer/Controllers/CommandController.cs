@@ -3,6 +3,7 @@ using Game;
 using Game.Controller;
 using Multiplayer.Commands;
 using Mirror;
+using Context = Game.Context;
 
 namespace Multiplayer.Controllers
 {
@@ -14,7 +15,7 @@ namespace Multiplayer.Controllers
         
         public void SendCommand(ICommand command)
         {
-            if (Context.Ctx.Deps.GameController.IsMultiplayer)
+            if (Context.Ctx.Deps.NetworkClientController.IsMultiplayer())
             {
                 // A fresh Guid per send keeps two identical commands from the same sender
                 // distinct.

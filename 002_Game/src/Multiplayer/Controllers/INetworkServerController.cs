@@ -1,14 +1,8 @@
-using Game.Message;
-using Game.Simulation;
 using Multiplayer.Commands;
-using Multiplayer.Controllers.Simulation;
 using Mirror;
 using UnityEngine;
 using System.Threading.Tasks;
-using Game.Configurations.Hardrails;
-using Game.DependencyInjection;
 using Serilog;
-using Multiplayer.SaveSystem;
 
 namespace Multiplayer.Controllers
 {

@@ -7,10 +7,11 @@ using Multiplayer.Commands;
 using Multiplayer.Commands.Game.Debug;
 using Multiplayer.Commands.Game.Time;
 using Multiplayer.Commands.Init;
-using Multiplayer.NetLogging;
+using NetLogging;
 using Mirror;
 using Utils.Extensions;
 using UnityEngine;
+using Context = Game.Context;
 
 namespace Multiplayer.Controllers
 {

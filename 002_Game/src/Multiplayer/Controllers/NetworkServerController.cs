@@ -4,15 +4,10 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using Game.Controller;
 using Game;
 using Game.Context;
 using Game.Level;
-using Game.State;
-using Game.Storage;
-using Game.Track;
-using Game.UI;
-using Model;
-using Model.Ops;
 using Mirror;
 using Multiplayer.Commands;
 using Multiplayer.Commands.Game;
@@ -23,6 +18,7 @@ using Serilog;
 using UnityEngine;
 using Utils.Extensions;
 using ILogger = Serilog.ILogger;
+using Context = Game.Context;
 
 namespace Multiplayer.Controllers {
     public class NetworkServerController : AbstractNetworkController, INetworkServerController {

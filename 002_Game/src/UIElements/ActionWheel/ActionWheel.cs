@@ -2,7 +2,6 @@ using DG.Tweening;
 using FMODUnity;
 using Game.Hud.ContextActions;
 using TMPro;
-using UI.Hud;
 using UnityEngine;
 using UnityEngine.UI;
 

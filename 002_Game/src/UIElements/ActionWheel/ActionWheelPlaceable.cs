@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Game.Building;
-using Game.State;
 using Utils;
 using UnityEngine.InputSystem;
 

@@ -3,7 +3,6 @@ using FMODUnity;
 using Game.Building;
 using Game.Hud.ContextActions;
 using TMPro;
-using UI.Hud;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;

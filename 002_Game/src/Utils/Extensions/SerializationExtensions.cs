@@ -7,7 +7,7 @@ using Game.Contract;
 using Game.Level;
 using Game.Maintenance.Routes;
 using Game.Railroad;
-using Game.Schedule.StationVisit;
+using static Game.Schedule.StationVisit;
 using Game.Shunting;
 using Game.Train;
 using Game.TransportDemand;

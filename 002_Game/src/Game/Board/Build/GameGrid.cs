@@ -6,15 +6,10 @@ using System.Globalization;
 using Game.Building;
 using Game.Context;
 using Game.Controller;
-using Game.Enum;
 using Game.Level;
 using Game.Placeables;
-using Game.Placeables.Signal;
-using Game.Placeables.Trains;
 using Game.Railroad;
-using Game.Util;
 
-using UI.Localization.Dynamic;
 
 using UnityEngine;
 using UnityEngine.Profiling;

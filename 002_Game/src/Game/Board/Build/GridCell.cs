@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using Game.Board.UI;
 using Game.Context;
-using Game.UI.Selection;
 using UnityEngine;
 
 namespace Game.Board.Build

@@ -4,12 +4,14 @@ using System.Linq;
 using Game.Board;
 using Game.Board.Build;
 using Game.Railroad;
-using Game.Score.Wallet;
+using static Game.Score.Wallet;
 using UnityEngine;
 using Utils;
 
 namespace Game.Building.AutoBlock
 {
+    using Track = Game.Railroad.Track;
+
     /// <summary>
     /// Turns one plain track into an automatic block section, keeping its shape, speed and end
     /// connections.

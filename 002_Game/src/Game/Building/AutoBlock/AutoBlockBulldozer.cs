@@ -4,7 +4,7 @@ using System.Linq;
 using Game.Board;
 using Game.Board.Build;
 using Game.Context;
-using Game.Score.Wallet;
+using static Game.Score.Wallet;
 using UnityEngine;
 using Object = UnityEngine.Object;
 

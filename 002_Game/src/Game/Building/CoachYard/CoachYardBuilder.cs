@@ -5,13 +5,15 @@ using Game.Board;
 using Game.Board.Build;
 using Game.Context;
 using Game.Railroad;
-using Game.Score.Wallet;
+using static Game.Score.Wallet;
 using Game.Topology;
 using UnityEngine;
 using Utils;
 
 namespace Game.Building.CoachYard
 {
+    using Track = Game.Railroad.Track;
+
     /// <summary>
     /// Places a coach yard at one grid point, either on empty ground or on the free end of a single
     /// track, and binds it to the nearest station.

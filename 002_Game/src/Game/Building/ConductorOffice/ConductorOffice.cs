@@ -5,7 +5,7 @@ using Game.Context;
 using Game.Contract;
 using Game.Railroad;
 using UnityEngine;
-using TrainType = Game.Map.TrainType;
+using TrainType = Game.Contract.TrainType;
 
 namespace Game.Building.ConductorOffice
 {

@@ -1,7 +1,7 @@
 using Game.Contract;
 using Game.Building.Office;
 using Game.Context;
-using Game.Map;
+using Game.Placeables.Items;
 using Game.Placeables;
 using JetBrains.Annotations;
 

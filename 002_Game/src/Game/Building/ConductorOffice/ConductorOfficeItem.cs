@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Game.Board.Build;
-using Game.Board.Challenge;
 using Game.Building.Placeable;
 using Game.Context;
 using UnityEngine;

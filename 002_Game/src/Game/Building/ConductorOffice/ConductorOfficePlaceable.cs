@@ -3,6 +3,7 @@ using Game.Building.ConductorOffice.FocusView;
 using Game.Building.Office;
 using Game.Context;
 using Game.Placeables.Items;
+using Game.Placeables;
 using ModestTree;
 using UnityEngine;
 using Utils;
@@ -13,11 +14,11 @@ namespace Game.Building.ConductorOffice
     /// Placeable for a conductor office; prefab loading, offered contracts and the configuration
     /// view are wired here, everything else comes from the contract office base.
     /// </summary>
-    public class ConductorOfficePlaceable : ContractOfficePlaceable<global::Game.ConductorOffice>
+    public class ConductorOfficePlaceable : ContractOfficePlaceable<global::Game.Building.ConductorOffice.ConductorOffice>
     {
         public override string Name => "Conductor Office";
 
-        public ConductorOfficePlaceable(string uuid, global::Game.ConductorOffice modelObject)
+        public ConductorOfficePlaceable(string uuid, global::Game.Building.ConductorOffice.ConductorOffice modelObject)
             : base(uuid, modelObject, "Assets/Prefabs/Building/ConductorOffice/Conductor Office Prefab.prefab")
         {
         }
@@ -44,7 +45,7 @@ namespace Game.Building.ConductorOffice
         [Serializable]
         public class SavedConductorOfficePlaceable : SavedAddressablePlaceable
         {
-            private global::Game.ConductorOffice.SavedConductorOffice conductorOffice;
+            private global::Game.Building.ConductorOffice.ConductorOffice.SavedConductorOffice conductorOffice;
 
             private SavedConductorOfficePlaceable()
             {
@@ -57,7 +58,7 @@ namespace Game.Building.ConductorOffice
             public SavedConductorOfficePlaceable(ConductorOfficePlaceable conductorOfficePlaceable) : base(
                 conductorOfficePlaceable)
             {
-                conductorOffice = new global::Game.ConductorOffice.SavedConductorOffice(conductorOfficePlaceable.Office);
+                conductorOffice = new global::Game.Building.ConductorOffice.ConductorOffice.SavedConductorOffice(conductorOfficePlaceable.Office);
                 Position = conductorOfficePlaceable.PlacingPosition;
             }
 

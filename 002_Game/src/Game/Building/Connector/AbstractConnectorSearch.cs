@@ -10,6 +10,10 @@ using Utils;
 
 namespace Game.Building.Connector
 {
+    using AutoBlock = Game.Railroad.AutoBlock;
+    using Platform = Game.Railroad.Platform;
+    using Track = Game.Railroad.Track;
+
     /// <summary>
     /// Best-first search from an origin over grid cells. It moves by single steps to neighbours and
     /// by jumps across lines. Subclasses decide the exit directions, the jumps, which cells can be

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using Game.Board.Build;
-using Game.Utils;
+using Utils;
 using UnityEngine;
 
 namespace Game.Building.Connector

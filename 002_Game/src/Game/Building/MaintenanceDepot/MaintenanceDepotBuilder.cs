@@ -7,7 +7,9 @@ using Game.Railroad;
 using UnityEngine;
 
 namespace Game.Building.MaintenanceDepot {
-    public class MaintenanceDepotBuilder : PointBuilder<Game.Railroad.MaintenanceDepotEntry, Board.BoardMaintenanceDepotEntry, MaintenanceDepotItem> {
+    using Track = Game.Railroad.Track;
+
+    public class MaintenanceDepotBuilder : PointBuilder<Game.MaintenanceDepotEntry, Board.BoardMaintenanceDepotEntry, MaintenanceDepotItem> {
         private GridCell? gridCell;
 
         protected override int MinTracks => 0;
@@ -86,7 +88,7 @@ namespace Game.Building.MaintenanceDepot {
 
         public override Tuple<IBuildingItem, int>? ItemsToRefund => null;
 
-        protected override Game.Railroad.MaintenanceDepotEntry BuildInEmptySpace() {
+        protected override Game.MaintenanceDepotEntry BuildInEmptySpace() {
             // Relies on gridCell having been cached by EvaluatePointTopology on the same point.
             Debug.LogFormat("Placing maintenance depot: {0}", this.gridCell.GetPoint());
             var depotEntry = GameBoard.CreateMaintenanceDepot(this.gridCell.GetPoint());

@@ -32,7 +32,7 @@ namespace Game.Building.MaintenanceDepot {
                 depot.StabledTrains.Clear();
             }
 
-            this.RemoveConnectionWithEntryPoints<Game.MaintenanceDepot, Game.Railroad.MaintenanceDepotEntry>(
+            this.RemoveConnectionWithEntryPoints<Game.MaintenanceDepot, Game.MaintenanceDepotEntry>(
                 _ => boardEntry.DepotEntry,
                 _ => Deps.GameBoard.RemoveMaintenanceDepot(boardEntry.DepotEntry!.MaintenanceDepot),
                 _ => Deps.GameBoard.RemoveMaintenanceDepotEntry(boardEntry.DepotEntry!)

@@ -1,7 +1,6 @@
 #nullable enable
 
 using System.Collections.Generic;
-using Game.Chunk;
 using Game.Context;
 using Game.Railroad;
 

@@ -1,6 +1,5 @@
 using System;
 using Game.Board;
-using Game.GameIcons.Connector;
 using UnityEngine;
 
 namespace Game.Building.Office

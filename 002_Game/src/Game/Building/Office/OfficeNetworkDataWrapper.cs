@@ -2,6 +2,7 @@
 
 using System;
 using Game.Railroad;
+using static Game.Building.Office.Office;
 
 namespace Game.Building.Office {
     /// <summary>

@@ -7,14 +7,6 @@ using UnityEngine;
 
 namespace Game.Building.Office
 {
-    /// <summary>
-    /// Gives access to the office for code that does not know TOffice.
-    /// </summary>
-    public interface IOfficePlaceable: IPlaceableContainer
-    {
-        public Office UntypedOffice { get; }
-    }
-
     public abstract class OfficePlaceable<TOffice>: BuildablePlaceable<TOffice>, IOfficePlaceable where TOffice: Office
     {
         public override Vector3 PlacingPosition => GameBoard.ScalePoint(modelObject.GridPoint, 0.5f);

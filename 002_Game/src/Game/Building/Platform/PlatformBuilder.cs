@@ -8,6 +8,8 @@ using UnityEngine;
 
 namespace Game.Building.Platform
 {
+	using Track = Game.Railroad.Track;
+
 	/// <summary>
 	/// Places a platform on a track outside any station and links it to a station under a platform
 	/// number; also relocates an existing platform given through InitWith.

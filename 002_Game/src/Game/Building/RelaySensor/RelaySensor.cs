@@ -8,6 +8,8 @@ using UnityEngine;
 
 namespace Game.Building.RelaySensor
 {
+	using AutoBlock = Game.Railroad.AutoBlock;
+
 	/// <summary>
 	/// Sensor that, when an eligible train passes with its signals allowing it, requests a route
 	/// from one of its semaphores to RelayTo.

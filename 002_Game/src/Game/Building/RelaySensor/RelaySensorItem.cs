@@ -1,4 +1,3 @@
-using Game.Building.EdgeBuilding;
 using Game.Context;
 
 namespace Game.Building.RelaySensor

@@ -5,13 +5,14 @@ using Game.Context;
 using Game.Contract;
 using Game.Railroad;
 using Game.Railroad.Sensor;
-using Game.Saving;
 using Game.Train;
 using UnityEngine;
 using Utils;
 
 namespace Game.Building.RoutingSensor
 {
+    using AutoBlock = Game.Railroad.AutoBlock;
+
     /// <summary>
     /// Sensor that sends each train to a connection chosen by its next station. When
     /// AdvancedRoutingSensor is researched, it uses the table for that train's type.

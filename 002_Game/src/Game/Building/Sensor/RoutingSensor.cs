@@ -4,7 +4,6 @@ using Board;
 using Board.Sensor;
 using Railroad;
 using RoutingSensor;
-using StateController.Building;
 using Utils;
 
 /// <summary>

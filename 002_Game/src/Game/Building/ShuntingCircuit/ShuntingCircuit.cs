@@ -2,7 +2,7 @@ using FMODUnity;
 using Game.Context;
 using Game.Board;
 using Game.Railroad;
-using Game.Score.Wallet;
+using static Game.Score.Wallet;
 using Game.Shunting;
 using Game.Train;
 using UnityEngine;

@@ -1,7 +1,6 @@
 using Game.Board;
 using Game.Building.ShuntingSensor.FocusView;
 using Game.Context;
-using Game.Sound;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.Localization;

@@ -14,6 +14,8 @@ using Utils;
 
 namespace Game.Building.ShuntingSensor
 {
+  using Track = Game.Railroad.Track;
+
   public class ShuntingSensor : TrackAccessory, IContactAutomationHandler, IArrivalAutomationHandler
   {
     [Serializable]
@@ -62,7 +64,7 @@ namespace Game.Building.ShuntingSensor
     public ShuntingSensor(Vector2 gridPoint, BoardShuntingSensor boardShuntingSensor = null)
       : base(gridPoint)
     {
-      this.BoardNode = (IBoardNode) boardShuntingSensor;
+      this.BoardNode = (BoardNode) boardShuntingSensor;
     }
 
     public override bool IsTrainEligible(Train.Train train)

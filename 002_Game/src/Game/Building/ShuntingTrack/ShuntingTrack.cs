@@ -1,8 +1,7 @@
 using System;
 using Game.Context;
-using Game.Interfaces;
 using Game.Railroad;
-using Game.Score.Wallet;
+using static Game.Score.Wallet;
 using UnityEngine;
 
 namespace Game.Building.ShuntingTrack

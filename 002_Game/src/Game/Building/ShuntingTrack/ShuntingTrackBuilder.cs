@@ -1,11 +1,12 @@
 using System.Linq;
 using Game.Building.Sensor;
-using Game.Map.Nodes;
 using Game.Railroad;
 using Utils;
 
 namespace Game.Building.ShuntingTrack
 {
+    using Track = Game.Railroad.Track;
+
     public class ShuntingTrackBuilder : TrackAccessoryBuilder<ShuntingTrack, BoardShuntingTrack, ShuntingTrackItem>
     {
         protected override bool BuildableInStation => false;

@@ -1,5 +1,4 @@
 using Game.Building.Placeable;
-using Game.Building.Sensor.AutoSensor;
 using Game.Context;
 using Game.Placeables;
 using UnityEngine;

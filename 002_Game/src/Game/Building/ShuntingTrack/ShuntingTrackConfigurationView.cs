@@ -1,8 +1,5 @@
-using Game.Building.Sensor.AutoSensor;
 using Game.FocusViews.Placeables.Configuration;
 using Game.Placeables.Items;
-using Game.Sound;
-using Game.Utils;
 using UIElements;
 using UnityEngine;
 using UnityEngine.InputSystem;

@@ -1,8 +1,5 @@
-using Game.Building.Sensor.AutoSensor;
 using Game.Placeables;
 using Game.Placeables.Items;
-using Game.Sound;
-using HelpTooltips;
 using UnityEngine;
 using static Game.Context.Ctx;
 using Utils;

@@ -12,6 +12,8 @@ using Utils;
 
 namespace Game.Building.Signal
 {
+    using Track = Game.Railroad.Track;
+
     /// <summary>
     /// Base builder for both signal kinds; subclasses only choose the semaphore type, and
     /// placement, orientation and the rotate action are shared here.

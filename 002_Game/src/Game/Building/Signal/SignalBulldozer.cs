@@ -7,7 +7,7 @@ using Game.Building.ShuntingCircuit;
 using Game.Building.PerpetualCircuit;
 using Game.Context;
 using Game.Railroad;
-using Game.Score.Wallet;
+using static Game.Score.Wallet;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.Localization;

@@ -1,8 +1,6 @@
 using Game.Board;
 using Game.Context;
 using Game.Building.StablingSensor.FocusView;
-using Game.Building.StablingSensor.ModalDialog;
-using Game.Uibk;
 using UnityEngine;
 
 namespace Game.Building.StablingSensor {

@@ -2,21 +2,17 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Game.Board;
-using Game.Building.Sensor.FocusView;
 using Game.Building.ShuntingSensor;
 using Game.Context;
 using Game.Maintenance;
-using Game.Message;
 using Game.Railroad;
 using Game.Railroad.Sensor;
 using Game.Schedule;
-using Game.Score.Wallet;
-using Game.Signal;
+using static Game.Score.Wallet;
 using Game.Train;
 using Game.Shunting;
 using Game.Shunting.DetachLoco;
 using Game.Shunting.GoToSignal;
-using Game.Uibk;
 using UnityEngine;
 
 namespace Game.Building.StablingSensor {

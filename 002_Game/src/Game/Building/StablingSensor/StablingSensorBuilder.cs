@@ -1,8 +1,6 @@
 using Game.Building.Sensor;
 using Game.Context;
 using Game.Railroad;
-using Game.UI;
-using Game.Uibk;
 
 namespace Game.Building.StablingSensor {
 	public class StablingSensorBuilder : TrackAccessoryBuilder<StablingSensor, BoardStablingSensor, StablingSensorItem> {

@@ -5,7 +5,6 @@ using Game.Context;
 using Game.Placeables;
 using Game.Railroad;
 using Game.TransportDemand;
-using Json;
 using UnityEngine;
 
 namespace Game.Building.SurveyOffice

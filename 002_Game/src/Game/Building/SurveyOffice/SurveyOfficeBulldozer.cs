@@ -1,7 +1,7 @@
 using System.Linq;
 using Game.Building.Placeable;
 using Game.Placeables.Items;
-using Game.Score.Wallet;
+using static Game.Score.Wallet;
 using UnityEngine;
 using Utils;
 

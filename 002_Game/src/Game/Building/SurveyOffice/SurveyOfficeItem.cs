@@ -1,4 +1,3 @@
-using Game.Building.Item;
 using Game.Placeables.Items;
 using UnityEngine;
 

@@ -6,6 +6,8 @@ using UnityEngine;
 
 namespace Game.Building.Track
 {
+    using AutoBlock = Game.Railroad.AutoBlock;
+
     /// <summary>
     /// Endpoint of a track being built; it decides how the new track attaches to the existing node.
     /// </summary>

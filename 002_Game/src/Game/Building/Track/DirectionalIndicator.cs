@@ -1,8 +1,6 @@
 using Game.Board.Build;
 using Game.Building.Connector;
 using Game.Context;
-using Game.ConstructionMenu;
-using Game.VFX;
 using UnityEngine;
 
 namespace Game.Building.Track

@@ -12,6 +12,9 @@ using Utils;
 
 namespace Game.Building.Track
 {
+	using AutoBlock = Game.Railroad.AutoBlock;
+	using Track = Game.Railroad.Track;
+
 	public class Ghosts
 	{
 		private readonly TrackBuilder trackBuilder;

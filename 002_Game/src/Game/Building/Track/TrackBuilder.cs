@@ -7,15 +7,15 @@ using Game.Building.Connector;
 using Game.Context;
 using Game.Placeables;
 using Game.Railroad;
-using Game.Railroad.EventHandlers;
-using Game.Score.Wallet;
-using Game.States;
+using static Game.Score.Wallet;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Utils;
 
 namespace Game.Building.Track
 {
+    using AutoBlock = Game.Railroad.AutoBlock;
+
     public class TrackBuilder : AbstractBuilder<Railroad.Track, BoardTrack, TrackItem>, IConnectorBuilder
     {
         public int TrackSpeedIdx { get; set; }

@@ -6,7 +6,7 @@ using Game.Building.Connector;
 using Game.Context;
 using Game.Placeables;
 using Game.Railroad;
-using Game.Score.Wallet;
+using static Game.Score.Wallet;
 using UnityEngine;
 using Utils;
 

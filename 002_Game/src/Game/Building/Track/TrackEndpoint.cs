@@ -6,7 +6,6 @@ using Game.Placeables;
 using Game.Railroad;
 using System.Collections.Generic;
 using System.Linq;
-using Game.Tutorial.Scripts;
 using UnityEngine;
 using Utils;
 

@@ -1,7 +1,7 @@
 #nullable enable
 using Game.Context;
 using Game.Railroad;
-using Game.Score.Wallet;
+using static Game.Score.Wallet;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using UnityEngine;

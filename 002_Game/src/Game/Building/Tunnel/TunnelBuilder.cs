@@ -9,10 +9,10 @@ using Game.Building.Connector;
 using Game.Context;
 using Game.Placeables;
 using Game.Placeables.Items;
-using Game.Railroad.Lines;
-using Game.Score.Wallet;
+using static Game.Score.Wallet;
 using UnityEngine;
 using UnityEngine.InputSystem;
+using Utils;
 using Object = UnityEngine.Object;
 
 namespace Game.Building.Tunnel
@@ -227,7 +227,7 @@ namespace Game.Building.Tunnel
             
             // The current track must allow construction, and the origin track must be fully free.
             if (currentCellTrack != null && !currentCellTrack.StatePermitsConstruction
-                || tunnelOriginTrack != null && tunnelOriginTrack.AllocationState != Railroad.Allocation.State.Free)
+                || tunnelOriginTrack != null && tunnelOriginTrack.AllocationState != Railroad.Node.State.Free)
             {
                 buildingMessage = UnsuitableAllocationStateMessage;
                 canBuild = false;

@@ -4,10 +4,8 @@ using System.Linq;
 using Game.Board;
 using Game.Board.Build;
 using Game.Context;
-using Game.Player.Currency;
 using Game.Railroad;
-using Game.Score.Wallet;
-using UI.Tooltip;
+using static Game.Score.Wallet;
 using UnityEngine;
 using Utils;
 

@@ -1,15 +1,10 @@
 using System;
 using Game.Context;
-using Game.Financial;
-using Game.Localization;
 using Game.Placeables;
 using Game.Placeables.Items;
 using Game.Railroad;
 using Game.Score;
-using Game.Score.Wallet;
-using Network.Request;
-using Render.Video;
-using UI.Tooltip;
+using static Game.Score.Wallet;
 using UnityEngine;
 using UnityEngine.Assertions;
 using Utils;

@@ -3,7 +3,7 @@ using FMODUnity;
 using Game.Building.Connector;
 using Game.Context;
 using Game.Placeables;
-using Game.Score.Wallet;
+using static Game.Score.Wallet;
 using JetBrains.Annotations;
 using UnityEngine;
 using UnityEngine.InputSystem;

@@ -38,7 +38,7 @@ namespace Game.Building.Wall
         /// </summary>
         public override bool CanBuild(IModelObject modelObject)
         {
-            return modelObject is Railroad.Wall;
+            return modelObject is Game.Building.Wall.Wall;
         }
     }
 }

@@ -10,9 +10,9 @@ namespace Game.Building.Wall
     /// <summary>
     /// Binds a Railroad.Wall model to its prefab and the board view.
     /// </summary>
-    public class WallPlaceable : ModelObjectPlaceable<Railroad.Wall>
+    public class WallPlaceable : ModelObjectPlaceable<Game.Building.Wall.Wall>
     {
-        public WallPlaceable(Railroad.Wall modelObject) : base(modelObject, "Assets/Prefabs/Wall Prefab.prefab")
+        public WallPlaceable(Game.Building.Wall.Wall modelObject) : base(modelObject, "Assets/Prefabs/Wall Prefab.prefab")
         {
         }
 

@@ -1,5 +1,4 @@
 using UnityEngine;
-using Menu.TrainConfiguration;
 using Game.Context;
 using Game.Railroad;
 using Game.Contract;
@@ -14,6 +13,9 @@ using Utils;
 
 namespace Game.Building.Waypoint
 {
+    using Platform = Game.Railroad.Platform;
+    using Track = Game.Railroad.Track;
+
     public class Waypoint : Platform
     {
         public override bool IsWaypointMarker => true;

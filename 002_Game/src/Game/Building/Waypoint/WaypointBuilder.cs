@@ -5,12 +5,14 @@ using System.Linq;
 using Game.Railroad;
 
 namespace Game.Building.Waypoint {
+    using Track = Game.Railroad.Track;
+
     /// <summary>
     /// Construction worker for building waypoints via the generic track accessory pipeline.
     /// Builds create a backing one-track Station + Waypoint pair inside the chosen accessory's
     /// container; demolition relies on the standard Sensor path.
     /// </summary>
-    public class WaypointBuilder : Sensor.TrackAccessoryBuilder<Game.Railroad.Waypoint, Board.BoardWaypoint, WaypointItem> {
+    public class WaypointBuilder : Sensor.TrackAccessoryBuilder<Game.Building.Waypoint.Waypoint, BoardWaypoint, WaypointItem> {
         protected override bool BuildableInStation => false;
 
         protected override bool BuildableOutsideStation => true;
@@ -46,7 +48,7 @@ namespace Game.Building.Waypoint {
 
             // Disallow placing a second waypoint accessory on the same track.
             var alreadyHasWaypoint = track.TrackAccessoryContainers.Values.Any(container =>
-                container.TrackAccessories.Any(accessory => accessory is Game.Railroad.Waypoint));
+                container.TrackAccessories.Any(accessory => accessory is Game.Building.Waypoint.Waypoint));
             if (alreadyHasWaypoint) {
                 canBuild = false;
                 buildingMessage = Deps.LocalizationController.LsAlreadyBuilt;
@@ -55,7 +57,7 @@ namespace Game.Building.Waypoint {
 
             // When reusing an inventory item we already own a station, so skip the
             // global waypoint-station name cap.
-            var initialWaypoint = InitializedWith as Game.Railroad.Waypoint;
+            var initialWaypoint = InitializedWith as Game.Building.Waypoint.Waypoint;
             // A fresh station is needed only when there is no carried-over station, so only then
             // must a free waypoint char exist; 0 means none is left.
             if (initialWaypoint == null || initialWaypoint.Station == null) {
@@ -71,7 +73,7 @@ namespace Game.Building.Waypoint {
         /// The accessory is built by the base first, so the container's connection is already set
         /// when the backing station is attached.
         /// </summary>
-        protected override Game.Railroad.Waypoint BuildInTrackAccessoryContainer(TrackAccessoryContainer container) {
+        protected override Game.Building.Waypoint.Waypoint BuildInTrackAccessoryContainer(TrackAccessoryContainer container) {
             var waypoint = base.BuildInTrackAccessoryContainer(container);
             this.CreateBackingStation(waypoint, container.Connection as Game.Railroad.Track);
             return waypoint;
@@ -81,10 +83,10 @@ namespace Game.Building.Waypoint {
         /// Reuses the station carried over from a demolished waypoint when we have one,
         /// moving it onto slot 1 of the new track. Otherwise creates a fresh station.
         /// </summary>
-        private void CreateBackingStation(Game.Railroad.Waypoint waypoint, Track? track) {
+        private void CreateBackingStation(Game.Building.Waypoint.Waypoint waypoint, Track? track) {
             // Moves the carried-over station onto this track under slot 1, dropping its old slot
             // so the station keeps a single track.
-            var initialWaypoint = InitializedWith as Game.Railroad.Waypoint;
+            var initialWaypoint = InitializedWith as Game.Building.Waypoint.Waypoint;
             if (initialWaypoint != null && initialWaypoint.Station != null) {
                 var station = initialWaypoint.Station;
                 station.Tracks.Remove(initialWaypoint.StationNumber);

@@ -4,7 +4,7 @@ using Game.Contract;
 using Game.Railroad;
 
 namespace Game.Building.Waypoint {
-    public class WaypointBulldozer : Sensor.SensorBulldozer<Game.Board.BoardWaypoint, WaypointItem> {
+    public class WaypointBulldozer : Sensor.SensorBulldozer<BoardWaypoint, WaypointItem> {
         private Utils.CachedLocalizedString? cantBulldozeReferencedMessage;
 
         private Utils.CachedLocalizedString CantBulldozeReferencedMessage =>
@@ -22,13 +22,13 @@ namespace Game.Building.Waypoint {
                 return;
             }
 
-            var waypoint = this.ModelObject as Game.Railroad.Waypoint;
+            var waypoint = this.ModelObject as Game.Building.Waypoint.Waypoint;
             if (waypoint == null || waypoint.Station == null) {
                 return;
             }
             // A waypoint whose station is still named in a schedule stays in place, and the user
             // sees the in-use message.
-            if (!Game.Railroad.Waypoint.IsReferencedBySchedules(waypoint.Station)) {
+            if (!Game.Building.Waypoint.Waypoint.IsReferencedBySchedules(waypoint.Station)) {
                 return;
             }
 

@@ -13,13 +13,13 @@ namespace Game.Building.Waypoint {
         IFocusViewCollisionDynamicPlaceable {
         public override bool UsingCanvas => true;
 
-        public Game.Railroad.Waypoint Waypoint { get; }
+        public Game.Building.Waypoint.Waypoint Waypoint { get; }
 
         public string WaypointName => this.Waypoint.Station.Name;
 
         public int StationColorIndex => this.Waypoint.Station.StationColorIndex;
 
-        public WaypointConfigurationPlaceable(Game.Railroad.Waypoint waypoint) : base(
+        public WaypointConfigurationPlaceable(Game.Building.Waypoint.Waypoint waypoint) : base(
             waypoint,
             null,
             "Assets/Prefabs/Placeables/Focus Views/Waypoint Configuration View.prefab"

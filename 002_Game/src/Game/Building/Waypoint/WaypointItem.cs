@@ -1,7 +1,6 @@
 #nullable enable
 
 using Game.Board;
-using Game.Chunk;
 using Game.Contract;
 using Game.Context;
 using Game.Railroad;
@@ -40,11 +39,11 @@ namespace Game.Building.Waypoint {
         /// Maps the Waypoint model type to its prefab so the node repository can spawn it.
         /// </summary>
         public override void OnRegistration() {
-            Ctx.Deps.NodeRepository.RegisterPrefab(typeof(Game.Railroad.Waypoint), this.PrefabAddress);
+            Ctx.Deps.NodeRepository.RegisterPrefab(typeof(Game.Building.Waypoint.Waypoint), this.PrefabAddress);
         }
 
         public override bool CanBuild(IModelObject modelObject) {
-            return modelObject is Game.Railroad.Waypoint;
+            return modelObject is Game.Building.Waypoint.Waypoint;
         }
     }
 }

@@ -1,4 +1,3 @@
-using Game.Basic;
 using Game.Building;
 using UnityEngine;
 

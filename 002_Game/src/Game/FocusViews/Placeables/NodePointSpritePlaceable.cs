@@ -1,4 +1,3 @@
-using Game.Basic;
 using Game.Board;
 using Game.Building;
 using Game.Placeables;

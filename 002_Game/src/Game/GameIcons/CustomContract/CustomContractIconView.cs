@@ -8,6 +8,8 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 
 namespace Game.GameIcons.CustomContract {
+    using Time = UnityEngine.Time;
+
     /// <summary>
     /// View that moves its icon between the stacked spot and the expanded offset.
     /// </summary>

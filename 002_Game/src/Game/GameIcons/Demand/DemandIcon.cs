@@ -5,13 +5,14 @@ using Game.Context;
 using Game.Placeables;
 using Game.Railroad;
 using Game.TransportDemand;
-using Game.Trains;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 namespace Game.GameIcons.Demand
 {
+    using Time = UnityEngine.Time;
+
     public class DemandIcon : GameIcon
     {
         [SerializeField]

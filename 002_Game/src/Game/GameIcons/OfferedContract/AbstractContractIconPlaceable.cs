@@ -6,7 +6,6 @@ using Game.Contract;
 using Game.FocusViews;
 using Game.FocusViews.Placeables.OfferedContract;
 using Game.Placeables;
-using Game.Placeables.Groups;
 using Game.Placeables.Items;
 using UnityEngine;
 

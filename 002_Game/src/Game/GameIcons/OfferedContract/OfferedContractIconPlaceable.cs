@@ -2,7 +2,6 @@ using Game.Context;
 using Game.Contract;
 using Game.FocusViews;
 using Game.Placeables;
-using Game.Times;
 using UnityEngine;
 using Utils;
 

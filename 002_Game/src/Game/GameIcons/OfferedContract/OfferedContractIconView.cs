@@ -3,18 +3,17 @@ using Game.Contract;
 using Game.GameIcons;
 using Game.Hud;
 using Game.Placeables;
-using UI.Tooltips.ContractTooltip;
-using UI.Utils;
 using Utils;
 using FMODUnity;
 using UnityEngine;
 using UnityEngine.Animations;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using Status = UI.Tooltips.Status;
 
 namespace Game.GameIcons.OfferedContract
 {
+    using Time = UnityEngine.Time;
+
     /// <summary>
     ///     Prefab with Offered Contract Icon / handles interaction.
     /// </summary>

@@ -2,10 +2,8 @@ using System.Linq;
 using Game.Context;
 using Game.Placeables;
 using Game.Train;
-using Game.Yard;
-using Placeables;
 using UnityEngine;
-using CoachYard = Game.Yard.CoachYard;
+using CoachYard = Game.CoachYard;
 
 namespace Game.GameIcons.TrainReuseConfirmationIcon
 {

@@ -2,19 +2,16 @@ using Game.Context;
 using Game.Train;
 using System;
 using System.Linq;
-using Game.Board.Info;
-using Game.Board.Info.MoneyMonitorUpgrades;
 using Game.Placeables;
 using UnityEngine;
 using Game.Level;
 using Game.Placeables.Items;
 using Game.Railroad;
-using Game.Platform;
 using Game.Schedule;
 using Game.Score;
 using Utils;
 using Object = UnityEngine.Object;
-using CoachYard = Game.Yard.CoachYard;
+using CoachYard = Game.CoachYard;
 
 namespace Game.GameIcons.TrainReward
 {

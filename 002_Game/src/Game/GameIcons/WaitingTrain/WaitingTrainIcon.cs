@@ -4,13 +4,14 @@ using Game.Board;
 using Game.Context;
 using Game.Hud;
 using Game.Hud.Notification;
-using Game.Map;
 using Game.Placeables;
 using UnityEngine;
 using UnityEngine.UI;
 
 namespace Game.GameIcons.WaitingTrain
 {
+    using Time = UnityEngine.Time;
+
     public class WaitingTrainIcon : GameIcon
     {
         [SerializeField] private StudioEventEmitter newWaitingTrainAudio;

@@ -12,6 +12,8 @@ using Object = UnityEngine.Object;
 
 namespace Game.Hud.ContextActions
 {
+    using Time = UnityEngine.Time;
+
     /// <summary>
     /// Holds the key hints beside the cursor and fades the whole group in after a delay and out
     /// when no hint is visible.

@@ -1,7 +1,6 @@
 using System.Linq;
 using Game.Context;
 using Game.Contract;
-using Game.Event;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;

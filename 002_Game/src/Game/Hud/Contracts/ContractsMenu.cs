@@ -7,7 +7,6 @@ using Game.GameIcons;
 using Game.Hud.InGame.BottomBar.Variants;
 using Game.Hud.MainMenu;
 using Game.Level;
-using Net.Multiplayer;
 using UIElements;
 using UnityEngine;
 

@@ -8,7 +8,6 @@ using Game.Hud.Schedule;
 using Game.Level;
 using Game.Railroad;
 using Game.Schedule;
-using Net.Multiplayer;
 using TMPro;
 using UIElements;
 using UnityEngine;

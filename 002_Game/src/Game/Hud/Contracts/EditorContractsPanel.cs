@@ -7,7 +7,6 @@ using DG.Tweening;
 using Game.Contract;
 using Game.Hud.LeftPanel;
 using Game.Level;
-using LevelEditor;
 using TMPro;
 using UIElements;
 using UnityEngine;

@@ -3,8 +3,6 @@ using Game.Controller;
 using DG.Tweening;
 using Game.Level;
 using Game.Train;
-using Game.UI.Focus;
-using Game.Event;
 using Game.Hud.Detail.Overview;
 using Game.Hud.Detail.TrainPanel;
 using UnityEngine;

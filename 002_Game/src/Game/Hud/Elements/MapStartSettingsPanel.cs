@@ -5,19 +5,11 @@ using DG.Tweening.Plugins.Options;
 using Game.Context;
 using Game.Controller;
 using Game.Level;
-using Types;
-using UI.Map;
 using UIElements;
 using Utils;
-using UI.Common;
-using Game.Difficulty;
-using Game.Event;
-using Game.Storage;
-using UI.Menus;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using GameModifier = Game.Level.GameModifier;
 using StringUtils = Utils.StringUtils;
 
 namespace Game.Hud.Elements {

@@ -1,7 +1,6 @@
 using Game.Context;
 using Game.Hud.Modals;
 using Game.Level;
-using Types;
 using UnityEngine;
 using Utils;
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Game.Context;
-using Game.Interface;
 using Game.Level;
 using JetBrains.Annotations;
 using TMPro;

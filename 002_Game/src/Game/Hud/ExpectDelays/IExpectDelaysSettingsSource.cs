@@ -1,8 +1,5 @@
-using DipSound;
-using Game.DependencyInjection;
 using Game.Level;
 using Game.Maintenance;
-using Shared;
 using UnityEngine;
 using UnityEngine.Localization;
 

@@ -1,10 +1,5 @@
 using FMODUnity;
 using Game.Context;
-using Game.Construction.Placement;
-using Game.State;
-using Game.State.DeactivationReason;
-using Game.Track;
-using Game.Track.Rail;
 using UnityEngine;
 
 namespace Game.Hud.InGame {

@@ -1,6 +1,5 @@
 using FMODUnity;
 using Game.Context;
-using Game.Util;
 using UnityEngine;
 
 namespace Game.Hud.InGame {

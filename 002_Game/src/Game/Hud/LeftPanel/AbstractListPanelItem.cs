@@ -1,5 +1,4 @@
 using Game.Board;
-using Game.GameCamera;
 using UIElements;
 using UnityEngine;
 using UnityEngine.UI;

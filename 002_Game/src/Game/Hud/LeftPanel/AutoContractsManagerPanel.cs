@@ -5,7 +5,6 @@ using UnityEngine;
 using Game.Controller;
 using Game.Contract;
 using Game.Context;
-using Game.Hud.Util;
 using Utils;
 
 namespace Game.Hud.LeftPanel {

@@ -6,7 +6,6 @@ using Game.Context;
 using Game.Controller;
 using Game.Level;
 using Game.LevelStorage;
-using Game.Tracking;
 using UnityEngine;
 using UnityEngine.Networking;
 using Utils;

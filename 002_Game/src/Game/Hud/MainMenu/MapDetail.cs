@@ -1,9 +1,8 @@
 using System.Globalization;
-using Controller;
 using Game.Context;
 using Game.Controller;
 using Game.Level;
-using Game.Level.StorageController;
+using static Game.Level.StorageController;
 using TMPro;
 using UnityEngine;
 using Utils;

@@ -1,4 +1,3 @@
-using Controller;
 using Game.Context;
 using Game.Level;
 using UnityEngine;

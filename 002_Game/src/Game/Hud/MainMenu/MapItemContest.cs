@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using Deps;
 using DG.Tweening;
 using FMOD.Studio;
 using Game.Level;

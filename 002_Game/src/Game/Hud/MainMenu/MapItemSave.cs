@@ -1,6 +1,5 @@
 using System;
 using System.Collections;
-using Deps;
 using DG.Tweening;
 using FMOD.Studio;
 using Game.Level;

@@ -5,7 +5,6 @@ using System.Linq;
 using Cinemachine;
 using Game.Context;
 using Game.Hud.LeftPanel;
-using Game.Inputs;
 using Game.Level;
 using TMPro;
 using UIElements;

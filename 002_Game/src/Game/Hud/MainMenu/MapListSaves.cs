@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using DG.Tweening;
 using Game.Level;
-using Game.Level.StorageController;
+using static Game.Level.StorageController;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.Serialization;
@@ -227,9 +227,9 @@ namespace Game.Hud.MainMenu
             // Disables the button when there are no saves, re-enables it if it was left disabled,
             // and otherwise keeps its current state.
             showAllSavesButton.ButtonState = saves.Count == 0
-                ? CustomButtonState.disabled
-                : showAllSavesButton.ButtonState == CustomButtonState.disabled
-                    ? CustomButtonState.normal
+                ? CustomButtonState.Disabled
+                : showAllSavesButton.ButtonState == CustomButtonState.Disabled
+                    ? CustomButtonState.Default
                     : showAllSavesButton.ButtonState; // Workaround for button not auto-enabling in CustomButton on SetActive(true)
             
             return saves.Take(currentAmountOfSavesShown).ToList();

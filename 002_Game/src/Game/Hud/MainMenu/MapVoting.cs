@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using DG.Tweening;
-using Game.Audio;
 using Game.Controller;
 using Game.Level;
 using Game.LevelStorage;

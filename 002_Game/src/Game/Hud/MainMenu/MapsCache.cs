@@ -2,12 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Game.Level;
-using Game.Level.StorageController;
+using static Game.Level.StorageController;
 using Game.Controller;
 using UnityEngine;
 
 namespace Game.Hud.MainMenu
 {
+    using Time = UnityEngine.Time;
+
     /// <summary>
     /// Caches saves and level definitions for the rest of the frame they were read in, so several
     /// callers in one frame share one storage query.

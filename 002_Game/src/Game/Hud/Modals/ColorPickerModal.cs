@@ -1,5 +1,4 @@
 using System;
-using UI.Forms;
 using UnityEngine;
 
 namespace Game.Hud.Modals

@@ -1,6 +1,6 @@
 using System;
-using Context;
 using DG.Tweening;
+using Game.Context;
 using Game.Hud.MainMenu;
 using Game.Level;
 using UIElements;

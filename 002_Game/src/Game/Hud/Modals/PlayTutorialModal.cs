@@ -1,8 +1,7 @@
 using System;
 using System.Linq;
-using Context;
+using Game.Context;
 using Game.Level;
-using Game.State;
 
 namespace Game.Hud.Modals
 {

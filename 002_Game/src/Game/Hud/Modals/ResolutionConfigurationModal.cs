@@ -1,5 +1,4 @@
 using System.Collections;
-using Context;
 using Game.Hud.MainMenu.Pages;
 using TMPro;
 using UnityEngine;

@@ -1,7 +1,7 @@
 using Game.Context;
 using Game.Hud.MainMenu;
 using Game.Level;
-using Game.Level.StorageController;
+using static Game.Level.StorageController;
 using TMPro;
 using UnityEngine;
 using DG.Tweening;

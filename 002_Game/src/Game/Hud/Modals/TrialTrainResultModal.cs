@@ -1,4 +1,4 @@
-using Context;
+using Game.Context;
 using Game.Hud.Schedule;
 using Game.Level;
 using Game.Schedule;

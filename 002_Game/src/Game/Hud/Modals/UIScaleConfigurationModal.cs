@@ -1,5 +1,5 @@
 using System.Collections;
-using Context;
+using Game.Context;
 using Game.Hud.MainMenu.Pages;
 using TMPro;
 using UnityEngine;

@@ -1,6 +1,6 @@
 using JetBrains.Annotations;
 using System;
-using Game.Utils;
+using Utils;
 using Newtonsoft.Json;
 using UnityEngine;
 

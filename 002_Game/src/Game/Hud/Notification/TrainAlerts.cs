@@ -7,7 +7,6 @@ using FMODUnity;
 using Game.Board;
 using Game.Controller;
 using Game.Railroad;
-using Game.Railroad.Implementation;
 using Game.Railroad.Sensor;
 using Game.Schedule;
 using Game.Shunting;
@@ -17,10 +16,12 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using Utils;
-using Utils.Cache;
 using Screen = UnityEngine.Screen;
 
 namespace Game.Hud.Notification{
+    using Time = UnityEngine.Time;
+    using Train = Game.Train.Train;
+
     public class TrainAlerts : AbstractUiView{
 
         [Header("Objects changing visibility or position")]

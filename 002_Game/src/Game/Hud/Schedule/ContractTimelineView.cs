@@ -1,9 +1,6 @@
 using Game.Context;
 using Game.Placeables;
 using Game.Placeables.Items;
-using Game.State;
-using Track;
-using UI;
 
 namespace Game.Hud.Schedule
 {

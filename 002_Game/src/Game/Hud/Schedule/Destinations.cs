@@ -6,13 +6,9 @@ using Game.Context;
 using Game.Contract;
 using Game.Railroad;
 using Game.Schedule;
-using Game.State;
 using Game.Train;
-using Track;
-using UI;
 using UnityEngine;
 using UnityEngine.UI;
-using Pool = Utils.Pool;
 
 namespace Game.Hud.Schedule
 {

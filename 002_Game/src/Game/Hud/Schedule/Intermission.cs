@@ -1,6 +1,5 @@
 using System;
 using TMPro;
-using UI.Builder;
 using UnityEngine;
 using UnityEngine.UI;
 using Utils;

@@ -3,13 +3,14 @@ using Game.FocusViews.Placeables;
 using JetBrains.Annotations;
 using System.Collections.Generic;
 using TMPro;
-using TrainStop;
-using UI.Schedule;
+using static TrainStop;
 using UnityEngine;
 using UnityEngine.UI;
 using Utils;
 
 namespace Game.Hud.Schedule {
+  using Time = UnityEngine.Time;
+
   public class TimelinePart : MonoBehaviour {
     [Header("Station Visit View")]
     public TrainStopView timelineStopView;

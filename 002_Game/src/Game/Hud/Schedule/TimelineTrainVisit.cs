@@ -5,10 +5,9 @@ using Game.Placeables.Items;
 using Game.Schedule;
 using Game.Train;
 using TMPro;
-using UI.UIElements;
+using UIElements;
 using UnityEngine;
 using UnityEngine.UI;
-using Placeable = Map.Placeable;
 
 namespace Game.Hud.Schedule {
   public class TimelineTrainVisit : Controller.AbstractUiView {

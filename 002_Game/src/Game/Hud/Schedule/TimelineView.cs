@@ -2,7 +2,6 @@ using System.Collections;
 using System.Collections.Generic;
 using Game.Controller;
 using Game.Placeables.Items;
-using UI.Station;
 using UnityEngine;
 using UnityEngine.UI;
 using Utils;

@@ -14,6 +14,8 @@ using Ctx = Game.Context.Ctx;
 
 namespace Game.Hud.Schedule
 {
+	using Time = UnityEngine.Time;
+
 	/// <summary>
 	/// Lists waiting trains and the next timetabled ones, earliest first, reusing pooled entries
 	/// each refresh.

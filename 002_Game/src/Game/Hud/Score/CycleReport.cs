@@ -1,5 +1,6 @@
 using Game.Controller;
 using Game.Hud.Detail.NodePanel;
+using Game.Hud.Detail;
 using Game.Score;
 using System.Linq;
 using System.Collections.Generic;

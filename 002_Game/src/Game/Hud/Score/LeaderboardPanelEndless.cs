@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 using Game.Hud.LeftPanel;
 using Game.Level;
 using Game.Score;
-using Game.Score.IncreasingScore;
+using static Game.Score.IncreasingScore;
 using Game.Steam;
 using UIElements;
 using UnityEngine;
@@ -13,6 +13,8 @@ using Utils;
 
 namespace Game.Hud.Score
 {
+    using Time = UnityEngine.Time;
+
     public class LeaderboardPanelEndless : AbstractSortedListPanel<ISteamController.EndlessLeaderboardEntry, LeaderboardPanelEndlessItem,
         LeaderboardColumnsEndless>
     {

@@ -13,6 +13,8 @@ using SortingButton = UIElements.SortingButton;
 using TMPro;
 
 namespace Game.Hud.Score {
+    using Time = UnityEngine.Time;
+
 
     public class LeaderboardPanelRushHour : AbstractSortedListPanel<ISteamController.RushHourLeaderboardEntry, LeaderboardPanelRushHourItem, LeaderboardColumnsRushHour> {
 

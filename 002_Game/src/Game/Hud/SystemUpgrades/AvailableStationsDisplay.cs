@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Game.Context;
-using Game.Utils;
+using Utils;
 using TMPro;
 using UnityEngine;
 

@@ -3,7 +3,6 @@ using DG.Tweening;
 using FMODUnity;
 using Game.Context;
 using Game.Controller;
-using Game.UiNavigation;
 using TMPro;
 using UIElements;
 using UnityEngine;

@@ -4,14 +4,13 @@ using System.Linq;
 using DG.Tweening;
 using Game.Context;
 using Game.Controller;
-using Game.Hud.ModControlPanel;
 using Game.Level;
 using TMPro;
 using UIElements;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using ResearchType = ResearchController.ResearchType;
+using ResearchType = Game.ResearchController.ResearchType;
 
 namespace Game.Hud.SystemUpgrades
 {

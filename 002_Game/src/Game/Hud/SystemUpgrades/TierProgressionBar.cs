@@ -6,7 +6,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using static Game.Context.Ctx;
-using static ResearchController;
+using static Game.ResearchController;
 
 namespace Game.Hud.SystemUpgrades
 {

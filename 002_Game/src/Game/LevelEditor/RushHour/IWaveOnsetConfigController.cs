@@ -1,5 +1,4 @@
-using Game.LevelEditor.Scripts.RushHour;
-using Game.LevelStorage.LevelContent;
+using static Game.LevelStorage.LevelContent;
 
 namespace Game.LevelEditor.RushHour
 {

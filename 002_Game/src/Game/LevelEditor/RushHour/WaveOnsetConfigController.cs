@@ -3,7 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using Game.Contract;
 using Game.Controller;
-using Game.LevelStorage.LevelContent;
+using Game.Level;
+using static Game.LevelStorage.LevelContent;
 
 namespace Game.LevelEditor.RushHour
 {

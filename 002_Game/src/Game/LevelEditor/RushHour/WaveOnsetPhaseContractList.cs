@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Game.Contract;
 using Game.Hud;
-using Game.LevelStorage.LevelContent;
+using static Game.LevelStorage.LevelContent;
 using TMPro;
 using UnityEngine;
 

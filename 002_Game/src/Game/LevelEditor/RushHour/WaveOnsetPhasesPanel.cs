@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using Game.Contract;
 using Game.Controller;
 using Game.Hud;
-using Game.LevelStorage.LevelContent;
+using static Game.LevelStorage.LevelContent;
 using UnityEngine;
 using Utils;
 

@@ -1,5 +1,4 @@
 using System;
-using Game.General;
 
 namespace Game.Maintenance.Incidents
 {

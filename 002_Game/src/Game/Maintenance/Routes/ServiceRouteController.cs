@@ -5,8 +5,8 @@ namespace Game.Maintenance.Routes {
 
     using Game.Context;
     using Game.Hud.InGame.InfoPanel;
-    using Game.Multiplayer.Commands.Game;
-    using Game.Multiplayer.Commands.Game.Trains;
+    using Multiplayer.Commands.Game;
+    using Multiplayer.Commands.Game.Trains;
     using Game.Railroad;
     using Game.Train;
 

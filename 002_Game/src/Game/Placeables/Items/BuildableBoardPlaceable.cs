@@ -6,7 +6,6 @@ using Game.Context;
 using System;
 using UnityEngine;
 using UnityEngine.EventSystems;
-using EventManager = Game.Context.EventManager;
 
 namespace Game.Placeables.Items
 {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Game.Contract;
-using Game.Hud.Schedule.TrainStops;
+using static Game.Hud.Schedule.TrainStops;
 
 namespace Game.Placeables.Items
 {

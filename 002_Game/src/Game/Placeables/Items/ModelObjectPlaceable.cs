@@ -6,7 +6,6 @@ using JetBrains.Annotations;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using Object = UnityEngine.Object;
-using EventManager = Game.Context.EventManager;
 using EventSystem = UnityEngine.EventSystems.EventSystem;
 
 namespace Game.Placeables.Items

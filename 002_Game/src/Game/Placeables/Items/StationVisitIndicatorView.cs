@@ -3,9 +3,7 @@ using Game;
 using Game.Context;
 using Game.Placeables;
 using Game.Placeables.Items;
-using Game.Scheduling;
 using TMPro;
-using UI;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using Game.Schedule;
 using Game.Train;
-using TrainStop;
+using static TrainStop;
 using UnityEngine;
 using Utils;
 

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Game.Schedule;
 using Game.Train;
-using TrainStop;
+using static TrainStop;
 using UnityEngine;
 
 namespace Game.Placeables.Items {

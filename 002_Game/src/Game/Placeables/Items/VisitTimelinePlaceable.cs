@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Game.Schedule;
-using TrainStop;
+using static TrainStop;
 using UnityEngine;
 
 namespace Game.Placeables.Items {

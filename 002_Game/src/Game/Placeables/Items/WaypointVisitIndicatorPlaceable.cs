@@ -1,5 +1,4 @@
 using Game.Schedule;
-using Game.Database.SaveSchema;
 using Game.Railroad;
 using UnityEngine;
 

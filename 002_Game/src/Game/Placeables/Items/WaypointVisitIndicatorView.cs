@@ -1,8 +1,6 @@
-using Common;
 using DG.Tweening;
 using Game.Context;
 using Game.Placeables;
-using Game.Stations;
 using TMPro;
 using UnityEngine.UI;
 using UnityEngine;

@@ -2,8 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using Game.Shunting.DetachLoco;
-using Game.Track;
-using Game.State;
 using Game.Context;
 using Game.Train;
 using Game.Railroad;

@@ -40,6 +40,11 @@ namespace Game.Shunting.GoToShuntingGroup
             this.visualizedOn = visualizedOn;
         }
 
+        public static GoToShuntingGroupShuntingCommandPlaceable Enqueued(GoToShuntingGroupShuntingCommand command, Semaphore executedOn, Point visualizedOn)
+        {
+            return new GoToShuntingGroupShuntingCommandPlaceable(command, executedOn, visualizedOn);
+        }
+
         public static IEnumerable<IShuntingCommandPlaceable> CandidatesFrom(Semaphore origin)
         {
             // One candidate per reachable shunting group, followed by one per reachable coach

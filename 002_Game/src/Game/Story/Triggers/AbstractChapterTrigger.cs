@@ -32,7 +32,7 @@ namespace Game.Story.Triggers
             Timer = timer;
         }
 
-        protected void OnEventTriggered(T context)
+        protected void OnEventTriggered(T context = default)
         {
             // A second event before Clear replaces the stored context.
             Context = context;

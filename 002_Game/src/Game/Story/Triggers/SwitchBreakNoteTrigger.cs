@@ -38,7 +38,7 @@ namespace Game.Story.Triggers
 
 			// Clicks on switches with no allocation are ignored and do not reset the count for the
 			// last switch.
-			if (switchy.AllocationState == Switch.State.None) 
+			if (switchy.AllocationState == Switch.State.Free) 
 				return;
 
 			// A different switch resets the streak, so with a target of 3, clicks on A, A, B, B, B

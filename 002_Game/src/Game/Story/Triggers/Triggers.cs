@@ -1,14 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using CI.Extensions;
 using Game.Contract;
 using Game.Context;
 using Game.Hud.SystemUpgrades;
 using Game.Railroad;
 using Game.Train;
 using UnityEngine;
-using Timetable = UI.Timetable.Timetable;
+using Timetable = Game.Schedule.Timetable;
 
 namespace Game.Story.Triggers
 {
@@ -866,7 +865,7 @@ namespace Game.Story.Triggers
 
             // The two boolean arguments are passed through as they stand; this code does not show
             // their meaning.
-            var possibleDestinations = Ctx.Deps.Interlocking.GetPossibleDestinations(semaphore, false, true).ToList();
+            var possibleDestinations = Ctx.Deps.Interlocking.GetPossibleDestinations(semaphore, false, true, false).ToList();
 
             if (possibleDestinations.Count == 0) return;
 

@@ -47,7 +47,7 @@ namespace Game.Story.Triggers
 			Semaphore semaphore = (Semaphore) args[0];
 			Node.State state = (Node.State) args[1];
 			// Only home signals count, and only clicks whose state is not Allocated.
-			if (semaphore != null && semaphore.Type == Semaphore.SemaphoreType.HomeSignal &&
+			if (semaphore != null && semaphore.Type == Semaphore.SemaphoreType.Manual &&
 			    state != Node.State.Allocated)
 			{
 				// Clicks keep counting before the deadline, so once it passes a single further

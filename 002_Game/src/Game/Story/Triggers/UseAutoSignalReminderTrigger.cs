@@ -40,7 +40,7 @@ namespace Game.Story.Triggers
 			
 			Semaphore semaphore = (Semaphore) args[0];
 			Node.State state = (Node.State) args[1];
-			if (semaphore != null && semaphore.Type == Semaphore.SemaphoreType.HomeSignal &&
+			if (semaphore != null && semaphore.Type == Semaphore.SemaphoreType.Manual &&
 			    state != Node.State.Allocated)
 			{
 				numOfSignalsClicks++;

@@ -10,6 +10,7 @@ using Game.Tasks;
 using Game.Train;
 using System;
 using System.Linq;
+using AcceptContractTask = Game.Tasks.AcceptContractTask;
 
 namespace Game.Story.Tutorial
 {

@@ -1,22 +1,13 @@
 using Game.Achievements;
-using Game.Audio.Banks;
-using Game.Audio.Controllers;
 using Game.Board;
 using Game.Board.Build;
 using Game.Contract;
 using Game.Context;
-using Game.Dependency.GameControllers;
 using Game.Hud;
-using Game.Hud.InGame.BottomBar.Base;
 using Game.Hud.InGame.BottomBar.Variants;
-using Game.Hud.InGame.BottomBar.Variants.MaintenanceBtn;
 using Game.Hud.Modals;
 using Game.Narrations;
-using Game.Presentation.Feedback;
-using Game.Presentation.UXHints;
 using Game.Railroad;
-using Game.Requirements.Headquarters;
-using Game.Resource;
 using Game.Schedule;
 using Game.Story;
 using Game.Story.Tutorial;
@@ -320,12 +311,12 @@ namespace Game.Story.Tutorial
 					.Any(t => t.Platform?.Station?.Name == "Dejvice")));
 
 			// Both build cells must be free of allocated track before construction is offered.
-			if (buildStartCell.GetBoardTracks().Any(t => t.Track.AllocationState != Node.State.None))
+			if (buildStartCell.GetBoardTracks().Any(t => t.Track.AllocationState != Node.State.Free))
 			{
 				return;
 			}
 
-			if (buildEndCell.GetBoardTracks().Any(t => t.Track.AllocationState != Node.State.None))
+			if (buildEndCell.GetBoardTracks().Any(t => t.Track.AllocationState != Node.State.Free))
 			{
 				return;
 			}
@@ -414,7 +405,7 @@ namespace Game.Story.Tutorial
 				Ctx.Deps.GameControllers.TimeController.TimeNormal();
 				Ctx.Deps.NarrationController.PlayIfSilence(new NarrationDefinition("switch_locked_note"));
 			}
-			else if (arg0[0] is Semaphore semaphore && semaphore.Type == Semaphore.SemaphoreType.HOME)
+			else if (arg0[0] is Semaphore semaphore && semaphore.Type == Semaphore.SemaphoreType.Manual)
 			{
 				if ((arg0[1] as Node.State?) == Node.State.Allocated)
 				{
@@ -461,11 +452,12 @@ namespace Game.Story.Tutorial
 					$"{101 + number}",
 					true,
 					TimeSpan.FromHours(1),
-					penaltyRate: 3,
-					revenue: 4000,
-					penalty: 400,
-					advance: 100,
-					vehicleRequirement: 33);
+					mandatoryCount: 3,
+					maxCount: null,
+					paymentPerTrain: 4000,
+					delayPenalization: 400,
+					wrongPlatformPenalization: 100,
+					expectedAverageSpeed: 33);
 				Ctx.Deps.ContractController.AcceptContract(contract1);
 				Ctx.Deps.ContractController.AcceptContractConditions(contract1);
 
@@ -477,11 +469,12 @@ namespace Game.Story.Tutorial
 					$"{201 + number}",
 					true,
 					TimeSpan.FromHours(1),
-					penaltyRate: 3,
-					revenue: 2000,
-					penalty: 100,
-					advance: 100,
-					vehicleRequirement: 33);
+					mandatoryCount: 3,
+					maxCount: null,
+					paymentPerTrain: 2000,
+					delayPenalization: 100,
+					wrongPlatformPenalization: 100,
+					expectedAverageSpeed: 33);
 				Ctx.Deps.ContractController.AcceptContract(contract2);
 				Ctx.Deps.ContractController.AcceptContractConditions(contract2);
 			}

@@ -3,7 +3,7 @@ using Game.Context;
 using Game.Narrations;
 using Game.Story.Triggers;
 using Game.Tasks;
-using Game.Utils.Extensions;
+using Utils.Extensions;
 
 namespace Game.Story.Tutorial
 {

@@ -3,7 +3,7 @@ using Game.Context;
 using Game.Railroad;
 using Game.Story.Tutorial.EventBasedChapters;
 using Game.Story.Tutorial.EventBasedChapters.FirstNewTypeTrainsChapters;
-using Game.Utils.Extensions;
+using Utils.Extensions;
 
 namespace Game.Story.Tutorial
 {

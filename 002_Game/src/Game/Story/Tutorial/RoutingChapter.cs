@@ -5,8 +5,7 @@ using Game.Narrations;
 using Game.Railroad;
 using Game.Tasks;
 using Game.Tasks.SubTasks;
-using Game.Utils;
-using ReactionNode;
+using Utils;
 using UnityEngine.Events;
 
 namespace Game.Story.Tutorial {
@@ -72,7 +71,7 @@ namespace Game.Story.Tutorial {
         if ((arg0[1] as Node.State?) == Node.State.Allocated) {
           Ctx.Deps.NarrationController.PlayIfSilence(new NarrationDefinition("switch_locked_note"));
         }
-      } else if (arg0[0] is Semaphore semaphore && semaphore.Type == Semaphore.SemaphoreType.Main) {
+      } else if (arg0[0] is Semaphore semaphore && semaphore.Type == Semaphore.SemaphoreType.Manual) {
         // Acting main signals only comment on one specific node; clicking a non-acting one resumes
         // time and plays a note.
         if (semaphore.IsActing) {

@@ -1,7 +1,7 @@
 using System;
 using Game.Level;
 using Game.Context;
-using Game.Utils;
+using Utils;
 using Game.Story.Tutorial.EventBasedChapters;
 
 namespace Game.Story.Tutorial {

@@ -3,9 +3,8 @@ using Game.Context;
 using Game.Level;
 using Game.Narrations;
 using Game.Story.Triggers;
-using Game.Utils;
+using Utils;
 using Game.Hud;
-using Game.Utils.Localization;
 
 namespace Game.Story.Tutorial {
   /// <summary>
@@ -124,7 +123,7 @@ namespace Game.Story.Tutorial {
       public TryWocModeChapterState(TryWocModeChapter item) : base(item) {
         hasPlayedWocMode = item.hasPlayedWocMode;
         wasOfferNarrationPlayed = item.wasOfferNarrationPlayed;
-        trigger = new TimerTrigger.TimerTriggerState(item.trigger);
+        trigger = new TimerTrigger.TimerTriggerState((TimerTrigger)item.trigger);
       }
 
       public override Chapter Load() {

@@ -3,7 +3,7 @@ using Game.Context;
 using Game.Narrations;
 using Game.Story.Triggers;
 using Game.Tasks;
-using Game.Utils;
+using Utils;
 using Game.Railroad;
 using System.Linq;
 
@@ -96,7 +96,7 @@ namespace Game.Story.Tutorial {
       private UnlockAutoblocksChapterState() { }
 
       public UnlockAutoblocksChapterState(UnlockAutoblocksChapter item) : base(item) {
-        trigger = new TimerTrigger.TimerTriggerState(item.trigger);
+        trigger = new TimerTrigger.TimerTriggerState((TimerTrigger)item.trigger);
       }
 
       public override Chapter Load() {

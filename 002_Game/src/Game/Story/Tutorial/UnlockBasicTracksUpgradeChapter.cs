@@ -1,8 +1,8 @@
 using System;
 using Game.Context;
-using Game.Level.Campaign;
+using static Game.Level.Campaign;
 using Game.Narrations;
-using Game.Utils;
+using Utils;
 using Game.Story.Triggers;
 
 namespace Game.Story.Tutorial {
@@ -64,7 +64,7 @@ namespace Game.Story.Tutorial {
     [Serializable]
     public class UnlockBasicTracksUpgradeChapterState : TriggerBasedChapterState {
       private UnlockBasicTracksUpgradeChapterState() { }
-      public UnlockBasicTracksUpgradeChapterState(UnlockBasicTracksUpgradeChapter item) : base(item) { trigger = new TimerTrigger.TimerTriggerState(item.trigger); }
+      public UnlockBasicTracksUpgradeChapterState(UnlockBasicTracksUpgradeChapter item) : base(item) { trigger = new TimerTrigger.TimerTriggerState((TimerTrigger)item.trigger); }
 
       public override Chapter Load() {
         var chapter = new UnlockBasicTracksUpgradeChapter();

@@ -42,7 +42,7 @@ namespace Game.Tasks.SubTasks
             }
         }
 
-        public ClickShuntingRulePointView(Semaphore semaphore, string lsKey)
+        public ClickShuntingRulePointView(Semaphore semaphore, string lsKey = "subtask_click_shunting_rule_point")
         {
             this.semaphore = semaphore;
             LsKey = lsKey;

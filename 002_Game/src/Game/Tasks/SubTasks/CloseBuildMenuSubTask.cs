@@ -1,7 +1,6 @@
 using System;
 using Game.Board;
 using Game.Context;
-using Narration;
 using UnityEngine;
 using UnityEngine.InputSystem;
 

@@ -1,7 +1,6 @@
 using Game.Board;
 using Game.Context;
 using Game.FocusViews;
-using Narration;
 using UnityEngine;
 using UnityEngine.InputSystem;
 

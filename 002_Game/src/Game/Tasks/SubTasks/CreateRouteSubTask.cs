@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using Common;
 using Game.Board;
 using Game.Railroad;
 using UnityEngine;

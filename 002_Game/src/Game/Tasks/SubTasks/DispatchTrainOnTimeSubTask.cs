@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using Game.Context;
-using Log;
 using UnityEngine;
 
 namespace Game.Tasks.SubTasks

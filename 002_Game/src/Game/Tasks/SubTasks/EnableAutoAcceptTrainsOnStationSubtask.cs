@@ -5,8 +5,6 @@ using Game.Context;
 using Game.FocusViews;
 using Game.FocusViews.Placeables.Stations;
 using Game.Railroad;
-using Localization;
-using Narration;
 using UnityEngine;
 
 namespace Game.Tasks.SubTasks

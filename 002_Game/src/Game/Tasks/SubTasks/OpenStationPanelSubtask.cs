@@ -7,7 +7,6 @@ using Game.Railroad;
 using JetBrains.Annotations;
 using UnityEngine;
 using UnityEngine.InputSystem;
-using UI.OffScreenTargetIndicators;
 
 namespace Game.Tasks.SubTasks
 {

@@ -1,7 +1,6 @@
 using System;
 using Game.Context;
 using Game.Hud.InGame.InfoPanel.Variants;
-using InputSystem;
 using JetBrains.Annotations;
 using UnityEngine;
 

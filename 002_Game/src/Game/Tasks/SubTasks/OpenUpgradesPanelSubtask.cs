@@ -3,12 +3,9 @@ using Game.Context;
 using Game.FocusViews;
 using Game.Hud.InGame.InfoPanel.Variants;
 using JetBrains.Annotations;
-using UI.UpgradeList;
 using UnityEngine;
 using UnityEngine.UI;
-using UI.OffScreenTargetIndicators;
 using UnityEngine.InputSystem;
-using EventManager = Game.Railroad.EventManager;
 
 namespace Game.Tasks.SubTasks
 {
@@ -28,7 +25,6 @@ namespace Game.Tasks.SubTasks
             hasNarrationStart,
             hasNarrationRepeat,
             hasNarrationEnd,
-            audioDelay: null,
             playRepeatNarrationDirectly: playRepeatNarrationDirectly
         )
         {

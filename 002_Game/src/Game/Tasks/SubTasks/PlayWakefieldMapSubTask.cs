@@ -2,12 +2,6 @@ using System;
 using Game.Context;
 using Game.FocusViews;
 using Game.Hud.InGame.InfoPanel.Variants;
-using Game.Hud.InGame.Narrators;
-using Game.Hud.InGame.Narrators.Backgrounds;
-using Game.Hud.InGame.Tutorial;
-using Game.Hud.InGame.Tutorial.TutorialSteps;
-using Game.Narrators.Backgrounds;
-using Game.Narrators.Decorations;
 using UnityEngine;
 
 namespace Game.Tasks.SubTasks

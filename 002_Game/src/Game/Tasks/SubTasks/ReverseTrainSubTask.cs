@@ -3,7 +3,6 @@ using Game.FocusViews;
 using Game.Hud.InGame.InfoPanel.Variants;
 using Game.Railroad;
 using Game.Train;
-using InputSystem;
 using JetBrains.Annotations;
 using System;
 using UnityEngine;

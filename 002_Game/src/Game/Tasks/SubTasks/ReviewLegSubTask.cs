@@ -3,15 +3,9 @@ using Game.Contract;
 using Game.Hud.InGame.BottomBar;
 using Game.Hud.InGame.BottomBar.Variants;
 using Game.Hud.InGame.InfoPanel.Variants;
-using Game.Logic;
 using Game.Railroad;
-using InputSystem;
 using JetBrains.Annotations;
 using System;
-using PlaceableSystem;
-using UI.ContractSelection;
-using UI.ImageStates;
-using UI.OffScreenTargetIndicators;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -9,6 +9,8 @@ using Object = UnityEngine.Object;
 
 namespace Game.Tasks.SubTasks
 {
+	using Time = UnityEngine.Time;
+
 	/// <summary>
 	/// One step of a tutorial task: each evaluation decides its status, and it owns the start,
 	/// repeat and end narrations it plays, stopping them on status changes and in OnDestroy.

@@ -1,11 +1,9 @@
 using System.Linq;
 using Game.Context;
-using Game.GameInput;
 using Game.Narrations;
 using Game.Railroad;
 using Game.Schedule;
 using Game.Train;
-using Game.Tutorial;
 using UnityEngine;
 using Utils;
 

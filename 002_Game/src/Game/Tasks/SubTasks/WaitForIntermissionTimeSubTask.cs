@@ -2,8 +2,7 @@ using System.Linq;
 using Game.Context;
 using Game.GameIcons.WaitingTrain;
 using Game.Train;
-using Game.Utils;
-using UI.Icons;
+using Utils;
 using UnityEngine;
 
 namespace Game.Tasks.SubTasks

@@ -3,7 +3,6 @@ using Game.Context;
 using Game.Hud.InGame.InfoPanel.Variants;
 using Game.Railroad;
 using Game.Schedule;
-using Game.Tutorial;
 using UnityEngine;
 using Utils;
 

@@ -2,22 +2,15 @@ using Game.Hud;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Cysharp.Threading.Tasks;
-using UI.Language;
 using UIElements;
 using UnityEngine;
 using UnityEngine.UI;
 using Game.Context;
-using Game.Controllers;
 using Game.Hud.LeftPanel;
-using Game.Mission;
 using Game.Placeables;
 using Game.Tasks.SubTasks;
 using DG.Tweening;
-using Game.UI;
-using Game.UI.Tutorials;
 using TMPro;
-using UI;
-using Game.Hud.LeftPanel.Dialog;
 using System.Linq;
 
 namespace Game.Tasks.Visuals {

@@ -1,19 +1,10 @@
 using Game.Hud;
 using System;
 using Cysharp.Threading.Tasks;
-using DataModel;
 using Game.Context;
-using Game.Hud.LeftPanel.Dialog;
-using Game.Hud.LeftPanel.Dialog.Visuals;
-using Game.Hud.LeftPanel.MainPanel;
 using Game.Placeables;
 using Game.Tasks.SubTasks;
-using Game.UI;
-using Game.UI.Tutorials;
-using Game.UIElements.Graphs;
 using TMPro;
-using Tutorial;
-using UI.Language;
 using UIElements;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
@@ -206,7 +197,7 @@ namespace Game.Tasks.Visuals {
             }
             else {
                 switch (Item.Status) {
-                    case SubTask.SubTaskStatus.SuspendedUntilPreviousSubTaskFulfilled:
+                    case SubTask.SubTaskStatus.Suspended:
                         SuspendedIcon.SetActive(true);
                         ErrorIcon.SetActive(false);
                         FulfilledIcon.SetActive(false);

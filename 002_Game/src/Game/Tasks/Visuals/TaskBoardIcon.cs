@@ -2,7 +2,6 @@ using System.Linq;
 using DG.Tweening;
 using FMODUnity;
 using Game.Context;
-using Game.Hud.LeftPanel.ContractList;
 using Game.Placeables.Items;
 using Game.Tasks.SubTasks;
 using TMPro;

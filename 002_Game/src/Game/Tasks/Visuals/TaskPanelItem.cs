@@ -5,12 +5,9 @@ using FMODUnity;
 using Game.Context;
 using Game.Contract;
 using Game.Controller;
-using Game.Event;
 using Game.Hud;
 using Game.Hud.LeftPanel;
 using Game.Level;
-using Game.Narration;
-using Game.Research;
 using Game.Schedule;
 using Game.Tasks.SubTasks;
 using Game.Time;
@@ -19,7 +16,6 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.Events;
 using Utils;
-using Event = Game.Event.Event;
 
 namespace Game.Tasks.Visuals
 {

@@ -2,6 +2,7 @@ using Game.Context;
 using Game.Railroad;
 using Mirror;
 using Utils.Extensions;
+using Context = Game.Context;
 
 namespace Multiplayer.Commands.Game {
     [CommandName("allocateManualSignal")]

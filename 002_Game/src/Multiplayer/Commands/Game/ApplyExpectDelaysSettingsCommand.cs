@@ -1,6 +1,7 @@
 using Game.Context;
 using Game.Level;
 using Mirror;
+using Context = Game.Context;
 
 namespace Multiplayer.Commands.Game
 {

@@ -1,5 +1,5 @@
 using Game.Railroad;
-using Multiplayer.Utils.Extensions;
+using Utils.Extensions;
 using Mirror;
 
 namespace Multiplayer.Commands.Game;

@@ -59,7 +59,7 @@ public class CompleteTowCommand : AbstractCommand
 
         if (Context.Ctx.Deps.GameControllers.TrainController.DetachServiceUnit(towed, serviceLoco, NewServiceLocoUuid) == null)
         {
-            Debug.LogError($"CompleteTow: could not detach service unit from {towed}; leaving under tow.");
+            UnityEngine.Debug.LogError($"CompleteTow: could not detach service unit from {towed}; leaving under tow.");
             return;
         }
 

@@ -2,9 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Game.Railroad;
-using Multiplayer.Utils;
-using Multiplayer.Utils.Extensions;
+using Utils;
+using Utils.Extensions;
 using Mirror;
+using static Game.Railroad.Semaphore;
 using Context = Game.Context;
 
 namespace Multiplayer.Commands.Game;

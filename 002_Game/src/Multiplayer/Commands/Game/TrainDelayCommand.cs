@@ -5,7 +5,7 @@ using Game.Maintenance.Incidents;
 using Game.Train;
 using Mirror;
 using Multiplayer.Commands.Game.Time;
-using Multiplayer.Utils.Extensions;
+using Utils.Extensions;
 
 namespace Multiplayer.Commands.Game
 {
@@ -67,7 +67,7 @@ namespace Multiplayer.Commands.Game
             var disruptionSystem = Ctx.Deps.DisruptionSystem as DisruptionsController;
             // Single-player counts as host, so the hold is still registered without a network
             // session.
-            if (!controller.IsMultiplayer || controller.IsHost)
+            if (!Ctx.Deps.NetworkClientController.IsMultiplayer() || Ctx.Deps.NetworkServerController.IsHost)
             {
                 disruptionSystem?.GetIncidentModule<InNetworkDelayModule>()?
                     .RegisterHold(AffectedTrain, HoldSeconds);
@@ -137,7 +137,7 @@ namespace Multiplayer.Commands.Game
             // Only the host forgets the hold.
             var controller = Ctx.Deps.GameController;
             var disruptionSystem = Ctx.Deps.DisruptionSystem as DisruptionsController;
-            if (!controller.IsMultiplayer || controller.IsHost)
+            if (!Ctx.Deps.NetworkClientController.IsMultiplayer() || Ctx.Deps.NetworkServerController.IsHost)
             {
                 disruptionSystem?.GetIncidentModule<InNetworkDelayModule>()?.ForgetHold(AffectedTrain);
             }

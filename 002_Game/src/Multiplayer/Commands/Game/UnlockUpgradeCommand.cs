@@ -1,6 +1,6 @@
 using System.Linq;
 using Game.Context;
-using Game.ResearchController;
+using static Game.ResearchController;
 using Mirror;
 
 namespace Multiplayer.Commands.Game

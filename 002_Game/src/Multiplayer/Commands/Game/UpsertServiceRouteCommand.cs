@@ -2,7 +2,7 @@ using Game;
 using Game.Context;
 using Game.Maintenance.Routes;
 using Mirror;
-using Multiplayer.Utils.Extensions;
+using Utils.Extensions;
 using UnityEngine;
 
 namespace Multiplayer.Commands.Game

@@ -1,6 +1,7 @@
 using Game;
 using Game.Context;
 using Mirror;
+using Context = Game.Context;
 
 namespace Multiplayer.Commands.Init {
     [CommandName("mapChange")]

@@ -7,7 +7,7 @@ namespace Game.Building.ConductorOffice.FocusView
     /// Only supplies the conductor office configuration placeable; view handling lives in the
     /// generic office base.
     /// </summary>
-    public class ConductorOfficeConfigurationFocusView : OfficeConfigurationFocusView<global::Game.ConductorOffice>
+    public class ConductorOfficeConfigurationFocusView : OfficeConfigurationFocusView<global::Game.Building.ConductorOffice.ConductorOffice>
     {
         protected override OfficeConfigurationPlaceable CreateConfigurationPlaceable()
         {

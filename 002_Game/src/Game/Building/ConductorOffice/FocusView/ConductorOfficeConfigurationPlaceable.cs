@@ -13,7 +13,7 @@ namespace Game.Building.ConductorOffice.FocusView
         /// </summary>
         protected override bool RequiresContractIconsPlaceable => true;
 
-        public ConductorOfficeConfigurationPlaceable(global::Game.ConductorOffice conductorOffice) : base(conductorOffice, "Assets/Prefabs/Building/ConductorOffice/Conductor Office Configuration View.prefab")
+        public ConductorOfficeConfigurationPlaceable(global::Game.Building.ConductorOffice.ConductorOffice conductorOffice) : base(conductorOffice, "Assets/Prefabs/Building/ConductorOffice/Conductor Office Configuration View.prefab")
         {
         }
     }

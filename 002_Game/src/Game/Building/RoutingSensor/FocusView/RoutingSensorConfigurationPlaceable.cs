@@ -2,7 +2,6 @@ using System;
 using Game.Building.Placeable;
 using Game.Contract;
 using Game.FocusViews;
-using Game.Network;
 using Game.Placeables;
 using Game.Placeables.Items;
 using Game.Railroad;

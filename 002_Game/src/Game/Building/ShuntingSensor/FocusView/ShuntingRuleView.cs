@@ -10,7 +10,7 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Game.Shunting;
-using ShuntingRule = Game.Railroad.ShuntingSensor.ShuntingRule;
+using ShuntingRule = Game.Building.ShuntingSensor.ShuntingSensor.ShuntingRule;
 
 namespace Game.Building.ShuntingSensor.FocusView
 {

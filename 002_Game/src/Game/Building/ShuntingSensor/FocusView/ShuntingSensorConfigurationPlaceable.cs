@@ -14,7 +14,7 @@ namespace Game.Building.ShuntingSensor.FocusView
 	{
 		private readonly Action recreateViewHandler;
 		
-		public ShuntingSensorConfigurationPlaceable(Game.Railroad.ShuntingSensor shuntingSensor, Action recreateViewHandler): base(shuntingSensor, "Assets/Prefabs/Placeables/Focus Views/Shunting Sensor/Shunting Sensor Configuration View.prefab") 
+		public ShuntingSensorConfigurationPlaceable(Game.Building.ShuntingSensor.ShuntingSensor shuntingSensor, Action recreateViewHandler): base(shuntingSensor, "Assets/Prefabs/Placeables/Focus Views/Shunting Sensor/Shunting Sensor Configuration View.prefab") 
 		{
 			this.recreateViewHandler = recreateViewHandler;
 			ShuntingSensor = shuntingSensor;
@@ -34,7 +34,7 @@ namespace Game.Building.ShuntingSensor.FocusView
 			}
 		}
 		
-		public Game.Railroad.ShuntingSensor ShuntingSensor { get; private set; }
+		public Game.Building.ShuntingSensor.ShuntingSensor ShuntingSensor { get; private set; }
 		
 		public override bool UsingCanvas => true;
 		/// <summary>

@@ -9,7 +9,7 @@ using Game.FocusViews.Placeables;
 using Game.GameIcons.MissingSignal;
 using Game.Shunting;
 using UnityEngine;
-using ShuntingRule = Game.Railroad.ShuntingSensor.ShuntingRule;
+using ShuntingRule = Game.Building.ShuntingSensor.ShuntingSensor.ShuntingRule;
 
 namespace Game.Building.ShuntingSensor.FocusView
 {
@@ -17,7 +17,7 @@ namespace Game.Building.ShuntingSensor.FocusView
 	/// Focus view for a shunting sensor: one rule view per configured direction and a plus point
 	/// for each free, valid end point.
 	/// </summary>
-	public class ShuntingSensorFocusView : Game.FocusViews.FocusView<Game.Railroad.ShuntingSensor>
+	public class ShuntingSensorFocusView : Game.FocusViews.FocusView<Game.Building.ShuntingSensor.ShuntingSensor>
 	{
 		private ShuntingSensorConfigurationPlaceable configurationPlaceable;
 		

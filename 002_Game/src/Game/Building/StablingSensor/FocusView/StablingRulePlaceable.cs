@@ -6,7 +6,6 @@ using Game.FocusViews.StablingSensor;
 using Game.Placeables;
 using Game.Placeables.Items;
 using Game.Railroad;
-using IO;
 using UnityEngine;
 
 namespace Game.Building.StablingSensor.FocusView

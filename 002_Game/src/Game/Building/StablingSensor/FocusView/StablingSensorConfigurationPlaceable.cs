@@ -6,7 +6,6 @@ using Game.Placeables;
 using Game.Placeables.Items;
 using Game.Building;
 using Game.Railroad;
-using Track;
 using UnityEngine;
 
 namespace Game.Building.StablingSensor.FocusView

@@ -1,5 +1,4 @@
 using Game.Maintenance;
-using Game.Maintenance.UI;
 using Game.Placeables;
 using Game.Placeables.Items;
 

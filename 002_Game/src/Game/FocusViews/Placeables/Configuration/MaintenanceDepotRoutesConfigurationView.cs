@@ -1,6 +1,5 @@
 using System;
 using Game.Context;
-using Game.Localization;
 using Game.Board;
 using Game.Hud;
 using Game.Maintenance.Routes;

@@ -2,7 +2,6 @@ using Game.Building;
 using Game.Context;
 using Game.Placeables;
 using Game.Placeables.Items;
-using Game.State;
 using UnityEngine;
 
 namespace Game.FocusViews.Placeables.ShuntingQueue

@@ -1,6 +1,7 @@
 using Game.Automation;
 using Game.Hud;
 using Game.Placeables.Items;
+using Game.Placeables;
 using TMPro;
 using UIElements;
 using UnityEngine;

@@ -5,7 +5,6 @@ using Game.Context;
 using Game.Contract;
 using Game.Placeables;
 using Game.Placeables.Items;
-using Game.State;
 using TMPro;
 using UIElements;
 using UnityEngine;

@@ -1,5 +1,4 @@
 using System.Linq;
-using Context;
 using Game.Context;
 using Game.Contract;
 using Game.Hud.InGame.BottomBar.Variants;

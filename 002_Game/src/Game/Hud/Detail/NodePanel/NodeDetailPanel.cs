@@ -1,9 +1,5 @@
-using Context;
-using Game.Controller.EventBus;
 using Game.Hud.Panels;
 using Game.Railroad;
-using UI;
-using UI.Hud;
 using UnityEngine;
 using UnityEngine.UI;
 using Utils;

@@ -10,7 +10,6 @@ using TMPro;
 using UIElements;
 using UnityEngine;
 using UnityEngine.UI;
-using Utils.Localization;
 using Ctx = Game.Context.Ctx;
 
 namespace Game.Hud.Detail.NodePanel

@@ -2,11 +2,9 @@ using System.Collections.Generic;
 using System.Linq;
 using Game.Controller;
 using Game.Railroad;
-using Game.Routing;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-using Utils.Localization;
 
 namespace Game.Hud.Detail.NodePanel
 {

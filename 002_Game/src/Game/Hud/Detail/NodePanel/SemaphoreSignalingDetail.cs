@@ -4,7 +4,6 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using Utils;
-using Utils.Localization;
 using Ctx = Game.Context.Ctx;
 
 namespace Game.Hud.Detail.NodePanel

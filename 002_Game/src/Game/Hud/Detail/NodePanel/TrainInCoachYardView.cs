@@ -1,5 +1,4 @@
 using Game.Context;
-using Game.Routing;
 using Game.Train;
 using TMPro;
 using UnityEngine;

@@ -4,7 +4,6 @@ using Game.Railroad;
 using TMPro;
 using UnityEngine;
 using Utils;
-using Utils.Localization;
 
 namespace Game.Hud.Detail.NodePanel
 {

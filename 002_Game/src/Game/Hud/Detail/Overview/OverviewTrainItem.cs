@@ -11,7 +11,6 @@ using Game.Schedule;
 using Game.Train;
 using JetBrains.Annotations;
 using TMPro;
-using UI;
 using UIElements;
 using UnityEngine;
 using UnityEngine.EventSystems;

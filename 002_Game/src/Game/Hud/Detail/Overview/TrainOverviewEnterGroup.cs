@@ -1,4 +1,3 @@
-using Train;
 using UnityEngine;
 
 namespace Game.Hud.Detail.Overview

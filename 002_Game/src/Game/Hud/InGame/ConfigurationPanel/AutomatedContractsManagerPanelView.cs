@@ -1,10 +1,9 @@
 using Game.Context;
 using Game.Contract;
-using Game.Hud.Detail.CoopStatusesPanel;
 using Game.Hud.Panels;
 using TMPro;
 using UnityEngine;
-using static ResearchController;
+using static Game.ResearchController;
 
 namespace Game.Hud.InGame.ConfigurationPanel
 {

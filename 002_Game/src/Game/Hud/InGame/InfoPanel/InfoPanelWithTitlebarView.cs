@@ -1,7 +1,6 @@
 using DG.Tweening;
 using Game.Configuration;
 using Game.Context;
-using Game.Hud.Tooltips;
 using Game.Hud.InGame.InfoPanel.Variants;
 using TMPro;
 using UIElements;

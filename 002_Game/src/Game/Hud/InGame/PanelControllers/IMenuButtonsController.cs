@@ -1,4 +1,3 @@
-using Game.Hud.InGame.Tools.Scripts;
 using UIElements;
 
 namespace Game.Hud.InGame.PanelControllers

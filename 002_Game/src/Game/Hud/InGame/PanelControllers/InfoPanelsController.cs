@@ -5,7 +5,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using Game.FocusViews.Placeables;
-using Game.Utils;
+using Utils;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using Game.Controller;

@@ -1,11 +1,7 @@
 using System.Collections;
+using Game.Hud.Modals;
 using Game.Level;
-using Game.Level.StorageController;
-using Game.Localization;
-using Game.Menu;
-using Game.Scripts.Hud;
-using Game.Scripts.Road;
-using UI.Menu.MainMenu;
+using static Game.Level.StorageController;
 using UIElements;
 using UnityEngine;
 using Utils;
@@ -119,7 +115,7 @@ namespace Game.Hud.MainMenu.Pages {
                 // Only a button in the Default state is changed here; a button already marked
                 // Normal or Disabled keeps that state.
                 if (saveButton.ButtonState == CustomButtonState.Default) {
-                    saveButton.ButtonState = canSave ? CustomButtonState.Normal : CustomButtonState.Default;
+                    saveButton.ButtonState = canSave ? CustomButtonState.Default : CustomButtonState.Disabled;
                 }
 
                 if (loadButton.ButtonState == CustomButtonState.Default) {

@@ -1,11 +1,7 @@
-using Core.Input;
 using Game.Context;
-using Game.Hud.InGame.Command;
 using Game.Hud.Score;
 using Game.Level;
-using Game.Menu;
 using Game.Score;
-using RailRoute.Utils;
 using UIElements;
 using UnityEngine;
 using UnityEngine.EventSystems;

@@ -1,12 +1,9 @@
 using System.Collections.Generic;
 using System.Linq;
-using Core.Input;
 using Game.Context;
 using Game.Hud.MainMenu;
 using Game.Level;
-using Game.Menu;
 using Game.Score;
-using RailRoute.Utils;
 using UIElements;
 using UnityEngine;
 using UnityEngine.EventSystems;

@@ -1,9 +1,6 @@
-using Core.Context;
 using Game.Context;
 using Game.Level;
-using Game.Level.Modes;
-using Game.Level.StorageController;
-using RailRoute.Utils;
+using static Game.Level.StorageController;
 using UnityEngine;
 using UnityEngine.Localization.Components;
 using Utils;

@@ -1,6 +1,5 @@
 using Game.Controller;
 using Game.Level;
-using Game.UiEventHandling;
 using UIElements;
 using UnityEngine;
 using UnityEngine.UI;

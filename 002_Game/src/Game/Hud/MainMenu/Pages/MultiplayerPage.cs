@@ -1,6 +1,5 @@
 using Castle.Core.Internal;
 using Game.Level;
-using Game.UIUtils;
 using kcp2k;
 using Mirror;
 using Mirror.FizzySteam;

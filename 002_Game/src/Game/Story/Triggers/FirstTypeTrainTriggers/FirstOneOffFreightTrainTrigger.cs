@@ -1,6 +1,5 @@
 using Game.Context;
 using Game.Contract;
-using Game.Story.Hints;
 using Game.Train;
 
 namespace Game.Story.Triggers.FirstTypeTrainTriggers

@@ -1,7 +1,6 @@
 using System;
 using Game.Context;
 using Game.Contract;
-using Game.Story.Hints;
 using Game.Train;
 
 namespace Game.Story.Triggers.FirstTypeTrainTriggers

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using Game.Illustration;
+using Game.Context;
 using Game.Narrations;
 using Game.Railroad;
 using Game.Story.Triggers;

@@ -1,3 +1,4 @@
+using Game.Context;
 using Game.Narrations;
 using Game.Story.Triggers;
 using Newtonsoft.Json;

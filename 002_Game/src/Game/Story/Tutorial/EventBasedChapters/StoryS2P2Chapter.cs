@@ -1,4 +1,5 @@
 using System;
+using Game.Context;
 using Game.Narrations;
 using Game.Story.Triggers;
 using Newtonsoft.Json;

@@ -1,7 +1,8 @@
+using Game.Context;
 using Game.Narrations;
 using Game.Story.Triggers;
 using Newtonsoft.Json;
-using Timer = Game.Story.Triggers.Timer;
+using Timer = Game.Story.Timer;
 
 namespace Game.Story.Tutorial.EventBasedChapters {
   /// <summary>

@@ -5,9 +5,8 @@ using Game.Context;
 using Game.Hud;
 using Game.Hud.Modals;
 using Game.Narrations;
-using Game.Research;
 using Game.Story.Triggers;
-using Game.Level.Campaign;
+using static Game.Level.Campaign;
 using UnityEngine;
 using UnityEngine.Localization;
 using UnityEngine.Localization.Tables;
@@ -136,7 +135,7 @@ namespace Game.Story.Tutorial.EventBasedChapters
                         .WithButton(TutorialTableReference, dialogButton1Text, () => Ctx.Deps.NarrationController.Play(new NarrationDefinition("offer_dialog2_narration1").Immediately()))
                         .WithButton(TutorialTableReference, dialogButton2Text, () => Ctx.Deps.NarrationController.Play(new NarrationDefinition("offer_dialog3_narration1").Immediately()))
                         .IsCloseable(false)
-                        .HidesOtherUIForFocus()
+                        .HidesOtherUIForFocus(true)
                         .Show();
                     break;
 
@@ -161,7 +160,7 @@ namespace Game.Story.Tutorial.EventBasedChapters
                             hasHelpedMilos = false;
                         })
                         .IsCloseable(false)
-                        .HidesOtherUIForFocus()
+                        .HidesOtherUIForFocus(true)
                         .Show();
                     break;
 
@@ -179,7 +178,7 @@ namespace Game.Story.Tutorial.EventBasedChapters
                             hasHelpedMilos = false;
                         })
                         .IsCloseable(false)
-                        .HidesOtherUIForFocus()
+                        .HidesOtherUIForFocus(true)
                         .Show();
                     break;
             }

@@ -111,7 +111,7 @@ namespace Game.Story.Tutorial.EventBasedChapters
                             Ctx.Deps.AchievementController.UnlockAchievement(AchievementController.AchievementIdentifier.StoryBoringPerson);
                         })
                         .IsCloseable(false)
-                        .HidesOtherUIForFocus()
+                        .HidesOtherUIForFocus(true)
                         .Show();
                     break;
 
@@ -132,7 +132,7 @@ namespace Game.Story.Tutorial.EventBasedChapters
                             Ctx.Deps.AchievementController.UnlockAchievement(AchievementController.AchievementIdentifier.StoryBoringPerson);
                         })
                         .IsCloseable(false)
-                        .HidesOtherUIForFocus()
+                        .HidesOtherUIForFocus(true)
                         .Show();
                     break;
                 case 3:
@@ -151,7 +151,7 @@ namespace Game.Story.Tutorial.EventBasedChapters
                             Ctx.Deps.AchievementController.UnlockAchievement(AchievementController.AchievementIdentifier.StoryRiddlesSolver);
                         })
                         .IsCloseable(false)
-                        .HidesOtherUIForFocus()
+                        .HidesOtherUIForFocus(true)
                         .Show();
                     break;
             }

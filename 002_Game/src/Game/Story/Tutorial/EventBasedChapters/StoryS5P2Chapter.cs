@@ -1,7 +1,6 @@
 using System;
 using Game.Context;
 using Game.Narrations;
-using Game.Research;
 
 namespace Game.Story.Tutorial.EventBasedChapters
 {

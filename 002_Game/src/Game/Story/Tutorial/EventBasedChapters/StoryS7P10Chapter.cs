@@ -101,7 +101,7 @@ namespace Game.Story.Tutorial.EventBasedChapters
                 }
             )
             .IsCloseable(false)
-            .HidesOtherUIForFocus()
+            .HidesOtherUIForFocus(true)
             .Show();
         }
 

@@ -4,7 +4,7 @@ using Game.Achievements;
 using Game.Context;
 using Game.Hud;
 using Game.Hud.InGame.InfoPanel.Variants;
-using Game.Level.Campaign;
+using static Game.Level.Campaign;
 using Game.Narrations;
 using Game.Story;
 using Game.Story.Triggers;
@@ -124,7 +124,7 @@ namespace Game.Story.Tutorial.EventBasedChapters
                             }
                         )
                         .IsCloseable(false)
-                        .HidesOtherUIForFocus()
+                        .HidesOtherUIForFocus(true)
                         .Show();
                     break;
                 case 2:
@@ -145,7 +145,7 @@ namespace Game.Story.Tutorial.EventBasedChapters
                             }
                         )
                         .IsCloseable(false)
-                        .HidesOtherUIForFocus()
+                        .HidesOtherUIForFocus(true)
                         .Show();
                     break;
                 case 3:
@@ -164,7 +164,7 @@ namespace Game.Story.Tutorial.EventBasedChapters
                             }
                         )
                         .IsCloseable(false)
-                        .HidesOtherUIForFocus()
+                        .HidesOtherUIForFocus(true)
                         .Show();
                     break;
             }

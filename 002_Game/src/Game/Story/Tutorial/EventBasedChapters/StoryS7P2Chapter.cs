@@ -6,7 +6,7 @@ using Game.Narrations;
 using Game.Story;
 using Game.Story.Triggers;
 using Game.Railroad;
-using Game.Railroad.Semaphore;
+using static Game.Railroad.Semaphore;
 using UnityEngine;
 
 namespace Game.Story.Tutorial.EventBasedChapters

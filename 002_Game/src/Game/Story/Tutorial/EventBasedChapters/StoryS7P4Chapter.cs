@@ -1,5 +1,5 @@
 using Game.Context;
-using Game.Level.Campaign;
+using static Game.Level.Campaign;
 using Game.Narrations;
 using UnityEngine;
 

@@ -1,6 +1,5 @@
 using Game.Context;
 using Game.Narrations;
-using Game.Story.Tutorial.IntroductoryChapters;
 using Game.Story.Triggers;
 
 namespace Game.Story.Tutorial.EventBasedChapters

@@ -6,7 +6,6 @@ using Game.Building.ShuntingSensor;
 using Game.Building.ShuntingSensor.FocusView;
 using Game.Context;
 using Game.Hud;
-using Game.Managers;
 using Game.Railroad;
 using Game.Shunting.DetachLoco;
 using Game.Shunting.GoToSignal;
@@ -127,7 +126,7 @@ namespace Game.Story.Tutorial.MiniTutorialChapters
                     {
                         Ctx.Deps.EventManager.TriggerEvent(Ctx.Deps.EventManager.LevelCompleted,
                             Ctx.Deps.LevelController.CurrentLevel);
-                        Ctx.Deps.GameController.ReturnBackToSave();
+                        GameController.ReturnBackToSave((GameController)Ctx.Deps.GameController);
                         Ctx.Deps.OverlayController.HideOverlay();
                     }).IsCloseable(false)
                     .HidesOtherUIForFocus(true)

@@ -91,7 +91,7 @@ namespace Game.Story.Tutorial.MiniTutorialChapters
                     {
                         Ctx.Deps.EventManager.TriggerEvent(Ctx.Deps.EventManager.LevelCompleted,
                             Ctx.Deps.LevelController.CurrentLevel);
-                        Ctx.Deps.GameController.ReturnBackToSave();
+                        GameController.ReturnBackToSave((GameController)Ctx.Deps.GameController);
                         Ctx.Deps.OverlayController.HideOverlay();
                     }).IsCloseable(false)
                     .HidesOtherUIForFocus(true)

@@ -6,26 +6,16 @@ using Game.Board.Sensor;
 using Game.Building;
 using Game.Building.RelaySensor;
 using Game.Building.DispatcherOffice;
-using Game.Building.DispatcherOffice.DispatcherOfficeEmployee;
-using Game.Building.RouterSimple;
 using Game.Building.RoutingSensor;
 using Game.Building.RoutingSensor.FocusView;
-using Game.Building.SemaphoreFactory;
 using Game.Building.Sensor;
-using Game.Building.WaitingRoom;
-using Game.Building.SemaphoreFactory;
 using Game.Contract;
 using Game.Context;
-using Game.Drawing;
 using Game.Hud;
 using Game.Level;
-using Game.LevelStars;
 using Game.Railroad;
-using Game.Railroad.Algorithm;
 using Game.Railroad.Sensor;
-using Game.Regulations;
 using Game.Schedule;
-using Game.Schedule.Color;
 using Game.Tasks;
 using Game.Train;
 using UnityEngine;
@@ -106,7 +96,7 @@ namespace Game.Story.Tutorial.MiniTutorialChapters {
                     .WithTitle(TutorialTableReference, "tutorial_finished_dialog_title")
                     .WithButton(TutorialTableReference, "tutorial_finished_dialog_button_text", () => {
                         Ctx.Deps.EventManager.TriggerEvent(Ctx.Deps.EventManager.LevelCompleted, Ctx.Deps.LevelController.CurrentLevel);
-                        GameController.ReturnBackToSave(Ctx.Deps.GameController);
+                        GameController.ReturnBackToSave((GameController)Ctx.Deps.GameController);
                         Ctx.Deps.OverlayController.HideOverlay();
                     })
                     .IsCloseable(false).HidesOtherUIForFocus(true).Show();

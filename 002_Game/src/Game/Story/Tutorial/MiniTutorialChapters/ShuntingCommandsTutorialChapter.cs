@@ -5,7 +5,6 @@ using Game.Building;
 using Game.Building.ShuntingCircuit;
 using Game.Context;
 using Game.Contract;
-using Game.Core;
 using Game.Hud;
 using Game.Railroad;
 using Game.Schedule;
@@ -176,11 +175,11 @@ namespace Game.Story.Tutorial.MiniTutorialChapters
                         {
                             Ctx.Deps.EventManager.TriggerEvent(Ctx.Deps.EventManager.LevelCompleted,
                                 Ctx.Deps.LevelController.CurrentLevel);
-                            GameController.ReturnBackToSave(Ctx.Deps.GameController);
+                            GameController.ReturnBackToSave((GameController)Ctx.Deps.GameController);
                             Ctx.Deps.OverlayController.HideOverlay();
                         }, "")
                     .IsCloseable(false)
-                    .HidesOtherUIForFocus()
+                    .HidesOtherUIForFocus(true)
                     .Show();
             }
         }

@@ -6,7 +6,6 @@ using Game.Building.ShuntingSensor;
 using Game.Building.ShuntingSensor.FocusView;
 using Game.Context;
 using Game.Contract;
-using Game.Core;
 using Game.Hud;
 using Game.Railroad;
 using Game.Shunting.GoToPlatform;
@@ -113,11 +112,11 @@ namespace Game.Story.Tutorial.MiniTutorialChapters
                         {
                             Ctx.Deps.EventManager.TriggerEvent(Ctx.Deps.EventManager.LevelCompleted,
                                 Ctx.Deps.LevelController.CurrentLevel);
-                            GameController.ReturnBackToSave(Ctx.Deps.GameController);
+                            GameController.ReturnBackToSave((GameController)Ctx.Deps.GameController);
                             Ctx.Deps.OverlayController.HideOverlay();
                         }, "")
                     .IsCloseable(false)
-                    .HidesOtherUIForFocus()
+                    .HidesOtherUIForFocus(true)
                     .Show();
             }
         }

@@ -138,7 +138,7 @@ namespace Game.Story.Tutorial.MiniTutorialChapters
                         Ctx.Deps.OverlayController.HideOverlay();
                     })
                     .IsCloseable(false)
-                    .HidesOtherUIForFocus()
+                    .HidesOtherUIForFocus(true)
                     .Show();
             }
         }

@@ -2,9 +2,7 @@
     using System.Linq;
     using Game.Context;
     using Game.Narrations;
-    using Game.Narrations.NarrationControllers;
     using Game.Railroad;
-    using LocalizationSystem;
     using UnityEngine;
 
     namespace Game.Story.Tutorial.WavesOfChaosChapters

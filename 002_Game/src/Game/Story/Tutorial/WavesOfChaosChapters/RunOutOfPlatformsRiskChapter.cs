@@ -3,10 +3,8 @@
     using System.Linq;
     using Game.Context;
     using Game.Narrations;
-    using Game.Narrations.NarrationControllers;
     using Game.Railroad;
     using Game.Train;
-    using LocalizationSystem;
     using UnityEngine;
     namespace Game.Story.Tutorial.WavesOfChaosChapters
     {

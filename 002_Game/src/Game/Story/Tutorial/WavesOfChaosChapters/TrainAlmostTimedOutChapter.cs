@@ -3,9 +3,7 @@
     using System.Linq;
     using Game.Context;
     using Game.Narrations;
-    using Game.Narrations.NarrationControllers;
     using Game.Railroad;
-    using LocalizationSystem;
     namespace Game.Story.Tutorial.WavesOfChaosChapters
     {
         /// <summary>

@@ -1,7 +1,5 @@
         using Game.Context;
         using Game.Narrations;
-        using Game.Narrations.NarrationControllers;
-        using LocalizationSystem;
         
         namespace Game.Story.Tutorial.WavesOfChaosChapters
         {

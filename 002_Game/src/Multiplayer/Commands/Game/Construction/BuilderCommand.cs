@@ -2,13 +2,14 @@ using System.Linq;
 using Game.Building;
 using Game.Context;
 using Mirror;
-using Multiplayer.Networking.MessagePack;
 using Newtonsoft.Json;
 using UnityEngine;
 using Utils.Extensions;
 
 namespace Multiplayer.Commands.Game.Construction
 {
+    using Debug = UnityEngine.Debug;
+
     /// <summary>
     /// The most important command for building stuff in the game.
     /// The command is evaluated during validation.

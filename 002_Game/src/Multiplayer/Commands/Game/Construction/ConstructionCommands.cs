@@ -5,7 +5,7 @@ using Game;
 using Game.Board.Build;
 using Game.Building;
 using Game.Building.Track;
-using Game.Buying;
+using static Game.Buying;
 using Game.Context;
 using Game.Railroad;
 using Mirror;
@@ -14,6 +14,8 @@ using Utils.Extensions;
 
 namespace Multiplayer.Commands.Game.Construction
 {
+	using Debug = UnityEngine.Debug;
+
 	/// <summary>
 	/// Track build command. Validate resolves the builder and the single Build action, and Run
 	/// executes the cached action, so Run must only follow a successful Validate.

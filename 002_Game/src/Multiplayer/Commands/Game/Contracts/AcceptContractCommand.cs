@@ -5,8 +5,7 @@ using Game.Contract;
 using Game.Hud.InGame.BottomBar.Variants;
 using Game.Schedule;
 using Game.Train;
-using Multiplayer.Commands.Train;
-using Multiplayer.Utils.Extensions;
+using Utils.Extensions;
 using Mirror;
 
 namespace Multiplayer.Commands.Game.Contracts;
@@ -76,8 +75,8 @@ public class AcceptContractCommand : AbstractCommand
         // matches the legs.
         if (prototypeUuids == null) prototypeUuids = new string[Contract.Legs.Count];
 
-        Ctx.Deps.ContractController.AcceptContractLocally(Contract, prototypeUuids);
-        if (Ctx.Deps.GameController.IsMultiplayer)
+        Ctx.Deps.ContractController.AcceptContract(Contract);
+        if (Ctx.Deps.NetworkClientController.IsMultiplayer())
         {
             // Remove contract from editing
             Commander.EditedContract = null;

@@ -4,8 +4,7 @@ using Game.Contract;
 using Game.Hud.InGame.BottomBar.Variants;
 using Game.Schedule;
 using Game.Train;
-using Multiplayer.Commands.Train;
-using Multiplayer.Utils.Extensions;
+using Utils.Extensions;
 using Mirror;
 
 namespace Multiplayer.Commands.Game.Contracts;
@@ -40,6 +39,6 @@ public class AcceptContractConditionsCommand : AbstractCommand
 
     public override void Run()
     {
-        Ctx.Deps.ContractController.AcceptContractConditionsLocally(Contract);
+        Ctx.Deps.ContractController.AcceptContractConditions(Contract);
     }
 }

@@ -4,8 +4,8 @@ using Mirror;
 using Game.Context;
 using Game.Contract;
 using Game.Train;
-using Game.TrainRepository;
-using Multiplayer.Utils.Extensions;
+using static Game.TrainRepository;
+using Utils.Extensions;
 
 namespace Multiplayer.Commands.Game.Contracts;
 
@@ -63,7 +63,7 @@ public class AddContractCommand : AbstractCommand
 
     public override void Run()
     {
-        Ctx.Deps.ContractController.AddContractLocally(Contract);
+        Ctx.Deps.ContractController.AddContract(Contract);
         // The comparison with a null Prototypes is false, so the loop is skipped when no
         // prototypes were given.
         for (int i = 0; i < Prototypes?.Count; i++)

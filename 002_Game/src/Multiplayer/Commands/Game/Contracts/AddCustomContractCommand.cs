@@ -7,7 +7,7 @@ using Game.Hud.InGame.BottomBar.Variants;
 using Game.Schedule;
 using Game.Time;
 using Mirror;
-using Multiplayer.Utils.Extensions;
+using Utils.Extensions;
 using System;
 using System.Linq;
 
@@ -76,7 +76,7 @@ public class AddCustomContractCommand : AbstractCommand
 
         // server side
         Ctx.Deps.PlaceableController.GetPlaceablesOfType<SchedulerOfficeOfferedContractsPlaceable>().Single(placeable => placeable.Office == Office).AssignCustomContract(contract, Slot);
-        Ctx.Deps.ContractController.AddContractLocally(contract);
+        Ctx.Deps.ContractController.AddContract(contract);
 
         // Only the commander who issued the command opens the editor view.
         if (!IsLocalCommander)

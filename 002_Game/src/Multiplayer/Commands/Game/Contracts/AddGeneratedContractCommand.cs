@@ -2,7 +2,7 @@ using Game.Building.Office;
 using Game.Context;
 using Game.Contract;
 using Mirror;
-using Multiplayer.Utils.Extensions;
+using Utils.Extensions;
 using System.Linq;
 
 namespace Multiplayer.Commands.Game.Contracts;

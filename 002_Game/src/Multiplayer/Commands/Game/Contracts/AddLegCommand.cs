@@ -4,7 +4,7 @@ using Game.FocusViews;
 using Game.Hud.InGame.BottomBar.Variants;
 using Game.Time;
 using Mirror;
-using Multiplayer.Utils.Extensions;
+using Utils.Extensions;
 using System.Linq;
 
 namespace Multiplayer.Commands.Game.Contracts;

@@ -7,7 +7,7 @@ using Game.Railroad;
 using Game.Schedule;
 using Game.Time;
 using Mirror;
-using Multiplayer.Utils.Extensions;
+using Utils.Extensions;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using Mirror;
-using Multiplayer.Utils.Extensions;
+using Utils.Extensions;
 using Game.Context;
 using Game.Contract;
 using Game.Railroad;

@@ -1,7 +1,7 @@
 using Game.Context;
 using Game.Hud.InGame.ConfigurationPanel.Variants;
 using Mirror;
-using Multiplayer.Utils.Extensions;
+using Utils.Extensions;
 using Game.Railroad;
 using Game.Hud.InGame.ConfigurationPanel;
 

@@ -52,12 +52,12 @@ public class JoinBlueprintInstantiationCommand : AbstractCommand
                 instance.ShiftScheduleTo(TimeController.CeilToNextMinute(Ctx.Deps.GameControllers.TimeController.CurrentTime));
             }
             
-            Ctx.Deps.ContractController.AddContractLocally(instance);
+            Ctx.Deps.ContractController.AddContract(instance);
             contract = instance;
         }
         
         // Commander state is tracked only in multiplayer.
-        if (Ctx.Deps.GameController.IsMultiplayer)
+        if (Ctx.Deps.NetworkClientController.IsMultiplayer())
         {
             Commander.InstantiatedBlueprint = Blueprint;
             Commander.EditedContract = contract;

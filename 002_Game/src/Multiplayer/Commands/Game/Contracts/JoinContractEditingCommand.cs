@@ -69,7 +69,7 @@ public class JoinContractEditingCommand : AbstractCommand
             }
         }
 
-        if (Ctx.Deps.GameController.IsMultiplayer)
+        if (Ctx.Deps.NetworkClientController.IsMultiplayer())
         {
             Commander.EditedContract = Contract;
             Commander.PlayerContext = PlayerContext.Scheduling;

@@ -34,7 +34,7 @@ public class LeaveBlueprintInstantiationCommand : AbstractCommand
         // rejected.
         if (contract.Status == ContractStatus.BLUEPRINT && !Ctx.Deps.ContractController.IsCurrentlyEdited(contract))
         {
-            Ctx.Deps.ContractController.RejectLocally(contract);
+            Ctx.Deps.ContractController.Reject(contract);
         }
         Commander.PlayerContext = PlayerContext.Game;
     }

@@ -113,7 +113,7 @@ public class ModifyStationVisitCommand : AbstractCommand
             return false;
         }
 
-        if (!Ctx.Deps.GameController.IsMultiplayer)
+        if (!Ctx.Deps.NetworkClientController.IsMultiplayer())
         {
             return true;
         }

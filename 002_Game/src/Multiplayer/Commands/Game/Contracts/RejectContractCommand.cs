@@ -33,6 +33,6 @@ public class RejectContractCommand : AbstractCommand
 
     public override void Run()
     {
-        Ctx.Deps.ContractController.RejectLocally(Contract);
+        Ctx.Deps.ContractController.Reject(Contract);
     }
 }

@@ -2,7 +2,6 @@ using System.Linq;
 using Game.Context;
 using Game.Contract;
 using Game.FocusViews;
-using Game.Hud.InGame.BottomBar.Placeable;
 using Game.Hud.InGame.BottomBar.Variants;
 using Mirror;
 using UnityEngine;

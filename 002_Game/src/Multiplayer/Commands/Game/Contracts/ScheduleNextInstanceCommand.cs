@@ -3,7 +3,6 @@ using Game.Context;
 using Game.Contract;
 using Game.Train;
 using Mirror;
-using Multiplayer.Networking.Data;
 using Newtonsoft.Json;
 using UnityEngine;
 using Utils.Extensions;
@@ -57,7 +56,7 @@ namespace Multiplayer.Commands.Game.Contracts
         public override void Run()
         {
             if (scheduledTrains == null) {
-                scheduledTrains = Ctx.Deps.ContractController.ScheduleNextInstanceLocally(Contract);
+                scheduledTrains = Ctx.Deps.ContractController.ScheduleNextInstance(Contract);
                 contractScheduledCount = Contract.ScheduledCount;
                 contractLastScheduledOffsetTicks = Contract.LastScheduledOffset?.Ticks;
 

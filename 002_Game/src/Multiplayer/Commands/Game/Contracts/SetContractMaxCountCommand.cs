@@ -29,6 +29,6 @@ namespace Multiplayer.Commands.Game.Contracts
 
         public override bool Validate() => Contract != null && Contract.MaxCount != Value;
 
-        public override void Run() => Contract.MaxCountLocally = Value;
+        public override void Run() => Contract.MaxCount = Value;
     }
 }

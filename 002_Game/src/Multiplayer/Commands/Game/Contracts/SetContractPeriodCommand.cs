@@ -3,7 +3,6 @@ using Game.Context;
 using Game.Contract;
 using Game.Hud.InGame.InfoPanel.Variants;
 using Mirror;
-using Multiplayer.Networking.MessagePack;
 using Newtonsoft.Json;
 using Utils.Extensions;
 
@@ -34,7 +33,7 @@ namespace Multiplayer.Commands.Game.Contracts
 
         public override void Run()
         {
-            Contract.PeriodLocally = Value;
+            Contract.Period = Value;
             Ctx.Deps.ContractController.ReplanPendingInstances(Contract);
             Ctx.Deps.EventManager.TriggerContractModified(Contract);
         }

@@ -3,8 +3,8 @@ using Game;
 using Game.Context;
 using Game.Level;
 using Game.Maintenance;
-using Game.NodeRepository;
-using Game.TrainRepository;
+using static Game.NodeRepository;
+using static Game.TrainRepository;
 using Mirror;
 using MessagePack;
 

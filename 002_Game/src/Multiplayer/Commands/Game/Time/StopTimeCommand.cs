@@ -23,7 +23,7 @@ namespace Multiplayer.Commands.Game.Time
 
         public override void Run()
         {
-            Ctx.Deps.GameControllers.TimeController.SetStopped(Stop);
+            Ctx.Deps.GameControllers.TimeController.Stopped = Stop;
         }
     }
 }

@@ -2,7 +2,7 @@ using Game.Context;
 using Game.Railroad;
 using Game.Train;
 using Mirror;
-using Multiplayer.Utils.Extensions;
+using Utils.Extensions;
 
 namespace Multiplayer.Commands.Game.Trains
 {

@@ -1,7 +1,7 @@
 using Game.Context;
 using Game.Train;
 using Mirror;
-using Multiplayer.Utils.Extensions;
+using Utils.Extensions;
 using Game;
 
 namespace Multiplayer.Commands.Game.Trains

@@ -1,8 +1,8 @@
 using Game.Context;
 using Game.Train;
-using Game.TrainRepository;
+using static Game.TrainRepository;
 using Mirror;
-using Multiplayer.Utils.Extensions;
+using Utils.Extensions;
 
 namespace Multiplayer.Commands.Game.Trains
 {

@@ -2,7 +2,7 @@ using Game.Context;
 using Game.Shunting;
 using Game.Train;
 using Mirror;
-using Multiplayer.Utils.Extensions;
+using Utils.Extensions;
 using UnityEngine;
 
 namespace Multiplayer.Commands.Game.Trains

@@ -4,11 +4,13 @@ using Game.Context;
 using Game.Railroad;
 using Game.Train;
 using Mirror;
-using Multiplayer.Utils.Extensions;
+using Utils.Extensions;
 using UnityEngine;
 
 namespace Multiplayer.Commands.Game.Trains
 {
+    using Debug = UnityEngine.Debug;
+
     /// <summary>
     /// Splits the service unit off a stopped train as a standalone loco and stops the remaining
     /// train.

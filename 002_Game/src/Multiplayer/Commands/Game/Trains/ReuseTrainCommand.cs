@@ -2,7 +2,7 @@ using Game;
 using Game.Context;
 using Game.Train;
 using Mirror;
-using Multiplayer.Utils.Extensions;
+using Utils.Extensions;
 
 namespace Multiplayer.Commands.Game.Trains
 {

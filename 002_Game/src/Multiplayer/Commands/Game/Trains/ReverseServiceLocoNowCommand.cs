@@ -1,7 +1,7 @@
 using Game.Context;
 using Game.Train;
 using Mirror;
-using Multiplayer.Utils.Extensions;
+using Utils.Extensions;
 
 namespace Multiplayer.Commands.Game.Trains
 {

@@ -7,7 +7,6 @@ using Game.Contract;
 using Game.Hud.Schedule;
 using Game.Placeables;
 using Game.Train;
-using Game.UI.Extensions;
 
 namespace Game.Hud.InGame.BottomBar.Variants
 {

@@ -1,5 +1,5 @@
 using Game.Hud.Schedule;
-using static ResearchController;
+using static Game.ResearchController;
 
 namespace Game.Hud.InGame.BottomBar.Variants
 {

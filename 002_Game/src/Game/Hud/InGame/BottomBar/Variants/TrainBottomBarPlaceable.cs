@@ -1,12 +1,10 @@
 using System;
 using System.Linq;
 using Game.Context;
-using Game.FocusableObjects;
 using Game.GameIcons.TrainReuseConfirmationIcon;
 using Game.Level;
 using Game.Schedule;
 using Game.Train;
-using UI.MinMap;
 
 namespace Game.Hud.InGame.BottomBar.Variants
 {

@@ -1,5 +1,5 @@
 using Game.Context;
-using static ResearchController;
+using static Game.ResearchController;
 
 namespace Game.Hud.InGame.ConfigurationPanel.Variants
 {

@@ -2,28 +2,20 @@ using DG.Tweening;
 
 
 using Game.Context;
-using Game.Hud.Stats.Variants.Objectives;
-using Game.Hud.Stats.Variants.RushHourStats;
 using Game.Level;
-using Mods.MusicMixer.MusicMixerPanel;
 
-using Localization;
 
-using Game.GameSettings;
 using Game.Hud.InGame.ConfigurationPanel;
 using Game.Hud.InGame.InfoPanel;
 using Mods.MusicPlayer;
 
 using TMPro;
 
-using UI;
-using UI.Statistics;
 
 using UIElements;
 
 using UnityEngine;
 
-using Utils.UnityExtensions;
 
 namespace Game.Hud.InGame.ConfigurationPanel.Variants
 {

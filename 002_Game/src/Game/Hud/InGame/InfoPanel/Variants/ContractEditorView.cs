@@ -4,24 +4,16 @@ using System.Collections.Generic;
 using System.Linq;
 using DG.Tweening;
 using Game.Hud.Elements;
-using Game.Menu.StartGameDialog;
-using Game.Util;
 using Game.Contract;
 using Game.Context;
 using TMPro;
 using UIElements;
 using UnityEngine;
 using UnityEngine.Localization;
-using UI;
-using UI.Notifications;
-using UI.StartGameDialog;
 using UnityEngine.Localization.Settings;
 using UnityEngine.UI;
 using Utils;
-using Utils.Logging;
-using NotificationsModel = UI.Notifications.NotificationsModel;
 using Toggle = UnityEngine.UI.Toggle;
-using SavableClasses;
 using UnityEngine.Assertions;
 using UnityEngine.Assertions.Comparers;
 using Game.Train;
@@ -74,7 +66,7 @@ namespace Game.Hud.InGame.InfoPanel.Variants
 		[Header("Braking Penalty")]
 		[SerializeField] private GameObject brakingPenaltySection;
 		[SerializeField] private ToggleButton brakingPenaltyToggle = null;
-		[SerializeField] private Elements.Tooltip brakingPenaltyEnabledTooltip = null;
+		[SerializeField] private Tooltip brakingPenaltyEnabledTooltip = null;
 
 		[Header("Errors Section")]
 		[SerializeField] private GameObject errorsSection;

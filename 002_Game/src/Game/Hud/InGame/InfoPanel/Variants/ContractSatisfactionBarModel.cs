@@ -3,7 +3,6 @@ using Game.Contract;
 using Game.Context;
 using UnityEngine.Serialization;
 using TMPro;
-using UI.StartGameDialog;
 using UnityEngine.UI;
 using Utils;
 using UnityEngine;

@@ -2,7 +2,6 @@ using UnityEngine.Serialization;
 using System.Collections;
 using DG.Tweening;
 using TMPro;
-using UI.StartGameDialog;
 using UnityEngine.UI;
 using Utils;
 using UnityEngine;

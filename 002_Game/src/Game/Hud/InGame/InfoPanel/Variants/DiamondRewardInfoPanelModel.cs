@@ -1,8 +1,6 @@
 using System;
 using Game.Context;
 using Game.Score;
-using SavableClasses;
-using UI;
 
 namespace Game.Hud.InGame.InfoPanel.Variants
 {

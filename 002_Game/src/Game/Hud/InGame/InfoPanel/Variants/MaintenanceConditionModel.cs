@@ -3,8 +3,6 @@ using Game.Configuration;
 using Game.Context;
 using Game.Maintenance;
 using Game.Hud;
-using Game.Maintenance.Conditions;
-using Game.Persistence;
 using TMPro;
 using UIElements;
 using UnityEngine;

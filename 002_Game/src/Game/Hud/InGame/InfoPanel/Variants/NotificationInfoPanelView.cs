@@ -1,10 +1,13 @@
 using Game.Hud.InGame.InfoPanel.Variants;
+using Game.Hud.InGame.PanelControllers;
 using TMPro;
 using UIElements;
 using UnityEngine;
 
 namespace Game.Hud.InGame.InfoPanel.Variants
 {
+    using Time = UnityEngine.Time;
+
     /// <summary>
     /// View for a notification panel; handles the auto-close timer and external close requests.
     /// </summary>

@@ -1,4 +1,3 @@
-using Game.UI.Common;
 using TMPro;
 using UnityEngine;
 using Utils;

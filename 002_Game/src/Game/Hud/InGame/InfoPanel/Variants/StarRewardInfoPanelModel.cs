@@ -1,6 +1,5 @@
 using System;
 using Game.Context;
-using Game.FloatingText;
 using Game.Hud.InGame.PanelControllers;
 using Game.Score;
 using UnityEngine;

@@ -1,4 +1,3 @@
-using DefaultNamespace;
 using DG.Tweening;
 using FMODUnity;
 using TMPro;

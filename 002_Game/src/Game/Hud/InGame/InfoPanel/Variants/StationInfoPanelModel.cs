@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Game.Board;
 using Game.Context;
-using Game.InGame.Schedule.TimeTable;
+using Game.Level;
 using Game.Placeables.Items;
 using Game.Railroad;
 using Game.Schedule;

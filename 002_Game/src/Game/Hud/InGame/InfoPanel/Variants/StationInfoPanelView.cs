@@ -20,6 +20,8 @@ using Utils;
 
 namespace Game.Hud.InGame.InfoPanel.Variants
 {
+    using Time = UnityEngine.Time;
+
     public class StationInfoPanelView : InfoPanelView
     {
         [Header("Station Info panel - Prefab references")]

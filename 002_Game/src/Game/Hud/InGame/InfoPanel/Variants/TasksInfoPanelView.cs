@@ -1,10 +1,7 @@
 using Game.Tasks;
 using FMODUnity;
 using TMPro;
-using Game.Hud.Notifications;
 using Game.Level;
-using Input;
-using Game.Hud.Menu.MenuControllers;
 using Utils;
 using DG.Tweening;
 using Game.FocusViews;

@@ -6,14 +6,10 @@ using Game.Contract;
 using Game.FocusViews;
 using Game.Hud.InGame.InfoPanel;
 using Game.Level;
-using Game.Map;
 using Game.Placeables;
 using Game.Schedule;
 using Game.Time;
-using Input;
 using Game.Placeables.Items;
-using Game.Station;
-using Game.Track;
 using Utils;
 
 namespace Game.Hud.InGame.InfoPanel.Variants;

@@ -1,9 +1,5 @@
 using FMODUnity;
 using TMPro;
-using Game.Audio;
-using Game.Hud.Notifications;
-using Game.Hud.StationManager.Controls.TimetabeleControl.TimetableControls;
-using Input;
 using Game.Placeables;
 using Utils;
 using UnityEngine;

@@ -1,0 +1,31 @@
+// Stand-in for Mirror (Mirror): attributes that mark networked methods and fields; RemoteProcedureCalls finds the marked methods by reflection. Own code; see README.
+using System;
+
+namespace Mirror
+{
+    [AttributeUsage(AttributeTargets.Method)]
+    public class CommandAttribute : Attribute
+    {
+        public int channel;
+        public bool requiresAuthority = true;
+    }
+
+    [AttributeUsage(AttributeTargets.Method)]
+    public class ClientRpcAttribute : Attribute
+    {
+        public int channel;
+        public bool includeOwner = true;
+    }
+
+    [AttributeUsage(AttributeTargets.Method)]
+    public class TargetRpcAttribute : Attribute
+    {
+        public int channel;
+    }
+
+    [AttributeUsage(AttributeTargets.Field)]
+    public class SyncVarAttribute : Attribute
+    {
+        public string hook;
+    }
+}

@@ -1,0 +1,380 @@
+// Stand-in for Unity (UnityEngine.SceneManagement): scenes built by code that a Launcher registers by name, loaded single or additive, unloaded. Unity is not on these machines; see README.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+
+namespace UnityEngine.SceneManagement
+{
+    public enum LoadSceneMode
+    {
+        Single,
+        Additive
+    }
+
+    public struct Scene : IEquatable<Scene>
+    {
+        internal int handle;
+
+        internal Scene(int handle)
+        {
+            this.handle = handle;
+        }
+
+        public string name
+        {
+            get { return SceneManager.Info(this)?.Name; }
+        }
+
+        public string path
+        {
+            get { return SceneManager.Info(this)?.Path; }
+        }
+
+        public int buildIndex
+        {
+            get { return SceneManager.Info(this)?.BuildIndex ?? -1; }
+        }
+
+        public bool isLoaded
+        {
+            get { return SceneManager.Info(this)?.Loaded ?? false; }
+        }
+
+        public int rootCount
+        {
+            get { return GetRootGameObjects().Length; }
+        }
+
+        public bool IsValid()
+        {
+            return SceneManager.Info(this) != null;
+        }
+
+        public GameObject[] GetRootGameObjects()
+        {
+            int h = handle;
+            return PlayerLoop.LiveGameObjects.Where(g => g.transform.parent == null && g.OwnScene.handle == h).ToArray();
+        }
+
+        public bool Equals(Scene other)
+        {
+            return handle == other.handle;
+        }
+
+        public override bool Equals(object obj)
+        {
+            return obj is Scene other && Equals(other);
+        }
+
+        public override int GetHashCode()
+        {
+            return handle;
+        }
+
+        public static bool operator ==(Scene a, Scene b)
+        {
+            return a.handle == b.handle;
+        }
+
+        public static bool operator !=(Scene a, Scene b)
+        {
+            return a.handle != b.handle;
+        }
+    }
+
+    public static class SceneManager
+    {
+        internal sealed class SceneInfo
+        {
+            public string Name;
+            public string Path;
+            public int BuildIndex;
+            public bool Loaded;
+        }
+
+        private static readonly Dictionary<int, SceneInfo> scenes = new Dictionary<int, SceneInfo>();
+        private static readonly List<KeyValuePair<string, Action>> builders = new List<KeyValuePair<string, Action>>();
+        private static int nextHandle;
+        private static Scene active;
+        private static Scene building;
+        private static Scene dontDestroy;
+
+        public static event Action<Scene, LoadSceneMode> sceneLoaded;
+
+        public static event Action<Scene> sceneUnloaded;
+
+        public static event Action<Scene, Scene> activeSceneChanged;
+
+        public static void RegisterScene(string path, Action builder)
+        {
+            builders.Add(new KeyValuePair<string, Action>(path, builder));
+        }
+
+        private static string ShortName(string path)
+        {
+            string n = path.Replace('\\', '/');
+            n = n.Substring(n.LastIndexOf('/') + 1);
+            return n.EndsWith(".unity") ? n.Substring(0, n.Length - 6) : n;
+        }
+
+        internal static SceneInfo Info(Scene scene)
+        {
+            scenes.TryGetValue(scene.handle, out SceneInfo info);
+            return info;
+        }
+
+        private static Scene NewScene(string name, string path, int buildIndex)
+        {
+            Scene s = new Scene(++nextHandle);
+            scenes[s.handle] = new SceneInfo { Name = name, Path = path, BuildIndex = buildIndex, Loaded = true };
+            return s;
+        }
+
+        internal static Scene DontDestroyOnLoadScene
+        {
+            get
+            {
+                if (dontDestroy.handle == 0)
+                {
+                    dontDestroy = NewScene("DontDestroyOnLoad", "", -1);
+                }
+                return dontDestroy;
+            }
+        }
+
+        internal static Scene SceneForNewObjects
+        {
+            get { return building.handle != 0 ? building : GetActiveScene(); }
+        }
+
+        public static int sceneCount
+        {
+            get { return scenes.Count(p => p.Value.Loaded && p.Key != dontDestroy.handle); }
+        }
+
+        public static Scene GetActiveScene()
+        {
+            if (active.handle == 0)
+            {
+                active = NewScene("Untitled", "", -1);
+            }
+            return active;
+        }
+
+        public static bool SetActiveScene(Scene scene)
+        {
+            if (!scene.isLoaded)
+            {
+                return false;
+            }
+            Scene previous = active;
+            active = scene;
+            activeSceneChanged?.Invoke(previous, scene);
+            return true;
+        }
+
+        public static Scene GetSceneAt(int index)
+        {
+            return new Scene(scenes.Where(p => p.Value.Loaded && p.Key != dontDestroy.handle).OrderBy(p => p.Key).ElementAt(index).Key);
+        }
+
+        public static Scene GetSceneByName(string name)
+        {
+            string shortName = ShortName(name);
+            return new Scene(scenes.Where(p => p.Value.Loaded && p.Value.Name == shortName).Select(p => p.Key).FirstOrDefault());
+        }
+
+        public static void LoadScene(string sceneName)
+        {
+            LoadScene(sceneName, LoadSceneMode.Single);
+        }
+
+        public static void LoadScene(string sceneName, LoadSceneMode mode)
+        {
+            LoadSceneAsync(sceneName, mode);
+        }
+
+        public static AsyncOperation LoadSceneAsync(string sceneName)
+        {
+            return LoadSceneAsync(sceneName, LoadSceneMode.Single);
+        }
+
+        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode)
+        {
+            AsyncOperation op = new AsyncOperation();
+            PlayerLoop.AtNextFrame(() =>
+            {
+                LoadNow(sceneName, mode);
+                op.Finish();
+            });
+            return op;
+        }
+
+        public static Scene LoadNow(string sceneName, LoadSceneMode mode)
+        {
+            string shortName = ShortName(sceneName);
+            int index = builders.FindIndex(b => b.Key == sceneName || ShortName(b.Key) == shortName);
+            if (index < 0)
+            {
+                throw new ArgumentException("Scene '" + sceneName + "' is not registered with the stand-in SceneManager.");
+            }
+            if (mode == LoadSceneMode.Single)
+            {
+                foreach (int h in scenes.Where(p => p.Value.Loaded && p.Key != dontDestroy.handle).Select(p => p.Key).ToList())
+                {
+                    UnloadNow(new Scene(h));
+                }
+            }
+            Scene scene = NewScene(shortName, builders[index].Key, index);
+            if (mode == LoadSceneMode.Single || active.handle == 0 || !active.isLoaded)
+            {
+                active = scene;
+            }
+            Scene outer = building;
+            building = scene;
+            try
+            {
+                using (PlayerLoop.DeferAwake())
+                {
+                    builders[index].Value();
+                    SceneReferenceFiller.Fill(scene);
+                }
+            }
+            finally
+            {
+                building = outer;
+            }
+            sceneLoaded?.Invoke(scene, mode);
+            return scene;
+        }
+
+        public static AsyncOperation UnloadSceneAsync(string sceneName)
+        {
+            return UnloadSceneAsync(GetSceneByName(sceneName));
+        }
+
+        public static AsyncOperation UnloadSceneAsync(Scene scene)
+        {
+            AsyncOperation op = new AsyncOperation();
+            PlayerLoop.AtNextFrame(() =>
+            {
+                UnloadNow(scene);
+                op.Finish();
+            });
+            return op;
+        }
+
+        private static void UnloadNow(Scene scene)
+        {
+            SceneInfo info = Info(scene);
+            if (info == null || !info.Loaded)
+            {
+                return;
+            }
+            foreach (GameObject root in scene.GetRootGameObjects())
+            {
+                Object.DestroyImmediate(root);
+            }
+            info.Loaded = false;
+            scenes.Remove(scene.handle);
+            if (active == scene)
+            {
+                active = scenes.Where(p => p.Value.Loaded && p.Key != dontDestroy.handle).Select(p => new Scene(p.Key)).FirstOrDefault();
+            }
+            sceneUnloaded?.Invoke(scene);
+        }
+    }
+
+    internal static class SceneReferenceFiller
+    {
+        public static void Fill(Scene scene)
+        {
+            Dictionary<Type, Object> placeholders = new Dictionary<Type, Object>();
+            HashSet<Component> done = new HashSet<Component>();
+            bool more = true;
+            while (more)
+            {
+                more = false;
+                List<Component> components = scene.GetRootGameObjects().SelectMany(g => g.GetComponentsInChildren<Component>(true)).Where(c => !done.Contains(c)).ToList();
+                foreach (Component c in components)
+                {
+                    done.Add(c);
+                    more = true;
+                    FillObject(c, scene, placeholders);
+                }
+            }
+        }
+
+        private static void FillObject(Component c, Scene scene, Dictionary<Type, Object> placeholders)
+        {
+            foreach (FieldInfo f in ObjectCloner.SerializedFields(c.GetType()))
+            {
+                object value = f.GetValue(c);
+                Type t = f.FieldType;
+                if (typeof(Object).IsAssignableFrom(t))
+                {
+                    if (value is Object o && o != null)
+                    {
+                        continue;
+                    }
+                    Object found = FindInScene(t, scene, placeholders) ?? MakePlaceholder(t, f.Name, c, placeholders);
+                    if (found != null)
+                    {
+                        f.SetValue(c, found);
+                    }
+                }
+                else if (value == null)
+                {
+                    f.SetValue(c, ObjectCloner.EmptyValue(t));
+                }
+            }
+        }
+
+        private static Object FindInScene(Type t, Scene scene, Dictionary<Type, Object> placeholders)
+        {
+            if (placeholders.TryGetValue(t, out Object existing))
+            {
+                return existing;
+            }
+            if (!typeof(Component).IsAssignableFrom(t))
+            {
+                return null;
+            }
+            return scene.GetRootGameObjects().SelectMany(g => g.GetComponentsInChildren<Component>(true)).FirstOrDefault(t.IsInstanceOfType);
+        }
+
+        private static Object MakePlaceholder(Type t, string fieldName, Component owner, Dictionary<Type, Object> placeholders)
+        {
+            Object made = null;
+            if (t == typeof(GameObject))
+            {
+                GameObject go = new GameObject(fieldName);
+                go.transform.SetParent(owner.transform, false);
+                return go;
+            }
+            if (t == typeof(Transform) || t == typeof(RectTransform))
+            {
+                GameObject go = new GameObject(fieldName, t == typeof(RectTransform) ? new[] { typeof(RectTransform) } : new Type[0]);
+                go.transform.SetParent(owner.transform, false);
+                return go.transform;
+            }
+            if (typeof(Component).IsAssignableFrom(t) && !t.IsAbstract)
+            {
+                GameObject go = new GameObject(t.Name, typeof(RectTransform));
+                go.transform.SetParent(owner.transform.root, false);
+                made = go.AddComponent(t);
+            }
+            else if (typeof(ScriptableObject).IsAssignableFrom(t) && !t.IsAbstract)
+            {
+                made = ScriptableObject.CreateInstance(t);
+            }
+            if (made != null)
+            {
+                placeholders[t] = made;
+            }
+            return made;
+        }
+    }
+}
