@@ -395,6 +395,12 @@ public class EventManager : MonoBehaviour, IEventManager {
         TimeCycleFinished?.SafeInvoke();
     }
 
+    public event Action<Multiplayer.RailRoutePlayer> MultiplayerContextChanged;
+
+    public void TriggerMultiplayerContextChanged(Multiplayer.RailRoutePlayer player) {
+        MultiplayerContextChanged?.SafeInvoke(player);
+    }
+
     public event IEventManager.CycleReportReadyHandler CycleReportReady;
 
     public void TriggerCycleReportReady() {

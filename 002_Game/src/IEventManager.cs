@@ -399,6 +399,10 @@ public interface IEventManager
 
     void TriggerTimeCycleFinished();
 
+    event Action<Multiplayer.RailRoutePlayer> MultiplayerContextChanged;
+
+    void TriggerMultiplayerContextChanged(Multiplayer.RailRoutePlayer player);
+
     event CycleReportReadyHandler CycleReportReady;
 
     void TriggerCycleReportReady();

@@ -16,6 +16,9 @@ public class TimePanels : MonoBehaviour
 
     private RectTransform rectTransform;
 
+    /// <summary>The play-mode clock's rectangle, which the overview panel keeps clear of.</summary>
+    public RectTransform PlayModeClockRect => playModeTimeUI.transform as RectTransform;
+
     /// <summary>
     /// Gap above the bottom bar; the Y position is always the bar height plus this.
     /// </summary>
@@ -76,7 +79,7 @@ public class TimePanels : MonoBehaviour
             return;
         }
         
-        if (Ctx.Deps.CurrentMode == GameMode.Simulation)
+        if (Ctx.Deps.CurrentMode == GameMode.Play)
         {
             editModeTimeUI.SetActive(false);
             playModeTimeUI.SetActive(true);

@@ -84,7 +84,7 @@ public class TravelItinerarySection : MonoBehaviour {
   /// </summary>
   SectionTravelState GetTravelStateForSection() {
     // travel has not started yet, waiting at the first train to arrive
-    if (shownTravel.Status == Game.TransportDemand.TransportDemandStatus.Scheduled && shownTravel.TravelStart > Ctx.Deps.GameControllers.TimeController.CurrentTime)
+    if (shownTravel.Status == Game.TransportDemand.TransportDemandStatus.FulfillingItineraryPlanned && shownTravel.TravelStart > Ctx.Deps.GameControllers.TimeController.CurrentTime)
       return SectionTravelState.WaitingOnFirstTrain;
 
     // destination has been reached, all sections are completed

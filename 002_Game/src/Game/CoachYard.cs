@@ -322,7 +322,7 @@ namespace Game
             }
 
             // Nothing is sent out while the outlet track is allocated.
-            if (Outlet.AllocationState != global::Game.AllocationState.UNALLOCATED)
+            if (Outlet.AllocationState != global::Game.Railroad.Node.State.Free)
             {
                 return false;
             }

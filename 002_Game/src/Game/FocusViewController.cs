@@ -359,7 +359,7 @@ namespace Game
                 // Only building mode is restored; every other earlier mode returns to selection.
                 Deps.GameController.CurrentGameMode = gameModeBeforeActivating == GameController.GameMode.Building ?
                     GameController.GameMode.Building :
-                    GameController.GameMode.Selection;
+                    GameController.GameMode.Routing;
             }
 
             Deps.ActiveDetailPanel.DefaultDisplayOfUselessDetails();

@@ -129,7 +129,7 @@ namespace Game
             {
                 // The ownership check runs before anything is initialised, so a refused load
                 // leaves the current level untouched.
-                if (startSettings?.HappyPassengersEnabled ?? false)
+                if (this.startSettings?.HappyPassengersEnabled ?? false)
                 {
                     if (!Ctx.Deps.ModController.IsDlcOwned(ModController.Dlc.HappyPassengers))
                         throw new JailbreakAttemptException(JailbreakAttemptException.JailBreakType.HappyPassengersDLC);
@@ -456,7 +456,7 @@ namespace Game
                     visit.Terminus = visit == train.LastScheduled && train.IsKeepType;
                 }
                 // Locomotives never stable at the terminus, even when they are keep-type.
-                train.StableAtTerminus = train.TrainType != Typ.Locomotive && train.IsKeepType;
+                train.StableAtTerminus = !train.Vehicles.All(vehicle => vehicle is Locomotive) && train.IsKeepType;
             }
 
             // A trial run turns only the trial train into contracts and skips the per-mode
@@ -754,7 +754,7 @@ namespace Game
                 {
                     // conductor offices always need sign, so we must not overwrite sign with office
                     ConductorOffice office = new(foundPosition.Value, station);
-                    ConductorOfficePlaceable officePlaceable = new(ignoredObject: null, office);
+                    ConductorOfficePlaceable officePlaceable = new(uuid: null, office);
 
                     // Offices are placed one at a time so each placement sees the ones before it.
                     yield return Ctx.Deps.PlaceableController.PlaceTask(officePlaceable).AsIEnumerator();
@@ -796,7 +796,7 @@ namespace Game
                         circuit.Executing = true;
                     }
 
-                    PerpetualCircuitPlaceable conductorOfficePlaceable = new(ignoredObject: null, circuit);
+                    PerpetualCircuitPlaceable conductorOfficePlaceable = new(uuid: null, circuit);
                     yield return Ctx.Deps.PlaceableController.PlaceCoroutine(conductorOfficePlaceable);
                 }
             }

@@ -1058,6 +1058,11 @@ namespace Game
 			PlayerPrefs.DeleteKey("DataPrivacy.AnalyticsConsent");
 		}
 		
+		public static bool HasValidateGameState()
+		{
+			return PlayerPrefs.GetInt("Debug.ValidateGameState", 0) == 1;
+		}
+
 		public static bool HasSnapshotPlayerLog()
 		{
 			return PlayerPrefs.GetInt(SnapshotPlayerLog, 0) == 1;

@@ -777,7 +777,7 @@ namespace Game {
 
             // The popup appears only during normal play after loading, and not while the upgrade
             // screen is shown, so bulk completion during setup stays silent.
-            if (Deps.CurrentMode == GameMode.Normal && Deps.GameController.Loaded && !Deps.MenuController.SystemUpgradesShown) {
+            if (Deps.CurrentMode == GameMode.Play && Deps.GameController.Loaded && !Deps.MenuController.SystemUpgradesShown) {
                 ModalDialogUiController
                     .CreateCustom<UnlockPopup>()
                     ?.Show(item.Title,

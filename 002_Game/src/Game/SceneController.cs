@@ -255,7 +255,7 @@ namespace Game
         {
             // The menu goes up first and stays up, because every load below passes startWhenLoaded
             // as false.
-            controllers.MenuController.ShowMainMenu(instant: true);
+            controllers.MenuController.ShowMainMenu();
 
             yield return GetLatestSaveGameAndLevel();
 
@@ -454,7 +454,7 @@ namespace Game
             }
             else if (lastSave)
             {
-                var saveFile = controllers.StorageController.LastSave(levelDefinition);
+                var saveFile = controllers.StorageController.LastSave(levelDefinition, null);
                 if (saveFile != null)
                 {
                     firstSaveToLoad = saveFile;
@@ -694,6 +694,26 @@ namespace Game
         }
 
         /// <summary>
+        /// Loads a save received from the host; like LoadSavedGameCoroutine, but from memory.
+        /// </summary>
+        public IEnumerator LoadSavedGameInMultiplayer(SavedGame savedGame)
+        {
+            yield return SceneCleanup();
+
+            controllers.CurrentMode = GameMode.Play;
+            controllers.GameController.Loaded = false;
+            controllers.LevelController.StartSettings = new DefaultSettings();
+            yield return controllers.GameController.ClearBoard();
+            yield return savedGame.Load();
+            controllers.GameController.Loaded = true;
+            controllers.GameController.StateMayDifferFromSaved = false;
+
+            controllers.MenuController.HideMainMenu();
+            yield return HideLoader();
+            ResumeCurrentlyLoadedGame();
+        }
+
+        /// <summary>
         /// Opens editor with existing level definition data. 
         /// </summary>
         public void EditLevel(LevelDefinition levelDefinition = null, IMapSettings startSettings = null)
@@ -785,7 +805,7 @@ namespace Game
             ErrorAbortedLoad = true;
             StopAllCoroutines();
             StartEmptyPlaceholderLevel();
-            controllers.MenuController.ShowMainMenu(instant: true);
+            controllers.MenuController.ShowMainMenu();
         }
 
         private void DeleteSteamAppID()

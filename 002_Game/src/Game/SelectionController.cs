@@ -29,7 +29,7 @@ namespace Game
             SetSelectingConnection(null);
             SetSelectingSemaphore(null);
             SetSelectingStation(null);
-            Ctx.Deps.EventManager.TriggerSelectionFinished();
+            Ctx.Deps.EventManager.TriggerSelectionFinished(null);
         }
 
         public bool StationClicked(Station station)

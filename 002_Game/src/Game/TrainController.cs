@@ -242,7 +242,7 @@ namespace Game
         // event fires only if Station was not already present.
         ISet<StopReason> stopReasonsBefore = train.StopReasons.ToHashSet();
         bool added = train.StopReasons.Add(StopReason.Station);
-        if (added) Ctx.Deps.EventManager.TriggerTrainStopReasonsChanged(train, stopReasonsBefore);
+        if (added) Ctx.Deps.EventManager.TriggerTrainStopReasonsChanged(train, stopReasonsBefore, false);
       }
 
       // Only trigger the icon placing for the terminus stop.
@@ -342,7 +342,7 @@ namespace Game
       {
         ISet<StopReason> stopReasonsBefore = train.StopReasons.ToHashSet();
         bool removed = train.StopReasons.Remove(StopReason.Station);
-        if (removed) Ctx.Deps.EventManager.TriggerTrainStopReasonsChanged(train, stopReasonsBefore);
+        if (removed) Ctx.Deps.EventManager.TriggerTrainStopReasonsChanged(train, stopReasonsBefore, false);
       }
 
       if (train.Head is IPlatformConnection initialTransit && initialTransit.IsAssignedAsPlatform)
@@ -482,7 +482,7 @@ namespace Game
     {
       // The maximum speed is 200 km/h converted to m/s, about 55.6. The counter gives each
       // locomotive train a new "Lo" number and is only reset by Clear.
-      var newTrain = new Train.Train(null, $"Lo{locomotiveNumber++}", 200f / 3.6f, new List<StationVisit>(), new List<Vehicle> { new Locomotive() });
+      var newTrain = new Train.Train(null, $"Lo{locomotiveNumber++}", 200f / 3.6f, new List<StationVisit>(), new List<Vehicle> { new Locomotive() }, false, null);
       newTrain.AdHoc = true;
       Deps.TrainRepository.AddTrain(newTrain);
 

@@ -481,7 +481,7 @@ namespace Game
         {
             // The start signal is the track end that matches the direction; when that end is not a
             // Semaphore, no locomotive is spawned.
-            var startSemaphore = (inDirection == RailroadDirection.Left ? nextTo.EndPoints[1] : nextTo.EndPoints[0]) as Semaphore;
+            var startSemaphore = (inDirection == RailroadDirection.West ? nextTo.EndPoints[1] : nextTo.EndPoints[0]) as Semaphore;
             if (startSemaphore == null)
             {
                 return null;

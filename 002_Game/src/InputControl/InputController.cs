@@ -483,8 +483,8 @@ namespace InputControl
             // accepted. Anything else is turned into a deselect.
             if (objectToSelect != null &&
                 objectToSelect.GetComponent<INavigationItem>() == null &&
-                objectToSelect.GetComponent<CustomDropdown>() == null &&
-                objectToSelect.GetComponent<CustomSlider>() == null)
+                objectToSelect.GetComponent<CustomTMPDropdown>() == null &&
+                objectToSelect.GetComponent<Slider>() == null)
             {
                 Debug.Log("Navigation not supported, deselecting " + objectToSelect.name);
                 objectToSelect = null;

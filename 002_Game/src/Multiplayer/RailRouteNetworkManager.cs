@@ -59,7 +59,7 @@ namespace Multiplayer
             }
             catch (Exception e) when (e is ArgumentException || e is UriFormatException)
             {
-                SceneController.Instance.StartCoroutine(SceneController.Instance.HideLoader(2));
+                SceneController.Instance.StartCoroutine(SceneController.Instance.HideLoader());
                 StopClient();
                 throw e;
             }
@@ -300,7 +300,7 @@ namespace Multiplayer
         /// </summary>
         public override void OnClientDisconnect()
         {
-            SceneController.Instance.StartCoroutine(SceneController.Instance.HideLoader(0.2f));
+            SceneController.Instance.StartCoroutine(SceneController.Instance.HideLoader());
         }
 
         /// <summary>

@@ -97,18 +97,10 @@ namespace Utils
             return $"<mspace=0.6em>{TimeMMSS(time)}</mspace>";
         }
 
-        /// <summary>
-        /// Rounds up to a whole minute and then adds the offset; a time already on a whole minute
-        /// stays. E.g. 10:14:20 with offset zero gives 10:15:00.
-        /// </summary>
-        public static TimeSpan CeilToNextMinute(this TimeSpan time, TimeSpan offset)
+        /// <summary>TimeController.CeilToNextMinute in extension form: (time + offset) rounded up to a whole minute.</summary>
+        public static TimeSpan CeilToNextMinute(this TimeSpan time, TimeSpan offset = default)
         {
-            long minutes = (time.Ticks + TimeSpan.TicksPerMinute - 1) / TimeSpan.TicksPerMinute;
-            if (time.Ticks < 0)
-            {
-                minutes = time.Ticks / TimeSpan.TicksPerMinute;
-            }
-            return TimeSpan.FromMinutes(minutes) + offset;
+            return Game.Time.TimeController.CeilToNextMinute(time, offset);
         }
 
         // ------------------------------------ numbers ------------------------------------

@@ -24,16 +24,17 @@ namespace UnityEngine
                 var members = new List<MemberInfo>();
                 for (Type t = objectType; t != null && t != typeof(object); t = t.BaseType)
                 {
+                    var own = new List<MemberInfo>();
                     foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                     {
                         bool marked = f.IsPublic || f.IsDefined(typeof(SerializeField), false);
                         if (marked && !f.IsInitOnly && !f.IsNotSerialized && !f.IsDefined(typeof(CompilerGeneratedAttribute), false) && IsSerializableType(f.FieldType))
                         {
-                            members.Add(f);
+                            own.Add(f);
                         }
                     }
+                    members.InsertRange(0, own);
                 }
-                members.Reverse();
                 return members;
             }
 

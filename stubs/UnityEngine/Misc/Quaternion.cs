@@ -63,7 +63,11 @@ namespace UnityEngine
         private static float Wrap(float degrees)
         {
             float d = degrees % 360f;
-            return d < 0f ? d + 360f : d;
+            if (d < 0f)
+            {
+                d += 360f;
+            }
+            return d == 0f ? 0f : d;
         }
 
         public static Quaternion AngleAxis(float angle, Vector3 axis)

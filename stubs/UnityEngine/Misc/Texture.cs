@@ -1,7 +1,6 @@
-// Stand-in for Unity (UnityEngine): Texture, Texture2D (pixels kept in memory, PNG read and write, JPEG write) and RenderTexture. Unity is not on these machines; see README.
+// Stand-in for Unity (UnityEngine): Texture, Texture2D (pixels kept in memory; PNG and JPEG read and written through the Stb packages) and RenderTexture. Unity is not on these machines; see README.
 using System;
 using System.IO;
-using System.IO.Compression;
 
 namespace UnityEngine
 {
@@ -147,7 +146,7 @@ namespace UnityEngine
 
         public bool LoadImage(byte[] data)
         {
-            if (!ImageCodec.TryDecodePng(data, out int w, out int h, out Color[] decoded))
+            if (!ImageCodec.TryDecode(data, out int w, out int h, out Color[] decoded))
             {
                 return false;
             }
@@ -195,213 +194,69 @@ namespace UnityEngine
         }
     }
 
+    // Hands on to the StbImageSharp (read) and StbImageWriteSharp (write) packages.
     internal static class ImageCodec
     {
-        private static readonly uint[] CrcTable = BuildCrcTable();
-
-        private static uint[] BuildCrcTable()
-        {
-            var table = new uint[256];
-            for (uint n = 0; n < 256; n++)
-            {
-                uint c = n;
-                for (int k = 0; k < 8; k++)
-                {
-                    c = (c & 1) != 0 ? 0xEDB88320u ^ (c >> 1) : c >> 1;
-                }
-                table[n] = c;
-            }
-            return table;
-        }
-
-        private static uint Crc(byte[] data, int offset, int count)
-        {
-            uint c = 0xFFFFFFFFu;
-            for (int i = offset; i < offset + count; i++)
-            {
-                c = CrcTable[(c ^ data[i]) & 0xFF] ^ (c >> 8);
-            }
-            return c ^ 0xFFFFFFFFu;
-        }
-
         private static byte ToByte(float v) => (byte)MathF.Round(Mathf.Clamp01(v) * 255f);
 
         // Unity's pixel rows run bottom-up, image files top-down.
-        public static byte[] EncodePng(int width, int height, Color[] pixels, bool alpha)
+        private static byte[] ToRows(int width, int height, Color[] pixels)
         {
-            int channels = alpha ? 4 : 3;
-            var raw = new MemoryStream();
-            using (var z = new ZLibStream(raw, CompressionLevel.Optimal, true))
+            var data = new byte[width * height * 4];
+            for (int y = 0; y < height; y++)
             {
-                var row = new byte[1 + width * channels];
-                for (int y = height - 1; y >= 0; y--)
-                {
-                    row[0] = 0;
-                    for (int x = 0; x < width; x++)
-                    {
-                        Color c = pixels[y * width + x];
-                        int o = 1 + x * channels;
-                        row[o] = ToByte(c.r);
-                        row[o + 1] = ToByte(c.g);
-                        row[o + 2] = ToByte(c.b);
-                        if (alpha)
-                        {
-                            row[o + 3] = ToByte(c.a);
-                        }
-                    }
-                    z.Write(row, 0, row.Length);
-                }
-            }
-            var png = new MemoryStream();
-            png.Write(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 });
-            var header = new byte[13];
-            WriteBigEndian(header, 0, (uint)width);
-            WriteBigEndian(header, 4, (uint)height);
-            header[8] = 8;
-            header[9] = (byte)(alpha ? 6 : 2);
-            WriteChunk(png, "IHDR", header);
-            WriteChunk(png, "IDAT", raw.ToArray());
-            WriteChunk(png, "IEND", new byte[0]);
-            return png.ToArray();
-        }
-
-        private static void WriteBigEndian(byte[] b, int o, uint v)
-        {
-            b[o] = (byte)(v >> 24);
-            b[o + 1] = (byte)(v >> 16);
-            b[o + 2] = (byte)(v >> 8);
-            b[o + 3] = (byte)v;
-        }
-
-        private static uint ReadBigEndian(byte[] b, int o) => (uint)(b[o] << 24 | b[o + 1] << 16 | b[o + 2] << 8 | b[o + 3]);
-
-        private static void WriteChunk(Stream s, string type, byte[] data)
-        {
-            var buf = new byte[8 + data.Length + 4];
-            WriteBigEndian(buf, 0, (uint)data.Length);
-            for (int i = 0; i < 4; i++)
-            {
-                buf[4 + i] = (byte)type[i];
-            }
-            Array.Copy(data, 0, buf, 8, data.Length);
-            WriteBigEndian(buf, 8 + data.Length, Crc(buf, 4, 4 + data.Length));
-            s.Write(buf, 0, buf.Length);
-        }
-
-        // 8-bit, non-interlaced greyscale, RGB, grey+alpha and RGBA PNGs; anything else is not decoded.
-        public static bool TryDecodePng(byte[] data, out int width, out int height, out Color[] pixels)
-        {
-            width = height = 0;
-            pixels = null;
-            if (data == null || data.Length < 33 || data[0] != 137 || data[1] != 80 || data[2] != 78 || data[3] != 71)
-            {
-                return false;
-            }
-            int colorType = -1;
-            var idat = new MemoryStream();
-            int pos = 8;
-            while (pos + 8 <= data.Length)
-            {
-                int len = (int)ReadBigEndian(data, pos);
-                string type = System.Text.Encoding.ASCII.GetString(data, pos + 4, 4);
-                int body = pos + 8;
-                if (body + len > data.Length)
-                {
-                    return false;
-                }
-                if (type == "IHDR")
-                {
-                    width = (int)ReadBigEndian(data, body);
-                    height = (int)ReadBigEndian(data, body + 4);
-                    if (data[body + 8] != 8 || data[body + 12] != 0)
-                    {
-                        return false;
-                    }
-                    colorType = data[body + 9];
-                }
-                else if (type == "IDAT")
-                {
-                    idat.Write(data, body, len);
-                }
-                else if (type == "IEND")
-                {
-                    break;
-                }
-                pos = body + len + 4;
-            }
-            int channels = colorType switch { 0 => 1, 2 => 3, 4 => 2, 6 => 4, _ => 0 };
-            if (channels == 0 || width <= 0 || height <= 0)
-            {
-                return false;
-            }
-            int stride = width * channels;
-            var raw = new byte[(stride + 1) * height];
-            idat.Position = 0;
-            using (var z = new ZLibStream(idat, CompressionMode.Decompress))
-            {
-                int read = 0;
-                while (read < raw.Length)
-                {
-                    int n = z.Read(raw, read, raw.Length - read);
-                    if (n == 0)
-                    {
-                        return false;
-                    }
-                    read += n;
-                }
-            }
-            var prev = new byte[stride];
-            var cur = new byte[stride];
-            pixels = new Color[width * height];
-            for (int row = 0; row < height; row++)
-            {
-                int filter = raw[row * (stride + 1)];
-                Array.Copy(raw, row * (stride + 1) + 1, cur, 0, stride);
-                for (int i = 0; i < stride; i++)
-                {
-                    int a = i >= channels ? cur[i - channels] : 0;
-                    int b = prev[i];
-                    int c = i >= channels ? prev[i - channels] : 0;
-                    int add = filter switch
-                    {
-                        1 => a,
-                        2 => b,
-                        3 => (a + b) / 2,
-                        4 => Paeth(a, b, c),
-                        _ => 0
-                    };
-                    cur[i] = (byte)(cur[i] + add);
-                }
-                int y = height - 1 - row;
                 for (int x = 0; x < width; x++)
                 {
-                    int o = x * channels;
-                    Color px = channels switch
-                    {
-                        1 => new Color(cur[o] / 255f, cur[o] / 255f, cur[o] / 255f, 1f),
-                        2 => new Color(cur[o] / 255f, cur[o] / 255f, cur[o] / 255f, cur[o + 1] / 255f),
-                        3 => new Color(cur[o] / 255f, cur[o + 1] / 255f, cur[o + 2] / 255f, 1f),
-                        _ => new Color(cur[o] / 255f, cur[o + 1] / 255f, cur[o + 2] / 255f, cur[o + 3] / 255f)
-                    };
-                    pixels[y * width + x] = px;
+                    Color c = pixels[(height - 1 - y) * width + x];
+                    int o = (y * width + x) * 4;
+                    data[o] = ToByte(c.r);
+                    data[o + 1] = ToByte(c.g);
+                    data[o + 2] = ToByte(c.b);
+                    data[o + 3] = ToByte(c.a);
                 }
-                (prev, cur) = (cur, prev);
             }
-            return true;
+            return data;
         }
 
-        private static int Paeth(int a, int b, int c)
+        public static byte[] EncodePng(int width, int height, Color[] pixels, bool alpha)
         {
-            int p = a + b - c;
-            int pa = Math.Abs(p - a);
-            int pb = Math.Abs(p - b);
-            int pc = Math.Abs(p - c);
-            return pa <= pb && pa <= pc ? a : pb <= pc ? b : c;
+            var stream = new MemoryStream();
+            new StbImageWriteSharp.ImageWriter().WritePng(ToRows(width, height, pixels), width, height, StbImageWriteSharp.ColorComponents.RedGreenBlueAlpha, stream);
+            return stream.ToArray();
         }
 
         public static byte[] EncodeJpg(int width, int height, Color[] pixels, int quality)
         {
-            return new JpegEncoder(width, height, pixels, quality).Encode();
+            var stream = new MemoryStream();
+            new StbImageWriteSharp.ImageWriter().WriteJpg(ToRows(width, height, pixels), width, height, StbImageWriteSharp.ColorComponents.RedGreenBlueAlpha, stream, quality);
+            return stream.ToArray();
+        }
+
+        public static bool TryDecode(byte[] data, out int width, out int height, out Color[] pixels)
+        {
+            width = height = 0;
+            pixels = null;
+            StbImageSharp.ImageResult image;
+            try
+            {
+                image = StbImageSharp.ImageResult.FromMemory(data, StbImageSharp.ColorComponents.RedGreenBlueAlpha);
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+            width = image.Width;
+            height = image.Height;
+            pixels = new Color[width * height];
+            for (int y = 0; y < height; y++)
+            {
+                for (int x = 0; x < width; x++)
+                {
+                    int o = (y * width + x) * 4;
+                    pixels[(height - 1 - y) * width + x] = new Color32(image.Data[o], image.Data[o + 1], image.Data[o + 2], image.Data[o + 3]);
+                }
+            }
+            return true;
         }
     }
 }

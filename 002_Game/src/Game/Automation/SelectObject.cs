@@ -7,6 +7,7 @@ using Game.Hud;
 using Game.FocusViews.Placeables;
 using Game.Railroad;
 using TMPro;
+using Utils;
 
 namespace Game.Automation
 {

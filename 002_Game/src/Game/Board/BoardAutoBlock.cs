@@ -16,6 +16,22 @@ namespace Game.Board
     /// </summary>
     public class BoardAutoBlock : BoardConnection
     {
+        // Maintenance overlay: a line along the auto block coloured by its condition.
+        [SerializeField] private LineRenderer conditionIndicator;
+
+        public void SetConditionIndicatorActive(bool active)
+        {
+            if (conditionIndicator == null) return;
+            conditionIndicator.gameObject.SetActive(active);
+        }
+
+        public void SetConditionColor(Color color)
+        {
+            if (conditionIndicator == null) return;
+            conditionIndicator.startColor = color;
+            conditionIndicator.endColor = color;
+        }
+
         public TitlePanel TagTitlePanel;
 
         public AutoBlockTrack AutoBlockTrack;

@@ -20,6 +20,21 @@ using static Utils.MathUtils;
 namespace Game.Board {
     [RequireComponent(typeof(BoxCollider2D))]
     public class BoardSemaphore : BoardPoint {
+        // Maintenance overlay: a sprite over the element coloured by its condition.
+        [SerializeField] private SpriteRenderer conditionTint;
+
+        public void SetConditionTintActive(bool active)
+        {
+            if (conditionTint == null) return;
+            conditionTint.gameObject.SetActive(active);
+        }
+
+        public void SetConditionTintColor(Color color)
+        {
+            if (conditionTint == null) return;
+            conditionTint.color = color;
+        }
+
 
         public SpriteRenderer Glow;
         public Light2D PointLight;

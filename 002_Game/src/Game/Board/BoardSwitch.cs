@@ -20,6 +20,21 @@ namespace Game.Board
     [SelectionBase]
     public class BoardSwitch : BoardPoint
     {
+        // Maintenance overlay: a sprite over the element coloured by its condition.
+        [SerializeField] private SpriteRenderer conditionBacking;
+
+        public void SetConditionBackingActive(bool active)
+        {
+            if (conditionBacking == null) return;
+            conditionBacking.gameObject.SetActive(active);
+        }
+
+        public void SetConditionBackingColor(Color color)
+        {
+            if (conditionBacking == null) return;
+            conditionBacking.color = color;
+        }
+
         public BoardTrackLine      BoardTrackLine;
         public SpriteRenderer      Circle;
         public SpriteRenderer      CrossingCover;

@@ -20,6 +20,21 @@ namespace Game.Board
 	/// </summary>
 	public abstract class BoardTrackAccessory : BoardPoint
 	{
+		// Maintenance overlay: a sprite over the element coloured by its condition.
+		[SerializeField] private SpriteRenderer conditionTint;
+
+		public void SetConditionTintActive(bool active)
+		{
+		    if (conditionTint == null) return;
+		    conditionTint.gameObject.SetActive(active);
+		}
+
+		public void SetConditionTintColor(Color color)
+		{
+		    if (conditionTint == null) return;
+		    conditionTint.color = color;
+		}
+
 		public const float PositionYOffset = 29f;
 
 		public override Vector3 PlacingOffset => new Vector3(0, SensorYOffset, -0.15f);

@@ -17,6 +17,23 @@ namespace Game.Board
 	/// </summary>
 	public class BoardTrackLine : MonoBehaviour
 	{
+		// Maintenance overlay: a line along the track coloured by its condition.
+		[SerializeField] private LineRenderer conditionIndicator;
+
+		public void SetConditionIndicatorActive(bool active, int? sortingOrder = null)
+		{
+			if (conditionIndicator == null) return;
+			conditionIndicator.gameObject.SetActive(active);
+			if (sortingOrder.HasValue) conditionIndicator.sortingOrder = sortingOrder.Value;
+		}
+
+		public void SetConditionColor(Color color)
+		{
+			if (conditionIndicator == null) return;
+			conditionIndicator.startColor = color;
+			conditionIndicator.endColor = color;
+		}
+
 		public LineRenderer LineRenderer;
 		public LineRenderer SpeedLine;
 		public Material[] TrackMaterial;

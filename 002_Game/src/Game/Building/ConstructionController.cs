@@ -470,6 +470,35 @@ namespace Game.Building
             oneOff = false;
         }
 
+        private readonly System.Collections.Generic.Dictionary<Multiplayer.RailRoutePlayer, IBuilder> playerBuilders = new();
+
+        public async Task<IBuilder> ProvideBuilder(Multiplayer.RailRoutePlayer player, string buildingItemId)
+        {
+            if (playerBuilders.TryGetValue(player, out var builder) && builder.BuildingItem?.Id == buildingItemId)
+            {
+                return builder;
+            }
+
+            ClearBuilder(player);
+            var buildingItem = Deps.BuildingItemRepository.GetItem(buildingItemId);
+            if (buildingItem == null)
+            {
+                return null;
+            }
+
+            builder = await CreateBuilder(buildingItem);
+            playerBuilders[player] = builder;
+            return builder;
+        }
+
+        public void ClearBuilder(Multiplayer.RailRoutePlayer player)
+        {
+            if (playerBuilders.Remove(player, out var builder))
+            {
+                ClearBuilder(builder);
+            }
+        }
+
         public void ClearBuilder(IBuilder builder)
         {
             if (builder == null)

@@ -85,6 +85,11 @@ namespace Game.Building
         /// </summary>
         void SetBuiltFromInventory(IModelObject modelObject);
         void ClearBuilder(IBuilder builder);
+        /// <summary>
+        /// The builder a multiplayer player builds with; made on first use and again when the item changes.
+        /// </summary>
+        Task<IBuilder> ProvideBuilder(Multiplayer.RailRoutePlayer player, string buildingItemId);
+        void ClearBuilder(Multiplayer.RailRoutePlayer player);
         void ClearConstructionWorkers();
     }
 }

@@ -464,10 +464,10 @@ namespace Game.Contract {
                 // Border to border gives TRANSPARENT, border to inner gives REUSE_ENTRY, inner to
                 // border gives REUSE_EXIT, and inner to inner gives DISTINCT.
                 ReuseMode reuseMode = originVisit.Station.BorderStation
-                    ? destinationVisit.Station.BorderStation ? ReuseMode.TRANSPARENT : ReuseMode.REUSE_ENTRY
+                    ? destinationVisit.Station.BorderStation ? ReuseMode.ARRIVE_EXIT : ReuseMode.ARRIVE_KEEP
                     : destinationVisit.Station.BorderStation
                         ? ReuseMode.REUSE_EXIT
-                        : ReuseMode.DISTINCT;
+                        : ReuseMode.REUSE_KEEP;
                 Contract newContract = new Contract(
                     null,
                     owningStation,
@@ -662,7 +662,7 @@ namespace Game.Contract {
 
         public void DeclineContractConditions(Contract contract) {
             Reject(contract);
-            if (Deps.CurrentMode == GameMode.PlayMode) Deps.DetailPanelPlayMode?.Hide();
+            if (Deps.CurrentMode == GameMode.Play) Deps.DetailPanelPlayMode?.Hide();
         }
 
         public void MigrateTrainsToContracts(IEnumerable<Train.Train> trains, ContractStatus status) {
@@ -1037,7 +1037,7 @@ namespace Game.Contract {
                 Ctx.Deps.ResearchController.ResearchedValue(ResearchController.Research.TrackSpeed),
                 contractLeg.Contract.MaxSpeed
             );
-            List<StationVisit> schedule = contractLeg.ComputeSchedule(speed, waypoints: waypoints);
+            List<StationVisit> schedule = contractLeg.ComputeSchedule(speed, false, waypoints: waypoints);
             if (schedule == null) return false;
 
             List<Platform> platforms = GetPlatformsPreset(contractLeg.Contract.TrainType, schedule);
@@ -1059,7 +1059,7 @@ namespace Game.Contract {
             if (Ctx.Deps.LevelController.CurrentLevel.LevelDefinition.ScoringModel == ScoringModel.Economy) {
                 // In economy mode the prototype number is the type prefix, then the service code,
                 // then "0", marking ordinal 0.
-                trainNumber = $"{contractLeg.Contract.TrainType.Prefix()}{contractLeg.ServiceCode}0";
+                trainNumber = $"{TrainTypeConfig.Prefix(contractLeg.Contract.TrainType)}{contractLeg.ServiceCode}0";
             } else {
                 trainNumber = contractLeg.ServiceCode;
             }

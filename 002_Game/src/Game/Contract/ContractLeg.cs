@@ -43,7 +43,7 @@ namespace Game.Contract
         /// Visits with a null role are excluded.
         /// </summary>
         public List<StationVisit> Waypoints => Schedule.Where((visit) =>
-                visit.RoutingRole == StationVisit.ERoutingRole.Terminal ||
+                visit.RoutingRole == StationVisit.ERoutingRole.Waypoint ||
                 visit.RoutingRole == StationVisit.ERoutingRole.Contracted
             ).ToList();
 
@@ -206,7 +206,7 @@ namespace Game.Contract
             // no schedule counts every active station. Otherwise this leg's scheduled stations are
             // counted.
             if (Contract.TrainType == TrainType.URBAN)
-                if (Contract.Status == ContractStatus.Available && !Contract.Schedule.Any())
+                if (Contract.Status == ContractStatus.OFFERED && !Contract.Schedule.Any())
                 {
                     int stopCount = Ctx.Deps.StationRepository.GetStations().Where(station => station.Active).Distinct().Count();
                     int price = PaymentPerStationMaximum * stopCount;
@@ -450,7 +450,7 @@ namespace Game.Contract
                 // the next expected waypoint becomes an intermediate visit.
                 if (waypoints[matchingStops].Station == station)
                 {
-                    role = waypoints[matchingStops].RoutingRole ?? StationVisit.ERoutingRole.Terminal;
+                    role = waypoints[matchingStops].RoutingRole ?? StationVisit.ERoutingRole.Waypoint;
                     stopDuration = waypoints[matchingStops].StopDuration;
                     terminus = waypoints[matchingStops].Terminus;
                     matchingStops++;

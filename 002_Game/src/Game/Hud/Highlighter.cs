@@ -3,6 +3,7 @@ using DG.Tweening;
 using Game.Board;
 using Game.Context;
 using Game.Controller;
+using Pool;
 using UnityEngine;
 
 namespace Game.Hud

@@ -90,6 +90,8 @@ namespace Game.Level
         StorageController.SaveFile GetSaveFile(string saveName);
         Task SnapshotPlayerLog(string saveName);
         SavedGame Load(StorageController.SaveFile saveFile);
+        Task<byte[]> SerializeSave(SavedGame savedGame);
+        SavedGame DeserializeSave(byte[] data);
         /// <summary>
         /// A coroutine rather than a Task, so it must be started from a MonoBehaviour.
         /// </summary>

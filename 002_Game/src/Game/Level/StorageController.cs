@@ -139,6 +139,16 @@ namespace Game.Level {
             await sourceStream.CopyToAsync(destinationStream);
         }
 
+        public async Task<byte[]> SerializeSave(SavedGame savedGame) {
+            using var stream = new MemoryStream();
+            await MessagePackSerializer.SerializeAsync(stream, savedGame, MessagePackOptions);
+            return stream.ToArray();
+        }
+
+        public SavedGame DeserializeSave(byte[] data) {
+            return MessagePackSerializer.Deserialize<SavedGame>(data, MessagePackOptions);
+        }
+
         public SavedGame Load(SaveFile saveFile) {
             string saveName = saveFile.FileName;
             string saveExtension = saveFile.FileExtension;

@@ -435,7 +435,7 @@ namespace Game.LevelStorage {
                             {TrainType.COMMUTER, com},
                             {TrainType.REG, reg.Value},
                             {TrainType.URBAN, urban.Value},
-                        });
+                        }, false, false);
                     // A stored point without the sign-offset flag gets shifted half a cell right,
                     // e.g. (3, 2) becomes (3.5, 2); a null gridPoint stays null. Stations written
                     // by the constructor above always carry the flag, so they are never shifted

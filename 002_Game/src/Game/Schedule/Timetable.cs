@@ -74,7 +74,7 @@ namespace Game.Schedule
                 .ForEach(t =>
                 {
                     t.ContractRejected();
-                    Ctx.Deps.EventManager.TriggerTrainScheduleChanged(t, t.ScheduledVisits);
+                    Ctx.Deps.EventManager.TriggerTrainScheduleChanged(t, t.ScheduledVisits, t.ScheduledVisits.LastOrDefault()?.To);
                 });
         }
 

@@ -308,7 +308,9 @@ namespace Game.Schedule
                     reportingNumber,
                     (float)maxSpeed / 3.6f,
                     new List<StationVisit>(),
-                    new List<Vehicle>()
+                    new List<Vehicle>(),
+                    false,
+                    null
                 );
                 Train.TrainType = trainType;
             }

@@ -17,7 +17,7 @@ namespace Game.Score {
 
         public override void SetItem(PenalizationLogEntry item, bool even) {
             base.SetItem(item, even);
-            time.text = TimeHHMM(item.Time);
+            time.text = item.Time.TimeHHMM();
             train.text = item.Train;
             type.text = item.Type;
             additional.text = item.AdditionalInfo;

@@ -77,6 +77,8 @@ namespace Game.Score {
         public int OptemisticPassengers { get; protected set; }
         public int UnhappyPassengers { get; protected set; }
         public bool HasCheated { get; protected set; }
+
+        public bool HadMultiplayer { get; set; }
         public int TrainsOnTime { get; protected set; }
         public bool AllowNegativeSpending { get; protected set; }
 

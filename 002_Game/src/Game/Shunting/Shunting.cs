@@ -274,5 +274,39 @@ namespace Game.Shunting
                 return new NextTrain(trainSpan: next, distance: travelledUntilTrack);
             }
         }
+
+        /// <summary>
+        /// The stopped train standing against the given service loco, which the loco can pick up.
+        /// </summary>
+        public static Train.Train FindPickupCandidate(Train.Train serviceLoco)
+        {
+            return FindTouchingTrain(serviceLoco, other => !other.IsServiceLoco);
+        }
+
+        /// <summary>
+        /// The stopped service loco standing against the given train, which can couple to it.
+        /// </summary>
+        public static Train.Train FindCoupleCandidate(Train.Train train)
+        {
+            return FindTouchingTrain(train, other => other.IsServiceLoco);
+        }
+
+        private static Train.Train FindTouchingTrain(Train.Train train, Func<Train.Train, bool> accepts)
+        {
+            foreach (var track in train.OccupiedNodes.OfType<Track>())
+            {
+                var shunting = new Shunting(track);
+                var own = new TrainSpan(shunting, train);
+                foreach (var other in shunting.Trains)
+                {
+                    if (other == train || other.CurrentSpeed != 0f || !accepts(other))
+                        continue;
+                    var span = new TrainSpan(shunting, other);
+                    if (span.Start - own.End <= SafetyMargin && own.Start - span.End <= SafetyMargin)
+                        return other;
+                }
+            }
+            return null;
+        }
     }
 }

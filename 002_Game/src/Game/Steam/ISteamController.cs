@@ -39,6 +39,15 @@ namespace Game.Steam {
         // Store Steam-related statistics of the player.
         void StoreUserStats();
 
+        // The lobby this player hosts for a multiplayer game, null when none.
+        Steamworks.Data.Lobby? CurrentLobby { get; }
+
+        Task CreateLobby();
+
+        void LeaveLobby();
+
+        string PlayerName { get; }
+
         /*
           [MD_LEADERBOARD_CLASS_RUSHHOUR_A]
           Fetch scores of the global Rush Hour Leaderboard.

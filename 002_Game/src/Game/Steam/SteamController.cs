@@ -553,6 +553,21 @@ namespace Game.Steam
             playtimeTrackedFor = null;
         }
 
+        public Lobby? CurrentLobby { get; private set; }
+
+        public string PlayerName => SteamClient.Name;
+
+        public async Task CreateLobby()
+        {
+            CurrentLobby = await SteamMatchmaking.CreateLobbyAsync();
+        }
+
+        public void LeaveLobby()
+        {
+            CurrentLobby?.Leave();
+            CurrentLobby = null;
+        }
+
         public void StoreUserStats()
         {
             // Calls within 30 seconds of the last attempt are only queued, and Update retries them

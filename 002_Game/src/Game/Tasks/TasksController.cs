@@ -98,6 +98,19 @@ namespace Game.Tasks
         {
             private SavedTaskController() { }
 
+            // Tasks that keep no saved state (GetSavedState returns null) are left out.
+            public SavedTaskController(TasksController tasksController)
+            {
+                foreach (var task in tasksController.tasks)
+                {
+                    var state = task.GetSavedState();
+                    if (state != null)
+                    {
+                        tasks.Add(state);
+                    }
+                }
+            }
+
             private readonly List<Task.SavedTaskState> tasks = new List<Task.SavedTaskState>();
 
             /// <summary>

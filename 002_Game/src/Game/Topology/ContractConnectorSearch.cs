@@ -25,7 +25,7 @@ namespace Game.Topology {
             Vector2 originPoint = originBendingLine?.GetGridPointEnRoute(originBendingLine.BendingGridPoints.First(), Mathf.Round((float)originBendingLine.GridLength / 2)) ?? origin.Platform.GridPoint;
             
             List<Vector2> result = SearchConnector(new TopologySearchEndpoint(originPoint),
-               visitedCell => IsDestinationPlatform(visitedCell) && GetNodesAt(visitedCell.GridCell.GetPoint()).PlatformConnections.Any(EndingPredicate)
+               visitedCell => IsDestinationPlatform(visitedCell, null) && GetNodesAt(visitedCell.GridCell.GetPoint()).PlatformConnections.Any(EndingPredicate)
             );
             // An empty list, never null, is returned when no path is found.
             if (result == null || result.Count == 0) {

@@ -258,7 +258,7 @@ namespace Multiplayer.Controllers
             // further.
             this.simulationTick = ++this.simulationTick;
 
-            foreach (IMpEnabledController controller in AbstractController.Controllers)
+            foreach (IMpEnabledController controller in FindObjectsOfType<AbstractController>().OfType<IMpEnabledController>())
             {
                 controller.MpEnabledFixedUpdate();
             }

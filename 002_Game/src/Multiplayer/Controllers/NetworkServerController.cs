@@ -169,7 +169,7 @@ namespace Multiplayer.Controllers {
         public async Task MapChanged() {
             if (Context.Ctx.Deps.LevelController.CurrentLevel.LevelDefinition.ScoringModel != ScoringModel.RushHour
                 && Context.Ctx.Deps.LevelController.CurrentLevel.LevelDefinition.Storage != global::Game.Level.Storage.Tutorial
-                && Context.Ctx.Deps.StoryController.AnyActiveChapters()) {
+                && Context.Ctx.Deps.StoryController.ActiveChapter != null) {
                 FindObjectOfType<RailRouteNetworkManager>().StopHost();
                 return;
             }

@@ -71,9 +71,9 @@ namespace Game.Building.CoachYard
             // The connector to the station is refreshed before the checks below, so it shows even
             // when placement is refused; with no station its end is null.
             modelObject.UpdateConnector(
-                GameBoard.ScalePoint(GridPoint, 1f / 2),
+                Board.GameBoard.ScalePoint(GridPoint, 1f / 2),
                 station?.GridPoint != null
-                    ? GameBoard.ScalePoint(station.GridPoint.Value, 1f / 2)
+                    ? Board.GameBoard.ScalePoint(station.GridPoint.Value, 1f / 2)
                     : (Vector3?) null);
 
             if (station == null)

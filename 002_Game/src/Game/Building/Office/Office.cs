@@ -9,7 +9,7 @@ namespace Game.Building.Office
     /// Model of an office on the board: a grid position plus the station it serves. The station may
     /// be null when none is assigned.
     /// </summary>
-    public abstract class Office : IGrabbableModelObject
+    public abstract class Office : IGrabbableModelObject, IFocusViewModel
     {
         public bool BuiltFromInventory { get; set; }
         public Vector2 GridPoint { get; private set; }

@@ -48,10 +48,10 @@ namespace Game.Building.Office
             // position.
             var boardOffice = (TBoardOffice) GetOwnBoardObject();
             boardOffice.UpdateConnector(
-                GameBoard.ScalePoint(GridPoint, 0.5f),
+                Board.GameBoard.ScalePoint(GridPoint, 0.5f),
                 nearestStation?.GridPoint == null
                     ? null
-                    : GameBoard.ScalePoint(nearestStation.GridPoint.Value, 0.5f)
+                    : Board.GameBoard.ScalePoint(nearestStation.GridPoint.Value, 0.5f)
             );
         }
 

@@ -111,10 +111,10 @@ namespace Game.Building.Platform
 		private void UpdateConnector()
 		{
 			var ownBoardObject = GetOwnBoardObject();
-			Vector3 platformPosition = GameBoard.ScalePoint(GridPoint, 0.5f);
+			Vector3 platformPosition = Board.GameBoard.ScalePoint(GridPoint, 0.5f);
 			// With no station or no station position the connector is drawn with a null end.
 			Vector3? stationPosition = station?.GridPoint != null ?
-				GameBoard.ScalePoint((Vector2)station.GridPoint, 0.5f) :
+				Board.GameBoard.ScalePoint((Vector2)station.GridPoint, 0.5f) :
 				null;
 
 			ownBoardObject.UpdateConnector(platformPosition, stationPosition);

@@ -88,8 +88,8 @@ namespace Game.Building.ShuntingSensor
       if (!(train.ShuntingQueue.Queue.Peek() is DetachLocoShuntingCommand peek) || !this.BelongsTo.Connection.EndPoints.Contains<Point>((Point) peek.DetachTowards))
         return true;
       train.ShuntingQueue.Queue.Dequeue();
-      train.ShuntingQueue.SetCurrentlyExecuted((IShuntingCommand) peek);
-      peek.Trigger(ref train);
+      train.ShuntingQueue.SetCurrentlyExecuted((IShuntingCommand) peek, null);
+      peek.Trigger(ref train, null);
       return true;
     }
 

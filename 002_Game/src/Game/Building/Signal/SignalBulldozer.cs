@@ -180,18 +180,18 @@ namespace Game.Building.Signal
                 {
                     if (!Signal.Active)
                         return new ExecutionResult(executable: false, 
-                            notExecutableMessage: Ctx.Deps.LocalizationController.LsInactive,
+                            message: Ctx.Deps.LocalizationController.LsInactive,
                             new BalanceChange(),
                             Signal,
                             Signal);
                     if (Signal.Locked && !signalBulldozer.InEditor)
                         return new ExecutionResult(executable: false, 
-                            notExecutableMessage: signalBulldozer.LsLocked,
+                            message: signalBulldozer.LsLocked,
                             new BalanceChange(),
                             Signal,
                             Signal);
                     return new ExecutionResult(executable: true, 
-                        notExecutableMessage: null,
+                        message: null,
                         new BalanceChange(),
                         Signal,
                         Signal);
@@ -250,20 +250,20 @@ namespace Game.Building.Signal
                 {
                     if (!Signal.Active)
                         return new ExecutionResult(executable: false, 
-                            notExecutableMessage: Ctx.Deps.LocalizationController.LsInactive,
+                            message: Ctx.Deps.LocalizationController.LsInactive,
                             new BalanceChange(),
                             Signal,
                             Signal);
                     if (Signal.Type != Semaphore.SemaphoreType.Manual)
                         return new ExecutionResult(executable: false, 
-                            notExecutableMessage: Ctx.Deps.LocalizationController.LsUpgradeNotInstalled,
+                            message: Ctx.Deps.LocalizationController.LsUpgradeNotInstalled,
                             new BalanceChange(),
                             Signal,
                             Signal);                    
                     // Outside the editor, the upgrade requires the AutomaticRouting research.
                     if (!signalBulldozer.InEditor && !Ctx.Deps.ResearchController.HasResearched(ResearchController.Research.AutomaticRouting))
                         return new ExecutionResult(executable: false, 
-                            notExecutableMessage: Ctx.Deps.LocalizationController.LsUpgradeNotInstalled,
+                            message: Ctx.Deps.LocalizationController.LsUpgradeNotInstalled,
                             new BalanceChange(),
                             Signal,
                             Signal);
@@ -274,7 +274,7 @@ namespace Game.Building.Signal
                     balanceChange.UpdateInventoryChanges(signalBulldozer.ManualSignalItem, 1);
                     balanceChange.UpdateInventoryChanges(signalBulldozer.AutoSignalItem, -1);
                     return new ExecutionResult(executable: true, 
-                        notExecutableMessage: null,
+                        message: null,
                         balanceChange,
                         Signal,
                         Signal);
@@ -324,14 +324,14 @@ namespace Game.Building.Signal
                 {
                     if (!Signal.Active)
                         return new ExecutionResult(executable: false, 
-                            notExecutableMessage: Ctx.Deps.LocalizationController.LsInactive,
+                            message: Ctx.Deps.LocalizationController.LsInactive,
                             new BalanceChange(),
                             Signal,
                             Signal);
                     
                     if (Signal.Type != Semaphore.SemaphoreType.Auto)
                         return new ExecutionResult(executable: false, 
-                            notExecutableMessage: Ctx.Deps.LocalizationController.LsUpgradeNotInstalled,
+                            message: Ctx.Deps.LocalizationController.LsUpgradeNotInstalled,
                             new BalanceChange(),
                             Signal,
                             Signal);
@@ -340,7 +340,7 @@ namespace Game.Building.Signal
                     balanceChange.UpdateInventoryChanges(signalBulldozer.AutoSignalItem, 1);
                     balanceChange.UpdateInventoryChanges(signalBulldozer.ManualSignalItem, -1);
                     return new ExecutionResult(executable: true, 
-                        notExecutableMessage: null,
+                        message: null,
                         balanceChange,
                         Signal,
                         Signal);

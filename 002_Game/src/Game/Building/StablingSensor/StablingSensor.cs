@@ -87,7 +87,7 @@ namespace Game.Building.StablingSensor {
             switch (train.ShuntingQueue.Queue.Peek()) {
                 case GoToSignalShuntingCommand goToSignalCommand when BelongsTo.Connection.EndPoints.Contains(goToSignalCommand.SignalToGoTo):
                     train.ShuntingQueue.Queue.Dequeue();
-                    train.ShuntingQueue.SetCurrentlyExecuted(goToSignalCommand);
+                    train.ShuntingQueue.SetCurrentlyExecuted(goToSignalCommand, null);
                     if (train.HeadsTowards != goToSignalCommand.SignalToGoTo) {
                         train.ReverseAsap();
                     }
@@ -95,8 +95,8 @@ namespace Game.Building.StablingSensor {
 
                 case DetachLocoShuntingCommand detachLocoCommand when BelongsTo.Connection.EndPoints.Contains(detachLocoCommand.DetachTowards) && train.CurrentSpeed == 0:
                     train.ShuntingQueue.Queue.Dequeue();
-                    train.ShuntingQueue.SetCurrentlyExecuted(detachLocoCommand);
-                    detachLocoCommand.Trigger(ref train);
+                    train.ShuntingQueue.SetCurrentlyExecuted(detachLocoCommand, null);
+                    detachLocoCommand.Trigger(ref train, null);
                     break;
             }
 

@@ -538,7 +538,7 @@ namespace Game.Building.Track
                 executable: trackBuilder.connectorOrigin.IsModificationPossible,
                 message: trackBuilder.connectorOrigin.Message,
                 balanceChange: new BalanceChange(amount: 0),
-                eventualExpandedNode: expandedNode);
+                constructionPlace: expandedNode);
             
             public override FMODUnity.EventReference SuccessSound { get; } = FMODUnity.RuntimeManager.PathToEventReference("event:/Dispatcher board/construction/build");
 
@@ -605,7 +605,7 @@ namespace Game.Building.Track
                         executable: trackBuilder.connectorDestination.IsModificationPossible && trackBuilder.CanBuild,
                         message: trackBuilder.connectorOrigin.Message ?? trackBuilder.connectorDestination.Message ?? trackBuilder.buildingMessage,
                         balanceChange: balanceChange,
-                        eventualExpandedNode: expandedNode);
+                        constructionPlace: expandedNode);
                 }
             }
             
@@ -667,7 +667,7 @@ namespace Game.Building.Track
             public override InputAction InputAction { get; set; }
             public override string FontIcon => "\uF00D";
 
-            public override ExecutionResult EventualResult => new(executable: true, balanceChange: new BalanceChange(amount: 0));
+            public override ExecutionResult EventualResult => new(executable: true, message: null, balanceChange: new BalanceChange(amount: 0));
 
             public override CachedLocalizedString ActionDescription { get; } = Ctx.Deps.LocalizationController.LsCancel;
             

@@ -62,7 +62,7 @@ namespace Game.Building.Waypoint
                 stationNumber = waypoint.StationNumber;
             }
 
-            public override IModelObject Create()
+            public override Node Create()
             {
                 return new Waypoint(gridPoint);
             }

@@ -6,6 +6,7 @@ using Game.FocusViews;
 using Game.GameIcons.OfferedContract;
 using Game.Time;
 using UnityEngine;
+using Utils;
 
 namespace Game.GameIcons.CustomContract {
     /// <summary>

@@ -13,7 +13,7 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Utils;
-using Pool = Utils.Pool;
+using Pool;
 
 namespace Game.Hud.Schedule
 {

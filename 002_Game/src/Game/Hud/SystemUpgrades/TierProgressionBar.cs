@@ -5,6 +5,7 @@ using Game.Context;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
+using Utils;
 using static Game.Context.Ctx;
 using static Game.ResearchController;
 

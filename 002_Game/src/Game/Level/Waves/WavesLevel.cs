@@ -380,9 +380,11 @@ namespace Game.Level.Waves
                     }
                     var contract = Ctx.Deps.ContractController.CreateContractFromPrototype(train, train.TrainType,
                         train.ScheduledVisits.First().Station,
-                        ReuseMode.NotApplicable, num.Value.ToString(),
+                        train.ReuseMode, num.Value.ToString(),
                         train.TrainType == TrainType.COMMUTER,
-                        TimeSpan.FromHours(1), MaxWaveOrdinal);
+                        TimeSpan.FromHours(1), MaxWaveOrdinal, null,
+                        2000, 50, 50,
+                        33);
                     train.ContractLeg = contract.Legs.Single();
                     train.ContractLeg.Prototype = train;
                     train.IsPrototype = true;

@@ -40,7 +40,7 @@ namespace Game.Shunting.AttachLoco
             return attachTo != null 
                 ? Ctx.Deps.Interlocking.GetPossiblePaths(executedOn, true).ToList().Concat(Ctx.Deps.Interlocking.GetPossiblePaths(executedOn, false, true).ToList())
                     .FirstOrDefault(path => path.ContainsInSequence(attachTo.HeadsTowards, attachTo.Head) || path.ContainsInSequence(attachTo.BacksFrom, attachTo.Tail))
-                : Ctx.Deps.Interlocking.GetPathFrom(executedOn, AttachOn);
+                : Ctx.Deps.Interlocking.GetPathFrom(executedOn, AttachOn, true);
         }
 
         public bool Trigger(ref Train.Train train, Semaphore signal)

@@ -23,6 +23,12 @@ namespace Game.Shunting.AttachLoco
                 : bconn.BendingLine.GetWorldPositionEnRoute(ShuntingCommand.AttachTo.Head.OppositePoint(ShuntingCommand.AttachTo.HeadsTowards).GridPoint, ShuntingCommand.AttachTo.HeadPosition)
             : Vector3.zero;
 
+        public AttachLocoShuntingCommandPlaceable(AttachLocoShuntingCommand attachLocoShuntingCommand, Semaphore executedOn,
+            IShuntingCommandPlaceable.EPhase phase = IShuntingCommandPlaceable.EPhase.Enqueued, Semaphore nextSignal = null)
+            : base(attachLocoShuntingCommand, executedOn, nextSignal, phase, "Assets/Prefabs/Shunting/Attach Loco Shunting Command View.prefab")
+        {
+        }
+
         /// <summary>
         /// Yields train-attach candidates first, then at most one candidate back to where a queued
         /// detach uncoupled the loco.
@@ -87,7 +93,7 @@ namespace Game.Shunting.AttachLoco
                 yield break;
             }
 
-            var path = Ctx.Deps.Interlocking.GetPathFrom(signalAhead, connectionToAttach);
+            var path = Ctx.Deps.Interlocking.GetPathFrom(signalAhead, connectionToAttach, true);
 
             if (path == null)
             {

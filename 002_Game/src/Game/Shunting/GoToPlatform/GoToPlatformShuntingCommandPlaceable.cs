@@ -44,7 +44,7 @@ namespace Game.Shunting.GoToPlatform
         {
             // The path is only worked out after the chained constructor has run, so the next
             // signal is null until this line sets it.
-            Path path = GoToPlatformShuntingCommand.FindPath(executedOn, platform?.Station.Tracks[platform.StationNumber], station);
+            Path path = GoToPlatformShuntingCommand.FindPath(executedOn, platform?.Station.Tracks[platform.StationNumber], station, true);
             NextSignal = path?.NextSemaphore;
 
             // A platform found from the path is filled in, but platformExplicit stays false, so
@@ -72,7 +72,7 @@ namespace Game.Shunting.GoToPlatform
             // Candidates from a platform carry no executing signal and therefore draw no path.
             if (ExecutedOn == null) return new List<Node>();
 
-            var path = GoToPlatformShuntingCommand.FindPath(ExecutedOn, platform?.Station.Tracks[platform.StationNumber], platform?.Station);
+            var path = GoToPlatformShuntingCommand.FindPath(ExecutedOn, platform?.Station.Tracks[platform.StationNumber], platform?.Station, true);
             if (path == null)
             {
                 Debug.Log("Visualization path from "+ExecutedOn?.Name+" to "+NextSignal?.Name+" could not be found");
@@ -99,7 +99,7 @@ namespace Game.Shunting.GoToPlatform
             StationVisit visit = GoToPlatformShuntingCommand.StationVisit(train);
             // Only one candidate is offered: the platform of the train's scheduled station visit,
             // if a path to it exists.
-            var path = GoToPlatformShuntingCommand.FindPath(origin, visit?.Platform, visit?.Station);
+            var path = GoToPlatformShuntingCommand.FindPath(origin, visit?.Platform, visit?.Station, true);
             if (path == null)
             {
                 yield break;

@@ -176,9 +176,9 @@ namespace Game.Story.Tutorial
             // If no contract number is available, the fallback number is used so that naming and
             // contract creation still succeed.
             if (number == null) { number = 999; }
-            Game.Train.Train offeredTrain = TrainLibray.DejviceBubnyDejvice("Com" + number);
+            Game.Train.Train offeredTrain = TrainLibray.DejviceBubnyDejvice("Com" + number, TimeSpan.Zero);
             Station startingStation = offeredTrain.ScheduledVisits.First().Station;
-            contractToAccept = Ctx.Deps.ContractController.CreateContractFromPrototype(offeredTrain, TrainType.C, startingStation, number: number.Value.ToString(), specific: true, timeToAccept: TimeSpan.FromHours(1), baseOrder: 3);
+            contractToAccept = Ctx.Deps.ContractController.CreateContractFromPrototype(offeredTrain, TrainType.COMMUTER, startingStation, ReuseMode.ARRIVE_EXIT, contractNumber: number.Value.ToString(), stopsAtEveryStation: true, period: TimeSpan.FromHours(1), mandatoryCount: 3, null, 4000, 400, 100, 33, status: ContractStatus.OFFERED);
             // Single throws unless exactly one offered-contracts placeable exists at the starting
             // station.
             Ctx.Deps.GameController.StartCoroutine(Ctx.Deps.PlaceableController.GetPlaceablesOfType<ConductorOfficeOfferedContractsPlaceable>().Single(placeable => placeable.Office.Station == startingStation).AddOfferedContract(contractToAccept).AsIEnumerator());

@@ -59,7 +59,7 @@ public class BeforeFirstTrainChapter : NarrativeChapter
         var train = TrainLibray.DejviceBubnyDejvice("Com101", trainStart);
         // Creates a one-hour commuter contract from the prototype train, starting at its first
         // scheduled station, then spawns from the timetable so the train appears.
-        Ctx.Deps.ContractController.CreateContractFromPrototype(train, Game.Contract.TrainType.COMMUTER, train.ScheduledVisits.First().Station, Game.Contract.ReuseMode.ARRIVE_EXIT, "101", true, TimeSpan.FromHours(1), 1, 1);
+        Ctx.Deps.ContractController.CreateContractFromPrototype(train, Game.Contract.TrainType.COMMUTER, train.ScheduledVisits.First().Station, Game.Contract.ReuseMode.ARRIVE_EXIT, "101", true, TimeSpan.FromHours(1), 1, 1, 4000, 400, 100, 33);
         Ctx.Deps.GameControllers.TrainSpawnController.SpawnFromTimetable();
     }
 

@@ -215,21 +215,21 @@ namespace Game.Story.Tutorial
             Station stationToDelivery = Ctx.Deps.StationRepository.GetStationByName("Holesovice");
             
             contractToAccept = Ctx.Deps.ContractController.CreateContractFromPrototype(
-                train: contractTrain,
-                type: TrainType.PASSENGER,
-                delivery: stationToDelivery,
-                reuse: ReuseMode.NON_REUSABLE,
-                _number: contractNumber.ToString(),
-                skippable: true,
-                creationInterval: TimeSpan.FromHours(1f),
-                creationIntervalDeviation: 3,
-                stationDeliveryArrivalDeadline: null,
-                reward: 4000,
-                failurePenalty: 300,
-                earnBack: 100,
-                timeForDelivery: 33,
-                level:1,
-                xp:0,
+                contractTrain,
+                TrainType.COMMUTER,
+                owningStation: stationToDelivery,
+                ReuseMode.ARRIVE_EXIT,
+                contractNumber: contractNumber.ToString(),
+                stopsAtEveryStation: true,
+                period: TimeSpan.FromHours(1f),
+                mandatoryCount: 3,
+                maxCount: null,
+                paymentPerTrain: 4000,
+                delayPenalization: 300,
+                wrongPlatformPenalization: 100,
+                expectedAverageSpeed: 33,
+                primaryResearchPoints: 1,
+                secondaryResearchPoints: 0,
                 status:ContractStatus.OFFERED
             );
 

@@ -4,6 +4,7 @@ using Game.Board;
 using Game.Contract;
 using Game.Context;
 using Game.Hud.InGame.InfoPanel.Variants;
+using Game.FocusViews.Placeables;
 using Game.Placeables.Items;
 using Game.Railroad;
 using UIElements;

@@ -1,7 +1,6 @@
 using Game.Hud;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using Cysharp.Threading.Tasks;
 using UIElements;
 using UnityEngine;
 using UnityEngine.UI;

@@ -1,6 +1,5 @@
 using Game.Hud;
 using System;
-using Cysharp.Threading.Tasks;
 using Game.Context;
 using Game.Placeables;
 using Game.Tasks.SubTasks;

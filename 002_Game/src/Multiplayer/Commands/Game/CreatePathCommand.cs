@@ -69,14 +69,14 @@ public class CreatePathCommand : AbstractCommand
     public override void Run()
     {
         // Runs on every peer; a null chosen path lets the routing controller pick the path itself.
-        var path = Context.Ctx.Deps.RoutingController.CreatePath(Origin, Destination, forced: false, Perpetual, attemptPick: false, ResolveRoute());
+        var path = Context.Ctx.Deps.RoutingController.CreatePath(Origin, Destination, false, Perpetual);
         // Only the originating peer updates its route selection.
         if (!IsLocalCommander)
         {
             return;
         }
 
-        Context.Ctx.Deps.RoutingController.ClearSelection(sendCommand: false);
+        Context.Ctx.Deps.RoutingController.ClearSelection();
         // With no path created, selection continues from the origin's pending next signal.
         var nextRouteSemaphore = path?.NextSemaphore ?? Origin.PendingRouteNextSemaphore;
         // Only non-plain signals without their own perpetual auto-route are offered as the next
@@ -90,7 +90,7 @@ public class CreatePathCommand : AbstractCommand
     private Path? ResolveRoute()
     {
         // Any unresolved node, an empty route or a missing end falls back to no chosen route.
-        if (Origin == null || Destination == null || Route is not { Count: > 0 } || !Route.All(ObjectUtils.NotNull))
+        if (Origin == null || Destination == null || Route is not { Count: > 0 } || !Route.All(global::Utils.ObjectUtils.NotNull))
         {
             return null;
         }

@@ -59,7 +59,7 @@ public class DispatchServiceLocoCommand : AbstractCommand
 
         var outlet = Depot.Outlet;
         // The depot outlet must exist and be free, or the loco would have nowhere to go.
-        if (outlet == null || outlet.AllocationState != AllocationState.Free)
+        if (outlet == null || outlet.AllocationState != global::Game.Railroad.Node.State.Free)
         {
             return false;
         }

@@ -59,7 +59,7 @@ public class DispatchServiceRouteCommand : AbstractCommand
         }
 
         var outlet = Depot.Outlet;
-        if (outlet == null || outlet.AllocationState != AllocationState.Free)
+        if (outlet == null || outlet.AllocationState != global::Game.Railroad.Node.State.Free)
         {
             return false;
         }

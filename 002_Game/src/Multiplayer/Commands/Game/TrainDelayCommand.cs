@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Game.Context;
 using Game.Maintenance;
 using Game.Maintenance.Incidents;

@@ -222,7 +222,7 @@ namespace Game.Story.Tutorial.EventBasedChapters
             hasJozicReturned = true;
 
             // The half-second fade lifts the blackout shown for the whole offer.
-            Ctx.Deps.OverlayController.HideBlackoutOverlay(duration: .5f);
+            Ctx.Deps.OverlayController.HideBlackoutOverlay(fadeTime: .5f);
             var joziNarrationDefinition = hasHelpedMilos
                 ? new NarrationDefinition("record_offer_accepted_narration").Immediately()
                 : new NarrationDefinition("record_offer_rejected_narration").Immediately();

@@ -77,7 +77,7 @@ namespace Game.Story.Tutorial.MiniTutorialChapters {
                     return false;
                 }
 
-                if (constructionAction.ActionType != ConstructionAction.Type.Construct) {
+                if (constructionAction.ActionType != ConstructionAction.Type.Build) {
                     return false;
                 }
 

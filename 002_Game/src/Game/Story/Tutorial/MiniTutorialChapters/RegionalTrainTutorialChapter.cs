@@ -228,7 +228,7 @@ namespace Game.Story.Tutorial.MiniTutorialChapters {
                 .HavingMaxSpeed(100).HavingLocomotive().HavingPassengerCars(2).HavingLocomotive().Build();
             this.acceptedContract = Ctx.Deps.ContractController.CreateContractFromPrototype(tr,
                 TrainType.COMMUTER, tr.ScheduledVisits.First().Station, ReuseMode.ARRIVE_EXIT, "101",
-                true, TimeSpan.FromHours(1), 1, 1, 4000, 400, 100, status: ContractStatus.ACCEPTED);
+                true, TimeSpan.FromHours(1), 1, 1, 4000, 400, 100, null, status: ContractStatus.ACCEPTED);
             Ctx.Deps.GameControllers.TrainSpawnController.SpawnFromTimetable();
         }
 
@@ -240,7 +240,7 @@ namespace Game.Story.Tutorial.MiniTutorialChapters {
         private void GenerateRegionalContract() {
             this.regContract = new Contract.Contract(null, stationHama, TrainType.REG, "1",
                 false, TimeSpan.FromHours(1), 5,
-                maximumSpeedKmPerHour: 100)
+                null, expectedAverageSpeed: 100)
             {
                 PrimaryResearchAward = 0,
                 SecondaryResearchAward = 1,
@@ -250,7 +250,7 @@ namespace Game.Story.Tutorial.MiniTutorialChapters {
 
             ContractLeg ro1 = new ContractLeg(null, "1/I", regContract, ReuseMode.ARRIVE_KEEP,
                 new ContractedStationVisit(stationAleppo, true, false), null,
-                new ContractedStationVisit(stationHama, false), TimeSpan.FromMinutes(7), false
+                new ContractedStationVisit(stationHama, false, false), TimeSpan.FromMinutes(7), false
             );
             // Routing must be determined after the leg's stations are set and before the leg is
             // added to the contract.
@@ -260,7 +260,7 @@ namespace Game.Story.Tutorial.MiniTutorialChapters {
             this.regContract.Legs.Add(ro1);
             
             ContractLeg ro2 = new ContractLeg(null, "1/II", regContract, ReuseMode.REUSE_EXIT,
-                new ContractedStationVisit(stationHoms), null,
+                new ContractedStationVisit(stationHoms, false, false), null,
                 new ContractedStationVisit(stationLatakia, true, true), TimeSpan.Zero, false
             );
             ro2.RoutingResult = Ctx.Deps.ContractController.DetermineRouting(ro2);

@@ -116,7 +116,7 @@ namespace Game.Story.Tutorial.MiniTutorialChapters
             // build, tool or action is rejected.
             Ctx.Deps.ConstructionController.BuildingConstraint = (gridPoint, constructionWorker, constructionAction) =>
                 constructionWorker is ShuntingCircuitBuilder &&
-                constructionAction.ActionType == ConstructionAction.Action.CONSTRUCT &&
+                constructionAction.ActionType == ConstructionAction.Type.Build &&
                 (gridPoint == homsEastSignalGridPoint ||
                  gridPoint == homsWestSignalGridPoint ||
                  gridPoint == stablingTrackEastSignalGridPoint ||
@@ -193,22 +193,22 @@ namespace Game.Story.Tutorial.MiniTutorialChapters
             Ctx.Deps.GameControllers.TasksController.AddTask(
                 AddShuntingCommandTask<GoToSignalShuntingCommand>.Create(regTrain,
                     new GoToSignalShuntingCommand(stablingTrackWestAutoSignal),
-                    0, displayConfirmationInfo: false, "task_add_command1", "subtask_add_go_to_signal_command"));
+                    0, checkByTypeOnly: false, "task_add_command1", "subtask_add_go_to_signal_command"));
             Ctx.Deps.GameControllers.TasksController.AddTask(
                 AddShuntingCommandTask<ReverseShuntingCommand>.Create(regTrain, new ReverseShuntingCommand(),
-                    1, displayConfirmationInfo: false, "task_add_command2", "subtask_add_reverse_command"));
+                    1, checkByTypeOnly: false, "task_add_command2", "subtask_add_reverse_command"));
             // The reuse command waits 3 minutes before the train is reused. It is the only step
             // that waits for signal access.
             Ctx.Deps.GameControllers.TasksController.AddTask(
                 AddShuntingCommandTask<ReuseShuntingCommand>.Create(regTrain,
                     new ReuseShuntingCommand(TimeSpan.FromMinutes(3)),
-                    2, displayConfirmationInfo: true, "task_add_command3", "subtask_add_reuse_train_command",
-                    waitForSignalAccess: true));
+                    2, checkByTypeOnly: true, "task_add_command3", "subtask_add_reuse_train_command",
+                    withChangeReuseTime: true));
             Ctx.Deps.GameControllers.TasksController.AddTask(
                 AddShuntingCommandTask<GoToPlatformShuntingCommand>.Create(regTrain,
                     new GoToPlatformShuntingCommand(),
-                    3, displayConfirmationInfo: false, "task_add_command4", "subtask_add_go_to_platform_command",
-                    displayFinalConfirmationInfo: true));
+                    3, checkByTypeOnly: false, "task_add_command4", "subtask_add_go_to_platform_command",
+                    withCloseCommandsFocusView: true));
             Ctx.Deps.GameControllers.TasksController.AddTask(FinishTrainsScheduleTask.Create());
         }
 
@@ -228,10 +228,10 @@ namespace Game.Story.Tutorial.MiniTutorialChapters
             // once.
             acceptedContract = Ctx.Deps.ContractController.CreateContractFromPrototype(trainPrototype,
                 TrainType.COMMUTER, trainPrototype.ScheduledVisits.First().Station, ReuseMode.ARRIVE_EXIT, "101",
-                periodic: true, schedulePeriod: TimeSpan.FromHours(1),
-                firstTrainSpawn: 1, numRoundTrips: 1, paymentPerKmFixed: 4000, paymentPerKmTime: 400,
-                paymentPerKmDistance: 100, paymentForNoStopThroughStation: null, primaryResearchAward: 1,
-                secondaryResearchAward: 0, initialStatus: ContractStatus.ACCEPTED);
+                stopsAtEveryStation: true, period: TimeSpan.FromHours(1),
+                mandatoryCount: 1, maxCount: 1, paymentPerTrain: 4000, delayPenalization: 400,
+                wrongPlatformPenalization: 100, expectedAverageSpeed: null, primaryResearchPoints: 1,
+                secondaryResearchPoints: 0, status: ContractStatus.ACCEPTED);
 
             Ctx.Deps.GameControllers.TrainSpawnController.SpawnFromTimetable();
         }

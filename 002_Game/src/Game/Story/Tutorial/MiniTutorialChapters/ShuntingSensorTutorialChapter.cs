@@ -63,7 +63,7 @@ namespace Game.Story.Tutorial.MiniTutorialChapters
             // Only building a shunting sensor at sensorGridPoint is allowed.
             Ctx.Deps.ConstructionController.BuildingConstraint = (gridPoint, constructionWorker, constructionAction) =>
                 constructionWorker is ShuntingSensorBuilder &&
-                constructionAction.ActionType == ConstructionAction.Action.CONSTRUCT &&
+                constructionAction.ActionType == ConstructionAction.Type.Build &&
                 gridPoint == sensorGridPoint;
 
             // Single() requires exactly one train to be on the board; otherwise it throws.
@@ -130,17 +130,17 @@ namespace Game.Story.Tutorial.MiniTutorialChapters
             Ctx.Deps.GameControllers.TasksController.AddTask(
                 AddShuntingSensorCommandTask<GoToSignalShuntingCommand>.Create(shuntingSensor,
                     new GoToSignalShuntingCommand(southSemaphore),
-                    0, displayConfirmationInfo: false, "task_add_shunting_sensor_command1",
+                    0, checkByTypeOnly: false, "task_add_shunting_sensor_command1",
                     "subtask_add_go_to_signal_command"));
             Ctx.Deps.GameControllers.TasksController.AddTask(
                 AddShuntingSensorCommandTask<ReverseShuntingCommand>.Create(shuntingSensor,
                     new ReverseShuntingCommand(),
-                    1, displayConfirmationInfo: false, "task_add_shunting_sensor_command2",
+                    1, checkByTypeOnly: false, "task_add_shunting_sensor_command2",
                     "subtask_add_reverse_command"));
             Ctx.Deps.GameControllers.TasksController.AddTask(
                 AddShuntingSensorCommandTask<GoToPlatformShuntingCommand>.Create(shuntingSensor,
                     new GoToPlatformShuntingCommand(),
-                    2, displayConfirmationInfo: false, "task_add_shunting_sensor_command3",
+                    2, checkByTypeOnly: false, "task_add_shunting_sensor_command3",
                     "subtask_add_go_to_platform_command"));
             Ctx.Deps.GameControllers.TasksController.AddTask(CloseSensorFocusViewTask<
                 ShuntingSensorFocusView>.Create());

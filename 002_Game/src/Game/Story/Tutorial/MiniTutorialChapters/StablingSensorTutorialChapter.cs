@@ -90,7 +90,7 @@ namespace Game.Story.Tutorial.MiniTutorialChapters
                 // Only a stabling sensor build action is constrained, and only to the single
                 // tutorial grid point; any other worker or action returns false and is not allowed
                 // at all.
-                return constructionWorker is StablingSensorBuilder && constructionAction.ActionType == ConstructionActionType.Build ? gridPoint == stablingSensorGridPoint : false;
+                return constructionWorker is StablingSensorBuilder && constructionAction.ActionType == ConstructionAction.Type.Build ? gridPoint == stablingSensorGridPoint : false;
             };
 
             // This must run before the tasks are added, because it sets regTrain, which the first
@@ -154,45 +154,45 @@ namespace Game.Story.Tutorial.MiniTutorialChapters
                     stablingSensor,
                     new GoToSignalShuntingCommand(stationHomsEastAutoSignal),
                     0,
-                    overridePeriod: false,
+                    checkByTypeOnly: false,
                     "task_add_stabling_sensor_command1",
-                    subtaskDescriptionText: "subtask_add_go_to_signal_command"));
+                    subtaskLsKey: "subtask_add_go_to_signal_command"));
 
             Ctx.Deps.GameControllers.TasksController.AddTask(
                 AddStablingSensorCommandTask<GoToShuntingGroupShuntingCommand>.Create(
                     stablingSensor,
                     new GoToShuntingGroupShuntingCommand("B"),
                     1,
-                    overridePeriod: false,
+                    checkByTypeOnly: false,
                     "task_add_stabling_sensor_command2",
-                    subtaskDescriptionText: "subtask_add_stabling_sensor_command1"));
+                    subtaskLsKey: "subtask_add_stabling_sensor_command1"));
 
             Ctx.Deps.GameControllers.TasksController.AddTask(
                 AddStablingSensorCommandTask<ReverseShuntingCommand>.Create(
                     stablingSensor,
                     new ReverseShuntingCommand(),
                     2,
-                    overridePeriod: false,
+                    checkByTypeOnly: false,
                     "task_add_command2",
-                    subtaskDescriptionText: "subtask_add_reverse_command"));
+                    subtaskLsKey: "subtask_add_reverse_command"));
 
             Ctx.Deps.GameControllers.TasksController.AddTask(
                 AddStablingSensorCommandTask<ReuseShuntingCommand>.Create(
                     stablingSensor,
                     new ReuseShuntingCommand(System.TimeSpan.FromMinutes(5)),
                     3,
-                    overridePeriod: true,
+                    checkByTypeOnly: true,
                     "task_add_command3",
-                    subtaskDescriptionText: "subtask_add_reuse_train_command"));
+                    subtaskLsKey: "subtask_add_reuse_train_command"));
 
             Ctx.Deps.GameControllers.TasksController.AddTask(
                 AddStablingSensorCommandTask<GoToPlatformShuntingCommand>.Create(
                     stablingSensor,
                     new GoToPlatformShuntingCommand(),
                     4,
-                    overridePeriod: false,
+                    checkByTypeOnly: false,
                     "task_add_command4",
-                    subtaskDescriptionText: "subtask_add_go_to_platform_command"));
+                    subtaskLsKey: "subtask_add_go_to_platform_command"));
 
             Ctx.Deps.GameControllers.TasksController.AddTask(CloseSensorFocusViewTask<StablingSensorConfigurationFocusView>.Create());
             Ctx.Deps.GameControllers.TasksController.AddTask(FinishTrainsScheduleTask.Create());
@@ -202,8 +202,8 @@ namespace Game.Story.Tutorial.MiniTutorialChapters
             // One regional contract to Hama with two legs: Aleppo to Hama where the train stays
             // (ARRIVE_KEEP), then Homs to Latakia reusing the same train (REUSE_EXIT).
             var contract = new global::Game.Contract.Contract((string)null, stationHama, TrainType.REG, "1", false, System.TimeSpan.FromHours(1), 5, null, 100) {
-                    PrimaryResearchAward = ResearchController.Research.Levels,
-                    SecondaryResearchAward = ResearchController.Research.ExtendShuntingYard,
+                    PrimaryResearchAward = 0,
+                    SecondaryResearchAward = 1,
 
                     DelayPenalization = 1000,
                     WrongPlatformPenalization = 500

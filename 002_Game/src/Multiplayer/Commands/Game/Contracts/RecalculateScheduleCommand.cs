@@ -3,6 +3,7 @@ using Game.Contract;
 using Game.GameIcons.OfferedContract;
 using Mirror;
 using System.Linq;
+using Utils.Extensions;
 
 namespace Multiplayer.Commands.Game.Contracts;
 

@@ -55,12 +55,12 @@ namespace Multiplayer.Commands.Game.Trains
             if (Train.IsServiceLoco)
             {
                 loco = Train;
-                pickup = Shunting.FindPickupCandidate(Train);
+                pickup = global::Game.Shunting.Shunting.FindPickupCandidate(Train);
             }
             else
             {
                 pickup = Train;
-                loco = Shunting.FindCoupleCandidate(Train);
+                loco = global::Game.Shunting.Shunting.FindCoupleCandidate(Train);
             }
 
             return pickup != null && loco != null;

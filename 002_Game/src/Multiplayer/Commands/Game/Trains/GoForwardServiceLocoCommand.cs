@@ -39,7 +39,7 @@ namespace Multiplayer.Commands.Game.Trains
             // Depart only when going forward is switched on.
             if (State)
             {
-                Train.StartLocally();
+                Train.Start();
             }
         }
 

@@ -28,7 +28,7 @@ namespace Multiplayer.Commands.Game.Trains
         /// </summary>
         public override void Run()
         {
-            Train.StartLocally();
+            Train.Start();
         }
 
         public override string ToString()

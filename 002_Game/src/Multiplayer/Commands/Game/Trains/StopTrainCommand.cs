@@ -1,3 +1,4 @@
+using System.Linq;
 using Game.Context;
 using Game.Train;
 using Mirror;
@@ -33,7 +34,7 @@ namespace Multiplayer.Commands.Game.Trains
                 return;
             }
 
-            Ctx.Deps.EventManager.TriggerTrainStopReasonsChanged(Train, previousStopReasons);
+            Ctx.Deps.EventManager.TriggerTrainStopReasonsChanged(Train, previousStopReasons, true);
         }
 
         public override string ToString()
