@@ -900,6 +900,18 @@ public class EventManager : MonoBehaviour, IEventManager {
         ContractModified?.SafeInvoke(contract);
     }
 
+    public event IEventManager.ContractModifiedHandler ContractInstanceScheduled;
+
+    public void TriggerContractInstanceScheduled(Contract contract) {
+        ContractInstanceScheduled?.SafeInvoke(contract);
+    }
+
+    public event IEventManager.ExpectDelaysEnabledChangedHandler ExpectDelaysEnabledChanged;
+
+    public void TriggerExpectDelaysEnabledChanged() {
+        ExpectDelaysEnabledChanged?.SafeInvoke();
+    }
+
     public event IEventManager.SaveDeletedHandler SaveDeleted;
 
     /// <summary>
@@ -967,6 +979,36 @@ public class EventManager : MonoBehaviour, IEventManager {
     /// <param name="firstTime">True if it is fullfilming the transport demand the first time.</param>
     public void TriggerTransportDemandFulfilled(TransportDemand transportDemand, TransportDemandStatus previousStatus, bool firstTime) {
         TransportDemandFulfilled?.SafeInvoke(transportDemand, previousStatus, firstTime);
+    }
+
+    public event IEventManager.NodeMaintenanceHandler NodeMalfunctioned;
+    public void TriggerNodeMalfunctioned(Node node) {
+        NodeMalfunctioned?.SafeInvoke(node);
+    }
+
+    public event IEventManager.NodeMaintenanceHandler NodeRepaired;
+    public void TriggerNodeRepaired(Node node) {
+        NodeRepaired?.SafeInvoke(node);
+    }
+
+    public event IEventManager.TrainIncidentHandler TrainBrokeDown;
+    public void TriggerTrainBrokeDown(Train train) {
+        TrainBrokeDown?.SafeInvoke(train);
+    }
+
+    public event IEventManager.TrainIncidentHandler TrainRecovered;
+    public void TriggerTrainRecovered(Train train) {
+        TrainRecovered?.SafeInvoke(train);
+    }
+
+    public event IEventManager.ServiceLocoRosterChangedHandler ServiceLocoRosterChanged;
+    public void TriggerServiceLocoRosterChanged(Game.MaintenanceDepot depot) {
+        ServiceLocoRosterChanged?.SafeInvoke(depot);
+    }
+
+    public event IEventManager.MaintenanceOverlayToggledHandler MaintenanceOverlayToggled;
+    public void TriggerMaintenanceOverlayToggled(bool active) {
+        MaintenanceOverlayToggled?.SafeInvoke(active);
     }
 
     /// <summary>

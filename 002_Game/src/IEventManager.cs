@@ -178,6 +178,10 @@ public interface IEventManager
     public delegate void OnExperiencePointsAwardedHandler(ResearchType tierType, int amount, int maxPointsPerCycleBeforeAward);
     public delegate void OnNewUpgradeTierReachedHandler(ResearchType tierType, int newTier);
     public delegate void ShuntingCommandExecutedHandler(Train train);
+    public delegate void NodeMaintenanceHandler(Node node);
+    public delegate void TrainIncidentHandler(Train train);
+    public delegate void ServiceLocoRosterChangedHandler(Game.MaintenanceDepot depot);
+    public delegate void MaintenanceOverlayToggledHandler(bool active);
     public delegate void ShuntingCommandHighlightedHandler(int ordinalNumber);
     public delegate void ShuntingCommandHighlightClearedHandler();
     public delegate void SelectionStartedHandler();
@@ -185,6 +189,7 @@ public interface IEventManager
     public delegate void BottomBarHeightChangedHandler();
     public delegate void EditorTimetablePanelSizeChangedHandler();
     public delegate void ContractModifiedHandler(Contract contract);
+    public delegate void ExpectDelaysEnabledChangedHandler();
     public delegate void SaveDeletedHandler(SaveFile saveFile);
     public delegate void StarAwardedHandler(LevelDefinition level);
     public delegate void DiamondAwardedHandler(LevelDefinition level);
@@ -754,6 +759,14 @@ public interface IEventManager
 
     void TriggerContractModified(Contract contract);
 
+    event ContractModifiedHandler ContractInstanceScheduled;
+
+    void TriggerContractInstanceScheduled(Contract contract);
+
+    event ExpectDelaysEnabledChangedHandler ExpectDelaysEnabledChanged;
+
+    void TriggerExpectDelaysEnabledChanged();
+
     event SaveDeletedHandler SaveDeleted;
 
     void TriggerSaveDeleted(SaveFile saveFile);
@@ -780,6 +793,19 @@ public interface IEventManager
 
     event TransportDemandFulfilledHandler TransportDemandFulfilled;
     void TriggerTransportDemandFulfilled(TransportDemand transportDemand, TransportDemandStatus previousStatus, bool firstTime);
+
+    event NodeMaintenanceHandler NodeMalfunctioned;
+    void TriggerNodeMalfunctioned(Node node);
+    event NodeMaintenanceHandler NodeRepaired;
+    void TriggerNodeRepaired(Node node);
+    event TrainIncidentHandler TrainBrokeDown;
+    void TriggerTrainBrokeDown(Train train);
+    event TrainIncidentHandler TrainRecovered;
+    void TriggerTrainRecovered(Train train);
+    event ServiceLocoRosterChangedHandler ServiceLocoRosterChanged;
+    void TriggerServiceLocoRosterChanged(Game.MaintenanceDepot depot);
+    event MaintenanceOverlayToggledHandler MaintenanceOverlayToggled;
+    void TriggerMaintenanceOverlayToggled(bool active);
     /// <summary>
     /// Drops the listeners that were registered as transient.
     /// </summary>

@@ -499,6 +499,7 @@ namespace UnityEngine.UI
             {
                 return;
             }
+            rect.drivenByObject = this;
             Vector2 anchorMin = rect.anchorMin;
             Vector2 anchorMax = rect.anchorMax;
             anchorMin[axis] = axis == 0 ? 0f : 1f;

@@ -1,5 +1,6 @@
 // Stand-in for Unity (UnityEngine): the object model (Object, GameObject, Component, Behaviour, MonoBehaviour, ScriptableObject). Unity is not on these machines; see README.
 using System;
+using System.Reflection;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
@@ -653,6 +654,16 @@ namespace UnityEngine
             CoroutineRunner.StopAll(this);
         }
 
+        public void Invoke(string methodName, float time)
+        {
+            StartCoroutine(InvokeAfter(methodName, time));
+        }
+
+        private IEnumerator InvokeAfter(string methodName, float time)
+        {
+            yield return new WaitForSeconds(time);
+            GetType().GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Invoke(this, null);
+        }
     }
 
     public class ScriptableObject : Object

@@ -41,6 +41,11 @@ namespace UnityEngine
             }
         }
 
+        public void Rotate(float xAngle, float yAngle, float zAngle)
+        {
+            localRotation = localRotationValue * Quaternion.Euler(xAngle, yAngle, zAngle);
+        }
+
         public Vector3 localScale
         {
             get { return localScaleValue; }
@@ -270,6 +275,9 @@ namespace UnityEngine
         private Vector2 anchorMaxValue = new Vector2(0.5f, 0.5f);
         private Vector2 sizeDeltaValue = new Vector2(100f, 100f);
         private Vector2 pivotValue = new Vector2(0.5f, 0.5f);
+
+        // The layout component that last placed this rect.
+        public Object drivenByObject { get; set; }
 
         private Rect ParentRect
         {

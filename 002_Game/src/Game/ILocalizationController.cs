@@ -34,6 +34,7 @@ namespace Game
     CachedLocalizedString LsTooShort { get; }
     CachedLocalizedString LsSelect { get; }
     CachedLocalizedString LsSelected { get; }
+    CachedLocalizedString LsPasted { get; }
     CachedLocalizedString LsRotate { get; }
     CachedLocalizedString LsReset { get; }
     CachedLocalizedString LsCancel { get; }

@@ -2,6 +2,7 @@ using System;
 using Game.Board;
 using System.Collections.Generic;
 using Game.Railroad;
+using UnityEngine;
 
 namespace Game
 {
@@ -31,6 +32,13 @@ namespace Game
     List<Semaphore> GetSemaphores();
     List<CoachYard> GetCoachYards();
     List<AutoBlock> GetAutoBlocks();
+    List<MaintenanceDepot> GetMaintenanceDepots();
+    /// <summary>
+    /// The connection whose line passes through a grid cell (a grid point or the midpoint of two
+    /// neighbouring ones); an end point, shared with neighbours, answers only when no line passes
+    /// through it.
+    /// </summary>
+    Connection GetConnectionAt(Vector2 cell);
     /// <summary>
     /// Gives the placeable that belongs to a node.
     /// </summary>

@@ -11,6 +11,7 @@ namespace Game
   public interface ISelectionController
   {
     bool SelectionActive { get; }
+    bool IsSelectingStation { get; }
     bool CheckAndExecuteSelection(Node boardNode);
     bool CheckAndExecuteSelection(Station station);
     bool StationClicked(Station station);

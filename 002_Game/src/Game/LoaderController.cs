@@ -4,7 +4,6 @@ using Game.Context;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-using UnityEngine.UI.Extensions;
 
 namespace Game
 {

@@ -88,6 +88,7 @@ namespace Game
         [SerializeField] private CachedLocalizedString lsTooShort;
         [SerializeField] private CachedLocalizedString lsSelect;
         [SerializeField] private CachedLocalizedString lsSelected;
+        [SerializeField] private CachedLocalizedString lsPasted;
         [SerializeField] private CachedLocalizedString lsRotate;
         [SerializeField] private CachedLocalizedString lsReset;
         [SerializeField] private CachedLocalizedString lsCancel;
@@ -127,6 +128,7 @@ namespace Game
         public CachedLocalizedString LsTooShort => lsTooShort;
         public CachedLocalizedString LsSelect => lsSelect;
         public CachedLocalizedString LsSelected => lsSelected;
+        public CachedLocalizedString LsPasted => lsPasted;
         public CachedLocalizedString LsRotate => lsRotate;
         public CachedLocalizedString LsReset => lsReset;
         public CachedLocalizedString LsCancel => lsCancel;

@@ -232,7 +232,7 @@ namespace Game
 		{
 			var vehicle = new Locomotive { IsServiceUnit = true, ServiceReportingNumber = reportingNumber };
 			// The top speed is given in m/s: 100 km/h divided by 3.6 is about 27.8.
-			var train = new Train.Train(uuid, reportingNumber, ServiceLocoMaxSpeedKmph / 3.6f, new List<StationVisit>(), new List<Vehicle> { vehicle });
+			var train = new Train.Train(uuid, reportingNumber, ServiceLocoMaxSpeedKmph / 3.6f, new List<StationVisit>(), new List<Vehicle> { vehicle }, false, null);
 			train.IsServiceLoco = true;
 			train.AdHoc = true;
 			train.MaintenanceMode = true;
@@ -293,10 +293,10 @@ namespace Game
 				return false;
 			// Dispatch requires the depot, its entry and the outlet track all to be operational,
 			// and the outlet must be in Normal allocation.
-			if (!IsOperational || (Entry?.IsOperational) == false)
+			if (!ConstructionGate.IsOperational(this) || !ConstructionGate.IsOperational(Entry))
 				return false;
 			var outlet = Outlet;
-			if (outlet == null || !outlet.IsOperational || outlet.AllocationState != Connection.AllocationType.Normal)
+			if (outlet == null || !ConstructionGate.IsOperational(outlet) || outlet.AllocationState != Node.State.Free)
 				return false;
 			StabledTrains.Remove(train);
 			// The loco is re-enabled and its reverse orders are cleared before spawning, so it
@@ -365,7 +365,7 @@ namespace Game
 			private SavedRailNetworkData() { }
 			public SavedRailNetworkData(MaintenanceDepot depot) : base(depot) { }
 
-			public override IModelObject Create() => new MaintenanceDepot(endPointGridPoints);
+			public override Node Create() => new MaintenanceDepot(endPointGridPoints);
 		}
 	}
 	
@@ -398,9 +398,9 @@ namespace Game
 				.Select(run => new SavedServiceRouteRun(run)).ToList();
 		}
 
-		public override void Load(Node toNode)
+		public override void Load(Node toNode, INodeRepository nodeRepository)
 		{
-			base.Load(toNode);
+			base.Load(toNode, nodeRepository);
 			if (toNode is not MaintenanceDepot d)
 				return;
 			
@@ -448,7 +448,7 @@ namespace Game
 			{
 				// Only Available locos are recreated, and a loco is skipped if its reporting
 				// number already exists, so loading twice cannot create duplicates.
-				if (saved.State != ServiceLocoState.Available)
+				if (saved.State != ServiceLocoState.Idle)
 					continue;
 				if (Ctx.Deps.TrainRepository.GetTrainByReportingNumber(saved.Name) != null)
 					continue;

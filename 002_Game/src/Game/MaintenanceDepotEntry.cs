@@ -66,7 +66,7 @@ namespace Game
         {
             base.AfterTrainExited(train);
 
-            if (train.Head is not MaintenanceDepot)
+            if (train.Head is not Game.MaintenanceDepot)
                 return;
 
             MaintenanceDepot?.TrainArrived(train);
@@ -93,7 +93,7 @@ namespace Game
             /// Only the grid point is restored here; the depot link is resolved later in LinkPass1,
             /// once every node exists by name.
             /// </summary>
-            public override IModelObject Create()
+            public override Node Create()
             {
                 return new MaintenanceDepotEntry(gridPoint);
             }

@@ -23,7 +23,8 @@ namespace Game
         public enum Dlc
         {
             Soundtrack,
-            HappyPassengers
+            HappyPassengers,
+            ExpectDelays
         }
 
         private void Awake()
@@ -130,6 +131,9 @@ namespace Game
             {
                 Dlc.Soundtrack => 2788780,
                 Dlc.HappyPassengers => 2943430,
+                // The Expect Delays app id is not written anywhere in this code; 0 names no app, so
+                // Steam answers not installed until the real id is filled in.
+                Dlc.ExpectDelays => 0,
                 _ => throw new ArgumentException($"Unknown DLC {dlc}")
             });
         }

@@ -212,7 +212,7 @@ namespace Game
         {
             // Only levels using the default scoring model change the music when a schedule
             // finishes.
-            if (Ctx.Deps.LevelController.CurrentLevel.LevelDefinition.ScoringModel != ContractScoringModelId.Default)
+            if (Ctx.Deps.LevelController.CurrentLevel.LevelDefinition.ScoringModel != Level.ScoringModel.Score)
                 return;
             
             if (CurrentMix is MixType.SoloLayer or MixType.MultiLayer)

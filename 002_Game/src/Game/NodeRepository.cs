@@ -172,6 +172,33 @@ namespace Game
         {
             return autoBlocks;
         }
+
+        public List<MaintenanceDepot> GetMaintenanceDepots()
+        {
+            return nodes.Values.OfType<MaintenanceDepot>().ToList();
+        }
+
+        public Connection GetConnectionAt(Vector2 cell)
+        {
+            Connection atEndPoint = null;
+            foreach (Connection connection in nodes.Values.OfType<Connection>())
+            {
+                List<Vector2> points = (connection as IBendingConnection)?.BendingLine?.AllGridPoints
+                                       ?? connection.EndPointGridPoints.ToList();
+                for (int i = 0; i < points.Count; i++)
+                {
+                    if (i + 1 < points.Count && (points[i] + points[i + 1]) * 0.5f == cell)
+                        return connection;
+                    if (points[i] != cell)
+                        continue;
+                    if (i > 0 && i < points.Count - 1)
+                        return connection;
+                    atEndPoint ??= connection;
+                }
+            }
+
+            return atEndPoint;
+        }
         
         /// <summary>
         /// Serializable snapshot of all nodes, rebuilt in three passes on load.
@@ -180,6 +207,7 @@ namespace Game
         public class SavedNodeRepository
         {
             private readonly List<SavedNodeFull> nodes;
+            [MessagePack.IgnoreMember] public List<SavedNodeFull> Nodes => nodes;
 
             // Stores flag for if the repository has saved rail network nodes
             private bool? railNetworkDataSaved;

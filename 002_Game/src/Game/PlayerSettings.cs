@@ -768,7 +768,7 @@ namespace Game
 		{
 			// Enums are stored as ints, so reordering ActionReference members would remap saved
 			// choices.
-			return (ActionReference) PlayerPrefs.GetInt("Options.DefaultSecondaryAction", (int) ActionReference.Pause);
+			return (ActionReference) PlayerPrefs.GetInt("Options.DefaultSecondaryAction", (int) ActionReference.Nothing);
 		}
 
 		public static void SetEmptySpaceSecondaryAction(ActionReference actionReference)
@@ -778,7 +778,7 @@ namespace Game
 
 		public static ActionReference GetEmptySpaceSecondaryAction()
 		{
-			return (ActionReference)PlayerPrefs.GetInt("Options.EmptySpaceSecondaryAction", (int)ActionReference.Inspect);
+			return (ActionReference)PlayerPrefs.GetInt("Options.EmptySpaceSecondaryAction", (int)ActionReference.CloseConstruction);
 		}
 
 		public static void SetPreferredBulldozingAction(ActionReference actionReference)
@@ -788,7 +788,7 @@ namespace Game
 
 		public static ActionReference GetPreferredBulldozingAction()
 		{
-			return (ActionReference) PlayerPrefs.GetInt("Options.PreferredBulldozingAction", (int) ActionReference.Primary);
+			return (ActionReference) PlayerPrefs.GetInt("Options.PreferredBulldozingAction", (int) ActionReference.Bulldoze);
 		}
 
 		public static void SetBuildButtonShortcut(string buildingItemId, int boundNumber)

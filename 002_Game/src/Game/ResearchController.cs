@@ -241,6 +241,10 @@ namespace Game {
             StationColoring = 42069,
             RelaySensor = 14785,
             PerpetualCircuit = 25874,
+            // Maintenance depots (Expect Delays): ids of their own, not yet given by any research item.
+            ServiceAutomation = 61427,
+            AdditionalServiceCapacity = 72958,
+            ExpandedServiceCapacity = 38516,
         }
         
         public enum ResearchLockedReason {
@@ -934,7 +938,7 @@ namespace Game {
                     }
                     else {
                         string command = Ctx.Deps.StorageController.LevelDiscriminator(Ctx.Deps.LevelController.StartSettings);
-                        Ctx.Deps.LevelController.CurrentLevel.LevelDefinition.SubmitStar(command, (ResearchType?) reward.RewardedStarType);
+                        StorageController.SubmitStar(Ctx.Deps.LevelController.CurrentLevel.LevelDefinition, command, (ResearchType?) reward.RewardedStarType);
 
                         if (reward.RewardedStarType.HasValue) {
                             string program;

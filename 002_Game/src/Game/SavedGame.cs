@@ -30,11 +30,11 @@ namespace Game
         private readonly TopologyRepository.SavedTopologyRepository savedTopologyRepository;
         private readonly TrainController.SavedTrainController savedTrainController;
         private readonly LevelController.SavedLevelController savedLevelController;
-        private readonly ContractController.SavedContractController savedContractController;
+        public readonly ContractController.SavedContractController savedContractController;
         private readonly TimeController.SavedTimeController savedTimeController;
         private readonly Timetable.SavedTimetable savedTimetable;
         private readonly BuyController.SavedBuyController savedBuyController;
-        private readonly TrainRepository.SavedTrainRepository savedTrainRepository;
+        public readonly TrainRepository.SavedTrainRepository savedTrainRepository;
         private readonly BoardCamera.SavedBoardCamera savedBoardCamera;
         private readonly ResearchController.SavedResearchController savedResearchController;
         private readonly Level.SavedLevel savedLevel;

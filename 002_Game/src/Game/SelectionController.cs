@@ -13,6 +13,7 @@ namespace Game
         /// True while any one of the three pick modes waits for a click.
         /// </summary>
         public bool SelectionActive => selectingSemaphore != null || selectingStation != null || selectingConnection != null;
+        public bool IsSelectingStation => selectingStation != null;
         public Train.Train? SelectedTrain { get; private set; }
 
         private Action<Node, bool>? selectingSemaphore;

@@ -274,7 +274,7 @@ namespace Game {
         [Serializable]
         public class SavedTrainFull {
             private readonly string uuid;
-            private readonly string reportingNumber;
+            public readonly string reportingNumber;
             private readonly float maxSpeed;
             private readonly string origin;
             private readonly string destination;
@@ -460,7 +460,14 @@ namespace Game {
             /// uuid is skipped.
             /// </summary>
             public void LoadContractLeg() {
-                var train = Ctx.Deps.TrainRepository.GetTrainByUuid(uuid);
+                LoadContractLeg(Ctx.Deps.TrainRepository.GetTrainByUuid(uuid));
+            }
+
+            /// <summary>
+            /// Sets the contract leg on the given train, for a train loaded but not yet in the
+            /// repository.
+            /// </summary>
+            public void LoadContractLeg(Train.Train train) {
                 if (train == null)
                     return;
 
@@ -531,7 +538,7 @@ namespace Game {
                         // Type R contracts reuse the visit's stop duration. Other types use zero
                         // for non-stop visits and the default stop duration otherwise.
                         visit.MinimalDuration = train.ContractLeg.Contract.TrainType switch {
-                            TrainType.R => visit.StopDuration,
+                            TrainType.REG => visit.StopDuration,
                             _ => visit.NonStop ? TimeSpan.Zero : TrainController.DefaultStopDuration
                         };
                     }
@@ -542,6 +549,7 @@ namespace Game {
         [Serializable]
         public class SavedTrainRepository {
             private readonly List<SavedTrainFull> savedTrains;
+            [MessagePack.IgnoreMember] public List<SavedTrainFull> SavedTrains => savedTrains;
 
             private SavedTrainRepository() {
             }

@@ -354,7 +354,7 @@ namespace Game
 
             //to create vehicles visually:
             train.Move(0.001f);
-            boardTrain.Refresh(placeOnTrack: false);
+            boardTrain.Refresh(trackOverlayPrecomputed: false);
 
             Deps.EventManager.TriggerEvent(Deps.EventManager.TrainSpawned, train, trackToPut);
         }

@@ -228,7 +228,7 @@ namespace UIElements
             // The marker is used whenever the active item is not actually being placed: no
             // matching button, no item, another game or construction mode, or a building tool with
             // an empty hand or a grabbed object.
-            bool shouldBeInLastSelectedMode = selectedButton == null || activeBuildingItem == null || !Deps.GameController.CurrentGameMode.Equals(GameController.GameMode.Building) || !Deps.ConstructionController.ActiveMode.Equals(IConstructionController.ConstructionMode.Build) || (Deps.ConstructionController.ConstructionTool is BuildingTool tool && (tool.HasEmptyHand || tool.Grabbed != null));
+            bool shouldBeInLastSelectedMode = selectedButton == null || activeBuildingItem == null || !Deps.GameController.CurrentGameMode.Equals(GameController.GameMode.Building) || !Deps.ConstructionController.ActiveMode.Equals(IConstructionController.ConstructionMode.Building) || (Deps.ConstructionController.ConstructionTool is BuildingTool tool && (tool.HasEmptyHand || tool.Grabbed != null));
             
             if (shouldBeInLastSelectedMode != inLastSelectedMode)
             {

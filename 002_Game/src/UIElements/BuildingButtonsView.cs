@@ -280,13 +280,13 @@ namespace UIElements
                     LastSelected = activeBuildingItem;
                     // The grandparent of the button is scrolled to, keeping horizontal position
                     // only.
-                    buildingItemsScrollRect.ScrollToItem(buildingItemsScrollRect.content, (RectTransform)selectedButton.transform.parent.parent, verticalPosition: 0);
+                    buildingItemsScrollRect.ScrollToItem(buildingItemsScrollRect.content, (RectTransform)selectedButton.transform.parent.parent);
                 }
             }
 
             // Same rule as the carousel: marker mode whenever the active item is not actually
             // being placed.
-            bool shouldBeInLastSelectedMode = selectedButton == null || activeBuildingItem == null || !Deps.GameController.CurrentGameMode.Equals(GameController.GameMode.Building) || !Deps.ConstructionController.ActiveMode.Equals(IConstructionController.ConstructionMode.Build) || (Deps.ConstructionController.ConstructionTool is BuildingTool tool && (tool.HasEmptyHand || tool.Grabbed != null));
+            bool shouldBeInLastSelectedMode = selectedButton == null || activeBuildingItem == null || !Deps.GameController.CurrentGameMode.Equals(GameController.GameMode.Building) || !Deps.ConstructionController.ActiveMode.Equals(IConstructionController.ConstructionMode.Building) || (Deps.ConstructionController.ConstructionTool is BuildingTool tool && (tool.HasEmptyHand || tool.Grabbed != null));
             
             if (shouldBeInLastSelectedMode != inLastSelectedMode)
             {

@@ -141,7 +141,11 @@ namespace UIElements
             }
         }
 
-        public Color DefaultColor => defaultColor;
+        public Color DefaultColor
+        {
+            get => defaultColor;
+            set => ChangeDefaultColor(value);
+        }
 
         public string IconCode
         {

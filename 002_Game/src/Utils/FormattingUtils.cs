@@ -6,7 +6,7 @@ namespace Utils
 {
     public class FormattingUtils
     {
-        public static string FormatMoneyAmount(int amount)
+        public static string FormatMoneyAmount(long amount)
         {
             // Example: 1234567 becomes "1,234,567", -5 becomes "-5" and 0 becomes "0"; the
             // separator depends on the current culture.

@@ -125,6 +125,22 @@ namespace Utils
             return FormattingUtils.FormatMoneyAmount(score);
         }
 
+        public static string Money(this long amount)
+        {
+            return FormattingUtils.FormatMoneyAmount(amount);
+        }
+
+        public static string Score(this long score)
+        {
+            return FormattingUtils.FormatMoneyAmount(score);
+        }
+
+        /// <summary>Flag as the level text format writes it: "1" for true, "0" for false.</summary>
+        public static string BoolToNumeric(this bool value)
+        {
+            return value ? "1" : "0";
+        }
+
         public static string Kmph(this int speed)
         {
             return $"{speed} km/h";

@@ -188,7 +188,7 @@ namespace Game.Board
             if (currentState == VisualState.Ghost
                 || currentState == VisualState.Hidden
                 || currentState == VisualState.PossibleToBuy
-                || currentState == VisualState.DisplayMaterialsForBuild)
+                || currentState == VisualState.HighlightedForBuy)
             {
                 SetElevation(2f);
             }
@@ -338,7 +338,7 @@ namespace Game.Board
         /// </summary>
         public override void OnPointerEnter(UnityEngine.EventSystems.PointerEventData eventData)
         {
-            if (State == VisualState.Active)
+            if (State == VisualState.Normal)
             {
                 mouseOver = true;
                 Refresh();

@@ -64,7 +64,7 @@ namespace Game.Board
             var t = Connection;
 
             // A free connection is left unhandled so the click can go on elsewhere.
-            if (t.AllocationState == Railroad.Node.AllocState.FREE)
+            if (t.AllocationState == Railroad.Node.State.Free)
             {
                 return false;
             }

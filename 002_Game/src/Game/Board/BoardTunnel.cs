@@ -77,7 +77,7 @@ namespace Game.Board
 
             // Elevation priority: station highlight 0.1, then buy or route target or an allocated,
             // occupied or shunting tunnel 0.05, then inactive -0.1, else 0.
-            if (State is VisualState.NarrowStationHighlighted or VisualState.WideStationHighlighted)
+            if (State is VisualState.HighlightedForSelection)
             {
                 SetElevation(0.1f);
             }

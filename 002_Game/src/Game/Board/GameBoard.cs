@@ -64,6 +64,10 @@ namespace Game.Board
 
         public BoardCoachYard CoachYardPrefab;
 
+        public BoardMaintenanceDepotEntry MaintenanceDepotEntryPrefab;
+
+        public BoardMaintenanceDepot MaintenanceDepotPrefab;
+
         [Header("Misc")] [SerializeField] private CanvasGroup gameBoardGroup;
 
         public Colors Colors;
@@ -257,8 +261,8 @@ namespace Game.Board
                 // Remove and re-create end point to ensure it starts with correct direction
                 Node.Disconnect(entryPoint, originalTrack);
                 RemoveTrackEnd(entryPoint);
-                var point = createAction(gridPoint);
-                Node.Connect(point, originalTrack);
+                var newPoint = createAction(gridPoint);
+                Node.Connect(newPoint, originalTrack);
                 
                 // re-assign track to point on the side where the end point was assigned to
                 if (originalTrack.EndPointGridPoints[0] == gridPoint)
@@ -272,7 +276,7 @@ namespace Game.Board
                     track2 = null;
                 }
                 
-                return point;
+                return newPoint;
             }
 
             // split original track into track before and after point
@@ -702,6 +706,16 @@ namespace Game.Board
         public void RemoveCoachYardEntry(CoachYardEntry coachYardEntry)
         {
             RemoveEntryPoint(coachYardEntry, coachYardEntry.BoardCoachYardEntry);
+        }
+
+        public void RemoveMaintenanceDepot(MaintenanceDepot maintenanceDepot)
+        {
+            RemoveNode(maintenanceDepot);
+        }
+
+        public void RemoveMaintenanceDepotEntry(MaintenanceDepotEntry maintenanceDepotEntry)
+        {
+            RemoveEntryPoint(maintenanceDepotEntry, maintenanceDepotEntry.BoardMaintenanceDepotEntry);
         }
 
         private void RemoveEntryPoint(Point entryPoint, Highlightable boardEntryPoint)
@@ -1224,6 +1238,36 @@ namespace Game.Board
             return trackAccessory;
         }
 
+        /// <summary>
+        /// Built like a coach yard: the depot stub and its entry share the grid point, and the far
+        /// end of the depot gets a track end.
+        /// </summary>
+        public MaintenanceDepotEntry CreateMaintenanceDepot(Vector2 gridPoint)
+        {
+            BoardMaintenanceDepot boardDepot = Instantiate(MaintenanceDepotPrefab, transform, true);
+            boardDepot.Init(gridPoint);
+            boardDepot.gameObject.isStatic = true;
+            MaintenanceDepot depot = new MaintenanceDepot(gridPoint, boardDepot);
+            depot.SetName(gridPoint.x, gridPoint.y);
+
+            BoardMaintenanceDepotEntry boardEntry = Instantiate(MaintenanceDepotEntryPrefab, transform, true);
+            boardEntry.Init(gridPoint);
+            boardEntry.gameObject.isStatic = true;
+            MaintenanceDepotEntry depotEntry = new MaintenanceDepotEntry(gridPoint, boardEntry, depot);
+            depotEntry.SetName(gridPoint.x, gridPoint.y);
+
+            Context.Ctx.Deps.NodeRepository.AddNode(depotEntry);
+            Context.Ctx.Deps.NodeRepository.AddNode(depot);
+
+            Node.Connect(depotEntry, depot);
+            CreateAndConnectTrackEnd(depot.TrackEndGridPoint, depot);
+
+            depotEntry.Active = true;
+            depot.Active = true;
+
+            return depotEntry;
+        }
+
         public CoachYardEntry CreateCoachYard(Vector2 gridPoint)
         {
             BoardCoachYard boardCoachYard = Instantiate(CoachYardPrefab, transform, true);
@@ -1302,7 +1346,7 @@ namespace Game.Board
             }
             else
             {
-                var azimuth0 = autoBlock.AzimuthAt(gridPoint0);
+                var azimuth0 = autoBlock.AzimuthAt(gridPoint0, false);
                 autoBlock.SetName(gridPoint0.x, gridPoint0.y, gridPoint1.x, gridPoint1.y, (int) azimuth0);
             }
 

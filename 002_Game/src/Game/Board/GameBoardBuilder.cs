@@ -186,9 +186,9 @@ namespace Game.Board
                         Game.Board.Build.GridDirection gridDirection = railNetwork.Semaphores.GetSemaphoreDirection(gridCell.Column, gridCell.Row) ?? Game.Board.Build.GridDirection.Zero;
                         Semaphore.SemaphoreType semaphoreType = gridCell.Content switch
                         {
-                            GridCell.ContentType.AutoSemaphoreEast or GridCell.ContentType.AutoSemaphoreWest => Semaphore.SemaphoreType.AUTOMATIC,
-                            GridCell.ContentType.ManualSemaphoreEast or GridCell.ContentType.ManualSemaphoreWest => Semaphore.SemaphoreType.MANUAL,
-                            _ => Semaphore.SemaphoreType.SHUNTING
+                            GridCell.ContentType.AutoSemaphoreEast or GridCell.ContentType.AutoSemaphoreWest => Semaphore.SemaphoreType.Auto,
+                            GridCell.ContentType.ManualSemaphoreEast or GridCell.ContentType.ManualSemaphoreWest => Semaphore.SemaphoreType.Manual,
+                            _ => Semaphore.SemaphoreType.Shunting
                         };
                         semaphore = CreateAndConnectSemaphore(column, row, gridDirection, semaphoreType);
                         // For newer levels, semaphore content is provided in grid, for older levels, we have to try it fail-soft
@@ -482,7 +482,7 @@ namespace Game.Board
             
             Deps.WallRepository.WallsUpdated();
 
-            if (Deps.CurrentMode != GameMode.Game)
+            if (Deps.CurrentMode != GameMode.Play)
             {
                 yield break;
             }
@@ -625,7 +625,7 @@ namespace Game.Board
                                     notificationData.Title = LsPlatformWithoutStationText.GetLocalizedString();
                                     notificationData.Text = LsPlatformWithoutStationStatus.GetLocalizedString();
                                     break;
-                                case GameMode.Game:
+                                case GameMode.Play:
                                     notificationData.Text = LsPlatformWithoutStationText.GetLocalizedString();
                                     break;
                             }

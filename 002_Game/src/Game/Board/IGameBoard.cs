@@ -87,6 +87,12 @@ namespace Game.Board
 
         void RemoveCoachYardEntry(CoachYardEntry coachYardEntry);
 
+        MaintenanceDepotEntry CreateMaintenanceDepot(Vector2 gridPoint);
+
+        void RemoveMaintenanceDepot(MaintenanceDepot maintenanceDepot);
+
+        void RemoveMaintenanceDepotEntry(MaintenanceDepotEntry maintenanceDepotEntry);
+
         void RemoveTrackAccessory(TrackAccessory boardTrackAccessory);
         
         void RemoveSwitch(BoardSwitch boardSwitch);

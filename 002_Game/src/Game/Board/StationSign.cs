@@ -787,7 +787,7 @@ namespace Game.Board
         {
             switch (Ctx.Deps.CurrentMode)
             {
-                case DynamicEvent.GameMode.Planning when PlainSign:
+                case GameMode.Play when PlainSign:
                     return false;
                 default:
                 {

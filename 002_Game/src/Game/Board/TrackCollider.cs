@@ -1,3 +1,4 @@
+using System.Linq;
 using Game.Context;
 using Game.Placeables;
 using Game.Railroad;
@@ -28,6 +29,24 @@ namespace Game.Board
         {
             // Uses the layer resolved in Awake, so this must not run before Awake has executed.
             base.CreateColliders(boardTrack, boardTrack.TrackPoints, 8f, tracksLayer);
+        }
+
+        /// <summary>
+        /// A track crossing this one without sharing an end point is recorded as conflicting on
+        /// both sides; segments of the same track and tracks joined at a point are not conflicts.
+        /// </summary>
+        protected override void CheckConflicts(Collider2D other)
+        {
+            var track = boardTrack.Track;
+            var otherTrack = other.GetComponentInParent<BoardTrack>()?.Track;
+            if (track == null || otherTrack == null || otherTrack == track
+                || otherTrack.EndPoints.Any(point => point != null && track.EndPoints.Contains(point)))
+            {
+                return;
+            }
+
+            track.ConflictingTracks.Add(otherTrack);
+            otherTrack.ConflictingTracks.Add(track);
         }
     }
 }

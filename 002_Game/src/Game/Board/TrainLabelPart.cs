@@ -49,7 +49,7 @@ namespace Game.Board
 
         public void SetDirection(RailroadDirection direction)
         {
-            if (direction == RailroadDirection.EAST)
+            if (direction == RailroadDirection.East)
             {
                 DirectionIcon.text = TrainMetrics.DirectionEastIcon;
             }

@@ -15,7 +15,7 @@ namespace Game.Building
 {
     public class CancelDemolitionAction : ConstructionAction
     {
-        public override Type ActionType => Type.CancelDemolition;
+        public override Type ActionType => Type.Cancel;
 
         public override Mode OperationMode => Mode.SingleStage;
 
@@ -24,7 +24,7 @@ namespace Game.Building
         /// <summary>
         /// The bulldozer is what carries out the cancel.
         /// </summary>
-        public override IConstructionWorker Executor => bulldozer;
+        public IConstructionWorker Executor => bulldozer;
 
         /// <summary>
         /// Evaluated when the action is created, so Ctx.Deps must already be set up by then.

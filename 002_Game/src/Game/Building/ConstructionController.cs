@@ -381,14 +381,14 @@ namespace Game.Building
                 return;
             }
 
-            var type = change.IsPurelyNegative ? ScrollText.Type.Bad : ScrollText.Type.Good;
+            var type = change.IsPurelyNegative ? ScrollText.Type.Alert : ScrollText.Type.Positive;
             if (change.IsInventoryChange)
             {
                 ScrollText.ShowText(change.InventoryChangeToString().ReplaceHighlight(), GridPoint, type);
             }
             else
             {
-                ScrollText.ShowMoneyText(change.FormatBalanceChangeColored(), GridPoint, ScrollText.Type.Default);
+                ScrollText.ShowMoneyText(FormattingUtils.FormatBalanceChangeColored(change), GridPoint, ScrollText.Type.Default);
             }
 
         }

@@ -299,7 +299,7 @@ namespace Game.Building
                 UnityEngine.Debug.LogError("Mixed money and inventory change not supported");
                 return;
             }
-            var type = change.IsPurelyNegative ? ScrollText.Type.Expense : ScrollText.Type.Earning;
+            var type = change.IsPurelyNegative ? ScrollText.Type.Alert : ScrollText.Type.Positive;
             if (change.IsInventoryChange)
                 ScrollText.ShowText(StringUtils.ReplaceHighlight(change.InventoryChangeToString()), gridPoint, type, true);
             else

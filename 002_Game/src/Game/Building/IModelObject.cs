@@ -9,5 +9,9 @@ namespace Game.Building
     {
         bool BuiltFromInventory { get; set; }
         IBoardObject BoardObject { get; }
+        string Name { get; }
+        string FriendlyName { get; }
+        ISavedModelObjectData GetSavedModelObjectData();
+        void SetNameAfterLoad(string name);
     }
 }

@@ -59,7 +59,19 @@ namespace Game.Contract
         /// <summary>
         /// Number of trains which have been scheduled or dispatched by this contract
         /// </summary>
-        public int ScheduledCount { get => scheduledCount; set { scheduledCount = value; NextOffset = FirstOffset; for (var i = 0; i <= scheduledCount; i++) { NextOffset += Period; }; } }
+        public int ScheduledCount { get => scheduledCount; set { scheduledCount = value; NextOffset = FirstOffset; for (var i = 0; i <= scheduledCount; i++) { NextOffset += Period; }; if (LastScheduledOffset != null) NextOffset = LastScheduledOffset.Value + Period; } }
+
+        /// <summary>
+        /// Offset of the last scheduled (or skipped) instance; once set, the next instance follows it by one period.
+        /// </summary>
+        public TimeSpan? LastScheduledOffset { get; set; }
+
+        /// <summary>
+        /// Uuid of the contract window the repeats must start in; null means no window.
+        /// </summary>
+        public string WindowUuid { get; set; }
+
+        public bool CanSkipNextInstance => IsActive && !(ScheduledCount >= MaxCount - 1);
 
         public bool IsCustom { get; set; }
        
@@ -587,6 +599,55 @@ namespace Game.Contract
             contractLeg.Destination = newDestination;
         }
 
+        /// <summary>
+        /// A single leg takes the contract number as its service code; with several legs each gets
+        /// a letter suffix by index, e.g. "12A", "12B".
+        /// </summary>
+        public void ResetLegServiceCodes()
+        {
+            if (Legs.Count == 1)
+            {
+                Legs.Single().ServiceCode = ContractNumber;
+                return;
+            }
+
+            for (var i = 0; i < Legs.Count; i++)
+            {
+                Legs[i].ServiceCode = $"{ContractNumber}{(char)('A' + i)}";
+            }
+        }
+
+        /// <summary>
+        /// After the stations of a blueprint changed: corrects origins, destinations and legs,
+        /// rebuilds the schedule of the updated leg (every leg when null) through its waypoints,
+        /// recalculates the rewards and stores the waypoints as the preset.
+        /// </summary>
+        public void GenerateWaypointsForBlueprint(ContractLeg updatedLeg)
+        {
+            CorrectAllOriginMandatoryDestinationAfterModification(null);
+            CorrectLegsAfterModification();
+
+            foreach (ContractLeg leg in Legs)
+            {
+                if (updatedLeg == null || leg == updatedLeg)
+                {
+                    List<StationVisit> extraVisits = leg.Schedule.ToList();
+                    Ctx.Deps.ContractController.RecalculateSchedule(leg, leg.Waypoints, MaxSpeed);
+                    if (leg.Schedule.Count == 0)
+                        leg.Schedule.AddRange(extraVisits);
+                }
+            }
+
+            CorrectLegsAfterModification();
+
+            foreach (ContractLeg leg in Legs)
+            {
+                leg.RecalculateReward();
+                if (updatedLeg == null || leg == updatedLeg)
+                    Ctx.Deps.ContractController.SetWaypointsPreset(leg, leg.Waypoints);
+            }
+        }
+
         public void SetStationVisitsMinimalDuration()
         {
             foreach (var visit in Legs.SelectMany(contractLeg => contractLeg.Schedule))
@@ -796,6 +857,8 @@ namespace Game.Contract
             private readonly bool? brakingPenalization;
             private readonly TimeSpan? acceptation;
             private readonly TimeSpan firstOffset;
+            private readonly TimeSpan? lastScheduledOffset;
+            private readonly string windowUuid;
 
             /// <summary>
             /// Kept out of serialization.
@@ -849,6 +912,8 @@ namespace Game.Contract
                 brakingPenalization = contract.BrakingPenalization;
                 acceptation = contract.Acceptation;
                 firstOffset = contract.FirstOffset;
+                lastScheduledOffset = contract.LastScheduledOffset;
+                windowUuid = contract.WindowUuid;
                 dispatchedCount = contract.DispatchedCount;
 
                 waveOccurrenceFactor = contract.WaveOccurrenceFactor;
@@ -930,6 +995,8 @@ namespace Game.Contract
 
                 // Set last so NextOffset is recomputed from the loaded FirstOffset and any
                 // replaced Period. The constructor computed it before either was assigned.
+                contract.LastScheduledOffset = lastScheduledOffset;
+                contract.WindowUuid = windowUuid;
                 contract.ScheduledCount = this.scheduledCount;
 
                 return contract;

@@ -95,6 +95,9 @@ namespace Game.Contract {
         public bool GenerationEnabled { get; set; }
         public List<Contract> Contracts { get; private set; } = new List<Contract>();
 
+        private List<ContractWindow> windows = new List<ContractWindow>();
+        public IReadOnlyList<ContractWindow> Windows => windows;
+
         public Utils.CachedLocalizedString LsTrialFailOmittedStation;
         public Utils.CachedLocalizedString LsTrialFailOmittedContractLeg;
 
@@ -896,7 +899,7 @@ namespace Game.Contract {
             // All legs of one instance share the ordinal and the offset, so their trains run
             // together.
             var ordinal = contract.ScheduledCount + 1;
-            TimeSpan offset = contract.NextOffset;
+            TimeSpan offset = NextInstanceOffset(contract) ?? contract.NextOffset;
 
             List<Train.Train> trains = new List<Train.Train>();
             foreach (ContractLeg contractLeg in contract.Legs) {
@@ -908,8 +911,77 @@ namespace Game.Contract {
                 trains.Add(train);
             }
 
+            contract.LastScheduledOffset = offset;
             contract.ScheduledCount = ordinal;
             return trains;
+        }
+
+        /// <summary>
+        /// The contract's next offset moved into its window; null when the contract has no window
+        /// reachable on its period grid (the caller then keeps the plain next offset).
+        /// </summary>
+        private TimeSpan? NextInstanceOffset(Contract contract) {
+            ContractWindow window = GetWindow(contract.WindowUuid);
+            if (window == null) return contract.NextOffset;
+            TimeSpan anchor = contract.Legs.First().Prototype.FirstScheduled.From;
+            return ContractWindowScheduling.NextOffsetAfter(contract.NextOffset - contract.Period, contract.Period, anchor, window);
+        }
+
+        public void SkipNextInstance(Contract contract) {
+            contract.LastScheduledOffset = NextInstanceOffset(contract) ?? contract.NextOffset;
+            contract.ScheduledCount = contract.ScheduledCount;
+        }
+
+        /// <summary>
+        /// Removes the contract's trains not yet dispatched and plans them again from the first of
+        /// them with the contract's current period.
+        /// </summary>
+        public void ReplanPendingInstances(Contract contract) {
+            List<Train.Train> pending = Deps.Timetable.GetScheduledTrains()
+                .Where(train => Equals(train.ContractLeg?.Contract, contract)).ToList();
+            if (pending.Count == 0) {
+                contract.ScheduledCount = contract.ScheduledCount;
+                return;
+            }
+            Train.Train first = pending.Where(train => train.ContractLeg == contract.Legs.First())
+                .OrderBy(train => train.OrdinalInContract).FirstOrDefault() ?? pending.OrderBy(train => train.OrdinalInContract).First();
+            Deps.Timetable.RemoveTrainsByContract(contract, train => pending.Contains(train));
+            contract.LastScheduledOffset = first.FirstScheduled.From - first.ContractLeg.Prototype.FirstScheduled.From - contract.Period;
+            contract.ScheduledCount = (first.OrdinalInContract ?? contract.ScheduledCount + 1) - 1;
+        }
+
+        public ContractWindow GetWindow(string uuid) {
+            return uuid == null ? null : windows.FirstOrDefault(window => window.Uuid == uuid);
+        }
+
+        public void UpsertWindow(string uuid, string name, TimeSpan start, TimeSpan end) {
+            ContractWindow window = GetWindow(uuid);
+            if (window == null) {
+                windows.Add(new ContractWindow(uuid, name, start, end));
+                return;
+            }
+            window.Name = name;
+            window.Start = start;
+            window.End = end;
+            Contracts.Where(contract => contract.WindowUuid == uuid).ToList().ForEach(CancelPendingInstancesOutsideWindow);
+        }
+
+        public void DeleteWindow(string uuid) {
+            windows.Remove(GetWindow(uuid));
+            Contracts.Where(contract => contract.WindowUuid == uuid).ToList().ForEach(contract => contract.WindowUuid = null);
+        }
+
+        /// <summary>
+        /// Cancels the contract's instances already in the timetable whose first leg starts outside the contract's window.
+        /// </summary>
+        public void CancelPendingInstancesOutsideWindow(Contract contract) {
+            ContractWindow window = GetWindow(contract.WindowUuid);
+            if (window == null) return;
+            HashSet<int?> outside = Deps.Timetable.GetScheduledTrains()
+                .Where(train => train.ContractLeg != null && train.ContractLeg == contract.Legs.First()
+                                && !TimeOfDayWindow.Contains(window.Start, window.End, train.FirstScheduled.From))
+                .Select(train => train.OrdinalInContract).ToHashSet();
+            Deps.Timetable.RemoveTrainsByContract(contract, train => outside.Contains(train.OrdinalInContract));
         }
 
         public void Reject(Contract contract) {
@@ -972,6 +1044,7 @@ namespace Game.Contract {
         public void Clear() {
             ClearBalances();
             Contracts.Clear();
+            windows.Clear();
             ClearPresets();
 
             ICEnabled = true;
@@ -1192,6 +1265,8 @@ namespace Game.Contract {
         [Serializable]
         public class SavedContractController {
             private readonly List<Contract.SavedContract> contracts;
+            [MessagePack.IgnoreMember] public List<Contract.SavedContract> Contracts => contracts;
+            private readonly List<ContractWindow.SavedContractWindow> windows;
             private readonly bool autoAccept;
             private readonly int disableReason;
 
@@ -1238,6 +1313,7 @@ namespace Game.Contract {
                     .ToList();
                 autoAccept = contractController.AutoAccept;
                 disableReason = contractController.disabledReason;
+                windows = contractController.windows.Select(window => new ContractWindow.SavedContractWindow(window)).ToList();
 
                 #region enableDirectionBackwardCompatibility (remove with r2024-замер)
 
@@ -1277,6 +1353,7 @@ namespace Game.Contract {
                 // A loaded game skips the first-time station initialization checks.
                 contractController.initialized = true;
                 contractController.Contracts = new List<Contract>();
+                contractController.windows = windows?.Select(window => window.Load()).ToList() ?? new List<ContractWindow>();
                 contracts.Select(savedContract => savedContract.Load())
                     .Where(contract => contract.IsOffered || contract.IsActive)
                     .ForEach(contract => { contractController.AddContract(contract); });

@@ -19,6 +19,11 @@ namespace Game.Contract
         private readonly IContractController contractController; //injection
         private const float DistancePaymentMultiplier = 1f;
         /// <summary>
+        /// Weight slot of coal contracts, the sixth slot of the weight arrays; TrainType has no coal
+        /// value, so the slot is named here.
+        /// </summary>
+        private const int CoalTypeIndex = 5;
+        /// <summary>
         /// This is the largest leg distance seen so far, starting at 20. It only ever grows,
         /// because each generated green contract raises it with Mathf.Max.
         /// </summary>
@@ -76,11 +81,11 @@ namespace Game.Contract
             }
             if (additionalCoalMine)
             {
-                weights[(int)TrainType.COAL] = 2;
+                weights[CoalTypeIndex] = 2;
             }
             if (hasInterCityContracts && additionalCoalMine)
             {
-                weights[(int) TrainType.COAL] = 1;
+                weights[CoalTypeIndex] = 1;
                 weights[(int) TrainType.IC] = 1;
             }
             // Any type the owning station has no positive weight for is zeroed. If every entry
@@ -96,7 +101,7 @@ namespace Game.Contract
                 
                 switch (type)
                 {
-                    case (int) TrainType.COAL:
+                    case CoalTypeIndex:
                         // This throws rather than returning null, so the exception escapes
                         // GenerateWithRetries, which only catches WheelFailedException.
                         throw new InvalidOperationException($"Type #{type} not supported");
@@ -595,6 +600,131 @@ namespace Game.Contract
             });
 
                    
+        }
+
+        /**
+         * Regional: border2border through an intermission station, where the train turns. The first
+         * leg arrives there and keeps the train, the second reuses it after the intermission and
+         * exits. With coach yard stabling researched, a train may also run from a border into a
+         * station with a coach yard (border2station) or leave a station with a stabled train
+         * (station2border), each as a single leg.
+         */
+        private Contract RandomRegContract(Station owningStation, ISet<Station> intermissionStations)
+        {
+            TrainRouting routing = GenerateTrainRouting(new double[] { 4, 1, 1, 0 });
+
+            return GenerateWithRetries(() =>
+            {
+                var contractNumber = contractController.GenerateContractNumber();
+                if (contractNumber == null)
+                {
+                    return null;
+                }
+
+                Contract regional = new (null, owningStation, TrainType.REG, contractNumber.Value.ToString(),
+                    false, Ctx.Deps.GameControllers.TimeController.CyclePeriod, 5, null, TrainTypeConfig.DefaultMaxSpeed(TrainType.REG));
+
+                switch (routing)
+                {
+                    case TrainRouting.BORDER2BORDER:
+                    {
+                        // A border owner starts the contract; any other owner is the turning
+                        // station when it may be one, otherwise a stop on the way there.
+                        var originStation = owningStation.BorderStation ? owningStation : RandomStation(true, TrainType.REG);
+                        var turnStation = !owningStation.BorderStation && intermissionStations.Contains(owningStation)
+                            ? owningStation
+                            : RandomStation(TrainType.REG, station => !station.BorderStation && intermissionStations.Contains(station));
+                        var destinationStation = RandomStation(true, TrainType.REG);
+                        if (originStation == null || turnStation == null || destinationStation == null)
+                        {
+                            return null;
+                        }
+
+                        ContractedStationVisit mandatoryStop = !owningStation.BorderStation && !Equals(owningStation, turnStation)
+                            ? new ContractedStationVisit(owningStation, false, false)
+                            : null;
+                        // Intermission of 10 to 30 minutes at the turning station.
+                        TimeSpan intermission = TimeSpan.FromMinutes(RandomUtils.Random.Next(10, 31));
+
+                        ContractLeg arrival = new (null, $"{contractNumber.Value}/I", regional, ReuseMode.ARRIVE_KEEP,
+                            new ContractedStationVisit(originStation, false, false), mandatoryStop,
+                            new ContractedStationVisit(turnStation, false, true), intermission);
+                        ContractLeg departure = new (null, $"{contractNumber.Value}/II", regional, ReuseMode.REUSE_EXIT,
+                            new ContractedStationVisit(turnStation, false, false), null,
+                            new ContractedStationVisit(destinationStation, false, false), TimeSpan.Zero);
+                        if (!AddRegionalLeg(regional, arrival) || !AddRegionalLeg(regional, departure))
+                        {
+                            return null;
+                        }
+                        break;
+                    }
+                    case TrainRouting.BORDER2STATION:
+                    {
+                        var originStation = owningStation.BorderStation ? owningStation : RandomStation(true, TrainType.REG);
+                        var destinationStation = !owningStation.BorderStation && owningStation.CoachYard != null
+                            ? owningStation
+                            : RandomStation(TrainType.REG, station => !station.BorderStation && station.CoachYard != null);
+                        if (originStation == null || destinationStation == null)
+                        {
+                            return null;
+                        }
+
+                        ContractLeg leg = new (null, contractNumber.Value.ToString(), regional, ReuseMode.ARRIVE_KEEP,
+                            new ContractedStationVisit(originStation, false, false), null,
+                            new ContractedStationVisit(destinationStation, false, true), TimeSpan.Zero);
+                        if (!AddRegionalLeg(regional, leg))
+                        {
+                            return null;
+                        }
+                        break;
+                    }
+                    case TrainRouting.STATION2BORDER:
+                    {
+                        var originStation = RandomStationWithFreeTrain(TrainType.REG);
+                        var destinationStation = owningStation.BorderStation ? owningStation : RandomStation(true, TrainType.REG);
+                        if (originStation == null || destinationStation == null)
+                        {
+                            return null;
+                        }
+
+                        ContractLeg leg = new (null, contractNumber.Value.ToString(), regional, ReuseMode.REUSE_EXIT,
+                            new ContractedStationVisit(originStation, false, false), null,
+                            new ContractedStationVisit(destinationStation, false, false), TimeSpan.Zero);
+                        if (!AddRegionalLeg(regional, leg))
+                        {
+                            return null;
+                        }
+                        break;
+                    }
+                    default:
+                        throw new NotImplementedException("Regional contract for routing " + routing.ToString());
+                }
+
+                regional.DelayPenalization = RandomUtils.GaussianRounded(1000, 100);
+                regional.WrongPlatformPenalization = RandomUtils.GaussianRounded(500, 100);
+                regional.PrimaryResearchAward = 0;
+                regional.SecondaryResearchAward = 1;
+                return regional;
+            });
+        }
+
+        /// <summary>
+        /// Routes the leg and prices it: a fixed part of 100 per intermission minute rounded up to
+        /// 500, and 850 per distance unit by speed. False when no route exists.
+        /// </summary>
+        private bool AddRegionalLeg(Contract regional, ContractLeg leg)
+        {
+            leg.RoutingResult = contractController.DetermineRouting(leg);
+            if (leg.RoutingResult == null)
+            {
+                return false;
+            }
+
+            leg.PaymentPerTrainFixed = MathUtils.Ceiling(leg.Intermission.TotalMinutes * 100.0, 500);
+            leg.PaymentPerTrainBySpeed = RandomUtils.GaussianRounded(
+                (int)(850 * leg.RoutingResult.Distance * DistancePaymentMultiplier), 500);
+            regional.Legs.Add(leg);
+            return true;
         }
 
         private Contract RandomUrbanContract(Station owningStation)

@@ -182,8 +182,8 @@ namespace Game.Contract
                             int costPerKm = 850;
                             // Example: 20 min intermission gives fixed 2000. A distance of 30
                             // gives 30*850+20 = 25520 before Ceiling.
-                            PaymentPerTrainFixed = ((Intermission.TotalMinutes * 100.00).Ceiling(500));
-                            PaymentPerTrainBySpeed = ((RoutingResult.Distance * costPerKm + Intermission.TotalMinutes).Ceiling(500));
+                            PaymentPerTrainFixed = (MathUtils.Ceiling(Intermission.TotalMinutes * 100.00, 500));
+                            PaymentPerTrainBySpeed = (MathUtils.Ceiling(RoutingResult.Distance * costPerKm + Intermission.TotalMinutes, 500));
                             PaymentPerStationMaximum = 0;
                             break;
                         case TrainType.COMMUTER:
@@ -194,7 +194,7 @@ namespace Game.Contract
                         case TrainType.URBAN:
                             PaymentPerTrainFixed = 0;
                             PaymentPerTrainBySpeed = 0;
-                            PaymentPerStationMaximum = (1500.0).Ceiling(800);
+                            PaymentPerStationMaximum = MathUtils.Ceiling(1500.0, 800);
                             break;
                         default:
                             break;
@@ -237,7 +237,7 @@ namespace Game.Contract
         private int ComputeReward(double speedFactor)
         {
             // Example: fixed 0, by-speed 20000, factor 0.8 gives 16000 before Ceiling.
-            int reward = this.PaymentPerTrainFixed + (this.PaymentPerTrainBySpeed * speedFactor).Ceiling(100);
+            int reward = this.PaymentPerTrainFixed + MathUtils.Ceiling(this.PaymentPerTrainBySpeed * speedFactor, 100);
             // Zero is returned as is so unpaid legs are not lifted to the 500 floor.
             if (reward == 0) return 0;
             // Math.Clamp throws when PaymentPerTrainMaximum is below 500, so any leg with a
@@ -274,6 +274,50 @@ namespace Game.Contract
             Train.Train trainController = LastFinished ?? Prototype;
             var (@from, to) = SectionEndpoints(trainController.ActualVisits, sectionIdx);
             return to.From - @from.To;
+        }
+
+        /// <summary>
+        /// Inserts a waypoint at the station directly after the given visit (first when the visit
+        /// is not a waypoint), then rebuilds the schedule and the contract's reward.
+        /// </summary>
+        public void AddWaypoint(StationVisit after, Station waypoint)
+        {
+            List<StationVisit> currentWaypoints = Waypoints;
+            int idx = currentWaypoints.IndexOf(after) + 1;
+            TimeSpan stopDuration = Contract.StopsAtEveryStation ? TrainController.DefaultStopDuration : TimeSpan.Zero;
+            currentWaypoints.Insert(idx, new StationVisit(TimeSpan.Zero, stopDuration, waypoint, null, false) {
+                RoutingRole = StationVisit.ERoutingRole.Waypoint
+            });
+            RecalculateScheduleWithWaypoints(currentWaypoints);
+        }
+
+        public void RemoveWaypoint(StationVisit waypoint)
+        {
+            List<StationVisit> currentWaypoints = Waypoints;
+            currentWaypoints.Remove(waypoint);
+            RecalculateScheduleWithWaypoints(currentWaypoints);
+        }
+
+        /// <summary>
+        /// Rebuilds the schedule through the waypoints, keeps them as the preset when that works,
+        /// shifts the following legs by the change of the gap to the next leg and recalculates the
+        /// reward of every leg.
+        /// </summary>
+        private void RecalculateScheduleWithWaypoints(List<StationVisit> currentWaypoints)
+        {
+            TimeSpan interval = Next?.Schedule.FirstOrDefault()?.To - Schedule.LastOrDefault()?.From ?? Intermission;
+            if (Ctx.Deps.ContractController.RecalculateSchedule(this, currentWaypoints)) {
+                Ctx.Deps.ContractController.SetWaypointsPreset(this, currentWaypoints);
+            }
+
+            TimeSpan? newInterval = Next?.Schedule.FirstOrDefault()?.From - Schedule.LastOrDefault()?.To;
+            if (newInterval != null && newInterval != interval) {
+                Contract.ShiftScheduleAfter(Schedule.Last(), interval - newInterval.Value);
+            }
+
+            foreach (ContractLeg leg in Contract.Legs) {
+                leg.RecalculateReward();
+            }
         }
 
         public int PossibleRewardImprovement()
@@ -334,7 +378,7 @@ namespace Game.Contract
                     distanceCorrection = preciseDistanceCount / routeDistance;
                 }
                 int commonTravelTime = routing.RouteDistances.Sum(distance =>
-                    (60f * (distanceCorrection * distance + averagePlatformLenght) / speed).Ceiling(1));
+                    MathUtils.Ceiling(60f * (distanceCorrection * distance + averagePlatformLenght) / speed, 1));
 
                 return TimeSpan.FromMinutes(commonTravelTime + atStationTime);
             }

@@ -149,6 +149,14 @@ namespace Game.Contract
         /// Schedules the contract's next instance, one train per leg; null for a rejected contract.
         /// </summary>
         List<Train.Train> ScheduleNextInstance(Contract contract);
+        void SkipNextInstance(Contract contract);
+        void ReplanPendingInstances(Contract contract);
+
+        IReadOnlyList<ContractWindow> Windows { get; }
+        ContractWindow GetWindow(string uuid);
+        void UpsertWindow(string uuid, string name, TimeSpan start, TimeSpan end);
+        void DeleteWindow(string uuid);
+        void CancelPendingInstancesOutsideWindow(Contract contract);
         /// <summary>
         /// Returns false when no schedule could be computed; overrideSpeed replaces the train speed
         /// for this run.

@@ -122,9 +122,9 @@ namespace Game.Delays {
             Ctx.Deps.UI.InfoPanelsController.ShowNotificationInfoPanel(
                 title,
                 body,
-                onClick: onClick,
-                onClickBounds: null,
-                duration: 10f,
+                onClickCallback: onClick,
+                focusLocation: null,
+                autoCloseTime: 10f,
                 panelLocation: InfoPanelModel.PanelLocation.Preferred
             );
         }
@@ -138,7 +138,7 @@ namespace Game.Delays {
             if (level == null) return false;
 
             ScoringModel scoring = level.LevelDefinition.ScoringModel;
-            return scoring == ScoringModel.Default || scoring == ScoringModel.Economy;
+            return scoring == ScoringModel.Score || scoring == ScoringModel.Economy;
         }
 
         /// <summary>True when the train starts at a border station.</summary>

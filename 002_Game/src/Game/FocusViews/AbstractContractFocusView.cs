@@ -69,7 +69,7 @@ namespace Game.FocusViews
             }
         }
 
-        protected abstract void RedrawPaths();
+        public abstract void RedrawPaths();
         protected abstract StationVisit VisitToShow(int idx);
 
         public void ShowLeg(ContractLeg contractLeg)

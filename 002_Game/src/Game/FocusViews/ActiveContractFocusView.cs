@@ -158,7 +158,7 @@ namespace Game.FocusViews
 			this.scheduleModifiedIndicatorModel.PanelShown = false;
 		}
 
-		protected override void RedrawPaths()
+		public override void RedrawPaths()
 		{
 			// Only the displayed leg searches its path again; other legs keep their current paths.
 			PlaceableGroup.OfType<ActiveContractLegPlaceable>().ForEach(placeable =>

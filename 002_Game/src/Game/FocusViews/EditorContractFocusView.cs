@@ -159,7 +159,7 @@ namespace Game.FocusViews
 			PrepareStationVisitEditingViews();
 		}
 
-		protected override void RedrawPaths()
+		public override void RedrawPaths()
 		{
 			PlaceableGroup.OfType<ContractLegPlaceable>().ForEach(placeable =>
 			{
@@ -171,7 +171,7 @@ namespace Game.FocusViews
 		{
 			modifiedLegIndex = addAfterLegIndex + 1;
 			// The new leg goes right after the given index and becomes the edited leg.
-			ContractLeg newLeg = new(Reuse: ReuseMode.ARRIVE_EXIT, Contract: Model, ContractNumber: Model.ContractNumber);
+			ContractLeg newLeg = new(null, Model.ContractNumber, Model, ReuseMode.ARRIVE_EXIT, null, null, null, TimeSpan.Zero);
 
 			Model.Legs.Insert(modifiedLegIndex, newLeg);
 			Model.CorrectLegsAfterModification();
@@ -233,7 +233,7 @@ namespace Game.FocusViews
 			// Calculate time of arriving 
 			TimeSpan currentArrivalTime = ClampCurrentTime(modifiedLegIndex == 0 ? null : Model.Legs[modifiedLegIndex - 1].Schedule.LastOrDefault()?.To + TimeSpan.FromMinutes(1));
 
-			StationVisit firstVisit = new StationVisit(currentArrivalTime, station)
+			StationVisit firstVisit = new StationVisit(currentArrivalTime, station, null)
 			{
 				RoutingRole = StationVisit.ERoutingRole.Contracted
 			};
@@ -287,7 +287,7 @@ namespace Game.FocusViews
 			// Predict station visit arrival and departure times depending on time of the adding visit
 			TimeSpan visitTime = ClampCurrentTime(after.To + TimeSpan.FromMinutes(1));
 
-			StationVisit newVisit = new StationVisit(visitTime, station)
+			StationVisit newVisit = new StationVisit(visitTime, station, null)
 			{
 				RoutingRole = StationVisit.ERoutingRole.Waypoint
 			};

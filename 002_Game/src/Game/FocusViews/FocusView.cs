@@ -15,7 +15,7 @@ namespace Game.FocusViews {
         /// Holds the placeables built by CreateView; it stays null until CreateView runs.
         /// </summary>
         protected PlaceableGroup PlaceableGroup;
-        protected T Model;
+        public T Model;
 
         /// <summary>
         /// Set once Destroy has run, so subclasses can tell that the view has been torn down.

@@ -85,7 +85,7 @@ namespace Game.FocusViews {
             PrepareStationVisitEditingViews();
         }
 
-        protected override void RedrawPaths() {
+        public override void RedrawPaths() {
             PlaceableGroup.OfType<ContractLegPlaceable>()
                 .ForEach(placeable => {
                     // Only the displayed leg searches its path again. Other legs keep the path
@@ -106,7 +106,7 @@ namespace Game.FocusViews {
                 if (station == null) return; // selection aborted, no station selected
 
                 AddWaypoint(after, station);
-            }, trackModifyingAction: true);
+            });
         }
 
         private void AddWaypoint(StationVisit after, Station waypoint) {

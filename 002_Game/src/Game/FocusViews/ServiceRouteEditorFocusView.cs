@@ -660,7 +660,7 @@ namespace Game.FocusViews
                 }
             }
             foreach (Semaphore frontier in frontierSet) {
-                Path path = Ctx.Deps.Interlocking.GetPathFrom(frontier, destination, false, true, false);
+                Path path = Ctx.Deps.Interlocking.GetPathFrom(frontier, destination, false, true);
                 if (path != null) {
                     return path;
                 }
@@ -682,7 +682,7 @@ namespace Game.FocusViews
             if (stepIndex <= 0 || stepIndex > route.Steps.Count || stepIndex > stepPaths.Count) {
                 return null;
             }
-            if (route.Steps[stepIndex - 1].Kind != EServiceRouteStepKind.Destination) {
+            if (route.Steps[stepIndex - 1].Kind != EServiceRouteStepKind.RouteTo) {
                 return null;
             }
             Path path = stepPaths[stepIndex - 1];

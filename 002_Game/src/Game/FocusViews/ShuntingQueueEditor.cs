@@ -140,9 +140,9 @@ namespace Game.FocusViews
             if (shuntingPath.Count > 1)
             {
                 ownGroup.Add(new TrackPathPlaceable(shuntingPath,
-                    Ctx.Deps.Colors.ContentHighlightColor, sortingOrder: 70, scale: 10f, dashed: true));
-                List<Vector2> vertexes = shuntingPath.OfType<IBendingConnection>().ToArray()
-                    .JoinBendingConnections().ToList();
+                    Ctx.Deps.Colors.ContentHighlightColor, sortOrder: 70, width: 10f, animate: true));
+                List<Vector2> vertexes = BendingLine.JoinBendingConnections(shuntingPath.OfType<IBendingConnection>().ToArray())
+                    .ToList();
                 if (vertexes.Count > 0)
                 {
                     ownGroup.Add(new RepeatedPathDecorationPlaceable(vertexes,
@@ -177,13 +177,13 @@ namespace Game.FocusViews
         {
             // Only one hover path exists at a time, and only for candidates still at their
             // starting point.
-            if (placeable.Phase != IShuntingCommandPlaceable.EPhase.InStatingPoint || hoverTrack != null)
+            if (placeable.Phase != IShuntingCommandPlaceable.EPhase.Candidate || hoverTrack != null)
             {
                 return;
             }
 
             hoverTrack = new TrackPathPlaceable(placeable.GetVisualizationPath(),
-                Ctx.Deps.Colors.HighlightedColor, sortingOrder: 71);
+                Ctx.Deps.Colors.HighlightedColor, sortOrder: 71);
             Ctx.Deps.PlaceableController.PlaceCoroutine(hoverTrack);
         }
 
@@ -205,7 +205,7 @@ namespace Game.FocusViews
         /// Each edit refreshes the panel model and then the map placeables before notifying the
         /// owner, so the callback sees the updated view.
         /// </summary>
-        private void ClearCommandsQueue()
+        public void ClearCommandsQueue()
         {
             commandPlaceableFactory.ClearCommandQueue();
             shuntingCommandQueueModel.OnModelChanged();
@@ -213,7 +213,7 @@ namespace Game.FocusViews
             onQueueEditedCallback();
         }
 
-        private void RemoveLastCommand()
+        public void RemoveLastCommand()
         {
             commandPlaceableFactory.RemoveLastQueuedCommand();
             shuntingCommandQueueModel.OnModelChanged();
@@ -230,7 +230,7 @@ namespace Game.FocusViews
             onQueueEditedCallback();
         }
 
-        private void OnCommandSecondaryAction(IShuntingCommand shuntingCommand)
+        public void OnCommandSecondaryAction(IShuntingCommand shuntingCommand)
         {
             commandPlaceableFactory.ClearUntil(shuntingCommand);
             shuntingCommandQueueModel.OnModelChanged();

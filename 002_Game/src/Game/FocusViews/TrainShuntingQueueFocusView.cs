@@ -23,6 +23,8 @@ namespace Game.FocusViews
         private ShuntingCommandPlaceableFactory commandPlaceableFactory;
         private ShuntingQueueEditor editor;
 
+        public ShuntingQueueEditor Editor => editor;
+
         public override bool ZoomToPlaceables => false;
         public override bool TimeHiddenForFocusView => true;
 
@@ -100,7 +102,7 @@ namespace Game.FocusViews
                 return;
             }
 
-            Ctx.Deps.EventManager.TriggerTrainStoppedAtSignal(Model, signal);
+            Ctx.Deps.EventManager.TriggerTrainStoppedAtSignal(Model, signal, false);
         }
 
         /// <summary>

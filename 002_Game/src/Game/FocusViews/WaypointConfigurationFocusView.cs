@@ -26,7 +26,7 @@ namespace Game.FocusViews
         public override void PrepareView(PlaceableGroup placeableGroup)
         {
             // The node sprite marks the waypoint itself, drawn from its station.
-            placeableGroup.Add(new NodePointSpritePlaceable(Model, Model.Station));
+            placeableGroup.Add(new NodePointSpritePlaceable(Model, Colors.GetStationColor(Model.Station)));
             waypointConfigurationPlaceable = new WaypointConfigurationPlaceable(Model);
             // The menu opens 96 world units above where the player interacted, so it does not
             // cover the waypoint it configures.

@@ -63,6 +63,14 @@ namespace Game.Hud
             HideAndShow(SetText(message), caller);
         }
 
+        /// <summary>
+        /// Like ShowMessage, but without the hover wait: the text shows at once.
+        /// </summary>
+        public void ShowMessageImmediate(string message, object caller)
+        {
+            HideAndShow(SetTextNow(message, TimeSpan.Zero), caller);
+        }
+
         public void ShowCustomContent(GameObject gameObject, object caller)
         {
             HideAndShow(SetPanel(gameObject), caller);

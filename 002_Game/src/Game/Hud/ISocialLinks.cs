@@ -69,7 +69,7 @@ namespace Game.Hud
         /// <summary>
         /// Opens the Rail Route Lanrivik page.
         /// </summary>
-        void OpenRailRouteLanrivik();
+        void OpenRailRouteJozic();
         
         /// <summary>
         /// Opens any address.

@@ -35,5 +35,16 @@ namespace Game.Level
         /// The only settable member here, so it can change after the settings object is built.
         /// </summary>
         bool HappyPassengersEnabled { get; set; }
+
+        // Expect Delays: set when a game enables it (EnableExpectDelaysCommand) and changed live
+        // through ApplyExpectDelaysSettingsCommand.
+        bool ExpectDelaysEnabled { get; set; }
+        Maintenance.DisruptionFrequency DisruptionFrequency { get; set; }
+        DegradationSpeed DegradationSpeed { get; set; }
+        StartingDegradation StartingDegradation { get; set; }
+        ArrivalJitterAmount ArrivalJitterAmount { get; set; }
+        Maintenance.RandomIncidentTypes EnabledIncidents { get; set; }
+        bool ConstructionTimeEnabled { get; set; }
+        int FreeServiceLocoAllowance { get; set; }
     }
 }

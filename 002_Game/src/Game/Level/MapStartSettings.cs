@@ -30,6 +30,14 @@ namespace Game.Level {
         public bool SignalsConstructionAllowed { get; private set; }
         public bool NarratedStoryEnabled { get; private set; } = true;
         public bool HappyPassengersEnabled { get; set; } = false;
+        public bool ExpectDelaysEnabled { get; set; } = false;
+        public Maintenance.DisruptionFrequency DisruptionFrequency { get; set; } = Maintenance.DisruptionFrequency.Normal;
+        public DegradationSpeed DegradationSpeed { get; set; } = DegradationSpeed.Normal;
+        public StartingDegradation StartingDegradation { get; set; } = StartingDegradation.Normal;
+        public ArrivalJitterAmount ArrivalJitterAmount { get; set; } = ArrivalJitterAmount.Normal;
+        public Maintenance.RandomIncidentTypes EnabledIncidents { get; set; } = Maintenance.RandomIncidentTypes.All;
+        public bool ConstructionTimeEnabled { get; set; } = true;
+        public int FreeServiceLocoAllowance { get; set; }
 
         public MapStartSettings() {
         }

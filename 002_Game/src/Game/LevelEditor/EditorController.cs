@@ -186,7 +186,7 @@ namespace Game.LevelEditor
       level.LevelDefinition.StoredAsSavedMap = true;
       // Throughput rewards are reset before saving so the stored map starts with none granted.
       Deps.ResearchController.ThroughputRewards.ForEach(throughputReward => throughputReward.Granted = false);
-      level.SavedMap = new SavedGame();
+      level.SavedMap = new SavedGame(null);
       var saveTask = Deps.StorageController.SaveLevel(level);
       // Waits at most 30 seconds; if the save is still running after that, it is not counted as
       // successful and the failure panel is shown.
@@ -206,9 +206,9 @@ namespace Game.LevelEditor
         
         Deps.UI.InfoPanelsController.ShowNotificationInfoPanel(
           title: null,
-          question: lsSaveFailed.GetLocalizedString(),
-          closeAction: null,
-          location: InfoPanelModel.PanelLocation.Preferred
+          text: lsSaveFailed.GetLocalizedString(),
+          onClickCallback: null,
+          panelLocation: InfoPanelModel.PanelLocation.Preferred
         );
       }
       
@@ -220,7 +220,7 @@ namespace Game.LevelEditor
 
     private void CaptureScreenshot(Action onFinish)
     {
-      Deps.ScreenshotController.CaptureScreenshot(Deps.StorageController.ScreenshotFileName(levelDefinition), scale: 0.5f);
+      Deps.ScreenshotController.CaptureScreenshot(Deps.StorageController.ScreenshotFileName(levelDefinition), ratio: 0.5f);
       onFinish?.Invoke();
     }
 

@@ -614,7 +614,7 @@ namespace Game.LevelEditor
         {
             // The save is started before the button changes to its saving state. onFinish is
             // passed to the save, so the screenshot refresh runs when saving completes.
-            StartCoroutine(Deps.EditorController.Save(onFinish: onFinish));
+            StartCoroutine(Deps.EditorController.Save(asNew: false, onFinish: onFinish));
 
 
             LsSavingText.FillLocalizedString(s => SaveButtonText.text = s);

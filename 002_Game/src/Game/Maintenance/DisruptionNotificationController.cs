@@ -75,7 +75,7 @@ namespace Game.Maintenance
             // The camera target is only available when the node has a board representation.
             Bounds? cameraTarget = node.BoardNode != null ? node.BoardNode.GetBounds() : (Bounds?)null;
             DisruptionSting.Play();
-            Deps.UI.InfoPanelsController.ShowNotificationInfoPanel(title, body, cameraTarget: cameraTarget, showTimeCountdown: AutoDismissTime, panelLocation: InfoPanelModel.PanelLocation.Preferred);
+            Deps.UI.InfoPanelsController.ShowNotificationInfoPanel(title, body, focusLocation: cameraTarget, autoCloseTime: AutoDismissTime, panelLocation: InfoPanelModel.PanelLocation.Preferred);
         }
 
         private void OnTrainBrokeDown(Train.Train train)
@@ -93,7 +93,7 @@ namespace Game.Maintenance
                     .GetLocalizedString(title, trainName);
 
             Bounds? cameraTarget = train.BoardTrain != null ? train.BoardTrain.GetBounds() : (Bounds?)null;
-            var data = new InfoPanelsController.NotificationData(title, body, cameraTarget: cameraTarget, showTimeCountdown: -1f);
+            var data = new InfoPanelsController.NotificationData(title, body, focusLocation: cameraTarget, autoCloseTime: -1f);
             var panel = new NotificationInfoPanelModel(InfoPanelModel.PanelLocation.Preferred, data);
             // Any earlier panel for the same train is dismissed first, so one train never holds
             // two breakdown panels.

@@ -162,7 +162,7 @@ namespace Game.Maintenance
 
                     // Buying also needs an operational depot, but the tooltip says nothing about
                     // that condition.
-                    row.BindEmpty(buyTooltip, canAffordNextLoco && depot.IsOperational, OnBuyLocoClicked);
+                    row.BindEmpty(buyTooltip, canAffordNextLoco && Building.ConstructionGate.IsOperational(depot), OnBuyLocoClicked);
                 }
 
                 rows.Add(row);

@@ -102,7 +102,7 @@ namespace Game.Maintenance
         /// <param name="allNodes">The full network node list (nodes and connections).</param>
         public static void Seed(IReadOnlyList<Node> allNodes, StartingDegradation level, System.Random rng)
         {
-            if (level == StartingDegradation.None)
+            if (level == StartingDegradation.Off)
             {
                 return;
             }

@@ -35,5 +35,7 @@ namespace Game.Placeables
         /// Takes both the placeable and its board object.
         /// </summary>
         void ReturnToPool(IPlaceable placeable, Items.BoardPlaceable boardPlaceable);
+        GameObject PlaceableHolder { get; }
+        Coroutine StartCoroutine(IEnumerator routine);
     }
 }

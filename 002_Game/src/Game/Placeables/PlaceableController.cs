@@ -28,6 +28,7 @@ namespace Game.Placeables
         public static readonly float ZPosition = -10;
 
         public GameObject PlaceableHolder;
+        GameObject IPlaceableController.PlaceableHolder => PlaceableHolder;
         public GameObject CanvasPlaceableHolder;
 
         /// <summary>

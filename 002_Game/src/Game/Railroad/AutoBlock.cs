@@ -293,8 +293,8 @@ namespace Game.Railroad
             if (train.BoardTrain != null)
             {
                 train.BoardTrain.TrainLabel.UpdatePosition(
-                    label: TrainLabelPosition(train),
-                    animated: false);
+                    position: TrainLabelPosition(train),
+                    local: false);
             }
         }
 

@@ -327,11 +327,11 @@ namespace Game.Railroad
             {
                 var from = workingPoints[Idx(i - 1)];
                 var to = workingPoints[Idx(i)];
-                var lenUnitVec = (to - from).ScalePoint(0);
+                var lenUnitVec = GameBoard.ScalePoint(to - from, 0);
                 var magnitudeOfUnitV = lenUnitVec.magnitude;
                 if (magnitudeOfUnitV >= worldDistance)
                 {
-                    return Vector2.MoveTowards(from.ScalePoint(0), to.ScalePoint(0), worldDistance);
+                    return Vector2.MoveTowards(GameBoard.ScalePoint(from, 0), GameBoard.ScalePoint(to, 0), worldDistance);
                 }
 
                 worldDistance -= magnitudeOfUnitV;

@@ -101,6 +101,12 @@ namespace Game.Railroad
         /// While shunting, the limit is capped at the shunting maximum, e.g. a 200 km/h segment
         /// reports min(200, shunting cap).
         /// </summary>
+        public void EnterBreakdownShunting()
+        {
+            AllocationState = State.Shunting;
+            (this as Track)?.UpdateShunting();
+        }
+
         public int MaxSpeedKmph => AllocationState != State.Shunting
             ? Speeds[MaxSpeedIdx]
             : Math.Min(Speeds[MaxSpeedIdx], Shunting.Shunting.MaxSpeedKmph); // km/h

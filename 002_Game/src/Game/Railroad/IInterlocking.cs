@@ -13,6 +13,7 @@ namespace Game.Railroad
         Dictionary<Node, List<Path>> PossiblePaths { get; }
 
         void MatchDefaultPaths();
+        string GetDefaultPathsDigest();
         /// <summary>
         /// allowNonFreeNodes and allowInactiveNodes widen the search to occupied or inactive nodes;
         /// shunting picks shunting routes.
@@ -33,5 +34,9 @@ namespace Game.Railroad
         void Clear();
         bool AreStationsConnected(Station station1, Station station2);
         void EnsureKeyWithSearch(Node origin);
+        /// <summary>
+        /// True from the start of an InterlockingBuilder.Build until its paths have been added.
+        /// </summary>
+        bool RebuildInFlight { get; set; }
     }
 }

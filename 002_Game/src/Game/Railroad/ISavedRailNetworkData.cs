@@ -32,7 +32,7 @@ namespace Game.Railroad
 	[Union(18, typeof(RelaySensor.SavedRailNetworkData))]
 	[Union(19, typeof(ShuntingSensor.SavedRailNetworkData))]
 	[Union(20, typeof(Platform.SavedRailNetworkData))]
-	public interface ISavedRailNetworkData
+	public interface ISavedRailNetworkData : ISavedModelObjectData
 	{
 		/// <summary>
 		/// Create, Link and AfterLinked are separate steps so that node links can be formed after
@@ -41,5 +41,6 @@ namespace Game.Railroad
 		Node Create();
 		void Link(Node node);
 		void AfterLinked(Node node);
+		Game.Building.IModelObject ISavedModelObjectData.Create() => Create();
 	}
 }

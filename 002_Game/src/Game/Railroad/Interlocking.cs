@@ -21,6 +21,8 @@ namespace Game.Railroad
 
         public Dictionary<Node, List<Path>> PossiblePaths => possiblePaths;
 
+        public bool RebuildInFlight { get; set; }
+
         public void MatchDefaultPaths()
         {
             // Old defaults may refer to nodes that have since been replaced; each is looked up
@@ -49,6 +51,15 @@ namespace Game.Railroad
             }
         }
         
+        /// <summary>
+        /// The default paths as their routes' node names, sorted, so two peers can compare them.
+        /// </summary>
+        public string GetDefaultPathsDigest()
+        {
+            return string.Join(";", defaultPaths.Select(path => string.Join(">", path.Route.Select(node => node.Name)))
+                .OrderBy(route => route, System.StringComparer.Ordinal));
+        }
+
         public IEnumerable<Path> GetPossiblePaths(Semaphore origin, bool shunting = false, bool allowNonFreeNodes = false, bool allowInactiveNodes = false)
         {
             EnsureKeyWithSearch(origin);
@@ -429,11 +440,13 @@ namespace Game.Railroad
         public System.Threading.Tasks.Task Build()
         {
             Ctx.Deps.Interlocking.Clear();
+            Ctx.Deps.Interlocking.RebuildInFlight = true;
             // Path finding runs on a worker thread; the results are added back on the calling
             // synchronization context, since AddPaths touches shared game state.
             return System.Threading.Tasks.Task.Run(FindPaths).ContinueWith(pathFindingTask =>
                                                                            {
                                                                                AddPaths(pathFindingTask.Result);
+                                                                               Ctx.Deps.Interlocking.RebuildInFlight = false;
                                                                            }, System.Threading.Tasks.TaskScheduler.FromCurrentSynchronizationContext());
         }
 

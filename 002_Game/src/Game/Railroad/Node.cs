@@ -37,6 +37,31 @@ namespace Game.Railroad
         }
         public IBoardObject BoardObject => BoardNode;
 
+        // Maintenance (Game/Maintenance): tracks, switches, signals, auto blocks and sensors wear
+        // from 1 (new) towards 0 and may malfunction.
+        public bool HasCondition => this is Track || this is Switch || this is Semaphore || this is AutoBlock
+                                    || this is Sensor.AutoSignalSensor;
+        public float Condition { get; set; } = 1f;
+        public bool IsMalfunctioned { get; private set; }
+
+        public Maintenance.MaintenanceStatus MaintenanceStatus => IsMalfunctioned
+            ? Maintenance.MaintenanceStatus.Malfunctioned
+            : Context.Ctx.Deps.MaintenanceBalanceProfile?.GetStatus(Condition) ?? Maintenance.MaintenanceStatus.Healthy;
+
+        public void SetMalfunctioned(bool malfunctioned)
+        {
+            IsMalfunctioned = malfunctioned;
+        }
+
+        public Maintenance.DisruptionType GetDisruptionTypeForNode() => this switch
+        {
+            Switch => Maintenance.DisruptionType.SwitchMalfunction,
+            Semaphore => Maintenance.DisruptionType.SignalMalfunction,
+            AutoBlock => Maintenance.DisruptionType.AutoBlockMalfunction,
+            Sensor.AutoSignalSensor => Maintenance.DisruptionType.SensorMalfunction,
+            _ => Maintenance.DisruptionType.TrackDefect
+        };
+
         /// <summary>
         /// Default top speed for a node; subclasses may override it.
         /// </summary>
@@ -65,6 +90,7 @@ namespace Game.Railroad
             }
         }
         public string FriendlyName;
+        string IModelObject.FriendlyName => FriendlyName;
         public bool BuiltFromInventory { get; set; }
 
         public bool Active
@@ -116,6 +142,7 @@ namespace Game.Railroad
 
         public abstract string GetNamePrefix();
         public abstract ISavedRailNetworkData GetSavedRailNetworkData();
+        public ISavedModelObjectData GetSavedModelObjectData() => GetSavedRailNetworkData();
 
         protected Node()
         {
@@ -184,6 +211,11 @@ namespace Game.Railroad
         public void SetNameAfterLoad(string name)
         {
             Name = name;
+        }
+
+        public void SetFriendlyName(string friendlyName)
+        {
+            FriendlyName = friendlyName;
         }
 
         /// <summary>
@@ -290,6 +322,18 @@ namespace Game.Railroad
         public bool CanResetAllocationNode()
         {
             return Trains.Count == 0 && AllocationState != State.Free;
+        }
+
+        /// <summary>
+        /// Puts every connection a broken-down train stands on into shunting, so a service loco may
+        /// come onto it and couple.
+        /// </summary>
+        public static void MarkBrokenDownSpan(Train.Train train)
+        {
+            foreach (Node node in train.OccupiedNodes)
+            {
+                (node as Connection)?.EnterBreakdownShunting();
+            }
         }
 
         public void ResetAllocationState()

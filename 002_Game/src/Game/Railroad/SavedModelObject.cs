@@ -70,7 +70,7 @@ namespace Game.Railroad
       newNode.SetFriendlyName(Utils.StringUtils.IsNullEmptyOrWhiteSpace(FriendlyName)  ? Name.Replace("Node:", "") : FriendlyName);
       if (InternalState != null)
       {
-        InternalState.Load(newNode);
+        InternalState.Load(newNode, Game.Context.Ctx.Deps.NodeRepository);
       }
 
       // Sinks are always loaded active; other nodes take the legacy flag only when an old save set

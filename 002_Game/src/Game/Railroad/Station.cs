@@ -84,6 +84,11 @@ namespace Game.Railroad {
 		public bool BuiltFromInventory { get; set; }
 
 		public IBoardObject BoardObject => StationSign;
+		string IModelObject.Name => Name;
+		string IModelObject.FriendlyName => LocalizedName;
+		// A station has no model-object save data; it is sent over the network by reference only.
+		ISavedModelObjectData IModelObject.GetSavedModelObjectData() => null;
+		void IModelObject.SetNameAfterLoad(string name) => Name = name;
 
 		public bool HasPassengerContract => Ctx.Deps.ContractController.Contracts.Any(c => c.IsActive && c.TrainType != default(TrainType) && c.Stations.Contains(this));
 

@@ -296,6 +296,8 @@ namespace Game.Railroad
             UpdateLinks();
         }
 
+        public bool CanBeSwitched() => AllocationState == Node.State.Free;
+
         public bool ChangeConnectionForward()
         {
             // The setting can only be changed while no train holds the switch.

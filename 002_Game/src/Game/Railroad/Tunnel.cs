@@ -65,7 +65,7 @@ namespace Game.Railroad
         {
             // Rounds up to the next multiple of 10, so a bent line of 43 gives 50 and one of
             // exactly 40 stays 40.
-            return BendingLine.Length.Ceiling(10);
+            return MathUtils.Ceiling(BendingLine.Length, 10);
         }
 
         /// <summary>

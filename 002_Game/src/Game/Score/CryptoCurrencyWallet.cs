@@ -714,6 +714,15 @@ namespace Game.Score
             return (delayPenalty, onTime);
         }
 
+        /// <summary>
+        /// The on-time bonus is kept while the delay stays strictly under the contract's award
+        /// allowance, as in ComputeDelayPenalization.
+        /// </summary>
+        public static bool IsOnTimeBonusKept(Train train, TimeSpan delay)
+        {
+            return train.ContractLeg.Contract.AwardAllowance > delay;
+        }
+
         private void AddRewardWithAnimation(Train train)
         {
             int primaryResearchReward = train.ContractLeg.Contract.PrimaryResearchAward;

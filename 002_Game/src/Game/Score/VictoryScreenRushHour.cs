@@ -396,7 +396,7 @@ public class VictoryScreenRushHour : Hud.Modals.AbstractModal
         modalShownAfterGameOver = false;
         
         // None is not a valid comparison domain, so it falls back to the player's own best game.
-        if (currentBenchmarkDomain == BenchmarkDomain.None)
+        if (currentBenchmarkDomain == BenchmarkDomain.CurrentGame)
             currentBenchmarkDomain = BenchmarkDomain.OwnBestGame;
 
         actionOnNextWaveClicked = null;
@@ -898,10 +898,10 @@ public class VictoryScreenRushHour : Hud.Modals.AbstractModal
         yield return null;
 
         waveBenchmarksGraph.ShowGraph(dataset, GraphIntTimeSpan.GraphVisualType.horizontalLineGraph,
-            minX: 0, maxX: 10, minY: TimeSpan.Zero, maxY: TimeSpan.FromMinutes(1),
+            defaultXMinimum: 0, defaultXMaximum: 10, defaultYMinimum: TimeSpan.Zero, defaultYMaximum: TimeSpan.FromMinutes(1),
             (x) => $"{x}", (y) => $"{y.Minutes:D2}:{y.Seconds:D2}",
             lsBenchmarkGraphXDescription.GetLocalizedString(), lsBenchmarkGraphYDescription.GetLocalizedString(),
-            null, highlightX: 10);
+            null);
         
         // Data points are zero-based, while wave numbers start at 1.
         waveBenchmarksGraph.HighlightDataPoint(modalShownForWave - 1);

@@ -221,7 +221,7 @@ namespace Game.Score {
         }
 
         private List<TimeSpan> WavesDurations(IncreasingScore.BenchmarkDomain domain) {
-            if (domain == IncreasingScore.BenchmarkDomain.Player) {
+            if (domain == IncreasingScore.BenchmarkDomain.CurrentGame) {
                 return currentGameWavesDuration;
             }
             return Deps.GameControllers.IncreasingScore.GetBenchmarkWavesDurations(domain);

@@ -13,6 +13,11 @@ namespace Game.Time
         /// </summary>
         public TimeSpan CurrentTime { get; }
         public TimeSpan RealPlayTime { get; }
+
+        /// <summary>
+        /// The later of the given time and the current game time; null means the current time.
+        /// </summary>
+        TimeSpan ClampCurrentTime(TimeSpan? notEarlierThan);
         
         public int CurrentCycleOrdinal { get; }
         

@@ -66,6 +66,12 @@ namespace Game.Time
         public TimeSpan CurrentTime { get; private set; }
         public TimeSpan RealPlayTime { get; private set; }
 
+        public TimeSpan ClampCurrentTime(TimeSpan? notEarlierThan)
+        {
+            if (notEarlierThan != null && notEarlierThan > CurrentTime) return (TimeSpan)notEarlierThan;
+            return CurrentTime;
+        }
+
         public float TimeMultiplier
         {
             get
@@ -459,7 +465,7 @@ namespace Game.Time
             timeMultiplier = multiplier;
         }
 
-        public static TimeSpan CeilToNextMinute(TimeSpan baze, TimeSpan offset)
+        public static TimeSpan CeilToNextMinute(TimeSpan baze, TimeSpan offset = default)
         {
             TimeSpan timeSpan = baze + offset;
 

@@ -184,7 +184,7 @@ namespace Game.Time
                         timeTextSS.gameObject.SetActive(false);
                         timeFlipper.gameObject.SetActiveWithCheck(true);
 
-                        StartCoroutine(timeFlipper.FlipToTime(TimeSpan.Zero, false, DigitFlipper.DigitAnimationStyle.EnumerateDown, animateSeconds: Deps.WavesScore.AnimatedTime));
+                        StartCoroutine(timeFlipper.FlipToTime(TimeSpan.Zero, false, DigitFlipper.DigitAnimationStyle.EnumerateDown, customStartTime: Deps.WavesScore.AnimatedTime));
                     }
 
                     animatedTimeWasLastShown = true;

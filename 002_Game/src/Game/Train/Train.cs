@@ -274,7 +274,7 @@ namespace Game.Train {
                 ? IsKeepType
                     ? ReuseMode.REUSE_KEEP
                     : IsKeepType ? ReuseMode.ARRIVE_EXIT : ReuseMode.REUSE_EXIT
-                : IsKeepType && TrainType == Game.Contract.TrainType.ARRIVAL
+                : IsKeepType && TrainType == Game.Contract.TrainType.FREIGHT
                     ? ReuseMode.ARRIVE_DISAPPEAR
                     : IsKeepType
                         ? ReuseMode.ARRIVE_KEEP
@@ -308,6 +308,39 @@ namespace Game.Train {
         public bool StopAndReverse { get; set; }
 
         public bool NoBrakingPenalization { get; set; }
+
+        // Service locos (MaintenanceDepot, ServiceRouteController) and incidents (Game/Maintenance).
+        public bool IsServiceLoco { get; set; }
+        public bool MaintenanceMode { get; set; }
+        public bool GoForward { get; set; }
+        public bool ExitViaSink { get; set; }
+        public SinkEntry ParkedAtSink { get; set; }
+        public Maintenance.Routes.ServiceRouteRun ActiveRouteRun { get; set; }
+        public bool UnderTow { get; set; }
+        public bool IsBrokenDown => StopReasons.Contains(StopReason.BrokenDown);
+        public TimeSpan? IncidentReleaseAt { get; set; }
+        /// <summary>
+        /// Total delay the incidents have caused this train.
+        /// </summary>
+        public TimeSpan IncidentDelay { get; set; }
+        public bool HadBreakdown { get; set; }
+        /// <summary>
+        /// A train (not itself a service loco) that carries a coupled service-unit locomotive.
+        /// </summary>
+        public bool HasEmbeddedServiceUnit => !IsServiceLoco && Vehicles.OfType<Locomotive>().Any(loco => loco.IsServiceUnit);
+        public TimeSpan EntryDelay { get; set; }
+        public TimeSpan Delay { get; set; }
+
+        public void ClearReverseOrders() {
+            ReverseOnceStopped = false;
+            StopAndReverse = false;
+            StopReasons.Remove(StopReason.Reversing);
+        }
+
+        /// <summary>
+        /// A route is requested only once an unallocated signal stands ahead of the head.
+        /// </summary>
+        public bool NeedsRouteAhead() => OnBoard && ActingSignalAhead != null;
 
         public Connection Head =>
             OnBoard && OccupiedNodes.Count != 0

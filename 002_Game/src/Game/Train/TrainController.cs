@@ -21,6 +21,8 @@ namespace Game.Train
         IncompleteSchedule,
         NoStop,
         UnfinishedTrial,
-        DestinationCoachYard
+        DestinationCoachYard,
+        BrokenDown,
+        Incident
     }
 }

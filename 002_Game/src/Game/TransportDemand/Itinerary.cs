@@ -125,7 +125,7 @@ namespace Game.TransportDemand {
 
                 foreach (var (train, stopFromCurrent) in FilterFor(currentStation)
                              .Get(currentStation, current.Section.Arrival, maxArrival)) {
-                    if (train.TrainType == TrainType.PASSENGER) { continue; }
+                    if (train.TrainType == TrainType.FREIGHT) { continue; }
                     if (stopFromCurrent.NonStop) { continue; }
 
                     var visitedScheduledVisit = false;
@@ -161,7 +161,7 @@ namespace Game.TransportDemand {
 
             // A long-haul journey may only end at a cargo contract train's last scheduled stop on
             // the final leg of its contract.
-            if (LongHaul && !(current.Section.Train?.ContractLeg.Contract.TrainType is TrainType.FULL_TIME_CARGO or TrainType.PART_TIME_CARGO &&
+            if (LongHaul && !(current.Section.Train?.ContractLeg.Contract.TrainType is TrainType.IC or TrainType.REG &&
                 current.Section.Train.ScheduledVisits.Last() == current.Section.DisembarkAt &&
                 current.Section.Train.ContractLeg.Next == null)) { return false; }
 

@@ -80,7 +80,7 @@ namespace Game.TransportDemand
 		/// qualifies. When nonConnectedOnly is true only stations without a passenger contract are
 		/// kept, when false only stations with one are kept, and null keeps both.
 		/// </summary>
-		public bool Randomize(float minDistance, float maxDistance, bool longHaul, bool? nonConnectedOnly)
+		public bool Randomize(float minDistance, float maxDistance, bool longHaul = false, bool? nonConnectedOnly = null)
 		{
 			// Get a candidate list of stations
 			List<Station> candidateStations = CandidateStations(Origin, minDistance, maxDistance, longHaul).ToList();
@@ -219,7 +219,7 @@ namespace Game.TransportDemand
 			// Other changes to it leave Status untouched.
 			bool wasPossible = Itinerary.Possible;
 
-			Itinerary.OnContractAccepted(NextInsertionTime);
+			Itinerary.OnContractAccepted(NextInsertionTime, 0, null);
 
 			if (Itinerary.Possible != wasPossible)
 			{
@@ -234,7 +234,7 @@ namespace Game.TransportDemand
 			if (!Destination.Active) return;
 
 			bool wasPossible = Itinerary.Possible;
-			Itinerary.OnTrainScheduleChanged(NextInsertionTime, train: train, updatedVisits: updatedVisits);
+			Itinerary.OnTrainScheduleChanged(NextInsertionTime, 0, null, updatedTrain: train, updatedVisits: updatedVisits);
 
 			if (Itinerary.Possible != wasPossible)
 			{
@@ -249,7 +249,7 @@ namespace Game.TransportDemand
 			if (!Destination.Active) return;
 
 			bool wasPossible = Itinerary.Possible;
-			Itinerary.OnContractRejected(NextInsertionTime);
+			Itinerary.OnContractRejected(NextInsertionTime, 0, null);
 
 			if (Itinerary.Possible != wasPossible)
 			{
@@ -286,6 +286,21 @@ namespace Game.TransportDemand
 				travels = transportDemand.Travels
 					.Select(t => new Travel.SavedTravel(t))
 					.ToList();
+			}
+
+			public TransportDemand Load()
+			{
+				var transportDemand = new TransportDemand(from.Load(), minute)
+				{
+					Destination = to?.Load(),
+					LongHaul = longHaul,
+					Status = status,
+					Reward = reward ?? 0,
+					RewardPaid = rewardPaid,
+					Itinerary = itinerary?.Load()
+				};
+				transportDemand.Travels.AddRange(travels.Select(t => t.Load(transportDemand)));
+				return transportDemand;
 			}
 		}
 	}

@@ -35,7 +35,7 @@ namespace Game.TransportDemand
             // chosen.
             iconText.text = TransportDemandsController.GetIconCode(status);
             iconBorder.color = Ctx.Deps.TransportDemandsController.GetIconColor(status);
-            iconBackground.color = Ctx.Deps.TransportDemandsController.GetIconColor(status, isIconBackground : true);
+            iconBackground.color = Ctx.Deps.TransportDemandsController.GetIconColor(status, background : true);
         }
     }
 }

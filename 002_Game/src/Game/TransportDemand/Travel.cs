@@ -183,7 +183,7 @@ namespace Game.TransportDemand
         {
             // Long-haul travels end only when their train has been disposed after reaching the destination sink
             var earlySinkForLongHaul = TransportDemand.LongHaul
-                                       && CurrentTrain?.TrainType is TrainType.Freight or TrainType.MixedTypes
+                                       && CurrentTrain?.TrainType is TrainType.IC or TrainType.REG
                                        && CurrentTrain.LastVisited?.Station == TransportDemand.Destination
                                        && CurrentTrain.Disposed;
 

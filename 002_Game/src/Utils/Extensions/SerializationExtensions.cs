@@ -86,7 +86,7 @@ namespace Utils.Extensions
             IModelObject modelObject;
             if (!isNode)
             {
-                modelObject = Game.Context.Ctx.Deps.PlaceableController.GetModelObjectByName<IModelObject>(name);
+                modelObject = Game.Context.Ctx.Deps.PlaceableController.GetModelObjectsOfType<IModelObject>().FirstOrDefault(placed => placed.Name == name);
             }
             else
             {

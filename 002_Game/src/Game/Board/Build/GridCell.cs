@@ -317,7 +317,7 @@ namespace Game.Board.Build
                 {
                     var state = boardTrack.State;
                     // Pieces selected or hovered by the eraser are treated as absent.
-                    if (state != VisualState.EraserSelected && state != VisualState.EraserHover)
+                    if (state != VisualState.Ghost && state != VisualState.Hidden)
                     {
                         return boardTrack;
                     }

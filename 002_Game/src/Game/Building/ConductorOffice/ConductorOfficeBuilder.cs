@@ -23,7 +23,7 @@ namespace Game.Building.ConductorOffice
             // Done here so the preview office is tied to nearestStation before the placeable
             // exists.
             modelObject.SetAssignedStation(nearestStation);
-            return new ConductorOfficePlaceable(modelObject: modelObject);
+            return new ConductorOfficePlaceable(null, modelObject);
         }
     }
 }

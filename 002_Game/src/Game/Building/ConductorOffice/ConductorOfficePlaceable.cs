@@ -4,7 +4,6 @@ using Game.Building.Office;
 using Game.Context;
 using Game.Placeables.Items;
 using Game.Placeables;
-using ModestTree;
 using UnityEngine;
 using Utils;
 

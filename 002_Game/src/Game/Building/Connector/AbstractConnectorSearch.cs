@@ -64,7 +64,7 @@ namespace Game.Building.Connector
         /// from that cell.
         /// </summary>
         protected static readonly GridDirection Beyond = 
-            new GridDirection(int.MaxValue, int.MaxValue);
+            new GridDirection(new[] { int.MaxValue, int.MaxValue });
         
         /// <summary>
         /// When true, the search returns right after the first destination is processed instead of

@@ -19,6 +19,24 @@ namespace Game.Building.Office
         public Vector2? GrabbedFrom => GridPoint;
         public IBoardObject BoardObject { get; set; }
         public Station Station { get; private set; }
+        /// <summary>
+        /// Like a node's name, it is made of the type and the grid point, so it changes when the
+        /// office moves.
+        /// </summary>
+        public string Name => $"{GetType().Name}:{GridPoint.x}:{GridPoint.y}";
+        public string FriendlyName => Name;
+
+        public ISavedModelObjectData GetSavedModelObjectData() => new OfficeNetworkDataWrapper(this switch
+        {
+            DispatcherOffice.DispatcherOffice office => new DispatcherOffice.DispatcherOffice.SavedDispatcherOffice(office),
+            ConductorOffice.ConductorOffice office => new ConductorOffice.ConductorOffice.SavedConductorOffice(office),
+            SurveyOffice.SurveyOffice office => new SurveyOffice.SurveyOffice.SavedSurveyOffice(office),
+            SchedulerOffice.SchedulerOffice office => new SchedulerOffice.SchedulerOffice.SavedSchedulerOffice(office),
+            _ => null
+        });
+
+        // The name follows from the grid point, which the saved data already restores.
+        public void SetNameAfterLoad(string name) { }
 
         protected Office(Vector2 gridPoint, Station station = null)
         {

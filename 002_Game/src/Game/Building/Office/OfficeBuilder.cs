@@ -61,7 +61,7 @@ namespace Game.Building.Office
 
             var boardOffice = (TBoardOffice) GetOwnBoardObject();
             // Resets the connector so no line is left behind after deselection.
-            boardOffice.UpdateConnector(Vector3.zero);
+            boardOffice.UpdateConnector(Vector3.zero, null);
         }
 
         /// <summary>

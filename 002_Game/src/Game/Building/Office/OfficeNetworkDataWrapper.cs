@@ -21,6 +21,12 @@ namespace Game.Building.Office {
         /// <summary>
         /// Each call loads a new model object from the saved data.
         /// </summary>
-        public IModelObject Create() => this.savedOffice.Load();
+        public IModelObject Create() => this.savedOffice switch {
+            DispatcherOffice.DispatcherOffice.SavedDispatcherOffice saved => saved.Load(),
+            ConductorOffice.ConductorOffice.SavedConductorOffice saved => saved.Load(),
+            SurveyOffice.SurveyOffice.SavedSurveyOffice saved => saved.Load(),
+            SchedulerOffice.SchedulerOffice.SavedSchedulerOffice saved => saved.Load(),
+            _ => null
+        };
     }
 }

@@ -40,7 +40,7 @@ namespace Game.Building.Office
             base.Interlink();
             // Links the model back to its board object, so SetAssignedStation can refresh the
             // highlight.
-            modelObject.BoardObject = BoardPlaceable;
+            modelObject.BoardObject = (IBoardObject) BoardPlaceable;
         }
 
         public override void BoardObjectLeftClicked()

@@ -23,7 +23,7 @@ namespace Game.Building.PerpetualCircuit
                 executing = value;
                 if (BoardPerpetualCircuit != null)
                 {
-                    BoardPerpetualCircuit.State = executing ? VisualState.Normal : VisualState.InstallationImpossible;
+                    BoardPerpetualCircuit.State = executing ? VisualState.Normal : VisualState.Disabled;
                     BoardPerpetualCircuit.Refresh();
                 }
             }
@@ -48,6 +48,11 @@ namespace Game.Building.PerpetualCircuit
         public Vector2 GridPoint => Semaphore.GridPoint;
 
         public IBoardObject BoardObject => BoardPerpetualCircuit;
+        public string Name => $"{nameof(PerpetualCircuit)}:{GridPoint.x}:{GridPoint.y}";
+        public string FriendlyName => Name;
+        public ISavedModelObjectData GetSavedModelObjectData() => new SavedPerpetualCircuit(this);
+        // The name follows from the semaphore's grid point, which the saved data already restores.
+        public void SetNameAfterLoad(string name) { }
         public BoardPerpetualCircuit BoardPerpetualCircuit { get; set; }
 
         
@@ -60,7 +65,7 @@ namespace Game.Building.PerpetualCircuit
         /// Save form that keeps only a reference to the semaphore; Executing is not saved.
         /// </summary>
         [Serializable]
-        public class SavedPerpetualCircuit
+        public class SavedPerpetualCircuit : ISavedModelObjectData
         {
             private Railroad.SavedNodeReference semaphore;
 
@@ -76,6 +81,8 @@ namespace Game.Building.PerpetualCircuit
                 // The referenced node must be a semaphore or the cast throws.
                 return new PerpetualCircuit((Railroad.Semaphore)semaphore.GetNode());
             }
+
+            IModelObject ISavedModelObjectData.Create() => Load();
         }
     }
 }

@@ -21,7 +21,7 @@ namespace Game.Building.PerpetualCircuit
             // evaluation.
             semaphore = GameBoard.GetObject<BoardSemaphore>(GridPoint)?.Semaphore;
             
-            if (semaphore == null || semaphore.Type == SignalType.Main || GameBoard.GetObject<BoardPerpetualCircuit>(GridPoint) != null)
+            if (semaphore == null || semaphore.Type == Semaphore.SemaphoreType.Manual || GameBoard.GetObject<BoardPerpetualCircuit>(GridPoint) != null)
             {
                 canBuild = false;
                 buildingMessage = LsPointImpossible;

@@ -124,7 +124,7 @@ namespace Game.Building.PerpetualCircuit
             // Executing is recomputed from whether the signal still has a perpetual route target,
             // so deselecting reflects the current route.
             PerpetualCircuit.Executing = PerpetualCircuit.Semaphore.PerpetualAutoRouteTo != null;
-            State = PerpetualCircuit.Executing ? VisualState.Normal : VisualState.Background;
+            State = PerpetualCircuit.Executing ? VisualState.Normal : VisualState.Disabled;
             Refresh();
         }
 
@@ -132,7 +132,7 @@ namespace Game.Building.PerpetualCircuit
         {
             // A missing circuit is treated as not executing and falls back to the background
             // state.
-            State = PerpetualCircuit?.Executing ?? false ? VisualState.Normal : VisualState.Background;
+            State = PerpetualCircuit?.Executing ?? false ? VisualState.Normal : VisualState.Disabled;
             Refresh();
         }
 

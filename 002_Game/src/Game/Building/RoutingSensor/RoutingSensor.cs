@@ -486,7 +486,7 @@ namespace Game.Building.RoutingSensor
                     destination = CreatePathFromOneOfSemaphores(config.OthersRoute);
                 }
             }
-            else if (config.FinishedScheduleRoute != null && train.TrainType != TrainType.Freight)
+            else if (config.FinishedScheduleRoute != null && train.TrainType != TrainType.FREIGHT)
             {
                 destination = CreatePathFromOneOfSemaphores(config.FinishedScheduleRoute);
             }
@@ -530,7 +530,7 @@ namespace Game.Building.RoutingSensor
                 return true;
             }
 
-            ISet<Connection> possibleDestinations = GetPossibleDestinations();
+            IEnumerable<Connection> possibleDestinations = GetPossibleDestinations();
             foreach (Connection connection in possibleDestinations)
             {
                 // Returns as soon as the set of configured connections is used up. Any connection

@@ -28,7 +28,7 @@ public class SchedulerOfficePlaceable
 
     public override void ConfigureAction() {
         //Interaction is blocked if the office is not researched yet
-        if (Context.Ctx.Deps.CurrentMode == GameController.Mode.PLAY && !Office.Interactable)
+        if (Context.Ctx.Deps.CurrentMode == Context.GameMode.Play && !Office.Interactable)
             return;
         Context.Ctx.Deps.FocusViewController.ShowView(
             new SchedulerOfficeConfigurationFocusView(),

@@ -17,7 +17,7 @@ namespace Game.Building.ShuntingCircuit
     public class ShuntingCircuit : IGrabbableModelObject, IRequiringUpkeep
     {
         [System.Serializable]
-        public class SavedShuntingCircuit
+        public class SavedShuntingCircuit : ISavedModelObjectData
         {
             private SavedNodeReference semaphore;
             private Train.Train.SavedTrainReference waitingForTicks;
@@ -39,12 +39,19 @@ namespace Game.Building.ShuntingCircuit
                     waitingForTicks = waitingForTicks.Load(),
                 };
             }
+
+            IModelObject ISavedModelObjectData.Create() => Load();
         }
         
         public Vector2? GrabbedFrom => GridPoint;
         public bool BuiltFromInventory { get; set; }
         public Vector2 GridPoint => Semaphore.GridPoint;
         public IBoardObject BoardObject => BoardShuntingCircuit;
+        public string Name => $"{nameof(ShuntingCircuit)}:{GridPoint.x}:{GridPoint.y}";
+        public string FriendlyName => Name;
+        public ISavedModelObjectData GetSavedModelObjectData() => new SavedShuntingCircuit(this);
+        // The name follows from the semaphore's grid point, which the saved data already restores.
+        public void SetNameAfterLoad(string name) { }
         public BoardShuntingCircuit BoardShuntingCircuit { get; set; }
         
         public Semaphore Semaphore { get; private set; }

@@ -181,18 +181,18 @@ namespace Game.Building.Signal
                     if (!Signal.Active)
                         return new ExecutionResult(executable: false, 
                             message: Ctx.Deps.LocalizationController.LsInactive,
-                            new BalanceChange(),
+                            new BalanceChange(0),
                             Signal,
                             Signal);
                     if (Signal.Locked && !signalBulldozer.InEditor)
                         return new ExecutionResult(executable: false, 
                             message: signalBulldozer.LsLocked,
-                            new BalanceChange(),
+                            new BalanceChange(0),
                             Signal,
                             Signal);
                     return new ExecutionResult(executable: true, 
                         message: null,
-                        new BalanceChange(),
+                        new BalanceChange(0),
                         Signal,
                         Signal);
                 }
@@ -251,24 +251,24 @@ namespace Game.Building.Signal
                     if (!Signal.Active)
                         return new ExecutionResult(executable: false, 
                             message: Ctx.Deps.LocalizationController.LsInactive,
-                            new BalanceChange(),
+                            new BalanceChange(0),
                             Signal,
                             Signal);
                     if (Signal.Type != Semaphore.SemaphoreType.Manual)
                         return new ExecutionResult(executable: false, 
                             message: Ctx.Deps.LocalizationController.LsUpgradeNotInstalled,
-                            new BalanceChange(),
+                            new BalanceChange(0),
                             Signal,
                             Signal);                    
                     // Outside the editor, the upgrade requires the AutomaticRouting research.
                     if (!signalBulldozer.InEditor && !Ctx.Deps.ResearchController.HasResearched(ResearchController.Research.AutomaticRouting))
                         return new ExecutionResult(executable: false, 
                             message: Ctx.Deps.LocalizationController.LsUpgradeNotInstalled,
-                            new BalanceChange(),
+                            new BalanceChange(0),
                             Signal,
                             Signal);
 
-                    var balanceChange = new BalanceChange();
+                    var balanceChange = new BalanceChange(0);
                     // Net inventory change: the manual signal item is +1 and the auto signal item
                     // is -1.
                     balanceChange.UpdateInventoryChanges(signalBulldozer.ManualSignalItem, 1);
@@ -325,18 +325,18 @@ namespace Game.Building.Signal
                     if (!Signal.Active)
                         return new ExecutionResult(executable: false, 
                             message: Ctx.Deps.LocalizationController.LsInactive,
-                            new BalanceChange(),
+                            new BalanceChange(0),
                             Signal,
                             Signal);
                     
                     if (Signal.Type != Semaphore.SemaphoreType.Auto)
                         return new ExecutionResult(executable: false, 
                             message: Ctx.Deps.LocalizationController.LsUpgradeNotInstalled,
-                            new BalanceChange(),
+                            new BalanceChange(0),
                             Signal,
                             Signal);
                     
-                    var balanceChange = new BalanceChange();
+                    var balanceChange = new BalanceChange(0);
                     balanceChange.UpdateInventoryChanges(signalBulldozer.AutoSignalItem, 1);
                     balanceChange.UpdateInventoryChanges(signalBulldozer.ManualSignalItem, -1);
                     return new ExecutionResult(executable: true, 

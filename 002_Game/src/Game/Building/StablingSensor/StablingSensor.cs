@@ -217,7 +217,7 @@ namespace Game.Building.StablingSensor {
             /// A rule with no commands counts as valid; otherwise every simulated step must run
             /// without error.
             /// </summary>
-            public bool IsValid => ShuntingQueue.Queue.Count == 0 || ShuntingQueue.Simulate().All(step => !step.errorOccured);
+            public bool IsValid => ShuntingQueue.Queue.Count == 0 || ShuntingQueue.Simulate(TowardsPoint as Semaphore).All(step => !step.errorOccured);
             
             /// <summary>
             /// Only a semaphore or a sink entry counts as a usable heading point.

@@ -151,7 +151,7 @@ namespace Game.Building.SurveyOffice
             }
 
             // Once either advanced slot leaves idle, the unlock never runs again.
-            if (Office.TransportDemands[2].Status != TransportDemandStatus.Idle || Office.TransportDemands[3].Status != TransportDemandStatus.Idle)
+            if (Office.TransportDemands[2].Status != TransportDemandStatus.NonDisclosed || Office.TransportDemands[3].Status != TransportDemandStatus.NonDisclosed)
             {
                 return;
             }
@@ -161,11 +161,11 @@ namespace Game.Building.SurveyOffice
                 return;
             }
 
-            Hud.ModalDialogUiController uiController = Hud.ModalDialogUiController.CreateCustom<Hud.Notification.UnlockPopup>();
-            uiController?.Show(      lsHeader: null,
-                lsMessage: null,
-                type: Hud.Notification.UnlockPopup.UnlockableType.TransportDemand,
-                fontIcon: "\uF118",
+            Hud.Notification.UnlockPopup uiController = Hud.ModalDialogUiController.CreateCustom<Hud.Notification.UnlockPopup>();
+            uiController?.Show(      title: null,
+                description: null,
+                unlockableType: Hud.Notification.UnlockPopup.UnlockableType.TransportDemand,
+                iconCode: "\uF118",
                 transportDemand.Origin);
             
             RandomizeAdvancedTransportDemands();
@@ -182,7 +182,7 @@ namespace Game.Building.SurveyOffice
             // A 50/50 draw on whether to prefer a far-away destination.
             bool farAway = RandomUtils.RouletteWheel(50, 50) == 1;
 
-            if (!advancedDemand.Randomize(20, 40, preferFarAway: farAway))
+            if (!advancedDemand.Randomize(20, 40, nonConnectedOnly: farAway))
             {
                 return advancedDemand.Randomize(20, 60, true)
                     || advancedDemand.Randomize(   0, 20, true)
@@ -262,7 +262,7 @@ namespace Game.Building.SurveyOffice
             // Matching uses only the minute-of-hour, so each non-idle demand spawns once per game
             // hour. SingleOrDefault throws if two demands share a minute, which the spacing in
             // GenerateTransportDemands prevents.
-            TransportDemand.TransportDemand transportDemand = Office.TransportDemands.SingleOrDefault(demand => demand is { Status: not TransportDemandStatus.Idle } && demand.Minute.Minutes == lastMinute);
+            TransportDemand.TransportDemand transportDemand = Office.TransportDemands.SingleOrDefault(demand => demand is { Status: not TransportDemandStatus.NonDisclosed } && demand.Minute.Minutes == lastMinute);
 
             if (transportDemand == null)
             {

@@ -42,7 +42,7 @@ namespace Game.Building.Track
 					.ToHashSet();
 
 				foreach (Connection connection in ReusedConnections)
-					if (connection.AllGridPoints.All(reusedPoints.Contains))
+					if (((IBendingConnection) connection).BendingLine.AllGridPoints.All(reusedPoints.Contains))
 						yield return connection;
 			}
 		}

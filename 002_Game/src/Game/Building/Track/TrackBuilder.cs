@@ -453,7 +453,7 @@ namespace Game.Building.Track
             {
                 connectorOrigin.IsHidden = true;
             }
-            var connectorMark = new EndpointMarkPlaceable(connectorOrigin);
+            var connectorMark = new EndpointMarkPlaceable(connectorOrigin, "Assets/Prefabs/Building/Connector Endpoint Mark.prefab");
             Ctx.Deps.PlaceableController.PlaceCoroutine(connectorMark);
             connectorOrigin.DirectionChanged += UpdateGhost;
             connectorOrigin.Selected += DeselectConnectorDestination;
@@ -462,7 +462,7 @@ namespace Game.Building.Track
         private void InitConnectorDestination()
         {
             connectorDestination = new ConnectorEndpoint(this, GridCell) { HasConnector = true };
-            var connectorMark = new EndpointMarkPlaceable(connectorDestination);
+            var connectorMark = new EndpointMarkPlaceable(connectorDestination, "Assets/Prefabs/Building/Connector Endpoint Mark.prefab");
             Ctx.Deps.PlaceableController.PlaceCoroutine(connectorMark);
             connectorDestination.DirectionChanged += UpdateGhost;
             connectorDestination.Selected += DeselectConnectorOrigin;
@@ -479,7 +479,7 @@ namespace Game.Building.Track
         /// Handlers are removed before the endpoints are dropped, so old endpoints cannot trigger a
         /// ghost update or deselect the current ones.
         /// </summary>
-        private void ClearGhosts()
+        public void ClearGhosts()
         {
             if (connectorOrigin != null)
             {
@@ -537,7 +537,7 @@ namespace Game.Building.Track
             public override ExecutionResult EventualResult => new(
                 executable: trackBuilder.connectorOrigin.IsModificationPossible,
                 message: trackBuilder.connectorOrigin.Message,
-                balanceChange: new BalanceChange(amount: 0),
+                balanceChange: new BalanceChange(moneyChange: 0),
                 constructionPlace: expandedNode);
             
             public override FMODUnity.EventReference SuccessSound { get; } = FMODUnity.RuntimeManager.PathToEventReference("event:/Dispatcher board/construction/build");
@@ -622,7 +622,7 @@ namespace Game.Building.Track
                 expandedNode = this.trackBuilder.expandedNodes?.LastOrDefault();
                 // Finishing on a node ends the multi-stage build; otherwise the build goes on from
                 // the same cell.
-                OperationMode = this.trackBuilder.connectorDestination.IsOnNode ? Mode.MultiStageTerminator : Mode.Immediate;
+                OperationMode = this.trackBuilder.connectorDestination.IsOnNode ? Mode.MultiStageFinish : Mode.MultiStageContinuation;
             }
 
             public override ExecutionResult ExecuteInternal()
@@ -667,7 +667,7 @@ namespace Game.Building.Track
             public override InputAction InputAction { get; set; }
             public override string FontIcon => "\uF00D";
 
-            public override ExecutionResult EventualResult => new(executable: true, message: null, balanceChange: new BalanceChange(amount: 0));
+            public override ExecutionResult EventualResult => new(executable: true, message: null, balanceChange: new BalanceChange(moneyChange: 0));
 
             public override CachedLocalizedString ActionDescription { get; } = Ctx.Deps.LocalizationController.LsCancel;
             

@@ -10,7 +10,7 @@ namespace Game.Building.Track
     /// player what is being built. The reltative positions of three endpoint objects that
     /// represent the source, origin and destination positions are used.
     /// </summary>
-    public class TrackToBuildPlaceable : AddressablePlaceable
+    public class TrackToBuildPlaceable : AddressablePlaceable, Game.Placeables.IAutoPositionPlaceable
     {
         private TrackToBuild trackToBuild;
 

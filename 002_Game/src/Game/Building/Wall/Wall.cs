@@ -36,6 +36,13 @@ namespace Game.Building.Wall
         public BendingLine BendingLine { get; } = new BendingLine();
         
         private string name;
+        public string Name => name;
+        public string FriendlyName => name;
+
+        // A wall has no model-object save data; it is sent over the network by reference only.
+        public ISavedModelObjectData GetSavedModelObjectData() => null;
+
+        public void SetNameAfterLoad(string name) => this.name = name;
 
         public Wall(List<Vector2> bendingGridPoints)
         {

@@ -543,7 +543,7 @@ namespace Game.Building.Wall
 
                 // If the drag ends on a node, the wall is finished and the tool resets. Otherwise
                 // building goes on from the same point.
-                OperationMode = wallBuilder.connectorDestination.IsOnNode ? Mode.ConnectorFinish : Mode.MultiStageFinish;
+                OperationMode = wallBuilder.connectorDestination.IsOnNode ? Mode.MultiStageFinish : Mode.MultiStageFinish;
             }
 
             public override ExecutionResult ExecuteInternal()

@@ -57,7 +57,7 @@ namespace Game.Building.Waypoint {
 
             // When reusing an inventory item we already own a station, so skip the
             // global waypoint-station name cap.
-            var initialWaypoint = InitializedWith as Game.Building.Waypoint.Waypoint;
+            var initialWaypoint = initializedWith as Game.Building.Waypoint.Waypoint;
             // A fresh station is needed only when there is no carried-over station, so only then
             // must a free waypoint char exist; 0 means none is left.
             if (initialWaypoint == null || initialWaypoint.Station == null) {
@@ -86,7 +86,7 @@ namespace Game.Building.Waypoint {
         private void CreateBackingStation(Game.Building.Waypoint.Waypoint waypoint, Track? track) {
             // Moves the carried-over station onto this track under slot 1, dropping its old slot
             // so the station keeps a single track.
-            var initialWaypoint = InitializedWith as Game.Building.Waypoint.Waypoint;
+            var initialWaypoint = initializedWith as Game.Building.Waypoint.Waypoint;
             if (initialWaypoint != null && initialWaypoint.Station != null) {
                 var station = initialWaypoint.Station;
                 station.Tracks.Remove(initialWaypoint.StationNumber);

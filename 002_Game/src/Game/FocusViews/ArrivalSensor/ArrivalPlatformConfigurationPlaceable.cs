@@ -67,7 +67,7 @@ namespace Game.FocusViews.ArrivalSensor
 
         public ArrivalPlatformConfigurationPlaceable(Railroad.Sensor.ArrivalSensor arrivalSensor, Railroad.IPlatformConnection platform, Railroad.Path path) : base("Assets/Prefabs/Placeables/Focus Views/Arrival Sensor/Arrival Platfrom Configuration View.prefab")
         {
-            platformIndicatorPlaceable = new PlatformIndicatorPlaceable(platform.Platform);
+            platformIndicatorPlaceable = new PlatformIndicatorPlaceable(platform.Platform, null);
             arrivalPlatformPriorityPlaceable = new ArrivalPlatformPriorityPlaceable(arrivalSensor, platform);
             // Must come after the indicator is built, since the entry sits where the indicator
             // would.

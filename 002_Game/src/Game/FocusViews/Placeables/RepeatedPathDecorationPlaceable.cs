@@ -73,7 +73,7 @@ namespace Game.FocusViews.Placeables
 
                 yield return new WaitForSeconds(intervalMinSec);
 
-                var boardPlaceableTask = GetGameObjectAsync(Context.Ctx.Deps.GameBoard.transform);
+                var boardPlaceableTask = GetGameObjectAsync(Context.Ctx.Deps.GameBoard.Transform);
 
                 // The load is polled once per frame because the coroutine cannot await the task.
                 while (!boardPlaceableTask.IsCompleted)

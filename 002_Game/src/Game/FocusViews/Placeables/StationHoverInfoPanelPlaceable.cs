@@ -49,8 +49,8 @@ namespace Game.FocusViews.Placeables
             // A panel pinned while the focus view is open belongs to that view; otherwise it
             // belongs to the board.
             infoPanel.Ownership = Context.Ctx.Deps.FocusViewController.IsFocusViewActive()
-                ? InfoPanelModel.PanelOwnership.Focus
-                : InfoPanelModel.PanelOwnership.Board;
+                ? InfoPanelModel.PanelOwnership.FocusView
+                : InfoPanelModel.PanelOwnership.User;
 
             if (timeOffsetDisabled)
             {
@@ -71,7 +71,7 @@ namespace Game.FocusViews.Placeables
 
         protected override InfoPanelModel CreateModel()
         {
-            var model = new StationInfoPanelModel(station, panelLocation, InfoPanelModel.PanelOwnership.Board,
+            var model = new StationInfoPanelModel(station, panelLocation, InfoPanelModel.PanelOwnership.User,
                 !timeOffsetDisabled, null, null, null,
                 alignFromBottomInsteadOfTop);
             model.SetUseScaleToZoom(true);

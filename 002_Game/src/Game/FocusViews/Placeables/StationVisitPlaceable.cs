@@ -37,6 +37,8 @@ namespace Game.FocusViews.Placeables {
 
 		public Station Station => stationVisit.Station;
 
+		public StationVisit StationVisit => stationVisit;
+
 		public int VisitNumber { get; }
 
 		/// <summary>
@@ -161,7 +163,7 @@ namespace Game.FocusViews.Placeables {
 		/// Shifts both arrival and departure of this visit, then every later visit, by the same
 		/// amount so the dwell time is kept.
 		/// </summary>
-		private void PlusArrivalTime(TimeSpan change) {
+		public void PlusArrivalTime(TimeSpan change) {
 			contract.ShiftScheduleAt(stationVisit, change, change);
 			contract.ShiftScheduleAfter(stationVisit, change);
 			onTimeChanged();
@@ -176,7 +178,7 @@ namespace Game.FocusViews.Placeables {
 		/// Passing a negative change keeps the same order as the plus path, with a transit-time fix
 		/// applied first.
 		/// </summary>
-		private void MinusArrivalTime(TimeSpan change) {
+		public void MinusArrivalTime(TimeSpan change) {
 			// it would be negative time, therefore it is actually following day
 			var arrivalTimeTotalMinutesWithChange = stationVisit.From.Add(change).TotalMinutes; 
 			if (arrivalTimeTotalMinutesWithChange < 0) {
@@ -218,7 +220,7 @@ namespace Game.FocusViews.Placeables {
 
 		public void PlusDepartureTime(bool tenMinuteChange = false) {
 			var change = tenMinuteChange ? tenMinutes : oneMinute;
-			contract.ShiftScheduleAt(stationVisit, departureChange: change);
+			contract.ShiftScheduleAt(stationVisit, TimeSpan.Zero, change);
 			contract.ShiftScheduleAfter(stationVisit, change);
 			onTimeChanged();
 		}
@@ -229,7 +231,7 @@ namespace Game.FocusViews.Placeables {
 		/// </summary>
 		public void MinusDepartureTime(bool tenMinuteChange = false) {
 			var change = tenMinuteChange ? -tenMinutes : -oneMinute;
-			contract.ShiftScheduleAt(stationVisit, departureChange: change);
+			contract.ShiftScheduleAt(stationVisit, TimeSpan.Zero, change);
 			var containingLeg = contract.Legs.Single(leg => leg.Schedule.Contains(stationVisit));
 			var shiftFollowing = true;
 			// Only the last visit of a leg that is not the contract's last leg can collide with

@@ -11,7 +11,7 @@ namespace Game.FocusViews.Placeables {
 	/// <summary>
 	/// Pooled placeable that draws a node path as one line, optionally animated.
 	/// </summary>
-	public class TrackPathPlaceable : AddressablePlaceable, ITrackPathPlaceable {
+	public class TrackPathPlaceable : AddressablePlaceable, ITrackPathPlaceable, IAutoPositionPlaceable {
 		public const int DefaultSortOrder = 70;
 		public const float DefaultWidth = 10;
 		public override bool ShouldBePooled => true;

@@ -12,7 +12,7 @@ namespace Game.FocusViews.Placeables {
 	/// Snapshot of a train's vehicles, copied at construction so the view can redraw the train as
 	/// still sprites.
 	/// </summary>
-	public class TrainSpritePlaceable : AddressablePlaceable, IFocusViewCollisionStaticPlaceable {
+	public class TrainSpritePlaceable : AddressablePlaceable, IAutoPositionPlaceable, IFocusViewCollisionStaticPlaceable {
 		[field: SerializeField] public List<BoardVehiclePlaceable> BoardVehiclePlaceables { get; private set; } = new List<BoardVehiclePlaceable>();
 		public Vector3 PlacingPosition { get; }
 

@@ -94,7 +94,7 @@ namespace Game.GameIcons.OfferedContract
         /// Hidden outside gameplay mode and while the precision key is held.
         /// </summary>
         public override bool IsHidden =>
-            Ctx.Deps.GameController.CurrentGameMode != GameController.GameMode.Gameplay ||
+            Ctx.Deps.GameController.CurrentGameMode != GameController.GameMode.Routing ||
             Ctx.Deps.InputController.PrecissionKeyPressed();
 
         /// <summary>
@@ -163,6 +163,19 @@ namespace Game.GameIcons.OfferedContract
             Group!.CheckExpansionWithDelay();
             HideTimeline();
             DestroyContractDetailPanel();
+        }
+
+        /// <summary>
+        /// Rebuilds the detail panel and the timeline so they show the contract's current values.
+        /// </summary>
+        public void ShowDetailsUi()
+        {
+            HideTimeline();
+            DestroyContractDetailPanel();
+            offeredContractDetailPlaceable = new OfferedContractDetailPlaceable(Contract);
+            Ctx.Deps.PlaceableController.PlaceCoroutine(offeredContractDetailPlaceable,
+                CurrentPosition - Vector3.up * 50);
+            ShowTimeline();
         }
 
         /// <summary>

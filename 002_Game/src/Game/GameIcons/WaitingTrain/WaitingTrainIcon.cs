@@ -118,7 +118,7 @@ namespace Game.GameIcons.WaitingTrain
 
             // Icons whose sink faces down stack above the default order and others stack below, so
             // neighbouring icons in a group overlap in a consistent order.
-            if (waitingTrainIconPlaceable.GetSinkOppositeDirection() == Direction.Down)
+            if (waitingTrainIconPlaceable.GetSinkOppositeDirection() == Game.Railroad.RailroadDirection.East)
             {
                 SortingGroup.sortingOrder = DefaultSortingOrder + waitingTrainIconPlaceable.SortingOrderByIndexInGroup;
             }

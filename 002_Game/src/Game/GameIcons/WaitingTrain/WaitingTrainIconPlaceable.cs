@@ -385,7 +385,7 @@ namespace Game.GameIcons.WaitingTrain
                 if (Train.IsReuseType)
                     return track;
 
-                IPlatformConnection sinkEntry = (track?.EndPoints.FirstOrDefault(point => point is SinkEntry) as SinkEntry) ?? track?.EndPoints.First();
+                Point sinkEntry = (track?.EndPoints.FirstOrDefault(point => point is SinkEntry) as SinkEntry) ?? track?.EndPoints.First();
 
                 return sinkEntry as Node;
             }

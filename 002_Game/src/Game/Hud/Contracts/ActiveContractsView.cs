@@ -49,7 +49,7 @@ namespace Game.Hud.Contracts
 
             // Rejecting a contract that was still only Selected leaves the active list unchanged,
             // so no refresh is needed.
-            if (oldStatus == ContractStatus.Selected)
+            if (oldStatus == ContractStatus.OFFERED)
             {
                 return;
             }

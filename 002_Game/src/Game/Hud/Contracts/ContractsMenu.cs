@@ -414,7 +414,7 @@ namespace Game.Hud.Contracts
 
             // Offered contracts live on tab 1 and every other status on tab 0. The contract is set
             // before switching so the page shows it when it opens.
-            if (contract.Status == Contract.ContractStatus.Offered)
+            if (contract.Status == Contract.ContractStatus.OFFERED)
             {
                 offeredContractsView.SetContract(contract, scrollToContract);
                 ShowSubTab(1);

@@ -170,7 +170,7 @@ public class EditorContractsView : MonoBehaviour
     {
         var newContractNumber = Ctx.Deps.TrainRepository.GetRandomReportingNumber();
         var newContract = new Contract.Contract(null, null!, TrainType.COMMUTER, newContractNumber, true,
-            new System.TimeSpan(1, 0, 0), 1);
+            new System.TimeSpan(1, 0, 0), 1, null, null);
         var leg = new ContractLeg(null, newContract.ContractNumber, newContract, ReuseMode.ARRIVE_EXIT, null!, null!,
             null!, System.TimeSpan.Zero, false);
         newContract.Legs.Add(leg);

@@ -27,7 +27,7 @@ namespace Game.Hud.Elements {
         /// </summary>
         public override void InitElement(string[] arguments) {
             tutorialId = arguments[0];
-            storage = arguments.Length > 1 && arguments[1] == "1" ? Storage.Global : Storage.Local;
+            storage = arguments.Length > 1 && arguments[1] == "1" ? Storage.Main : Storage.Tutorial;
             // The finished marker only reflects state at init and is not refreshed after the
             // tutorial is played.
             finishedContent.SetActive(Ctx.Deps.StorageController.IsFinished(tutorialId));

@@ -170,6 +170,14 @@ namespace Game.Hud.InGame
             return activeView != null && activeView.IsShownSelf() && activeView.GetType() == specificConfigurationPanelViewType;
         }
 
+        /// <summary>
+        /// The view of that type if one has been created, shown or not; otherwise null.
+        /// </summary>
+        public T GetConfigurationPanelView<T>() where T : ConfigurationPanelView
+        {
+            return availableViews.TryGetValue(typeof(T), out var view) ? view as T : null;
+        }
+
         private void ShowConfigurationPanel(Type configurationPanelType, ConfigurationPanelModel model)
         {
             // Size is refreshed first because the off-screen start position below depends on the

@@ -24,5 +24,6 @@ namespace Game.Hud.InGame
         /// A null type checks whether any configuration panel is shown.
         /// </summary>
         bool IsConfigurationPanelShown([CanBeNull] Type specificConfigurationPanelViewType = null);
+        T GetConfigurationPanelView<T>() where T : ConfigurationPanelView;
     }
 }

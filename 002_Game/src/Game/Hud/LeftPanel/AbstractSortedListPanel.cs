@@ -132,6 +132,25 @@ namespace Game.Hud.LeftPanel {
 				RefreshInMultipleFrames(false);
 		}
 		
+		protected void ChangeOrder(TColumns newOrder, SortingButton sortingButton) {
+			// Clicking the current column flips direction; a new column always starts ascending.
+			if(Order.Equals(newOrder))
+				SwapOrderDir(ref OrderDir);
+			else {
+				Order = newOrder;
+				OrderDir = OrderDirEnum.Asc;
+			}
+			ResetIcons();
+
+			if(OrderDir == OrderDirEnum.Asc)
+				sortingButton.SortAscending();
+			else
+				sortingButton.SortDescending();
+
+			if(!AutomaticUpdate)
+				RefreshInMultipleFrames(false);
+		}
+
 		/// <summary>
 		/// Resets to DefaultColumn ascending and shows that on the default button if one is set.
 		/// </summary>

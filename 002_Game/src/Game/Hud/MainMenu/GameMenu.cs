@@ -232,7 +232,7 @@ namespace Game.Hud.MainMenu
 
 			// In game mode, resuming a loaded save or having no level at all is handled first. An
 			// empty level or a load aborted by an error keeps the button disabled.
-			if (Deps.CurrentMode == GameMode.Game && 
+			if (Deps.CurrentMode == GameMode.Play && 
 			    ((!Deps.LevelController.NewGameStarted && Deps.GameController.LoadedSave != null) || 
 			     Deps.LevelController.CurrentLevel == null))
 			{

@@ -18,7 +18,6 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.Localization.Components;
 using UnityEngine.UI;
-using UnityEngine.UI.Sound;
 using Utils;
 using Object = System.Object;
 using Random = UnityEngine.Random;

@@ -203,10 +203,10 @@ namespace Game.Hud.MainMenu
             Difficulty = Item.Difficulty;
             switch (Item.ScoringModel)
             {
-                case ScoringModel.Sections:
-                case ScoringModel.LinearInterpolated:
-                case ScoringModel.FunctionTabulation:
-                case ScoringModel.Curve:
+                case ScoringModel.Score:
+                case ScoringModel.Economy:
+                case ScoringModel.RushHour:
+                case ScoringModel.None:
                     // Every known scoring model gets the same fixed 0-of-3 completion, hidden; a
                     // new model value throws here and stops the rest of the setup.
                     Completion = new Tuple<int, int>(0, 3);

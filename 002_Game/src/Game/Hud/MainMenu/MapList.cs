@@ -187,7 +187,7 @@ namespace Game.Hud.MainMenu
 			Deps.EventManager.StartListening(Deps.EventManager.LevelListUpdated, DataChanged, false);
 
 			// The custom (recent) list skips selecting the first map for navigation.
-			if (DisplayedCategory != LevelCategory.Custom)
+			if (DisplayedCategory != LevelCategory.PlayNow)
 				StartCoroutine(UpdateSelectedMap());
 		}
 
@@ -209,7 +209,7 @@ namespace Game.Hud.MainMenu
 		{
 			// Stars change a map's visible completion only in the recent list, so other categories
 			// don't refresh here.
-			if (DisplayedCategory == LevelCategory.Custom)
+			if (DisplayedCategory == LevelCategory.PlayNow)
 			{
 				RefreshInMultipleFrames(true);
 			}
@@ -284,7 +284,7 @@ namespace Game.Hud.MainMenu
 		{
 			List<LevelDefinition> filteredMaps = new List<LevelDefinition>();
 
-			if (displayedCategory == LevelCategory.Custom)
+			if (displayedCategory == LevelCategory.PlayNow)
 			{
 				filteredMaps = SortAndFilterEnumerable(RecentlyPlayedItemsAcrossModes()).ToList();
 				// The contest entry is hidden in the recent view.
@@ -337,7 +337,7 @@ namespace Game.Hud.MainMenu
 
 			// The shop entry appears in every mode list but is hidden in the recent view.
 			openSteamShopButton.SetActive(true);
-			var shouldShowShop = displayedCategory != LevelCategory.Custom;
+			var shouldShowShop = displayedCategory != LevelCategory.PlayNow;
 			shopItem.SetActive(shouldShowShop);
 			if (shouldShowShop)
 				shopItem.transform.SetAsLastSibling();

@@ -37,9 +37,9 @@ namespace Game.Hud.MainMenu
         {
             switch (category)
             {
-                case LevelCategory.Deathrun:
-                case LevelCategory.Environment:
-                case LevelCategory.Legacy:
+                case LevelCategory.Waves:
+                case LevelCategory.Endless:
+                case LevelCategory.Timetable:
                     return GetLevelDefinitions()
                         .Where(levelDefinition => levelDefinition.LevelCategory == category);
             }
@@ -53,7 +53,7 @@ namespace Game.Hud.MainMenu
             if (CurrentFrame == levelDefinitionsCacheFrame)
                 return levelDefinitionsCache;
 
-            levelDefinitionsCache = Deps.StorageController.GetLevelDefinitions();
+            levelDefinitionsCache = Deps.StorageController.GetLevelDefinitions(null);
             levelDefinitionsCacheFrame = CurrentFrame;
             return levelDefinitionsCache;
         }

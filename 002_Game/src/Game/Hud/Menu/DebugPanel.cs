@@ -122,7 +122,7 @@ namespace Game.Hud.Menu {
             // timestamps match.
             ScreenCapture.CaptureScreenshot(Deps.StorageController.GetScreenshotPath($"{System.DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss")} ScreenshotWithUINormalSize"));
             ScreenCapture.CaptureScreenshot(Deps.StorageController.GetScreenshotPath($"{System.DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss")} ScreenshotWithUIDoubleSize"), 2);
-            Deps.ScreenshotController.CaptureScreenshot(Deps.StorageController.GetScreenshotPath($"{System.DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss")} ScreenshotWithoutUI4K"), 1, new(3840), new(2160));
+            Deps.ScreenshotController.CaptureScreenshot(Deps.StorageController.GetScreenshotPath($"{System.DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss")} ScreenshotWithoutUI4K"), 1, 3840, 2160);
         }
 
         public void UnlockAllTiersClicked() {

@@ -301,12 +301,12 @@ namespace Game.Hud.Modals
                 return this;
             }
 
-            public ModalDialogBuilder OverMainMenu(bool showOverMainMenu) {
+            public ModalDialogBuilder OverMainMenu(bool showOverMainMenu = true) {
                 ShowOverMainMenu = showOverMainMenu;
                 return this;
             }
 
-            public ModalDialogBuilder PreventsClosingOfMainMenu(bool preventClosing) {
+            public ModalDialogBuilder PreventsClosingOfMainMenu(bool preventClosing = true) {
                 PreventsClosingMainMenu = preventClosing;
                 return this;
             }

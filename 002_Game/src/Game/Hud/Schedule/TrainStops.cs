@@ -15,7 +15,6 @@ using UnityEngine;
 using UnityEngine.Localization;
 using UnityEngine.Localization.Settings;
 using UnityEngine.UI;
-using UnityEngine.UI.Extensions.HorizontalScroller;
 using Utils;
 
 namespace Game.Hud.Schedule
@@ -425,7 +424,7 @@ namespace Game.Hud.Schedule
                     // Only visits with no routing role, or the intermediate or auto role, are
                     // listed as waypoints.
                     if (visit.RoutingRole.HasValue
-                        && visit.RoutingRole is not (StationVisit.ERoutingRole.Intermediate or StationVisit.ERoutingRole.Auto))
+                        && visit.RoutingRole is not (StationVisit.ERoutingRole.Intermediate or StationVisit.ERoutingRole.Waypoint))
                         continue;
 
                     stopModels.Add(new TrainStop.ContractWaypointStopModel(visit,

@@ -120,7 +120,7 @@ namespace Game.Hud.Schedule
                     // one, otherwise as the one being approached.
                     if (idx == nextVisitIdx)
                     {
-                        destination.State = trainInStation ? TimelinePart.DestinationState.General : TimelinePart.DestinationState.Descent;
+                        destination.State = trainInStation ? TimelinePart.DestinationState.General : TimelinePart.DestinationState.Next;
                         return;
                     }
 
@@ -128,7 +128,7 @@ namespace Game.Hud.Schedule
                     // is the stop just arrived from.
                     if (idx == nextVisitIdx - 1)
                     {
-                        destination.State = trainInStation ? TimelinePart.DestinationState.Departing : TimelinePart.DestinationState.Arrival;
+                        destination.State = trainInStation ? TimelinePart.DestinationState.Current : TimelinePart.DestinationState.Previous;
                         return;
                     }
 
@@ -170,7 +170,7 @@ namespace Game.Hud.Schedule
                         }
                     }
 
-                    destination.State = showMinimalSchedule ? TimelinePart.DestinationState.Observed : TimelinePart.DestinationState.General;
+                    destination.State = showMinimalSchedule ? TimelinePart.DestinationState.Hidden : TimelinePart.DestinationState.General;
                 }
 
                 // Intermission rows share the index of the preceding stop instead of taking one of

@@ -55,13 +55,13 @@ namespace Game.Hud.Schedule
 
                     if (idx == nextVisitIdx)
                     {
-                        destination.State = trainInStation ? TimelinePart.DestinationState.General : TimelinePart.DestinationState.Descent;
+                        destination.State = trainInStation ? TimelinePart.DestinationState.General : TimelinePart.DestinationState.Next;
                         return;
                     }
 
                     if (idx == nextVisitIdx - 1)
                     {
-                        destination.State = trainInStation ? TimelinePart.DestinationState.Departing : TimelinePart.DestinationState.Arrival;
+                        destination.State = trainInStation ? TimelinePart.DestinationState.Current : TimelinePart.DestinationState.Previous;
                         return;
                     }
 
@@ -100,7 +100,7 @@ namespace Game.Hud.Schedule
                         }
                     }
 
-                    destination.State = showMinimalSchedule ? TimelinePart.DestinationState.Observed : TimelinePart.DestinationState.General;
+                    destination.State = showMinimalSchedule ? TimelinePart.DestinationState.Hidden : TimelinePart.DestinationState.General;
                 }
 
                 // Intermission rows keep the index of the stop before them.

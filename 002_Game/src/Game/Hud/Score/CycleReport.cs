@@ -107,7 +107,7 @@ namespace Game.Hud.Score {
             // The star threshold is the first total-points reward that grants neither a star type
             // nor a points amount; First throws if no such reward exists, so this panel needs one
             // to be configured.
-            starThresholdValue = Context.Ctx.Deps.ResearchController.ThroughputRewards.First((reward) => reward.RequiredThroughputType == ResearchController.ThroughputRewardRequirementType.TotalPoints && !reward.RewardedStarType.HasValue && !reward.RewardedPointsAmount.HasValue).RequiredThroughput;
+            starThresholdValue = Context.Ctx.Deps.ResearchController.ThroughputRewards.First((reward) => reward.RequiredThroughputType == ResearchController.ResearchType.Green && !reward.RewardedStarType.HasValue && !reward.RewardedPointsAmount.HasValue).RequiredThroughput;
             progressionSliderStarThreshold.text = starThresholdValue.ToString();
             UpdateTable();
             UpdateStarProgression();

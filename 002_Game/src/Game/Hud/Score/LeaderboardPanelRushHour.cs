@@ -78,14 +78,14 @@ namespace Game.Hud.Score {
                 // Estimates how many rows fit, counting each row's height plus 10 units of spacing
                 // and reserving one row. The result is never fewer than 10. For example, a height
                 // of 600 with rows of 50 gives floor(600/60) - 1 = 9, which is raised to 10.
-                return Math.Max(10, Mathf.FloorToInt(ItemList.parent.rect.height / (leaderboardItemPrefab.RectTransform.rect.height + 10)) - 1);
+                return Math.Max(10, Mathf.FloorToInt(((RectTransform)ItemList.parent).rect.height / (leaderboardItemPrefab.RectTransform.rect.height + 10)) - 1);
             }
         }
         private bool listSizeCorrect
         {
             get
             {
-                return ItemList.parent.rect.height != 0;
+                return ((RectTransform)ItemList.parent).rect.height != 0;
             }
         }
         private List<ISteamController.RushHourLeaderboardEntry> leaderboardFriends = null;

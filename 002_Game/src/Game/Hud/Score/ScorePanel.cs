@@ -231,7 +231,7 @@ public class ScorePanel : Controller.AbstractUiView
 
     private void OnGameModeChanged()
     {
-        if (Deps.CurrentMode == GameMode.Build)
+        if (Deps.CurrentMode == Game.Context.GameMode.Play)
         {
             Show();
         }

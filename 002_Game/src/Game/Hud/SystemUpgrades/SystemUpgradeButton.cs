@@ -170,7 +170,7 @@ namespace Game.Hud.SystemUpgrades
                 return;
                 
             // Shows install animation after research completed
-            if (ShownUpgrade.Researched && Deps.CurrentMode == GameMode.Playing)
+            if (ShownUpgrade.Researched && Deps.CurrentMode == GameMode.Play)
                 installAnimation.Restart();
         }
 

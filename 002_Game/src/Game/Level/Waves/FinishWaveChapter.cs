@@ -83,8 +83,8 @@ void ShowWavesScreen() {
     if (waveOrdinal >= 10) {
         modalDialogUiController?.ShowWavesWin();
     } else {
-        modalDialogUiController.ShowWavesNext(ignoreCallback: () => Ctx.Deps.GameControllers.TimeController.TimeNormal(), wavePlayTime, waveOrdinal, 
-            items: connectCost.InventoryChanges, unlockedStation: stationToUnlock);
+        modalDialogUiController.ShowWavesNext(nextWaveButtonAction: () => Ctx.Deps.GameControllers.TimeController.TimeNormal(), wavePlayTime, waveOrdinal, 
+            newInventoryItems: connectCost.InventoryChanges, unlockedStation: stationToUnlock);
     }
     if (waveOrdinal != 10 && Ctx.Deps.LevelController.CurrentLevel.LevelDefinition.SaveLoadPossible) {
         Ctx.Deps.GameController.ForceAutoSave($"{Ctx.Deps.LevelController.CurrentLevel.LevelDefinition.Name} #{waveOrdinal + 1}");

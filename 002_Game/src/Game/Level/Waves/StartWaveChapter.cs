@@ -99,7 +99,7 @@ void UnlockNextStation(ISet<Station> unlockedSoFar) {
 
 void ScheduleForWave(Train.Train prototype) {
     Train.Train copy = prototype
-        .CreateCopy(number: $"{prototype.ReportingNumber}{waveOrdinal}", waveOffset + WavesLevel.WavePeriod);
+        .CreateCopy(reportingNumber: $"{prototype.ReportingNumber}{waveOrdinal}", waveOffset + WavesLevel.WavePeriod);
     copy.ContractLeg = prototype.ContractLeg;
     copy.OrdinalInContract = waveOrdinal;
     Ctx.Deps.Timetable.AddTrain(copy);

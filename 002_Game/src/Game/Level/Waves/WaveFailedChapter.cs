@@ -46,7 +46,7 @@ void GameOver() {
     var levelScript = WavesLevel.CurrentScript;
     string levelDiscriminator = Ctx.Deps.StorageController.LevelDiscriminator(Ctx.Deps.LevelController.StartSettings);
     ModalDialogUiController.CreateCustom<VictoryScreenRushHour>()?.ShowWavesGameOver(
-        continueHasSense: levelScript.WaveOrdinal > 1 
+        loadSaveInsteadOfRestart: levelScript.WaveOrdinal > 1 
             && Ctx.Deps.StorageController.HasSaves(
                     Ctx.Deps.LevelController.CurrentLevel.LevelDefinition, 
                     levelDiscriminator)

@@ -81,7 +81,7 @@ namespace Game.Maintenance.Incidents
             {
                 AffectedTrain = chosen,
                 HoldSeconds = extra,
-                Kind = hasDwell ? InNetworkDelayKind.Dwell : InNetworkDelayKind.Hold
+                Kind = hasDwell ? InNetworkDelayKind.MidStop : InNetworkDelayKind.MidRoute
             });
         }
 

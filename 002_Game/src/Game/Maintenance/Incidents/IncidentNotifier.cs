@@ -46,8 +46,8 @@ namespace Game.Maintenance.Incidents
             InfoPanelsController.NotificationData data = new InfoPanelsController.NotificationData(
                 title,
                 body,
-                onClick: onClick,
-                focusBounds: focus,
+                onClickCallback: onClick,
+                focusLocation: focus,
                 autoCloseTime: -1f)
             {
                 DynamicText = () => body,
@@ -223,7 +223,7 @@ namespace Game.Maintenance.Incidents
             InfoPanelsController.NotificationData data = new InfoPanelsController.NotificationData(
                 title,
                 body,
-                focusBounds: focus,
+                focusLocation: focus,
                 autoCloseTime: -1f);
             if (highlightNodes != null && highlightNodes.Count > 0)
             {

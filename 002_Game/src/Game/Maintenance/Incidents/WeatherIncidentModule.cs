@@ -113,10 +113,10 @@ namespace Game.Maintenance.Incidents
             float criticalChance = profile != null ? profile.WeatherCriticalChance : 0.3f;
 
             // Heavy fog gets a resolution window; a critical incident has none. A forced mode overrides the roll.
-            WeatherMode mode = forcedMode ?? (rng.NextDouble() < criticalChance ? WeatherMode.CriticalIncident : WeatherMode.HeavyFog);
+            WeatherMode mode = forcedMode ?? (rng.NextDouble() < criticalChance ? WeatherMode.Critical : WeatherMode.Bad);
             // This draw is taken only for heavy fog, so a forced or rolled critical mode uses one
             // fewer random value.
-            float window = mode == WeatherMode.HeavyFog
+            float window = mode == WeatherMode.Bad
                 ? (BadWeatherMinMinutes + (float)rng.NextDouble() * (BadWeatherMaxMinutes - BadWeatherMinMinutes)) * 60f
                 : 0f;
 

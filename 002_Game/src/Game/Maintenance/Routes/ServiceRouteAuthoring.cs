@@ -96,7 +96,7 @@ namespace Game.Maintenance.Routes
                 return null;
             // Path search with all three flags off. Returns null if there is no interlocking or no
             // path.
-            var route = Ctx.Deps.Interlocking?.GetPathFrom(frontier, destination, false, false, false);
+            var route = Ctx.Deps.Interlocking?.GetPathFrom(frontier, destination, false, false);
             return route?.NextSemaphore;
         }
 

@@ -194,29 +194,25 @@ namespace Game.Maintenance.Routes {
                 // A preferred path that cannot be used right now, or a signal that already has
                 // queued routes, means the loco waits. It does not fall back to an unconstrained
                 // route, which could leave the authored cells.
-                if (!preferred.CanUseForRouting(false, false, false, true) || signal.AutoRouteQueue.Count > 0) {
+                if (!preferred.CanUseForRouting(false, false, false) || signal.AutoRouteQueue.Count > 0) {
                     return;
                 }
 
-                var boundPath = Ctx.Deps.RoutingController.CreatePath(
-                    signal,
-                    step.Destination,
-                    false,
-                    false,
-                    true,
-                    preferred);
+                var boundPath = Ctx.Deps.Interlocking.CreatePath(
+                    preferred,
+                    false);
                 // A pending route counts as requested even when CreatePath returned null, because
                 // the signal will hand the loco that route later.
-                if (boundPath != null || signal.IsPendingRoute) {
+                if (boundPath != null || signal.AutoRouteQueue.Count > 0) {
                     run.RouteRequestedForCurrentStep = true;
                 }
                 return;
             }
 
-            var path = Ctx.Deps.RoutingController.CreatePath(signal, step.Destination, false, false, true, null) != null;
+            var path = Ctx.Deps.RoutingController.CreatePath(signal, step.Destination, false, false) != null;
             // The destination may already sit in the signal's auto-route queue from an earlier
             // request. That also counts, so the step is not re-queued.
-            var queued = path || signal.IsPendingRoute || signal.AutoRouteQueue.Contains(step.Destination);
+            var queued = path || signal.AutoRouteQueue.Count > 0 || signal.AutoRouteQueue.Contains(step.Destination);
             if (queued) {
                 run.RouteRequestedForCurrentStep = true;
                 return;
@@ -524,11 +520,11 @@ namespace Game.Maintenance.Routes {
             }
             // The platform must be active and operational and must have a sink the loco can enter
             // from.
-            if (!track.Active || !track.IsOperational || !track.HasSink) {
+            if (!track.Active || !Building.ConstructionGate.IsOperational(track) || !track.HasSink) {
                 return false;
             }
             // Only a free platform can take the loco.
-            if (track.AllocationState != TrackAllocationStatus.Free) {
+            if (track.AllocationState != Node.State.Free) {
                 return false;
             }
 
@@ -813,7 +809,7 @@ namespace Game.Maintenance.Routes {
             var outlet = depot.Outlet;
             // The outlet must be free before a loco is released through it. Otherwise the slot is
             // blocked and retried on the next tick.
-            if (outlet == null || outlet.AllocationState != TrackAllocationStatus.Free) {
+            if (outlet == null || outlet.AllocationState != Node.State.Free) {
                 RecordBlock(route, due.Value, EServiceRouteBlockReason.OutletBusy, depot);
                 return;
             }
@@ -954,7 +950,7 @@ namespace Game.Maintenance.Routes {
                 return false;
             }
             var outlet = depot.Outlet;
-            if (outlet == null || outlet.AllocationState != TrackAllocationStatus.Free) {
+            if (outlet == null || outlet.AllocationState != Node.State.Free) {
                 return false;
             }
             if (!route.Resolve().Success) {
@@ -1030,9 +1026,9 @@ namespace Game.Maintenance.Routes {
         /// issues scheduled dispatches.
         /// </summary>
         private static bool IsDispatchAuthority() {
-            var gc = Ctx.Deps.GameController;
+            var gc = Ctx.Deps.NetworkClientController;
             // A missing game controller counts as single-player, so dispatches are still fired.
-            return gc == null || !gc.IsMultiplayer || gc.IsHost;
+            return gc == null || !gc.IsMultiplayer() || Ctx.Deps.NetworkServerController.IsHost;
         }
 
         /// <summary>

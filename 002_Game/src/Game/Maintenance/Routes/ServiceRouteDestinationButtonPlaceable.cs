@@ -30,7 +30,7 @@ namespace Game.Maintenance.Routes
             IsReentryPick = isReentryPick;
         }
 
-        protected override Vector3 basePlacingPosition
+        public override Vector3 PlacingPosition
         {
             get
             {
@@ -41,7 +41,7 @@ namespace Game.Maintenance.Routes
                 {
                     return GameBoard.ScalePoint(ServiceRouteAuthoring.RobustDestinationCell(Destination), 0.5f);
                 }
-                return base.basePlacingPosition;
+                return base.PlacingPosition;
             }
         }
 
@@ -51,7 +51,7 @@ namespace Game.Maintenance.Routes
         {
             // Each listener is invoked on its own through SafeInvoke; returning true reports the
             // primary action as handled even when nobody is subscribed.
-            Picked?.SafeInvoke(l => l(this));
+            Picked?.SafeInvoke(this);
             return true;
         }
 

@@ -33,7 +33,7 @@ namespace Game.Maintenance.Routes
             TerminalTrack = terminalTrack;
         }
 
-        protected override Vector3 basePlacingPosition
+        public override Vector3 PlacingPosition
         {
             get
             {

@@ -49,14 +49,14 @@ namespace Game.Maintenance.Routes
         /// Signal-less reverse offers anchor at their terminal destination's robust cell.
         /// The frontier-anchored reverse keeps the base behaviour.
         /// </summary>
-        protected override Vector3 basePlacingPosition
+        public override Vector3 PlacingPosition
         {
             get
             {
                 // A null terminal destination means the frontier constructor was used.
                 if (terminalDestination == null)
                 {
-                    return base.basePlacingPosition;
+                    return base.PlacingPosition;
                 }
                 return GameBoard.ScalePoint(ServiceRouteAuthoring.RobustDestinationCell(terminalDestination), 0.5f);
             }

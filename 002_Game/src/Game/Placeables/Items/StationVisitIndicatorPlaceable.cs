@@ -31,7 +31,7 @@ namespace Game.Placeables.Items
                 }
                 var platformTrack = (Track) stationVisit.Platform.PlatformConnection;
                 // Anchored at the first endpoint of the platform track.
-                return platformTrack.GetWorldPositionEnRoute(platformTrack.EndPoints[0].GridPoint);
+                return platformTrack.GetWorldPositionEnRoute(platformTrack.EndPoints[0].GridPoint, 0f);
             }
             
         }
@@ -67,6 +67,13 @@ namespace Game.Placeables.Items
 
         public StationVisitIndicatorPlaceable(StationVisit stationVisit, int ordinal) :
                 base("Assets/Prefabs/Placeables/Focus Views/Station Visit Indicator View.prefab")
+        {
+            this.stationVisit = stationVisit;
+            this.ordinal = ordinal;
+        }
+
+        protected StationVisitIndicatorPlaceable(StationVisit stationVisit, int ordinal, string address) :
+                base(address)
         {
             this.stationVisit = stationVisit;
             this.ordinal = ordinal;

@@ -54,7 +54,7 @@ public class BuyServiceLocoCommand : AbstractCommand
             return false;
         }
 
-        if (!Depot.IsOperational)
+        if (!global::Game.Building.ConstructionGate.IsOperational(Depot))
         {
             return false;
         }

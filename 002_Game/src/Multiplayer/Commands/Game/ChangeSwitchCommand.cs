@@ -33,7 +33,7 @@ public class ChangeSwitchCommand : AbstractCommand
     {
         // Rejected when the switch cannot be thrown or either connection did not resolve or is out
         // of service.
-        return Switch.CanBeSwitched() && Connection1 != null && Connection2 != null && Connection1.IsOperational && Connection2.IsOperational;
+        return Switch.CanBeSwitched() && Connection1 != null && Connection2 != null && global::Game.Building.ConstructionGate.IsOperational(Connection1) && global::Game.Building.ConstructionGate.IsOperational(Connection2);
     }
 
     public override void Run()

@@ -24,7 +24,7 @@ namespace Multiplayer.Commands.Game
 
         public override bool Validate()
         {
-            if (!Semaphore.IsOperational)
+            if (!global::Game.Building.ConstructionGate.IsOperational(Semaphore))
             {
                 return false;
             }

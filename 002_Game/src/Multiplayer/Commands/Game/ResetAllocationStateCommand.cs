@@ -21,7 +21,7 @@ namespace Multiplayer.Commands.Game
 
         public override bool Validate()
         {
-            return Node.CanResetAllocationState();
+            return Node.CanResetAllocationNode();
         }
 
         public override void Run()

@@ -17,6 +17,8 @@ namespace Game.Building.Office.FocusView
 
         protected readonly ContractOffice office;
 
+        public ContractOffice Office => office;
+
         private ContractOfficeConfigurationView configurationView;
 
         protected abstract ResearchController.ResearchType ContractsFor { get; }

@@ -228,7 +228,7 @@ namespace Game.Building.RoutingSensor.FocusView
 			Path path = null;
 			if (semaphore != null)
 			{
-				path = Context.Ctx.Deps.Interlocking.GetPathFrom(semaphore, destination);
+				path = Context.Ctx.Deps.Interlocking.GetPathFrom(semaphore, destination, false, true);
 			}
 
 			var routeDestinationPlaceable = new RouteDestinationPlaceable(destination, path, OnPlusConnectionClick,

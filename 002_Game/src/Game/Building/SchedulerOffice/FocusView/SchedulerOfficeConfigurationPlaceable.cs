@@ -47,7 +47,9 @@ public class SchedulerOfficeConfigurationPlaceable
             Context.Ctx.Deps.TrainRepository.GetRandomReportingNumber(),
             true,
             TimeSpan.FromHours(1),
-            1
+            1,
+            null,
+            null
         ) {
             PrimaryResearchAward = 1,
             MaxSpeed = TrainTypeConfig.DefaultMaxSpeed(TrainType.COMMUTER),
@@ -60,7 +62,7 @@ public class SchedulerOfficeConfigurationPlaceable
             null,
             null,
             null,
-            start: TimeSpan.Zero,
+            intermission: TimeSpan.Zero,
             false);
         contract.Legs.Add(leg);
         // Mode defaults are applied before the first visit so the schedule and reward below use
@@ -106,6 +108,13 @@ public class SchedulerOfficeConfigurationPlaceable
     public void DeleteContractClicked(int slot) {
         // Rejecting clears the slot through OnContractRejected in the offered contracts placeable.
         Context.Ctx.Deps.ContractController.Reject(Contracts[slot]);
+    }
+
+    public static IEnumerator ReopenConfigurationLate(SchedulerOffice schedulerOffice) {
+        yield return null;
+        Context.Ctx.Deps.FocusViewController.ShowView(
+            new SchedulerOfficeConfigurationFocusView(),
+            schedulerOffice);
     }
 
     private IEnumerator ReopenConfigurationLate() {

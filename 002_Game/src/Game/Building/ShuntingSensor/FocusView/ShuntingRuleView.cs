@@ -170,7 +170,7 @@ namespace Game.Building.ShuntingSensor.FocusView
 			foreach (Station station in placeable.Stations)
 			{
 				var routeView = Instantiate(routeStationView, addingLeft ? stationHolderLeft : stationHolderRight);
-				routeView.SetStation(station, OnRemoveStationClicked);
+				routeView.SetStation(station, OnRemoveStationClicked, null, true, false);
 				
 				addingLeft = !addingLeft;
 			}

@@ -162,7 +162,7 @@ namespace Game.Building.StablingSensor.FocusView
             foreach (Station item in placeable.Origin)
             {
                 var itemInstance = Instantiate(routeStationView, addingLeft ? originLeft : originRight);
-                itemInstance.SetStation(item, OnRemoveOriginClicked);
+                itemInstance.SetStation(item, OnRemoveOriginClicked, null, true, false);
                 addingLeft = !addingLeft;
             }
 
@@ -171,7 +171,7 @@ namespace Game.Building.StablingSensor.FocusView
             foreach (Station item in placeable.Direction)
             {
                 var itemInstance = Instantiate(routeStationView, addingLeft ? directionLeft : directionRight);
-                itemInstance.SetStation(item, OnRemoveDirectionClicked);
+                itemInstance.SetStation(item, OnRemoveDirectionClicked, null, true, false);
                 addingLeft = !addingLeft;
             }
         }

@@ -136,7 +136,7 @@ namespace Game.FocusViews.Placeables.OfferedContract
 
             if (showAsCurrentDisplayedLeg && pathPoints.Count > 0)
             {
-                repeatedPathDecorationPlaceable = new RepeatedPathDecorationPlaceable(pathPoints, Ctx.Deps.Colors.HighlightedColor);
+                repeatedPathDecorationPlaceable = new RepeatedPathDecorationPlaceable(pathPoints, Ctx.Deps.Colors.HighlightedColor, 2);
                 NestedPlaceables.Add(repeatedPathDecorationPlaceable);
                 placeableGroup.Add(repeatedPathDecorationPlaceable);
             }

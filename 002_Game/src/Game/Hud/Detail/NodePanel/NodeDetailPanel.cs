@@ -6,7 +6,7 @@ using Utils;
 
 namespace Game.Hud.Detail.NodePanel
 {
-    public abstract class NodeDetailPanel : DetailPanel
+    public abstract class NodeDetailPanel : Panels.DetailPanel
     {
         /// <summary>
         /// Objects that are not a Node reach SetNode as null.

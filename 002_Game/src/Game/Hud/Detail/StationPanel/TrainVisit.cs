@@ -157,7 +157,7 @@ namespace Game.Hud.Detail.StationPanel
             }
 
             // Clicks act on the train only in play mode.
-            if (Ctx.Deps.CurrentMode == GameController.GameMode.Play)
+            if (Ctx.Deps.CurrentMode == GameMode.Play)
             {
                 Train.OnPrimaryAction();
             }

@@ -139,7 +139,7 @@ namespace Game.Hud.Detail.TrainPanel
             var levelModel = Ctx.Deps.LevelController.CurrentLevel.LevelDefinition.ScoringModel;
             // The braking-penalty icon applies only to time-scored levels and to trains that are
             // not exempt from braking penalties.
-            BrakingPenaltyIcon.gameObject.SetActive(levelModel == ScoringModel.Time && !Train.NoBrakingPenalization);
+            BrakingPenaltyIcon.gameObject.SetActive(levelModel == ScoringModel.Score && !Train.NoBrakingPenalization);
 
             // Compares before setting so the ad hoc info object is only toggled when its state
             // actually changes.

@@ -64,6 +64,10 @@ namespace Game.Hud.InGame.InfoPanel
 
 		public virtual Vector3? PositionOnBoard { get; set; }
 		public virtual bool Draggable { get; set; } = true;
+		/// <summary>
+		/// A single-instance panel is not shown a second time while one of its type is open.
+		/// </summary>
+		public virtual bool SingleInstance => false;
 
 		protected InfoPanelModel(PanelLocation panelLocation, PanelOwnership panelOwnership = PanelOwnership.User)
 		{

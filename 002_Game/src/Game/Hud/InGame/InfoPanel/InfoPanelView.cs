@@ -74,7 +74,7 @@ namespace Game.Hud.InGame.InfoPanel {
             gameObject.SetActive(ownershipFilter.Value == Model.Ownership);
         }
 
-        private void OnDestroy()
+        protected virtual void OnDestroy()
         {
             // Panels with a title bar skip model cleanup here.
             if (GetComponent<InfoPanelWithTitlebarView>() != null) return;

@@ -22,6 +22,11 @@ namespace Game.Hud.InGame.InfoPanel
         [Header("General")] [SerializeField] protected TextMeshProUGUI panelTitle;
         [SerializeField] private Image panelBorder;
         [SerializeField] private CanvasGroup panelContentGroup;
+
+        /// <summary>
+        /// The area below the title bar that holds the panel's content.
+        /// </summary>
+        public RectTransform PanelContentArea => panelContentGroup != null ? panelContentGroup.transform as RectTransform : null;
         [SerializeField] private GameObject scrollInteractionExtension;
         
         [Space]

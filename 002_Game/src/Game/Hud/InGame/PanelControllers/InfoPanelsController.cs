@@ -95,6 +95,9 @@ namespace Game.Hud.InGame.PanelControllers
 
         public void ShowInfoPanel(InfoPanelModel model)
         {
+            if (model.SingleInstance && InfoPanelModels.Any(shown => shown.GetType() == model.GetType()))
+                return;
+
             // Only panels placed at Preferred with a side preference can be redirected. Board
             // preferences and explicit locations are used as given.
             if (model.OriginalPanelLocation == InfoPanelModel.PanelLocation.Preferred &&
@@ -107,8 +110,8 @@ namespace Game.Hud.InGame.PanelControllers
                     // anything other than Left goes to NotificationRight.
                     model.PanelMoved((InfoPanelModel.PanelLocation)(model.PreferredInstantiateLocation ==
                                      InfoPanelModel.PanelLocation.Left
-                                        ? InfoPanelModel.PanelLocation.NotificationLeft
-                                        : InfoPanelModel.PanelLocation.NotificationRight));
+                                        ? InfoPanelModel.PanelLocation.Left
+                                        : InfoPanelModel.PanelLocation.Right));
                 }
             }
 
@@ -159,6 +162,12 @@ namespace Game.Hud.InGame.PanelControllers
             public Action OnClickCallback;
             public Bounds? FocusLocation;
             public float AutoCloseTime;
+            // Incident notifications (Game/Maintenance/Incidents/IncidentNotifier): live text and
+            // countdown providers, and hover handlers that highlight the affected nodes.
+            public Func<string> DynamicText;
+            public Func<string> DynamicCountdown;
+            public Action OnHoverEnter;
+            public Action OnHoverExit;
 
             public NotificationData()
             {

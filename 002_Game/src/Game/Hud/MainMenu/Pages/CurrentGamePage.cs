@@ -197,7 +197,7 @@ namespace Game.Hud.MainMenu.Pages {
             // progress. It is not shown on the first menu opening, during the trial continuation
             // or while the wave end screen is open.
             if (activeLevel != null && !Deps.MenuController.MenuOpenForFirstTime && !noLevelLoaded && activeLevel.ScoringModel == ScoringModel.RushHour &&
-                Deps.CurrentMode == Mode.Game && startSettings.ContinuationFlag != "RushHourTrial" && !Deps.UI.ModalDialog.IsWaveEndScreenOpened()) {
+                Deps.CurrentMode == Game.Context.GameMode.Play && startSettings.ContinuationFlag != "RushHourTrial" && !Deps.UI.ModalDialog.IsWaveEndScreenOpened()) {
                 rushHourProgressGraph.SetActiveWithCheck(true);
                 recentMapsSection.SetActiveWithCheck(false);
                 newsSection.SetActiveWithCheck(false);
@@ -233,7 +233,7 @@ namespace Game.Hud.MainMenu.Pages {
 
             saveButton.gameObject.SetActive(Deps.LevelController.SavingPossible);
             
-            if (Deps.CurrentMode == Mode.Game && !Deps.MenuController.MenuOpenForFirstTime && activeLevel != null && activeLevel.ScoringModel == ScoringModel.RushHour && !startSettings.ContestParticipation) {
+            if (Deps.CurrentMode == Game.Context.GameMode.Play && !Deps.MenuController.MenuOpenForFirstTime && activeLevel != null && activeLevel.ScoringModel == ScoringModel.RushHour && !startSettings.ContestParticipation) {
                 restartButton.gameObject.SetActive(true);
             } else {
                 restartButton.gameObject.SetActive(false);
@@ -250,7 +250,7 @@ namespace Game.Hud.MainMenu.Pages {
             if (activeSavedGame != null || (Deps.LevelController.NewGameStarted && !Deps.MenuController.MenuOpenForFirstTime)) {
                 // activeLevel is not null-checked here. If a level script exists without an active
                 // level, this line throws.
-                if (levelScript == null || activeLevel.ScoringModel == ScoringModel.Economy || ((activeLevel.ScoringModel == ScoringModel.RushHour  || activeLevel.ScoringModel == ScoringModel.Regular) && levelScript.Running)) {
+                if (levelScript == null || activeLevel.ScoringModel == ScoringModel.Economy || ((activeLevel.ScoringModel == ScoringModel.RushHour  || activeLevel.ScoringModel == ScoringModel.Score) && levelScript.Running)) {
                     continueButton.gameObject.SetActive(true);
                 } else {
                     continueButton.gameObject.SetActive(false);
@@ -471,7 +471,7 @@ namespace Game.Hud.MainMenu.Pages {
         }
 
         public void DataPrivacyClicked() {
-            Deps.MenuController.GameMenu.ShowOptions(MainMenuGameMenu.OptionsCategory.DataPrivacy);
+            Deps.MenuController.GameMenu.ShowOptions(5);
         }
     }
 }

@@ -88,7 +88,7 @@ namespace Game.Hud.MainMenu.Pages
             Deps.GameControllers.IncreasingScore.SetLeaderboardLevel(shownMap, discriminator);
             // OwnBestGame and None are not choices this page offers, so they fall back to Global;
             // otherwise neither toggle would be on.
-            if (currentBenchmarkDomain == IncreasingScore.BenchmarkDomain.OwnBestGame || currentBenchmarkDomain == IncreasingScore.BenchmarkDomain.None)
+            if (currentBenchmarkDomain == IncreasingScore.BenchmarkDomain.OwnBestGame || currentBenchmarkDomain == IncreasingScore.BenchmarkDomain.CurrentGame)
                 currentBenchmarkDomain = IncreasingScore.BenchmarkDomain.Global;
             UpdateShownBenchmarkReference();
             if (levelDefinition.ScoringModel == ScoringModel.RushHour)

@@ -156,7 +156,7 @@ namespace Game.Hud.MainMenu.Pages
         
             SetMapInfoOnPage();
             
-            continueButton.gameObject.SetActiveWithCheck(Deps.StorageController.HasSaves(shownMap));
+            continueButton.gameObject.SetActiveWithCheck(Deps.StorageController.HasSaves(shownMap, discriminator));
             // The favorite toggle is hidden only for the story map on a first-time player's run.
             favoriteMapToggle.gameObject.SetActiveWithCheck(!PlayerSettings.IsFirstTimePlayer() || shownMap.Uuid != "prague");
             if (favoriteMapToggle.gameObject.activeSelf)

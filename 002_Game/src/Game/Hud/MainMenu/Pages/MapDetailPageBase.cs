@@ -222,7 +222,7 @@ namespace Game.Hud.MainMenu.Pages
 
         public virtual void ContinueClicked()
         {
-            SaveFile lastSave = Deps.StorageController.LastSave(shownMap);
+            SaveFile lastSave = Deps.StorageController.LastSave(shownMap, discriminator);
             SceneController.Get().LoadSavedGame(lastSave);
         }
 

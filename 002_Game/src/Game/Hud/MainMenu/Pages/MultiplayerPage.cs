@@ -119,7 +119,7 @@ namespace Game.Hud.MainMenu.Pages
         public void OpenHostClicked()
         {
             // Time is paused before the host starts so the session begins from a stopped clock.
-            Deps.GameControllers.TimeController.PauseTimeSinglePlayer(false);
+            Deps.GameControllers.TimeController.PauseTime(false);
             
             NetworkManager.StartHost();
             // StartHost can leave an interlocking rebuild marked in flight; building again here
@@ -280,7 +280,7 @@ namespace Game.Hud.MainMenu.Pages
                 // or tutorial-stored levels.
                 bool tutorialInProgress = Context.Ctx.Deps.LevelController.CurrentLevel.LevelDefinition.ScoringModel != ScoringModel.RushHour && 
                                           Context.Ctx.Deps.LevelController.CurrentLevel.LevelDefinition.Storage != Storage.Tutorial &&
-                                          Context.Ctx.Deps.StoryController.AnyActiveChapters();
+                                          Context.Ctx.Deps.StoryController.ActiveChapter != null;
                 
                 OpenHost.gameObject.SetActive(!tutorialInProgress);
                 StoryInProgress.SetActive(tutorialInProgress);

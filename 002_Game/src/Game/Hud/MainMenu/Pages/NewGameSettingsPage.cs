@@ -297,7 +297,7 @@ namespace Game.Hud.MainMenu.Pages
 			IMapSettings newStartSettings = settingsBuilder.Build();
 
 			// Resume if game not changed
-			if (Deps.CurrentMode == ModeType.Game && 
+			if (Deps.CurrentMode == Game.Context.GameMode.Play && 
 			    shownMap?.Equals(Deps.LevelController.CurrentLevel?.LevelDefinition)==true && 
 			    Deps.LevelController.NewGameStarted && 
 			    ReferenceEquals(startSettings, newStartSettings)

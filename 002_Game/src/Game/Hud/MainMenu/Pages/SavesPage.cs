@@ -46,7 +46,7 @@ namespace Game.Hud.MainMenu.Pages {
 			// Overflow is only known after TextMeshPro lays out the text, so the tooltip check
 			// waits for the end of the frame.
 			StartCoroutine(RefreshMapNameTooltip());
-			savesList.ShowForMap(shownMap, startSettings, showNewGame: true, limitScrollView: false);
+			savesList.ShowForMap(shownMap, startSettings);
 		}
 
 		protected IEnumerator RefreshMapNameTooltip() {

@@ -88,7 +88,7 @@ namespace Multiplayer.Commands.Game.Construction
 
 			// Single throws if the evaluation yields no Build action or more than one, rather than
 			// failing validation.
-			action = builder.EvaluateConstructionActions(Connector, ConnectionsToBuild, PreexistingConnectionPoints)
+			action = builder.EvaluateConstructionActions(Connector.First(), Connector.Last())
 				.Single(a => a.ActionType == ConstructionAction.Type.Build);
 			
 			return builder != null && action?.EventualResult.Executable == true;
@@ -102,7 +102,7 @@ namespace Multiplayer.Commands.Game.Construction
 			var result = Ctx.Deps.ConstructionController.Execute(action, builder, point);
 			// Ghosts are reset for every commander, including remote ones, once the action has
 			// been executed.
-			builder.ResetGhosts();
+			builder.ClearGhosts();
 			if (IsLocalCommander)
 				Ctx.Deps.ConstructionController.OnConstructionActionExecuted(action, result, point);
 			
@@ -240,7 +240,8 @@ namespace Multiplayer.Commands.Game.Construction
 		{
 			// The purchase runs on every peer, while the upgrade prompts below are shown only to
 			// the commander who issued it.
-			var validation = Ctx.Deps.GameControllers.BuyController.BuyNodeLocally(Node, PerformCheck);
+			var validation = Ctx.Deps.GameControllers.BuyController.Buying.ConnectionBuyingAbilityCheck(Node as Connection);
+			Ctx.Deps.GameControllers.BuyController.BuyNode(Node, PerformCheck);
 			if (!IsLocalCommander)
 				return;
 			

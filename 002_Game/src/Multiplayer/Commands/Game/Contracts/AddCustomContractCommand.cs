@@ -57,14 +57,14 @@ public class AddCustomContractCommand : AbstractCommand
     {
         if (contract == null)
         {
-            contract = new Contract(null, null, TrainType.COMMUTER, Ctx.Deps.TrainRepository.GetRandomReportingNumber(), true, TimeSpan.FromHours(1), 1)
+            contract = new Contract(null, null, TrainType.COMMUTER, Ctx.Deps.TrainRepository.GetRandomReportingNumber(), true, TimeSpan.FromHours(1), 1, null, null)
             {
                 PrimaryResearchAward = 1,
                 MaxSpeed = TrainTypeConfig.DefaultMaxSpeed(TrainType.COMMUTER),
                 IsCustom = true,
             };
             // The first leg reuses the contract number and uses ARRIVE_EXIT reuse.
-            ContractLeg leg = new(null, contract.ContractNumber, contract, ReuseMode.ARRIVE_EXIT);
+            ContractLeg leg = new(null, contract.ContractNumber, contract, ReuseMode.ARRIVE_EXIT, null, null, null, TimeSpan.Zero);
             contract.Legs.Add(leg);
 
             // Mode defaults come from the current level's scoring model and are applied before the
@@ -119,7 +119,7 @@ public class AddCustomContractCommand : AbstractCommand
 
         contract.CorrectOriginMandatoryDestinationAfterModification(0);
         contract.CorrectLegsAfterModification();
-        contract.Legs[0].RecalculateSchedule(contract.Legs[0].Waypoints);
+        Ctx.Deps.ContractController.RecalculateSchedule(contract.Legs[0], contract.Legs[0].Waypoints);
         contract.Legs[0].RecalculateReward();
     }
 }

@@ -5,6 +5,7 @@ using Game.Hud.InGame.BottomBar.Variants;
 using Game.Time;
 using Mirror;
 using Utils.Extensions;
+using System;
 using System.Linq;
 
 namespace Multiplayer.Commands.Game.Contracts;
@@ -41,12 +42,12 @@ public class AddLegCommand : AbstractCommand
 
     public override void Run()
     {
-        ContractLeg leg = new(Uuid, Contract.ContractNumber, Contract, ReuseMode.ARRIVE_EXIT);
+        ContractLeg leg = new(Uuid, Contract.ContractNumber, Contract, ReuseMode.ARRIVE_EXIT, null, null, null, TimeSpan.Zero);
         Contract.Legs.Insert(Index, leg);
 
         // Leg correction runs before the reward is recalculated.
         Contract.CorrectLegsAfterModification();
-        Contract.RecalculateReward();
+        Contract.Legs.ForEach(contractLeg => contractLeg.RecalculateReward());
 
         EditorContractFocusView view = Ctx.Deps.FocusViewController.GetView<EditorContractFocusView>();
         if (view == null)

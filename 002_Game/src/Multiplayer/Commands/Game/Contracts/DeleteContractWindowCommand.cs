@@ -33,6 +33,6 @@ public class DeleteContractWindowCommand : AbstractCommand
 
     public override void Run()
     {
-        Ctx.Deps.ContractController.DeleteWindowLocally(Uuid);
+        Ctx.Deps.ContractController.DeleteWindow(Uuid);
     }
 }

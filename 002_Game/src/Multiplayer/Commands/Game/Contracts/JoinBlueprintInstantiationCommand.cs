@@ -48,7 +48,9 @@ public class JoinBlueprintInstantiationCommand : AbstractCommand
             {
                 // The copy keeps the blueprint's contract number and has its schedule moved to
                 // start at the next whole minute of game time.
-                instance = Ctx.Deps.ContractController.CloneContract(Blueprint, Blueprint.ContractNumber);
+                instance = Ctx.Deps.ContractController.CloneContract(Blueprint);
+                instance.ContractNumber = Blueprint.ContractNumber;
+                instance.ResetLegServiceCodes();
                 instance.ShiftScheduleTo(TimeController.CeilToNextMinute(Ctx.Deps.GameControllers.TimeController.CurrentTime));
             }
             

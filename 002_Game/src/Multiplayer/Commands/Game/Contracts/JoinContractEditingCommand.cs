@@ -48,14 +48,14 @@ public class JoinContractEditingCommand : AbstractCommand
     {
         // Only blueprints and active contracts can be edited, and a null contract is rejected
         // here, so Run can treat it as non-null.
-        return Contract?.Status == ContractStatus.BLUEPRINT || (Contract?.IsActive ?? false);
+        return Contract?.Status == ContractStatus.OFFERED || (Contract?.IsActive ?? false);
     }
 
     public override void Run()
     {
         // The schedule is reset only for the first editor; when someone is already editing it, the
         // schedule is left alone so their changes are not lost.
-        if (Contract.Status == ContractStatus.BLUEPRINT && !Ctx.Deps.ContractController.IsCurrentlyEdited(Contract))
+        if (Contract.Status == ContractStatus.OFFERED && !Ctx.Deps.ContractController.IsCurrentlyEdited(Contract))
         {
             if (IsCustomContractBlueprint)
             {
@@ -84,7 +84,7 @@ public class JoinContractEditingCommand : AbstractCommand
         // for that.
         Action onCloseCallback = ShowContractInList ? () => Ctx.Deps.MenuController.ShowContracts(Contract) : null;
 
-        if (Contract.Status == ContractStatus.BLUEPRINT)
+        if (Contract.Status == ContractStatus.OFFERED)
         {
             if (IsCustomContractBlueprint)
             {
@@ -127,7 +127,7 @@ public class JoinContractEditingCommand : AbstractCommand
                 : existingWaypointsCount == 0
                     ? Ctx.Deps.ContractController.GetWaypointsPreset(contractLeg)
                     : contractLeg.Waypoints;
-            contractLeg.RecalculateSchedule(waypoints);
+            Ctx.Deps.ContractController.RecalculateSchedule(contractLeg, waypoints);
             // The reward depends on the new schedule, so it must be recalculated after it.
             contractLeg.RecalculateReward();
         }

@@ -32,7 +32,7 @@ public class LeaveBlueprintInstantiationCommand : AbstractCommand
         Commander.EditedContract = null;
         // A copy still being edited by another player is kept; only an unused blueprint copy is
         // rejected.
-        if (contract.Status == ContractStatus.BLUEPRINT && !Ctx.Deps.ContractController.IsCurrentlyEdited(contract))
+        if (contract.Status == ContractStatus.OFFERED && !Ctx.Deps.ContractController.IsCurrentlyEdited(contract))
         {
             Ctx.Deps.ContractController.Reject(contract);
         }

@@ -156,22 +156,22 @@ public class ModifyStationVisitCommand : AbstractCommand
         // through unchanged to the minus methods.
         if (ArrivalChange > TimeSpan.Zero)
         {
-            stationVisitPlaceable.PlusArrivalTimeLocally(ArrivalChange.Value);
+            stationVisitPlaceable.PlusArrivalTime(ArrivalChange.Value);
         }
 
         if (ArrivalChange < TimeSpan.Zero)
         {
-            stationVisitPlaceable.MinusArrivalTimeLocally(ArrivalChange.Value);
+            stationVisitPlaceable.MinusArrivalTime(ArrivalChange.Value);
         }
 
         if (DepartureChange > TimeSpan.Zero)
         {
-            stationVisitPlaceable.PlusDepartureTimeLocally(DepartureChange.Value);
+            stationVisitPlaceable.PlusDepartureTime(DepartureChange.Value >= TimeSpan.FromMinutes(10));
         }
 
         if (DepartureChange < TimeSpan.Zero)
         {
-            stationVisitPlaceable.MinusDepartureTimeLocally(DepartureChange.Value);
+            stationVisitPlaceable.MinusDepartureTime(DepartureChange.Value <= -TimeSpan.FromMinutes(10));
         }
 
         if (PlatformNumber != int.MinValue) // int.MinValue means that there is no change

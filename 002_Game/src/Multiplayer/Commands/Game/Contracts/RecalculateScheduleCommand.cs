@@ -46,7 +46,7 @@ public class RecalculateScheduleCommand : AbstractCommand
         {
             foreach (ContractLeg contractLeg in Contract.Legs)
             {
-                contractLeg.RecalculateSchedule();
+                Ctx.Deps.ContractController.RecalculateSchedule(contractLeg);
                 contractLeg.RecalculateReward();
             }
         }

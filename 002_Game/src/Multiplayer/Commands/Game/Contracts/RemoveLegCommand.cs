@@ -43,7 +43,7 @@ public class RemoveLegCommand : AbstractCommand
         // Leg links are corrected before the reward is recalculated, so the reward is based on a
         // consistent chain of legs.
         contract.CorrectLegsAfterModification();
-        contract.RecalculateReward();
+        contract.Legs.ForEach(contractLeg => contractLeg.RecalculateReward());
 
         EditorContractFocusView view = Ctx.Deps.FocusViewController.GetView<EditorContractFocusView>();
         if (view == null)

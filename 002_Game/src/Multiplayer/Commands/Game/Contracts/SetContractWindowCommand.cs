@@ -44,7 +44,7 @@ namespace Multiplayer.Commands.Game.Contracts
         public override void Run()
         {
             string newWindow = string.IsNullOrEmpty(WindowUuid) ? null : WindowUuid;
-            Contract.WindowUuidLocally = newWindow;
+            Contract.WindowUuid = newWindow;
             Ctx.Deps.ContractController.CancelPendingInstancesOutsideWindow(Contract);
             Ctx.Deps.EventManager.TriggerContractModified(Contract);
         }

@@ -26,6 +26,6 @@ namespace Multiplayer.Commands.Game.Contracts
 
         public override bool Validate() => Contract is { CanSkipNextInstance: true };
 
-        public override void Run() => Ctx.Deps.ContractController.SkipNextInstanceLocally(Contract);
+        public override void Run() => Ctx.Deps.ContractController.SkipNextInstance(Contract);
     }
 }

@@ -42,7 +42,7 @@ namespace Multiplayer.Commands.Game.Contracts
 
         public override void Run()
         {
-            Ctx.Deps.ContractController.UpsertWindowLocally(Uuid, Name, TimeSpan.FromTicks(StartTicks), TimeSpan.FromTicks(EndTicks));
+            Ctx.Deps.ContractController.UpsertWindow(Uuid, Name, TimeSpan.FromTicks(StartTicks), TimeSpan.FromTicks(EndTicks));
         }
     }
 }

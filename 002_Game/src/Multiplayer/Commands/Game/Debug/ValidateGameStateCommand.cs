@@ -74,7 +74,7 @@ namespace Multiplayer.Commands.Game.Debug
 
             var savedNodeRepository = savedGame.savedNodeRepository;
             i = 0;
-            var localNodeRepo = new SavedNodeRepository(Ctx.Deps.NodeRepository);
+            var localNodeRepo = new SavedNodeRepository(Ctx.Deps.NodeRepository as NodeRepository);
             UnityEngine.Debug.Log($"Comparing Node Repository (expectedCount={localNodeRepo.Nodes.Count}, receivedCount={savedNodeRepository.Nodes.Count}) for desync.");
             if (localNodeRepo.Nodes.Count != savedNodeRepository.Nodes.Count)
             {
@@ -89,7 +89,7 @@ namespace Multiplayer.Commands.Game.Debug
             }
 
             var savedContractController = savedGame.savedContractController;
-            var localContractController = new global::Game.Contract.ContractController.SavedContractController(Ctx.Deps.ContractController);
+            var localContractController = new global::Game.Contract.ContractController.SavedContractController(Ctx.Deps.ContractController as global::Game.Contract.ContractController);
             i = 0;
             UnityEngine.Debug.Log($"Comparing Contract Repository (expectedCount={localContractController.Contracts.Count}, receivedCount={savedContractController.Contracts.Count}) for desync.");
             if (localContractController.Contracts.Count != savedContractController.Contracts.Count)

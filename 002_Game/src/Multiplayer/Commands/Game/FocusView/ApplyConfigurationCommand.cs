@@ -32,12 +32,12 @@ namespace Multiplayer.Commands.Game.FocusView
         public override void Run()
         {
             var configTransferable = (IConfigTransferable)Target;
-            configTransferable.PasteConfig(Configuration, IsCopyPaste);
+            configTransferable.PasteConfig(Configuration);
 
             var trackAccessoryPlaceables = Ctx.Deps.PlaceableController.GetPlaceablesOfType<TrackAccessoryConfigurationPlaceable>();
             foreach (var trackAccessoryPlaceable in trackAccessoryPlaceables)
             {
-                trackAccessoryPlaceable.OnConfigurationChanged(configTransferable, Configuration);
+                trackAccessoryPlaceable.OnConfigurationPasted();
             }
 
             if (IsCopyPaste)

@@ -33,7 +33,7 @@ namespace Multiplayer.Commands.Game.FocusView
         {
             Office.SetAssignedStation(Station);
             var contractOfficeConfigurationPlaceable = Ctx.Deps.PlaceableController.GetPlaceablesOfType<ContractOfficeConfigurationPlaceable>().SingleOrDefault(o => o.Office == Office);
-            contractOfficeConfigurationPlaceable?.StationChanged();
+            contractOfficeConfigurationPlaceable?.OfficeStation = Station;
         }
 
         public override string ToString()

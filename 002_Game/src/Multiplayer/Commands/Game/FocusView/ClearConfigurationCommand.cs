@@ -35,7 +35,7 @@ namespace Multiplayer.Commands.Game.FocusView
             var trackAccessoryPlaceables = Ctx.Deps.PlaceableController.GetPlaceablesOfType<TrackAccessoryConfigurationPlaceable>();
             foreach (var trackAccessoryPlaceable in trackAccessoryPlaceables)
             {
-                trackAccessoryPlaceable.OnConfigurationCleared(configTransferable);
+                trackAccessoryPlaceable.OnConfigurationPasted();
             }
         }
 

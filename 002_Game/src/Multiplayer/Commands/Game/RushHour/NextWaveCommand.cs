@@ -13,7 +13,7 @@ namespace Multiplayer.Commands.Game.RushHour
         public override void Run()
         {
             var victoryScreen = UnityEngine.Object.FindObjectOfType<VictoryScreenRushHour>();
-            victoryScreen?.StartNextWave();
+            victoryScreen?.NextWaveClicked();
         }
     }
 }

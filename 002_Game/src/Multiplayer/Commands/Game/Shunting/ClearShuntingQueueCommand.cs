@@ -62,11 +62,11 @@ namespace Multiplayer.Commands.Game.Shunting
             {
                 if (!IsStartingWithSpecified)
                 {
-                    shuntingQueueEditor.Editor.ClearCommandsQueueLocally();
+                    shuntingQueueEditor.Editor.ClearCommandsQueue();
                 }
                 else
                 {
-                    shuntingQueueEditor.Editor.ClearCommandsLocally(StartingWith);
+                    shuntingQueueEditor.Editor.OnCommandSecondaryAction(StartingWith);
                 }
 
                 return;
@@ -80,7 +80,7 @@ namespace Multiplayer.Commands.Game.Shunting
                 return;
             }
 
-            shuntingCommandPlaceableFactory.ClearCommands(StartingWith);
+            shuntingCommandPlaceableFactory.ClearUntil(StartingWith);
         }
 
         public override string ToString()

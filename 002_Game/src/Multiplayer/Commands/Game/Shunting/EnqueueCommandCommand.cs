@@ -30,7 +30,7 @@ namespace Multiplayer.Commands.Game.Shunting
             var shuntingQueueEditor = Ctx.Deps.FocusViewController.GetView<TrainShuntingQueueFocusView>();
             if (shuntingQueueEditor?.Model == Train)
             {
-                shuntingQueueEditor.Editor.EnqueueCommandLocally(ShuntingCommand);
+                shuntingQueueEditor.Editor.OnCandidateCommandClicked(ShuntingCommand);
                 return;
             }
 

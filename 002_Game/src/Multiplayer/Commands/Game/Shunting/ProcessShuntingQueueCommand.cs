@@ -65,7 +65,7 @@ namespace Multiplayer.Commands.Game.Shunting
             }
 
             Train.ShuntingQueue.Queue.Dequeue();
-            Train.ShuntingQueue.SetCurrentlyExecuted(detachCommand);
+            Train.ShuntingQueue.SetCurrentlyExecuted(detachCommand, null);
             var detachedTrain = Train;
             detachCommand.Trigger(ref detachedTrain, null);
             detachedTrain.ShuntingQueue.ClearCurrentlyExecuted();
@@ -95,7 +95,7 @@ namespace Multiplayer.Commands.Game.Shunting
                 return;
             }
 
-            Ctx.Deps.EventManager.TriggerTrainStoppedAtSignal(train, semaphore);
+            Ctx.Deps.EventManager.TriggerTrainStoppedAtSignal(train, semaphore, false);
         }
 
         public override string ToString()

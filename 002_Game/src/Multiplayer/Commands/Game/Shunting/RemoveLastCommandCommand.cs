@@ -31,7 +31,7 @@ namespace Multiplayer.Commands.Game.Shunting
             var shuntingQueueEditor = Ctx.Deps.FocusViewController.GetView<TrainShuntingQueueFocusView>();
             if (shuntingQueueEditor?.Model == Train)
             {
-                shuntingQueueEditor?.Editor.RemoveLastCommandLocally();
+                shuntingQueueEditor?.Editor.RemoveLastCommand();
                 return;
             }
 

@@ -88,7 +88,7 @@ namespace Multiplayer.Commands.Game.Trains
 
             // The train always ends stopped by the user, tow or not.
             Train.StopReasons.Add(StopReason.User);
-            Ctx.Deps.EventManager.TriggerTrainStopReasonsChanged(Train, previousStopReasons);
+            Ctx.Deps.EventManager.TriggerTrainStopReasonsChanged(Train, previousStopReasons, false);
         }
 
         public override string ToString()

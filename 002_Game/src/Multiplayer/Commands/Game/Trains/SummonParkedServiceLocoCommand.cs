@@ -39,7 +39,7 @@ namespace Multiplayer.Commands.Game.Trains
             // enter.
             return Track != null
                    && Track.Active
-                   && Track.IsOperational
+                   && global::Game.Building.ConstructionGate.IsOperational(Track)
                    && Track.HasSink
                    && Train.CanBeAcceptedOntoAllocation(Track.AllocationState);
         }

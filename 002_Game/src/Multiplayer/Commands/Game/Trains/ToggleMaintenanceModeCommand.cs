@@ -64,7 +64,7 @@ namespace Multiplayer.Commands.Game.Trains
                     if (!blocked && connection.AllocationState == Node.State.Shunting)
                     {
                         connection.AllocationState = Node.State.Occupied;
-                        connection.UpdateShunting();
+                        (connection as Track)?.UpdateShunting();
                     }
                 }
             }

@@ -67,7 +67,7 @@ namespace Game.Hud.InGame.BottomBar.Variants
 
             // The buy tool shows only in normal mode, when the level allows unrestricted building
             // and is not rush hour. It needs a current level.
-            buyToolButton.gameObject.SetActiveWithCheck(Ctx.Deps.CurrentMode == GameMode.Normal && Ctx.Deps.LevelController.CurrentLevel.LevelDefinition.UnrestrictedBuildingEnabled && Ctx.Deps.LevelController.CurrentLevel.LevelDefinition.ScoringModel != Game.Level.ScoringModel.RushHour);
+            buyToolButton.gameObject.SetActiveWithCheck(Ctx.Deps.CurrentMode == GameMode.Play && Ctx.Deps.LevelController.CurrentLevel.LevelDefinition.UnrestrictedBuildingEnabled && Ctx.Deps.LevelController.CurrentLevel.LevelDefinition.ScoringModel != Game.Level.ScoringModel.RushHour);
             // The WithoutNotify setters update the toggles without raising their change events, so
             // the handlers do not toggle the tools back.
             buyToolButton.SetIsOnWithoutNotify(buildingBottomBarPlaceable.InBuyMode);

@@ -79,7 +79,7 @@ namespace Game.Hud.InGame.BottomBar.Variants
                 {
                     return EShownVisits.EditorSchedule;
                 }
-                if (Contract.Status == ContractStatus.PENDING)
+                if (Contract.Status == ContractStatus.OFFERED)
                 {
                     return EShownVisits.ContractWaypoints;
                 }
@@ -101,7 +101,7 @@ namespace Game.Hud.InGame.BottomBar.Variants
             {
                 var status = Contract.Status;
                 // True only for PENDING or TRIAL.
-                return !(status != ContractStatus.PENDING && status != ContractStatus.TRIAL);
+                return !(status != ContractStatus.OFFERED && status != ContractStatus.TRIAL);
             }
         }
 

@@ -312,7 +312,7 @@ namespace Game.Hud.InGame.BottomBar.Variants
             trainSpeed.AssignTrain(trainBottomBarPlaceable.Train);
             // The braking-penalty icon appears only under the advanced scoring model, and only for
             // trains that are not exempt from braking penalties.
-            brakingPenaltyIcon.SetActive(Ctx.Deps.LevelController.CurrentLevel.LevelDefinition.ScoringModel == ScoringModel.AdvancedScoringModel
+            brakingPenaltyIcon.SetActive(Ctx.Deps.LevelController.CurrentLevel.LevelDefinition.ScoringModel == ScoringModel.Score
                                          && !trainBottomBarPlaceable.Train.NoBrakingPenalization);
             
             // A detached vehicle replaces the schedule view completely. The side buttons and stop

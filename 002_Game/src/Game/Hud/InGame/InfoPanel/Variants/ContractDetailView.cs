@@ -165,10 +165,10 @@ namespace Game.Hud.InGame.InfoPanel.Variants {
 			greenPointPanel.SetActiveWithCheck(contractDetailModel!.PrimaryResearchAward > 0);
 			// Without full display the per-leg award is multiplied by the leg count. For example,
 			// 5 points over 3 legs shows 15.
-			greenPointsAmount.SetNumber(contractDetailModel.FullDisplay ? contractDetailModel.PrimaryResearchAward : contractDetailModel.PrimaryResearchAward * contractDetailModel.Contract.Legs.Count, animationEnabled: true);
+			greenPointsAmount.SetNumber(contractDetailModel.FullDisplay ? contractDetailModel.PrimaryResearchAward : contractDetailModel.PrimaryResearchAward * contractDetailModel.Contract.Legs.Count, animateChange: true);
 			
 			redPointPanel.SetActiveWithCheck(contractDetailModel.SecondaryResearchAward > 0);
-			redPointsAmount.SetNumber(contractDetailModel.FullDisplay ? contractDetailModel.SecondaryResearchAward : contractDetailModel.SecondaryResearchAward * contractDetailModel.Contract.Legs.Count, animationEnabled: true);
+			redPointsAmount.SetNumber(contractDetailModel.FullDisplay ? contractDetailModel.SecondaryResearchAward : contractDetailModel.SecondaryResearchAward * contractDetailModel.Contract.Legs.Count, animateChange: true);
 			
 			bluePointPanel.SetActiveWithCheck(false);
 		}

@@ -66,12 +66,12 @@ namespace Game.Hud.InGame.InfoPanel.Variants {
 			// The focus view is marked as having its hiding handled before the hide, so that
 			// closing it counts as accepting. Decline instead rejects the contract first.
 			Ctx.Deps.FocusViewController.GetView<EditorContractFocusView>()?.SetHidingHandled();
-			Ctx.Deps.FocusViewController.HideView(toggle: true);
+			Ctx.Deps.FocusViewController.HideView(changeGameMode: true);
 		}
 
 		public void RejectContract() {			
 			Ctx.Deps.ContractController.Reject(Contract);
-			Ctx.Deps.FocusViewController.HideView(toggle: true);
+			Ctx.Deps.FocusViewController.HideView(changeGameMode: true);
 		}
 		
 		public void SetTrainType(TrainType newTrainType) {

@@ -295,7 +295,7 @@ namespace Game.Hud.InGame.InfoPanel.Variants
 			if (this.contractEditorModel.Contract.Legs.Count > 1 && trainTypeIndex != 4)
 			{
 				//continuity check not applicable to regional trains
-				ModalDialogUiController re=ModalDialogUiController.CreateTopmostModalDialog();
+				Modals.GenericModal.ModalDialogBuilder re=ModalDialogUiController.CreateTopmostModalDialog();
 				re.WithTitle(lsConfirmTrainTypeTitle) .WithText(lsConfirmTrainTypeDescription);
 				re.WithButton(lsYes, () =>
 				{
@@ -335,7 +335,22 @@ namespace Game.Hud.InGame.InfoPanel.Variants
 			this.contractDetailView.RefreshStationBased();
 		}
 
-		private void DisplayCurrentTrainType()
+		public void RefreshContractNumber()
+		{
+			this.contractNumberInputField.InputField.text = this.contractEditorModel.ContractNumber;
+		}
+
+		public void RefreshMaxSpeed()
+		{
+			this.maxSpeedInputField.InputField.text = contractEditorModel.Contract.MaxSpeed.ToString();
+		}
+
+		public void RefreshContractAward()
+		{
+			this.contractDetailView.RefreshPoints();
+		}
+
+		public void DisplayCurrentTrainType()
 		{
 			StartCoroutine(this.RefreshTrainTypeCheckboxDelayed(this.contractEditorModel.TrainType));
 			this.DisplayCurrentTrainComposition();
@@ -426,7 +441,7 @@ namespace Game.Hud.InGame.InfoPanel.Variants
 				this.CreateTrainVehicle((int)VehicleCode.LOCOMOTIVE);
 		}
 
-		private void DisplayCurrentTrainComposition()
+		public void DisplayCurrentTrainComposition()
 		{
 			// The list is copied first because ClearTrainComposition empties the model's list,
 			// which the loop then rebuilds by creating each vehicle again.

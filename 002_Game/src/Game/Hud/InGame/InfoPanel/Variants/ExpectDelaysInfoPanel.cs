@@ -79,7 +79,7 @@ namespace Game.Hud.InGame.InfoPanel.Variants
             // Each manual trigger gets a fresh random seed; debugOverride marks it as a forced
             // firing.
             var seed = UnityEngine.Random.Range(int.MinValue, int.MaxValue);
-            module.Fire(new IncidentFireContext(seed, debugOverride: true));
+            module.Fire(new IncidentFireContext(seed, isDebug: true));
         }
 
         public void TriggerBadWeather()
@@ -87,7 +87,7 @@ namespace Game.Hud.InGame.InfoPanel.Variants
             var module = GetModule<WeatherIncidentModule>();
             if (module == null || !module.CanFire()) return;
             var seed = UnityEngine.Random.Range(int.MinValue, int.MaxValue);
-            module.FireMode(new IncidentFireContext(seed, debugOverride: true), WeatherMode.Bad);
+            module.FireMode(new IncidentFireContext(seed, isDebug: true), WeatherMode.Bad);
         }
 
         public void TriggerCriticalWeather()
@@ -95,7 +95,7 @@ namespace Game.Hud.InGame.InfoPanel.Variants
             var module = GetModule<WeatherIncidentModule>();
             if (module == null || !module.CanFire()) return;
             var seed = UnityEngine.Random.Range(int.MinValue, int.MaxValue);
-            module.FireMode(new IncidentFireContext(seed, debugOverride: true), WeatherMode.Critical);
+            module.FireMode(new IncidentFireContext(seed, isDebug: true), WeatherMode.Critical);
         }
 
         public void TriggerElectricalOutage()
@@ -103,7 +103,7 @@ namespace Game.Hud.InGame.InfoPanel.Variants
             var module = GetModule<ElectricalIncidentModule>();
             if (module == null || !module.CanFire()) return;
             var seed = UnityEngine.Random.Range(int.MinValue, int.MaxValue);
-            module.Fire(new IncidentFireContext(seed, debugOverride: true));
+            module.Fire(new IncidentFireContext(seed, isDebug: true));
         }
 
         public void BreakSelectedTrain()

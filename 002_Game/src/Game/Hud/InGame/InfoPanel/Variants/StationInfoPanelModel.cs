@@ -93,7 +93,7 @@ namespace Game.Hud.InGame.InfoPanel.Variants
             {
                 if (Ctx.Deps.LevelController.CurrentLevel is
                     {
-                        LevelDefinition: { ScoringModel: LevelDefinition.LevelScoringModel.Timetable }
+                        LevelDefinition: { ScoringModel: Game.Level.ScoringModel.Score }
                     })
                 {
                     // -1 marks the value as not yet computed. The timetable duration is read once

@@ -1,0 +1,296 @@
+// The start does Unity's part and no more: this file builds the scenes that the editor would have saved (the first
+// scene, Assets/Scenes/Main.unity, Assets/Scenes/Loader.unity) and the prefabs that the game instantiates by field or
+// by address. Prefabs are blank objects carrying the game's own components; missing art stays blank.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using Game;
+using Game.Board;
+using Game.Building.AutoBlock;
+using Game.Building.CoachYard;
+using Game.Building.ConductorOffice;
+using Game.Building.DispatcherOffice;
+using Game.Building.MaintenanceDepot;
+using Game.Building.PerpetualCircuit;
+using Game.Building.Platform;
+using Game.Building.RelaySensor;
+using Game.Building.SchedulerOffice;
+using Game.Building.Sensor;
+using Game.Building.ShuntingCircuit;
+using Game.Building.ShuntingSensor;
+using Game.Building.ShuntingTrack;
+using Game.Building.Signal;
+using Game.Building.StablingSensor;
+using Game.Building.StationSign;
+using Game.Building.SurveyOffice;
+using Game.Building.Track;
+using Game.Building.Tunnel;
+using Game.Building.Wall;
+using Game.Board.Sensor;
+using Game.Context;
+using Game.Score;
+using UnityEngine;
+using UnityEngine.AddressableAssets;
+using UnityEngine.SceneManagement;
+using Object = UnityEngine.Object;
+
+namespace Launcher
+{
+    public static class Scenes
+    {
+        public const string First = "Assets/Scenes/Start.unity";
+        public const string Main = "Assets/Scenes/Main.unity";
+        public const string Loader = "Assets/Scenes/Loader.unity";
+
+        // Everything that Controllers.Awake, GameController.Awake, UI.Awake and the other lookups find in the main
+        // scene, besides the five children that Controllers finds under itself.
+        private static readonly Type[] MainControllers =
+        {
+            typeof(ScreenshotController), typeof(Game.Steam.SteamController), typeof(Game.LevelStorage.UgcStorageController),
+            typeof(Game.Level.StorageController), typeof(LocalizationController), typeof(Game.Hud.Notification.NotificationController),
+            typeof(Game.Narrations.NarrationController), typeof(Game.Board.Build.GameGrid), typeof(Game.Building.ConstructionController),
+            typeof(Game.Placeables.PlaceableController), typeof(TrainRepository), typeof(Game.Building.BuildingItemRepository),
+            typeof(NodeRepository), typeof(StationRepository), typeof(WallRepository), typeof(TopologyRepository),
+            typeof(GameBoard), typeof(GameBoardBuilder), typeof(Game.Schedule.Timetable), typeof(LevelController),
+            typeof(Game.Railroad.Interlocking), typeof(Game.Contract.ContractController), typeof(CameraController),
+            typeof(Game.Hud.SocialLinks), typeof(HighlightController), typeof(Game.Story.StoryController), typeof(OverlayController),
+            typeof(InputControl.InputController), typeof(AnalyticsController),
+            typeof(InventoryController), typeof(ResearchController), typeof(Game.Hud.InterfaceController), typeof(IllustrationController),
+            typeof(WavesScore), typeof(Game.Decoration.DecorationController), typeof(Game.Achievements.AchievementController),
+            typeof(Game.Hud.Panels.DetailPanelController), typeof(SelectionController), typeof(RoutingController),
+            typeof(FocusViewController), typeof(Game.Hud.InGame.PanelControllers.InfoPanelsController), typeof(ContextActionController),
+            typeof(TransportDemandsController), typeof(Game.UI), typeof(EventManager), typeof(Multiplayer.Controllers.CommandController),
+            typeof(Multiplayer.Controllers.NetworkServerController), typeof(Multiplayer.Controllers.NetworkClientController),
+            typeof(Multiplayer.RailRouteNetworkManager), typeof(Game.Maintenance.DisruptionsController),
+            typeof(Game.Maintenance.MaintenanceOverlayController), typeof(Game.Hud.Menu.GameButtons), typeof(BuyController),
+            typeof(IncreasingScore), typeof(HintsController), typeof(ManualRoutingController), typeof(Game.Tasks.TasksController),
+            typeof(TrainController), typeof(Game.Time.TimeController), typeof(TrainSpawnController), typeof(Game.Hud.ModalDialogUiController),
+            typeof(Game.Hud.HoverPanel), typeof(Game.Hud.InGame.PanelControllers.BottomBarController),
+            typeof(Game.Hud.InGame.ConfigurationPanelController), typeof(Game.Hud.InGame.PanelControllers.ContextPanelController),
+            typeof(Game.Hud.InGame.PanelControllers.MenuButtonsController), typeof(Game.Hud.InGame.PanelControllers.FullscreenPanelController),
+            typeof(MusicController), typeof(TimePanels), typeof(Game.Hud.NavigationHighlighter),
+        };
+
+        // Prefabs served by address: address, then the game's components on the prefab's root (board view, builder,
+        // bulldozer). The first prefab carrying a type also serves the prefab fields of that type (GameBoard.TrackPrefab...).
+        private static readonly (string Address, Type[] Components)[] AddressedPrefabs =
+        {
+            ("Assets/Prefabs/Track Prefab.prefab", new[] { typeof(BoardTrack), typeof(TrackBuilder), typeof(TrackBulldozer) }),
+            ("Assets/Prefabs/Switch Prefab.prefab", new[] { typeof(BoardSwitch) }),
+            ("Assets/Prefabs/Sink Prefab.prefab", new[] { typeof(BoardSink) }),
+            ("Assets/Prefabs/Sink Entry Prefab.prefab", new[] { typeof(BoardSinkEntry) }),
+            ("Assets/Prefabs/Tunnel Portal Prefab.prefab", new[] { typeof(BoardTunnelPortal), typeof(TunnelBuilder), typeof(TunnelBulldozer) }),
+            ("Assets/Prefabs/Tunnel.prefab", new[] { typeof(BoardTunnel) }),
+            ("Assets/Prefabs/Wall Prefab.prefab", new[] { typeof(BoardWall), typeof(WallBuilder), typeof(WallBulldozer) }),
+            ("Assets/Prefabs/Manual Semaphore Prefab.prefab", new[] { typeof(BoardSemaphore), typeof(ManualSignalBuilder), typeof(SignalBulldozer) }),
+            ("Assets/Prefabs/Auto Semaphore Prefab.prefab", new[] { typeof(BoardSemaphore), typeof(AutoSignalBuilder), typeof(SignalBulldozer) }),
+            ("Assets/Prefabs/AutoBlock Prefab.prefab", new[] { typeof(BoardAutoBlock), typeof(AutoBlockBuilder), typeof(AutoBlockBulldozer) }),
+            ("Assets/Prefabs/Station Sign Prefab.prefab", new[] { typeof(StationSign), typeof(StationBuilder), typeof(StationBulldozer) }),
+            ("Assets/Prefabs/Platform Prefab.prefab", new[] { typeof(BoardPlatform), typeof(PlatformBuilder), typeof(PlatformBulldozer) }),
+            ("Assets/Prefabs/Shunting Circuit Prefab.prefab", new[] { typeof(BoardShuntingCircuit), typeof(ShuntingCircuitBuilder), typeof(ShuntingCircuitBulldozer) }),
+            ("Assets/Prefabs/Perpetual Circuit Prefab.prefab", new[] { typeof(BoardPerpetualCircuit), typeof(PerpetualCircuitBuilder), typeof(PerpetualCircuitBulldozer) }),
+            ("Assets/Prefabs/Coach Yard Entry Prefab.prefab", new[] { typeof(BoardCoachYardEntry), typeof(CoachYardBuilder), typeof(CoachYardBulldozer) }),
+            ("Assets/Prefabs/Coach Yard Prefab.prefab", new[] { typeof(BoardCoachYard) }),
+            ("Assets/Prefabs/Maintenance Depot Entry Prefab.prefab", new[] { typeof(BoardMaintenanceDepotEntry), typeof(MaintenanceDepotBuilder), typeof(MaintenanceDepotBulldozer) }),
+            ("Assets/Prefabs/Maintenance Depot Prefab.prefab", new[] { typeof(BoardMaintenanceDepot) }),
+            ("Assets/Prefabs/Building/RelaySensor/Relay Sensor.prefab", new[] { typeof(BoardRelaySensor), typeof(RelaySensorBuilder), typeof(RelaySensorBulldozer) }),
+            ("Assets/Prefabs/Automation/Arrival Sensor Prefab.prefab", new[] { typeof(BoardArrivalSensor), typeof(ArrivalSensorBuilder), typeof(ArrivalSensorBulldozer) }),
+            ("Assets/Prefabs/Automation/Departure Sensor Prefab.prefab", new[] { typeof(BoardDepartureSensor), typeof(DepartureSensorBuilder), typeof(DepartureSensorBulldozer) }),
+            ("Assets/Prefabs/Automation/Routing Sensor Prefab.prefab", new[] { typeof(BoardRoutingSensor), typeof(RoutingSensorBuilder), typeof(RoutingSensorBulldozer) }),
+            ("Assets/Prefabs/Building/StablingSensor/Stabling Sensor.prefab", new[] { typeof(BoardStablingSensor), typeof(StablingSensorBuilder), typeof(StablingSensorBulldozer) }),
+            ("Assets/Prefabs/Building/ShuntingSensor/Shunting Sensor.prefab", new[] { typeof(BoardShuntingSensor), typeof(ShuntingSensorBuilder), typeof(ShuntingSensorBulldozer) }),
+            ("Assets/Prefabs/Building/ShuntingTrack/Shunting Track.prefab", new[] { typeof(BoardShuntingTrack), typeof(ShuntingTrackBuilder), typeof(ShuntingTrackBulldozer) }),
+            ("Assets/Prefabs/Building/SurveyOffice/Survey Office Prefab.prefab", new[] { typeof(BoardSurveyOffice), typeof(SurveyOfficeBuilder), typeof(SurveyOfficeBulldozer) }),
+            ("Assets/Prefabs/Building/DispatcherOffice/Dispatcher Office Prefab.prefab", new[] { typeof(BoardDispatcherOffice), typeof(DispatcherOfficeBuilder), typeof(DispatcherOfficeBulldozer) }),
+            ("Assets/Prefabs/Building/ConductorOffice/Conductor Office Prefab.prefab", new[] { typeof(BoardConductorOffice), typeof(ConductorOfficeBuilder), typeof(ConductorOfficeBulldozer) }),
+            ("Assets/Prefabs/Building/SchedulerOffice/Scheduler Office Prefab.prefab", new[] { typeof(BoardSchedulerOffice), typeof(SchedulerOfficeBuilder), typeof(SchedulerOfficeBulldozer) }),
+            ("Assets/Prefabs/Train Prefab.prefab", new[] { typeof(BoardTrain), typeof(BoardTrainSounds) }),
+        };
+
+        private static readonly Dictionary<Type, GameObject> prefabsByType = new Dictionary<Type, GameObject>();
+
+        // The first scene: the Controllers object that SceneController.Awake publishes (with the EventManager and the
+        // AnalyticsController that it and its Awake reach), the SceneController with its GoGController, the
+        // ModController. --disableMods: the ModController is saved disabled, so its Start (which loads the mods) never runs.
+        public static void Register(bool modsEnabled)
+        {
+            foreach (var (address, components) in AddressedPrefabs)
+            {
+                Addressables.RegisterAsset(address, Prefab(System.IO.Path.GetFileNameWithoutExtension(address), components));
+            }
+            SceneManager.RegisterScene(First, () =>
+            {
+                new GameObject("Controllers", typeof(RectTransform), typeof(Controllers), typeof(EventManager), typeof(AnalyticsController));
+                GameObject boot = new GameObject("SceneController", typeof(RectTransform), typeof(GoGController));
+                ModController mods = new GameObject("ModController", typeof(RectTransform)).AddComponent<ModController>();
+                mods.enabled = modsEnabled;
+                SceneController scene = boot.AddComponent<SceneController>();
+                scene.ModController = mods;
+                scene.goGController = boot.GetComponent<GoGController>();
+                scene.OverrideSceneToLoad = "Default";
+            });
+            Addressables.RegisterScene(Main, BuildMain);
+            Addressables.RegisterScene(Loader, () => new GameObject("Loader", typeof(RectTransform), typeof(LoaderController)));
+        }
+
+        public static void LoadFirst()
+        {
+            SceneManager.LoadNow(First, LoadSceneMode.Single);
+        }
+
+        private static void BuildMain()
+        {
+            GameObject root = new GameObject("Controllers", typeof(RectTransform), typeof(Controllers));
+            GameController game = Child(root, typeof(GameController), typeof(CryptoCurrencyWallet), typeof(UnlimitedWallet)).GetComponent<GameController>();
+            game.PlayWalletInternal = game.GetComponent<CryptoCurrencyWallet>();
+            game.EditorWalletInternal = game.GetComponent<UnlimitedWallet>();
+            Child(root, typeof(Game.LevelEditor.EditorController));
+            Child(root, typeof(MenuController));
+            Child(root, typeof(Camera), typeof(BoardCamera));
+            Child(root, typeof(InputControl.PlayerInputController), typeof(UnityEngine.InputSystem.PlayerInput));
+            Child(root, typeof(Game.Board.Colors));
+            foreach (Type t in MainControllers)
+            {
+                Child(root, t);
+            }
+            Child(root.GetComponentInChildren<InputControl.PlayerInputController>().gameObject, typeof(Canvas));
+            Child(root, typeof(Game.Hud.Detail.DetailPanel));
+            Child(root, typeof(Game.Hud.Detail.DetailPanel)).GetComponent<Game.Hud.Detail.DetailPanel>().EditModeDetail = true;
+            foreach (Component c in root.GetComponentsInChildren<Component>(true))
+            {
+                SetPrefabFields(c);
+            }
+        }
+
+        private static GameObject Child(GameObject parent, params Type[] components)
+        {
+            GameObject go = new GameObject(components[0].Name, new[] { typeof(RectTransform) }.Concat(components).ToArray());
+            go.transform.SetParent(parent.transform, false);
+            return go;
+        }
+
+        // A prefab: a blank asset object with the given components, its own references filled the way the editor
+        // would have saved them (see Fill).
+        private static GameObject Prefab(string name, params Type[] components)
+        {
+            using (PlayerLoop.AssetScope())
+            {
+                GameObject go = new GameObject(name, new[] { typeof(RectTransform) }.Concat(components).ToArray());
+                foreach (Type t in components.Where(t => !prefabsByType.ContainsKey(t)))
+                {
+                    prefabsByType[t] = go;
+                }
+                Fill(go);
+                return go;
+            }
+        }
+
+        private static Object PrefabFor(Type type)
+        {
+            if (!prefabsByType.TryGetValue(type, out GameObject go))
+            {
+                go = Prefab(type.Name, type == typeof(GameObject) ? new Type[0] : new[] { type });
+                prefabsByType[type] = go;
+            }
+            return type == typeof(GameObject) ? go : go.GetComponent(type);
+        }
+
+        private static bool IsPrefabField(FieldInfo f)
+        {
+            Type t = f.FieldType;
+            bool prefabType = t == typeof(GameObject) || typeof(Component).IsAssignableFrom(t) && !t.IsAbstract && !typeof(Transform).IsAssignableFrom(t);
+            return prefabType && (f.Name.IndexOf("prefab", StringComparison.OrdinalIgnoreCase) >= 0 || prefabsByType.ContainsKey(t) && t != typeof(GameObject));
+        }
+
+        private static void SetPrefabFields(Component c)
+        {
+            foreach (FieldInfo f in SerializedFields(c.GetType()).Where(f => IsPrefabField(f) && f.GetValue(c) as Object == null))
+            {
+                f.SetValue(c, PrefabFor(f.FieldType));
+            }
+            // Material assets: blank ones (no art).
+            foreach (FieldInfo f in SerializedFields(c.GetType()).Where(f => f.FieldType == typeof(Material) && f.GetValue(c) as Object == null))
+            {
+                f.SetValue(c, new Material((Shader)null) { name = f.Name });
+            }
+        }
+
+        // Fills the null serialized references of the game's components inside a prefab: prefab fields with prefabs,
+        // a component type with the prefab's own component of that type or a new child carrying it, a GameObject or
+        // Transform with a new child; plain values (strings, lists, arrays, serializable classes) with empty ones.
+        private static void Fill(GameObject prefab)
+        {
+            HashSet<Component> done = new HashSet<Component>();
+            List<Component> todo;
+            while ((todo = prefab.GetComponentsInChildren<Component>(true).Where(c => !done.Contains(c) && c.GetType().Assembly == typeof(Controllers).Assembly).ToList()).Count > 0)
+            {
+                foreach (Component c in todo)
+                {
+                    done.Add(c);
+                    SetPrefabFields(c);
+                    foreach (FieldInfo f in SerializedFields(c.GetType()).Where(f => f.GetValue(c) == null || f.GetValue(c) is Object o && o == null))
+                    {
+                        f.SetValue(c, Blank(f, c, prefab));
+                    }
+                }
+            }
+        }
+
+        private static object Blank(FieldInfo f, Component owner, GameObject prefab)
+        {
+            Type t = f.FieldType;
+            if (t == typeof(GameObject) || typeof(Transform).IsAssignableFrom(t) || typeof(Component).IsAssignableFrom(t) && !t.IsAbstract)
+            {
+                Component existing = typeof(Transform).IsAssignableFrom(t) || t == typeof(GameObject) ? null : prefab.GetComponentInChildren(t, true);
+                if (existing != null || IsSceneObject(t))
+                {
+                    return existing;
+                }
+                GameObject child = new GameObject(f.Name, typeof(RectTransform));
+                child.transform.SetParent(owner.transform, false);
+                return t == typeof(GameObject) ? child : typeof(Transform).IsAssignableFrom(t) ? child.transform : child.AddComponent(t);
+            }
+            if (typeof(ScriptableObject).IsAssignableFrom(t) && !t.IsAbstract)
+            {
+                return ScriptableObject.CreateInstance(t);
+            }
+            if (typeof(Object).IsAssignableFrom(t) || t.IsInterface || t.IsAbstract)
+            {
+                return null;
+            }
+            if (t == typeof(string))
+            {
+                return "";
+            }
+            if (t.IsArray)
+            {
+                return Array.CreateInstance(t.GetElementType(), 0);
+            }
+            bool list = t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>);
+            return (list || t.IsSerializable) && t.IsClass && t.GetConstructor(Type.EmptyTypes) != null ? Activator.CreateInstance(t) : null;
+        }
+
+        // A prefab cannot point at a scene's controllers: such references stay empty.
+        private static bool IsSceneObject(Type t)
+        {
+            return typeof(Game.Controller.AbstractController).IsAssignableFrom(t) || t.Name.EndsWith("Controller") || t.Name.EndsWith("Repository");
+        }
+
+        // Unity's rule for the game's own components: public or [SerializeField] instance fields, not readonly.
+        private static IEnumerable<FieldInfo> SerializedFields(Type type)
+        {
+            for (Type t = type; t != null && t.Assembly == typeof(Controllers).Assembly; t = t.BaseType)
+            {
+                foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    bool marked = f.IsPublic || f.IsDefined(typeof(SerializeField), true);
+                    if (marked && !f.IsInitOnly && !f.IsNotSerialized && !typeof(Delegate).IsAssignableFrom(f.FieldType))
+                    {
+                        yield return f;
+                    }
+                }
+            }
+        }
+    }
+}
