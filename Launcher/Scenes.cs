@@ -209,6 +209,13 @@ namespace Launcher
             {
                 f.SetValue(c, PrefabFor(f.FieldType));
             }
+            // A scene saves its own object for each Transform or GameObject field (never the first one in the scene).
+            foreach (FieldInfo f in SerializedFields(c.GetType()).Where(f => (f.FieldType == typeof(GameObject) || typeof(Transform).IsAssignableFrom(f.FieldType)) && f.GetValue(c) as Object == null))
+            {
+                GameObject child = new GameObject(f.Name, typeof(RectTransform));
+                child.transform.SetParent(c.transform, false);
+                f.SetValue(c, f.FieldType == typeof(GameObject) ? child : child.transform);
+            }
             // Material assets: blank ones (no art).
             foreach (FieldInfo f in SerializedFields(c.GetType()).Where(f => f.FieldType == typeof(Material) && f.GetValue(c) as Object == null))
             {

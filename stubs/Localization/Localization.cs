@@ -389,7 +389,12 @@ namespace UnityEngine.Localization.Settings
             {
                 return null;
             }
-            tables.TryGetValue((name, locale.Identifier.Code?.ToLowerInvariant()), out var table);
+            // A table nobody filled is an empty one, so each entry shows its key.
+            if (!tables.TryGetValue((name, locale.Identifier.Code?.ToLowerInvariant()), out var table))
+            {
+                table = new StringTable { TableCollectionName = name, LocaleIdentifier = locale.Identifier };
+                AddTable(table);
+            }
             return table;
         }
 
@@ -567,16 +572,4 @@ namespace UnityEngine.Localization.Components
             m_UpdateString.Invoke(value);
         }
     }
-}
-
-namespace UnityEngine.Localization.Smart
-{
-}
-
-namespace UnityEngine.Localization.SmartFormat.PersistentVariables
-{
-}
-
-namespace Unity.Localization
-{
 }

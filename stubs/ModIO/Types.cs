@@ -124,7 +124,3 @@ namespace ModIO
         public TermsHash hash;
     }
 }
-
-namespace ModIO.UI
-{
-}

@@ -83,7 +83,3 @@ namespace Steamworks
         }
     }
 }
-
-namespace Facepunch.Steamworks
-{
-}

@@ -94,6 +94,24 @@ namespace Game
         {
         }
 
+        /// <summary>
+        /// Shows the marker's ring filled to the node's construction progress while construction is
+        /// in progress, and hides it otherwise.
+        /// </summary>
+        protected void DriveConstructionMarker(MaintenanceMarker marker)
+        {
+            if (marker == null || Node == null)
+                return;
+            marker.SetProgressActive(Node.IsConstructionInProgress);
+            if (Node.IsConstructionInProgress)
+                marker.SetProgressFill(Node.ConstructionProgress);
+        }
+
+        public virtual void OnConstructionCompleted()
+        {
+            Refresh();
+        }
+
         void OnPrecisionTool(InputAction.CallbackContext callbackContext)
         {
             RefreshCollidersSize();

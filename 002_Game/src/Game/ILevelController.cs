@@ -33,5 +33,8 @@ namespace Game
     IEnumerator BuildPerpetualCircuits();
     void ClearCurrentLevel();
     IEnumerator AllowSignalsConstruction();
+    void EnableExpectDelaysRuntime(Maintenance.DisruptionFrequency disruptionFrequency, DegradationSpeed degradationSpeed, ArrivalJitterAmount arrivalJitterAmount, Maintenance.RandomIncidentTypes enabledIncidents, bool constructionTimeEnabled, StartingDegradation startingDegradation);
+    void SeedStartingDegradationOnEnable(StartingDegradation startingDegradation, int seed);
+    void ProvisionTimetableServiceLocos();
   }
 }

@@ -3,7 +3,6 @@ using Game.Contract;
 using UnityEngine.Localization.Settings;
 using Utils;
 using UnityEngine.Localization;
-using UnityEngine.Localization.Smart;
 using UnityEngine.Localization.Tables;
 using Game.Building;
 using Game.Railroad;

@@ -823,6 +823,42 @@ namespace Game
             }
             yield return null;
         }
+
+        public void EnableExpectDelaysRuntime(Maintenance.DisruptionFrequency disruptionFrequency, DegradationSpeed degradationSpeed, ArrivalJitterAmount arrivalJitterAmount, Maintenance.RandomIncidentTypes enabledIncidents, bool constructionTimeEnabled, StartingDegradation startingDegradation)
+        {
+            // Sent as one command so every peer applies the same settings and degradation seed.
+            Deps.CommandController.SendCommand(new global::Multiplayer.Commands.Game.EnableExpectDelaysCommand
+            {
+                DisruptionFrequency = disruptionFrequency,
+                DegradationSpeed = degradationSpeed,
+                ArrivalJitterAmount = arrivalJitterAmount,
+                EnabledIncidents = enabledIncidents,
+                ConstructionTimeEnabled = constructionTimeEnabled,
+                StartingDegradation = startingDegradation,
+                DegradationSeed = UnityEngine.Random.Range(int.MinValue, int.MaxValue)
+            });
+        }
+
+        /// <summary>
+        /// Lays the starting track condition onto the network when Expect Delays is switched on
+        /// mid-game; every peer gets the same seed, so all see the same picture.
+        /// </summary>
+        public void SeedStartingDegradationOnEnable(StartingDegradation startingDegradation, int seed)
+        {
+            Maintenance.StartingDegradationSeeder.Seed(Deps.NodeRepository.GetNodes(), startingDegradation, new System.Random(seed));
+        }
+
+        /// <summary>
+        /// A timetable map has no money to buy service locos with, so each maintenance depot gets
+        /// one free loco when delays are switched on.
+        /// </summary>
+        public void ProvisionTimetableServiceLocos()
+        {
+            if (CurrentLevel.LevelDefinition.ScoringModel == ScoringModel.Score)
+            {
+                StartSettings.FreeServiceLocoAllowance += Deps.NodeRepository.GetMaintenanceDepots().Count;
+            }
+        }
     }
 }
 #pragma warning restore 618, 649

@@ -71,6 +71,20 @@ namespace Game
 
 		private const string HappyPassengersEnabledForNewGame = "HappyPassengersEnabledForNewGame";
 
+		private const string ExpectDelaysEnabledForNewGame = "ExpectDelaysEnabledForNewGame";
+
+		private const string DisruptionFrequencyForNewGame = "DisruptionFrequencyForNewGame";
+
+		private const string DegradationSpeedForNewGame = "DegradationSpeedForNewGame";
+
+		private const string StartingDegradationForNewGame = "StartingDegradationForNewGame";
+
+		private const string ArrivalJitterAmountForNewGame = "ArrivalJitterAmountForNewGame";
+
+		private const string EnabledIncidentsForNewGame = "EnabledIncidentsForNewGame";
+
+		private const string ConstructionTimeEnabledForNewGame = "ConstructionTimeEnabledForNewGame";
+
 		private const string StationInfoPanelTimeOffset = "StationInfoPanel.TimeOffset";
 
 		private const string MusicVolumeKey = "MusicVolume6";
@@ -473,6 +487,76 @@ namespace Game
 		public static bool GetHappyPassengersEnabledForNewGame()
 		{
 			return PlayerPrefs.GetInt("HappyPassengersEnabledForNewGame", 1) == 1;
+		}
+
+		public static void SetExpectDelaysEnabledForNewGame(bool enabled)
+		{
+			PlayerPrefs.SetInt(ExpectDelaysEnabledForNewGame, enabled ? 1 : 0);
+		}
+
+		public static bool GetExpectDelaysEnabledForNewGame()
+		{
+			return PlayerPrefs.GetInt(ExpectDelaysEnabledForNewGame, 0) == 1;
+		}
+
+		public static void SetDisruptionFrequencyForNewGame(int value)
+		{
+			PlayerPrefs.SetInt(DisruptionFrequencyForNewGame, value);
+		}
+
+		public static int GetDisruptionFrequencyForNewGame()
+		{
+			return PlayerPrefs.GetInt(DisruptionFrequencyForNewGame, (int) Maintenance.DisruptionFrequency.Normal);
+		}
+
+		public static void SetDegradationSpeedForNewGame(Level.DegradationSpeed value)
+		{
+			PlayerPrefs.SetInt(DegradationSpeedForNewGame, (int) value);
+		}
+
+		public static Level.DegradationSpeed GetDegradationSpeedForNewGame()
+		{
+			return (Level.DegradationSpeed) PlayerPrefs.GetInt(DegradationSpeedForNewGame, (int) Level.DegradationSpeed.Normal);
+		}
+
+		public static void SetStartingDegradationForNewGame(Level.StartingDegradation value)
+		{
+			PlayerPrefs.SetInt(StartingDegradationForNewGame, (int) value);
+		}
+
+		public static Level.StartingDegradation GetStartingDegradationForNewGame()
+		{
+			return (Level.StartingDegradation) PlayerPrefs.GetInt(StartingDegradationForNewGame, (int) Level.StartingDegradation.Normal);
+		}
+
+		public static void SetArrivalJitterAmountForNewGame(Level.ArrivalJitterAmount value)
+		{
+			PlayerPrefs.SetInt(ArrivalJitterAmountForNewGame, (int) value);
+		}
+
+		public static Level.ArrivalJitterAmount GetArrivalJitterAmountForNewGame()
+		{
+			return (Level.ArrivalJitterAmount) PlayerPrefs.GetInt(ArrivalJitterAmountForNewGame, (int) Level.ArrivalJitterAmount.Normal);
+		}
+
+		public static void SetEnabledIncidentsForNewGame(Maintenance.RandomIncidentTypes value)
+		{
+			PlayerPrefs.SetInt(EnabledIncidentsForNewGame, (int) value);
+		}
+
+		public static Maintenance.RandomIncidentTypes GetEnabledIncidentsForNewGame()
+		{
+			return (Maintenance.RandomIncidentTypes) PlayerPrefs.GetInt(EnabledIncidentsForNewGame, (int) Maintenance.RandomIncidentTypes.All);
+		}
+
+		public static void SetConstructionTimeEnabledForNewGame(bool enabled)
+		{
+			PlayerPrefs.SetInt(ConstructionTimeEnabledForNewGame, enabled ? 1 : 0);
+		}
+
+		public static bool GetConstructionTimeEnabledForNewGame()
+		{
+			return PlayerPrefs.GetInt(ConstructionTimeEnabledForNewGame, 1) == 1;
 		}
 
 		public static void SetHappyPassengersHintShown(bool shown)

@@ -245,6 +245,12 @@ namespace Game {
             ServiceAutomation = 61427,
             AdditionalServiceCapacity = 72958,
             ExpandedServiceCapacity = 38516,
+            // Unlock the maintenance depot and waypoint construction items; no research item gives
+            // them yet.
+            MaintenanceDepot = 64219,
+            Waypoint = 31758,
+            // Contract windows (Expect Delays): an id of its own, not yet given by any research item.
+            ContractWindows = 47263,
         }
         
         public enum ResearchLockedReason {

@@ -470,6 +470,51 @@ namespace Game
       return newTrain;
     }
 
+    /// <summary>
+    /// A service loco couples onto the stopped train it stands against: its vehicles join the
+    /// train at the end it touches (in front, the train's head moves onto the loco's), the loco
+    /// train is disposed and the train, no longer broken down, goes under tow.
+    /// </summary>
+    public virtual void RescueMerge(Train.Train pickup, Train.Train loco)
+    {
+      // On the train's head track the loco is in front when its head lies further along; off it,
+      // when it stands on a track leading on from the point the train heads towards.
+      bool inFront = loco.Head == pickup.Head
+        ? (loco.HeadsTowards == pickup.HeadsTowards ? loco.HeadPosition : loco.Head.Length - loco.HeadPosition + loco.Length) > pickup.HeadPosition
+        : loco.Head != pickup.Tail && loco.Head.EndPoints.Contains(pickup.HeadsTowards);
+
+      if (inFront)
+      {
+        // The loco is turned the train's way, so its head becomes the train's head.
+        bool facesTrain = loco.Head == pickup.Head
+          ? loco.HeadsTowards != pickup.HeadsTowards
+          : loco.HeadsTowards == pickup.HeadsTowards;
+        if (facesTrain)
+          loco.ReverseDebug();
+        pickup.Vehicles.InsertRange(0, loco.Vehicles);
+      }
+      else
+      {
+        pickup.Vehicles.AddRange(loco.Vehicles);
+      }
+
+      var head = inFront ? loco.Head : pickup.Head;
+      if (inFront)
+      {
+        pickup.HeadPosition = loco.HeadPosition;
+        pickup.HeadsTowards = loco.HeadsTowards;
+      }
+      Deps.GameControllers.TrainSpawnController.DisposeTrain(loco);
+      pickup.RecalculateOccupiedNodes(head);
+      pickup.BoardTrain?.Refresh();
+      Deps.EventManager.TriggerEvent(Deps.EventManager.TrainAttached, pickup);
+
+      ISet<StopReason> stopReasonsBefore = pickup.StopReasons.ToHashSet();
+      pickup.StopReasons.Remove(StopReason.BrokenDown);
+      pickup.UnderTow = true;
+      Deps.EventManager.TriggerTrainStopReasonsChanged(pickup, stopReasonsBefore, false);
+    }
+
     public Train.Train SpawnFreeLocomotive(Track shuntingTrack)
     {
       Train.Train newTrain = CreateLocomotiveTrain();

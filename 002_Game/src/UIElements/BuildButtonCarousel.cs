@@ -8,7 +8,6 @@ using Game.Building;
 using Game.Building.Track;
 using Game.Context;
 using Game.Controller;
-using ModIO.UI;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.InputSystem;

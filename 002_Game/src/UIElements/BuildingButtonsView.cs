@@ -8,7 +8,6 @@ using Game.Context;
 using Game.Controller;
 using Game.Hud.Elements;
 using static Game.ResearchController;
-using ModIO.UI;
 using UIElements;
 using UnityEngine;
 using UnityEngine.AddressableAssets;

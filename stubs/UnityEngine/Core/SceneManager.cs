@@ -315,11 +315,15 @@ namespace UnityEngine.SceneManagement
                 Type t = f.FieldType;
                 if (typeof(Object).IsAssignableFrom(t))
                 {
-                    if (value is Object o && o != null)
+                    // A reference to the owner's own kind (a chain to the next one like it) stays empty: the
+                    // scene would hold no such chain unless someone had set it.
+                    if (value is Object o && o != null || t.IsInstanceOfType(c))
                     {
                         continue;
                     }
-                    Object found = FindInScene(t, scene, placeholders) ?? MakePlaceholder(t, f.Name, c, placeholders);
+                    // A transform field gets a child of its own, not some other object's transform.
+                    bool ownTransform = t == typeof(Transform) || t == typeof(RectTransform);
+                    Object found = (ownTransform ? null : FindInScene(t, scene, placeholders)) ?? MakePlaceholder(t, f.Name, c, placeholders);
                     if (found != null)
                     {
                         f.SetValue(c, found);

@@ -321,31 +321,3 @@ namespace UnityEngine.CrashReportHandler
         public static bool enableCaptureExceptions { get; set; } = true;
     }
 }
-
-namespace UnityEngine.Profiling
-{
-}
-
-namespace UnityEngine.U2D
-{
-}
-
-namespace UnityEngine.SocialPlatforms
-{
-}
-
-namespace UnityEngine.Pool
-{
-}
-
-namespace UnityEngine.Animations
-{
-}
-
-namespace Unity.Collections
-{
-}
-
-namespace UnityEngine.Assertions.Comparers
-{
-}

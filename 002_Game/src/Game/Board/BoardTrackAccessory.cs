@@ -8,8 +8,6 @@ using UnityEngine.Assertions;
 using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
 using UnityEngine.Localization;
-using UnityEngine.Localization.SmartFormat.PersistentVariables;
-using UnityEngine.Profiling;
 using UnityEngine.UI;
 
 namespace Game.Board

@@ -85,6 +85,7 @@ namespace Game.Board
         [SerializeField] [FormerlySerializedAs("TurnaroundSensorPrefab")] private BoardShuntingSensor shuntingSensorPrefab;
 
         [SerializeField] private BoardPlatform platformPrefab;
+        [SerializeField] private Game.Building.Waypoint.BoardWaypoint waypointPrefab;
 
         public GameBoardBuilder Builder => builder;
         public Transform Transform => transform;
@@ -1200,6 +1201,7 @@ namespace Game.Board
                 TrackAccessory.AccessoryType.ShuntingSensor => Instantiate(shuntingSensorPrefab, transform,
                     true),
                 TrackAccessory.AccessoryType.Platform => Instantiate(platformPrefab, transform, true),
+                TrackAccessory.AccessoryType.Waypoint => Instantiate(waypointPrefab, transform, true),
                 _ => throw new ArgumentException($"Unknown accessory type {accessoryType}")
             };
             // The board object is set up before the model is built around it.
@@ -1224,6 +1226,8 @@ namespace Game.Board
                     (BoardShuntingSensor) boardTrackAccessory),
                 TrackAccessory.AccessoryType.Platform => new Platform(container.GridPoint,
                     (BoardPlatform) boardTrackAccessory),
+                TrackAccessory.AccessoryType.Waypoint => new Game.Building.Waypoint.Waypoint(container.GridPoint,
+                    (Game.Building.Waypoint.BoardWaypoint) boardTrackAccessory),
                 _ => throw new ArgumentException($"Unknown accessory type {accessoryType}")
             };
             

@@ -245,12 +245,21 @@ namespace Game.Building
             Execute(action);
         }
 
+        /// <summary>
+        /// The tool's own follow-up of an executed action; a command runs it only for the player
+        /// who gave the command.
+        /// </summary>
+        public void OnConstructionActionExecuted(ConstructionAction constructionAction, ConstructionAction.ExecutionResult result, Vector2 gridPoint)
+        {
+            ConstructionTool?.OnConstructionActionExecuted(constructionAction, result);
+        }
+
         public ConstructionAction.ExecutionResult Execute(ConstructionAction constructionAction)
         {
             return Execute(constructionAction, ActingConstructionWorker, GridPoint);
         }
 
-        public ConstructionAction.ExecutionResult Execute(ConstructionAction constructionAction, IConstructionWorker constructionWorker, Vector2 gridPoint)
+        public ConstructionAction.ExecutionResult Execute(ConstructionAction constructionAction, IConstructionWorker constructionWorker, Vector2 gridPoint, bool notifyTool = true)
         {
             GridPoint = gridPoint;
 
@@ -336,7 +345,10 @@ namespace Game.Building
             var balanceChange = Ctx.Deps.GameControllers.Wallet.UpdateWallet(result.BalanceChange);
             ShowMoneyAndInventoryChange(balanceChange);
 
-            ConstructionTool?.OnConstructionActionExecuted(constructionAction, result);
+            if (notifyTool)
+            {
+                OnConstructionActionExecuted(constructionAction, result, gridPoint);
+            }
             Deps.EventManager.TriggerConstructionActionInitiated(gridPoint, constructionWorker, constructionAction, result);
 
             // One-off bulldozing ends after a single bulldoze or a finished multistage operation,

@@ -13,5 +13,9 @@ namespace Game.Building
 
         /// Similar to EvaluateConstructionActions() but with gridpoints evaluated to connectors.
         IList<ConstructionAction> EvaluateConstructionActions(Vector2 originGridPoint, Vector2 destinationGridPoint);
+
+        /// Whether the connector preview and ghosts are shown; off on peers that did not issue the
+        /// construction command.
+        bool Visualized { get; set; }
     }
 }

@@ -76,7 +76,8 @@ namespace Game.Building
         /// <summary>
         /// Executes with an explicit worker and grid point instead of the current ones.
         /// </summary>
-        ConstructionAction.ExecutionResult Execute(ConstructionAction constructionAction, IConstructionWorker constructionWorker, Vector2 gridPoint);
+        ConstructionAction.ExecutionResult Execute(ConstructionAction constructionAction, IConstructionWorker constructionWorker, Vector2 gridPoint, bool notifyTool = true);
+        void OnConstructionActionExecuted(ConstructionAction constructionAction, ConstructionAction.ExecutionResult result, Vector2 gridPoint);
 
         Task<IBuilder> CreateBuilder(IBuildingItem grabbed);
         bool IsBuildingFromInventory();

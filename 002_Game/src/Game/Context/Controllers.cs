@@ -24,7 +24,6 @@ using Game.Score;
 using Game.Steam;
 using Game.Story;
 using InputControl;
-using Unity.Localization;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using DetailPanel = Game.Hud.Detail.DetailPanel;

@@ -150,6 +150,7 @@ namespace Game.Contract
         /// </summary>
         List<Train.Train> ScheduleNextInstance(Contract contract);
         void SkipNextInstance(Contract contract);
+        void AddGeneratedContract(Contract contract, Building.Office.ContractOffice office);
         void ReplanPendingInstances(Contract contract);
 
         IReadOnlyList<ContractWindow> Windows { get; }

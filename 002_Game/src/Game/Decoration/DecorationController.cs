@@ -6,8 +6,6 @@ using Game.GameIcons.OfferedContract;
 using Game.Placeables;
 using Game.Train;
 using UnityEngine;
-using UnityEngine.Pool;
-using UnityEngine.SocialPlatforms;
 
 namespace Game.Decoration {
     public class DecorationController : Controller.AbstractController, IDecorationController {

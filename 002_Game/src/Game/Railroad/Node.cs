@@ -9,7 +9,7 @@ using Utils;
 
 namespace Game.Railroad
 {
-    public abstract class Node : IModelObject
+    public abstract class Node : IModelObject, IConstructible
     {
         /// <summary>
         /// Setting a new board node first detaches the old one, so a board node never keeps
@@ -51,6 +51,52 @@ namespace Game.Railroad
         public void SetMalfunctioned(bool malfunctioned)
         {
             IsMalfunctioned = malfunctioned;
+        }
+
+        // Construction (Game/Building/DelayedConstruction): with construction time on, a node being
+        // built or demolished is out of service until its duration has passed in game time.
+        public ConstructionState ConstructionState { get; private set; }
+        public float ConstructionDuration { get; private set; }
+        public float ConstructionTimeRemaining { get; private set; }
+        public bool IsConstructionInProgress => ConstructionState != ConstructionState.None;
+        public bool IsOperational => !IsConstructionInProgress;
+        public bool ConstructionBlocksTraversal => IsConstructionInProgress;
+        public float ConstructionProgress => ConstructionDuration > 0f
+            ? 1f - ConstructionTimeRemaining / ConstructionDuration
+            : 1f;
+
+        public void RestoreConstructionState(ConstructionState state, float remaining, float duration)
+        {
+            ConstructionState = state;
+            ConstructionTimeRemaining = remaining;
+            ConstructionDuration = duration;
+        }
+
+        public void CancelConstructionState()
+        {
+            ConstructionState = ConstructionState.None;
+            ConstructionTimeRemaining = 0f;
+            ConstructionDuration = 0f;
+        }
+
+        /// <summary>
+        /// When the time runs out a building node comes into service and a demolishing node is
+        /// bulldozed (or re-armed / cancelled by DelayedConstruction).
+        /// </summary>
+        public void TickConstructionTimer(float deltaTime)
+        {
+            if (!IsConstructionInProgress)
+                return;
+            ConstructionTimeRemaining = Mathf.Max(0f, ConstructionTimeRemaining - deltaTime);
+            if (ConstructionTimeRemaining > 0f)
+                return;
+            if (ConstructionState == ConstructionState.Demolishing)
+            {
+                DelayedConstruction.CompleteDemolition(this);
+                return;
+            }
+            CancelConstructionState();
+            BoardNode?.OnConstructionCompleted();
         }
 
         public Maintenance.DisruptionType GetDisruptionTypeForNode() => this switch

@@ -260,6 +260,14 @@ namespace Game.Railroad
         }
 
         public LinkedList<Connection> AutoRouteQueue => autoRouteQueue;
+
+        /// <summary>
+        /// The signal ending the route to the last destination queued here, or null with nothing
+        /// queued.
+        /// </summary>
+        public Semaphore PendingRouteNextSemaphore => autoRouteQueue.Count == 0
+            ? null
+            : Ctx.Deps.Interlocking.GetPathFrom(this, autoRouteQueue.Last.Value, false, true)?.NextSemaphore;
         private readonly LinkedList<Connection> autoRouteQueue = new LinkedList<Connection>();
 
         public void AutoRouteDone(Connection destination)

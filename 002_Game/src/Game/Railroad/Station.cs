@@ -19,6 +19,9 @@ namespace Game.Railroad {
 	public class Station : IGrabbableModelObject, IModelObject, IFocusViewModel {
 		[System.NonSerialized][System.Runtime.Serialization.IgnoreDataMember]
 		public StationSign StationSign;
+		[System.NonSerialized][System.Runtime.Serialization.IgnoreDataMember]
+		public Game.Building.Waypoint.BoardWaypoint WaypointMarker;
+		public bool IsWaypoint;
 
 		public string Name;
 		public string LocalizedName;

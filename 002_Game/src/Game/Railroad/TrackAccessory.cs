@@ -23,7 +23,8 @@ namespace Game.Railroad {
             StablingSensor,
             ShuntingSensor,
             ShuntingTrack,
-            Platform
+            Platform,
+            Waypoint
         };
 
         [System.Serializable]

@@ -328,6 +328,12 @@ namespace Game.Train {
         /// A train (not itself a service loco) that carries a coupled service-unit locomotive.
         /// </summary>
         public bool HasEmbeddedServiceUnit => !IsServiceLoco && Vehicles.OfType<Locomotive>().Any(loco => loco.IsServiceUnit);
+        /// <summary>
+        /// A free node takes any train; a node in shunting (e.g. the span of a broken-down train)
+        /// takes only a service loco, which comes onto it to couple.
+        /// </summary>
+        public bool CanBeAcceptedOntoAllocation(Node.State allocationState) =>
+            allocationState == Node.State.Free || (IsServiceLoco && allocationState == Node.State.Shunting);
         public TimeSpan EntryDelay { get; set; }
         public TimeSpan Delay { get; set; }
 

@@ -12,7 +12,6 @@ using Game.Railroad;
 
 
 using UnityEngine;
-using UnityEngine.Profiling;
 using UnityEngine.UI;
 
 namespace Game.Board.Build

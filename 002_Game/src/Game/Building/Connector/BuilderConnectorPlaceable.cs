@@ -31,6 +31,7 @@ namespace Game.Building.Connector
         /// </summary>
         public bool HavingPoints => connectorConstructionWorker.Connector.Count == 0;
         public bool ConnectorInvalid => connectorConstructionWorker.Connector == null;
+        public bool Visualized => connectorConstructionWorker.Visualized;
 
         public BuilderConnectorPlaceable(IConnectorConstructionWorker connectorConstructionWorker, ConnectorType type) :
             base("Assets/Prefabs/Placeables/Building/Builder Connector View.prefab")

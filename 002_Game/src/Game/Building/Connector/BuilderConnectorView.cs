@@ -44,7 +44,7 @@ namespace Game.Building.Connector
                 return;
             }
 
-            DottedLineRenderer.SetVisibility(!placeable.HavingPoints);
+            DottedLineRenderer.SetVisibility(placeable.Visualized && !placeable.HavingPoints);
 
             if (placeable.HavingPoints)
                 return;

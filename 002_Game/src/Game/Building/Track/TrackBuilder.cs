@@ -21,6 +21,7 @@ namespace Game.Building.Track
         public int TrackSpeedIdx { get; set; }
 
         public IList<Vector2> Connector { get; private set; }
+        public bool Visualized { get; set; } = true;
         
         private ConnectorEndpoint connectorOrigin;
 

@@ -29,6 +29,7 @@ namespace Game.Building.Track
         /// </summary>
         protected override Vector2 GridPoint => bulldozingSectionTo ?? Ctx.Deps.ConstructionController.GridPoint;
         public IList<Vector2> Connector { get; private set; }
+        public bool Visualized { get; set; } = true;
         private bool BulldozingInProgress { get; set; }
         public IFocusable Focused => null;
 
@@ -85,6 +86,7 @@ namespace Game.Building.Track
             BulldozingInProgress = false;
             bulldozingSectionTo = null;
             Connector = null;
+            Visualized = true;
         }
 
         protected override TrackItem GetBuildingItem()
@@ -209,7 +211,8 @@ namespace Game.Building.Track
         private void RefreshGhosts(Vector2 bulldozingFrom, Vector2 bulldozingTo)
         {
             ghosts.Reset();
-            ghosts.RefreshTracksForBulldozing(trackToRemove, bulldozingFrom, bulldozingTo);
+            if (Visualized)
+                ghosts.RefreshTracksForBulldozing(trackToRemove, bulldozingFrom, bulldozingTo);
         }
 
         private class FinishBulldozingSectionAction : ConstructionAction

@@ -67,6 +67,7 @@ namespace Game.Building.Tunnel
         }
 
         public IList<Vector2> Connector => tunnelConnector;
+        public bool Visualized { get; set; } = true;
 
         /// <summary>
         /// Finishing on the origin cell is not offered, only cancelling.

@@ -109,6 +109,7 @@ namespace Game.Building.Wall
         }
         
         public IList<Vector2> Connector { get; private set; }
+        public bool Visualized { get; set; } = true;
         
         private ConnectorEndpoint connectorOrigin;
         private ConnectorEndpoint connectorDestination;

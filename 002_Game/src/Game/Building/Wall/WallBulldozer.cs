@@ -18,6 +18,7 @@ namespace Game.Building.Wall
     public class WallBulldozer : AbstractBulldozer<Board.BoardWall, WallItem>, IConnectorBulldozer
     {
         public IList<Vector2> Connector { get; private set; }
+        public bool Visualized { get; set; } = true;
 
         [CanBeNull]
         public new Board.IFocusable Focused => null;
@@ -47,6 +48,7 @@ namespace Game.Building.Wall
             bulldozingSectionTo = null;
 
             Connector = null;
+            Visualized = true;
         }
 
         public override void Reevaluate()
@@ -102,7 +104,8 @@ namespace Game.Building.Wall
         {
             ghosts.Reset();
 
-            ghosts.RefreshWallsForBulldozing(wallToRemove, bulldozingFrom, bulldozingTo);
+            if (Visualized)
+                ghosts.RefreshWallsForBulldozing(wallToRemove, bulldozingFrom, bulldozingTo);
         }
         
         /// <summary>

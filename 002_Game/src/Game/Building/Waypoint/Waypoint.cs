@@ -18,7 +18,7 @@ namespace Game.Building.Waypoint
 
     public class Waypoint : Platform
     {
-        public override bool IsWaypointMarker => true;
+        public bool IsWaypointMarker => true;
 
         public override string GetNamePrefix()
         {
@@ -100,7 +100,10 @@ namespace Game.Building.Waypoint
 
         public override void OnBulldozedIrreversibly()
         {
-            Ctx.Deps.NodeRepository.OnBulldozedIrreversibly(this);
+            // The bulldozer has normally removed the node already (GameBoard.RemoveTrackAccessory),
+            // and RemoveNode throws for an unknown node.
+            if (Ctx.Deps.NodeRepository.Contains(this))
+                Ctx.Deps.NodeRepository.RemoveNode(this);
             // A waypoint without a station has only the repository cleanup to do.
             if (Station == null) return;
 

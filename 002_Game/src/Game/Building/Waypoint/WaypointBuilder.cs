@@ -61,7 +61,7 @@ namespace Game.Building.Waypoint {
             // A fresh station is needed only when there is no carried-over station, so only then
             // must a free waypoint char exist; 0 means none is left.
             if (initialWaypoint == null || initialWaypoint.Station == null) {
-                var nextChar = Deps.StationRepository.GetNextWaypointChar();
+                var nextChar = Deps.StationRepository.GetNextChar();
                 if (nextChar == 0) {
                     canBuild = false;
                     buildingMessage = CantBuildByTopologyMessage;
@@ -98,7 +98,7 @@ namespace Game.Building.Waypoint {
 
             // New waypoint stations are flagged as waypoints, can't be initial, don't auto-accept
             // and start with colour index -1.
-            var newStation = new Station(this.NextFreeStationName(), Deps.StationRepository.GetNextWaypointChar()) {
+            var newStation = new Station(this.NextFreeStationName(), Deps.StationRepository.GetNextChar()) {
                 IsWaypoint = true,
                 MayBeInitial = false,
                 Weights = new(),

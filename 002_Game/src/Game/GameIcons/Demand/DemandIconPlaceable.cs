@@ -18,7 +18,7 @@ namespace Game.GameIcons.Demand {
     /// and is never saved.
     /// </summary>
     public class DemandIconPlaceable : GameIconPlaceable, IStackingPlaceable, IPlaceable, IComparable<IStackingPlaceable> {
-	    public readonly TransportDemand.TransportDemand TransportDemand;
+	    public TransportDemand.TransportDemand TransportDemand;
 
 	    private readonly SurveyOfficePlaceable surveyOfficePlaceable;
 

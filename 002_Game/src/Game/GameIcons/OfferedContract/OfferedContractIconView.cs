@@ -6,7 +6,6 @@ using Game.Placeables;
 using Utils;
 using FMODUnity;
 using UnityEngine;
-using UnityEngine.Animations;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using DG.Tweening;
-using Facepunch.Steamworks;
 using Game.Configuration;
 using Game.Level;
 using UIElements;

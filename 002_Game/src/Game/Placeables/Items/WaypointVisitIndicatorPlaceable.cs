@@ -14,6 +14,6 @@ namespace Game.Placeables.Items
         /// The marker sits at the centre of the waypoint's marker bounds, since a waypoint has no
         /// platform to anchor to.
         /// </summary>
-        public override Vector3 CurrentPosition => stationVisit.Station.Marker.GetBounds().center;
+        public override Vector3 CurrentPosition => stationVisit.Station.WaypointMarker.GetBounds().center;
     }
 }

@@ -16,7 +16,6 @@ using Game.Time;
 using Game.Train;
 using System;
 using System.Linq;
-using Unity.Collections;
 using UnityEngine;
 using UnityEngine.Events;
 using Utils;

@@ -57,11 +57,19 @@ public class CompleteTowCommand : AbstractCommand
         var arrivingAtStation = towed.Head is IPlatformConnection p && p.Platform != null &&
                                 !towed.FinishedSchedule && towed.NextStationVisit()?.Station == p.Platform.Station;
 
-        if (Context.Ctx.Deps.GameControllers.TrainController.DetachServiceUnit(towed, serviceLoco, NewServiceLocoUuid) == null)
+        var serviceLocoTrain = Context.Ctx.Deps.GameControllers.TrainController.DetachLocomotive(towed, serviceLoco);
+        if (serviceLocoTrain == towed)
         {
             UnityEngine.Debug.LogError($"CompleteTow: could not detach service unit from {towed}; leaving under tow.");
             return;
         }
+        // The detached loco is the service loco again, under the uuid every peer was sent.
+        Context.Ctx.Deps.TrainRepository.Remove(serviceLocoTrain);
+        serviceLocoTrain.Uuid = NewServiceLocoUuid;
+        serviceLocoTrain.ReportingNumber = serviceLoco.ServiceReportingNumber;
+        serviceLocoTrain.MaxSpeed = global::Game.MaintenanceDepot.ServiceLocoMaxSpeedKmph / 3.6f;
+        serviceLocoTrain.IsServiceLoco = true;
+        Context.Ctx.Deps.TrainRepository.AddTrain(serviceLocoTrain);
 
         towed.UnderTow = false;
         Context.Ctx.Deps.EventManager.TriggerTrainRecovered(towed);

@@ -81,7 +81,7 @@ public class CreatePathCommand : AbstractCommand
         var nextRouteSemaphore = path?.NextSemaphore ?? Origin.PendingRouteNextSemaphore;
         // Only non-plain signals without their own perpetual auto-route are offered as the next
         // route start.
-        if (nextRouteSemaphore is { Type: not SemaphoreType.Plain, PerpetualAutoRouteTo: null })
+        if (nextRouteSemaphore is { Type: not SemaphoreType.Manual, PerpetualAutoRouteTo: null })
         {
             Context.Ctx.Deps.RoutingController.NodeSelectedForRoute(nextRouteSemaphore);
         }

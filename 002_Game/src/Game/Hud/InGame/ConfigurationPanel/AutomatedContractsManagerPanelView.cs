@@ -155,7 +155,7 @@ namespace Game.Hud.InGame.ConfigurationPanel
         /// Writes controller values into the controls without notify, so refreshing the panel never
         /// fires the change callbacks and writes back.
         /// </summary>
-        private void UpdateSettings()
+        public void UpdateSettings()
         {
             //Structural Settings
             intercityCheckbox.SetIsOnWithoutNotify(contractController.ICEnabled);

@@ -84,7 +84,7 @@ namespace Multiplayer.Commands.Game.Construction
         public override void Run()
         {
             originalGrabbedName = Grabbed?.Name;
-            var result = Ctx.Deps.ConstructionController.Execute(action, builder, GridPoint);
+            var result = Ctx.Deps.ConstructionController.Execute(action, builder, GridPoint, notifyTool: false);
             if (IsLocalCommander) {
                 Ctx.Deps.ConstructionController.OnConstructionActionExecuted(action, result, GridPoint);
             }

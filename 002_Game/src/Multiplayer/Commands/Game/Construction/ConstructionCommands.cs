@@ -99,7 +99,7 @@ namespace Multiplayer.Commands.Game.Construction
 			// The first connector point is the position passed to the controller and to the local
 			// commander's callback.
 			var point = Connector.First();
-			var result = Ctx.Deps.ConstructionController.Execute(action, builder, point);
+			var result = Ctx.Deps.ConstructionController.Execute(action, builder, point, notifyTool: false);
 			// Ghosts are reset for every commander, including remote ones, once the action has
 			// been executed.
 			builder.ClearGhosts();
@@ -194,7 +194,7 @@ namespace Multiplayer.Commands.Game.Construction
 		
 		public override void Run()
 		{
-			var result = Ctx.Deps.ConstructionController.Execute(action, bulldozer, GridPoint);
+			var result = Ctx.Deps.ConstructionController.Execute(action, bulldozer, GridPoint, notifyTool: false);
 			if (IsLocalCommander)
 				Ctx.Deps.ConstructionController.OnConstructionActionExecuted(action, result, GridPoint);
 			

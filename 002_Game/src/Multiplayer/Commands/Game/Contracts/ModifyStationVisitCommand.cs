@@ -185,7 +185,7 @@ public class ModifyStationVisitCommand : AbstractCommand
 
         // Waypoint passes are realigned after the times change and before the reward is
         // recalculated, which uses the new schedule.
-        contractLeg.RealignWaypointPasses();
+        Ctx.Deps.ContractController.SetWaypointsPreset(contractLeg, contractLeg.Waypoints);
         contractLeg.RecalculateReward();
 
         if (contractIsCurrentlyDisplayed)

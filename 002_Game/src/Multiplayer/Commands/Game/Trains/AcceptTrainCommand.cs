@@ -30,7 +30,7 @@ namespace Multiplayer.Commands.Game.Trains
         public override bool Validate()
         {
             // Refuses a train already on board, so a repeated accept does nothing.
-            return !Train.OnBoard && Train.CanBeAcceptedOnto(Track);
+            return !Train.OnBoard && Train.CanBeAcceptedOntoAllocation(Track.AllocationState);
         }
 
         public override void Run()

@@ -36,7 +36,7 @@ namespace Multiplayer.Commands.Game.Trains
         public override bool Validate()
         {
             // Acceptance is checked against the yard's outlet track.
-            return !Train.OnBoard && Train.CanBeAcceptedOnto(CoachYard.Outlet);
+            return !Train.OnBoard && Train.CanBeAcceptedOntoAllocation(CoachYard.Outlet.AllocationState);
         }
 
         public override void Run()

@@ -57,11 +57,19 @@ namespace Multiplayer.Commands.Game.Trains
             // Read before detaching, since the detach may change the tow state.
             var wasUnderTow = Train.UnderTow;
 
-            if (Ctx.Deps.GameControllers.TrainController.DetachServiceUnit(Train, serviceUnit, NewServiceLocoUuid) == null)
+            var serviceLocoTrain = Ctx.Deps.GameControllers.TrainController.DetachLocomotive(Train, serviceUnit);
+            if (serviceLocoTrain == Train)
             {
                 Debug.LogError($"DetachServiceLoco: could not detach service unit from {Train}.");
                 return;
             }
+            // The detached loco is the service loco again, under the uuid every peer was sent.
+            Ctx.Deps.TrainRepository.Remove(serviceLocoTrain);
+            serviceLocoTrain.Uuid = NewServiceLocoUuid;
+            serviceLocoTrain.ReportingNumber = serviceUnit.ServiceReportingNumber;
+            serviceLocoTrain.MaxSpeed = global::Game.MaintenanceDepot.ServiceLocoMaxSpeedKmph / 3.6f;
+            serviceLocoTrain.IsServiceLoco = true;
+            Ctx.Deps.TrainRepository.AddTrain(serviceLocoTrain);
 
             // Taken after the detach so the event compares against the post-detach reasons.
             var previousStopReasons = Train.StopReasons.ToHashSet();

@@ -15,7 +15,6 @@ using UnityEngine.UI;
 using Utils;
 using Toggle = UnityEngine.UI.Toggle;
 using UnityEngine.Assertions;
-using UnityEngine.Assertions.Comparers;
 using Game.Train;
 
 namespace Game.Hud.InGame.InfoPanel.Variants
