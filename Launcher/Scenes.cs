@@ -32,6 +32,7 @@ using Game.Context;
 using Game.Score;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
+using UnityEngine.Localization;
 using UnityEngine.SceneManagement;
 using Object = UnityEngine.Object;
 
@@ -72,21 +73,82 @@ namespace Launcher
             typeof(MusicController), typeof(TimePanels), typeof(Game.Hud.NavigationHighlighter),
         };
 
+        // What the saved main scene holds beyond blank objects: values set on its objects, and the parts that the code
+        // finds on them or under them (beside itself, by index). The scene's object of each type is used, else one is
+        // made; the SceneManager hands it to every field of that type.
+        private static readonly (Type Type, Action<Component> Set)[] MainSceneParts =
+        {
+            (typeof(LocalizationController), c =>
+            {
+                LocalizationController l = (LocalizationController)c;
+                (l.TutorialTable, l.UiTable, l.ResearchTable, l.AchievementsTable) = ("Tutorials", "UI", "Research", "Achievements");
+            }),
+            // The station sign colours a station takes in turn (plain ones; the art's palette is not here).
+            (typeof(Game.Board.Colors), c =>
+            {
+                Game.Board.Colors colors = (Game.Board.Colors)c;
+                colors.StationColorPool = new[] { Color.red, Color.blue, Color.green, Color.yellow, Color.cyan, Color.magenta, new Color(1f, 0.5f, 0f), new Color(0.5f, 0f, 1f) };
+                colors.StationColorRequireContrastMaterial = new bool[colors.StationColorPool.Length];
+            }),
+            (typeof(ResearchController), c => ((ResearchController)c).StringTable = new LocalizedStringTable("Research")),
+            (typeof(Game.Hud.StationSignUi), c => c.gameObject.AddComponent<Game.Hud.BoardViewJuice>()),
+            (typeof(Game.Hud.TrackSelector), c => Children(c, 11, typeof(UIElements.MultiTargetButton), typeof(Game.Hud.Tooltip))),
+            (typeof(UnityEngine.UI.Button), c => c.gameObject.AddComponent<Game.Hud.Tooltip>()),
+            (typeof(UIElements.MultiTargetToggle), c => c.gameObject.AddComponent<Game.Hud.Tooltip>()),
+            (typeof(TMPro.TMP_InputField), c => ((UnityEngine.UI.Selectable)c).image = c.gameObject.AddComponent<UnityEngine.UI.Image>()),
+            // The text that text fields without an object of their own get (made before the error message's text).
+            (typeof(TMPro.TextMeshProUGUI), c => { }),
+            (typeof(Game.LevelEditor.SettingsPanel), c => ((Game.LevelEditor.SettingsPanel)c).ErrorMessage = Child(c.gameObject, typeof(TMPro.TextMeshProUGUI))),
+            // The main menu's tabs: 0 the maps list, 1 the current game, 2 the options, 3 add game.
+            (typeof(Game.Hud.MainMenu.Pages.TabController), c => Set(c, "tabConfiguration",
+                new Game.Hud.MainMenu.MainTabLayer { Tabs = new[] { typeof(Game.Hud.MainMenu.Pages.MapsMenu), typeof(Game.Hud.MainMenu.Pages.MenuPage), typeof(Game.Hud.MainMenu.Pages.OptionsPage), typeof(Game.Hud.MainMenu.Pages.MenuPage) }
+                    .Select(t => new Game.Hud.MainMenu.TabConfig { MenuPage = (Game.Hud.MainMenu.Pages.MenuPage)Child(c.gameObject, t).GetComponent(t) }).ToArray() })),
+            // A colour picker and its label for each station sign colour.
+            (typeof(Game.Hud.MainMenu.Pages.OptionsPage), c =>
+            {
+                Set(c, "colorsStationSigns", Children<Game.Hud.ColorPickerPreview>(c, 8));
+                Set(c, "colorsStationSignsLabels", Children<TMPro.TextMeshProUGUI>(c, 8));
+            }),
+        };
+
+        // What the saved prefabs hold beyond blank objects: set on each of their objects of the type.
+        private static readonly (Type Type, Action<Component> Set)[] PrefabParts =
+        {
+            // A material for each of the board camera's three levels of detail.
+            (typeof(BoardTrackLine), c =>
+            {
+                BoardTrackLine line = (BoardTrackLine)c;
+                (line.TrackMaterial, line.TrackShineMaterial, line.BuyModeTrackMaterial, line.BuyModeTrackShineMaterial) = (Materials(3), Materials(3), Materials(3), Materials(3));
+            }),
+            // A sprite slot for each level of detail; the art is missing, so the slots stay empty.
+            (typeof(Game.BoardPoint), c => ((Game.BoardPoint)c).Sprites = new Sprite[3]),
+            (typeof(BoardSemaphore), c =>
+            {
+                BoardSemaphore semaphore = (BoardSemaphore)c;
+                (semaphore.AutoSemaphoreSprite, semaphore.ShuntingSemaphoreSprite, semaphore.NotActingSemaphoreSprite, semaphore.ManualSemaphoreSprite) = (new Sprite[3], new Sprite[3], new Sprite[3], new Sprite[3]);
+            }),
+            (typeof(BoardVehicle), c =>
+            {
+                BoardVehicle vehicle = (BoardVehicle)c;
+                (vehicle.SpriteLoco, vehicle.SpriteLocoShunting, vehicle.SpritePassenger, vehicle.SpriteCargo) = (new Sprite[3], new Sprite[3], new Sprite[3], new Sprite[3]);
+            }),
+        };
+
         // Prefabs served by address: address, then the game's components on the prefab's root (board view, builder,
         // bulldozer). The first prefab carrying a type also serves the prefab fields of that type (GameBoard.TrackPrefab...).
         private static readonly (string Address, Type[] Components)[] AddressedPrefabs =
         {
-            ("Assets/Prefabs/Track Prefab.prefab", new[] { typeof(BoardTrack), typeof(TrackBuilder), typeof(TrackBulldozer) }),
+            ("Assets/Prefabs/Track Prefab.prefab", new[] { typeof(BoardTrack), typeof(TrackBuilder), typeof(TrackBulldozer), typeof(Game.BoardObjectAnimator) }),
             ("Assets/Prefabs/Switch Prefab.prefab", new[] { typeof(BoardSwitch) }),
             ("Assets/Prefabs/Sink Prefab.prefab", new[] { typeof(BoardSink) }),
             ("Assets/Prefabs/Sink Entry Prefab.prefab", new[] { typeof(BoardSinkEntry) }),
-            ("Assets/Prefabs/Tunnel Portal Prefab.prefab", new[] { typeof(BoardTunnelPortal), typeof(TunnelBuilder), typeof(TunnelBulldozer) }),
+            ("Assets/Prefabs/Tunnel Portal Prefab.prefab", new[] { typeof(BoardTunnelPortal), typeof(TunnelBuilder), typeof(TunnelBulldozer), typeof(BoxCollider2D) }),
             ("Assets/Prefabs/Tunnel.prefab", new[] { typeof(BoardTunnel) }),
-            ("Assets/Prefabs/Wall Prefab.prefab", new[] { typeof(BoardWall), typeof(WallBuilder), typeof(WallBulldozer) }),
+            ("Assets/Prefabs/Wall Prefab.prefab", new[] { typeof(BoardWall), typeof(WallBuilder), typeof(WallBulldozer), typeof(WallCollider) }),
             ("Assets/Prefabs/Manual Semaphore Prefab.prefab", new[] { typeof(BoardSemaphore), typeof(ManualSignalBuilder), typeof(SignalBulldozer) }),
             ("Assets/Prefabs/Auto Semaphore Prefab.prefab", new[] { typeof(BoardSemaphore), typeof(AutoSignalBuilder), typeof(SignalBulldozer) }),
             ("Assets/Prefabs/AutoBlock Prefab.prefab", new[] { typeof(BoardAutoBlock), typeof(AutoBlockBuilder), typeof(AutoBlockBulldozer) }),
-            ("Assets/Prefabs/Station Sign Prefab.prefab", new[] { typeof(StationSign), typeof(StationBuilder), typeof(StationBulldozer) }),
+            ("Assets/Prefabs/Station Sign Prefab.prefab", new[] { typeof(StationSign), typeof(StationBuilder), typeof(StationBulldozer), typeof(Game.BoardObjectAnimator) }),
             ("Assets/Prefabs/Platform Prefab.prefab", new[] { typeof(BoardPlatform), typeof(PlatformBuilder), typeof(PlatformBulldozer) }),
             ("Assets/Prefabs/Shunting Circuit Prefab.prefab", new[] { typeof(BoardShuntingCircuit), typeof(ShuntingCircuitBuilder), typeof(ShuntingCircuitBulldozer) }),
             ("Assets/Prefabs/Perpetual Circuit Prefab.prefab", new[] { typeof(BoardPerpetualCircuit), typeof(PerpetualCircuitBuilder), typeof(PerpetualCircuitBulldozer) }),
@@ -106,6 +168,11 @@ namespace Launcher
             ("Assets/Prefabs/Building/ConductorOffice/Conductor Office Prefab.prefab", new[] { typeof(BoardConductorOffice), typeof(ConductorOfficeBuilder), typeof(ConductorOfficeBulldozer) }),
             ("Assets/Prefabs/Building/SchedulerOffice/Scheduler Office Prefab.prefab", new[] { typeof(BoardSchedulerOffice), typeof(SchedulerOfficeBuilder), typeof(SchedulerOfficeBulldozer) }),
             ("Assets/Prefabs/Train Prefab.prefab", new[] { typeof(BoardTrain), typeof(BoardTrainSounds) }),
+            ("Assets/Prefabs/UI/New Blocks/In Game/Bottom Bars/General Bottom Bar.prefab", new[] { typeof(Game.Placeables.Items.BoardPlaceable) }),
+            ("Assets/Prefabs/UI/New Blocks/In Game/Bottom Bars/Train Bottom Bar.prefab", new[] { typeof(Game.Hud.InGame.BottomBar.Variants.TrainBottomBarView) }),
+            ("Assets/Prefabs/Placeables/Game Icons/Offered Contracts View.prefab", new[] { typeof(Game.Placeables.Items.Contracts.OfferedContractsView) }),
+            ("Placeables/Context Actions Cursor.prefab", new[] { typeof(Game.Hud.ContextActions.ContextActionsCursorView) }),
+            ("Assets/Prefabs/UI/New Blocks/In Game/Bottom Bars/System Upgrades Bottom Bar.prefab", new[] { typeof(Game.Hud.InGame.BottomBar.Variants.SystemUpgradesBottomBarView) }),
         };
 
         private static readonly Dictionary<Type, GameObject> prefabsByType = new Dictionary<Type, GameObject>();
@@ -141,18 +208,23 @@ namespace Launcher
 
         private static void BuildMain()
         {
+            new GameObject("EventSystem", typeof(UnityEngine.EventSystems.EventSystem));
             GameObject root = new GameObject("Controllers", typeof(RectTransform), typeof(Controllers));
             GameController game = Child(root, typeof(GameController), typeof(CryptoCurrencyWallet), typeof(UnlimitedWallet)).GetComponent<GameController>();
             game.PlayWalletInternal = game.GetComponent<CryptoCurrencyWallet>();
             game.EditorWalletInternal = game.GetComponent<UnlimitedWallet>();
             Child(root, typeof(Game.LevelEditor.EditorController));
             Child(root, typeof(MenuController));
-            Child(root, typeof(Camera), typeof(BoardCamera));
+            Child(root, typeof(Camera), typeof(BoardCamera)).tag = "MainCamera";
             Child(root, typeof(InputControl.PlayerInputController), typeof(UnityEngine.InputSystem.PlayerInput));
             Child(root, typeof(Game.Board.Colors));
             foreach (Type t in MainControllers)
             {
                 Child(root, t);
+            }
+            foreach (var (type, set) in MainSceneParts)
+            {
+                set(root.GetComponentInChildren(type, true) ?? Child(root, type).GetComponent(type));
             }
             Child(root.GetComponentInChildren<InputControl.PlayerInputController>().gameObject, typeof(Canvas));
             Child(root, typeof(Game.Hud.Detail.DetailPanel));
@@ -160,6 +232,29 @@ namespace Launcher
             foreach (Component c in root.GetComponentsInChildren<Component>(true))
             {
                 SetPrefabFields(c);
+            }
+        }
+
+        private static void Set(Component c, string field, object value)
+        {
+            c.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(c, value);
+        }
+
+        private static T[] Children<T>(Component parent, int count) where T : Component
+        {
+            return Enumerable.Range(0, count).Select(i => Child(parent.gameObject, typeof(T)).GetComponent<T>()).ToArray();
+        }
+
+        private static Material[] Materials(int count)
+        {
+            return Enumerable.Range(0, count).Select(i => new Material((Shader)null)).ToArray();
+        }
+
+        private static void Children(Component parent, int count, params Type[] components)
+        {
+            for (int i = 0; i < count; i++)
+            {
+                Child(parent.gameObject, components);
             }
         }
 
@@ -174,6 +269,11 @@ namespace Launcher
         // would have saved them (see Fill).
         private static GameObject Prefab(string name, params Type[] components)
         {
+            // A board node finds its animator beside itself.
+            if (components.Any(t => typeof(Game.BoardNode).IsAssignableFrom(t)) && !components.Contains(typeof(Game.BoardObjectAnimator)))
+            {
+                components = components.Append(typeof(Game.BoardObjectAnimator)).ToArray();
+            }
             using (PlayerLoop.AssetScope())
             {
                 GameObject go = new GameObject(name, new[] { typeof(RectTransform) }.Concat(components).ToArray());
@@ -182,6 +282,13 @@ namespace Launcher
                     prefabsByType[t] = go;
                 }
                 Fill(go);
+                foreach (var (type, set) in PrefabParts)
+                {
+                    foreach (Component c in go.GetComponentsInChildren<Component>(true).Where(type.IsInstanceOfType))
+                    {
+                        set(c);
+                    }
+                }
                 return go;
             }
         }
@@ -235,6 +342,15 @@ namespace Launcher
                 foreach (Component c in todo)
                 {
                     done.Add(c);
+                    // A reference to a component type that the prefab carries is its own one.
+                    foreach (FieldInfo f in SerializedFields(c.GetType()).Where(f => typeof(Component).IsAssignableFrom(f.FieldType) && !typeof(Transform).IsAssignableFrom(f.FieldType) && f.GetValue(c) as Object == null))
+                    {
+                        Component own = prefab.GetComponentInChildren(f.FieldType, true);
+                        if (own != null)
+                        {
+                            f.SetValue(c, own);
+                        }
+                    }
                     SetPrefabFields(c);
                     foreach (FieldInfo f in SerializedFields(c.GetType()).Where(f => f.GetValue(c) == null || f.GetValue(c) is Object o && o == null))
                     {
@@ -258,7 +374,8 @@ namespace Launcher
                 child.transform.SetParent(owner.transform, false);
                 return t == typeof(GameObject) ? child : typeof(Transform).IsAssignableFrom(t) ? child.transform : child.AddComponent(t);
             }
-            if (typeof(ScriptableObject).IsAssignableFrom(t) && !t.IsAbstract)
+            // A reference to an input action exists only for an action: a prefab saves none.
+            if (typeof(ScriptableObject).IsAssignableFrom(t) && !t.IsAbstract && t != typeof(UnityEngine.InputSystem.InputActionReference))
             {
                 return ScriptableObject.CreateInstance(t);
             }

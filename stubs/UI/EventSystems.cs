@@ -182,6 +182,7 @@ namespace UnityEngine.EventSystems
         internal static readonly List<BaseRaycaster> raycasters = new List<BaseRaycaster>();
         private static readonly List<EventSystem> systems = new List<EventSystem>();
 
+        [System.NonSerialized]
         private GameObject m_CurrentSelected;
 
         public static EventSystem current

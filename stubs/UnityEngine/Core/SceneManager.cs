@@ -321,6 +321,12 @@ namespace UnityEngine.SceneManagement
                     {
                         continue;
                     }
+                    // A reference to an input action exists only for an action of an actions asset: a field
+                    // the scene set to none stays empty.
+                    if (t == typeof(UnityEngine.InputSystem.InputActionReference))
+                    {
+                        continue;
+                    }
                     // A transform field gets a child of its own, not some other object's transform.
                     bool ownTransform = t == typeof(Transform) || t == typeof(RectTransform);
                     Object found = (ownTransform ? null : FindInScene(t, scene, placeholders)) ?? MakePlaceholder(t, f.Name, c, placeholders);
@@ -333,7 +339,45 @@ namespace UnityEngine.SceneManagement
                 {
                     f.SetValue(c, ObjectCloner.EmptyValue(t));
                 }
+                else if (IsPlainRecord(t))
+                {
+                    f.SetValue(c, FillPlain(value, 0));
+                }
             }
+        }
+
+        // Unity serializes the values inside a serializable struct or class too: their arrays, lists and strings
+        // are never null (object references in them stay as saved).
+        private static bool IsPlainRecord(Type t)
+        {
+            return t.IsSerializable && !t.IsPrimitive && !t.IsEnum && !t.IsArray && t != typeof(string) && !typeof(Object).IsAssignableFrom(t)
+                && !(t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) && t.Namespace?.StartsWith("System") != true;
+        }
+
+        private static object FillPlain(object record, int depth)
+        {
+            if (depth > 8)
+            {
+                return record;
+            }
+            foreach (FieldInfo f in ObjectCloner.SerializedFields(record.GetType()))
+            {
+                object value = f.GetValue(record);
+                Type t = f.FieldType;
+                if (typeof(Object).IsAssignableFrom(t))
+                {
+                    continue;
+                }
+                if (value == null)
+                {
+                    f.SetValue(record, ObjectCloner.EmptyValue(t));
+                }
+                else if (IsPlainRecord(t))
+                {
+                    f.SetValue(record, FillPlain(value, depth + 1));
+                }
+            }
+            return record;
         }
 
         private static Object FindInScene(Type t, Scene scene, Dictionary<Type, Object> placeholders)
@@ -373,6 +417,11 @@ namespace UnityEngine.SceneManagement
             else if (typeof(ScriptableObject).IsAssignableFrom(t) && !t.IsAbstract)
             {
                 made = ScriptableObject.CreateInstance(t);
+            }
+            else if (t == typeof(Material))
+            {
+                // A material asset without art: a blank one of its own for each field.
+                return new Material((Shader)null) { name = fieldName };
             }
             if (made != null)
             {
