@@ -91,6 +91,20 @@ namespace Launcher
                 colors.StationColorRequireContrastMaterial = new bool[colors.StationColorPool.Length];
             }),
             (typeof(ResearchController), c => ((ResearchController)c).StringTable = new LocalizedStringTable("Research")),
+            // Each illustration is a timeline of its own (with its own name) whose signals call the controller back,
+            // seen through a blend camera of its own.
+            (typeof(IllustrationController), c =>
+            {
+                IllustrationController i = (IllustrationController)c;
+                i.OfficeIntroIllustrationTimeline = Timeline(i, "Office Intro", i.Hello, i.StopOfficeIntroIllustration);
+                i.TrainArrivalIllustrationTimeline = Timeline(i, "Train Arrival", i.TrainArrivalCoffee, i.TrainArrivalContract, i.StopTrainArrivalIllustration);
+                i.JozicWatchIllustrationTimeline = Timeline(i, "Jozic Watch", i.StopJozicWatchIllustration);
+                i.JozicCreditsIllustrationTimeline = Timeline(i, "Jozic Credits", i.StopCreditsIllustration);
+                i.JozicOutIllustrationTimeline = Timeline(i, "Jozic Out", i.StopJozicOutIllustration);
+                i.FullTrainsIllustrationTimeline = Timeline(i, "Full Trains", i.StopFullTrainsIllustration);
+                i.JozicEndIllustrationTimeline = Timeline(i, "Jozic End", i.StopJozicEndIllustration);
+                i.BlendCamera = Child(i.gameObject, typeof(Cinemachine.CinemachineVirtualCamera)).GetComponent<Cinemachine.CinemachineVirtualCamera>();
+            }),
             (typeof(Game.Hud.StationSignUi), c => c.gameObject.AddComponent<Game.Hud.BoardViewJuice>()),
             (typeof(Game.Hud.TrackSelector), c => Children(c, 11, typeof(UIElements.MultiTargetButton), typeof(Game.Hud.Tooltip))),
             (typeof(UnityEngine.UI.Button), c => c.gameObject.AddComponent<Game.Hud.Tooltip>()),
@@ -114,6 +128,28 @@ namespace Launcher
         // What the saved prefabs hold beyond blank objects: set on each of their objects of the type.
         private static readonly (Type Type, Action<Component> Set)[] PrefabParts =
         {
+            (typeof(Game.Hud.StationSignUi), c => c.gameObject.AddComponent<Game.Hud.BoardViewJuice>()),
+            // A saved renderer carries its material asset (blank here: no art).
+            (typeof(Renderer), c => ((Renderer)c).sharedMaterial ??= new Material((Shader)null) { name = c.name }),
+            // A board icon pops in (its juice), sorts as a group and is clicked through its collider, all beside it.
+            (typeof(Game.GameIcons.GameIcon), c =>
+            {
+                c.gameObject.AddComponent<Game.Hud.GameIconSpawnJuice>();
+                c.gameObject.AddComponent<UnityEngine.Rendering.SortingGroup>();
+                c.gameObject.AddComponent<BoxCollider2D>();
+            }),
+            // A train's stop list inside a prefab sits in a scroll view: Scroll View (ScrollRect) > Viewport (mask) > the list.
+            (typeof(Game.Hud.Schedule.TrainStops), c =>
+            {
+                if (c.transform.parent == null)
+                {
+                    return;
+                }
+                GameObject view = Child(c.transform.parent.gameObject, typeof(UnityEngine.UI.ScrollRect));
+                GameObject viewport = Child(view, typeof(UnityEngine.UI.RectMask2D));
+                c.transform.SetParent(viewport.transform, false);
+                view.GetComponent<UnityEngine.UI.ScrollRect>().content = (RectTransform)c.transform;
+            }),
             // A material for each of the board camera's three levels of detail.
             (typeof(BoardTrackLine), c =>
             {
@@ -172,6 +208,7 @@ namespace Launcher
             ("Assets/Prefabs/UI/New Blocks/In Game/Bottom Bars/Train Bottom Bar.prefab", new[] { typeof(Game.Hud.InGame.BottomBar.Variants.TrainBottomBarView) }),
             ("Assets/Prefabs/Placeables/Game Icons/Offered Contracts View.prefab", new[] { typeof(Game.Placeables.Items.Contracts.OfferedContractsView) }),
             ("Placeables/Context Actions Cursor.prefab", new[] { typeof(Game.Hud.ContextActions.ContextActionsCursorView) }),
+            ("Placeables/Game Icons/Waiting Train Icon.prefab", new[] { typeof(Game.GameIcons.WaitingTrain.WaitingTrainIcon) }),
             ("Assets/Prefabs/UI/New Blocks/In Game/Bottom Bars/System Upgrades Bottom Bar.prefab", new[] { typeof(Game.Hud.InGame.BottomBar.Variants.SystemUpgradesBottomBarView) }),
         };
 
@@ -215,7 +252,12 @@ namespace Launcher
             game.EditorWalletInternal = game.GetComponent<UnlimitedWallet>();
             Child(root, typeof(Game.LevelEditor.EditorController));
             Child(root, typeof(MenuController));
-            Child(root, typeof(Camera), typeof(BoardCamera)).tag = "MainCamera";
+            GameObject camera = Child(root, typeof(Camera), typeof(BoardCamera), typeof(Cinemachine.CinemachineBrain));
+            camera.tag = "MainCamera";
+            // The camera that draws the illustrations into their render texture: off until an illustration starts.
+            GameObject textureCamera = Child(camera, typeof(Camera));
+            textureCamera.SetActive(false);
+            camera.GetComponent<BoardCamera>().RenderTextureCamera = textureCamera.GetComponent<Camera>();
             Child(root, typeof(InputControl.PlayerInputController), typeof(UnityEngine.InputSystem.PlayerInput));
             Child(root, typeof(Game.Board.Colors));
             foreach (Type t in MainControllers)
@@ -233,6 +275,16 @@ namespace Launcher
             {
                 SetPrefabFields(c);
             }
+        }
+
+        private static UnityEngine.Playables.PlayableDirector Timeline(Component owner, string name, params Action[] signals)
+        {
+            GameObject go = Child(owner.gameObject, typeof(UnityEngine.Playables.PlayableDirector), typeof(TimelineSignals));
+            go.name = name;
+            UnityEngine.Playables.PlayableDirector director = go.GetComponent<UnityEngine.Playables.PlayableDirector>();
+            director.extrapolationMode = UnityEngine.Playables.DirectorWrapMode.Hold;
+            (go.GetComponent<TimelineSignals>().Director, go.GetComponent<TimelineSignals>().Signals) = (director, signals);
+            return director;
         }
 
         private static void Set(Component c, string field, object value)
@@ -346,7 +398,7 @@ namespace Launcher
                     foreach (FieldInfo f in SerializedFields(c.GetType()).Where(f => typeof(Component).IsAssignableFrom(f.FieldType) && !typeof(Transform).IsAssignableFrom(f.FieldType) && f.GetValue(c) as Object == null))
                     {
                         Component own = prefab.GetComponentInChildren(f.FieldType, true);
-                        if (own != null)
+                        if (own != null && own != c)
                         {
                             f.SetValue(c, own);
                         }
@@ -363,6 +415,12 @@ namespace Launcher
         private static object Blank(FieldInfo f, Component owner, GameObject prefab)
         {
             Type t = f.FieldType;
+            // A reference to a component of the owner's own kind (a linked icon, a parent item) is another object that
+            // the placeholder does not have: it stays empty.
+            if (t.IsInstanceOfType(owner))
+            {
+                return null;
+            }
             if (t == typeof(GameObject) || typeof(Transform).IsAssignableFrom(t) || typeof(Component).IsAssignableFrom(t) && !t.IsAbstract)
             {
                 Component existing = typeof(Transform).IsAssignableFrom(t) || t == typeof(GameObject) ? null : prefab.GetComponentInChildren(t, true);
@@ -395,10 +453,12 @@ namespace Launcher
             return (list || t.IsSerializable) && t.IsClass && t.GetConstructor(Type.EmptyTypes) != null ? Activator.CreateInstance(t) : null;
         }
 
-        // A prefab cannot point at a scene's controllers: such references stay empty.
+        // A prefab cannot point at a scene's controllers: such references stay empty. Views (AbstractUiView: buttons,
+        // toggles, panels) are the prefab's own parts.
         private static bool IsSceneObject(Type t)
         {
-            return typeof(Game.Controller.AbstractController).IsAssignableFrom(t) || t.Name.EndsWith("Controller") || t.Name.EndsWith("Repository");
+            bool controller = typeof(Game.Controller.AbstractController).IsAssignableFrom(t) && !typeof(Game.Controller.AbstractUiView).IsAssignableFrom(t);
+            return controller || t.Name.EndsWith("Controller") || t.Name.EndsWith("Repository");
         }
 
         // Unity's rule for the game's own components: public or [SerializeField] instance fields, not readonly.

@@ -45,7 +45,77 @@ namespace UnityEngine
                 property.Ignored = false;
                 property.Readable = true;
                 property.Writable = true;
+                if (IsNullable(property.PropertyType))
+                {
+                    property.ValueProvider = new NoNullValueProvider(property.ValueProvider, property.PropertyType);
+                }
                 return property;
+            }
+
+            // Unity's serializer has no null for a serializable class, a list or an array: it writes an empty one
+            // (down to its depth limit) and reads one back where the text has none.
+            private static bool IsNullable(Type type)
+            {
+                return type != typeof(string) && !type.IsValueType && IsSerializableType(type);
+            }
+
+            private const int MaxDepth = 10;
+
+            [ThreadStatic]
+            private static int depth;
+
+            internal static object Empty(Type type)
+            {
+                if (type.IsArray)
+                {
+                    return Array.CreateInstance(type.GetElementType(), 0);
+                }
+                bool ctor = type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null;
+                return ctor ? Activator.CreateInstance(type, true) : RuntimeHelpers.GetUninitializedObject(type);
+            }
+
+            private class NoNullValueProvider : IValueProvider
+            {
+                private readonly IValueProvider inner;
+                private readonly Type type;
+
+                public NoNullValueProvider(IValueProvider inner, Type type)
+                {
+                    this.inner = inner;
+                    this.type = type;
+                }
+
+                public object GetValue(object target)
+                {
+                    return inner.GetValue(target) ?? (depth < MaxDepth ? Empty(type) : null);
+                }
+
+                public void SetValue(object target, object value)
+                {
+                    inner.SetValue(target, value);
+                }
+            }
+
+            private static void FillNulls(object o)
+            {
+                if (depth >= MaxDepth)
+                {
+                    return;
+                }
+                foreach (FieldInfo f in new UnityFieldResolver().GetSerializableMembers(o.GetType()).OfType<FieldInfo>())
+                {
+                    if (IsNullable(f.FieldType) && f.GetValue(o) == null)
+                    {
+                        object empty = Empty(f.FieldType);
+                        depth++;
+                        if (!f.FieldType.IsArray && !(f.FieldType.IsGenericType && f.FieldType.GetGenericTypeDefinition() == typeof(List<>)))
+                        {
+                            FillNulls(empty);
+                        }
+                        depth--;
+                        f.SetValue(o, empty);
+                    }
+                }
             }
 
             protected override JsonObjectContract CreateObjectContract(Type objectType)
@@ -58,6 +128,14 @@ namespace UnityEngine
                     ? () => Activator.CreateInstance(objectType, true)
                     : () => RuntimeHelpers.GetUninitializedObject(objectType);
                 contract.DefaultCreatorNonPublic = false;
+                contract.OnSerializingCallbacks.Add((o, c) => depth++);
+                contract.OnSerializedCallbacks.Add((o, c) => depth--);
+                contract.OnDeserializingCallbacks.Add((o, c) => depth++);
+                contract.OnDeserializedCallbacks.Insert(0, (o, c) =>
+                {
+                    depth--;
+                    FillNulls(o);
+                });
                 if (typeof(ISerializationCallbackReceiver).IsAssignableFrom(objectType))
                 {
                     contract.OnSerializingCallbacks.Add((o, c) => ((ISerializationCallbackReceiver)o).OnBeforeSerialize());
