@@ -359,7 +359,10 @@ namespace Launcher
         {
             Type t = f.FieldType;
             bool prefabType = t == typeof(GameObject) || typeof(Component).IsAssignableFrom(t) && !t.IsAbstract && !typeof(Transform).IsAssignableFrom(t);
-            return prefabType && (f.Name.IndexOf("prefab", StringComparison.OrdinalIgnoreCase) >= 0 || prefabsByType.ContainsKey(t) && t != typeof(GameObject));
+            // By type only for the game's own components (a board view, a builder): an engine part such as a collider
+            // is the object's own one, never another prefab's.
+            bool gameType = t.Assembly == typeof(Controllers).Assembly;
+            return prefabType && (f.Name.IndexOf("prefab", StringComparison.OrdinalIgnoreCase) >= 0 || prefabsByType.ContainsKey(t) && gameType);
         }
 
         private static void SetPrefabFields(Component c)

@@ -68,16 +68,6 @@ namespace UnityEngine.AddressableAssets
             return Fail<GameObject>(key);
         }
 
-        public static AsyncOperationHandle<GameObject> InstantiateAsync(object key, Vector3 position, Quaternion rotation, Transform parent = null, bool trackHandle = true)
-        {
-            var handle = InstantiateAsync(key, parent, true, trackHandle);
-            if (handle.Status == AsyncOperationStatus.Succeeded)
-            {
-                handle.Result.transform.SetPositionAndRotation(position, rotation);
-            }
-            return handle;
-        }
-
         // With activateOnLoad the scene is built at once; otherwise SceneInstance.ActivateAsync builds it.
         public static AsyncOperationHandle<SceneInstance> LoadSceneAsync(object key, LoadSceneMode loadMode = LoadSceneMode.Single, bool activateOnLoad = true, int priority = 100)
         {
@@ -93,13 +83,6 @@ namespace UnityEngine.AddressableAssets
                 loading.Activated = true;
             }
             return AsyncOperationHandle<SceneInstance>.Succeeded(new SceneInstance(loading));
-        }
-
-        public static AsyncOperationHandle<SceneInstance> UnloadSceneAsync(SceneInstance scene, bool autoReleaseHandle = true)
-        {
-            var handle = AsyncOperationHandle<SceneInstance>.Pending();
-            SceneManager.UnloadSceneAsync(scene.Scene).completed += _ => handle.Finish(scene, AsyncOperationStatus.Succeeded);
-            return handle;
         }
 
         // Only instances made by InstantiateAsync are released (destroyed); any other object answers false.
@@ -123,15 +106,6 @@ namespace UnityEngine.AddressableAssets
         {
             handle.MarkReleased();
         }
-
-        public static void Release(AsyncOperationHandle handle)
-        {
-            handle.MarkReleased();
-        }
-
-        public static void Release<TObject>(TObject obj)
-        {
-        }
     }
 
     [Serializable]
@@ -146,43 +120,13 @@ namespace UnityEngine.AddressableAssets
         {
         }
 
-        public AssetReference(string guid)
-        {
-            m_AssetGUID = guid;
-        }
-
-        public string AssetGUID => m_AssetGUID;
-
         public virtual object RuntimeKey => m_AssetGUID;
-
-        public AsyncOperationHandle OperationHandle => operation;
-
-        public bool IsValid()
-        {
-            return operation.IsValid();
-        }
-
-        public bool RuntimeKeyIsValid()
-        {
-            return !string.IsNullOrEmpty(m_AssetGUID);
-        }
 
         public virtual AsyncOperationHandle<TObject> LoadAssetAsync<TObject>()
         {
             var handle = Addressables.LoadAssetAsync<TObject>(RuntimeKey);
             operation = handle;
             return handle;
-        }
-
-        public virtual AsyncOperationHandle<GameObject> InstantiateAsync(Transform parent = null, bool instantiateInWorldSpace = false)
-        {
-            return Addressables.InstantiateAsync(RuntimeKey, parent, instantiateInWorldSpace);
-        }
-
-        public virtual void ReleaseAsset()
-        {
-            Addressables.Release(operation);
-            operation = default;
         }
 
         public override string ToString()
@@ -194,10 +138,6 @@ namespace UnityEngine.AddressableAssets
     [Serializable]
     public class AssetReferenceT<TObject> : AssetReference where TObject : Object
     {
-        public AssetReferenceT(string guid) : base(guid)
-        {
-        }
-
         public virtual AsyncOperationHandle<TObject> LoadAssetAsync()
         {
             return LoadAssetAsync<TObject>();
@@ -207,8 +147,5 @@ namespace UnityEngine.AddressableAssets
     [Serializable]
     public class AssetReferenceSprite : AssetReferenceT<Sprite>
     {
-        public AssetReferenceSprite(string guid) : base(guid)
-        {
-        }
     }
 }

@@ -99,11 +99,6 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
             return handle;
         }
 
-        internal void Finish(TObject result, AsyncOperationStatus status, Exception exception = null)
-        {
-            operation.Finish(result, status, exception);
-        }
-
         internal void MarkReleased()
         {
             if (operation != null)
@@ -117,8 +112,6 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
         public AsyncOperationStatus Status => operation?.Status ?? AsyncOperationStatus.None;
 
         public bool IsDone => operation == null || operation.Done;
-
-        public float PercentComplete => IsDone ? 1f : 0f;
 
         public Exception OperationException => operation?.Exception;
 
@@ -231,23 +224,9 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
             this.isValid = isValid;
         }
 
-        internal void MarkReleased()
-        {
-            release?.Invoke();
-        }
-
         public object Result => result?.Invoke();
 
-        public AsyncOperationStatus Status => status?.Invoke() ?? AsyncOperationStatus.None;
-
         public bool IsDone => isDone?.Invoke() ?? true;
-
-        public float PercentComplete => IsDone ? 1f : 0f;
-
-        public bool IsValid()
-        {
-            return isValid?.Invoke() ?? false;
-        }
 
         object IEnumerator.Current => Result;
 
@@ -280,8 +259,6 @@ namespace UnityEngine.ResourceManagement.ResourceProviders
         {
             this.loading = loading;
         }
-
-        public Scene Scene => loading?.Scene ?? default;
 
         // Builds the scene through the SceneManager stand-in on the next frame; an active scene answers with a finished operation.
         public AsyncOperation ActivateAsync()

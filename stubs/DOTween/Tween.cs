@@ -407,22 +407,9 @@ namespace DG.Tweening
             return this;
         }
 
-        public Sequence Prepend(Tween t)
-        {
-            Shift(t.delay + Span(t));
-            Add(0, t);
-            return this;
-        }
-
         public Sequence AppendInterval(float interval)
         {
             duration += interval;
-            return this;
-        }
-
-        public Sequence PrependInterval(float interval)
-        {
-            Shift(interval);
             return this;
         }
 

@@ -8,7 +8,6 @@ namespace FMOD
         OK,
         ERR_EVENT_NOTFOUND,
         ERR_INVALID_HANDLE,
-        ERR_INVALID_PARAM,
         ERR_NOTREADY,
     }
 
@@ -16,18 +15,13 @@ namespace FMOD
     public enum MODE : uint
     {
         DEFAULT = 0x00000000,
-        LOOP_OFF = 0x00000001,
         LOOP_NORMAL = 0x00000002,
-        CREATESTREAM = 0x00000080,
-        CREATESAMPLE = 0x00000100,
         CREATECOMPRESSEDSAMPLE = 0x00000200,
         NONBLOCKING = 0x00010000,
     }
 
     public struct CREATESOUNDEXINFO
     {
-        public int cbsize;
-        public uint length;
     }
 
     public struct Sound
@@ -50,12 +44,6 @@ namespace FMOD
     public struct System
     {
         public RESULT createSound(IntPtr name_or_data, MODE mode, ref CREATESOUNDEXINFO exinfo, out Sound sound)
-        {
-            sound = new Sound(IntPtr.Zero);
-            return RESULT.ERR_NOTREADY;
-        }
-
-        public RESULT createSound(string name, MODE mode, ref CREATESOUNDEXINFO exinfo, out Sound sound)
         {
             sound = new Sound(IntPtr.Zero);
             return RESULT.ERR_NOTREADY;

@@ -13,9 +13,7 @@ namespace FMOD.Studio
     public enum PLAYBACK_STATE
     {
         PLAYING,
-        SUSTAINING,
         STOPPED,
-        STARTING,
         STOPPING,
     }
 
@@ -23,10 +21,6 @@ namespace FMOD.Studio
     {
         CHANNELPRIORITY,
         SCHEDULE_DELAY,
-        SCHEDULE_LOOKAHEAD,
-        MINIMUM_DISTANCE,
-        MAXIMUM_DISTANCE,
-        COOLDOWN,
     }
 
     [Flags]
@@ -80,7 +74,6 @@ namespace FMOD.Studio
 
     public struct PROGRAMMER_SOUND_PROPERTIES
     {
-        public IntPtr name;
         public IntPtr sound;
         public int subsoundIndex;
     }
@@ -119,7 +112,6 @@ namespace FMOD.Studio
         public string Path;
         public PLAYBACK_STATE State = PLAYBACK_STATE.STOPPED;
         public bool Paused;
-        public float Volume = 1f;
         public IntPtr UserData;
         public EVENT_CALLBACK Callback;
         public EVENT_CALLBACK_TYPE CallbackMask;
@@ -245,31 +237,6 @@ namespace FMOD.Studio
             return RESULT.OK;
         }
 
-        public RESULT getPaused(out bool paused)
-        {
-            var state = State;
-            paused = state?.Paused ?? false;
-            return state == null ? RESULT.ERR_INVALID_HANDLE : RESULT.OK;
-        }
-
-        public RESULT setVolume(float volume)
-        {
-            var state = State;
-            if (state == null)
-            {
-                return RESULT.ERR_INVALID_HANDLE;
-            }
-            state.Volume = volume;
-            return RESULT.OK;
-        }
-
-        public RESULT getVolume(out float volume)
-        {
-            var state = State;
-            volume = state?.Volume ?? 0f;
-            return state == null ? RESULT.ERR_INVALID_HANDLE : RESULT.OK;
-        }
-
         public RESULT setParameterByID(PARAMETER_ID id, float value, bool ignoreseekspeed = false)
         {
             var state = State;
@@ -296,11 +263,6 @@ namespace FMOD.Studio
         public RESULT setParameterByName(string name, float value, bool ignoreseekspeed = false)
         {
             return setParameterByID(Studio.Parameters.IdOf(name), value);
-        }
-
-        public RESULT getParameterByName(string name, out float value)
-        {
-            return getParameterByID(Studio.Parameters.IdOf(name), out value);
         }
 
         public RESULT setProperty(EVENT_PROPERTY index, float value)
@@ -361,17 +323,6 @@ namespace FMOD.Studio
             this.path = path;
         }
 
-        public bool isValid()
-        {
-            return path != null;
-        }
-
-        public RESULT getPath(out string path)
-        {
-            path = this.path;
-            return RESULT.OK;
-        }
-
         public RESULT getInstanceCount(out int count)
         {
             count = EventInstance.CountOf(path);
@@ -383,12 +334,6 @@ namespace FMOD.Studio
             parameter = Parameters.Describe(name);
             return RESULT.OK;
         }
-
-        public RESULT createInstance(out EventInstance instance)
-        {
-            instance = EventInstance.Create(path);
-            return RESULT.OK;
-        }
     }
 
     public struct Bus
@@ -397,7 +342,6 @@ namespace FMOD.Studio
         {
             public float Volume = 1f;
             public bool Mute;
-            public bool Paused;
         }
 
         static readonly Dictionary<string, BusState> buses = new Dictionary<string, BusState>();
@@ -422,44 +366,15 @@ namespace FMOD.Studio
             }
         }
 
-        public bool isValid()
-        {
-            return path != null;
-        }
-
         public RESULT setVolume(float volume)
         {
             State.Volume = volume;
             return RESULT.OK;
         }
 
-        public RESULT getVolume(out float volume)
-        {
-            volume = State.Volume;
-            return RESULT.OK;
-        }
-
         public RESULT setMute(bool mute)
         {
             State.Mute = mute;
-            return RESULT.OK;
-        }
-
-        public RESULT getMute(out bool mute)
-        {
-            mute = State.Mute;
-            return RESULT.OK;
-        }
-
-        public RESULT setPaused(bool paused)
-        {
-            State.Paused = paused;
-            return RESULT.OK;
-        }
-
-        public RESULT getPaused(out bool paused)
-        {
-            paused = State.Paused;
             return RESULT.OK;
         }
 
@@ -482,11 +397,6 @@ namespace FMOD.Studio
     {
         static readonly Dictionary<PARAMETER_ID, float> globals = new Dictionary<PARAMETER_ID, float>();
 
-        public bool isValid()
-        {
-            return true;
-        }
-
         public RESULT getParameterDescriptionByName(string name, out PARAMETER_DESCRIPTION parameter)
         {
             parameter = Parameters.Describe(name);
@@ -505,33 +415,11 @@ namespace FMOD.Studio
             return RESULT.OK;
         }
 
-        public RESULT setParameterByName(string name, float value, bool ignoreseekspeed = false)
-        {
-            return setParameterByID(Parameters.IdOf(name), value);
-        }
-
-        public RESULT getParameterByName(string name, out float value)
-        {
-            return getParameterByID(Parameters.IdOf(name), out value);
-        }
-
         // No audio table is loaded, so no key is found.
         public RESULT getSoundInfo(string key, out SOUND_INFO info)
         {
             info = default;
             return RESULT.ERR_EVENT_NOTFOUND;
-        }
-
-        public RESULT getBus(string path, out Bus bus)
-        {
-            bus = new Bus(path);
-            return RESULT.OK;
-        }
-
-        public RESULT getEvent(string path, out EventDescription description)
-        {
-            description = new EventDescription(path);
-            return RESULT.OK;
         }
     }
 }

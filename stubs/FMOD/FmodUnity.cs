@@ -32,11 +32,6 @@ namespace FMODUnity
     {
     }
 
-    [AttributeUsage(AttributeTargets.Field)]
-    public class EventRefAttribute : Attribute
-    {
-    }
-
     public class Settings
     {
         static Settings instance;
@@ -75,11 +70,6 @@ namespace FMODUnity
             return eventReference.IsNull ? default : EventInstance.Create(eventReference.Path);
         }
 
-        public static EventInstance CreateInstance(string path)
-        {
-            return CreateInstance(PathToEventReference(path));
-        }
-
         public static void PlayOneShot(EventReference eventReference, Vector3 position = default)
         {
             if (eventReference.IsNull)
@@ -89,11 +79,6 @@ namespace FMODUnity
             var instance = EventInstance.Create(eventReference.Path);
             instance.start();
             instance.release();
-        }
-
-        public static void PlayOneShot(string path, Vector3 position = default)
-        {
-            PlayOneShot(PathToEventReference(path), position);
         }
 
         public static void AttachInstanceToGameObject(EventInstance instance, Transform transform)
@@ -111,16 +96,6 @@ namespace FMODUnity
             loadedBanks.Add(bankName);
         }
 
-        public static void UnloadBank(string bankName)
-        {
-            loadedBanks.Remove(bankName);
-        }
-
-        public static bool HasBankLoaded(string bankName)
-        {
-            return loadedBanks.Contains(bankName);
-        }
-
         // Banks load at once here, so no sample data is ever still loading.
         public static bool AnySampleDataLoading()
         {
@@ -134,8 +109,6 @@ namespace FMODUnity
 
         EventInstance instance;
         readonly Dictionary<string, float> parameters = new Dictionary<string, float>();
-
-        public EventInstance EventInstance => instance;
 
         public void Play()
         {
@@ -171,16 +144,6 @@ namespace FMODUnity
             {
                 instance.setParameterByName(name, value, ignoreseekspeed);
             }
-        }
-
-        public bool IsPlaying()
-        {
-            if (!instance.isValid())
-            {
-                return false;
-            }
-            instance.getPlaybackState(out var state);
-            return state != PLAYBACK_STATE.STOPPED;
         }
     }
 }

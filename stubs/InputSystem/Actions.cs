@@ -32,7 +32,6 @@ namespace UnityEngine.InputSystem
         ActionStarted,
         ActionPerformed,
         ActionCanceled,
-        BoundControlsAboutToChange,
         BoundControlsChanged,
     }
 
@@ -72,10 +71,6 @@ namespace UnityEngine.InputSystem
         }
 
         public string effectivePath => overridePath ?? path;
-
-        public string effectiveInteractions => overrideInteractions ?? interactions;
-
-        public string effectiveProcessors => overrideProcessors ?? processors;
 
         public bool hasOverrides => overridePath != null || overrideInteractions != null || overrideProcessors != null;
 
@@ -139,15 +134,6 @@ namespace UnityEngine.InputSystem
 
     public struct InputControlScheme
     {
-        public InputControlScheme(string name, string bindingGroup = null)
-        {
-            this.name = name;
-            this.bindingGroup = bindingGroup ?? name;
-        }
-
-        public string name { get; }
-
-        public string bindingGroup { get; }
     }
 
     public interface IInputActionCollection : IEnumerable<InputAction>
@@ -179,37 +165,11 @@ namespace UnityEngine.InputSystem
 
             public InputAction action => Action;
 
-            public InputActionPhase phase => Phase;
-
-            public bool started => Phase == InputActionPhase.Started;
-
-            public bool performed => Phase == InputActionPhase.Performed;
-
-            public bool canceled => Phase == InputActionPhase.Canceled;
-
             public InputControl control => Action?.activeControl;
-
-            public IInputInteraction interaction => null;
-
-            public double time => Time;
-
-            public double startTime => StartTime;
-
-            public double duration => Time - StartTime;
 
             public TValue ReadValue<TValue>() where TValue : struct
             {
                 return Value is TValue value ? value : default;
-            }
-
-            public object ReadValueAsObject()
-            {
-                return Value;
-            }
-
-            public bool ReadValueAsButton()
-            {
-                return Value is bool b ? b : Value is float f ? f >= 0.5f : Value != null;
             }
 
             public override string ToString()
@@ -220,9 +180,6 @@ namespace UnityEngine.InputSystem
 
         internal readonly List<InputBinding> bindingList = new List<InputBinding>();
         object value;
-        int startedFrame = -1;
-        int performedFrame = -1;
-        int canceledFrame = -1;
         double startTime;
 
         public event Action<CallbackContext> started;
@@ -267,8 +224,6 @@ namespace UnityEngine.InputSystem
         public bool enabled { get; private set; }
 
         public InputActionPhase phase { get; private set; } = InputActionPhase.Disabled;
-
-        public bool triggered => performedFrame == UnityEngine.Time.frameCount;
 
         internal int AddBinding(InputBinding binding)
         {
@@ -322,65 +277,9 @@ namespace UnityEngine.InputSystem
             return value is TValue v ? v : default;
         }
 
-        public object ReadValueAsObject()
-        {
-            return value;
-        }
-
         public bool IsPressed()
         {
             return phase == InputActionPhase.Started || phase == InputActionPhase.Performed;
-        }
-
-        public bool IsInProgress()
-        {
-            return IsPressed();
-        }
-
-        public bool WasPressedThisFrame()
-        {
-            return startedFrame == UnityEngine.Time.frameCount;
-        }
-
-        public bool WasReleasedThisFrame()
-        {
-            return canceledFrame == UnityEngine.Time.frameCount;
-        }
-
-        public bool WasPerformedThisFrame()
-        {
-            return performedFrame == UnityEngine.Time.frameCount;
-        }
-
-        // Stand-in input: code presses the action (started, then performed) with an optional value.
-        public void Trigger(object newValue = null)
-        {
-            if (!enabled)
-            {
-                return;
-            }
-            value = newValue ?? (type == InputActionType.Button ? (object)1f : null);
-            if (phase != InputActionPhase.Started && phase != InputActionPhase.Performed)
-            {
-                startTime = UnityEngine.Time.realtimeSinceStartup;
-                startedFrame = UnityEngine.Time.frameCount;
-                Raise(InputActionPhase.Started, started);
-            }
-            performedFrame = UnityEngine.Time.frameCount;
-            Raise(InputActionPhase.Performed, performed);
-        }
-
-        // Stand-in input: code lets go of the action (canceled), its value going back to default.
-        public void Release()
-        {
-            if (!enabled || phase == InputActionPhase.Waiting)
-            {
-                return;
-            }
-            value = null;
-            canceledFrame = UnityEngine.Time.frameCount;
-            Raise(InputActionPhase.Canceled, canceled);
-            phase = InputActionPhase.Waiting;
         }
 
         void Raise(InputActionPhase newPhase, Action<CallbackContext> handlers)
@@ -423,8 +322,6 @@ namespace UnityEngine.InputSystem
 
         public InputActionAsset asset { get; internal set; }
 
-        public ReadOnlyArray<InputAction> actions => new ReadOnlyArray<InputAction>(actionList);
-
         public bool enabled { get; private set; }
 
         public InputBinding? bindingMask { get; set; }
@@ -446,9 +343,6 @@ namespace UnityEngine.InputSystem
                 }
             }
         }
-
-        public InputAction this[string actionNameOrId] =>
-            FindAction(actionNameOrId) ?? throw new KeyNotFoundException("Cannot find action '" + actionNameOrId + "' in map '" + name + "'");
 
         public InputAction AddAction(string name, InputActionType type = default, string binding = null, string interactions = null, string processors = null, string groups = null, string expectedControlType = null)
         {
@@ -541,28 +435,11 @@ namespace UnityEngine.InputSystem
 
         internal event Action<InputAction.CallbackContext> Triggered;
 
-        public ReadOnlyArray<InputActionMap> actionMaps => new ReadOnlyArray<InputActionMap>(maps);
-
         public ReadOnlyArray<InputControlScheme> controlSchemes => new ReadOnlyArray<InputControlScheme>(schemes);
 
         public InputBinding? bindingMask { get; set; }
 
         public ReadOnlyArray<InputDevice>? devices { get; set; }
-
-        public bool enabled
-        {
-            get
-            {
-                foreach (var map in maps)
-                {
-                    if (map.enabled)
-                    {
-                        return true;
-                    }
-                }
-                return false;
-            }
-        }
 
         public IEnumerable<InputBinding> bindings
         {
@@ -597,11 +474,6 @@ namespace UnityEngine.InputSystem
         {
             map.asset = this;
             maps.Add(map);
-        }
-
-        public void AddControlScheme(string name, string bindingGroup = null)
-        {
-            schemes.Add(new InputControlScheme(name, bindingGroup));
         }
 
         public InputActionMap FindActionMap(string nameOrId, bool throwIfNotFound = false)
@@ -698,57 +570,6 @@ namespace UnityEngine.InputSystem
         {
             return GetEnumerator();
         }
-
-        // Reads the .inputactions JSON layout: maps with actions and bindings, and control schemes.
-        public static InputActionAsset FromJson(string json)
-        {
-            var root = JObject.Parse(json);
-            var asset = new InputActionAsset();
-            asset.name = (string)root["name"];
-            foreach (var mapJson in root["maps"] ?? new JArray())
-            {
-                var map = new InputActionMap((string)mapJson["name"]);
-                if (Guid.TryParse((string)mapJson["id"], out var mapId))
-                {
-                    map.id = mapId;
-                }
-                asset.AddActionMap(map);
-                foreach (var actionJson in mapJson["actions"] ?? new JArray())
-                {
-                    Enum.TryParse((string)actionJson["type"] ?? "Value", true, out InputActionType type);
-                    var action = map.AddAction((string)actionJson["name"], type, null, (string)actionJson["interactions"],
-                        (string)actionJson["processors"], null, (string)actionJson["expectedControlType"]);
-                    if (Guid.TryParse((string)actionJson["id"], out var actionId))
-                    {
-                        action.id = actionId;
-                    }
-                }
-                foreach (var bindingJson in mapJson["bindings"] ?? new JArray())
-                {
-                    var action = map.FindAction((string)bindingJson["action"]);
-                    if (action == null)
-                    {
-                        continue;
-                    }
-                    var binding = new InputBinding((string)bindingJson["path"], action.name, (string)bindingJson["groups"],
-                        (string)bindingJson["processors"], (string)bindingJson["interactions"], (string)bindingJson["name"])
-                    {
-                        isComposite = (bool?)bindingJson["isComposite"] ?? false,
-                        isPartOfComposite = (bool?)bindingJson["isPartOfComposite"] ?? false,
-                    };
-                    if (Guid.TryParse((string)bindingJson["id"], out var bindingId))
-                    {
-                        binding.id = bindingId;
-                    }
-                    action.AddBinding(binding);
-                }
-            }
-            foreach (var schemeJson in root["controlSchemes"] ?? new JArray())
-            {
-                asset.AddControlScheme((string)schemeJson["name"], (string)schemeJson["bindingGroup"]);
-            }
-            return asset;
-        }
     }
 
     public class InputActionReference : ScriptableObject
@@ -756,8 +577,6 @@ namespace UnityEngine.InputSystem
         InputAction referenced;
 
         public InputAction action => referenced;
-
-        public InputActionAsset asset => referenced?.actionMap?.asset;
 
         public void Set(InputAction action)
         {
@@ -776,44 +595,9 @@ namespace UnityEngine.InputSystem
             return reference;
         }
 
-        public static implicit operator InputAction(InputActionReference reference)
-        {
-            return reference?.action;
-        }
-
         public override string ToString()
         {
             return referenced != null ? referenced.ToString() : base.ToString();
-        }
-    }
-
-    public static class InputActionSetupExtensions
-    {
-        public struct CompositeSyntax
-        {
-            readonly InputAction action;
-
-            internal CompositeSyntax(InputAction action)
-            {
-                this.action = action;
-            }
-
-            public CompositeSyntax With(string name, string binding, string groups = null, string processors = null)
-            {
-                action.AddBinding(new InputBinding(binding, action.name, groups, processors, null, name) { isPartOfComposite = true });
-                return this;
-            }
-        }
-
-        public static void AddBinding(this InputAction action, string path, string interactions = null, string processors = null, string groups = null)
-        {
-            action.AddBinding(new InputBinding(path, action.name, groups, processors, interactions));
-        }
-
-        public static CompositeSyntax AddCompositeBinding(this InputAction action, string composite, string interactions = null, string processors = null)
-        {
-            action.AddBinding(new InputBinding(composite, action.name, null, processors, interactions, composite) { isComposite = true });
-            return new CompositeSyntax(action);
         }
     }
 }

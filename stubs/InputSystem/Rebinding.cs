@@ -14,7 +14,6 @@ namespace UnityEngine.InputSystem
             Action<RebindingOperation> onCancel;
             Action<RebindingOperation> onPotentialMatch;
             Action<RebindingOperation, string> onApplyBinding;
-            readonly List<string> excludedPaths = new List<string>();
             string chosenPath;
 
             public InputAction action { get; private set; }
@@ -29,12 +28,6 @@ namespace UnityEngine.InputSystem
 
             public bool canceled { get; private set; }
 
-            public float timeout { get; private set; }
-
-            public InputControl selectedControl => null;
-
-            public ReadOnlyArray<InputControl> candidates => new ReadOnlyArray<InputControl>(Array.Empty<InputControl>());
-
             public RebindingOperation WithAction(InputAction action)
             {
                 this.action = action;
@@ -48,31 +41,8 @@ namespace UnityEngine.InputSystem
                 return this;
             }
 
-            public RebindingOperation WithExpectedControlType(string layoutName)
-            {
-                expectedControlType = layoutName;
-                return this;
-            }
-
-            public RebindingOperation WithControlsExcluding(string path)
-            {
-                excludedPaths.Add(path);
-                return this;
-            }
-
-            public RebindingOperation WithCancelingThrough(string binding)
-            {
-                return this;
-            }
-
             public RebindingOperation WithMatchingEventsBeingSuppressed(bool value = true)
             {
-                return this;
-            }
-
-            public RebindingOperation WithTimeout(float timeInSeconds)
-            {
-                timeout = timeInSeconds;
                 return this;
             }
 
@@ -93,35 +63,12 @@ namespace UnityEngine.InputSystem
                 return this;
             }
 
-            public RebindingOperation OnPotentialMatch(Action<RebindingOperation> callback)
-            {
-                onPotentialMatch = callback;
-                return this;
-            }
-
-            public RebindingOperation OnApplyBinding(Action<RebindingOperation, string> callback)
-            {
-                onApplyBinding = callback;
-                return this;
-            }
-
             public RebindingOperation Start()
             {
                 started = true;
                 completed = false;
                 canceled = false;
                 return this;
-            }
-
-            // Stand-in input: code names the control the player "pressed"; excluded paths are ignored.
-            public void Choose(string controlPath)
-            {
-                if (!started || completed || canceled || excludedPaths.Contains(controlPath))
-                {
-                    return;
-                }
-                chosenPath = controlPath;
-                onPotentialMatch?.Invoke(this);
             }
 
             public void Complete()
@@ -155,13 +102,6 @@ namespace UnityEngine.InputSystem
                 canceled = true;
                 started = false;
                 onCancel?.Invoke(this);
-            }
-
-            public RebindingOperation Reset()
-            {
-                started = completed = canceled = false;
-                chosenPath = null;
-                return this;
             }
 
             public void Dispose()
@@ -215,15 +155,6 @@ namespace UnityEngine.InputSystem
             action.ApplyBindingOverride(bindingIndex, new InputBinding { overridePath = path });
         }
 
-        public static void ApplyBindingOverride(this InputAction action, string newPath, string group = null, string path = null)
-        {
-            var index = action.GetBindingIndex(group, path);
-            if (index >= 0)
-            {
-                action.ApplyBindingOverride(index, newPath);
-            }
-        }
-
         public static void RemoveBindingOverride(this InputAction action, int bindingIndex)
         {
             var binding = action.bindingList[bindingIndex];
@@ -275,13 +206,6 @@ namespace UnityEngine.InputSystem
                 }
             }
             return new JObject { ["bindings"] = list }.ToString(Newtonsoft.Json.Formatting.None);
-        }
-
-        public static string SaveBindingOverridesAsJson(this InputAction action)
-        {
-            var map = new InputActionMap();
-            map.actionList.Add(action);
-            return map.SaveBindingOverridesAsJson();
         }
 
         // Overrides are matched to bindings by binding id; entries for unknown ids are skipped.

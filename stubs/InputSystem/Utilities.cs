@@ -40,16 +40,6 @@ namespace UnityEngine.InputSystem.Utilities
             return -1;
         }
 
-        public TValue[] ToArray()
-        {
-            var result = new TValue[Count];
-            for (var i = 0; i < Count; i++)
-            {
-                result[i] = items[i];
-            }
-            return result;
-        }
-
         public IEnumerator<TValue> GetEnumerator()
         {
             for (var i = 0; i < Count; i++)

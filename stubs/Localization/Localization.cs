@@ -42,11 +42,6 @@ namespace UnityEngine.Localization
             }
         }
 
-        public static implicit operator LocaleIdentifier(string code)
-        {
-            return new LocaleIdentifier(code);
-        }
-
         public bool Equals(LocaleIdentifier other)
         {
             return string.Equals(m_Code, other.m_Code, StringComparison.OrdinalIgnoreCase);
@@ -79,8 +74,6 @@ namespace UnityEngine.Localization
         }
 
         public MetadataCollection Metadata { get; } = new MetadataCollection();
-
-        public ushort SortOrder { get; set; }
 
         public static Locale CreateLocale(string code)
         {
@@ -130,13 +123,6 @@ namespace UnityEngine.Localization
 
         public bool IsEmpty => string.IsNullOrEmpty(m_TableReference.TableCollectionName) && string.IsNullOrEmpty(m_TableEntryReference.Key);
 
-        public void SetReference(TableReference table, TableEntryReference entry)
-        {
-            m_TableReference = table;
-            m_TableEntryReference = entry;
-            ForceUpdate();
-        }
-
         protected virtual void ForceUpdate()
         {
         }
@@ -159,16 +145,9 @@ namespace UnityEngine.Localization
         {
         }
 
-        public LocalizedString(TableReference tableReference, TableEntryReference entryReference)
-        {
-            SetReference(tableReference, entryReference);
-        }
-
         public IList<object> Arguments { get; set; }
 
         public ICollection<string> Keys => localVariables.Keys;
-
-        public bool HasChangeHandler => changeHandlers != null;
 
         // A new handler is called at once with the current text; all handlers are called again when the locale changes.
         public event ChangeHandler StringChanged
@@ -283,11 +262,6 @@ namespace UnityEngine.Localization
         {
             return LocalizationSettings.StringDatabase.GetTable(TableReference);
         }
-
-        public AsyncOperationHandle<StringTable> GetTableAsync()
-        {
-            return AsyncOperationHandle<StringTable>.Succeeded(GetTable());
-        }
     }
 
     [Serializable]
@@ -305,13 +279,6 @@ namespace UnityEngine.Localization.Metadata
     public class MetadataCollection
     {
         readonly List<IMetadata> items = new List<IMetadata>();
-
-        public IList<IMetadata> MetadataEntries => items;
-
-        public void AddMetadata(IMetadata metadata)
-        {
-            items.Add(metadata);
-        }
 
         public TObject GetMetadata<TObject>() where TObject : IMetadata
         {
@@ -333,11 +300,6 @@ namespace UnityEngine.Localization.Metadata
         {
         }
 
-        public FallbackLocale(Locale fallback)
-        {
-            Locale = fallback;
-        }
-
         public Locale Locale { get; set; }
     }
 }
@@ -356,16 +318,6 @@ namespace UnityEngine.Localization.Settings
             {
                 locales.Add(locale);
             }
-        }
-
-        public bool RemoveLocale(Locale locale)
-        {
-            return locales.Remove(locale);
-        }
-
-        public Locale GetLocale(LocaleIdentifier identifier)
-        {
-            return locales.Find(l => l.Identifier.Equals(identifier));
         }
     }
 
@@ -398,11 +350,6 @@ namespace UnityEngine.Localization.Settings
             return table;
         }
 
-        public AsyncOperationHandle<StringTable> GetTableAsync(TableReference tableReference, Locale locale = null)
-        {
-            return AsyncOperationHandle<StringTable>.Succeeded(GetTable(tableReference, locale));
-        }
-
         // The locale's entry, else the entry of its fallback locales, else the entry key; arguments are formatted in.
         public string GetLocalizedString(TableReference tableReference, TableEntryReference tableEntryReference, IList<object> arguments, Locale locale = null)
         {
@@ -425,19 +372,9 @@ namespace UnityEngine.Localization.Settings
             return GetLocalizedString(tableReference, tableEntryReference, null, locale);
         }
 
-        public string GetLocalizedString(TableEntryReference tableEntryReference, Locale locale = null)
-        {
-            return GetLocalizedString(DefaultTable, tableEntryReference, null, locale);
-        }
-
         public AsyncOperationHandle<string> GetLocalizedStringAsync(TableReference tableReference, TableEntryReference tableEntryReference, IList<object> arguments, Locale locale = null)
         {
             return AsyncOperationHandle<string>.Succeeded(GetLocalizedString(tableReference, tableEntryReference, arguments, locale));
-        }
-
-        public AsyncOperationHandle<string> GetLocalizedStringAsync(TableReference tableReference, TableEntryReference tableEntryReference, Locale locale = null)
-        {
-            return GetLocalizedStringAsync(tableReference, tableEntryReference, null, locale);
         }
     }
 
@@ -480,8 +417,6 @@ namespace UnityEngine.Localization.Settings
                 SelectedLocaleChanged?.Invoke(value);
             }
         }
-
-        public static Locale ProjectLocale { get; set; }
     }
 }
 
@@ -518,8 +453,6 @@ namespace UnityEngine.Localization.Components
                 }
             }
         }
-
-        public Events.UnityEventString OnUpdateString => m_UpdateString;
 
         public void SetTable(string tableReference)
         {

@@ -92,8 +92,6 @@ namespace UnityEngine.Localization.Tables
 
     public class TableEntry
     {
-        public string Key { get; internal set; }
-
         public LocalizationTable Table { get; internal set; }
 
         public string Value { get; set; }
@@ -103,32 +101,14 @@ namespace UnityEngine.Localization.Tables
     {
         readonly Dictionary<string, TEntry> entries = new Dictionary<string, TEntry>();
 
-        public ICollection<TEntry> Values => entries.Values;
-
-        public TEntry this[string key] => GetEntry(key);
-
         public TEntry GetEntry(string key)
         {
             return key != null && entries.TryGetValue(key, out var entry) ? entry : null;
-        }
-
-        public TEntry AddEntry(string key, string localized)
-        {
-            var entry = new TEntry { Key = key, Table = this, Value = localized };
-            entries[key] = entry;
-            return entry;
-        }
-
-        public bool RemoveEntry(string key)
-        {
-            return entries.Remove(key);
         }
     }
 
     public class StringTableEntry : TableEntry
     {
-        public string LocalizedValue => Value;
-
         // Arguments fill "{0}"-style placeholders; text that is not a valid format string is shown as it is.
         public string GetLocalizedString(params object[] args)
         {

@@ -10,8 +10,6 @@ namespace Mirror.FizzySteam
         bool serverActive;
         readonly Queue<Action> clientEvents = new Queue<Action>();
 
-        public override bool ClientConnected() => false;
-
         public override void ClientConnect(string address)
         {
             clientEvents.Enqueue(() => OnClientError?.Invoke(TransportError.Refused, "no Steam network: can't reach " + address));
@@ -38,8 +36,6 @@ namespace Mirror.FizzySteam
         {
             return new Uri("steam://0/");
         }
-
-        public override bool ServerActive() => serverActive;
 
         public override void ServerStart()
         {

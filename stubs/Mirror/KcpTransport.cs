@@ -28,8 +28,6 @@ namespace kcp2k
             return host == "localhost" || (IPAddress.TryParse(host, out IPAddress address) && IPAddress.IsLoopback(address));
         }
 
-        public override bool ClientConnected() => clientConnected;
-
         public override void ClientConnect(string address)
         {
             Connect(address, Port);
@@ -101,8 +99,6 @@ namespace kcp2k
         {
             return new UriBuilder("kcp", "127.0.0.1", Port).Uri;
         }
-
-        public override bool ServerActive() => listener != null;
 
         public override void ServerStart()
         {

@@ -18,13 +18,7 @@ namespace Mirror
     public enum TransportError : byte
     {
         DnsResolve,
-        Refused,
-        Timeout,
-        Congestion,
-        InvalidReceive,
-        InvalidSend,
-        ConnectionClosed,
-        Unexpected
+        Refused
     }
 
     public struct TimeSnapshotMessage : NetworkMessage

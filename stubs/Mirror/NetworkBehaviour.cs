@@ -19,7 +19,6 @@ namespace Mirror
         public bool isLocalPlayer => netIdentity.isLocalPlayer;
         public bool isOwned => netIdentity.isOwned;
         public NetworkConnectionToClient connectionToClient => netIdentity.connectionToClient;
-        public NetworkConnection connectionToServer => netIdentity.connectionToServer;
         public byte ComponentIndex => (byte)Array.IndexOf(netIdentity.NetworkBehaviours, this);
 
         public virtual bool Weaved()
@@ -103,91 +102,6 @@ namespace Mirror
                     syncVarsSeen[i] = value;
                     fields[i].hook?.Invoke(this, new[] { oldValue, value });
                 }
-            }
-        }
-
-        protected void SendCommandInternal(string functionFullName, int functionHashCode, NetworkWriter writer, int channelId, bool requiresAuthority = true)
-        {
-            if (!NetworkClient.isConnected)
-            {
-                Debug.LogWarning("Command " + functionFullName + " called without a connection to a server.");
-                return;
-            }
-            if (requiresAuthority && !isOwned)
-            {
-                Debug.LogWarning("Command " + functionFullName + " called on " + name + " without authority.");
-                return;
-            }
-            CommandMessage message = new CommandMessage
-            {
-                netId = netId,
-                componentIndex = ComponentIndex,
-                functionHash = (ushort)functionHashCode,
-                payload = writer.ToArraySegment()
-            };
-            NetworkClient.Send(message);
-        }
-
-        protected void SendRPCInternal(string functionFullName, int functionHashCode, NetworkWriter writer, int channelId, bool includeOwner)
-        {
-            if (!NetworkServer.active)
-            {
-                Debug.LogWarning("ClientRpc " + functionFullName + " called on a client.");
-                return;
-            }
-            RpcMessage message = new RpcMessage
-            {
-                netId = netId,
-                componentIndex = ComponentIndex,
-                functionHash = (ushort)functionHashCode,
-                payload = writer.ToArraySegment()
-            };
-            foreach (NetworkConnectionToClient connection in NetworkServer.connections.Values)
-            {
-                if (connection.isReady && (includeOwner || connection != connectionToClient))
-                {
-                    connection.Send(message);
-                }
-            }
-        }
-
-        protected void SendTargetRPCInternal(NetworkConnection conn, string functionFullName, int functionHashCode, NetworkWriter writer, int channelId)
-        {
-            if (!NetworkServer.active)
-            {
-                Debug.LogWarning("TargetRpc " + functionFullName + " called on a client.");
-                return;
-            }
-            conn ??= connectionToClient;
-            conn?.Send(new RpcMessage
-            {
-                netId = netId,
-                componentIndex = ComponentIndex,
-                functionHash = (ushort)functionHashCode,
-                payload = writer.ToArraySegment()
-            });
-        }
-
-        // What the weaver would put into a [Command]/[ClientRpc]/[TargetRpc] method: send the call with its arguments.
-        internal void SendRemoteCall(RemoteCall call, object[] args)
-        {
-            using NetworkWriterPooled writer = NetworkWriterPool.Get();
-            int start = call.kind == RemoteCallType.TargetRpc ? 1 : 0;
-            for (int i = 0; i < call.parameters.Length; i++)
-            {
-                call.parameters[i].write(writer, args[start + i]);
-            }
-            switch (call.kind)
-            {
-                case RemoteCallType.Command:
-                    SendCommandInternal(call.fullName, call.hash, writer, 0, call.requiresAuthority);
-                    break;
-                case RemoteCallType.ClientRpc:
-                    SendRPCInternal(call.fullName, call.hash, writer, 0, true);
-                    break;
-                default:
-                    SendTargetRPCInternal((NetworkConnection)args[0], call.fullName, call.hash, writer, 0);
-                    break;
             }
         }
     }

@@ -52,15 +52,6 @@ namespace Mirror
             prefabs[identity.assetId] = prefab;
         }
 
-        public static void Connect(string address)
-        {
-            RegisterDefaultHandlers();
-            HookTransport();
-            connection = new NetworkConnectionToServer();
-            active = true;
-            Transport.active.ClientConnect(address);
-        }
-
         public static void Connect(Uri uri)
         {
             RegisterDefaultHandlers();
@@ -294,12 +285,6 @@ namespace Mirror
             active = false;
             connection = null;
             localPlayer = null;
-        }
-
-        public static void Shutdown()
-        {
-            Disconnect();
-            handlers.Clear();
         }
     }
 }

@@ -28,8 +28,6 @@ namespace Mirror
 
         public NetworkManagerMode mode { get; private set; }
 
-        public bool isNetworkActive => NetworkServer.active || NetworkClient.active;
-
         public virtual void Awake()
         {
             singleton = this;
@@ -143,14 +141,6 @@ namespace Mirror
             });
         }
 
-        public void StartServer()
-        {
-            mode = NetworkManagerMode.ServerOnly;
-            SetupServer();
-            OnStartServer();
-            NetworkServer.SpawnObjects();
-        }
-
         public void StartHost()
         {
             mode = NetworkManagerMode.Host;
@@ -160,15 +150,6 @@ namespace Mirror
             SetupClient();
             OnStartHost();
             NetworkClient.ConnectHost();
-            RegisterClientHandlers();
-            OnStartClient();
-        }
-
-        public void StartClient()
-        {
-            mode = NetworkManagerMode.ClientOnly;
-            SetupClient();
-            NetworkClient.Connect(networkAddress);
             RegisterClientHandlers();
             OnStartClient();
         }

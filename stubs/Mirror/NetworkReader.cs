@@ -16,14 +16,7 @@ namespace Mirror
             this.segment = segment;
         }
 
-        public NetworkReader(byte[] bytes)
-        {
-            segment = new ArraySegment<byte>(bytes);
-        }
-
         public int Remaining => segment.Count - Position;
-
-        public int Capacity => segment.Count;
 
         public void SetBuffer(ArraySegment<byte> segment)
         {

@@ -58,11 +58,6 @@ namespace Mirror
         {
             return new ArraySegment<byte>(buffer, 0, Position);
         }
-
-        public static implicit operator ArraySegment<byte>(NetworkWriter writer)
-        {
-            return writer.ToArraySegment();
-        }
     }
 
     public class NetworkWriterPooled : NetworkWriter, IDisposable

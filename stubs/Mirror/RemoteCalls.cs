@@ -57,16 +57,6 @@ namespace Mirror.RemoteCalls
             return call;
         }
 
-        public static ushort RegisterCommand(Type componentType, string functionFullName, RemoteCallDelegate func, bool requiresAuthority)
-        {
-            return Register(componentType, functionFullName, func, RemoteCallType.Command, requiresAuthority).hash;
-        }
-
-        public static ushort RegisterRpc(Type componentType, string functionFullName, RemoteCallDelegate func)
-        {
-            return Register(componentType, functionFullName, func, RemoteCallType.ClientRpc, false).hash;
-        }
-
         public static bool Invoke(ushort functionHash, RemoteCallType remoteCallType, NetworkReader reader, NetworkBehaviour component, NetworkConnectionToClient senderConnection = null)
         {
             Scan(component.GetType());
@@ -86,21 +76,6 @@ namespace Mirror.RemoteCalls
             }
             call.function(component, reader, senderConnection);
             return true;
-        }
-
-        // Finds the remote call named methodName on the component and sends it with these arguments.
-        public static void Call(NetworkBehaviour component, string methodName, params object[] args)
-        {
-            Scan(component.GetType());
-            for (Type type = component.GetType(); type != null; type = type.BaseType)
-            {
-                if (byName.TryGetValue((type, methodName), out RemoteCall call))
-                {
-                    component.SendRemoteCall(call, args);
-                    return;
-                }
-            }
-            throw new ArgumentException(component.GetType() + " has no remote call " + methodName);
         }
 
         // Registers every marked method of the type and its bases (what the weaver does at build time).

@@ -17,8 +17,6 @@ namespace Mirror
         public Action<int> OnServerDisconnected;
         public Action<int, TransportError, string> OnServerError;
 
-        public abstract bool ClientConnected();
-
         public abstract void ClientConnect(string address);
 
         public virtual void ClientConnect(Uri uri)
@@ -31,8 +29,6 @@ namespace Mirror
         public abstract void ClientDisconnect();
 
         public abstract Uri ServerUri();
-
-        public abstract bool ServerActive();
 
         public abstract void ServerStart();
 

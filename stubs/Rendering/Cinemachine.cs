@@ -11,7 +11,6 @@ namespace Cinemachine
         public float OrthographicSize;
         public float NearClipPlane;
         public float FarClipPlane;
-        public float Dutch;
     }
 
     [Serializable]
@@ -21,12 +20,6 @@ namespace Cinemachine
         {
             Cut,
             EaseInOut,
-            EaseIn,
-            EaseOut,
-            HardIn,
-            HardOut,
-            Linear,
-            Custom,
         }
 
         public Style m_Style;
@@ -37,33 +30,17 @@ namespace Cinemachine
             m_Style = style;
             m_Time = time;
         }
-
-        public float BlendTime => m_Style == Style.Cut ? 0f : m_Time;
     }
 
     public class CinemachineVirtualCamera : MonoBehaviour
     {
         public LensSettings m_Lens = new LensSettings { FieldOfView = 60f, OrthographicSize = 10f, NearClipPlane = 0.1f, FarClipPlane = 5000f };
         public int m_Priority = 10;
-        public Transform m_Follow;
-        public Transform m_LookAt;
 
         public int Priority
         {
             get => m_Priority;
             set => m_Priority = value;
-        }
-
-        public Transform Follow
-        {
-            get => m_Follow;
-            set => m_Follow = value;
-        }
-
-        public Transform LookAt
-        {
-            get => m_LookAt;
-            set => m_LookAt = value;
         }
     }
 

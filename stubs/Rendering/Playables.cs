@@ -7,7 +7,6 @@ namespace UnityEngine.Playables
     {
         Paused,
         Playing,
-        Delayed,
     }
 
     public enum DirectorWrapMode
@@ -75,13 +74,6 @@ namespace UnityEngine.Playables
             played?.Invoke(this);
         }
 
-        public void Play(PlayableAsset asset)
-        {
-            playableAsset = asset;
-            started = false;
-            Play();
-        }
-
         public void Pause()
         {
             if (state != PlayState.Playing)
@@ -111,10 +103,6 @@ namespace UnityEngine.Playables
             state = PlayState.Paused;
             time = initialTime;
             stopped?.Invoke(this);
-        }
-
-        public void Evaluate()
-        {
         }
 
         void Update()

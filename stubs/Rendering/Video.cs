@@ -3,28 +3,15 @@ namespace UnityEngine.Video
 {
     public sealed class VideoClip : Object
     {
-        public double length { get; set; }
     }
 
     public sealed class VideoPlayer : Behaviour
     {
         public VideoClip clip { get; set; }
 
-        public bool isLooping { get; set; }
-
         public bool isPlaying { get; private set; }
 
-        public void Play()
-        {
-            isPlaying = clip != null;
-        }
-
         public void Pause()
-        {
-            isPlaying = false;
-        }
-
-        public void Stop()
         {
             isPlaying = false;
         }

@@ -44,10 +44,5 @@ namespace Unity.Services.Analytics
     public class ConsentCheckException : Exception
     {
         public string Reason { get; }
-
-        public ConsentCheckException(string reason) : base(reason)
-        {
-            Reason = reason;
-        }
     }
 }

@@ -10,11 +10,6 @@ namespace Steamworks
             Value = value;
         }
 
-        public static implicit operator SteamId(ulong value)
-        {
-            return new SteamId(value);
-        }
-
         public static implicit operator ulong(SteamId id)
         {
             return id.Value;
@@ -75,8 +70,6 @@ namespace Steamworks
     {
         None = 0,
         OK = 1,
-        Fail,
-        NoConnection,
         NotLoggedOn,
         FileNotFound,
         LimitExceeded

@@ -79,9 +79,7 @@ namespace Steamworks.Data
 
     public enum LeaderboardDisplay
     {
-        Numeric,
-        TimeSeconds,
-        TimeMilliSeconds
+        Numeric
     }
 
     public struct Achievement

@@ -60,18 +60,6 @@ namespace TMPro
             set { m_OnEndEdit = value; }
         }
 
-        public SelectionEvent onSelect
-        {
-            get { return m_OnSelect; }
-            set { m_OnSelect = value; }
-        }
-
-        public SelectionEvent onDeselect
-        {
-            get { return m_OnDeselect; }
-            set { m_OnDeselect = value; }
-        }
-
         public OnChangeEvent onValueChanged
         {
             get { return m_OnValueChanged; }

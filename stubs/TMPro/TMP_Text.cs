@@ -11,36 +11,21 @@ namespace TMPro
     {
         Normal = 0,
         Bold = 1,
-        Italic = 2,
-        Underline = 4,
-        LowerCase = 8,
-        UpperCase = 16,
-        SmallCaps = 32,
-        Strikethrough = 64
+        Italic = 2
     }
 
     public enum TextAlignmentOptions
     {
         TopLeft,
-        Top,
-        TopRight,
         Left,
-        Center,
         Right,
         BottomLeft,
-        Bottom,
         BottomRight
     }
 
     public enum TextOverflowModes
     {
-        Overflow,
-        Ellipsis,
-        Masking,
-        Truncate,
-        ScrollRect,
-        Page,
-        Linked
+        Overflow
     }
 
     public class TMP_FontAsset : ScriptableObject

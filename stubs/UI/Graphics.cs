@@ -9,11 +9,6 @@ namespace UnityEngine.UI
     {
         private readonly List<Vector3> m_Positions = new List<Vector3>();
 
-        public int currentVertCount
-        {
-            get { return m_Positions.Count; }
-        }
-
         public void Clear()
         {
             m_Positions.Clear();
@@ -104,10 +99,7 @@ namespace UnityEngine.UI
     {
         public enum Type
         {
-            Simple,
-            Sliced,
-            Tiled,
-            Filled
+            Simple
         }
 
         [SerializeField] private Sprite m_Sprite;

@@ -755,8 +755,7 @@ namespace UnityEngine.UI
         public enum FitMode
         {
             Unconstrained,
-            MinSize,
-            PreferredSize
+            MinSize
         }
 
         [SerializeField] protected FitMode m_HorizontalFit = FitMode.Unconstrained;

@@ -48,7 +48,6 @@ namespace UnityEngine.UI
         }
 
         public Mode mode;
-        public bool wrapAround;
         public Selectable selectOnUp;
         public Selectable selectOnDown;
         public Selectable selectOnLeft;
@@ -65,9 +64,7 @@ namespace UnityEngine.UI
         public enum Transition
         {
             None,
-            ColorTint,
-            SpriteSwap,
-            Animation
+            ColorTint
         }
 
         protected enum SelectionState
@@ -545,15 +542,12 @@ namespace UnityEngine.UI
         public enum MovementType
         {
             Unrestricted,
-            Elastic,
-            Clamped
+            Elastic
         }
 
         public enum ScrollbarVisibility
         {
-            Permanent,
-            AutoHide,
-            AutoHideAndExpandViewport
+            Permanent
         }
 
         [SerializeField] private RectTransform m_Content;

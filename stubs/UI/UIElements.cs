@@ -3,14 +3,12 @@ namespace UnityEngine.UIElements
 {
     public enum SliderDirection
     {
-        Horizontal,
-        Vertical
+        Horizontal
     }
 
     public enum MouseButton
     {
         LeftMouse = 0,
-        RightMouse = 1,
-        MiddleMouse = 2
+        RightMouse = 1
     }
 }

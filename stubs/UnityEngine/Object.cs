@@ -11,13 +11,6 @@ namespace UnityEngine
     public enum HideFlags
     {
         None = 0,
-        HideInHierarchy = 1,
-        HideInInspector = 2,
-        DontSaveInEditor = 4,
-        NotEditable = 8,
-        DontSaveInBuild = 16,
-        DontUnloadUnusedAsset = 32,
-        DontSave = 52,
         HideAndDontSave = 61
     }
 
@@ -107,11 +100,6 @@ namespace UnityEngine
             PlayerLoop.DestroyNow(obj);
         }
 
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets)
-        {
-            PlayerLoop.DestroyNow(obj);
-        }
-
         public static void DontDestroyOnLoad(Object target)
         {
             GameObject go = target as GameObject ?? (target as Component)?.gameObject;
@@ -136,41 +124,6 @@ namespace UnityEngine
             return (T)ObjectCloner.Clone(original, parent, worldPositionStays, null, null);
         }
 
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
-        {
-            return (T)ObjectCloner.Clone(original, null, false, position, rotation);
-        }
-
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
-        {
-            return (T)ObjectCloner.Clone(original, parent, false, position, rotation);
-        }
-
-        public static Object Instantiate(Object original)
-        {
-            return ObjectCloner.Clone(original, null, false, null, null);
-        }
-
-        public static Object Instantiate(Object original, Transform parent)
-        {
-            return ObjectCloner.Clone(original, parent, false, null, null);
-        }
-
-        public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace)
-        {
-            return ObjectCloner.Clone(original, parent, instantiateInWorldSpace, null, null);
-        }
-
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation)
-        {
-            return ObjectCloner.Clone(original, null, false, position, rotation);
-        }
-
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent)
-        {
-            return ObjectCloner.Clone(original, parent, false, position, rotation);
-        }
-
         public static T FindObjectOfType<T>() where T : Object
         {
             return (T)PlayerLoop.FindObjects(typeof(T), false).FirstOrDefault();
@@ -179,16 +132,6 @@ namespace UnityEngine
         public static T FindObjectOfType<T>(bool includeInactive) where T : Object
         {
             return (T)PlayerLoop.FindObjects(typeof(T), includeInactive).FirstOrDefault();
-        }
-
-        public static Object FindObjectOfType(Type type)
-        {
-            return PlayerLoop.FindObjects(type, false).FirstOrDefault();
-        }
-
-        public static Object FindObjectOfType(Type type, bool includeInactive)
-        {
-            return PlayerLoop.FindObjects(type, includeInactive).FirstOrDefault();
         }
 
         public static T[] FindObjectsOfType<T>() where T : Object
@@ -204,11 +147,6 @@ namespace UnityEngine
         public static Object[] FindObjectsOfType(Type type)
         {
             return PlayerLoop.FindObjects(type, false).ToArray();
-        }
-
-        public static Object[] FindObjectsOfType(Type type, bool includeInactive)
-        {
-            return PlayerLoop.FindObjects(type, includeInactive).ToArray();
         }
 
     }
@@ -380,26 +318,9 @@ namespace UnityEngine
             return component != null;
         }
 
-        public bool TryGetComponent(Type type, out Component component)
-        {
-            component = GetComponent(type);
-            return component != null;
-        }
-
         public T[] GetComponents<T>()
         {
             return LiveComponents.OfType<T>().ToArray();
-        }
-
-        public Component[] GetComponents(Type type)
-        {
-            return LiveComponents.Where(type.IsInstanceOfType).ToArray();
-        }
-
-        public void GetComponents<T>(List<T> results)
-        {
-            results.Clear();
-            results.AddRange(LiveComponents.OfType<T>());
         }
 
         internal IEnumerable<GameObject> SelfAndDescendants(bool includeInactive)
@@ -454,17 +375,6 @@ namespace UnityEngine
             return SelfAndDescendants(includeInactive).SelectMany(g => g.LiveComponents).OfType<T>().ToArray();
         }
 
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results)
-        {
-            results.Clear();
-            results.AddRange(GetComponentsInChildren<T>(includeInactive));
-        }
-
-        public void GetComponentsInChildren<T>(List<T> results)
-        {
-            GetComponentsInChildren(false, results);
-        }
-
         public T GetComponentInParent<T>()
         {
             return GetComponentInParent<T>(false);
@@ -473,11 +383,6 @@ namespace UnityEngine
         public T GetComponentInParent<T>(bool includeInactive)
         {
             return SelfAndAncestors(includeInactive).SelectMany(g => g.LiveComponents).OfType<T>().FirstOrDefault();
-        }
-
-        public Component GetComponentInParent(Type type, bool includeInactive = false)
-        {
-            return SelfAndAncestors(includeInactive).SelectMany(g => g.LiveComponents).FirstOrDefault(type.IsInstanceOfType);
         }
 
         public T[] GetComponentsInParent<T>()
@@ -520,12 +425,6 @@ namespace UnityEngine
             set { owner.name = value; }
         }
 
-        public string tag
-        {
-            get { return owner.tag; }
-            set { owner.tag = value; }
-        }
-
         public bool CompareTag(string tag)
         {
             return owner.CompareTag(tag);
@@ -536,11 +435,6 @@ namespace UnityEngine
             return owner.GetComponent<T>();
         }
 
-        public Component GetComponent(Type type)
-        {
-            return owner.GetComponent(type);
-        }
-
         public bool TryGetComponent<T>(out T component)
         {
             return owner.TryGetComponent(out component);
@@ -549,11 +443,6 @@ namespace UnityEngine
         public T[] GetComponents<T>()
         {
             return owner.GetComponents<T>();
-        }
-
-        public void GetComponents<T>(List<T> results)
-        {
-            owner.GetComponents(results);
         }
 
         public T GetComponentInChildren<T>()
@@ -576,34 +465,14 @@ namespace UnityEngine
             return owner.GetComponentsInChildren<T>(includeInactive);
         }
 
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results)
-        {
-            owner.GetComponentsInChildren(includeInactive, results);
-        }
-
-        public void GetComponentsInChildren<T>(List<T> results)
-        {
-            owner.GetComponentsInChildren(results);
-        }
-
         public T GetComponentInParent<T>()
         {
             return owner.GetComponentInParent<T>();
         }
 
-        public T GetComponentInParent<T>(bool includeInactive)
-        {
-            return owner.GetComponentInParent<T>(includeInactive);
-        }
-
         public T[] GetComponentsInParent<T>()
         {
             return owner.GetComponentsInParent<T>();
-        }
-
-        public T[] GetComponentsInParent<T>(bool includeInactive)
-        {
-            return owner.GetComponentsInParent<T>(includeInactive);
         }
 
     }

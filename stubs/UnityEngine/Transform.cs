@@ -222,20 +222,6 @@ namespace UnityEngine
             }
         }
 
-        public Transform Find(string n)
-        {
-            Transform current = this;
-            foreach (string part in n.Split('/'))
-            {
-                current = current.ChildList.FirstOrDefault(c => !c.destroyed && c.gameObject.name == part);
-                if (current == null)
-                {
-                    return null;
-                }
-            }
-            return current;
-        }
-
         public int GetSiblingIndex()
         {
             return parentValue == null ? 0 : parentValue.ChildList.IndexOf(this);

@@ -33,11 +33,6 @@ namespace UnityEngine
             PlayerLoop.QuitRequested = true;
         }
 
-        public static void Quit(int exitCode)
-        {
-            PlayerLoop.QuitRequested = true;
-        }
-
         public static void RaiseLog(string condition, string stackTrace, LogType type)
         {
             logMessageReceived?.Invoke(condition, stackTrace, type);

@@ -22,34 +22,9 @@ namespace UnityEngine.SceneManagement
             this.handle = handle;
         }
 
-        public string name
-        {
-            get { return SceneManager.Info(this)?.Name; }
-        }
-
-        public string path
-        {
-            get { return SceneManager.Info(this)?.Path; }
-        }
-
-        public int buildIndex
-        {
-            get { return SceneManager.Info(this)?.BuildIndex ?? -1; }
-        }
-
         public bool isLoaded
         {
             get { return SceneManager.Info(this)?.Loaded ?? false; }
-        }
-
-        public int rootCount
-        {
-            get { return GetRootGameObjects().Length; }
-        }
-
-        public bool IsValid()
-        {
-            return SceneManager.Info(this) != null;
         }
 
         public GameObject[] GetRootGameObjects()
@@ -105,8 +80,6 @@ namespace UnityEngine.SceneManagement
 
         public static event Action<Scene> sceneUnloaded;
 
-        public static event Action<Scene, Scene> activeSceneChanged;
-
         public static void RegisterScene(string path, Action builder)
         {
             builders.Add(new KeyValuePair<string, Action>(path, builder));
@@ -149,11 +122,6 @@ namespace UnityEngine.SceneManagement
             get { return building.handle != 0 ? building : GetActiveScene(); }
         }
 
-        public static int sceneCount
-        {
-            get { return scenes.Count(p => p.Value.Loaded && p.Key != dontDestroy.handle); }
-        }
-
         public static Scene GetActiveScene()
         {
             if (active.handle == 0)
@@ -163,42 +131,10 @@ namespace UnityEngine.SceneManagement
             return active;
         }
 
-        public static bool SetActiveScene(Scene scene)
-        {
-            if (!scene.isLoaded)
-            {
-                return false;
-            }
-            Scene previous = active;
-            active = scene;
-            activeSceneChanged?.Invoke(previous, scene);
-            return true;
-        }
-
-        public static Scene GetSceneAt(int index)
-        {
-            return new Scene(scenes.Where(p => p.Value.Loaded && p.Key != dontDestroy.handle).OrderBy(p => p.Key).ElementAt(index).Key);
-        }
-
         public static Scene GetSceneByName(string name)
         {
             string shortName = ShortName(name);
             return new Scene(scenes.Where(p => p.Value.Loaded && p.Value.Name == shortName).Select(p => p.Key).FirstOrDefault());
-        }
-
-        public static void LoadScene(string sceneName)
-        {
-            LoadScene(sceneName, LoadSceneMode.Single);
-        }
-
-        public static void LoadScene(string sceneName, LoadSceneMode mode)
-        {
-            LoadSceneAsync(sceneName, mode);
-        }
-
-        public static AsyncOperation LoadSceneAsync(string sceneName)
-        {
-            return LoadSceneAsync(sceneName, LoadSceneMode.Single);
         }
 
         public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode)

@@ -7,25 +7,13 @@ namespace UnityEngine
     public class Animator : Behaviour
     {
         public string currentState { get; private set; }
-        public float speed { get; set; } = 1f;
 
         public void Play(string stateName) => currentState = stateName;
-        public void Play(string stateName, int layer) => currentState = stateName;
-        public void Play(string stateName, int layer, float normalizedTime) => currentState = stateName;
-    }
-
-    public class AudioClip : Object
-    {
-        public float length { get; set; }
     }
 
     public class AudioSource : Behaviour
     {
-        public AudioClip clip { get; set; }
         public float volume { get; set; } = 1f;
-        public float pitch { get; set; } = 1f;
-        public bool loop { get; set; }
-        public bool mute { get; set; }
         public bool isPlaying { get; private set; }
 
         public void Play() => isPlaying = true;
@@ -91,10 +79,6 @@ namespace UnityEngine
     public static class GUI
     {
         public static GUISkin skin { get; } = new GUISkin();
-
-        public static void Label(Rect position, string text)
-        {
-        }
 
         public static void Label(Rect position, string text, GUIStyle style)
         {
@@ -167,14 +151,6 @@ namespace UnityEngine
         {
         }
 
-        public RectOffset(int left, int right, int top, int bottom)
-        {
-            this.left = left;
-            this.right = right;
-            this.top = top;
-            this.bottom = bottom;
-        }
-
         public int left { get; set; }
         public int right { get; set; }
         public int top { get; set; }
@@ -201,12 +177,6 @@ namespace UnityEngine
         private ulong u0;
         private ulong u1;
 
-        public static Hash128 Compute(string data)
-        {
-            byte[] hash = System.Security.Cryptography.MD5.HashData(System.Text.Encoding.UTF8.GetBytes(data));
-            return new Hash128 { u0 = BitConverter.ToUInt64(hash, 0), u1 = BitConverter.ToUInt64(hash, 8) };
-        }
-
         public bool Equals(Hash128 other) => u0 == other.u0 && u1 == other.u1;
         public override bool Equals(object obj) => obj is Hash128 h && Equals(h);
         public override int GetHashCode() => HashCode.Combine(u0, u1);
@@ -215,20 +185,14 @@ namespace UnityEngine
 
     public enum SystemLanguage
     {
-        Afrikaans, Arabic, Basque, Belarusian, Bulgarian, Catalan, Chinese, Czech, Danish, Dutch, English, Estonian, Faroese, Finnish,
-        French, German, Greek, Hebrew, Hungarian, Icelandic, Indonesian, Italian, Japanese, Korean, Latvian, Lithuanian, Norwegian,
-        Polish, Portuguese, Romanian, Russian, SerboCroatian, Slovak, Slovenian, Spanish, Swedish, Thai, Turkish, Ukrainian,
-        Vietnamese, ChineseSimplified, ChineseTraditional, Unknown
     }
 
     public static class Cursor
     {
-        public static bool visible { get; set; } = true;
     }
 
     public static class Input
     {
-        public static Vector3 mousePosition { get; set; }
     }
 
     public static class RectTransformUtility
@@ -295,11 +259,6 @@ namespace UnityEngine
         }
 
         public static Vector2 WorldToScreenPoint(Camera cam, Vector3 worldPoint) => cam == null ? (Vector2)worldPoint : (Vector2)cam.WorldToScreenPoint(worldPoint);
-
-        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera cam)
-        {
-            return ScreenPointToLocalPointInRectangle(rect, screenPoint, cam, out Vector2 local) && rect.rect.Contains(local);
-        }
     }
 }
 

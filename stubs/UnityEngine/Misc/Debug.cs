@@ -6,7 +6,6 @@ namespace UnityEngine
     public enum LogType
     {
         Error,
-        Assert,
         Warning,
         Log,
         Exception
@@ -17,17 +16,13 @@ namespace UnityEngine
         public static bool isDebugBuild => false;
 
         public static void Log(object message) => Write(LogType.Log, message);
-        public static void Log(object message, Object context) => Write(LogType.Log, message);
         public static void LogWarning(object message) => Write(LogType.Warning, message);
         public static void LogWarning(object message, Object context) => Write(LogType.Warning, message);
         public static void LogError(object message) => Write(LogType.Error, message);
         public static void LogError(object message, Object context) => Write(LogType.Error, message);
         public static void LogFormat(string format, params object[] args) => Write(LogType.Log, Format(format, args));
-        public static void LogWarningFormat(string format, params object[] args) => Write(LogType.Warning, Format(format, args));
-        public static void LogErrorFormat(string format, params object[] args) => Write(LogType.Error, Format(format, args));
 
         public static void LogException(Exception exception) => Write(LogType.Exception, exception, exception.StackTrace ?? "");
-        public static void LogException(Exception exception, Object context) => LogException(exception);
 
         private static string Format(string format, object[] args) => args == null || args.Length == 0 ? format : string.Format(format, args);
 

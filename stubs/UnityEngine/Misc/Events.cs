@@ -7,13 +7,11 @@ namespace UnityEngine.Events
     public delegate void UnityAction();
     public delegate void UnityAction<T0>(T0 arg0);
     public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
-    public delegate void UnityAction<T0, T1, T2>(T0 arg0, T1 arg1, T2 arg2);
     public delegate void UnityAction<T0, T1, T2, T3>(T0 arg0, T1 arg1, T2 arg2, T3 arg3);
 
     public enum UnityEventCallState
     {
         Off,
-        EditorAndRuntime,
         RuntimeOnly
     }
 
@@ -22,8 +20,6 @@ namespace UnityEngine.Events
     {
         // Listeners wired in the editor; the stand-in builds no scenes from files, so only code adds calls.
         private readonly List<UnityEventCallState> persistentCalls = new List<UnityEventCallState>();
-
-        public int GetPersistentEventCount() => persistentCalls.Count;
 
         public void SetPersistentListenerState(int index, UnityEventCallState state)
         {
@@ -49,8 +45,6 @@ namespace UnityEngine.Events
                 listeners.RemoveAt(index);
             }
         }
-
-        public void RemoveAllListeners() => listeners.Clear();
 
         protected TAction[] Calls() => listeners.ToArray();
     }
@@ -87,18 +81,6 @@ namespace UnityEngine.Events
             foreach (UnityAction<T0, T1> call in Calls())
             {
                 call(arg0, arg1);
-            }
-        }
-    }
-
-    [Serializable]
-    public class UnityEvent<T0, T1, T2> : UnityEventBase<UnityAction<T0, T1, T2>>
-    {
-        public void Invoke(T0 arg0, T1 arg1, T2 arg2)
-        {
-            foreach (UnityAction<T0, T1, T2> call in Calls())
-            {
-                call(arg0, arg1, arg2);
             }
         }
     }

@@ -204,10 +204,5 @@ namespace UnityEngine
             }
             return JsonConvert.DeserializeObject(json, type, Settings);
         }
-
-        public static void FromJsonOverwrite(string json, object objectToOverwrite)
-        {
-            JsonConvert.PopulateObject(json, objectToOverwrite, Settings);
-        }
     }
 }

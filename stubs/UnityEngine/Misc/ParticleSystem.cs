@@ -10,20 +10,15 @@ namespace UnityEngine
             public MinMaxGradient startColor = new MinMaxGradient(Color.white);
             public MinMaxCurve startLifetime = new MinMaxCurve(5f);
             public MinMaxCurve startSpeed = new MinMaxCurve(5f);
-            public MinMaxCurve startSize = new MinMaxCurve(1f);
             public float simulationSpeed = 1f;
-            public float duration = 5f;
-            public bool loop = true;
             public bool emissionEnabled = true;
             public MinMaxCurve rateOverTime = new MinMaxCurve(10f);
-            public bool colorOverLifetimeEnabled;
             public MinMaxGradient colorOverLifetime = new MinMaxGradient(Color.white);
         }
 
         private readonly Settings settings = new Settings();
 
         public bool isPlaying { get; private set; }
-        public bool isStopped => !isPlaying;
         public int particleCount { get; private set; }
 
         public MainModule main => new MainModule(settings);
@@ -31,7 +26,6 @@ namespace UnityEngine
         public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule(settings);
 
         public void Play() => isPlaying = true;
-        public void Play(bool withChildren) => isPlaying = true;
 
         public void Stop() => Stop(true);
 
@@ -41,9 +35,6 @@ namespace UnityEngine
             particleCount = 0;
         }
 
-        public void Clear() => particleCount = 0;
-
-        public void Emit(int count) => particleCount += count;
         public void Emit(EmitParams emitParams, int count) => particleCount += count;
 
         public struct MainModule
@@ -58,10 +49,7 @@ namespace UnityEngine
             public MinMaxGradient startColor { get => s.startColor; set => s.startColor = value; }
             public MinMaxCurve startLifetime { get => s.startLifetime; set => s.startLifetime = value; }
             public MinMaxCurve startSpeed { get => s.startSpeed; set => s.startSpeed = value; }
-            public MinMaxCurve startSize { get => s.startSize; set => s.startSize = value; }
             public float simulationSpeed { get => s.simulationSpeed; set => s.simulationSpeed = value; }
-            public float duration { get => s.duration; set => s.duration = value; }
-            public bool loop { get => s.loop; set => s.loop = value; }
         }
 
         public struct EmissionModule
@@ -86,7 +74,6 @@ namespace UnityEngine
                 s = (Settings)settings;
             }
 
-            public bool enabled { get => s.colorOverLifetimeEnabled; set => s.colorOverLifetimeEnabled = value; }
             public MinMaxGradient color { get => s.colorOverLifetime; set => s.colorOverLifetime = value; }
         }
 
@@ -116,8 +103,6 @@ namespace UnityEngine
                     constantMax = value;
                 }
             }
-
-            public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
         }
 
         public struct MinMaxGradient
@@ -155,7 +140,6 @@ namespace UnityEngine
             public Vector3 position { get; set; }
             public Vector3 velocity { get; set; }
             public float startLifetime { get; set; }
-            public float startSize { get; set; }
             public Color32 startColor { get; set; }
         }
     }

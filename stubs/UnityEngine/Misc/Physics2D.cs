@@ -32,8 +32,6 @@ namespace UnityEngine
 
         internal bool IsLive => enabled && gameObject != null && gameObject.activeInHierarchy;
 
-        public bool OverlapPoint(Vector2 point) => Physics2D.Contains(WorldQuad(), point);
-
         public int OverlapCollider(ContactFilter2D contactFilter, List<Collider2D> results)
         {
             results.Clear();
@@ -52,7 +50,6 @@ namespace UnityEngine
     public class BoxCollider2D : Collider2D
     {
         public Vector2 size { get; set; } = Vector2.one;
-        public float edgeRadius { get; set; }
 
         internal override Vector2[] WorldQuad()
         {
@@ -73,13 +70,6 @@ namespace UnityEngine
         public bool useLayerMask;
         public LayerMask layerMask;
 
-        public ContactFilter2D SetLayerMask(LayerMask mask)
-        {
-            layerMask = mask;
-            useLayerMask = true;
-            return this;
-        }
-
         internal bool Accepts(Collider2D c)
         {
             return (!useLayerMask || (layerMask.value & (1 << c.gameObject.layer)) != 0) && (useTriggers || !c.isTrigger);
@@ -93,33 +83,18 @@ namespace UnityEngine
         public Vector2 normal { get; internal set; }
         public float distance { get; internal set; }
         public float fraction { get; internal set; }
-        public Transform transform => collider != null ? collider.transform : null;
-        public Rigidbody2D rigidbody => collider != null ? collider.GetComponent<Rigidbody2D>() : null;
 
         public static implicit operator bool(RaycastHit2D hit) => hit.collider != null;
-    }
-
-    public class Rigidbody2D : Component
-    {
-        public Vector2 velocity { get; set; }
-        public bool simulated { get; set; } = true;
-        public bool isKinematic { get; set; }
     }
 
     public class Collision2D
     {
         public Collider2D collider { get; internal set; }
-        public Collider2D otherCollider { get; internal set; }
-        public GameObject gameObject => collider != null ? collider.gameObject : null;
-        public Transform transform => collider != null ? collider.transform : null;
     }
 
     public static class Physics2D
     {
         public const int DefaultRaycastLayers = ~(1 << 2);
-        public const int AllLayers = -1;
-
-        public static bool queriesHitTriggers { get; set; } = true;
 
         internal static IEnumerable<Collider2D> LiveColliders() => Object.FindObjectsOfType<Collider2D>().Where(c => c.IsLive);
 
@@ -145,11 +120,6 @@ namespace UnityEngine
                 }
             }
             return n;
-        }
-
-        public static Collider2D OverlapPoint(Vector2 point, int layerMask = DefaultRaycastLayers)
-        {
-            return InMask(layerMask).FirstOrDefault(c => Contains(c.WorldQuad(), point));
         }
 
         public static RaycastHit2D Raycast(Vector2 origin, Vector2 direction, float distance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers)

@@ -44,14 +44,6 @@ namespace UnityEngine
             dirty |= Data.Ints.Remove(key) | Data.Floats.Remove(key) | Data.Strings.Remove(key);
         }
 
-        public static void DeleteAll()
-        {
-            Data.Ints.Clear();
-            Data.Floats.Clear();
-            Data.Strings.Clear();
-            dirty = true;
-        }
-
         public static int GetInt(string key, int defaultValue = 0) => Data.Ints.TryGetValue(key, out int v) ? v : defaultValue;
         public static float GetFloat(string key, float defaultValue = 0f) => Data.Floats.TryGetValue(key, out float v) ? v : defaultValue;
         public static string GetString(string key, string defaultValue = "") => Data.Strings.TryGetValue(key, out string v) ? v : defaultValue;

@@ -8,21 +8,17 @@ namespace UnityEngine
     public enum SpriteDrawMode
     {
         Simple,
-        Sliced,
-        Tiled
+        Sliced
     }
 
     public enum SpriteMeshType
     {
-        FullRect,
-        Tight
+        FullRect
     }
 
     public enum RenderMode
     {
-        ScreenSpaceOverlay,
-        ScreenSpaceCamera,
-        WorldSpace
+        ScreenSpaceOverlay
     }
 
     [Flags]
@@ -30,8 +26,6 @@ namespace UnityEngine
     {
         None = 0,
         TexCoord1 = 1,
-        TexCoord2 = 2,
-        TexCoord3 = 4,
         Normal = 8,
         Tangent = 16
     }
@@ -52,9 +46,7 @@ namespace UnityEngine
     public enum FontStyle
     {
         Normal,
-        Bold,
-        Italic,
-        BoldAndItalic
+        Bold
     }
 
     public static class SortingLayer
@@ -89,8 +81,6 @@ namespace UnityEngine
             }
             return id;
         }
-
-        public static Shader Find(string name) => new Shader { name = name };
     }
 
     public class Material : Object
@@ -125,14 +115,7 @@ namespace UnityEngine
         public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
         public void SetColor(int nameID, Color value) => colors[nameID] = value;
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
-        public float GetFloat(int nameID) => floats.TryGetValue(nameID, out float f) ? f : 0f;
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
         public void SetFloat(int nameID, float value) => floats[nameID] = value;
-        public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
-        public Texture GetTexture(int nameID) => textures.TryGetValue(nameID, out Texture t) ? t : null;
-        public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
-        public void SetTexture(int nameID, Texture value) => textures[nameID] = value;
-        public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
     }
 
     public class Sprite : Object
@@ -175,8 +158,6 @@ namespace UnityEngine
             set => sortingLayerID = SortingLayer.NameToID(value);
         }
 
-        public bool isVisible => enabled && gameObject != null && gameObject.activeInHierarchy;
-
         public virtual Bounds bounds => new Bounds(transform != null ? transform.position : Vector3.zero, Vector3.zero);
 
         public Material sharedMaterial
@@ -185,16 +166,6 @@ namespace UnityEngine
             set
             {
                 materials = new[] { value };
-                ownMaterial = false;
-            }
-        }
-
-        public Material[] sharedMaterials
-        {
-            get => (Material[])materials.Clone();
-            set
-            {
-                materials = (Material[])value.Clone();
                 ownMaterial = false;
             }
         }
@@ -225,8 +196,6 @@ namespace UnityEngine
         private Vector2 sizeValue;
 
         public Color color { get; set; } = Color.white;
-        public bool flipX { get; set; }
-        public bool flipY { get; set; }
         public SpriteDrawMode drawMode { get; set; }
 
         public Sprite sprite
@@ -274,7 +243,6 @@ namespace UnityEngine
         public float startWidth { get; set; } = 1f;
         public float endWidth { get; set; } = 1f;
         public bool useWorldSpace { get; set; } = true;
-        public bool loop { get; set; }
 
         public int positionCount
         {
@@ -320,25 +288,13 @@ namespace UnityEngine
         private Vector3 World(Vector3 p) => useWorldSpace || transform == null ? p : transform.TransformPoint(p);
     }
 
-    public enum CameraClearFlags
-    {
-        Skybox = 1,
-        SolidColor = 2,
-        Depth = 3,
-        Nothing = 4
-    }
-
     public class Camera : Behaviour
     {
         public bool orthographic { get; set; } = true;
         public float orthographicSize { get; set; } = 5f;
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
         public Color backgroundColor { get; set; } = Color.black;
-        public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.SolidColor;
-        public int cullingMask { get; set; } = -1;
-        public float depth { get; set; }
         public RenderTexture targetTexture { get; set; }
 
         public static Camera main
@@ -384,9 +340,6 @@ namespace UnityEngine
             return new Vector3((nx + 1f) / 2f * pixelWidth, (ny + 1f) / 2f * pixelHeight, z);
         }
 
-        public Vector3 ScreenToViewportPoint(Vector3 position) => new Vector3(position.x / pixelWidth, position.y / pixelHeight, position.z);
-        public Vector3 WorldToViewportPoint(Vector3 position) => ScreenToViewportPoint(WorldToScreenPoint(position));
-
         public Ray ScreenPointToRay(Vector3 position)
         {
             Transform t = transform;
@@ -415,29 +368,6 @@ namespace UnityEngine
             get => SortingLayer.IDToName(sortingLayerID);
             set => sortingLayerID = SortingLayer.NameToID(value);
         }
-
-        public bool isRootCanvas => transform?.parent == null || transform.parent.GetComponentInParent<Canvas>() == null;
-
-        public Canvas rootCanvas
-        {
-            get
-            {
-                Canvas root = this;
-                for (Transform t = transform?.parent; t != null; t = t.parent)
-                {
-                    Canvas c = t.GetComponent<Canvas>();
-                    if (c != null)
-                    {
-                        root = c;
-                    }
-                }
-                return root;
-            }
-        }
-
-        public static void ForceUpdateCanvases()
-        {
-        }
     }
 
     public sealed class CanvasGroup : Behaviour
@@ -445,18 +375,9 @@ namespace UnityEngine
         public float alpha { get; set; } = 1f;
         public bool interactable { get; set; } = true;
         public bool blocksRaycasts { get; set; } = true;
-        public bool ignoreParentGroups { get; set; }
     }
 
     public sealed class CanvasRenderer : Component
     {
-        private Color color = Color.white;
-
-        public bool cull { get; set; }
-
-        public void SetColor(Color value) => color = value;
-        public Color GetColor() => color;
-        public void SetAlpha(float alpha) => color.a = alpha;
-        public float GetAlpha() => color.a;
     }
 }

@@ -7,7 +7,6 @@ namespace UnityEngine
     {
         ExclusiveFullScreen,
         FullScreenWindow,
-        MaximizedWindow,
         Windowed
     }
 

@@ -105,6 +105,31 @@ namespace Game.Building {
             }
         }
 
+        // The builder's Build action (a start, a continuation or a finish while a multistage build runs) is the
+        // primary action; the builder's other actions (cancel, rotate, type cycling) follow it.
+        protected override void RegisterBuilderActions(IBuilder builder)
+        {
+            var constructionActions =
+                !BuildingInProgress
+                ? builder.EvaluateConstructionActions(GridPoint)
+                : (builder as IConnectorBuilder)?.EvaluateConstructionActions(multiStageOrigin!.Value, GridPoint);
+
+            PrimaryAction = constructionActions?.FirstOrDefault(action => action.ActionType == ConstructionAction.Type.Build);
+            if (PrimaryAction != null)
+            {
+                PrimaryAction.InputAction = Ctx.Deps.InputActions.GameControls.PrimaryAction;
+                ConstructionActions.Add(PrimaryAction);
+            }
+
+            if (constructionActions != null)
+            {
+                foreach (var action in constructionActions.Where(action => action != PrimaryAction))
+                {
+                    ConstructionActions.Add(action);
+                }
+            }
+        }
+
         protected override void RegisterCommonActions()
         {
             base.RegisterCommonActions();
