@@ -150,6 +150,14 @@ namespace Launcher
                 c.transform.SetParent(viewport.transform, false);
                 view.GetComponent<UnityEngine.UI.ScrollRect>().content = (RectTransform)c.transform;
             }),
+            // The building items sit in a scroll view: Scroll View (ScrollRect) > Viewport (mask) > the items' holder.
+            (typeof(UIElements.BuildingButtonsView), c =>
+            {
+                UnityEngine.UI.ScrollRect view = (UnityEngine.UI.ScrollRect)Get(c, "buildingItemsScrollRect");
+                RectTransform holder = (RectTransform)Get(c, "buildingsItemsHolder");
+                holder.SetParent(Child(view.gameObject, typeof(UnityEngine.UI.RectMask2D)).transform, false);
+                view.content = holder;
+            }),
             // A material for each of the board camera's three levels of detail.
             (typeof(BoardTrackLine), c =>
             {
@@ -163,9 +171,11 @@ namespace Launcher
                 BoardSemaphore semaphore = (BoardSemaphore)c;
                 (semaphore.AutoSemaphoreSprite, semaphore.ShuntingSemaphoreSprite, semaphore.NotActingSemaphoreSprite, semaphore.ManualSemaphoreSprite) = (new Sprite[3], new Sprite[3], new Sprite[3], new Sprite[3]);
             }),
+            // A vehicle's train is set when the train takes the vehicle: the saved vehicle has none.
             (typeof(BoardVehicle), c =>
             {
                 BoardVehicle vehicle = (BoardVehicle)c;
+                vehicle.ParentTrain = null;
                 (vehicle.SpriteLoco, vehicle.SpriteLocoShunting, vehicle.SpritePassenger, vehicle.SpriteCargo) = (new Sprite[3], new Sprite[3], new Sprite[3], new Sprite[3]);
             }),
         };
@@ -208,6 +218,10 @@ namespace Launcher
             ("Assets/Prefabs/UI/New Blocks/In Game/Bottom Bars/Train Bottom Bar.prefab", new[] { typeof(Game.Hud.InGame.BottomBar.Variants.TrainBottomBarView) }),
             ("Assets/Prefabs/Placeables/Game Icons/Offered Contracts View.prefab", new[] { typeof(Game.Placeables.Items.Contracts.OfferedContractsView) }),
             ("Placeables/Context Actions Cursor.prefab", new[] { typeof(Game.Hud.ContextActions.ContextActionsCursorView) }),
+            ("Placeables/Construction Cursor.prefab", new[] { typeof(Game.Board.Build.ConstructionCursor) }),
+            ("Assets/Prefabs/UI/New Blocks/In Game/Bottom Bars/Building Bottom Bar.prefab", new[] { typeof(Game.Hud.InGame.BottomBar.Variants.BuildingBottomBarView) }),
+            ("Assets/Prefabs/UI/New Blocks/In Game/Bottom Bars/Hints Bottom Bar.prefab", new[] { typeof(Game.Placeables.Items.BoardPlaceable) }),
+            ("Assets/Mods/EndlessHints/Prefabs/Welcome Hint Message.prefab", new[] { typeof(Mods.EndlessHints.Hints.WelcomeHintMessage) }),
             ("Placeables/Game Icons/Waiting Train Icon.prefab", new[] { typeof(Game.GameIcons.WaitingTrain.WaitingTrainIcon) }),
             ("Assets/Prefabs/UI/New Blocks/In Game/Bottom Bars/System Upgrades Bottom Bar.prefab", new[] { typeof(Game.Hud.InGame.BottomBar.Variants.SystemUpgradesBottomBarView) }),
         };
@@ -285,6 +299,11 @@ namespace Launcher
             director.extrapolationMode = UnityEngine.Playables.DirectorWrapMode.Hold;
             (go.GetComponent<TimelineSignals>().Director, go.GetComponent<TimelineSignals>().Signals) = (director, signals);
             return director;
+        }
+
+        private static object Get(Component c, string field)
+        {
+            return c.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(c);
         }
 
         private static void Set(Component c, string field, object value)

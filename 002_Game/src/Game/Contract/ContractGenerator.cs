@@ -19,10 +19,15 @@ namespace Game.Contract
         private readonly IContractController contractController; //injection
         private const float DistancePaymentMultiplier = 1f;
         /// <summary>
-        /// Weight slot of coal contracts, the sixth slot of the weight arrays; TrainType has no coal
-        /// value, so the slot is named here.
+        /// Weight slot of coal contracts; TrainType has no coal value, so the slot is named here. Its
+        /// weight is never set (there is no additional coal mine), so it is never drawn.
         /// </summary>
-        private const int CoalTypeIndex = 5;
+        private const int CoalTypeIndex = 2;
+        /// <summary>
+        /// Weight slot of green commuter contracts: the sixth slot, which FilterByStation reads from
+        /// the station's COMMUTER weight (TrainType.COMMUTER itself is a lower value).
+        /// </summary>
+        private const int CommuterTypeIndex = 5;
         /// <summary>
         /// This is the largest leg distance seen so far, starting at 20. It only ever grows,
         /// because each generated green contract raises it with Mathf.Max.
@@ -107,7 +112,7 @@ namespace Game.Contract
                         throw new InvalidOperationException($"Type #{type} not supported");
                     case (int) TrainType.IC:
                         return RandomICContract(owningStation);
-                    case (int) TrainType.COMMUTER:
+                    case CommuterTypeIndex:
                         return RandomCommuterContract(owningStation);
                     default:
                         throw new InvalidOperationException($"Type #{type} not supported");
