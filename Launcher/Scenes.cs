@@ -117,6 +117,16 @@ namespace Launcher
             (typeof(Game.Hud.MainMenu.Pages.TabController), c => Set(c, "tabConfiguration",
                 new Game.Hud.MainMenu.MainTabLayer { Tabs = new[] { typeof(Game.Hud.MainMenu.Pages.MapsMenu), typeof(Game.Hud.MainMenu.Pages.MenuPage), typeof(Game.Hud.MainMenu.Pages.OptionsPage), typeof(Game.Hud.MainMenu.Pages.MenuPage) }
                     .Select(t => new Game.Hud.MainMenu.TabConfig { MenuPage = (Game.Hud.MainMenu.Pages.MenuPage)Child(c.gameObject, t).GetComponent(t) }).ToArray() })),
+            // The upgrades menu's three pages, one a research type, each listing its upgrades from the item prefab.
+            (typeof(Game.Hud.SystemUpgrades.SystemUpgradesMenu), c =>
+            {
+                foreach (var (field, type) in new[] { ("greenSystemUpgradesPage", ResearchController.ResearchType.Green), ("redSystemUpgradesPage", ResearchController.ResearchType.Red), ("blueSystemUpgradesPage", ResearchController.ResearchType.Blue) })
+                {
+                    Component page = Child(c.gameObject, typeof(Game.Hud.SystemUpgrades.SystemUpgradesPage)).GetComponent<Game.Hud.SystemUpgrades.SystemUpgradesPage>();
+                    Set(page, "pageUpgradeType", type);
+                    Set(c, field, page);
+                }
+            }),
             // A colour picker and its label for each station sign colour.
             (typeof(Game.Hud.MainMenu.Pages.OptionsPage), c =>
             {
@@ -163,6 +173,13 @@ namespace Launcher
             {
                 BoardTrackLine line = (BoardTrackLine)c;
                 (line.TrackMaterial, line.TrackShineMaterial, line.BuyModeTrackMaterial, line.BuyModeTrackShineMaterial) = (Materials(3), Materials(3), Materials(3), Materials(3));
+                // Each particle effect emits from a particle system of its own; the build dust, detached when it plays,
+                // destroys itself after its particles' lifetime.
+                foreach (BoardTrackLine.TrackParticleEffect effect in new[] { line.HighlighteForBuyEffect, line.PossibleToBuyEffect, line.PossibleRouteDestinationEffect })
+                {
+                    effect.Particles = Child(line.gameObject, typeof(ParticleSystem)).GetComponent<ParticleSystem>();
+                }
+                line.BuildDustEffect.Particles = Child(line.gameObject, typeof(ParticleSystem), typeof(DestroyAfterTime)).GetComponent<ParticleSystem>();
             }),
             // A sprite slot for each level of detail; the art is missing, so the slots stay empty.
             (typeof(Game.BoardPoint), c => ((Game.BoardPoint)c).Sprites = new Sprite[3]),

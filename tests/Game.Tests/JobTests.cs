@@ -165,6 +165,7 @@ namespace Game.Tests
                     .OrderByDescending(t => Vector2.Distance(t.EndPointGridPoints[0], t.EndPointGridPoints[1])).First();
                 Vector2 middle = Vector2.Lerp(track.EndPointGridPoints[0], track.EndPointGridPoints[1], 0.5f);
                 int nodes = Ctx.Deps.NodeRepository.GetNodes().Count;
+                int exceptions = game.Exceptions.Count;
 
                 construction.EnterConstructionMode();
                 var builder = construction.ActivateBuildingOf(Ctx.Deps.BuildingItemRepository.GetItem<Building.Signal.ManualSignalItem>());
@@ -173,6 +174,8 @@ namespace Game.Tests
                 construction.ExecutePrimaryAction();
                 GameFixture.Frames(5);
                 construction.ExitConstructionMode();
+                GameFixture.Frames(5);
+                Assert.Empty(game.Exceptions.Skip(exceptions));
                 Assert.True(Ctx.Deps.NodeRepository.GetNodes().Count > nodes);
                 Assert.Contains(Ctx.Deps.NodeRepository.GetSemaphores(), s => Vector2.Distance(s.GridPoint, new Vector2(Mathf.Round(middle.x), Mathf.Round(middle.y))) < 0.01f);
             });

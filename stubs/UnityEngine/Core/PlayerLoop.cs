@@ -412,6 +412,9 @@ namespace UnityEngine
         public static void RunFrame()
         {
             InstallSynchronizationContext();
+            // A Destroy called between frames belongs to a loop that is already over: the object is gone before this
+            // frame's scripts run (Unity destroys after the loop in which Destroy was called).
+            ProcessDestroys();
             InFrame = true;
             Time.BeginFrame(FrameDeltaTime);
             List<Action> pending = nextFrame.ToList();
