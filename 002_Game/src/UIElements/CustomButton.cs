@@ -189,8 +189,6 @@ namespace UIElements
             }
         }
 
-        public RectTransform ButtonRect => buttonRect;
-
         private bool listenToAssignedAction;
 
         /// <summary>

@@ -36,8 +36,6 @@ namespace Game.Achievements
             EarnEndlessGreenTrafficStar,
             EarnEndlessRedTrafficStar,
             EarnEndlessTotalScoreStar,
-            EarnTimetable3Stars,
-            EarnRushHour3Stars,
         }
 
         public enum StatIdentifier
@@ -80,13 +78,8 @@ namespace Game.Achievements
 
             foreach (AchievementIdentifier identifier in System.Enum.GetValues(typeof(AchievementIdentifier)))
             {
-                if (identifier != AchievementIdentifier.EarnTimetable3Stars && identifier != AchievementIdentifier.EarnRushHour3Stars)
-                {
-                    AddAchievement(new ManualAchievement(identifier.ToString(), identifier));
-                }
+                AddAchievement(new ManualAchievement(identifier.ToString(), identifier));
             }
-            AddAchievement(new IntAchievement("EarnTimetable3Stars", AchievementIdentifier.EarnTimetable3Stars, 3, StatIdentifier.StatEarnTimetableStars));
-            AddAchievement(new IntAchievement("EarnRushHour3Stars", AchievementIdentifier.EarnRushHour3Stars, 3, StatIdentifier.StatEarnRushHourStars));
         }
 
         private void Start()

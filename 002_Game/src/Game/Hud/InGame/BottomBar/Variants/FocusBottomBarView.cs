@@ -6,6 +6,5 @@ namespace Game.Hud.InGame.BottomBar.Variants
     /// </summary>
     public class FocusBottomBarView : BottomBarView
     {
-        protected FocusBottomBarPlaceable FocusPlaceable => Placeable as FocusBottomBarPlaceable;
     }
 }
