@@ -181,6 +181,8 @@ namespace Launcher
                 }
                 line.BuildDustEffect.Particles = Child(line.gameObject, typeof(ParticleSystem), typeof(DestroyAfterTime)).GetComponent<ParticleSystem>();
             }),
+            // The station info panel's platform checkboxes are navigated (turned off there) through a NavigationUI beside them.
+            (typeof(Game.Hud.InGame.InfoPanel.Variants.StationInfoPanelView), c => ((Component)Get(c, "panelSettingsCheckboxPrefab")).gameObject.AddComponent<UIElements.NavigationUI>()),
             // A sprite slot for each level of detail; the art is missing, so the slots stay empty.
             (typeof(Game.BoardPoint), c => ((Game.BoardPoint)c).Sprites = new Sprite[3]),
             (typeof(BoardSemaphore), c =>
@@ -241,6 +243,121 @@ namespace Launcher
             ("Assets/Mods/EndlessHints/Prefabs/Welcome Hint Message.prefab", new[] { typeof(Mods.EndlessHints.Hints.WelcomeHintMessage) }),
             ("Placeables/Game Icons/Waiting Train Icon.prefab", new[] { typeof(Game.GameIcons.WaitingTrain.WaitingTrainIcon) }),
             ("Assets/Prefabs/UI/New Blocks/In Game/Bottom Bars/System Upgrades Bottom Bar.prefab", new[] { typeof(Game.Hud.InGame.BottomBar.Variants.SystemUpgradesBottomBarView) }),
+            ("Assets/Prefabs/Building/Waypoint/Waypoint.prefab", new[] { typeof(Game.Building.Waypoint.BoardWaypoint), typeof(Game.Building.Waypoint.WaypointBuilder), typeof(Game.Building.Waypoint.WaypointBulldozer) }),
+        };
+
+        // Views served by address only (focus views, panels, icons, board marks, hint messages): the view that the
+        // placeable casts itself to in SetPlaceable or that the caller GetComponent<>s; an info panel also carries its
+        // MovableBoardPlaceable and the DraggableInfoPanelView (with a title bar where its view looks one up) that
+        // InfoPanelView.Init finds beside it. They serve no prefab field by type: such a field is the object's own part.
+        private static readonly (string Address, Type[] Components)[] ViewPrefabs =
+        {
+            ("Assets/Mods/MusicPlayer/Music Mixer Info Panel.prefab", new[] { typeof(Game.Placeables.Items.MovableBoardPlaceable), typeof(Mods.MusicPlayer.MusicPlayerPanelView), typeof(Game.Hud.InGame.InfoPanel.InfoPanelWithTitlebarView) }),
+            ("Assets/Prefabs/UI/New Blocks/In Game/Info Panels/Station Info Panel.prefab", new[] { typeof(Game.Placeables.Items.MovableBoardPlaceable), typeof(Game.Hud.InGame.InfoPanel.Variants.StationInfoPanelView), typeof(Game.Hud.InGame.InfoPanel.InfoPanelWithTitlebarView) }),
+            ("Assets/Prefabs/Placeables/Focus Views/Contract Detail View.prefab", new[] { typeof(Game.Placeables.Items.MovableBoardPlaceable), typeof(Game.Hud.InGame.InfoPanel.Variants.ContractDetailView), typeof(Game.Hud.InGame.InfoPanel.DraggableInfoPanelView) }),
+            ("Assets/Prefabs/Placeables/Focus Views/Station Visit Indicator View.prefab", new[] { typeof(Game.Placeables.Items.StationVisitIndicatorView) }),
+            ("Assets/Prefabs/Placeables/Focus Views/Waypoint Visit Indicator View.prefab", new[] { typeof(Game.Placeables.Items.WaypointVisitIndicatorView) }),
+            ("Assets/Prefabs/Placeables/Platform Indicator.prefab", new[] { typeof(Game.Placeables.Items.PlatformIndicatorView) }),
+            ("Placeables/Rectangle.prefab", new[] { typeof(Game.Placeables.Items.BoardRectanglePlaceable) }),
+            ("Placeables/Sprite Placeable.prefab", new[] { typeof(Game.Placeables.Items.BoardSpritePlaceable) }),
+            ("Assets/Prefabs/UI/Board/Visit Timeline View.prefab", new[] { typeof(Game.Hud.Schedule.VisitTimelineView) }),
+            ("Assets/Prefabs/UI/Board/Train Timeline View.prefab", new[] { typeof(Game.Hud.Schedule.TrainTimelineView) }),
+            ("Assets/Prefabs/UI/Board/Contract Timeline View.prefab", new[] { typeof(Game.Hud.Schedule.ContractTimelineView) }),
+            ("Assets/Prefabs/UI/Board/Timeline Intermission View.prefab", new[] { typeof(Game.Placeables.Items.TimelineIntermissionView) }),
+            ("Assets/Prefabs/UI/Board/Multi Timelines View.prefab", new[] { typeof(Game.Placeables.Items.MultiTimelinesView) }),
+            ("Placeables/Game Icons/Missing Signal Icon.prefab", new[] { typeof(Game.GameIcons.MissingSignal.MissingSignalIcon) }),
+            ("Placeables/Game Icons/Incoming Service Loco Icon.prefab", new[] { typeof(Game.GameIcons.IncomingServiceLoco.IncomingServiceLocoIcon) }),
+            ("Placeables/Game Icons/Offered Contract Icon.prefab", new[] { typeof(Game.GameIcons.OfferedContract.OfferedContractIconView) }),
+            ("Placeables/Game Icons/Train Reuse Confirmation icon.prefab", new[] { typeof(Game.GameIcons.TrainReuseConfirmationIcon.TrainReuseConfirmationIcon) }),
+            ("Placeables/Game Icons/Custom Contract Icon.prefab", new[] { typeof(Game.GameIcons.CustomContract.CustomContractIconView) }),
+            ("Placeables/Game Icons/Train Reward Icon.prefab", new[] { typeof(Game.GameIcons.TrainReward.TrainRewardIcon) }),
+            ("Placeables/Game Icons/Demand Icon.prefab", new[] { typeof(Game.GameIcons.Demand.DemandIcon) }),
+            ("Placeables/Game Icons/Incident Marker.prefab", new[] { typeof(Game.GameIcons.GameIcon) }),
+            ("Placeables/Task Icon.prefab", new[] { typeof(Game.Tasks.Visuals.TaskBoardIcon) }),
+            ("Placeables/Context Actions Hint.prefab", new[] { typeof(Game.Hud.ContextActions.ContextActionsHintView) }),
+            ("Assets/Prefabs/Placeables/Building/Track To Build View.prefab", new[] { typeof(Game.Building.Track.TrackToBuildView) }),
+            ("Assets/Prefabs/Placeables/Building/Tunnel To Build View.prefab", new[] { typeof(Game.Building.Tunnel.TunnelToBuildView) }),
+            ("Assets/Prefabs/Placeables/Building/Wall To Build View.prefab", new[] { typeof(Game.Building.Wall.WallToBuildView) }),
+            ("Assets/Prefabs/Placeables/Building/Builder Connector View.prefab", new[] { typeof(Game.Building.Connector.BuilderConnectorView) }),
+            ("Assets/Prefabs/Building/Track Endpoint Mark.prefab", new[] { typeof(Game.Building.Connector.EndpointMark) }),
+            ("Assets/Prefabs/Building/Wall Endpoint Mark.prefab", new[] { typeof(Game.Building.Connector.EndpointMark) }),
+            ("Assets/Prefabs/Building/Connector Endpoint Mark.prefab", new[] { typeof(Game.Building.Connector.EndpointMark) }),
+            ("Assets/Prefabs/Placeables/Focus Views/Waypoint Configuration View.prefab", new[] { typeof(Game.Building.Waypoint.WaypointConfigurationView) }),
+            ("Assets/Prefabs/UI/Blocks/Node Panel/Semaphore Detail.prefab", new[] { typeof(Game.Hud.Detail.NodePanel.SemaphoreDetail) }),
+            ("Assets/Prefabs/UI/Blocks/Node Panel/Tunnel Details Panel.prefab", new[] { typeof(Game.Hud.Detail.NodePanel.TunnelDetail) }),
+            ("Assets/Prefabs/Building/SurveyOffice/Travel Demands View.prefab", new[] { typeof(Game.Building.SurveyOffice.TransportDemandsView) }),
+            ("Assets/Prefabs/Building/RelaySensor/Configurable Route View.prefab", new[] { typeof(Game.Building.RelaySensor.FocusView.ConfigurableRouteView) }),
+            ("Assets/Prefabs/Building/RelaySensor/Relay Sensor Configuration View.prefab", new[] { typeof(Game.Building.RelaySensor.FocusView.RelaySensorConfigurationView) }),
+            ("Assets/Prefabs/Building/ConductorOffice/Conductor Office Configuration View.prefab", new[] { typeof(Game.Building.ConductorOffice.FocusView.ConductorOfficeConfigurationView) }),
+            ("Assets/Prefabs/Building/DispatcherOffice/Dispatcher Office Configuration View.prefab", new[] { typeof(Game.Building.DispatcherOffice.FocusView.DispatcherOfficeConfigurationView) }),
+            ("Assets/Prefabs/Building/SchedulerOffice/Scheduler Office Configuration View.prefab", new[] { typeof(Game.Building.SchedulerOffice.FocusView.SchedulerOfficeConfigurationView) }),
+            ("Assets/Prefabs/Placeables/Focus Views/Shunting Sensor/Shunting Sensor Configuration View.prefab", new[] { typeof(Game.Building.ShuntingSensor.FocusView.ShuntingSensorConfigurationView) }),
+            ("Assets/Prefabs/Placeables/Focus Views/Shunting Sensor/Shunting Rule View.prefab", new[] { typeof(Game.Building.ShuntingSensor.FocusView.ShuntingRuleView) }),
+            ("Assets/Prefabs/Placeables/Focus Views/Shunting Sensor/Shunting Rule Point View.prefab", new[] { typeof(Game.Building.ShuntingSensor.FocusView.ShuntingRulePointView) }),
+            ("Assets/Prefabs/Placeables/Focus Views/Stabling Sensor/Stabling Sensor Configuration View.prefab", new[] { typeof(Game.Building.StablingSensor.FocusView.StablingSensorConfigurationView) }),
+            ("Assets/Prefabs/Placeables/Focus Views/Stabling Sensor/Stabling Rule View.prefab", new[] { typeof(Game.Building.StablingSensor.FocusView.StablingRuleView) }),
+            ("Assets/Prefabs/Placeables/Focus Views/Stabling Sensor/Stabling Sensor Command Queue View.prefab", new[] { typeof(Game.FocusViews.StablingSensor.CommandQueueView) }),
+            ("Assets/Prefabs/Placeables/Focus Views/Shunting Track Configuration View.prefab", new[] { typeof(Game.Building.ShuntingTrack.ShuntingTrackConfigurationView) }),
+            ("Assets/Prefabs/Placeables/Focus Views/Routing Sensor/Routing Sensor Configuration View.prefab", new[] { typeof(Game.Building.RoutingSensor.FocusView.RoutingSensorConfigurationView) }),
+            ("Assets/Prefabs/Placeables/Focus Views/Routing Sensor/Route Configuration View.prefab", new[] { typeof(Game.FocusViews.RoutingSensor.RouteConfigurationView) }),
+            ("Assets/Prefabs/Placeables/Focus Views/Routing Sensor/Route Destination View.prefab", new[] { typeof(Game.FocusViews.RoutingSensor.RouteDestinationView) }),
+            ("Assets/Prefabs/Placeables/Focus Views/Arrival Sensor/Arrival Sensor Configuration View.prefab", new[] { typeof(Game.FocusViews.ArrivalSensor.ArrivalSensorConfigurationView) }),
+            ("Assets/Prefabs/Placeables/Focus Views/Arrival Sensor/Arrival platform Priority View.prefab", new[] { typeof(Game.FocusViews.ArrivalSensor.ArrivalPlatformPriorityView) }),
+            ("Assets/Prefabs/Placeables/Focus Views/Arrival Sensor/Arrival Platfrom Configuration View.prefab", new[] { typeof(Game.FocusViews.ArrivalSensor.ArrivalPlatformConfigurationView) }),
+            ("Assets/Prefabs/Shunting/Train Shunting Queue View.prefab", new[] { typeof(Game.Shunting.TrainShuntingCommandQueueView) }),
+            ("Assets/Prefabs/Shunting/Go To Shunting Group Shunting Command View.prefab", new[] { typeof(Game.Shunting.GoToShuntingGroup.GoToShuntingGroupShuntingCommandView) }),
+            ("Assets/Prefabs/Shunting/Go To Platform Shunting Command View.prefab", new[] { typeof(Game.Shunting.GoToPlatform.GoToPlatformShuntingCommandView) }),
+            ("Assets/Prefabs/Shunting/Detach Loco Shunting Command View.prefab", new[] { typeof(Game.Shunting.DetachLoco.DetachLocoShuntingCommandView) }),
+            ("Assets/Prefabs/Shunting/Attach Loco Shunting Command View.prefab", new[] { typeof(Game.Shunting.AttachLoco.AttachLocoShuntingCommandView) }),
+            ("Assets/Prefabs/Placeables/Focus Views/Shunting/Go To Signal Shunting Command View.prefab", new[] { typeof(Game.Shunting.GoToSignal.GoToSignalShuntingCommandView) }),
+            ("Assets/Prefabs/Placeables/Focus Views/Shunting/Exit Via Sink Shunting Command View.prefab", new[] { typeof(Game.Shunting.GoToSignal.GoToSignalShuntingCommandView) }),
+            ("Assets/Prefabs/Placeables/Focus Views/Shunting/Reverse Shunting Command View.prefab", new[] { typeof(Game.Shunting.Reverse.ReverseShuntingCommandView) }),
+            ("Assets/Prefabs/Placeables/Focus Views/Shunting/Reuse Shunting Command View.prefab", new[] { typeof(Game.Shunting.Reuse.ReuseShuntingCommandView) }),
+            ("Assets/Prefabs/Placeables/Focus Views/Shunting Queue/Missing Shunting Circuit View.prefab", new[] { typeof(Game.FocusViews.Placeables.ShuntingQueue.MissingShuntingCircuitView) }),
+            ("Assets/Prefabs/TransportDemands/Transport Demand Detail Panel.prefab", new[] { typeof(Game.TransportDemand.TransportDemandDetail) }),
+            ("Assets/Prefabs/TransportDemands/Travel Detail Panel.prefab", new[] { typeof(Game.TransportDemand.TravelDetail) }),
+            ("Assets/Prefabs/TransportDemands/Travel.prefab", new[] { typeof(Game.TransportDemand.TravelView) }),
+            ("Assets/Prefabs/Placeables/Focus Views/Station Visit View.prefab", new[] { typeof(Game.FocusViews.Placeables.StationVisitView) }),
+            ("Assets/Prefabs/Placeables/Focus Views/Connector Placeable.prefab", new[] { typeof(Game.FocusViews.Placeables.ConnectorView) }),
+            ("Assets/Prefabs/Placeables/Focus Views/Node Point Sprite View.prefab", new[] { typeof(Game.FocusViews.Placeables.NodePointSpriteView) }),
+            ("Assets/Prefabs/Placeables/Focus Views/Train Sprite View.prefab", new[] { typeof(Game.FocusViews.Placeables.TrainSpriteView) }),
+            ("Assets/Prefabs/Placeables/Train Stop View.prefab", new[] { typeof(Game.FocusViews.Placeables.TrainStopView), typeof(TrainStop) }),
+            ("Assets/Prefabs/Placeables/Focus Views/Track Path HDR.prefab", new[] { typeof(Game.FocusViews.Placeables.TrackPathView) }),
+            ("Assets/Prefabs/Placeables/Focus Views/Dotted Path View.prefab", new[] { typeof(Game.FocusViews.Placeables.TrackPathView) }),
+            ("Assets/Prefabs/Placeables/Onboard UI/Track Path.prefab", new[] { typeof(Game.FocusViews.Placeables.TrackPathView) }),
+            ("Assets/Prefabs/Decorations/Path Decoration Prefab.prefab", new[] { typeof(Game.Placeables.Items.BoardPlaceable), typeof(Game.Board.PathDecoration) }),
+            ("Assets/Prefabs/Decorations/Highlight Path Decoration Prefab.prefab", new[] { typeof(Game.Board.HighlightPathDecoration) }),
+            ("Assets/Prefabs/Placeables/Focus Views/Offered Contract/Contract Leg.prefab", new[] { typeof(Game.Placeables.Items.BoardPlaceable) }),
+            ("Assets/Prefabs/Placeables/Focus Views/Offered Contract/Average Speed View.prefab", new[] { typeof(Game.FocusViews.Placeables.OfferedContract.AverageSpeedView) }),
+            ("Assets/Prefabs/Placeables/Focus Views/Switch Configuration View.prefab", new[] { typeof(Game.FocusViews.Placeables.Configuration.SwitchConfigurationView) }),
+            ("Assets/Prefabs/Placeables/Focus Views/Semaphore Configuration View.prefab", new[] { typeof(Game.FocusViews.Placeables.Configuration.SemaphoreConfigurationView) }),
+            ("Assets/Prefabs/Placeables/Focus Views/Tunnel Configuration View.prefab", new[] { typeof(Game.FocusViews.Placeables.Configuration.TunnelConfigurationView) }),
+            ("Assets/Prefabs/Placeables/Focus Views/Track Configuration View.prefab", new[] { typeof(Game.FocusViews.Placeables.Configuration.TrackConfigurationView) }),
+            ("Assets/Prefabs/Placeables/Focus Views/AutoBlock Configuration View.prefab", new[] { typeof(Game.FocusViews.Placeables.Configuration.AutoBlockConfigurationView) }),
+            ("Assets/Prefabs/Placeables/Focus Views/Coach Yard Configuration View.prefab", new[] { typeof(Game.FocusViews.Placeables.Configuration.CoachYardConfigurationView) }),
+            ("Assets/Prefabs/Placeables/Focus Views/Maintenance Depot Configuration View.prefab", new[] { typeof(Game.FocusViews.Placeables.Configuration.MaintenanceDepotConfigurationView) }),
+            ("Assets/Prefabs/Placeables/Focus Views/Maintenance Depot/Maintenance Depot Routes Configuration View.prefab", new[] { typeof(Game.FocusViews.Placeables.Configuration.MaintenanceDepotRoutesConfigurationView) }),
+            ("Assets/Prefabs/Placeables/Focus Views/Station/Station Configuration View.prefab", new[] { typeof(Game.FocusViews.Placeables.Stations.StationConfigurationView) }),
+            ("Assets/Prefabs/Placeables/Focus Views/Station/Platform Configuration View.prefab", new[] { typeof(Game.FocusViews.Placeables.Stations.PlatformConfigurationView) }),
+            ("Assets/Prefabs/Placeables/Focus Views/Station/Contract Icons.prefab", new[] { typeof(Game.FocusViews.Placeables.Stations.ContractIconsView) }),
+            ("Assets/Prefabs/UI/New Blocks/System Upgrades/Happiness Cycle Report.prefab", new[] { typeof(Game.Hud.Score.HappinessCycleReport) }),
+            ("Assets/Prefabs/UI/New Blocks/System Upgrades/Experience Cycle Report.prefab", new[] { typeof(Game.Hud.SystemUpgrades.ExperienceCycleReport) }),
+            ("Assets/Prefabs/UI/New Blocks/In Game/Bottom Bars/Focus Bottom Bar.prefab", new[] { typeof(Game.Hud.InGame.BottomBar.Variants.FocusBottomBarView) }),
+            ("Assets/Prefabs/UI/New Blocks/In Game/Bottom Bars/Contract Bottom Bar.prefab", new[] { typeof(Game.Hud.InGame.BottomBar.Variants.ContractBottomBarView) }),
+            ("Assets/Prefabs/UI/New Blocks/In Game/Bottom Bars/Contract Focus Bottom Bar.prefab", new[] { typeof(Game.Hud.InGame.BottomBar.Variants.ContractFocusBottomBarView) }),
+            ("Assets/Prefabs/UI/New Blocks/In Game/Bottom Bars/Shunting Queue Focus Bottom Bar.prefab", new[] { typeof(Game.Hud.InGame.BottomBar.Variants.ShuntingQueueFocusBottomBarView) }),
+            ("Assets/Prefabs/UI/New Blocks/In Game/Bottom Bars/Service Route Bottom Bar.prefab", new[] { typeof(Game.Hud.InGame.BottomBar.Variants.ServiceRouteFocusBottomBarView) }),
+            ("Assets/Prefabs/UI/New Blocks/In Game/Bottom Bars/Active Contracts Bottom Bar.prefab", new[] { typeof(Game.Hud.InGame.BottomBar.Variants.ActiveContractsBottomBarView) }),
+            ("Assets/Prefabs/UI/New Blocks/In Game/Bottom Bars/Offered Contracts Bottom Bar.prefab", new[] { typeof(Game.Placeables.Items.BoardPlaceable) }),
+            ("Assets/Prefabs/UI/New Blocks/In Game/Bottom Bars/Editor Contracts Bottom Bar.prefab", new[] { typeof(Game.Placeables.Items.BoardPlaceable) }),
+            // The mod's hint messages: shown as they are; two carry a script of their own.
+            ("Assets/Mods/EndlessHints/Prefabs/Recurrent Contract Hint Message.prefab", new[] { typeof(Mods.EndlessHints.Hints.RecurrentContractHintMessage) }),
+            ("Assets/Mods/EndlessHints/Prefabs/Tiers Hint Message.prefab", new[] { typeof(Mods.EndlessHints.Hints.TiersHintMessage) }),
+            ("Assets/Mods/EndlessHints/Prefabs/Experience Points Hint Message.prefab", Type.EmptyTypes),
+            ("Assets/Mods/EndlessHints/Prefabs/OneOff Contract Hint Message.prefab", Type.EmptyTypes),
+            ("Assets/Mods/EndlessHints/Prefabs/Happy Passengers DLC Hint Message.prefab", Type.EmptyTypes),
+            ("Assets/Mods/EndlessHints/Prefabs/Offered Contracts Hint Message.prefab", Type.EmptyTypes),
+            ("Assets/Mods/EndlessHints/Prefabs/Trial Train Hint Message.prefab", Type.EmptyTypes),
         };
 
         private static readonly Dictionary<Type, GameObject> prefabsByType = new Dictionary<Type, GameObject>();
@@ -253,6 +370,10 @@ namespace Launcher
             foreach (var (address, components) in AddressedPrefabs)
             {
                 Addressables.RegisterAsset(address, Prefab(System.IO.Path.GetFileNameWithoutExtension(address), components));
+            }
+            foreach (var (address, components) in ViewPrefabs)
+            {
+                Addressables.RegisterAsset(address, Prefab(System.IO.Path.GetFileNameWithoutExtension(address), false, components));
             }
             SceneManager.RegisterScene(First, () =>
             {
@@ -357,6 +478,11 @@ namespace Launcher
         // would have saved them (see Fill).
         private static GameObject Prefab(string name, params Type[] components)
         {
+            return Prefab(name, true, components);
+        }
+
+        private static GameObject Prefab(string name, bool servesFields, Type[] components)
+        {
             // A board node finds its animator beside itself.
             if (components.Any(t => typeof(Game.BoardNode).IsAssignableFrom(t)) && !components.Contains(typeof(Game.BoardObjectAnimator)))
             {
@@ -365,7 +491,7 @@ namespace Launcher
             using (PlayerLoop.AssetScope())
             {
                 GameObject go = new GameObject(name, new[] { typeof(RectTransform) }.Concat(components).ToArray());
-                foreach (Type t in components.Where(t => !prefabsByType.ContainsKey(t)))
+                foreach (Type t in components.Where(t => servesFields && !prefabsByType.ContainsKey(t)))
                 {
                     prefabsByType[t] = go;
                 }
@@ -428,7 +554,7 @@ namespace Launcher
         {
             HashSet<Component> done = new HashSet<Component>();
             List<Component> todo;
-            while ((todo = prefab.GetComponentsInChildren<Component>(true).Where(c => !done.Contains(c) && c.GetType().Assembly == typeof(Controllers).Assembly).ToList()).Count > 0)
+            while ((todo = prefab.GetComponentsInChildren<Component>(true).Where(c => !done.Contains(c) && Own(c.GetType())).ToList()).Count > 0)
             {
                 foreach (Component c in todo)
                 {
@@ -500,10 +626,16 @@ namespace Launcher
             return controller || t.Name.EndsWith("Controller") || t.Name.EndsWith("Repository");
         }
 
+        // The game's and the mod's own code (the components whose saved fields a prefab holds).
+        private static bool Own(Type t)
+        {
+            return t.Assembly == typeof(Controllers).Assembly || t.Assembly == typeof(Mods.EndlessHints.Hints.WelcomeHintMessage).Assembly;
+        }
+
         // Unity's rule for the game's own components: public or [SerializeField] instance fields, not readonly.
         private static IEnumerable<FieldInfo> SerializedFields(Type type)
         {
-            for (Type t = type; t != null && t.Assembly == typeof(Controllers).Assembly; t = t.BaseType)
+            for (Type t = type; t != null && Own(t); t = t.BaseType)
             {
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
