@@ -183,6 +183,30 @@ namespace Launcher
             }),
             // The station info panel's platform checkboxes are navigated (turned off there) through a NavigationUI beside them.
             (typeof(Game.Hud.InGame.InfoPanel.Variants.StationInfoPanelView), c => ((Component)Get(c, "panelSettingsCheckboxPrefab")).gameObject.AddComponent<UIElements.NavigationUI>()),
+            // An options page's key-bind row: a row for each control scheme holding its rebind and composite rebind buttons,
+            // its own reset and remove buttons and texts, the cancel action of the game's asset, the UI table for the
+            // action's name with English to fall back on.
+            (typeof(Game.Hud.Options.RebindActionUI), c =>
+            {
+                foreach (string scheme in new[] { "Keyboard", "Xbox", "Playstation", "Gamepad" })
+                {
+                    GameObject row = (GameObject)Get(c, "m_ActionKeybind" + scheme);
+                    Set(c, "m_RebindAction" + scheme, Child(row, typeof(UIElements.NormalButton)).GetComponent<UIElements.NormalButton>());
+                    Set(c, "m_RebindActionComposite" + scheme, Child(row, typeof(UIElements.NormalButton)).GetComponent<UIElements.NormalButton>());
+                }
+                foreach (string field in new[] { "m_ResetBindingOverrideButton", "m_RemoveBindingButton" })
+                {
+                    Set(c, field, Child(c.gameObject, typeof(UIElements.NormalButton)).GetComponent<UIElements.NormalButton>());
+                }
+                foreach (string field in new[] { "m_ActionLabel", "m_BindingText" })
+                {
+                    Set(c, field, Child(c.gameObject, typeof(TMPro.TextMeshProUGUI)).GetComponent<TMPro.TextMeshProUGUI>());
+                }
+                Set(c, "m_RebindText", Child((GameObject)Get(c, "m_RebindOverlay"), typeof(TMPro.TextMeshProUGUI)).GetComponent<TMPro.TextMeshProUGUI>());
+                Set(c, "m_CancelRebindAction", UnityEngine.InputSystem.InputActionReference.Create(InputActionsAsset.FindAction("UIEvents/Cancel")));
+                Set(c, "m_StringTable", new LocalizedStringTable("UI"));
+                Set(c, "m_FallbackLocale", UnityEngine.Localization.Settings.LocalizationSettings.AvailableLocales.Locales.First(l => l.Identifier.Code == "en"));
+            }),
             // A sprite slot for each level of detail; the art is missing, so the slots stay empty.
             (typeof(Game.BoardPoint), c => ((Game.BoardPoint)c).Sprites = new Sprite[3]),
             (typeof(BoardSemaphore), c =>
@@ -362,6 +386,12 @@ namespace Launcher
 
         private static readonly Dictionary<Type, GameObject> prefabsByType = new Dictionary<Type, GameObject>();
 
+        private static UnityEngine.InputSystem.InputActionAsset inputActionsAsset;
+
+        // The game's input actions asset (the .inputactions file its generated class was made from), which the main
+        // scene's PlayerInput and the prefabs' action references point at.
+        private static UnityEngine.InputSystem.InputActionAsset InputActionsAsset => inputActionsAsset ??= new InputControl.InputActions().asset;
+
         // The first scene: the Controllers object that SceneController.Awake publishes (with the EventManager and the
         // AnalyticsController that it and its Awake reach), the SceneController with its GoGController, the
         // ModController. --disableMods: the ModController is saved disabled, so its Start (which loads the mods) never runs.
@@ -410,7 +440,7 @@ namespace Launcher
             GameObject textureCamera = Child(camera, typeof(Camera));
             textureCamera.SetActive(false);
             camera.GetComponent<BoardCamera>().RenderTextureCamera = textureCamera.GetComponent<Camera>();
-            Child(root, typeof(InputControl.PlayerInputController), typeof(UnityEngine.InputSystem.PlayerInput));
+            Child(root, typeof(InputControl.PlayerInputController), typeof(UnityEngine.InputSystem.PlayerInput)).GetComponent<UnityEngine.InputSystem.PlayerInput>().actions = InputActionsAsset;
             Child(root, typeof(Game.Board.Colors));
             foreach (Type t in MainControllers)
             {

@@ -463,6 +463,42 @@ namespace UnityEngine.InputSystem
             Triggered?.Invoke(context);
         }
 
+        // Reads an asset's JSON form (an .inputactions file, or a generated class's copy): its maps, their actions and
+        // the bindings of each action, with the ids they were saved with. A field left out reads as unset.
+        public static InputActionAsset FromJson(string json)
+        {
+            var root = JObject.Parse(json);
+            var asset = CreateInstance<InputActionAsset>();
+            asset.name = (string)root["name"];
+            foreach (var savedMap in root["maps"] ?? new JArray())
+            {
+                var map = asset.AddActionMap((string)savedMap["name"]);
+                map.id = Id(savedMap);
+                foreach (var savedAction in savedMap["actions"] ?? new JArray())
+                {
+                    var type = Enum.Parse<InputActionType>((string)savedAction["type"] ?? nameof(InputActionType.Value));
+                    var action = map.AddAction((string)savedAction["name"], type, null, (string)savedAction["interactions"], (string)savedAction["processors"], null, (string)savedAction["expectedControlType"]);
+                    action.id = Id(savedAction);
+                }
+                foreach (var savedBinding in savedMap["bindings"] ?? new JArray())
+                {
+                    map.FindAction((string)savedBinding["action"])?.AddBinding(new InputBinding((string)savedBinding["path"], (string)savedBinding["action"], (string)savedBinding["groups"],
+                        (string)savedBinding["processors"], (string)savedBinding["interactions"], (string)savedBinding["name"])
+                    {
+                        id = Id(savedBinding),
+                        isComposite = (bool?)savedBinding["isComposite"] ?? false,
+                        isPartOfComposite = (bool?)savedBinding["isPartOfComposite"] ?? false,
+                    });
+                }
+            }
+            return asset;
+        }
+
+        static Guid Id(JToken saved)
+        {
+            return Guid.TryParse((string)saved["id"], out var id) ? id : Guid.NewGuid();
+        }
+
         public InputActionMap AddActionMap(string name)
         {
             var map = new InputActionMap(name);

@@ -1,4 +1,4 @@
-// Stand-in for the Unity Input System (UnityEngine.InputSystem): binding overrides, their JSON, display strings and interactive rebinding; no devices. See README.
+// Stand-in for the Unity Input System (UnityEngine.InputSystem): binding overrides, their JSON, display strings and interactive rebinding to the control actuated (a candidate). See README.
 using System;
 using System.Collections.Generic;
 using Newtonsoft.Json.Linq;
@@ -14,7 +14,7 @@ namespace UnityEngine.InputSystem
             Action<RebindingOperation> onCancel;
             Action<RebindingOperation> onPotentialMatch;
             Action<RebindingOperation, string> onApplyBinding;
-            string chosenPath;
+            readonly List<(InputControl Control, float Score)> candidateList = new List<(InputControl, float)>();
 
             public InputAction action { get; private set; }
 
@@ -27,6 +27,14 @@ namespace UnityEngine.InputSystem
             public bool completed { get; private set; }
 
             public bool canceled { get; private set; }
+
+            // A control actuated while waiting; the best scored one is bound on completion.
+            public RebindingOperation AddCandidate(InputControl control, float score, float magnitude = -1)
+            {
+                var index = candidateList.FindIndex(candidate => candidate.Score < score);
+                candidateList.Insert(index < 0 ? candidateList.Count : index, (control, score));
+                return this;
+            }
 
             public RebindingOperation WithAction(InputAction action)
             {
@@ -77,8 +85,11 @@ namespace UnityEngine.InputSystem
                 {
                     return;
                 }
-                if (chosenPath != null)
+                if (candidateList.Count > 0)
                 {
+                    // The binding names the control by its device's layout: "<Keyboard>/space".
+                    var control = candidateList[0].Control;
+                    var chosenPath = "<" + control.device.layout + ">" + control.path.Substring(control.device.path.Length);
                     if (onApplyBinding != null)
                     {
                         onApplyBinding(this, chosenPath);

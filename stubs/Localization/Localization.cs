@@ -280,6 +280,11 @@ namespace UnityEngine.Localization.Metadata
     {
         readonly List<IMetadata> items = new List<IMetadata>();
 
+        public void AddMetadata(IMetadata metadata)
+        {
+            items.Add(metadata);
+        }
+
         public TObject GetMetadata<TObject>() where TObject : IMetadata
         {
             foreach (var item in items)
@@ -318,6 +323,24 @@ namespace UnityEngine.Localization.Settings
             {
                 locales.Add(locale);
             }
+        }
+    }
+
+    // Chooses the locale the game starts in; the settings ask each selector in turn until one answers.
+    public interface IStartupLocaleSelector
+    {
+        Locale GetStartupLocale(LocalesProvider availableLocales);
+    }
+
+    // The locale whose code is stored under a player preference key (the project sets the key), if it is available.
+    public class PlayerPrefLocaleSelector : IStartupLocaleSelector
+    {
+        public string PlayerPreferenceKey { get; set; } = "selected-locale";
+
+        public Locale GetStartupLocale(LocalesProvider availableLocales)
+        {
+            var code = PlayerPrefs.GetString(PlayerPreferenceKey, null);
+            return string.IsNullOrEmpty(code) ? null : availableLocales.Locales.Find(locale => locale.Identifier.Equals(new LocaleIdentifier(code)));
         }
     }
 
@@ -383,6 +406,7 @@ namespace UnityEngine.Localization.Settings
         static Locale selected;
         static readonly LocalesProvider availableLocales = new LocalesProvider();
         static readonly LocalizedStringDatabase stringDatabase = new LocalizedStringDatabase();
+        static readonly List<IStartupLocaleSelector> startupLocaleSelectors = new List<IStartupLocaleSelector>();
         static LocalizationSettings instance;
 
         public static event Action<Locale> SelectedLocaleChanged;
@@ -393,17 +417,23 @@ namespace UnityEngine.Localization.Settings
 
         public static LocalizedStringDatabase StringDatabase => stringDatabase;
 
+        public static List<IStartupLocaleSelector> StartupLocaleSelectors => startupLocaleSelectors;
+
         // Everything is in memory, so initialization is already done.
         public static AsyncOperationHandle<LocalizationSettings> InitializationOperation => AsyncOperationHandle<LocalizationSettings>.Succeeded(Instance);
 
-        // Until one is chosen, the first available locale is the selected one.
+        // Until one is chosen, the start-up selectors' choice is the selected one, else the first available locale.
         public static Locale SelectedLocale
         {
             get
             {
                 if (selected == null && availableLocales.Locales.Count > 0)
                 {
-                    selected = availableLocales.Locales[0];
+                    foreach (var selector in startupLocaleSelectors)
+                    {
+                        selected ??= selector.GetStartupLocale(availableLocales);
+                    }
+                    selected ??= availableLocales.Locales[0];
                 }
                 return selected;
             }
