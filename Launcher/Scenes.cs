@@ -117,15 +117,22 @@ namespace Launcher
             (typeof(Game.Hud.MainMenu.Pages.TabController), c => Set(c, "tabConfiguration",
                 new Game.Hud.MainMenu.MainTabLayer { Tabs = new[] { typeof(Game.Hud.MainMenu.Pages.MapsMenu), typeof(Game.Hud.MainMenu.Pages.MenuPage), typeof(Game.Hud.MainMenu.Pages.OptionsPage), typeof(Game.Hud.MainMenu.Pages.MenuPage) }
                     .Select(t => new Game.Hud.MainMenu.TabConfig { MenuPage = (Game.Hud.MainMenu.Pages.MenuPage)Child(c.gameObject, t).GetComponent(t) }).ToArray() })),
-            // The upgrades menu's three pages, one a research type, each listing its upgrades from the item prefab.
+            // The canvas group that groups without an object of their own get (made before the upgrade tabs' groups).
+            (typeof(CanvasGroup), c => { }),
+            // The upgrades menu's three pages, one a research type, each listing its upgrades from the item prefab; each
+            // page is a sub tab (green, red, blue) with its canvas group, deactivated while hidden.
             (typeof(Game.Hud.SystemUpgrades.SystemUpgradesMenu), c =>
             {
+                List<Game.Hud.MainMenu.SubTabConfig> tabs = new List<Game.Hud.MainMenu.SubTabConfig>();
                 foreach (var (field, type) in new[] { ("greenSystemUpgradesPage", ResearchController.ResearchType.Green), ("redSystemUpgradesPage", ResearchController.ResearchType.Red), ("blueSystemUpgradesPage", ResearchController.ResearchType.Blue) })
                 {
-                    Component page = Child(c.gameObject, typeof(Game.Hud.SystemUpgrades.SystemUpgradesPage)).GetComponent<Game.Hud.SystemUpgrades.SystemUpgradesPage>();
+                    Component page = Child(c.gameObject, typeof(Game.Hud.SystemUpgrades.SystemUpgradesPage), typeof(CanvasGroup)).GetComponent<Game.Hud.SystemUpgrades.SystemUpgradesPage>();
                     Set(page, "pageUpgradeType", type);
                     Set(c, field, page);
+                    tabs.Add(new Game.Hud.MainMenu.SubTabConfig { TabRect = (RectTransform)page.transform, TabGroup = page.GetComponent<CanvasGroup>() });
                 }
+                Set(c, "subTabConfiguration", new Game.Hud.MainMenu.SubTabLayer { SubTabs = tabs.ToArray(), DeactiveTabWhenHidden = true,
+                    SubTabSelector = Child(c.gameObject, typeof(Game.Hud.MainMenu.Pages.TabSelector)).GetComponent<Game.Hud.MainMenu.Pages.TabSelector>() });
             }),
             // A colour picker and its label for each station sign colour.
             (typeof(Game.Hud.MainMenu.Pages.OptionsPage), c =>

@@ -3,6 +3,7 @@ using DG.Tweening;
 using FMODUnity;
 using Game.Context;
 using Game.Controller;
+using Multiplayer.Commands.Game;
 using TMPro;
 using UIElements;
 using UnityEngine;
@@ -35,6 +36,7 @@ namespace Game.Hud.SystemUpgrades
         [SerializeField] private Image           holdImageMask;
         [SerializeField] private RectTransform   shakeableRect;
         [SerializeField] private ParticleSystem  installParticleSystem;
+        [SerializeField] private float           holdTime = 1f;
 
         [Space]
         [SerializeField] private CanvasGroup customHighlighter;
@@ -66,6 +68,7 @@ namespace Game.Hud.SystemUpgrades
         private Sequence customHighlighterAnimation;
         private Sequence installAnimation;
         private Sequence lockedUpgradeClickedAnimation;
+        private Tween    holdAnimation;
         
         private const string LockedIcon    = "\uF30D";
         private const string InstalledIcon = "\uF00C";
@@ -299,6 +302,32 @@ namespace Game.Hud.SystemUpgrades
             // The guard keeps rapid clicks from restarting the shake halfway through.
             if ((ShownUpgrade.Locked || constrained || !available || Deps.ResearchController.HasPrerequisiteLocked(ShownUpgrade)) 
                 && !lockedUpgradeClickedAnimation.IsPlaying())
+                lockedUpgradeClickedAnimation.Restart();
+        }
+
+        public override void OnPointerDown(PointerEventData eventData)
+        {
+            // As on a hold button: a left press on an upgrade that is neither installed nor locked
+            // fills the hold image, and a full hold buys the upgrade.
+            if ((eventData == null || eventData.button == PointerEventData.InputButton.Left) &&
+                Interactable && !ShownUpgrade.Researched)
+                holdAnimation = holdImage.DOFillAmount(1f, holdTime).OnComplete(HoldCompleted).SetLink(gameObject).Play();
+        }
+
+        public override void OnPointerUp(PointerEventData eventData)
+        {
+            // Releasing early cancels the hold.
+            holdAnimation?.Kill();
+            holdImage.fillAmount = 0f;
+        }
+
+        private void HoldCompleted()
+        {
+            // Without the points the buy is refused with the locked shake; the install animation
+            // plays on ResearchCompleted.
+            if (Deps.ResearchController.CanResearch(ShownUpgrade))
+                Deps.CommandController.SendCommand(new UnlockUpgradeCommand { ResearchItem = ShownUpgrade });
+            else
                 lockedUpgradeClickedAnimation.Restart();
         }
 
