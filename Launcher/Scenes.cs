@@ -91,6 +91,8 @@ namespace Launcher
                 colors.StationColorRequireContrastMaterial = new bool[colors.StationColorPool.Length];
             }),
             (typeof(ResearchController), c => ((ResearchController)c).StringTable = new LocalizedStringTable("Research")),
+            // The event whose programmer sound plays each narration by its key.
+            (typeof(Game.Narrations.NarrationController), c => ((Game.Narrations.NarrationController)c).narrationEventName = FMODUnity.RuntimeManager.PathToEventReference("event:/Narration")),
             // Each illustration is a timeline of its own (with its own name) whose signals call the controller back,
             // seen through a blend camera of its own.
             (typeof(IllustrationController), c =>
@@ -190,11 +192,14 @@ namespace Launcher
                 BoardSemaphore semaphore = (BoardSemaphore)c;
                 (semaphore.AutoSemaphoreSprite, semaphore.ShuntingSemaphoreSprite, semaphore.NotActingSemaphoreSprite, semaphore.ManualSemaphoreSprite) = (new Sprite[3], new Sprite[3], new Sprite[3], new Sprite[3]);
             }),
-            // A vehicle's train is set when the train takes the vehicle: the saved vehicle has none.
+            // A vehicle's train is set when the train takes the vehicle: the saved vehicle has none. The vehicle is a body
+            // whose collider, as long as a vehicle's piece of the train and narrower than the tracks' spacing, touches other trains.
             (typeof(BoardVehicle), c =>
             {
                 BoardVehicle vehicle = (BoardVehicle)c;
                 vehicle.ParentTrain = null;
+                vehicle.gameObject.AddComponent<Rigidbody2D>();
+                vehicle.ClickCollider.size = new Vector2(TrainMetrics.PieceLength, 16f);
                 (vehicle.SpriteLoco, vehicle.SpriteLocoShunting, vehicle.SpritePassenger, vehicle.SpriteCargo) = (new Sprite[3], new Sprite[3], new Sprite[3], new Sprite[3]);
             }),
         };

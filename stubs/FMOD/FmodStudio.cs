@@ -1,4 +1,4 @@
-// Stand-in for FMOD Studio API (FMOD.Studio): event instances, descriptions, buses and global parameters kept in memory; silent. See README.
+// Stand-in for FMOD Studio API (FMOD.Studio): event instances, descriptions, buses and global parameters kept in memory; silent (a started event plays out after a fixed time). See README.
 using System;
 using System.Collections.Generic;
 
@@ -112,6 +112,7 @@ namespace FMOD.Studio
         public string Path;
         public PLAYBACK_STATE State = PLAYBACK_STATE.STOPPED;
         public bool Paused;
+        public float PlayedTime;
         public IntPtr UserData;
         public EVENT_CALLBACK Callback;
         public EVENT_CALLBACK_TYPE CallbackMask;
@@ -164,6 +165,30 @@ namespace FMOD.Studio
             return result;
         }
 
+        // Events are silent: a started event plays for this long (real time, not while paused); then its sound stops
+        // and the event with it, as a sound that has played out.
+        const float SilentPlayTime = 2f;
+
+        internal static void Advance(float seconds)
+        {
+            foreach (var pair in new List<KeyValuePair<IntPtr, InstanceState>>(live))
+            {
+                var state = pair.Value;
+                if (state.State != PLAYBACK_STATE.PLAYING || state.Paused)
+                {
+                    continue;
+                }
+                state.PlayedTime += seconds;
+                if (state.PlayedTime >= SilentPlayTime)
+                {
+                    state.State = PLAYBACK_STATE.STOPPED;
+                    var instance = new EventInstance(pair.Key);
+                    instance.Raise(state, EVENT_CALLBACK_TYPE.SOUND_STOPPED);
+                    instance.Raise(state, EVENT_CALLBACK_TYPE.STOPPED);
+                }
+            }
+        }
+
         InstanceState State => live.TryGetValue(handle, out var state) ? state : null;
 
         void Raise(InstanceState state, EVENT_CALLBACK_TYPE type)
@@ -187,6 +212,7 @@ namespace FMOD.Studio
                 return RESULT.ERR_INVALID_HANDLE;
             }
             state.State = PLAYBACK_STATE.PLAYING;
+            state.PlayedTime = 0f;
             Raise(state, EVENT_CALLBACK_TYPE.STARTED);
             return RESULT.OK;
         }
@@ -214,8 +240,9 @@ namespace FMOD.Studio
                 return RESULT.ERR_INVALID_HANDLE;
             }
             state.State = PLAYBACK_STATE.STOPPED;
-            live.Remove(handle);
+            // The instance still answers (its user data) during its last callback.
             Raise(state, EVENT_CALLBACK_TYPE.DESTROYED);
+            live.Remove(handle);
             return RESULT.OK;
         }
 

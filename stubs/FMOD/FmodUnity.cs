@@ -96,6 +96,12 @@ namespace FMODUnity
             loadedBanks.Add(bankName);
         }
 
+        // Once a frame, as the integration's own object does: the Studio system advances its events by the frame's real time.
+        internal static void Update()
+        {
+            EventInstance.Advance(Time.unscaledDeltaTime);
+        }
+
         // Banks load at once here, so no sample data is ever still loading.
         public static bool AnySampleDataLoading()
         {

@@ -82,6 +82,22 @@ namespace UnityEngine
             SynchronizationContext.SetSynchronizationContext(context);
         }
 
+        // Unity runs the [RuntimeInitializeOnLoadMethod] methods of the player's script assemblies at start: those of the
+        // given load type, on the main thread.
+        public static void RunInitializeOnLoadMethods(RuntimeInitializeLoadType loadType, params Assembly[] assemblies)
+        {
+            foreach (Type type in assemblies.SelectMany(a => a.GetTypes()))
+            {
+                foreach (MethodInfo m in type.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    if (m.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>()?.loadType == loadType)
+                    {
+                        m.Invoke(null, null);
+                    }
+                }
+            }
+        }
+
         internal static void AtNextFrame(Action action)
         {
             nextFrame.Add(action);
@@ -429,6 +445,7 @@ namespace UnityEngine
             {
                 Time.BeginFixedStep();
                 Broadcast("FixedUpdate", true);
+                Physics2D.Simulate();
                 CoroutineRunner.Resume(CoroutinePhase.FixedUpdate);
                 Time.EndFixedStep();
             }
@@ -436,6 +453,7 @@ namespace UnityEngine
             RunStarts();
             Broadcast("Update", true);
             DG.Tweening.DOTween.Update(Time.deltaTime, Time.unscaledDeltaTime);
+            FMODUnity.RuntimeManager.Update();
             CoroutineRunner.Resume(CoroutinePhase.Update);
             context.RunPending();
             Broadcast("LateUpdate", true);

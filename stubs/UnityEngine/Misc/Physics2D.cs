@@ -1,4 +1,4 @@
-// Stand-in for Unity (UnityEngine): 2D colliders and Physics2D queries (box colliders as world quads; overlap, circle and ray tests computed for real; no rigid body simulation). Unity is not on these machines; see README.
+// Stand-in for Unity (UnityEngine): 2D colliders and Physics2D queries (box colliders as world quads; overlap, circle and ray tests computed for real; bodies touch other colliders (collision enter messages) but are not moved by physics). Unity is not on these machines; see README.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -7,6 +7,14 @@ namespace UnityEngine
 {
     public class Collider2D : Behaviour
     {
+        // The physics world: every collider made (by AddComponent or Instantiate).
+        internal static readonly List<Collider2D> World = new List<Collider2D>();
+
+        public Collider2D()
+        {
+            World.Add(this);
+        }
+
         public bool isTrigger { get; set; }
         public Vector2 offset { get; set; }
 
@@ -87,6 +95,11 @@ namespace UnityEngine
         public static implicit operator bool(RaycastHit2D hit) => hit.collider != null;
     }
 
+    // A body that physics moves: its colliders (on its object and below) touch the other colliders.
+    public class Rigidbody2D : Component
+    {
+    }
+
     public class Collision2D
     {
         public Collider2D collider { get; internal set; }
@@ -96,7 +109,58 @@ namespace UnityEngine
     {
         public const int DefaultRaycastLayers = ~(1 << 2);
 
-        internal static IEnumerable<Collider2D> LiveColliders() => Object.FindObjectsOfType<Collider2D>().Where(c => c.IsLive);
+        internal static IEnumerable<Collider2D> LiveColliders()
+        {
+            Collider2D.World.RemoveAll(c => c.destroyed);
+            return Collider2D.World.Where(c => c.gameObject != null && !c.gameObject.isAsset && c.IsLive).ToList();
+        }
+
+        // The pairs of colliders that touched at the last physics step.
+        private static HashSet<(Collider2D, Collider2D)> contacts = new HashSet<(Collider2D, Collider2D)>();
+
+        // The physics step (after FixedUpdate): two colliders that are no triggers, at least one of them on a body, and
+        // that start to overlap send OnCollisionEnter2D to both sides (to each collider's object and its body's object).
+        internal static void Simulate()
+        {
+            var touching = new HashSet<(Collider2D, Collider2D)>();
+            List<Collider2D> solid = LiveColliders().Where(c => !c.isTrigger).ToList();
+            var bodies = solid.ToDictionary(c => c, c => c.GetComponentInParent<Rigidbody2D>());
+            if (contacts.Count == 0 && bodies.Values.All(b => b == null))
+            {
+                return;
+            }
+            var quads = new Dictionary<Collider2D, Vector2[]>();
+            Vector2[] Quad(Collider2D c) => quads.TryGetValue(c, out Vector2[] q) ? q : quads[c] = c.WorldQuad();
+            foreach (Collider2D a in solid.Where(c => bodies[c] != null))
+            {
+                foreach (Collider2D b in solid)
+                {
+                    bool seen = bodies[b] != null && touching.Contains((b, a));
+                    if (bodies[b] != bodies[a] && !seen && QuadsOverlap(Quad(a), Quad(b)))
+                    {
+                        touching.Add((a, b));
+                    }
+                }
+            }
+            foreach ((Collider2D a, Collider2D b) in touching.Where(p => !contacts.Contains(p) && !contacts.Contains((p.Item2, p.Item1))).ToList())
+            {
+                CollisionEnter(a, bodies[a], b);
+                CollisionEnter(b, bodies[b], a);
+            }
+            contacts = touching;
+        }
+
+        private static void CollisionEnter(Collider2D self, Rigidbody2D body, Collider2D other)
+        {
+            var collision = new Collision2D { collider = other };
+            foreach (GameObject go in new[] { self.gameObject, body?.gameObject }.Distinct().Where(g => g != null))
+            {
+                foreach (MonoBehaviour script in go.GetComponents<MonoBehaviour>())
+                {
+                    PlayerLoop.CallMessage(script, "OnCollisionEnter2D", new object[] { collision });
+                }
+            }
+        }
 
         private static IEnumerable<Collider2D> InMask(int layerMask) => LiveColliders().Where(c => (layerMask & (1 << c.gameObject.layer)) != 0);
 
@@ -207,6 +271,9 @@ namespace UnityEngine
             return false;
         }
 
+        // How far apart (in world units) two shapes may be and still only touch: float rounding of their corners.
+        private const float Touch = 1e-3f;
+
         internal static bool QuadsOverlap(Vector2[] a, Vector2[] b)
         {
             return !HasSeparatingAxis(a, b) && !HasSeparatingAxis(b, a);
@@ -217,11 +284,11 @@ namespace UnityEngine
             for (int i = 0; i < a.Length; i++)
             {
                 Vector2 edge = a[(i + 1) % a.Length] - a[i];
-                var axis = new Vector2(-edge.y, edge.x);
-                if (axis.sqrMagnitude < 1e-12f)
+                if (edge.sqrMagnitude < 1e-12f)
                 {
                     continue;
                 }
+                Vector2 axis = new Vector2(-edge.y, edge.x).normalized;
                 float minA = float.MaxValue, maxA = float.MinValue, minB = float.MaxValue, maxB = float.MinValue;
                 foreach (Vector2 p in a)
                 {
@@ -235,7 +302,8 @@ namespace UnityEngine
                     minB = MathF.Min(minB, d);
                     maxB = MathF.Max(maxB, d);
                 }
-                if (maxA < minB || maxB < minA)
+                // Boxes that only touch (along an edge or at a corner) do not overlap, as in Unity.
+                if (maxA <= minB + Touch || maxB <= minA + Touch)
                 {
                     return true;
                 }
