@@ -89,6 +89,8 @@ namespace Launcher
                 Game.Board.Colors colors = (Game.Board.Colors)c;
                 colors.StationColorPool = new[] { Color.red, Color.blue, Color.green, Color.yellow, Color.cyan, Color.magenta, new Color(1f, 0.5f, 0f), new Color(0.5f, 0f, 1f) };
                 colors.StationColorRequireContrastMaterial = new bool[colors.StationColorPool.Length];
+                // The UI palette's colours that tell a graph's two datasets apart (this game's and the benchmark's).
+                (colors.UiSecondaryColor, colors.UiOrange) = (new Color(0.3f, 0.7f, 1f), new Color(1f, 0.5f, 0f));
             }),
             (typeof(ResearchController), c => ((ResearchController)c).StringTable = new LocalizedStringTable("Research")),
             // The event whose programmer sound plays each narration by its key.
@@ -114,7 +116,15 @@ namespace Launcher
             (typeof(TMPro.TMP_InputField), c => ((UnityEngine.UI.Selectable)c).image = c.gameObject.AddComponent<UnityEngine.UI.Image>()),
             // The text that text fields without an object of their own get (made before the error message's text).
             (typeof(TMPro.TextMeshProUGUI), c => { }),
-            (typeof(Game.LevelEditor.SettingsPanel), c => ((Game.LevelEditor.SettingsPanel)c).ErrorMessage = Child(c.gameObject, typeof(TMPro.TextMeshProUGUI))),
+            // The editor's settings panel; its texts are entries of the UI table (the dialog it opens waits for them).
+            (typeof(Game.LevelEditor.SettingsPanel), c =>
+            {
+                ((Game.LevelEditor.SettingsPanel)c).ErrorMessage = Child(c.gameObject, typeof(TMPro.TextMeshProUGUI));
+                foreach (FieldInfo f in c.GetType().GetFields().Where(f => f.FieldType == typeof(Utils.CachedLocalizedString)))
+                {
+                    f.SetValue(c, new Utils.CachedLocalizedString("UI", f.Name));
+                }
+            }),
             // The main menu's tabs: 0 the maps list, 1 the current game, 2 the options, 3 add game.
             (typeof(Game.Hud.MainMenu.Pages.TabController), c => Set(c, "tabConfiguration",
                 new Game.Hud.MainMenu.MainTabLayer { Tabs = new[] { typeof(Game.Hud.MainMenu.Pages.MapsMenu), typeof(Game.Hud.MainMenu.Pages.MenuPage), typeof(Game.Hud.MainMenu.Pages.OptionsPage), typeof(Game.Hud.MainMenu.Pages.MenuPage) }
@@ -136,6 +146,19 @@ namespace Launcher
                 Set(c, "subTabConfiguration", new Game.Hud.MainMenu.SubTabLayer { SubTabs = tabs.ToArray(), DeactiveTabWhenHidden = true,
                     SubTabSelector = Child(c.gameObject, typeof(Game.Hud.MainMenu.Pages.TabSelector)).GetComponent<Game.Hud.MainMenu.Pages.TabSelector>() });
             }),
+            // The menu's message log is closed until the player opens it (MenuController.MessageLogShown).
+            (typeof(Game.Hud.MessageLogPanel), c => c.gameObject.SetActive(false)),
+            // The editor's waves setup: a left panel (closed with the others) holding its phase list and the list of
+            // the contracts in the shown phase.
+            (typeof(Game.LevelEditor.RushHour.WaveOnsetPhasesPanel), c =>
+            {
+                c.gameObject.AddComponent<Game.Hud.Menu.LeftPanel>();
+                Set(c, "waveOnsetPhasesList", Child(c.gameObject, typeof(Game.LevelEditor.WaveOnsetPhasesList)).GetComponent<Game.LevelEditor.WaveOnsetPhasesList>());
+                Set(c, "waveOnsetPhaseContractList", Child(c.gameObject, typeof(Game.LevelEditor.RushHour.WaveOnsetPhaseContractList)).GetComponent<Game.LevelEditor.RushHour.WaveOnsetPhaseContractList>());
+            }),
+            // The modals that the code opens by type: placeholder prefabs carrying the game's own modal component.
+            (typeof(Game.Hud.ModalDialogUiController), c => ((Game.Hud.ModalDialogUiController)c).ModalPrefabs = new[] { typeof(Game.Hud.Modals.GenericModal), typeof(VictoryScreenRushHour) }
+                .Select(t => (Game.Hud.Modals.AbstractModal)Prefab(t.Name, t).GetComponent(t)).ToArray()),
             // A colour picker and its label for each station sign colour.
             (typeof(Game.Hud.MainMenu.Pages.OptionsPage), c =>
             {
@@ -215,6 +238,32 @@ namespace Launcher
                 Set(c, "m_CancelRebindAction", UnityEngine.InputSystem.InputActionReference.Create(InputActionsAsset.FindAction("UIEvents/Cancel")));
                 Set(c, "m_StringTable", new LocalizedStringTable("UI"));
                 Set(c, "m_FallbackLocale", UnityEngine.Localization.Settings.LocalizationSettings.AvailableLocales.Locales.First(l => l.Identifier.Code == "en"));
+            }),
+            // A star bar's three thresholds (stars at three values), each with its own texts, marks, stars and particles.
+            (typeof(StarRewardBar), c =>
+            {
+                FieldInfo field = c.GetType().GetField("starThresholds", BindingFlags.Instance | BindingFlags.NonPublic);
+                System.Collections.IList stars = (System.Collections.IList)Activator.CreateInstance(field.FieldType);
+                Type star = field.FieldType.GetGenericArguments()[0];
+                for (int i = 0; i < 3; i++)
+                {
+                    object threshold = Activator.CreateInstance(star);
+                    foreach (FieldInfo part in star.GetFields().Where(p => typeof(Object).IsAssignableFrom(p.FieldType)))
+                    {
+                        GameObject go = new GameObject(part.Name, typeof(RectTransform));
+                        go.transform.SetParent(c.transform, false);
+                        part.SetValue(threshold, part.FieldType == typeof(GameObject) ? go : go.GetComponent(part.FieldType) ?? go.AddComponent(part.FieldType));
+                    }
+                    stars.Add(threshold);
+                }
+                field.SetValue(c, stars);
+            }),
+            // The rush hour screen lists the unlocked build items in their section of its content (shown once set).
+            (typeof(VictoryScreenRushHour), c =>
+            {
+                GameObject section = (GameObject)Get(c, "unlockedBuildItemsSection");
+                section.transform.SetParent(((VictoryScreenRushHour)c).Content.transform, false);
+                ((Component)Get(c, "unlockedBuildItemList")).transform.SetParent(section.transform, false);
             }),
             // A sprite slot for each level of detail; the art is missing, so the slots stay empty.
             (typeof(Game.BoardPoint), c => ((Game.BoardPoint)c).Sprites = new Sprite[3]),
@@ -563,9 +612,9 @@ namespace Launcher
         {
             Type t = f.FieldType;
             bool prefabType = t == typeof(GameObject) || typeof(Component).IsAssignableFrom(t) && !t.IsAbstract && !typeof(Transform).IsAssignableFrom(t);
-            // By type only for the game's own components (a board view, a builder): an engine part such as a collider
-            // is the object's own one, never another prefab's.
-            bool gameType = t.Assembly == typeof(Controllers).Assembly;
+            // By type only for the game's own components (a board view, a builder): an engine part such as a collider,
+            // or a UI view such as a button or a checkbox, is the object's own one, never another prefab's.
+            bool gameType = t.Assembly == typeof(Controllers).Assembly && !typeof(Game.Controller.AbstractUiView).IsAssignableFrom(t);
             return prefabType && (f.Name.IndexOf("prefab", StringComparison.OrdinalIgnoreCase) >= 0 || prefabsByType.ContainsKey(t) && gameType);
         }
 

@@ -54,7 +54,8 @@ namespace Game.Story
                         chapter.OnAnotherActiveChapterUpdate(activeChapter);
                     }
                 }
-                if (activeChapter.IsFinished())
+                // A waiting chapter may have ended the active one above (WaveFailedChapter skips it for game over).
+                if (activeChapter?.IsFinished() == true)
                 {
                     // A reusable chapter stays registered and can activate again, whereas a
                     // finished one is destroyed and removed.

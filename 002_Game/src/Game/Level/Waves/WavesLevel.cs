@@ -378,13 +378,15 @@ namespace Game.Level.Waves
                         Debug.LogWarning($"Can not convert train reporting number {train.ReportingNumber} to number even after using only digits of it ({num})");
                         continue;
                     }
+                    // Offered, as the editor's contracts are here: the waves schedule its trains (StartWaveChapter), so
+                    // the contract neither schedules its own nor resets the wave ordinal chosen above.
                     var contract = Ctx.Deps.ContractController.CreateContractFromPrototype(train, train.TrainType,
                         train.ScheduledVisits.First().Station,
                         train.ReuseMode, num.Value.ToString(),
                         train.TrainType == TrainType.COMMUTER,
                         TimeSpan.FromHours(1), MaxWaveOrdinal, null,
                         2000, 50, 50,
-                        33);
+                        33, status: ContractStatus.OFFERED);
                     train.ContractLeg = contract.Legs.Single();
                     train.ContractLeg.Prototype = train;
                     train.IsPrototype = true;
