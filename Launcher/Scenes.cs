@@ -75,7 +75,8 @@ namespace Launcher
 
         // What the saved main scene holds beyond blank objects: values set on its objects, and the parts that the code
         // finds on them or under them (beside itself, by index). The scene's object of each type is used, else one is
-        // made; the SceneManager hands it to every field of that type.
+        // made under the Controllers object: one of its kind, which the SceneManager hands to every field of that type
+        // (a widget field that these leave empty gets an object of its own).
         private static readonly (Type Type, Action<Component> Set)[] MainSceneParts =
         {
             (typeof(LocalizationController), c =>
@@ -106,13 +107,33 @@ namespace Launcher
                 i.BlendCamera = Child(i.gameObject, typeof(Cinemachine.CinemachineVirtualCamera)).GetComponent<Cinemachine.CinemachineVirtualCamera>();
             }),
             (typeof(Game.Hud.StationSignUi), c => c.gameObject.AddComponent<Game.Hud.BoardViewJuice>()),
+            // The board destroys everything under it when it is cleared: its canvas group sits on itself and the path
+            // decoration it copies is a prefab.
+            (typeof(GameBoard), c =>
+            {
+                Set(c, "gameBoardGroup", c.gameObject.AddComponent<CanvasGroup>());
+                ((GameBoard)c).PathDecoration = (PathDecoration)PrefabFor(typeof(PathDecoration));
+            }),
             (typeof(Game.Hud.TrackSelector), c => Children(c, 11, typeof(UIElements.MultiTargetButton), typeof(Game.Hud.Tooltip))),
-            (typeof(UnityEngine.UI.Button), c => c.gameObject.AddComponent<Game.Hud.Tooltip>()),
-            (typeof(UIElements.MultiTargetToggle), c => c.gameObject.AddComponent<Game.Hud.Tooltip>()),
-            (typeof(TMPro.TMP_InputField), c => ((UnityEngine.UI.Selectable)c).image = c.gameObject.AddComponent<UnityEngine.UI.Image>()),
-            // The text that text fields without an object of their own get (made before the error message's text).
-            (typeof(TMPro.TextMeshProUGUI), c => { }),
-            (typeof(Game.LevelEditor.SettingsPanel), c => ((Game.LevelEditor.SettingsPanel)c).ErrorMessage = Child(c.gameObject, typeof(TMPro.TextMeshProUGUI))),
+            // The editor's share panel: its share and copy buttons and its two store toggles carry a tooltip beside them.
+            (typeof(Game.Hud.MainMenu.ShareLevelPanel), c =>
+            {
+                foreach (var (field, type) in new[] { ("ShareButton", typeof(UnityEngine.UI.Button)), ("CopyButton", typeof(UnityEngine.UI.Button)), ("WorkshopToggle", typeof(UIElements.MultiTargetToggle)), ("ModioToggle", typeof(UIElements.MultiTargetToggle)) })
+                {
+                    Set(c, field, Child(c.gameObject, type, typeof(Game.Hud.Tooltip)).GetComponent(type));
+                }
+            }),
+            // The editor's map settings: the error message's text; the modes in the order of its Mode (timetable, endless,
+            // rush hour) and the difficulties by their value (0 to 5 pips).
+            (typeof(Game.LevelEditor.SettingsPanel), c =>
+            {
+                Game.LevelEditor.SettingsPanel panel = (Game.LevelEditor.SettingsPanel)c;
+                panel.ErrorMessage = Child(c.gameObject, typeof(TMPro.TextMeshProUGUI));
+                panel.ModeDropdown = Dropdown(c, "Timetable", "Endless", "Rush Hour");
+                panel.Difficulty = Dropdown(c, "0", "1", "2", "3", "4", "5");
+            }),
+            // The editor's start time: the minute of the hour.
+            (typeof(Game.Time.TimeSlider), c => Set(c, "timeMinutesSlider", Slider(c, 0f, 59f, true))),
             // The main menu's tabs: 0 the maps list, 1 the current game, 2 the options, 3 add game.
             (typeof(Game.Hud.MainMenu.Pages.TabController), c => Set(c, "tabConfiguration",
                 new Game.Hud.MainMenu.MainTabLayer { Tabs = new[] { typeof(Game.Hud.MainMenu.Pages.MapsMenu), typeof(Game.Hud.MainMenu.Pages.MenuPage), typeof(Game.Hud.MainMenu.Pages.OptionsPage), typeof(Game.Hud.MainMenu.Pages.MenuPage) }
@@ -127,12 +148,31 @@ namespace Launcher
                     Set(c, field, page);
                 }
             }),
-            // A colour picker and its label for each station sign colour.
+            // A colour picker and its label for each station sign colour. The dropdowns whose options the page does not
+            // fill itself list them in the order of its lists (the window modes: full-screen window, windowed); the sliders span
+            // the settings' ranges: volumes in decibels, the UI scale setting, the connector search limit in cells and
+            // the zoom past which the board shows its farthest level of detail.
             (typeof(Game.Hud.MainMenu.Pages.OptionsPage), c =>
             {
                 Set(c, "colorsStationSigns", Children<Game.Hud.ColorPickerPreview>(c, 8));
                 Set(c, "colorsStationSignsLabels", Children<TMPro.TextMeshProUGUI>(c, 8));
+                Set(c, "windowModeDropdown", Dropdown(c, "Full-screen window", "Windowed"));
+                foreach (string field in new[] { "defaultSecondaryAction", "emptySpaceSecondaryAction", "preferredBulldozingAction" })
+                {
+                    Set(c, field + "Dropdown", Dropdown(c, ((System.Collections.IEnumerable)Get(c, field + "Options")).Cast<object>().Select(o => o.ToString()).ToArray()));
+                }
+                Set(c, "platformOrdering", Dropdown(c, ((System.Collections.IEnumerable)Get(c, "platformOrderingOptions")).Cast<object>().Select(o => o.ToString()).ToArray()));
+                foreach (string field in new[] { "masterVolumeSlider", "uiVolumeSlider", "alertsVolumeSlider", "musicVolumeSlider", "ambientVolumeSlider", "voiceVolumeSlider" })
+                {
+                    Set(c, field, Slider(c, -80f, 0f, false));
+                }
+                Set(c, "uIScaleSlider", Slider(c, 15f, 100f, false));
+                Set(c, "connectorSearchLimit", Slider(c, 10f, 200f, true));
+                Set(c, "lodZoomTreshold", Slider(c, 1400f, 5000f, false));
             }),
+            // Mirror: a networked component carries its NetworkIdentity beside it.
+            (typeof(Multiplayer.Controllers.NetworkServerController), c => c.gameObject.AddComponent<Mirror.NetworkIdentity>()),
+            (typeof(Multiplayer.Controllers.NetworkClientController), c => c.gameObject.AddComponent<Mirror.NetworkIdentity>()),
         };
 
         // What the saved prefabs hold beyond blank objects: set on each of their objects of the type.
@@ -362,6 +402,10 @@ namespace Launcher
 
         private static readonly Dictionary<Type, GameObject> prefabsByType = new Dictionary<Type, GameObject>();
 
+        // A prefab made for a prefab field (an item a list instantiates) serves the prefab fields of its type only: a
+        // widget field of that type elsewhere (a checkbox, a toggle) is the object's own.
+        private static readonly Dictionary<Type, GameObject> madePrefabs = new Dictionary<Type, GameObject>();
+
         // The first scene: the Controllers object that SceneController.Awake publishes (with the EventManager and the
         // AnalyticsController that it and its Awake reach), the SceneController with its GoGController, the
         // ModController. --disableMods: the ModController is saved disabled, so its Start (which loads the mods) never runs.
@@ -454,6 +498,21 @@ namespace Launcher
             return Enumerable.Range(0, count).Select(i => Child(parent.gameObject, typeof(T)).GetComponent<T>()).ToArray();
         }
 
+        private static TMPro.TMP_Dropdown Dropdown(Component parent, params string[] options)
+        {
+            TMPro.TMP_Dropdown dropdown = Child(parent.gameObject, typeof(TMPro.TMP_Dropdown)).GetComponent<TMPro.TMP_Dropdown>();
+            dropdown.AddOptions(options.Select(o => new TMPro.TMP_Dropdown.OptionData(o)).ToList());
+            return dropdown;
+        }
+
+        private static UnityEngine.UI.Slider Slider(Component parent, float min, float max, bool wholeNumbers)
+        {
+            UnityEngine.UI.Slider slider = Child(parent.gameObject, typeof(UnityEngine.UI.Slider)).GetComponent<UnityEngine.UI.Slider>();
+            Set(slider, "m_WholeNumbers", wholeNumbers);
+            (slider.minValue, slider.maxValue) = (min, max);
+            return slider;
+        }
+
         private static Material[] Materials(int count)
         {
             return Enumerable.Range(0, count).Select(i => new Material((Shader)null)).ToArray();
@@ -509,10 +568,10 @@ namespace Launcher
 
         private static Object PrefabFor(Type type)
         {
-            if (!prefabsByType.TryGetValue(type, out GameObject go))
+            if (!prefabsByType.TryGetValue(type, out GameObject go) && !madePrefabs.TryGetValue(type, out go))
             {
-                go = Prefab(type.Name, type == typeof(GameObject) ? new Type[0] : new[] { type });
-                prefabsByType[type] = go;
+                go = Prefab(type.Name, false, type == typeof(GameObject) ? new Type[0] : new[] { type });
+                madePrefabs[type] = go;
             }
             return type == typeof(GameObject) ? go : go.GetComponent(type);
         }

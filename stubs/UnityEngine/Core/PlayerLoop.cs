@@ -217,11 +217,15 @@ namespace UnityEngine
             {
                 result.AddRange(LiveGameObjects.Where(g => includeInactive || g.activeInHierarchy));
             }
-            foreach (GameObject go in LiveGameObjects.ToList())
+            // The type is checked before the (deeper) active state: most objects carry no such component.
+            foreach (GameObject go in gameObjects.ToArray())
             {
-                if (includeInactive || go.activeInHierarchy)
+                foreach (Component c in go.components)
                 {
-                    result.AddRange(go.LiveComponents.Where(type.IsInstanceOfType));
+                    if (!c.destroyed && type.IsInstanceOfType(c) && !go.destroyed && (includeInactive || go.activeInHierarchy))
+                    {
+                        result.Add(c);
+                    }
                 }
             }
             result.AddRange(scriptableObjects.Where(s => !s.destroyed && type.IsInstanceOfType(s)));

@@ -225,9 +225,17 @@ namespace UnityEngine.SceneManagement
 
     internal static class SceneReferenceFiller
     {
+        // What Unity's editor puts behind a reference of an abstract kind: a graphic is an Image, a text a TextMeshProUGUI.
+        private static readonly Type[] MadeForAbstract = { typeof(UnityEngine.UI.Image), typeof(TMPro.TextMeshProUGUI) };
+
         public static void Fill(Scene scene)
         {
-            Dictionary<Type, Object> placeholders = new Dictionary<Type, Object>();
+            // The scene's controllers: the scripts its builder put on its root objects and directly under them (not the
+            // engine's parts beside them, such as a canvas group, nor UI widgets), each one object of its kind that every
+            // field of its type shares.
+            List<Component> controllers = scene.GetRootGameObjects().SelectMany(g => g.transform.ChildList.Select(t => t.gameObject).Prepend(g))
+                .SelectMany(g => g.LiveComponents).Where(c => c is MonoBehaviour && !(c is UnityEngine.EventSystems.UIBehaviour)).ToList();
+            Dictionary<Type, Object> assets = new Dictionary<Type, Object>();
             HashSet<Component> done = new HashSet<Component>();
             bool more = true;
             while (more)
@@ -238,12 +246,12 @@ namespace UnityEngine.SceneManagement
                 {
                     done.Add(c);
                     more = true;
-                    FillObject(c, scene, placeholders);
+                    FillObject(c, controllers, assets);
                 }
             }
         }
 
-        private static void FillObject(Component c, Scene scene, Dictionary<Type, Object> placeholders)
+        private static void FillObject(Component c, List<Component> controllers, Dictionary<Type, Object> assets)
         {
             foreach (FieldInfo f in ObjectCloner.SerializedFields(c.GetType()))
             {
@@ -257,15 +265,18 @@ namespace UnityEngine.SceneManagement
                     {
                         continue;
                     }
+                    // A stand-in's private reference (a cache, such as a graphic's own rect) is not saved with the scene.
+                    if (!f.IsPublic && !f.IsDefined(typeof(SerializeField), true))
+                    {
+                        continue;
+                    }
                     // A reference to an input action exists only for an action of an actions asset: a field
                     // the scene set to none stays empty.
                     if (t == typeof(UnityEngine.InputSystem.InputActionReference))
                     {
                         continue;
                     }
-                    // A transform field gets a child of its own, not some other object's transform.
-                    bool ownTransform = t == typeof(Transform) || t == typeof(RectTransform);
-                    Object found = (ownTransform ? null : FindInScene(t, scene, placeholders)) ?? MakePlaceholder(t, f.Name, c, placeholders);
+                    Object found = FindShared(t, c, controllers, assets) ?? MakeOwn(t, f.Name, c, assets);
                     if (found != null)
                     {
                         f.SetValue(c, found);
@@ -316,54 +327,49 @@ namespace UnityEngine.SceneManagement
             return record;
         }
 
-        private static Object FindInScene(Type t, Scene scene, Dictionary<Type, Object> placeholders)
+        // A component beside the owner or above it (an item pointing at its list), else the scene's controller of that
+        // type; an asset (a ScriptableObject) is one for the whole scene. A GameObject, a transform and any other
+        // component (a widget: a selectable, a text, an image, a checkbox...) get objects of their own under the owner
+        // (MakeOwn), as the saved scene holds each field's own.
+        private static Object FindShared(Type t, Component owner, List<Component> controllers, Dictionary<Type, Object> assets)
         {
-            if (placeholders.TryGetValue(t, out Object existing))
+            if (assets.TryGetValue(t, out Object asset))
             {
-                return existing;
+                return asset;
             }
-            if (!typeof(Component).IsAssignableFrom(t))
+            if (!typeof(Component).IsAssignableFrom(t) || typeof(Transform).IsAssignableFrom(t))
             {
                 return null;
             }
-            return scene.GetRootGameObjects().SelectMany(g => g.GetComponentsInChildren<Component>(true)).FirstOrDefault(t.IsInstanceOfType);
+            return owner.gameObject.SelfAndAncestors(true).SelectMany(g => g.LiveComponents).FirstOrDefault(t.IsInstanceOfType)
+                ?? controllers.FirstOrDefault(t.IsInstanceOfType);
         }
 
-        private static Object MakePlaceholder(Type t, string fieldName, Component owner, Dictionary<Type, Object> placeholders)
+        private static Object MakeOwn(Type t, string fieldName, Component owner, Dictionary<Type, Object> assets)
         {
-            Object made = null;
-            if (t == typeof(GameObject))
+            if (t == typeof(GameObject) || typeof(Component).IsAssignableFrom(t))
             {
-                GameObject go = new GameObject(fieldName);
+                Type made = t.IsAbstract ? MadeForAbstract.FirstOrDefault(t.IsAssignableFrom) : t;
+                if (made == null)
+                {
+                    return null;
+                }
+                GameObject go = new GameObject(fieldName, t == typeof(Transform) || t == typeof(GameObject) ? new Type[0] : new[] { typeof(RectTransform) });
                 go.transform.SetParent(owner.transform, false);
-                return go;
+                return t == typeof(GameObject) ? go : typeof(Transform).IsAssignableFrom(t) ? go.transform : go.AddComponent(made);
             }
-            if (t == typeof(Transform) || t == typeof(RectTransform))
+            if (typeof(ScriptableObject).IsAssignableFrom(t) && !t.IsAbstract)
             {
-                GameObject go = new GameObject(fieldName, t == typeof(RectTransform) ? new[] { typeof(RectTransform) } : new Type[0]);
-                go.transform.SetParent(owner.transform, false);
-                return go.transform;
+                Object made = ScriptableObject.CreateInstance(t);
+                assets[t] = made;
+                return made;
             }
-            if (typeof(Component).IsAssignableFrom(t) && !t.IsAbstract)
-            {
-                GameObject go = new GameObject(t.Name, typeof(RectTransform));
-                go.transform.SetParent(owner.transform.root, false);
-                made = go.AddComponent(t);
-            }
-            else if (typeof(ScriptableObject).IsAssignableFrom(t) && !t.IsAbstract)
-            {
-                made = ScriptableObject.CreateInstance(t);
-            }
-            else if (t == typeof(Material))
+            if (t == typeof(Material))
             {
                 // A material asset without art: a blank one of its own for each field.
                 return new Material((Shader)null) { name = fieldName };
             }
-            if (made != null)
-            {
-                placeholders[t] = made;
-            }
-            return made;
+            return null;
         }
     }
 }
