@@ -127,6 +127,21 @@ namespace Launcher
                     Set(c, field, page);
                 }
             }),
+            // The info panels' three containers (on the left, on the right, on the board), each with a prefab for each kind
+            // of info panel: the view and the draggable panel that InfoPanelView.Init finds beside it (see NestedParts).
+            (typeof(Game.Hud.InGame.PanelControllers.InfoPanelsController), c =>
+            {
+                List<Game.Hud.InGame.InfoPanel.InfoPanelView> prefabs = typeof(Controllers).Assembly.GetTypes()
+                    .Where(t => typeof(Game.Hud.InGame.InfoPanel.InfoPanelView).IsAssignableFrom(t) && !t.IsAbstract)
+                    .Select(t => (Game.Hud.InGame.InfoPanel.InfoPanelView)Prefab(t.Name, false, new[] { t, NestedParts.First(p => p.View.IsAssignableFrom(t)).Beside }).GetComponent(t)).ToList();
+                foreach (var (field, location) in new[] { ("infoPanelsContainerLeft", Game.Hud.InGame.InfoPanel.InfoPanelModel.PanelLocation.Left), ("infoPanelsContainerRight", Game.Hud.InGame.InfoPanel.InfoPanelModel.PanelLocation.Right), ("infoPanelsContainerBoard", Game.Hud.InGame.InfoPanel.InfoPanelModel.PanelLocation.Board) })
+                {
+                    Component container = Child(c.gameObject, typeof(Game.Hud.InGame.InfoPanel.InfoPanelsContainer)).GetComponent<Game.Hud.InGame.InfoPanel.InfoPanelsContainer>();
+                    Set(container, "panelsAnchor", location);
+                    Set(container, "infoPanelPrefabs", prefabs);
+                    Set(c, field, container);
+                }
+            }),
             // A colour picker and its label for each station sign colour.
             (typeof(Game.Hud.MainMenu.Pages.OptionsPage), c =>
             {
@@ -183,8 +198,20 @@ namespace Launcher
             }),
             // The station info panel's platform checkboxes are navigated (turned off there) through a NavigationUI beside them.
             (typeof(Game.Hud.InGame.InfoPanel.Variants.StationInfoPanelView), c => ((Component)Get(c, "panelSettingsCheckboxPrefab")).gameObject.AddComponent<UIElements.NavigationUI>()),
+            // A contract's endless checkbox explains itself in a tooltip beside it.
+            (typeof(Game.Hud.InGame.InfoPanel.Variants.ContractDetailView), c => ((Component)Get(c, "endlessCheckbox")).gameObject.AddComponent<Game.Hud.Tooltip>()),
+            // The contract editor's train type checkboxes (commuter, urban, intercity, freight, regional) and a vehicle
+            // icon for each vehicle code (the font's glyphs are art: blank).
+            (typeof(Game.Hud.InGame.InfoPanel.Variants.ContractEditorView), c => Set(c, "trainTypeCheckboxes", FilledChildren<UIElements.CustomCheckbox>(c, 5).ToList())),
+            (typeof(Game.Hud.InGame.InfoPanel.TrainVehicleButton), c => Set(c, "vehicleIcons", Enum.GetNames(typeof(Game.Hud.InGame.InfoPanel.Variants.VehicleCode)).Select(n => "").ToList())),
+            // An office's configuration picks the office's station.
+            (typeof(Game.Building.Office.FocusView.ContractOfficeConfigurationViewBase), c => ((Game.Automation.SelectObject)Get(c, "stationSelector")).Type = Game.Automation.SelectObject.SelectType.Station),
             // A sprite slot for each level of detail; the art is missing, so the slots stay empty.
             (typeof(Game.BoardPoint), c => ((Game.BoardPoint)c).Sprites = new Sprite[3]),
+            (typeof(Game.Placeables.ILodSpriteHolder), c => SerializedFields(c.GetType()).FirstOrDefault(f => f.Name == "sprites")?.SetValue(c, new Sprite[3])),
+            // A sensor sits off its track; its collider covers half a cell, down to the track point where its bulldozer
+            // looks it up.
+            (typeof(BoardTrackAccessory), c => ((Game.BoardPoint)c).Collider.size = new Vector2(48f, 48f)),
             (typeof(BoardSemaphore), c =>
             {
                 BoardSemaphore semaphore = (BoardSemaphore)c;
@@ -270,7 +297,8 @@ namespace Launcher
             ("Placeables/Game Icons/Offered Contract Icon.prefab", new[] { typeof(Game.GameIcons.OfferedContract.OfferedContractIconView) }),
             ("Placeables/Game Icons/Train Reuse Confirmation icon.prefab", new[] { typeof(Game.GameIcons.TrainReuseConfirmationIcon.TrainReuseConfirmationIcon) }),
             ("Placeables/Game Icons/Custom Contract Icon.prefab", new[] { typeof(Game.GameIcons.CustomContract.CustomContractIconView) }),
-            ("Placeables/Game Icons/Train Reward Icon.prefab", new[] { typeof(Game.GameIcons.TrainReward.TrainRewardIcon) }),
+            // The reward icon grows with the zoom as it flies, has a tooltip and gives click juice, all beside itself.
+            ("Placeables/Game Icons/Train Reward Icon.prefab", new[] { typeof(Game.GameIcons.TrainReward.TrainRewardIcon), typeof(Game.Hud.ScaleWithZoom), typeof(Game.Hud.Tooltip), typeof(Game.Hud.ButtonJuice) }),
             ("Placeables/Game Icons/Demand Icon.prefab", new[] { typeof(Game.GameIcons.Demand.DemandIcon) }),
             ("Placeables/Game Icons/Incident Marker.prefab", new[] { typeof(Game.GameIcons.GameIcon) }),
             ("Placeables/Task Icon.prefab", new[] { typeof(Game.Tasks.Visuals.TaskBoardIcon) }),
@@ -358,6 +386,18 @@ namespace Launcher
             ("Assets/Mods/EndlessHints/Prefabs/Happy Passengers DLC Hint Message.prefab", Type.EmptyTypes),
             ("Assets/Mods/EndlessHints/Prefabs/Offered Contracts Hint Message.prefab", Type.EmptyTypes),
             ("Assets/Mods/EndlessHints/Prefabs/Trial Train Hint Message.prefab", Type.EmptyTypes),
+        };
+
+        // A view that a prefab holds as a nested prefab carries that prefab's other part beside it (the first that
+        // applies): a timeline part's train stop view its stop row, an info panel its draggable panel (with a title bar
+        // where the view looks one up), also inside another panel (a contract editor's detail, a visit's station panel).
+        private static readonly (Type View, Type Beside)[] NestedParts =
+        {
+            (typeof(Game.FocusViews.Placeables.TrainStopView), typeof(TrainStop)),
+            (typeof(Game.Hud.InGame.InfoPanel.Variants.StationInfoPanelView), typeof(Game.Hud.InGame.InfoPanel.InfoPanelWithTitlebarView)),
+            (typeof(Game.Hud.InGame.InfoPanel.Variants.ExpectDelaysInfoPanelView), typeof(Game.Hud.InGame.InfoPanel.InfoPanelWithTitlebarView)),
+            (typeof(Mods.MusicPlayer.MusicPlayerPanelView), typeof(Game.Hud.InGame.InfoPanel.InfoPanelWithTitlebarView)),
+            (typeof(Game.Hud.InGame.InfoPanel.InfoPanelView), typeof(Game.Hud.InGame.InfoPanel.DraggableInfoPanelView)),
         };
 
         private static readonly Dictionary<Type, GameObject> prefabsByType = new Dictionary<Type, GameObject>();
@@ -454,6 +494,17 @@ namespace Launcher
             return Enumerable.Range(0, count).Select(i => Child(parent.gameObject, typeof(T)).GetComponent<T>()).ToArray();
         }
 
+        // Children made by a prefab part, their own references filled as the prefab's are.
+        private static T[] FilledChildren<T>(Component parent, int count) where T : Component
+        {
+            T[] children = Children<T>(parent, count);
+            foreach (T child in children)
+            {
+                Fill(child.gameObject);
+            }
+            return children;
+        }
+
         private static Material[] Materials(int count)
         {
             return Enumerable.Range(0, count).Select(i => new Material((Shader)null)).ToArray();
@@ -483,8 +534,10 @@ namespace Launcher
 
         private static GameObject Prefab(string name, bool servesFields, Type[] components)
         {
-            // A board node finds its animator beside itself.
-            if (components.Any(t => typeof(Game.BoardNode).IsAssignableFrom(t)) && !components.Contains(typeof(Game.BoardObjectAnimator)))
+            // A board object finds its animator beside itself: a board node by GetComponent, a buildable view (an office,
+            // a sensor, a circuit) by its field; the animator finds the object beside itself.
+            if (components.Any(t => typeof(Game.BoardNode).IsAssignableFrom(t) || SerializedFields(t).Any(f => f.FieldType == typeof(Game.BoardObjectAnimator)))
+                && !components.Contains(typeof(Game.BoardObjectAnimator)))
             {
                 components = components.Append(typeof(Game.BoardObjectAnimator)).ToArray();
             }
@@ -579,7 +632,9 @@ namespace Launcher
 
         private static object Blank(FieldInfo f, Component owner, GameObject prefab)
         {
-            Type t = f.FieldType;
+            // A field of an abstract widget type holds a plain one of its own: a text (a board view's world-space text),
+            // an image.
+            Type t = f.FieldType == typeof(TMPro.TMP_Text) ? typeof(TMPro.TextMeshPro) : f.FieldType == typeof(UnityEngine.UI.Graphic) ? typeof(UnityEngine.UI.Image) : f.FieldType;
             // A reference to a component of the owner's own kind (a linked icon, a parent item) is another object that
             // the placeholder does not have: it stays empty.
             if (t.IsInstanceOfType(owner))
@@ -595,6 +650,11 @@ namespace Launcher
                 }
                 GameObject child = new GameObject(f.Name, typeof(RectTransform));
                 child.transform.SetParent(owner.transform, false);
+                Type beside = NestedParts.FirstOrDefault(p => p.View.IsAssignableFrom(t)).Beside;
+                if (beside != null)
+                {
+                    child.AddComponent(beside);
+                }
                 return t == typeof(GameObject) ? child : typeof(Transform).IsAssignableFrom(t) ? child.transform : child.AddComponent(t);
             }
             // A reference to an input action exists only for an action: a prefab saves none.

@@ -18,6 +18,7 @@ namespace Game.Hud.InGame.BottomBar.Variants
         [SerializeField] private NormalButton addLegButton;
         [SerializeField] private NormalButton removeLegButton;
         [SerializeField] private NormalButton generateWaypointsButton;
+        [SerializeField] private Schedule.TrainStops trainStops;
 
         private ContractFocusBottomBarPlaceable contractPlaceable;
 
@@ -53,6 +54,9 @@ namespace Game.Hud.InGame.BottomBar.Variants
             removeLegButton.Interactable = contractPlaceable.CanRemoveCurrentLeg;
             generateWaypointsButton.gameObject.SetActive(contractPlaceable.CustomContract);
             generateWaypointsButton.Interactable = contractPlaceable.GenerateWaypointsPossible;
+            // A custom contract's visits are listed for editing: a stop's insert adds a visit, its remove takes it out.
+            if (contractPlaceable.CustomContract)
+                trainStops.DisplayEditorContract(contractPlaceable.SelectedLeg, contractPlaceable.AddVisit, contractPlaceable.RemoveVisit, contractPlaceable.RequiredFirstStation);
         }
 
         public void PreviousLegClicked() => contractPlaceable.ShiftLeg(-1);
