@@ -183,6 +183,14 @@ namespace Launcher
                 holder.SetParent(Child(view.gameObject, typeof(UnityEngine.UI.RectMask2D)).transform, false);
                 view.content = holder;
             }),
+            // A contract's endless checkbox explains itself in a tooltip beside it.
+            (typeof(Game.Hud.InGame.InfoPanel.Variants.ContractDetailView), c => ((Component)Get(c, "endlessCheckbox")).gameObject.AddComponent<Game.Hud.Tooltip>()),
+            // The contract editor's train type checkboxes (commuter, urban, intercity, freight, regional) and a vehicle
+            // icon for each vehicle code (the font's glyphs are art: blank).
+            (typeof(Game.Hud.InGame.InfoPanel.Variants.ContractEditorView), c => Set(c, "trainTypeCheckboxes", FilledChildren<UIElements.CustomCheckbox>(c, 5).ToList())),
+            (typeof(Game.Hud.InGame.InfoPanel.TrainVehicleButton), c => Set(c, "vehicleIcons", Enum.GetNames(typeof(Game.Hud.InGame.InfoPanel.Variants.VehicleCode)).Select(n => "").ToList())),
+            // An office's configuration picks the office's station.
+            (typeof(Game.Building.Office.FocusView.ContractOfficeConfigurationViewBase), c => ((Game.Automation.SelectObject)Get(c, "stationSelector")).Type = Game.Automation.SelectObject.SelectType.Station),
             // A material for each of the board camera's three levels of detail.
             (typeof(BoardTrackLine), c =>
             {
@@ -198,14 +206,6 @@ namespace Launcher
             }),
             // The station info panel's platform checkboxes are navigated (turned off there) through a NavigationUI beside them.
             (typeof(Game.Hud.InGame.InfoPanel.Variants.StationInfoPanelView), c => ((Component)Get(c, "panelSettingsCheckboxPrefab")).gameObject.AddComponent<UIElements.NavigationUI>()),
-            // A contract's endless checkbox explains itself in a tooltip beside it.
-            (typeof(Game.Hud.InGame.InfoPanel.Variants.ContractDetailView), c => ((Component)Get(c, "endlessCheckbox")).gameObject.AddComponent<Game.Hud.Tooltip>()),
-            // The contract editor's train type checkboxes (commuter, urban, intercity, freight, regional) and a vehicle
-            // icon for each vehicle code (the font's glyphs are art: blank).
-            (typeof(Game.Hud.InGame.InfoPanel.Variants.ContractEditorView), c => Set(c, "trainTypeCheckboxes", FilledChildren<UIElements.CustomCheckbox>(c, 5).ToList())),
-            (typeof(Game.Hud.InGame.InfoPanel.TrainVehicleButton), c => Set(c, "vehicleIcons", Enum.GetNames(typeof(Game.Hud.InGame.InfoPanel.Variants.VehicleCode)).Select(n => "").ToList())),
-            // An office's configuration picks the office's station.
-            (typeof(Game.Building.Office.FocusView.ContractOfficeConfigurationViewBase), c => ((Game.Automation.SelectObject)Get(c, "stationSelector")).Type = Game.Automation.SelectObject.SelectType.Station),
             // A sprite slot for each level of detail; the art is missing, so the slots stay empty.
             (typeof(Game.BoardPoint), c => ((Game.BoardPoint)c).Sprites = new Sprite[3]),
             (typeof(Game.Placeables.ILodSpriteHolder), c => SerializedFields(c.GetType()).FirstOrDefault(f => f.Name == "sprites")?.SetValue(c, new Sprite[3])),
