@@ -133,7 +133,7 @@ namespace Launcher
             {
                 List<Game.Hud.InGame.InfoPanel.InfoPanelView> prefabs = typeof(Controllers).Assembly.GetTypes()
                     .Where(t => typeof(Game.Hud.InGame.InfoPanel.InfoPanelView).IsAssignableFrom(t) && !t.IsAbstract)
-                    .Select(t => (Game.Hud.InGame.InfoPanel.InfoPanelView)Prefab(t.Name, false, new[] { t, NestedParts.First(p => p.View.IsAssignableFrom(t)).Beside }).GetComponent(t)).ToList();
+                    .Select(t => (Game.Hud.InGame.InfoPanel.InfoPanelView)Prefab(t.Name, false, NestedParts.First(p => p.View.IsAssignableFrom(t)).Beside.Prepend(t).ToArray()).GetComponent(t)).ToList();
                 foreach (var (field, location) in new[] { ("infoPanelsContainerLeft", Game.Hud.InGame.InfoPanel.InfoPanelModel.PanelLocation.Left), ("infoPanelsContainerRight", Game.Hud.InGame.InfoPanel.InfoPanelModel.PanelLocation.Right), ("infoPanelsContainerBoard", Game.Hud.InGame.InfoPanel.InfoPanelModel.PanelLocation.Board) })
                 {
                     Component container = Child(c.gameObject, typeof(Game.Hud.InGame.InfoPanel.InfoPanelsContainer)).GetComponent<Game.Hud.InGame.InfoPanel.InfoPanelsContainer>();
@@ -349,7 +349,7 @@ namespace Launcher
             ("Assets/Prefabs/Placeables/Focus Views/Connector Placeable.prefab", new[] { typeof(Game.FocusViews.Placeables.ConnectorView) }),
             ("Assets/Prefabs/Placeables/Focus Views/Node Point Sprite View.prefab", new[] { typeof(Game.FocusViews.Placeables.NodePointSpriteView) }),
             ("Assets/Prefabs/Placeables/Focus Views/Train Sprite View.prefab", new[] { typeof(Game.FocusViews.Placeables.TrainSpriteView) }),
-            ("Assets/Prefabs/Placeables/Train Stop View.prefab", new[] { typeof(Game.FocusViews.Placeables.TrainStopView), typeof(TrainStop) }),
+            ("Assets/Prefabs/Placeables/Train Stop View.prefab", new[] { typeof(Game.FocusViews.Placeables.TrainStopView), typeof(TrainStop), typeof(Game.Hud.StationSignUi) }),
             ("Assets/Prefabs/Placeables/Focus Views/Track Path HDR.prefab", new[] { typeof(Game.FocusViews.Placeables.TrackPathView) }),
             ("Assets/Prefabs/Placeables/Focus Views/Dotted Path View.prefab", new[] { typeof(Game.FocusViews.Placeables.TrackPathView) }),
             ("Assets/Prefabs/Placeables/Onboard UI/Track Path.prefab", new[] { typeof(Game.FocusViews.Placeables.TrackPathView) }),
@@ -388,16 +388,20 @@ namespace Launcher
             ("Assets/Mods/EndlessHints/Prefabs/Trial Train Hint Message.prefab", Type.EmptyTypes),
         };
 
-        // A view that a prefab holds as a nested prefab carries that prefab's other part beside it (the first that
-        // applies): a timeline part's train stop view its stop row, an info panel its draggable panel (with a title bar
-        // where the view looks one up), also inside another panel (a contract editor's detail, a visit's station panel).
-        private static readonly (Type View, Type Beside)[] NestedParts =
+        // A view that a prefab holds as a nested prefab carries that prefab's other parts beside it (the first entry that
+        // applies): a timeline part's train stop view its stop row and station sign, an info panel its draggable panel
+        // (with a title bar where the view looks one up), also inside another panel (a contract editor's detail, a
+        // visit's station panel).
+        private static readonly (Type View, Type[] Beside)[] NestedParts =
         {
-            (typeof(Game.FocusViews.Placeables.TrainStopView), typeof(TrainStop)),
-            (typeof(Game.Hud.InGame.InfoPanel.Variants.StationInfoPanelView), typeof(Game.Hud.InGame.InfoPanel.InfoPanelWithTitlebarView)),
-            (typeof(Game.Hud.InGame.InfoPanel.Variants.ExpectDelaysInfoPanelView), typeof(Game.Hud.InGame.InfoPanel.InfoPanelWithTitlebarView)),
-            (typeof(Mods.MusicPlayer.MusicPlayerPanelView), typeof(Game.Hud.InGame.InfoPanel.InfoPanelWithTitlebarView)),
-            (typeof(Game.Hud.InGame.InfoPanel.InfoPanelView), typeof(Game.Hud.InGame.InfoPanel.DraggableInfoPanelView)),
+            (typeof(Game.FocusViews.Placeables.TrainStopView), new[] { typeof(TrainStop), typeof(Game.Hud.StationSignUi) }),
+            (typeof(Game.Hud.InGame.InfoPanel.Variants.StationInfoPanelView), new[] { typeof(Game.Hud.InGame.InfoPanel.InfoPanelWithTitlebarView) }),
+            (typeof(Game.Hud.InGame.InfoPanel.Variants.ExpectDelaysInfoPanelView), new[] { typeof(Game.Hud.InGame.InfoPanel.InfoPanelWithTitlebarView) }),
+            (typeof(Game.Hud.InGame.InfoPanel.Variants.NotificationInfoPanelView), new[] { typeof(Game.Hud.InGame.InfoPanel.InfoPanelWithTitlebarView) }),
+            (typeof(Game.Hud.InGame.InfoPanel.Variants.MaintenanceConditionView), new[] { typeof(Game.Hud.InGame.InfoPanel.InfoPanelWithTitlebarView) }),
+            (typeof(Game.Hud.InGame.InfoPanel.Variants.TasksInfoPanelView), new[] { typeof(Game.Hud.InGame.InfoPanel.InfoPanelWithTitlebarView) }),
+            (typeof(Mods.MusicPlayer.MusicPlayerPanelView), new[] { typeof(Game.Hud.InGame.InfoPanel.InfoPanelWithTitlebarView) }),
+            (typeof(Game.Hud.InGame.InfoPanel.InfoPanelView), new[] { typeof(Game.Hud.InGame.InfoPanel.DraggableInfoPanelView) }),
         };
 
         private static readonly Dictionary<Type, GameObject> prefabsByType = new Dictionary<Type, GameObject>();
@@ -650,8 +654,7 @@ namespace Launcher
                 }
                 GameObject child = new GameObject(f.Name, typeof(RectTransform));
                 child.transform.SetParent(owner.transform, false);
-                Type beside = NestedParts.FirstOrDefault(p => p.View.IsAssignableFrom(t)).Beside;
-                if (beside != null)
+                foreach (Type beside in NestedParts.FirstOrDefault(p => p.View.IsAssignableFrom(t)).Beside ?? Type.EmptyTypes)
                 {
                     child.AddComponent(beside);
                 }

@@ -357,12 +357,13 @@ namespace UnityEngine
 
         public T GetComponentInChildren<T>(bool includeInactive)
         {
-            return SelfAndDescendants(includeInactive).SelectMany(g => g.LiveComponents).OfType<T>().FirstOrDefault();
+            return (T)(object)GetComponentInChildren(typeof(T), includeInactive);
         }
 
+        // The object itself is always searched, whatever its state; its children only while active (unless includeInactive).
         public Component GetComponentInChildren(Type type, bool includeInactive = false)
         {
-            return SelfAndDescendants(includeInactive).SelectMany(g => g.LiveComponents).FirstOrDefault(type.IsInstanceOfType);
+            return LiveComponents.FirstOrDefault(type.IsInstanceOfType) ?? SelfAndDescendants(includeInactive).SelectMany(g => g.LiveComponents).FirstOrDefault(type.IsInstanceOfType);
         }
 
         public T[] GetComponentsInChildren<T>()
