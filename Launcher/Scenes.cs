@@ -183,6 +183,14 @@ namespace Launcher
                 holder.SetParent(Child(view.gameObject, typeof(UnityEngine.UI.RectMask2D)).transform, false);
                 view.content = holder;
             }),
+            // The shunting queue bar's train stops sit in a scroll view: Scroll View (ScrollRect) > Viewport (mask) > the holder.
+            (typeof(Game.Hud.InGame.BottomBar.Variants.ShuntingQueueFocusBottomBarView), c =>
+            {
+                UnityEngine.UI.ScrollRect view = (UnityEngine.UI.ScrollRect)Get(c, "trainStopsScrollRect");
+                Transform holder = (Transform)Get(c, "trainStopsHolder");
+                holder.SetParent(Child(view.gameObject, typeof(UnityEngine.UI.RectMask2D)).transform, false);
+                view.content = (RectTransform)holder;
+            }),
             // A contract's endless checkbox explains itself in a tooltip beside it.
             (typeof(Game.Hud.InGame.InfoPanel.Variants.ContractDetailView), c => ((Component)Get(c, "endlessCheckbox")).gameObject.AddComponent<Game.Hud.Tooltip>()),
             // The contract editor's train type checkboxes (commuter, urban, intercity, freight, regional) and a vehicle
