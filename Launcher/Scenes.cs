@@ -127,6 +127,12 @@ namespace Launcher
                     Set(c, field, page);
                 }
             }),
+            // The contract lists' item prefabs (each with its train stops) and the wave onset schedule list's rows are prefab
+            // assets, not objects of the scene.
+            (typeof(Game.Hud.Contracts.ActiveContractsPanel), c => Set(c, "activeContractItem", PrefabFor(typeof(Game.Hud.Contracts.ActiveContractItem)))),
+            (typeof(Game.Hud.Contracts.OfferedContractsPanel), c => Set(c, "offeredContractItem", PrefabFor(typeof(Game.Hud.Contracts.OfferedContractItem)))),
+            (typeof(Game.Hud.Contracts.EditorContractsPanel), c => Set(c, "editorContractItem", PrefabFor(typeof(Game.Hud.Contracts.EditorContractItem)))),
+            (typeof(Game.LevelEditor.RushHour.WaveOnsetPhaseContractList), c => { }),
             // The info panels' three containers (on the left, on the right, on the board), each with a prefab for each kind
             // of info panel: the view and the draggable panel that InfoPanelView.Init finds beside it (see NestedParts).
             (typeof(Game.Hud.InGame.PanelControllers.InfoPanelsController), c =>

@@ -1,0 +1,194 @@
+// Building through the build bar, configuring a built sensor through its focus view and queueing a shunting command,
+// each in prague as the new-game page starts it with infinite money and all upgrades (story off).
+using System.Linq;
+using Game.Building;
+using Game.Context;
+using Game.Railroad;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests
+{
+    [Collection("Game")]
+    public class BuildTests
+    {
+        private readonly GameFixture game;
+
+        public BuildTests(GameFixture game)
+        {
+            this.game = game;
+        }
+
+        // An office chosen on the build bar is built on a free cell, charged, and placed with its model.
+        [Fact]
+        public void OfficeIsBuiltFromTheBuildBar()
+        {
+            game.Run(() =>
+            {
+                StartWithAllUpgrades();
+                int exceptions = game.Exceptions.Count;
+                long money = Ctx.Deps.GameControllers.Wallet.MoneyAmount;
+                int offices = Ctx.Deps.PlaceableController.GetPlaceablesOfType<Building.ConductorOffice.ConductorOfficePlaceable>().Count();
+
+                Ctx.Deps.GameController.CurrentGameMode = GameController.GameMode.Building;
+                IBuildingItem item = Choose<Building.ConductorOffice.ConductorOfficeItem>();
+                Assert.True(BuildAt(new Vector2(29, 29)).Executable);
+                Ctx.Deps.GameController.CurrentGameMode = GameController.GameMode.Routing;
+                GameFixture.Frames(60);
+
+                var built = Ctx.Deps.PlaceableController.GetPlaceablesOfType<Building.ConductorOffice.ConductorOfficePlaceable>().ToList();
+                Assert.Equal(offices + 1, built.Count);
+                Assert.Contains(built, p => p.Office.GridPoint == new Vector2(29, 29) && p.Office.Station != null);
+                Assert.Equal(money - item.BuyPrice.Value, Ctx.Deps.GameControllers.Wallet.MoneyAmount);
+                Assert.Empty(game.Exceptions.Skip(exceptions));
+                Restore();
+            });
+        }
+
+        // A relay sensor built before an automatic signal is clicked on the board: its focus view opens, the signal is
+        // picked on the board, a route chosen in the view is the sensor's, and the view's clear removes it.
+        [Fact]
+        public void RelaySensorIsConfiguredThroughItsFocusView()
+        {
+            game.Run(() =>
+            {
+                StartWithAllUpgrades();
+                int exceptions = game.Exceptions.Count;
+                Ctx.Deps.GameController.CurrentGameMode = GameController.GameMode.Building;
+                Choose<Building.Signal.AutoSignalItem>();
+                Assert.True(BuildAt(new Vector2(39, 32)).Executable);
+                Choose<Building.RelaySensor.RelaySensorItem>();
+                Assert.True(BuildAt(new Vector2(35, 32)).Executable);
+                Ctx.Deps.GameController.CurrentGameMode = GameController.GameMode.Routing;
+                GameFixture.Frames(30);
+                Semaphore signal = Ctx.Deps.NodeRepository.GetSemaphores().Single(s => s.Type == Semaphore.SemaphoreType.Auto);
+                var sensor = Ctx.Deps.NodeRepository.GetNodes().OfType<Building.RelaySensor.RelaySensor>().Single();
+
+                ((BoardNode)sensor.BoardNode).OnPrimaryAction();
+                GameFixture.Frames(30);
+                Assert.True(Ctx.Deps.FocusViewController.IsFocusViewActive<Building.RelaySensor.FocusView.RelaySensorConfigurationFocusView>());
+                var view = Object.FindObjectOfType<Building.RelaySensor.FocusView.RelaySensorConfigurationView>();
+                // No signal is set yet: the view starts picking one, and the board's signal is clicked.
+                Assert.True(view.SignalSelector.IsSelecting());
+                ((BoardNode)signal.BoardNode).OnPrimaryAction();
+                view.SignalSelected();
+                GameFixture.Frames(30);
+                Assert.Equal(signal, sensor.Semaphore);
+
+                var route = Object.FindObjectsOfType<Building.RelaySensor.FocusView.ConfigurableRouteView>().First();
+                Connection destination = ((Building.RelaySensor.ConfigurableRoutePlaceable)route.Placeable).Connection;
+                route.GetComponentInChildren<UIElements.ToggleButton>(true).IsOn = true;
+                route.SelectClicked();
+                Assert.Equal(destination, sensor.RelayTo);
+                Assert.True(sensor.IsConfigurationValid());
+
+                view.GetComponentInChildren<FocusViews.Common.CopyPasteButtonsView>().ResetClicked();
+                Assert.Null(sensor.RelayTo);
+                Ctx.Deps.FocusViewController.AttemptHideView();
+                GameFixture.Frames(30);
+                Assert.False(Ctx.Deps.FocusViewController.IsFocusViewActive());
+                Assert.Empty(game.Exceptions.Skip(exceptions));
+                Restore();
+            });
+        }
+
+        // Dejvice's signal replaced by an automatic one with a shunting circuit: a train standing before it gets "detach
+        // the loco" from its shunting queue view, and on closing the view the loco leaves the train as a train of its own.
+        [Fact]
+        public void DetachLocoQueuedThroughTheShuntingQueueSplitsTheTrain()
+        {
+            game.Run(() =>
+            {
+                StartWithAllUpgrades();
+                int exceptions = game.Exceptions.Count;
+                var spawn = Ctx.Deps.GameControllers.TrainSpawnController;
+                var construction = (ConstructionController)Ctx.Deps.ConstructionController;
+                Ctx.Deps.GameController.CurrentGameMode = GameController.GameMode.Building;
+                construction.ActivateBulldozing();
+                Assert.True(BuildAt(new Vector2(31, 32)).Executable);
+                construction.DeactivateBulldozing();
+                Choose<Building.Signal.AutoSignalItem>();
+                Assert.True(BuildAt(new Vector2(31, 32)).Executable);
+                Choose<Building.ShuntingCircuit.ShuntingCircuitItem>();
+                Assert.True(BuildAt(new Vector2(31, 32)).Executable);
+                Ctx.Deps.GameController.CurrentGameMode = GameController.GameMode.Routing;
+                Semaphore signal = Ctx.Deps.NodeRepository.GetSemaphores().Single(s => s.GridPoint == new Vector2(31, 32));
+                Assert.Equal(Semaphore.SemaphoreType.Auto, signal.Type);
+                Assert.NotNull(signal.ShuntingCircuit);
+
+                // The first train due at Dejvice is accepted onto the platform before the signal.
+                Track platform = (Track)signal.ActingFrom;
+                Ctx.Deps.GameControllers.TimeController.Time25();
+                Assert.True(GameFixture.Frames(() => spawn.WaitingTrains.Any(t => t.FirstScheduled.Station == platform.Platform.Station), 3000));
+                Train.Train train = spawn.WaitingTrains.First(t => t.FirstScheduled.Station == platform.Platform.Station);
+                Ctx.Deps.CommandController.SendCommand(new Multiplayer.Commands.Game.Trains.AcceptTrainCommand { Train = train, Track = platform });
+                Assert.True(GameFixture.Frames(() => train.HeadsTowards == signal && train.CurrentSpeed < 0.01f, 600));
+                Ctx.Deps.GameControllers.TimeController.TimeNormal();
+                int vehicles = train.Vehicles.Count;
+
+                train.BoardTrain.OnPrimaryAction();
+                GameFixture.Frames(5);
+                Object.FindObjectOfType<Hud.InGame.BottomBar.Variants.TrainBottomBarView>().TrainShuntingClicked();
+                GameFixture.Frames(30);
+                Assert.True(Ctx.Deps.FocusViewController.IsFocusViewActive<FocusViews.TrainShuntingQueueFocusView>());
+                var detach = Object.FindObjectsOfType<Shunting.ShuntingCommandView>().Single(v =>
+                    v.GetComponent<Placeables.Items.BoardPlaceable>().Placeable is Shunting.DetachLoco.DetachLocoShuntingCommandPlaceable p
+                    && p.Phase == Shunting.IShuntingCommandPlaceable.EPhase.Candidate && p.ShuntingCommand.DetachTowards == signal);
+                detach.OnPrimaryAction();
+                GameFixture.Frames(30);
+                Assert.IsType<Shunting.DetachLoco.DetachLocoShuntingCommand>(train.ShuntingQueue.Queue.Single());
+                Ctx.Deps.FocusViewController.AttemptHideView();
+                Ctx.Deps.SelectionController.DeselectAllTrains();
+                GameFixture.Frames(30);
+
+                Assert.Equal(vehicles - 1, train.Vehicles.Count);
+                Train.Train loco = spawn.TrainsOnBoard.Single(t => t.DetachmentOf == train);
+                Assert.IsType<Train.Locomotive>(loco.Vehicles.Single());
+                Assert.Empty(game.Exceptions.Skip(exceptions));
+                Restore();
+            });
+        }
+
+        private static void StartWithAllUpgrades()
+        {
+            Assert.True(GameFixture.Frames(() => Ctx.Deps.GameController.Loaded && !Ctx.Deps.GameController.Saving, 3000));
+            Level.IMapSettings settings = new Level.MapStartSettings.MapSettingsBuilder().EnableNarratedStory(false).InfiniteMoney(true).AllUpgradesUnlocked(true).Build();
+            Ctx.Deps.SceneController.StartNewGameWithoutReloadingScene(Ctx.Deps.StorageController.GetLevelDefinition(Level.Storage.Main, "prague"), settings);
+            Assert.True(GameFixture.Frames(() => Ctx.Deps.LevelController.StartSettings == settings && Ctx.Deps.GameController.Loaded, 3000));
+            Ctx.Deps.SceneController.ResumeCurrentlyLoadedGame();
+            GameFixture.Frames(120);
+            Ctx.Deps.GameControllers.HintsController.DoNotShowAgain = true;
+            Ctx.Deps.GameControllers.HintsController.CloseHints();
+            Ctx.Deps.GameControllers.TimeController.ResumeTime();
+            Ctx.Deps.GameControllers.TimeController.TimeNormal();
+        }
+
+        // The other tests' level: prague as GameFixture.StartLevel starts it (story off, no other setting).
+        private static void Restore()
+        {
+            Level.IMapSettings settings = new Level.MapStartSettings.MapSettingsBuilder().EnableNarratedStory(false).Build();
+            Ctx.Deps.SceneController.StartNewGameWithoutReloadingScene(Ctx.Deps.StorageController.GetLevelDefinition(Level.Storage.Main, "prague"), settings);
+            Assert.True(GameFixture.Frames(() => Ctx.Deps.LevelController.StartSettings == settings && Ctx.Deps.GameController.Loaded, 3000));
+        }
+
+        // The build bar's button for the item, clicked.
+        private static IBuildingItem Choose<TItem>() where TItem : IBuildingItem
+        {
+            GameFixture.Frames(10);
+            UIElements.BuildButton button = Object.FindObjectsOfType<UIElements.BuildButton>().Single(b => b.BuildingItem is TItem && b.BeShown);
+            button.ButtonClicked();
+            Assert.True(GameFixture.Frames(() => Ctx.Deps.ConstructionController.BuildingItem is TItem, 60));
+            return button.BuildingItem;
+        }
+
+        // The pointer over a grid point and the board's primary action there.
+        private static ConstructionAction.ExecutionResult BuildAt(Vector2 gridPoint)
+        {
+            var construction = (ConstructionController)Ctx.Deps.ConstructionController;
+            construction.OnPointerMovedTo(new Vector3(gridPoint.x * 96f, gridPoint.y * 96f, 0f));
+            ConstructionAction.ExecutionResult result = construction.ConstructionTool.PrimaryAction.Execute();
+            GameFixture.Frames(30);
+            return result;
+        }
+    }
+}
