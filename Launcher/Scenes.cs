@@ -127,6 +127,12 @@ namespace Launcher
                     Set(c, field, page);
                 }
             }),
+            // A colour picker and its label for each station sign colour.
+            (typeof(Game.Hud.MainMenu.Pages.OptionsPage), c =>
+            {
+                Set(c, "colorsStationSigns", Children<Game.Hud.ColorPickerPreview>(c, 8));
+                Set(c, "colorsStationSignsLabels", Children<TMPro.TextMeshProUGUI>(c, 8));
+            }),
             // The contract lists' item prefabs (each with its train stops) and the wave onset schedule list's rows are prefab
             // assets, not objects of the scene.
             (typeof(Game.Hud.Contracts.ActiveContractsPanel), c => Set(c, "activeContractItem", PrefabFor(typeof(Game.Hud.Contracts.ActiveContractItem)))),
@@ -147,12 +153,6 @@ namespace Launcher
                     Set(container, "infoPanelPrefabs", prefabs);
                     Set(c, field, container);
                 }
-            }),
-            // A colour picker and its label for each station sign colour.
-            (typeof(Game.Hud.MainMenu.Pages.OptionsPage), c =>
-            {
-                Set(c, "colorsStationSigns", Children<Game.Hud.ColorPickerPreview>(c, 8));
-                Set(c, "colorsStationSignsLabels", Children<TMPro.TextMeshProUGUI>(c, 8));
             }),
         };
 
