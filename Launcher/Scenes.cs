@@ -200,6 +200,25 @@ namespace Launcher
             // Mirror: a networked component carries its NetworkIdentity beside it.
             (typeof(Multiplayer.Controllers.NetworkServerController), c => c.gameObject.AddComponent<Mirror.NetworkIdentity>()),
             (typeof(Multiplayer.Controllers.NetworkClientController), c => c.gameObject.AddComponent<Mirror.NetworkIdentity>()),
+            // The contract lists' item prefabs (each with its train stops) are prefab assets, not objects of the scene.
+            (typeof(Game.Hud.Contracts.ActiveContractsPanel), c => Set(c, "activeContractItem", PrefabFor(typeof(Game.Hud.Contracts.ActiveContractItem)))),
+            (typeof(Game.Hud.Contracts.OfferedContractsPanel), c => Set(c, "offeredContractItem", PrefabFor(typeof(Game.Hud.Contracts.OfferedContractItem)))),
+            (typeof(Game.Hud.Contracts.EditorContractsPanel), c => Set(c, "editorContractItem", PrefabFor(typeof(Game.Hud.Contracts.EditorContractItem)))),
+            // The info panels' three containers (on the left, on the right, on the board), each with a prefab for each kind
+            // of info panel: the view and the draggable panel that InfoPanelView.Init finds beside it (see NestedParts).
+            (typeof(Game.Hud.InGame.PanelControllers.InfoPanelsController), c =>
+            {
+                List<Game.Hud.InGame.InfoPanel.InfoPanelView> prefabs = typeof(Controllers).Assembly.GetTypes()
+                    .Where(t => typeof(Game.Hud.InGame.InfoPanel.InfoPanelView).IsAssignableFrom(t) && !t.IsAbstract)
+                    .Select(t => (Game.Hud.InGame.InfoPanel.InfoPanelView)Prefab(t.Name, false, NestedParts.First(p => p.View.IsAssignableFrom(t)).Beside.Prepend(t).ToArray()).GetComponent(t)).ToList();
+                foreach (var (field, location) in new[] { ("infoPanelsContainerLeft", Game.Hud.InGame.InfoPanel.InfoPanelModel.PanelLocation.Left), ("infoPanelsContainerRight", Game.Hud.InGame.InfoPanel.InfoPanelModel.PanelLocation.Right), ("infoPanelsContainerBoard", Game.Hud.InGame.InfoPanel.InfoPanelModel.PanelLocation.Board) })
+                {
+                    Component container = Child(c.gameObject, typeof(Game.Hud.InGame.InfoPanel.InfoPanelsContainer)).GetComponent<Game.Hud.InGame.InfoPanel.InfoPanelsContainer>();
+                    Set(container, "panelsAnchor", location);
+                    Set(container, "infoPanelPrefabs", prefabs);
+                    Set(c, field, container);
+                }
+            }),
         };
 
         // What the saved prefabs hold beyond blank objects: set on each of their objects of the type.
@@ -235,6 +254,22 @@ namespace Launcher
                 holder.SetParent(Child(view.gameObject, typeof(UnityEngine.UI.RectMask2D)).transform, false);
                 view.content = holder;
             }),
+            // The shunting queue bar's train stops sit in a scroll view: Scroll View (ScrollRect) > Viewport (mask) > the holder.
+            (typeof(Game.Hud.InGame.BottomBar.Variants.ShuntingQueueFocusBottomBarView), c =>
+            {
+                UnityEngine.UI.ScrollRect view = (UnityEngine.UI.ScrollRect)Get(c, "trainStopsScrollRect");
+                Transform holder = (Transform)Get(c, "trainStopsHolder");
+                holder.SetParent(Child(view.gameObject, typeof(UnityEngine.UI.RectMask2D)).transform, false);
+                view.content = (RectTransform)holder;
+            }),
+            // A contract's endless checkbox explains itself in a tooltip beside it.
+            (typeof(Game.Hud.InGame.InfoPanel.Variants.ContractDetailView), c => ((Component)Get(c, "endlessCheckbox")).gameObject.AddComponent<Game.Hud.Tooltip>()),
+            // The contract editor's train type checkboxes (commuter, urban, intercity, freight, regional) and a vehicle
+            // icon for each vehicle code (the font's glyphs are art: blank).
+            (typeof(Game.Hud.InGame.InfoPanel.Variants.ContractEditorView), c => Set(c, "trainTypeCheckboxes", FilledChildren<UIElements.CustomCheckbox>(c, 5).ToList())),
+            (typeof(Game.Hud.InGame.InfoPanel.TrainVehicleButton), c => Set(c, "vehicleIcons", Enum.GetNames(typeof(Game.Hud.InGame.InfoPanel.Variants.VehicleCode)).Select(n => "").ToList())),
+            // An office's configuration picks the office's station.
+            (typeof(Game.Building.Office.FocusView.ContractOfficeConfigurationViewBase), c => ((Game.Automation.SelectObject)Get(c, "stationSelector")).Type = Game.Automation.SelectObject.SelectType.Station),
             // A material for each of the board camera's three levels of detail.
             (typeof(BoardTrackLine), c =>
             {
@@ -302,6 +337,10 @@ namespace Launcher
             }),
             // A sprite slot for each level of detail; the art is missing, so the slots stay empty.
             (typeof(Game.BoardPoint), c => ((Game.BoardPoint)c).Sprites = new Sprite[3]),
+            (typeof(Game.Placeables.ILodSpriteHolder), c => SerializedFields(c.GetType()).FirstOrDefault(f => f.Name == "sprites")?.SetValue(c, new Sprite[3])),
+            // A sensor sits off its track; its collider covers half a cell, down to the track point where its bulldozer
+            // looks it up.
+            (typeof(BoardTrackAccessory), c => ((Game.BoardPoint)c).Collider.size = new Vector2(48f, 48f)),
             (typeof(BoardSemaphore), c =>
             {
                 BoardSemaphore semaphore = (BoardSemaphore)c;
@@ -390,7 +429,8 @@ namespace Launcher
             ("Placeables/Game Icons/Offered Contract Icon.prefab", new[] { typeof(Game.GameIcons.OfferedContract.OfferedContractIconView) }),
             ("Placeables/Game Icons/Train Reuse Confirmation icon.prefab", new[] { typeof(Game.GameIcons.TrainReuseConfirmationIcon.TrainReuseConfirmationIcon) }),
             ("Placeables/Game Icons/Custom Contract Icon.prefab", new[] { typeof(Game.GameIcons.CustomContract.CustomContractIconView) }),
-            ("Placeables/Game Icons/Train Reward Icon.prefab", new[] { typeof(Game.GameIcons.TrainReward.TrainRewardIcon) }),
+            // The reward icon grows with the zoom as it flies, has a tooltip and gives click juice, all beside itself.
+            ("Placeables/Game Icons/Train Reward Icon.prefab", new[] { typeof(Game.GameIcons.TrainReward.TrainRewardIcon), typeof(Game.Hud.ScaleWithZoom), typeof(Game.Hud.Tooltip), typeof(Game.Hud.ButtonJuice) }),
             ("Placeables/Game Icons/Demand Icon.prefab", new[] { typeof(Game.GameIcons.Demand.DemandIcon) }),
             ("Placeables/Game Icons/Incident Marker.prefab", new[] { typeof(Game.GameIcons.GameIcon) }),
             ("Placeables/Task Icon.prefab", new[] { typeof(Game.Tasks.Visuals.TaskBoardIcon) }),
@@ -425,14 +465,15 @@ namespace Launcher
             ("Assets/Prefabs/Placeables/Focus Views/Arrival Sensor/Arrival platform Priority View.prefab", new[] { typeof(Game.FocusViews.ArrivalSensor.ArrivalPlatformPriorityView) }),
             ("Assets/Prefabs/Placeables/Focus Views/Arrival Sensor/Arrival Platfrom Configuration View.prefab", new[] { typeof(Game.FocusViews.ArrivalSensor.ArrivalPlatformConfigurationView) }),
             ("Assets/Prefabs/Shunting/Train Shunting Queue View.prefab", new[] { typeof(Game.Shunting.TrainShuntingCommandQueueView) }),
-            ("Assets/Prefabs/Shunting/Go To Shunting Group Shunting Command View.prefab", new[] { typeof(Game.Shunting.GoToShuntingGroup.GoToShuntingGroupShuntingCommandView) }),
-            ("Assets/Prefabs/Shunting/Go To Platform Shunting Command View.prefab", new[] { typeof(Game.Shunting.GoToPlatform.GoToPlatformShuntingCommandView) }),
-            ("Assets/Prefabs/Shunting/Detach Loco Shunting Command View.prefab", new[] { typeof(Game.Shunting.DetachLoco.DetachLocoShuntingCommandView) }),
-            ("Assets/Prefabs/Shunting/Attach Loco Shunting Command View.prefab", new[] { typeof(Game.Shunting.AttachLoco.AttachLocoShuntingCommandView) }),
-            ("Assets/Prefabs/Placeables/Focus Views/Shunting/Go To Signal Shunting Command View.prefab", new[] { typeof(Game.Shunting.GoToSignal.GoToSignalShuntingCommandView) }),
-            ("Assets/Prefabs/Placeables/Focus Views/Shunting/Exit Via Sink Shunting Command View.prefab", new[] { typeof(Game.Shunting.GoToSignal.GoToSignalShuntingCommandView) }),
-            ("Assets/Prefabs/Placeables/Focus Views/Shunting/Reverse Shunting Command View.prefab", new[] { typeof(Game.Shunting.Reverse.ReverseShuntingCommandView) }),
-            ("Assets/Prefabs/Placeables/Focus Views/Shunting/Reuse Shunting Command View.prefab", new[] { typeof(Game.Shunting.Reuse.ReuseShuntingCommandView) }),
+            // A shunting command's view is clicked and hovered through the command view beside it.
+            ("Assets/Prefabs/Shunting/Go To Shunting Group Shunting Command View.prefab", new[] { typeof(Game.Shunting.GoToShuntingGroup.GoToShuntingGroupShuntingCommandView), typeof(Game.Shunting.ShuntingCommandView) }),
+            ("Assets/Prefabs/Shunting/Go To Platform Shunting Command View.prefab", new[] { typeof(Game.Shunting.GoToPlatform.GoToPlatformShuntingCommandView), typeof(Game.Shunting.ShuntingCommandView) }),
+            ("Assets/Prefabs/Shunting/Detach Loco Shunting Command View.prefab", new[] { typeof(Game.Shunting.DetachLoco.DetachLocoShuntingCommandView), typeof(Game.Shunting.ShuntingCommandView) }),
+            ("Assets/Prefabs/Shunting/Attach Loco Shunting Command View.prefab", new[] { typeof(Game.Shunting.AttachLoco.AttachLocoShuntingCommandView), typeof(Game.Shunting.ShuntingCommandView) }),
+            ("Assets/Prefabs/Placeables/Focus Views/Shunting/Go To Signal Shunting Command View.prefab", new[] { typeof(Game.Shunting.GoToSignal.GoToSignalShuntingCommandView), typeof(Game.Shunting.ShuntingCommandView) }),
+            ("Assets/Prefabs/Placeables/Focus Views/Shunting/Exit Via Sink Shunting Command View.prefab", new[] { typeof(Game.Shunting.GoToSignal.GoToSignalShuntingCommandView), typeof(Game.Shunting.ShuntingCommandView) }),
+            ("Assets/Prefabs/Placeables/Focus Views/Shunting/Reverse Shunting Command View.prefab", new[] { typeof(Game.Shunting.Reverse.ReverseShuntingCommandView), typeof(Game.Shunting.ShuntingCommandView) }),
+            ("Assets/Prefabs/Placeables/Focus Views/Shunting/Reuse Shunting Command View.prefab", new[] { typeof(Game.Shunting.Reuse.ReuseShuntingCommandView), typeof(Game.Shunting.ShuntingCommandView) }),
             ("Assets/Prefabs/Placeables/Focus Views/Shunting Queue/Missing Shunting Circuit View.prefab", new[] { typeof(Game.FocusViews.Placeables.ShuntingQueue.MissingShuntingCircuitView) }),
             ("Assets/Prefabs/TransportDemands/Transport Demand Detail Panel.prefab", new[] { typeof(Game.TransportDemand.TransportDemandDetail) }),
             ("Assets/Prefabs/TransportDemands/Travel Detail Panel.prefab", new[] { typeof(Game.TransportDemand.TravelDetail) }),
@@ -441,7 +482,7 @@ namespace Launcher
             ("Assets/Prefabs/Placeables/Focus Views/Connector Placeable.prefab", new[] { typeof(Game.FocusViews.Placeables.ConnectorView) }),
             ("Assets/Prefabs/Placeables/Focus Views/Node Point Sprite View.prefab", new[] { typeof(Game.FocusViews.Placeables.NodePointSpriteView) }),
             ("Assets/Prefabs/Placeables/Focus Views/Train Sprite View.prefab", new[] { typeof(Game.FocusViews.Placeables.TrainSpriteView) }),
-            ("Assets/Prefabs/Placeables/Train Stop View.prefab", new[] { typeof(Game.FocusViews.Placeables.TrainStopView), typeof(TrainStop) }),
+            ("Assets/Prefabs/Placeables/Train Stop View.prefab", new[] { typeof(Game.FocusViews.Placeables.TrainStopView), typeof(TrainStop), typeof(Game.Hud.StationSignUi) }),
             ("Assets/Prefabs/Placeables/Focus Views/Track Path HDR.prefab", new[] { typeof(Game.FocusViews.Placeables.TrackPathView) }),
             ("Assets/Prefabs/Placeables/Focus Views/Dotted Path View.prefab", new[] { typeof(Game.FocusViews.Placeables.TrackPathView) }),
             ("Assets/Prefabs/Placeables/Onboard UI/Track Path.prefab", new[] { typeof(Game.FocusViews.Placeables.TrackPathView) }),
@@ -478,6 +519,22 @@ namespace Launcher
             ("Assets/Mods/EndlessHints/Prefabs/Happy Passengers DLC Hint Message.prefab", Type.EmptyTypes),
             ("Assets/Mods/EndlessHints/Prefabs/Offered Contracts Hint Message.prefab", Type.EmptyTypes),
             ("Assets/Mods/EndlessHints/Prefabs/Trial Train Hint Message.prefab", Type.EmptyTypes),
+        };
+
+        // A view that a prefab holds as a nested prefab carries that prefab's other parts beside it (the first entry that
+        // applies): a timeline part's train stop view its stop row and station sign, an info panel its draggable panel
+        // (with a title bar where the view looks one up), also inside another panel (a contract editor's detail, a
+        // visit's station panel).
+        private static readonly (Type View, Type[] Beside)[] NestedParts =
+        {
+            (typeof(Game.FocusViews.Placeables.TrainStopView), new[] { typeof(TrainStop), typeof(Game.Hud.StationSignUi) }),
+            (typeof(Game.Hud.InGame.InfoPanel.Variants.StationInfoPanelView), new[] { typeof(Game.Hud.InGame.InfoPanel.InfoPanelWithTitlebarView) }),
+            (typeof(Game.Hud.InGame.InfoPanel.Variants.ExpectDelaysInfoPanelView), new[] { typeof(Game.Hud.InGame.InfoPanel.InfoPanelWithTitlebarView) }),
+            (typeof(Game.Hud.InGame.InfoPanel.Variants.NotificationInfoPanelView), new[] { typeof(Game.Hud.InGame.InfoPanel.InfoPanelWithTitlebarView) }),
+            (typeof(Game.Hud.InGame.InfoPanel.Variants.MaintenanceConditionView), new[] { typeof(Game.Hud.InGame.InfoPanel.InfoPanelWithTitlebarView) }),
+            (typeof(Game.Hud.InGame.InfoPanel.Variants.TasksInfoPanelView), new[] { typeof(Game.Hud.InGame.InfoPanel.InfoPanelWithTitlebarView) }),
+            (typeof(Mods.MusicPlayer.MusicPlayerPanelView), new[] { typeof(Game.Hud.InGame.InfoPanel.InfoPanelWithTitlebarView) }),
+            (typeof(Game.Hud.InGame.InfoPanel.InfoPanelView), new[] { typeof(Game.Hud.InGame.InfoPanel.DraggableInfoPanelView) }),
         };
 
         private static readonly Dictionary<Type, GameObject> prefabsByType = new Dictionary<Type, GameObject>();
@@ -599,6 +656,17 @@ namespace Launcher
             return slider;
         }
 
+        // Children made by a prefab part, their own references filled as the prefab's are.
+        private static T[] FilledChildren<T>(Component parent, int count) where T : Component
+        {
+            T[] children = Children<T>(parent, count);
+            foreach (T child in children)
+            {
+                Fill(child.gameObject);
+            }
+            return children;
+        }
+
         private static Material[] Materials(int count)
         {
             return Enumerable.Range(0, count).Select(i => new Material((Shader)null)).ToArray();
@@ -628,8 +696,10 @@ namespace Launcher
 
         private static GameObject Prefab(string name, bool servesFields, Type[] components)
         {
-            // A board node finds its animator beside itself.
-            if (components.Any(t => typeof(Game.BoardNode).IsAssignableFrom(t)) && !components.Contains(typeof(Game.BoardObjectAnimator)))
+            // A board object finds its animator beside itself: a board node by GetComponent, a buildable view (an office,
+            // a sensor, a circuit) by its field; the animator finds the object beside itself.
+            if (components.Any(t => typeof(Game.BoardNode).IsAssignableFrom(t) || SerializedFields(t).Any(f => f.FieldType == typeof(Game.BoardObjectAnimator)))
+                && !components.Contains(typeof(Game.BoardObjectAnimator)))
             {
                 components = components.Append(typeof(Game.BoardObjectAnimator)).ToArray();
             }
@@ -724,7 +794,9 @@ namespace Launcher
 
         private static object Blank(FieldInfo f, Component owner, GameObject prefab)
         {
-            Type t = f.FieldType;
+            // A field of an abstract widget type holds a plain one of its own: a text (a board view's world-space text),
+            // an image.
+            Type t = f.FieldType == typeof(TMPro.TMP_Text) ? typeof(TMPro.TextMeshPro) : f.FieldType == typeof(UnityEngine.UI.Graphic) ? typeof(UnityEngine.UI.Image) : f.FieldType;
             // A reference to a component of the owner's own kind (a linked icon, a parent item) is another object that
             // the placeholder does not have: it stays empty.
             if (t.IsInstanceOfType(owner))
@@ -740,6 +812,10 @@ namespace Launcher
                 }
                 GameObject child = new GameObject(f.Name, typeof(RectTransform));
                 child.transform.SetParent(owner.transform, false);
+                foreach (Type beside in NestedParts.FirstOrDefault(p => p.View.IsAssignableFrom(t)).Beside ?? Type.EmptyTypes)
+                {
+                    child.AddComponent(beside);
+                }
                 return t == typeof(GameObject) ? child : typeof(Transform).IsAssignableFrom(t) ? child.transform : child.AddComponent(t);
             }
             // A reference to an input action exists only for an action: a prefab saves none.
