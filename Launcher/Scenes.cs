@@ -136,31 +136,74 @@ namespace Launcher
                 panel.ModeDropdown = Dropdown(c, "Timetable", "Endless", "Rush Hour");
                 panel.Difficulty = Dropdown(c, "0", "1", "2", "3", "4", "5");
                 // Its texts are entries of the UI table (the dialog it opens waits for them).
-                foreach (FieldInfo f in c.GetType().GetFields().Where(f => f.FieldType == typeof(Utils.CachedLocalizedString)))
-                {
-                    f.SetValue(c, new Utils.CachedLocalizedString("UI", f.Name));
-                }
+                UiTexts(c);
             }),
+            // The main menu's texts are entries of the UI table (the quit question waits for them).
+            (typeof(Game.Hud.MainMenu.GameMenu), UiTexts),
             // The editor's start time: the minute of the hour.
             (typeof(Game.Time.TimeSlider), c => Set(c, "timeMinutesSlider", Slider(c, 0f, 59f, true))),
             // The main menu's tabs: 0 the maps list, 1 the current game, 2 the options, 3 add game.
             (typeof(Game.Hud.MainMenu.Pages.TabController), c => Set(c, "tabConfiguration",
-                new Game.Hud.MainMenu.MainTabLayer { Tabs = new[] { typeof(Game.Hud.MainMenu.Pages.MapsMenu), typeof(Game.Hud.MainMenu.Pages.MenuPage), typeof(Game.Hud.MainMenu.Pages.OptionsPage), typeof(Game.Hud.MainMenu.Pages.MenuPage) }
+                new Game.Hud.MainMenu.MainTabLayer { Tabs = new[] { typeof(Game.Hud.MainMenu.Pages.MapsMenu), typeof(Game.Hud.MainMenu.Pages.CurrentGamePage), typeof(Game.Hud.MainMenu.Pages.OptionsPage), typeof(Game.Hud.MainMenu.Pages.EditorPage) }
                     .Select(t => new Game.Hud.MainMenu.TabConfig { MenuPage = (Game.Hud.MainMenu.Pages.MenuPage)Child(c.gameObject, t).GetComponent(t) }).ToArray() })),
-            // The upgrades menu's three pages, one a research type, each listing its upgrades from the item prefab; each
-            // page is a sub tab (green, red, blue) with its canvas group, deactivated while hidden.
+            // The upgrades menu's three pages, one a research type, each listing its upgrades from the item prefab; the
+            // pages are its sub tabs (green, red, blue).
             (typeof(Game.Hud.SystemUpgrades.SystemUpgradesMenu), c =>
             {
-                List<Game.Hud.MainMenu.SubTabConfig> tabs = new List<Game.Hud.MainMenu.SubTabConfig>();
+                List<Component> pages = new List<Component>();
                 foreach (var (field, type) in new[] { ("greenSystemUpgradesPage", ResearchController.ResearchType.Green), ("redSystemUpgradesPage", ResearchController.ResearchType.Red), ("blueSystemUpgradesPage", ResearchController.ResearchType.Blue) })
                 {
-                    Component page = Child(c.gameObject, typeof(Game.Hud.SystemUpgrades.SystemUpgradesPage), typeof(CanvasGroup)).GetComponent<Game.Hud.SystemUpgrades.SystemUpgradesPage>();
+                    Component page = Child(c.gameObject, typeof(Game.Hud.SystemUpgrades.SystemUpgradesPage)).GetComponent<Game.Hud.SystemUpgrades.SystemUpgradesPage>();
                     Set(page, "pageUpgradeType", type);
+                    // Its upgrades, by tier, in a scroll view: Scroll View (ScrollRect) > Viewport (mask) > the upgrades.
+                    UnityEngine.UI.ScrollRect view = Child(page.gameObject, typeof(UnityEngine.UI.ScrollRect)).GetComponent<UnityEngine.UI.ScrollRect>();
+                    view.content = Holder(Child(view.gameObject, typeof(UnityEngine.UI.RectMask2D)), "Upgrades");
+                    Set(page, "scrollRect", view);
+                    Set(page, "upgradesContent", view.content);
+                    foreach (string tier in new[] { "tier1UpgradesContent", "tier2UpgradesContent", "tier3UpgradesContent" })
+                    {
+                        Set(page, tier, Holder(view.content.gameObject, tier));
+                    }
+                    // Its buttons are made when it shows: the fallback selection is none (a page without upgrades selects nothing).
+                    UnityEngine.UI.Selectable none = Child(page.gameObject, typeof(UnityEngine.UI.Selectable)).GetComponent<UnityEngine.UI.Selectable>();
+                    none.enabled = false;
+                    Set(page, "firstSelected", none);
                     Set(c, field, page);
-                    tabs.Add(new Game.Hud.MainMenu.SubTabConfig { TabRect = (RectTransform)page.transform, TabGroup = page.GetComponent<CanvasGroup>() });
+                    pages.Add(page);
                 }
-                Set(c, "subTabConfiguration", new Game.Hud.MainMenu.SubTabLayer { SubTabs = tabs.ToArray(), DeactiveTabWhenHidden = true,
-                    SubTabSelector = Child(c.gameObject, typeof(Game.Hud.MainMenu.Pages.TabSelector)).GetComponent<Game.Hud.MainMenu.Pages.TabSelector>() });
+                Set(c, "subTabConfiguration", SubTabs(c, pages));
+                // It shows and hides by its canvas: it stays active, as the jump to an upgrade scrolls it while it opens.
+                ((Game.Controller.AbstractUiView)c).ControlVisibilityByCanvas = true;
+            }),
+            // The contracts menu's two pages under its pages object (0 the active contracts, 1 the offered ones) are its sub
+            // tabs; the tab selector's object is the one it shows and hides.
+            (typeof(Game.Hud.Contracts.ContractsMenu), c =>
+            {
+                GameObject pages = Holder(c.gameObject, "Pages").gameObject;
+                Set(c, "pages", pages);
+                Component active = ContractsPage(pages, typeof(Game.Hud.Contracts.ActiveContractsView), "activeContractsPanel", typeof(Game.Hud.Contracts.ActiveContractsPanel));
+                Component offered = ContractsPage(pages, typeof(Game.Hud.Contracts.OfferedContractsView), "offeredContractsPanel", typeof(Game.Hud.Contracts.OfferedContractsPanel));
+                Set(c, "activeContractsView", active);
+                Set(c, "offeredContractsView", offered);
+                Game.Hud.MainMenu.SubTabLayer tabs = SubTabs(c, new[] { active, offered });
+                Set(c, "tabSelector", tabs.SubTabSelector.gameObject);
+                Set(c, "subTabConfiguration", tabs);
+                // It shows and hides by its canvas: it stays active, as opening it on a contract shows that contract's page.
+                ((Game.Controller.AbstractUiView)c).ControlVisibilityByCanvas = true;
+            }),
+            // The clock: the play mode's time UI is the time panel, holding its five time buttons (pause, normal and the
+            // three speeds), each carrying its TimeButton of that speed ordinal.
+            (typeof(TimePanels), c =>
+            {
+                GameObject play = Child(c.gameObject, typeof(Game.Time.TimePanel));
+                Set(c, "playModeTimeUI", play);
+                string[] buttons = { "pauseTimeButton", "normalTimeButton", "fast5TimeButton", "fast15TimeButton", "fast25TimeButton" };
+                for (int i = 0; i < buttons.Length; i++)
+                {
+                    GameObject button = Child(play, typeof(UIElements.NormalButton), typeof(Game.Time.TimeButton));
+                    Set(play.GetComponent<Game.Time.TimePanel>(), buttons[i], button.GetComponent<UIElements.NormalButton>());
+                    Set(button.GetComponent<Game.Time.TimeButton>(), "timeSpeedOrdinal", i);
+                }
             }),
             // The menu's message log is closed until the player opens it (MenuController.MessageLogShown).
             (typeof(Game.Hud.MessageLogPanel), c => c.gameObject.SetActive(false)),
@@ -173,8 +216,25 @@ namespace Launcher
                 Set(c, "waveOnsetPhaseContractList", Child(c.gameObject, typeof(Game.LevelEditor.RushHour.WaveOnsetPhaseContractList)).GetComponent<Game.LevelEditor.RushHour.WaveOnsetPhaseContractList>());
             }),
             // The modals that the code opens by type: placeholder prefabs carrying the game's own modal component.
-            (typeof(Game.Hud.ModalDialogUiController), c => ((Game.Hud.ModalDialogUiController)c).ModalPrefabs = new[] { typeof(Game.Hud.Modals.GenericModal), typeof(VictoryScreenRushHour) }
+            (typeof(Game.Hud.ModalDialogUiController), c => ((Game.Hud.ModalDialogUiController)c).ModalPrefabs = new[]
+                {
+                    typeof(Game.Hud.Modals.GenericModal), typeof(Game.Hud.Modals.MainWelcome), typeof(Game.Hud.Modals.SaveGameModal), typeof(Game.Hud.Modals.GameModeSelect),
+                    typeof(Game.Hud.Modals.PlayTutorialModal), typeof(Game.Hud.Modals.PlayMapModal), typeof(Game.Hud.Modals.GameOverModal), typeof(Game.Hud.Notification.UnlockPopup),
+                    typeof(Game.Hud.Modals.SlideBanner), typeof(Game.Hud.Modals.StopContractRejectionModal), typeof(Game.Hud.Modals.TrialTrainResultModal),
+                    typeof(Game.Hud.Modals.ResolutionConfigurationModal), typeof(Game.Hud.Modals.UIScaleConfigurationModal), typeof(Game.Hud.Modals.ColorPickerModal),
+                    typeof(Game.Hud.Modals.ModIoTerms), typeof(Game.Hud.Modals.EnableExpectDelaysModal), typeof(VictoryScreenTimetable), typeof(VictoryScreenRushHour), typeof(VictoryScreenEndless),
+                }
                 .Select(t => (Game.Hud.Modals.AbstractModal)Prefab(t.Name, t).GetComponent(t)).ToArray()),
+            // The side panels' views that the code shows in them, placeholder prefabs carrying the game's own view.
+            (typeof(Game.Hud.InGame.ConfigurationPanelController), c => Set(c, "configurationPanelViewPrefabs", new[]
+                {
+                    typeof(Game.Hud.InGame.ConfigurationPanel.NodeConfigurationPanelView), typeof(Game.Hud.InGame.ConfigurationPanel.ObjectConfigurationPanelView),
+                    typeof(Game.Hud.InGame.ConfigurationPanel.Variants.InterfaceConfigurationPanelView), typeof(Game.Hud.InGame.ConfigurationPanel.AutomatedContractsManagerPanelView),
+                }.Select(t => (Game.Hud.InGame.ConfigurationPanel.ConfigurationPanelView)Prefab(t.Name, t).GetComponent(t)).ToList())),
+            (typeof(Game.Hud.InGame.PanelControllers.ContextPanelController), c => Set(c, "contextPanelViewPrefabs", new List<Game.Hud.InGame.ContextPanel.ContextPanelView>
+                {
+                    Prefab(nameof(Game.Hud.InGame.ContextPanel.Variants.BuildButtonContextPanelView), typeof(Game.Hud.InGame.ContextPanel.Variants.BuildButtonContextPanelView)).GetComponent<Game.Hud.InGame.ContextPanel.Variants.BuildButtonContextPanelView>(),
+                })),
             // A colour picker and its label for each station sign colour. The dropdowns whose options the page does not
             // fill itself list them in the order of its lists (the window modes: full-screen window, windowed); the sliders span
             // the settings' ranges: volumes in decibels, the UI scale setting, the connector search limit in cells and
@@ -234,6 +294,20 @@ namespace Launcher
                 RectTransform holder = (RectTransform)Get(c, "buildingsItemsHolder");
                 holder.SetParent(Child(view.gameObject, typeof(UnityEngine.UI.RectMask2D)).transform, false);
                 view.content = holder;
+            }),
+            // The save modal's name field flashes its own image when the name is empty.
+            (typeof(Game.Hud.Modals.SaveGameModal), c =>
+            {
+                TMPro.TMP_InputField field = (TMPro.TMP_InputField)Get(c, "newSaveNameField");
+                field.image = field.gameObject.AddComponent<UnityEngine.UI.Image>();
+            }),
+            // A list of saves sits in a scroll view: Scroll View (ScrollRect) > Viewport (mask) > the saves.
+            (typeof(Game.Hud.MainMenu.MapListSaves), c =>
+            {
+                UnityEngine.UI.ScrollRect view = (UnityEngine.UI.ScrollRect)Get(c, "savesScrollRect");
+                RectTransform saves = (RectTransform)Get(c, "saveList");
+                saves.SetParent(Child(view.gameObject, typeof(UnityEngine.UI.RectMask2D)).transform, false);
+                view.content = saves;
             }),
             // A material for each of the board camera's three levels of detail.
             (typeof(BoardTrackLine), c =>
@@ -299,6 +373,12 @@ namespace Launcher
                 GameObject section = (GameObject)Get(c, "unlockedBuildItemsSection");
                 section.transform.SetParent(((VictoryScreenRushHour)c).Content.transform, false);
                 ((Component)Get(c, "unlockedBuildItemList")).transform.SetParent(section.transform, false);
+            }),
+            // The unlock popup's station sign sits in a row of its own in the content, which the popup shows for a
+            // transport demand only.
+            (typeof(Game.Hud.Notification.UnlockPopup), c =>
+            {
+                ((Component)Get(c, "station")).transform.SetParent(Holder(((Game.Hud.Notification.UnlockPopup)c).Content, "Station Row"), false);
             }),
             // A sprite slot for each level of detail; the art is missing, so the slots stay empty.
             (typeof(Game.BoardPoint), c => ((Game.BoardPoint)c).Sprites = new Sprite[3]),
@@ -468,8 +548,10 @@ namespace Launcher
             ("Assets/Prefabs/UI/New Blocks/In Game/Bottom Bars/Shunting Queue Focus Bottom Bar.prefab", new[] { typeof(Game.Hud.InGame.BottomBar.Variants.ShuntingQueueFocusBottomBarView) }),
             ("Assets/Prefabs/UI/New Blocks/In Game/Bottom Bars/Service Route Bottom Bar.prefab", new[] { typeof(Game.Hud.InGame.BottomBar.Variants.ServiceRouteFocusBottomBarView) }),
             ("Assets/Prefabs/UI/New Blocks/In Game/Bottom Bars/Active Contracts Bottom Bar.prefab", new[] { typeof(Game.Hud.InGame.BottomBar.Variants.ActiveContractsBottomBarView) }),
-            ("Assets/Prefabs/UI/New Blocks/In Game/Bottom Bars/Offered Contracts Bottom Bar.prefab", new[] { typeof(Game.Placeables.Items.BoardPlaceable) }),
-            ("Assets/Prefabs/UI/New Blocks/In Game/Bottom Bars/Editor Contracts Bottom Bar.prefab", new[] { typeof(Game.Placeables.Items.BoardPlaceable) }),
+            // The other contract lists' bars: the bar view that the bottom bar controller looks up on each bar (the game
+            // has no variant of its own for them; the active contracts' one adds nothing to the plain bar).
+            ("Assets/Prefabs/UI/New Blocks/In Game/Bottom Bars/Offered Contracts Bottom Bar.prefab", new[] { typeof(Game.Hud.InGame.BottomBar.Variants.ActiveContractsBottomBarView) }),
+            ("Assets/Prefabs/UI/New Blocks/In Game/Bottom Bars/Editor Contracts Bottom Bar.prefab", new[] { typeof(Game.Hud.InGame.BottomBar.Variants.ActiveContractsBottomBarView) }),
             // The mod's hint messages: shown as they are; two carry a script of their own.
             ("Assets/Mods/EndlessHints/Prefabs/Recurrent Contract Hint Message.prefab", new[] { typeof(Mods.EndlessHints.Hints.RecurrentContractHintMessage) }),
             ("Assets/Mods/EndlessHints/Prefabs/Tiers Hint Message.prefab", new[] { typeof(Mods.EndlessHints.Hints.TiersHintMessage) }),
@@ -559,6 +641,34 @@ namespace Launcher
             }
         }
 
+        // An in-game menu's sub tabs: each page a sub tab with its canvas group and its canvas, and the menu's tab selector.
+        // A hidden page stays active with its canvas off (a page is scrolled to an item while it slides in): the first shows.
+        private static Game.Hud.MainMenu.SubTabLayer SubTabs(Component menu, IEnumerable<Component> pages)
+        {
+            Game.Hud.MainMenu.SubTabConfig[] tabs = pages.Select((page, i) =>
+            {
+                Canvas canvas = page.gameObject.AddComponent<Canvas>();
+                canvas.enabled = i == 0;
+                return new Game.Hud.MainMenu.SubTabConfig { TabRect = (RectTransform)page.transform, TabGroup = page.gameObject.AddComponent<CanvasGroup>(), TabCanvas = canvas };
+            }).ToArray();
+            return new Game.Hud.MainMenu.SubTabLayer { SubTabs = tabs, SubTabSelector = Child(menu.gameObject, typeof(Game.Hud.MainMenu.Pages.TabSelector)).GetComponent<Game.Hud.MainMenu.Pages.TabSelector>() };
+        }
+
+        // A contracts page and its list panel, whose items sit in the page's scroll view: Scroll View (ScrollRect) >
+        // Viewport (mask) > the items.
+        private static Component ContractsPage(GameObject parent, Type pageType, string panelField, Type panelType)
+        {
+            Component page = Child(parent, pageType).GetComponent(pageType);
+            Component panel = Child(page.gameObject, panelType).GetComponent(panelType);
+            UnityEngine.UI.ScrollRect view = Child(panel.gameObject, typeof(UnityEngine.UI.ScrollRect)).GetComponent<UnityEngine.UI.ScrollRect>();
+            view.content = Holder(Child(view.gameObject, typeof(UnityEngine.UI.RectMask2D)), "Items");
+            Set(panel, "ItemList", view.content);
+            Set(panel, "itemScrollRect", view);
+            Set(page, "scrollRect", view);
+            Set(page, panelField, panel);
+            return page;
+        }
+
         private static UnityEngine.Playables.PlayableDirector Timeline(Component owner, string name, params Action[] signals)
         {
             GameObject go = Child(owner.gameObject, typeof(UnityEngine.Playables.PlayableDirector), typeof(TimelineSignals));
@@ -567,6 +677,15 @@ namespace Launcher
             director.extrapolationMode = UnityEngine.Playables.DirectorWrapMode.Hold;
             (go.GetComponent<TimelineSignals>().Director, go.GetComponent<TimelineSignals>().Signals) = (director, signals);
             return director;
+        }
+
+        // The component's texts: each an entry of the UI table named after its field.
+        private static void UiTexts(Component c)
+        {
+            foreach (FieldInfo f in SerializedFields(c.GetType()).Where(f => f.FieldType == typeof(Utils.CachedLocalizedString)))
+            {
+                f.SetValue(c, new Utils.CachedLocalizedString("UI", f.Name));
+            }
         }
 
         private static object Get(Component c, string field)
@@ -610,6 +729,14 @@ namespace Launcher
             {
                 Child(parent.gameObject, components);
             }
+        }
+
+        // A plain UI object under the parent: a holder of items, a row.
+        private static RectTransform Holder(GameObject parent, string name)
+        {
+            GameObject go = new GameObject(name, typeof(RectTransform));
+            go.transform.SetParent(parent.transform, false);
+            return (RectTransform)go.transform;
         }
 
         private static GameObject Child(GameObject parent, params Type[] components)

@@ -354,7 +354,9 @@ namespace UnityEngine.SceneManagement
                 {
                     return null;
                 }
-                GameObject go = new GameObject(fieldName, t == typeof(Transform) || t == typeof(GameObject) ? new Type[0] : new[] { typeof(RectTransform) });
+                // An object made under a UI object (a list's holder of items) is a UI object too.
+                bool ui = owner.transform is RectTransform || t != typeof(Transform) && t != typeof(GameObject);
+                GameObject go = new GameObject(fieldName, ui ? new[] { typeof(RectTransform) } : new Type[0]);
                 go.transform.SetParent(owner.transform, false);
                 return t == typeof(GameObject) ? go : typeof(Transform).IsAssignableFrom(t) ? go.transform : go.AddComponent(made);
             }
