@@ -1,0 +1,164 @@
+// The main menu's jobs: quitting (run in the built Launcher, as it ends the program) and saving from the current game page
+// (on the shared booted game).
+using System;
+using System.Collections;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Game.Context;
+using Game.Hud.MainMenu.Pages;
+using Game.Hud.Modals;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests
+{
+    [Collection("Game")]
+    public class MenuTests
+    {
+        private readonly GameFixture game;
+
+        public MenuTests(GameFixture game)
+        {
+            this.game = game;
+        }
+
+        private static T Get<T>(object owner, string field)
+        {
+            return (T)owner.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
+        }
+
+        // The built Launcher on a fresh data folder with the player below at the keys: Continue, play, then Quit in the
+        // menu answered as given. The frames are capped: only quitting ends the program before them.
+        private static (int Exit, string[] Log, string[] Saves) QuitAnswering(string answer)
+        {
+            string data = Path.Combine(Path.GetTempPath(), "railroute-quit-" + Guid.NewGuid().ToString("N"));
+            ProcessStartInfo info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+            foreach (string arg in new[] { typeof(Launcher.Program).Assembly.Location, "--data", data, "--frames", "3000" })
+            {
+                info.ArgumentList.Add(arg);
+            }
+            info.Environment["DOTNET_STARTUP_HOOKS"] = typeof(MenuTests).Assembly.Location;
+            info.Environment[QuittingPlayer.AnswerVariable] = answer;
+            using (Process process = Process.Start(info))
+            {
+                var error = process.StandardError.ReadToEndAsync();
+                string[] log = process.StandardOutput.ReadToEnd().Split('\n').Select(l => l.TrimEnd('\r')).Concat(error.Result.Split('\n')).ToArray();
+                Assert.True(process.WaitForExit(120000));
+                string saves = Path.Combine(data, "saves");
+                return (process.ExitCode, log, Directory.Exists(saves) ? Directory.GetFiles(saves).Select(Path.GetFileName).ToArray() : new string[0]);
+            }
+        }
+
+        // After playing, Quit asks whether to save; Yes saves and then ends the program, No ends it without a save.
+        [Fact]
+        public void QuittingAfterPlayingAsksAndEitherAnswerEndsTheProgram()
+        {
+            foreach (string answer in new[] { "yes", "no" })
+            {
+                var (exit, log, saves) = QuitAnswering(answer);
+                Assert.Contains("Quitting player: playing True, asked True", log);
+                string last = log.Last(l => l.StartsWith("Launcher: stopped after"));
+                Assert.True(int.Parse(last.Split(' ')[3]) < 3000, last);
+                Assert.Equal(0, exit);
+                if (answer == "yes")
+                {
+                    Assert.Contains(saves, s => s.StartsWith("prague_Autosave Prague") && s.EndsWith(".mp.lz4"));
+                }
+                else
+                {
+                    Assert.Empty(saves);
+                }
+            }
+        }
+
+        // The current game page's Save opens the save modal with the map's name: an emptied name disables its button
+        // and saves nothing; a name of the player's writes a save under it. The page's Continue then resumes the game.
+        [Fact]
+        public void SavingFromTheCurrentGamePageWritesANamedSave()
+        {
+            game.Run(() =>
+            {
+                GameFixture.StartLevel();
+                Ctx.Deps.MenuController.ShowMainMenu();
+                CurrentGamePage page = (CurrentGamePage)Ctx.Deps.MenuController.GameMenu.TabController.TabConfiguration.ActiveTab.MenuPage;
+                GameFixture.Frames(30);
+                int saves = Ctx.Deps.StorageController.GetSaves().Count();
+                page.SaveClicked();
+                GameFixture.Frames(30);
+                SaveGameModal modal = UnityEngine.Object.FindObjectOfType<SaveGameModal>();
+                TMPro.TMP_InputField name = Get<TMPro.TMP_InputField>(modal, "newSaveNameField");
+                Assert.True(modal.IsShown());
+                Assert.Equal("Prague", name.text);
+
+                name.text = "";
+                modal.NameFieldChanged();
+                modal.SaveAsNew();
+                GameFixture.Frames(30);
+                Assert.Equal(UIElements.CustomButtonState.Disabled, Get<UIElements.NormalButton>(modal, "createNewSaveButton").ButtonState);
+                Assert.True(modal.IsShown());
+                Assert.Equal(saves, Ctx.Deps.StorageController.GetSaves().Count());
+
+                name.text = "Before the rush";
+                modal.NameFieldChanged();
+                modal.SaveAsNew();
+                Assert.True(GameFixture.Frames(() => !Ctx.Deps.GameController.Saving && modal == null, 600));
+                Level.StorageController.SaveFile save = Ctx.Deps.StorageController.GetSaves().Single(s => s.SaveName == "Before the rush");
+                Assert.Equal("prague", save.LevelUuid);
+                Ctx.Deps.StorageController.DeleteSave(save);
+
+                // The page's Continue starts the level behind the menu again.
+                page.ContinueClicked();
+                Assert.True(GameFixture.Frames(() => !Ctx.Deps.MenuController.MainMenuShown, 300));
+                Assert.True(Ctx.Deps.LevelController.CurrentLevel.LevelScript.Running);
+            });
+        }
+    }
+
+    // The player in the quit test's Launcher: closes the welcome and the menu (which starts the level behind it), plays,
+    // opens the menu and quits, answering the save question as the test asks.
+    public class QuittingPlayer : MonoBehaviour
+    {
+        public const string AnswerVariable = "RAILROUTE_TEST_QUIT_ANSWER";
+
+        private IEnumerator Start()
+        {
+            yield return new WaitUntil(() => Ctx.Deps?.GameController?.Loaded == true && !Ctx.Deps.GameController.Saving && FindObjectOfType<MainWelcome>()?.IsShown() == true);
+            FindObjectOfType<MainWelcome>().DoNotShowClicked();
+            yield return new WaitForSeconds(1f);
+            Ctx.Deps.MenuController.GameMenu.CloseMenuClicked();
+            yield return new WaitForSeconds(3f);
+            bool playing = !Ctx.Deps.MenuController.MainMenuShown && Ctx.Deps.LevelController.CurrentLevel.LevelScript.Running;
+            Ctx.Deps.MenuController.ShowMainMenu();
+            Ctx.Deps.MenuController.GameMenu.QuitGameClicked();
+            yield return new WaitForSeconds(1f);
+            GenericModal question = FindObjectOfType<GenericModal>();
+            UnityEngine.Debug.Log($"Quitting player: playing {playing}, asked {question?.IsShown() == true}");
+            if (Environment.GetEnvironmentVariable(AnswerVariable) == "yes")
+            {
+                question.FirstButtonClicked();
+            }
+            else
+            {
+                question.SecondButtonClicked();
+            }
+        }
+    }
+}
+
+// Run by the runtime before the Launcher's Main when the quit test names this assembly in DOTNET_STARTUP_HOOKS: the
+// player comes with the first scene and stays through the loads that follow.
+internal static class StartupHook
+{
+    public static void Initialize()
+    {
+        UnityEngine.SceneManagement.SceneManager.sceneLoaded += (scene, mode) =>
+        {
+            if (UnityEngine.Object.FindObjectOfType<Game.Tests.QuittingPlayer>() == null)
+            {
+                UnityEngine.Object.DontDestroyOnLoad(new GameObject("Quitting player", typeof(Game.Tests.QuittingPlayer)));
+            }
+        };
+    }
+}
