@@ -94,6 +94,9 @@ namespace Game.Tests
 
         // Dejvice's signal replaced by an automatic one with a shunting circuit: a train standing before it gets "detach
         // the loco" from its shunting queue view, and on closing the view the loco leaves the train as a train of its own.
+        // Then the train is reversed through its view, the loco sent to Bubny's signal 52:32 through its own, turned back
+        // there to 47:32 (a westward automatic signal with a circuit) and given "attach" to the train: it runs back and
+        // couples on, one train again, with no crash.
         [Fact]
         public void DetachLocoQueuedThroughTheShuntingQueueSplitsTheTrain()
         {
@@ -102,51 +105,80 @@ namespace Game.Tests
                 StartWithAllUpgrades();
                 int exceptions = game.Exceptions.Count;
                 var spawn = Ctx.Deps.GameControllers.TrainSpawnController;
+                var time = Ctx.Deps.GameControllers.TimeController;
                 var construction = (ConstructionController)Ctx.Deps.ConstructionController;
                 Ctx.Deps.GameController.CurrentGameMode = GameController.GameMode.Building;
-                construction.ActivateBulldozing();
-                Assert.True(BuildAt(new Vector2(31, 32)).Executable);
-                construction.DeactivateBulldozing();
-                Choose<Building.Signal.AutoSignalItem>();
-                Assert.True(BuildAt(new Vector2(31, 32)).Executable);
-                Choose<Building.ShuntingCircuit.ShuntingCircuitItem>();
-                Assert.True(BuildAt(new Vector2(31, 32)).Executable);
+                foreach (Vector2 point in new[] { new Vector2(31, 32), new Vector2(47, 32) })
+                {
+                    construction.ActivateBulldozing();
+                    Assert.True(BuildAt(point).Executable);
+                    construction.DeactivateBulldozing();
+                    Choose<Building.Signal.AutoSignalItem>();
+                    if (point.x == 47)
+                    {
+                        construction.OnPointerMovedTo(new Vector3(point.x * 96f, point.y * 96f, 0f));
+                        construction.ConstructionTool.ConstructionActions.Single(a => a.ActionType == ConstructionAction.Type.Rotate).Execute();
+                    }
+                    Assert.True(BuildAt(point).Executable);
+                    Choose<Building.ShuntingCircuit.ShuntingCircuitItem>();
+                    Assert.True(BuildAt(point).Executable);
+                }
                 Ctx.Deps.GameController.CurrentGameMode = GameController.GameMode.Routing;
                 Semaphore signal = Ctx.Deps.NodeRepository.GetSemaphores().Single(s => s.GridPoint == new Vector2(31, 32));
+                Semaphore back = Ctx.Deps.NodeRepository.GetSemaphores().Single(s => s.GridPoint == new Vector2(47, 32));
                 Assert.Equal(Semaphore.SemaphoreType.Auto, signal.Type);
                 Assert.NotNull(signal.ShuntingCircuit);
+                Assert.Equal(Vector2.left, back.GridDirection.AsVector);
 
                 // The first train due at Dejvice is accepted onto the platform before the signal.
                 Track platform = (Track)signal.ActingFrom;
-                Ctx.Deps.GameControllers.TimeController.Time25();
+                time.Time25();
                 Assert.True(GameFixture.Frames(() => spawn.WaitingTrains.Any(t => t.FirstScheduled.Station == platform.Platform.Station), 3000));
                 Train.Train train = spawn.WaitingTrains.First(t => t.FirstScheduled.Station == platform.Platform.Station);
                 Ctx.Deps.CommandController.SendCommand(new Multiplayer.Commands.Game.Trains.AcceptTrainCommand { Train = train, Track = platform });
                 Assert.True(GameFixture.Frames(() => train.HeadsTowards == signal && train.CurrentSpeed < 0.01f, 600));
-                Ctx.Deps.GameControllers.TimeController.TimeNormal();
+                time.TimeNormal();
                 int vehicles = train.Vehicles.Count;
 
-                train.BoardTrain.OnPrimaryAction();
-                GameFixture.Frames(5);
-                Object.FindObjectOfType<Hud.InGame.BottomBar.Variants.TrainBottomBarView>().TrainShuntingClicked();
-                GameFixture.Frames(30);
-                Assert.True(Ctx.Deps.FocusViewController.IsFocusViewActive<FocusViews.TrainShuntingQueueFocusView>());
-                var detach = Object.FindObjectsOfType<Shunting.ShuntingCommandView>().Single(v =>
-                    v.GetComponent<Placeables.Items.BoardPlaceable>().Placeable is Shunting.DetachLoco.DetachLocoShuntingCommandPlaceable p
-                    && p.Phase == Shunting.IShuntingCommandPlaceable.EPhase.Candidate && p.ShuntingCommand.DetachTowards == signal);
-                detach.OnPrimaryAction();
-                GameFixture.Frames(30);
-                Assert.IsType<Shunting.DetachLoco.DetachLocoShuntingCommand>(train.ShuntingQueue.Queue.Single());
-                Ctx.Deps.FocusViewController.AttemptHideView();
-                Ctx.Deps.SelectionController.DeselectAllTrains();
-                GameFixture.Frames(30);
-
+                Shunt(train, p => p is Shunting.DetachLoco.DetachLocoShuntingCommandPlaceable d && d.ShuntingCommand.DetachTowards == signal);
                 Assert.Equal(vehicles - 1, train.Vehicles.Count);
                 Train.Train loco = spawn.TrainsOnBoard.Single(t => t.DetachmentOf == train);
                 Assert.IsType<Train.Locomotive>(loco.Vehicles.Single());
+
+                Shunt(loco, p => p is Shunting.GoToSignal.GoToSignalShuntingCommandPlaceable g && g.ShuntingCommand.SignalToGoTo.GridPoint == new Vector2(52, 32));
+                Shunt(train, p => p is Shunting.Reverse.ReverseShuntingCommandPlaceable);
+                time.Time25();
+                Assert.True(GameFixture.Frames(() => loco.HeadsTowards.GridPoint == new Vector2(52, 32) && loco.CurrentSpeed < 0.01f, 3000));
+                loco.BoardTrain.OnSecondaryAction();
+                Assert.True(GameFixture.Frames(() => loco.HeadsTowards == back && loco.CurrentSpeed < 0.01f && train.CurrentSpeed == 0f && train.TargetSpeed == 0f, 3000));
+                Assert.Equal(platform.EndPoints.Single(p => p != signal), train.HeadsTowards);
+                Shunt(loco, p => p is Shunting.AttachLoco.AttachLocoShuntingCommandPlaceable a && a.ShuntingCommand.AttachTo == train);
+                time.Time25();
+                GameFixture.Frames(() => loco.Disposed || time.Stopped, 3000);
+                time.TimeNormal();
+                Assert.False(time.Stopped, "the trains crashed");
+                Assert.True(loco.Disposed);
+                Assert.Equal(vehicles, train.Vehicles.Count);
                 Assert.Empty(game.Exceptions.Skip(exceptions));
                 Restore();
             });
+        }
+
+        // The train clicked on the board, its shunting queue view opened from the train's bottom bar, the picked command
+        // offered there clicked, and the view closed (which sets the queue going).
+        private static void Shunt(Train.Train train, System.Func<Shunting.IShuntingCommandPlaceable, bool> pick)
+        {
+            train.BoardTrain.OnPrimaryAction();
+            GameFixture.Frames(5);
+            Object.FindObjectOfType<Hud.InGame.BottomBar.Variants.TrainBottomBarView>().TrainShuntingClicked();
+            GameFixture.Frames(30);
+            Assert.True(Ctx.Deps.FocusViewController.IsFocusViewActive<FocusViews.TrainShuntingQueueFocusView>());
+            Object.FindObjectsOfType<Shunting.ShuntingCommandView>().Single(v => v.GetComponent<Placeables.Items.BoardPlaceable>().Placeable is
+                Shunting.IShuntingCommandPlaceable p && p.Phase == Shunting.IShuntingCommandPlaceable.EPhase.Candidate && pick(p)).OnPrimaryAction();
+            GameFixture.Frames(30);
+            Ctx.Deps.FocusViewController.AttemptHideView();
+            Ctx.Deps.SelectionController.DeselectAllTrains();
+            GameFixture.Frames(30);
         }
 
         private static void StartWithAllUpgrades()

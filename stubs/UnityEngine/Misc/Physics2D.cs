@@ -120,10 +120,12 @@ namespace UnityEngine
 
         // The physics step (after FixedUpdate): two colliders that are no triggers, at least one of them on a body, and
         // that start to overlap send OnCollisionEnter2D to both sides (to each collider's object and its body's object).
+        // A collider whose object (or a parent) has been handed to Destroy is out of the simulation from then on, though
+        // the object itself stays until the end of the frame.
         internal static void Simulate()
         {
             var touching = new HashSet<(Collider2D, Collider2D)>();
-            List<Collider2D> solid = LiveColliders().Where(c => !c.isTrigger).ToList();
+            List<Collider2D> solid = LiveColliders().Where(c => !c.isTrigger && !c.destroyQueued && !c.gameObject.SelfAndAncestors(true).Any(g => g.destroyQueued)).ToList();
             var bodies = solid.ToDictionary(c => c, c => c.GetComponentInParent<Rigidbody2D>());
             if (contacts.Count == 0 && bodies.Values.All(b => b == null))
             {
