@@ -127,6 +127,10 @@ namespace Launcher
                     Set(c, field, page);
                 }
             }),
+            // The modals that the code opens by type (placeholders: the tutorial offer, the generic dialog, the
+            // timetable victory screen).
+            (typeof(Game.Hud.ModalDialogUiController), c => ((Game.Hud.ModalDialogUiController)c).ModalPrefabs = new[] { typeof(Game.Hud.Modals.PlayTutorialModal), typeof(Game.Hud.Modals.GenericModal), typeof(VictoryScreenTimetable) }
+                .Select(t => (Game.Hud.Modals.AbstractModal)Prefab(t.Name, t).GetComponent(t)).ToArray()),
             // A colour picker and its label for each station sign colour.
             (typeof(Game.Hud.MainMenu.Pages.OptionsPage), c =>
             {

@@ -264,7 +264,7 @@ namespace Game
                     // The script is stopped first so that Running is false on the next tick and
                     // the dialog appears only once.
                     LevelController.CurrentLevel.LevelScript.StopLevel();
-                    if (LevelController.CurrentLevel.LevelDefinition.ScoringModel == ScoringModel.RushHour)
+                    if (LevelController.CurrentLevel.LevelDefinition.ScoringModel == ScoringModel.Score)
                     {
                         increasingScore.ShowVictoryScreen();
                     }
