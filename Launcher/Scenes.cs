@@ -187,6 +187,14 @@ namespace Launcher
             }),
             // The station info panel's platform checkboxes are navigated (turned off there) through a NavigationUI beside them.
             (typeof(Game.Hud.InGame.InfoPanel.Variants.StationInfoPanelView), c => ((Component)Get(c, "panelSettingsCheckboxPrefab")).gameObject.AddComponent<UIElements.NavigationUI>()),
+            // A perpetual circuit sits 24 units beside its signal; its small (building mode) collider is its own one, on
+            // the signal's point.
+            (typeof(BoardPerpetualCircuit), c =>
+            {
+                BoxCollider2D small = Child(c.gameObject, typeof(BoxCollider2D)).GetComponent<BoxCollider2D>();
+                (small.offset, small.size) = (new Vector2(24f * Mathf.Cos(1.35f), 24f * Mathf.Sin(1.35f)), new Vector2(16f, 16f));
+                Set(c, "smallCollider", small);
+            }),
             // A sprite slot for each level of detail; the art is missing, so the slots stay empty.
             (typeof(Game.BoardPoint), c => ((Game.BoardPoint)c).Sprites = new Sprite[3]),
             (typeof(BoardSemaphore), c =>
@@ -487,8 +495,9 @@ namespace Launcher
 
         private static GameObject Prefab(string name, bool servesFields, Type[] components)
         {
-            // A board node finds its animator beside itself.
-            if (components.Any(t => typeof(Game.BoardNode).IsAssignableFrom(t)) && !components.Contains(typeof(Game.BoardObjectAnimator)))
+            // A board node or a buildable board object (sensor, office, circuit) finds its animator beside itself.
+            if (components.Any(t => typeof(Game.BoardNode).IsAssignableFrom(t) || typeof(Game.Building.IBoardObject).IsAssignableFrom(t) && typeof(Game.Placeables.Items.BoardPlaceable).IsAssignableFrom(t))
+                && !components.Contains(typeof(Game.BoardObjectAnimator)))
             {
                 components = components.Append(typeof(Game.BoardObjectAnimator)).ToArray();
             }
