@@ -195,6 +195,20 @@ namespace Launcher
                 (small.offset, small.size) = (new Vector2(24f * Mathf.Cos(1.35f), 24f * Mathf.Sin(1.35f)), new Vector2(16f, 16f));
                 Set(c, "smallCollider", small);
             }),
+            // A sensor sits beside its track; its collider reaches from it to the track's point where it was built.
+            (typeof(BoardTrackAccessory), c =>
+            {
+                BoardTrackAccessory accessory = (BoardTrackAccessory)c;
+                (accessory.Collider.offset, accessory.Collider.size) = (new Vector2(0f, -accessory.SensorYOffset / 2f), new Vector2(32f, Mathf.Abs(accessory.SensorYOffset) + 32f));
+            }),
+            // The arrival sensor's view picks a signal and a station with two pickers of its own.
+            (typeof(Game.FocusViews.ArrivalSensor.ArrivalSensorConfigurationView), c =>
+            {
+                Game.Automation.SelectObject signal = (Game.Automation.SelectObject)Get(c, "signalSelector");
+                Game.Automation.SelectObject station = Object.Instantiate(signal, signal.transform.parent);
+                (signal.Type, station.Type) = (Game.Automation.SelectObject.SelectType.Semaphore, Game.Automation.SelectObject.SelectType.Station);
+                Set(c, "stationSelector", station);
+            }),
             // A sprite slot for each level of detail; the art is missing, so the slots stay empty.
             (typeof(Game.BoardPoint), c => ((Game.BoardPoint)c).Sprites = new Sprite[3]),
             (typeof(BoardSemaphore), c =>
