@@ -130,6 +130,16 @@ namespace Game.Building {
             }
         }
 
+        // The bulldozer that amends the held item offers its amendments of that item (a manual signal made auto).
+        protected override void RegisterBulldozerActions(IBulldozer bulldozer)
+        {
+            foreach (var action in bulldozer.EvaluateConstructionActions(GridPoint).OfType<BuildingAmendmentAction>()
+                         .Where(action => action.AmendsBuildingOf == CandidateBuilder?.BuildingItem))
+            {
+                ConstructionActions.Add(action);
+            }
+        }
+
         protected override void RegisterCommonActions()
         {
             base.RegisterCommonActions();
