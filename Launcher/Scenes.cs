@@ -204,10 +204,10 @@ namespace Launcher
             // The arrival sensor's view picks a signal and a station with two pickers of its own.
             (typeof(Game.FocusViews.ArrivalSensor.ArrivalSensorConfigurationView), c =>
             {
-                Game.Automation.SelectObject signal = (Game.Automation.SelectObject)Get(c, "signalSelector");
-                Game.Automation.SelectObject station = Object.Instantiate(signal, signal.transform.parent);
-                (signal.Type, station.Type) = (Game.Automation.SelectObject.SelectType.Semaphore, Game.Automation.SelectObject.SelectType.Station);
+                Game.Automation.SelectObject station = Child(c.gameObject, typeof(Game.Automation.SelectObject)).GetComponent<Game.Automation.SelectObject>();
+                station.Type = Game.Automation.SelectObject.SelectType.Station;
                 Set(c, "stationSelector", station);
+                Fill(c.transform.root.gameObject);
             }),
             // A sprite slot for each level of detail; the art is missing, so the slots stay empty.
             (typeof(Game.BoardPoint), c => ((Game.BoardPoint)c).Sprites = new Sprite[3]),
