@@ -195,6 +195,12 @@ namespace Launcher
                 (small.offset, small.size) = (new Vector2(24f * Mathf.Cos(1.35f), 24f * Mathf.Sin(1.35f)), new Vector2(16f, 16f));
                 Set(c, "smallCollider", small);
             }),
+            // A shunting circuit sits 38.4 units behind its signal (turned to face it); its collider reaches the signal.
+            (typeof(BoardShuntingCircuit), c =>
+            {
+                BoxCollider2D box = (BoxCollider2D)typeof(Game.Placeables.Items.BuildableBoardPlaceable<ShuntingCircuit>).GetField("boxCollider", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(c);
+                (box.offset, box.size) = (new Vector2(19.2f, 0f), new Vector2(64f, 24f));
+            }),
             // A sensor sits beside its track; its collider reaches from it to the track's point where it was built.
             (typeof(BoardTrackAccessory), c =>
             {

@@ -1145,6 +1145,10 @@ namespace Game.Train {
             StopAndReverse = false;
             ReverseNow();
 
+            if (ShuntingQueue.CurrentlyExecuted is ReverseShuntingCommand reverseShuntingCommand) {
+                reverseShuntingCommand.MotionlesslyReversed = true;
+            }
+
             StopReasons.Remove(StopReason.Reversing);
             RecalculateSegmentsInLookahead();
             var semaphoresAhead = SegmentsInLookahead.Nodes.OfType<Semaphore>();
@@ -1154,10 +1158,6 @@ namespace Game.Train {
                 return true;
             }
             StoppingAt = firstSemaphore;
-
-            if (ShuntingQueue.CurrentlyExecuted is ReverseShuntingCommand reverseShuntingCommand) {
-                reverseShuntingCommand.MotionlesslyReversed = true;
-            }
 
             return true;
         }
