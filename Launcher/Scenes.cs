@@ -131,6 +131,9 @@ namespace Launcher
             // timetable victory screen).
             (typeof(Game.Hud.ModalDialogUiController), c => ((Game.Hud.ModalDialogUiController)c).ModalPrefabs = new[] { typeof(Game.Hud.Modals.PlayTutorialModal), typeof(Game.Hud.Modals.GenericModal), typeof(VictoryScreenTimetable) }
                 .Select(t => (Game.Hud.Modals.AbstractModal)Prefab(t.Name, t).GetComponent(t)).ToArray()),
+            // The info panels that a tutorial's task looks for (placeholder: the shunting command queue, dragged as
+            // every info panel is).
+            (typeof(Game.Hud.InGame.InfoPanel.InfoPanelsContainer), c => Set(c, "infoPanelPrefabs", new List<Game.Hud.InGame.InfoPanel.InfoPanelView> { (Game.Hud.InGame.InfoPanel.InfoPanelView)Prefab("Shunting Command Queue View", typeof(Game.Hud.InGame.InfoPanel.Variants.ShuntingCommandQueueView), typeof(Game.Hud.InGame.InfoPanel.DraggableInfoPanelView)).GetComponent(typeof(Game.Hud.InGame.InfoPanel.Variants.ShuntingCommandQueueView)) })),
             // A colour picker and its label for each station sign colour.
             (typeof(Game.Hud.MainMenu.Pages.OptionsPage), c =>
             {
@@ -201,6 +204,8 @@ namespace Launcher
                 BoxCollider2D box = (BoxCollider2D)typeof(Game.Placeables.Items.BuildableBoardPlaceable<ShuntingCircuit>).GetField("boxCollider", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(c);
                 (box.offset, box.size) = (new Vector2(19.2f, 0f), new Vector2(64f, 24f));
             }),
+            // A shunting track shows its group's letter in a text of its own.
+            (typeof(Game.Building.ShuntingTrack.BoardShuntingTrack), c => Set(c, "shuntingGroup", Child(c.gameObject, typeof(TMPro.TextMeshPro)).GetComponent<TMPro.TextMeshPro>())),
             // A sensor sits beside its track; its collider reaches from it to the track's point where it was built.
             (typeof(BoardTrackAccessory), c =>
             {
