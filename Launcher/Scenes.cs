@@ -415,12 +415,37 @@ namespace Launcher
             {
                 ((Component)Get(c, "station")).transform.SetParent(Holder(((Game.Hud.Notification.UnlockPopup)c).Content, "Station Row"), false);
             }),
+            // A perpetual circuit sits 24 units beside its signal; its small (building mode) collider is its own one, on
+            // the signal's point.
+            (typeof(BoardPerpetualCircuit), c =>
+            {
+                BoxCollider2D small = Child(c.gameObject, typeof(BoxCollider2D)).GetComponent<BoxCollider2D>();
+                (small.offset, small.size) = (new Vector2(24f * Mathf.Cos(1.35f), 24f * Mathf.Sin(1.35f)), new Vector2(16f, 16f));
+                Set(c, "smallCollider", small);
+            }),
+            // A shunting circuit sits 38.4 units behind its signal (turned to face it); its collider reaches the signal.
+            (typeof(BoardShuntingCircuit), c =>
+            {
+                BoxCollider2D box = (BoxCollider2D)typeof(Game.Placeables.Items.BuildableBoardPlaceable<ShuntingCircuit>).GetField("boxCollider", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(c);
+                (box.offset, box.size) = (new Vector2(19.2f, 0f), new Vector2(64f, 24f));
+            }),
+            // A sensor sits beside its track; its collider reaches from it to the track's point where it was built.
+            (typeof(BoardTrackAccessory), c =>
+            {
+                BoardTrackAccessory accessory = (BoardTrackAccessory)c;
+                (accessory.Collider.offset, accessory.Collider.size) = (new Vector2(0f, -accessory.SensorYOffset / 2f), new Vector2(32f, Mathf.Abs(accessory.SensorYOffset) + 32f));
+            }),
+            // The arrival sensor's view picks a signal and a station with two pickers of its own.
+            (typeof(Game.FocusViews.ArrivalSensor.ArrivalSensorConfigurationView), c =>
+            {
+                Game.Automation.SelectObject station = Child(c.gameObject, typeof(Game.Automation.SelectObject)).GetComponent<Game.Automation.SelectObject>();
+                station.Type = Game.Automation.SelectObject.SelectType.Station;
+                Set(c, "stationSelector", station);
+                Fill(c.transform.root.gameObject);
+            }),
             // A sprite slot for each level of detail; the art is missing, so the slots stay empty.
             (typeof(Game.BoardPoint), c => ((Game.BoardPoint)c).Sprites = new Sprite[3]),
             (typeof(Game.Placeables.ILodSpriteHolder), c => SerializedFields(c.GetType()).FirstOrDefault(f => f.Name == "sprites")?.SetValue(c, new Sprite[3])),
-            // A sensor sits off its track; its collider covers half a cell, down to the track point where its bulldozer
-            // looks it up.
-            (typeof(BoardTrackAccessory), c => ((Game.BoardPoint)c).Collider.size = new Vector2(48f, 48f)),
             (typeof(BoardSemaphore), c =>
             {
                 BoardSemaphore semaphore = (BoardSemaphore)c;
