@@ -461,6 +461,16 @@ namespace Launcher
                 vehicle.ClickCollider.size = new Vector2(TrainMetrics.PieceLength, 16f);
                 (vehicle.SpriteLoco, vehicle.SpriteLocoShunting, vehicle.SpritePassenger, vehicle.SpriteCargo) = (new Sprite[3], new Sprite[3], new Sprite[3], new Sprite[3]);
             }),
+            // A picker's selection calls its view back, as the event saved on the picker does.
+            (typeof(Game.Building.RoutingSensor.FocusView.RoutingSensorConfigurationView), c => OnSelection(c, "signalSelector", ((Game.Building.RoutingSensor.FocusView.RoutingSensorConfigurationView)c).SignalSelected)),
+            (typeof(Game.Building.RelaySensor.FocusView.RelaySensorConfigurationView), c => OnSelection(c, "signalSelector", ((Game.Building.RelaySensor.FocusView.RelaySensorConfigurationView)c).SignalSelected)),
+            (typeof(Game.Building.Office.FocusView.ContractOfficeConfigurationViewBase), c => OnSelection(c, "stationSelector", ((Game.Building.Office.FocusView.ContractOfficeConfigurationViewBase)c).StationSelected)),
+            (typeof(Game.FocusViews.ArrivalSensor.ArrivalSensorConfigurationView), c =>
+            {
+                OnSelection(c, "signalSelector", ((Game.FocusViews.ArrivalSensor.ArrivalSensorConfigurationView)c).SignalSelected);
+                OnSelection(c, "stationSelector", ((Game.FocusViews.ArrivalSensor.ArrivalSensorConfigurationView)c).StationSelected);
+            }),
+            (typeof(Game.Hud.InGame.ConfigurationPanel.AutomatedContractsManagerPanelView), c => OnSelection(c, "mandatoryStationSelector", ((Game.Hud.InGame.ConfigurationPanel.AutomatedContractsManagerPanelView)c).MandatoryStationSelected)),
         };
 
         // Prefabs served by address: address, then the game's components on the prefab's root (board view, builder,
@@ -778,6 +788,11 @@ namespace Launcher
         private static void Set(Component c, string field, object value)
         {
             c.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(c, value);
+        }
+
+        private static void OnSelection(Component c, string selector, UnityEngine.Events.UnityAction call)
+        {
+            ((Game.Automation.SelectObject)Get(c, selector)).OnSelection.AddListener(call);
         }
 
         private static T[] Children<T>(Component parent, int count) where T : Component

@@ -71,7 +71,6 @@ namespace Game.Tests
                 // No signal is set yet: the view starts picking one, and the board's signal is clicked.
                 Assert.True(view.SignalSelector.IsSelecting());
                 ((BoardNode)signal.BoardNode).OnPrimaryAction();
-                view.SignalSelected();
                 GameFixture.Frames(30);
                 Assert.Equal(signal, sensor.Semaphore);
 

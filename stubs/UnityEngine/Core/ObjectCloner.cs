@@ -265,6 +265,11 @@ namespace UnityEngine
             {
                 return map.TryGetValue(o, out Object mapped) ? mapped : o;
             }
+            // A call saved on an event (a listener on a prefab's own object) calls the copy of that object.
+            if (value is Delegate call && call.Target is Object target && map.TryGetValue(target, out Object copyTarget))
+            {
+                return Delegate.CreateDelegate(call.GetType(), copyTarget, call.Method);
+            }
             Type t = value.GetType();
             if (t.IsPrimitive || t.IsEnum || value is string || depth > 8)
             {
