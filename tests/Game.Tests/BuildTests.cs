@@ -94,9 +94,9 @@ namespace Game.Tests
 
         // Dejvice's signal replaced by an automatic one with a shunting circuit: a train standing before it gets "detach
         // the loco" from its shunting queue view, and on closing the view the loco leaves the train as a train of its own.
-        // Then the train is reversed through its view, the loco sent to Bubny's signal 52:32 through its own, turned back
-        // there to 47:32 (a westward automatic signal with a circuit) and given "attach" to the train: it runs back and
-        // couples on, one train again, with no crash.
+        // Then the loco is sent through its own view to 46:32 on the main line (an eastward automatic signal), turned back
+        // there to 44:32 (a westward automatic signal with a circuit) and given "attach" to the train, which waits behind
+        // Dejvice's signal: it runs back and couples on, one train again, with no crash.
         [Fact]
         public void DetachLocoQueuedThroughTheShuntingQueueSplitsTheTrain()
         {
@@ -108,35 +108,37 @@ namespace Game.Tests
                 var time = Ctx.Deps.GameControllers.TimeController;
                 var construction = (ConstructionController)Ctx.Deps.ConstructionController;
                 Ctx.Deps.GameController.CurrentGameMode = GameController.GameMode.Building;
-                foreach (Vector2 point in new[] { new Vector2(31, 32), new Vector2(47, 32) })
+                construction.ActivateBulldozing();
+                Assert.True(BuildAt(new Vector2(31, 32)).Executable);
+                construction.DeactivateBulldozing();
+                foreach (Vector2 point in new[] { new Vector2(31, 32), new Vector2(46, 32), new Vector2(44, 32) })
                 {
-                    construction.ActivateBulldozing();
-                    Assert.True(BuildAt(point).Executable);
-                    construction.DeactivateBulldozing();
                     Choose<Building.Signal.AutoSignalItem>();
-                    if (point.x == 47)
+                    if (point.x == 44)
                     {
                         construction.OnPointerMovedTo(new Vector3(point.x * 96f, point.y * 96f, 0f));
                         construction.ConstructionTool.ConstructionActions.Single(a => a.ActionType == ConstructionAction.Type.Rotate).Execute();
                     }
                     Assert.True(BuildAt(point).Executable);
-                    Choose<Building.ShuntingCircuit.ShuntingCircuitItem>();
-                    Assert.True(BuildAt(point).Executable);
+                    if (point.x != 46)
+                    {
+                        Choose<Building.ShuntingCircuit.ShuntingCircuitItem>();
+                        Assert.True(BuildAt(point).Executable);
+                    }
                 }
                 Ctx.Deps.GameController.CurrentGameMode = GameController.GameMode.Routing;
                 Semaphore signal = Ctx.Deps.NodeRepository.GetSemaphores().Single(s => s.GridPoint == new Vector2(31, 32));
-                Semaphore back = Ctx.Deps.NodeRepository.GetSemaphores().Single(s => s.GridPoint == new Vector2(47, 32));
+                Semaphore back = Ctx.Deps.NodeRepository.GetSemaphores().Single(s => s.GridPoint == new Vector2(44, 32));
                 Assert.Equal(Semaphore.SemaphoreType.Auto, signal.Type);
                 Assert.NotNull(signal.ShuntingCircuit);
                 Assert.Equal(Vector2.left, back.GridDirection.AsVector);
 
-                // The first train due at Dejvice is accepted onto the platform before the signal.
+                // The first train due at Dejvice comes onto the platform before the signal (Dejvice accepts its trains
+                // itself) and stops there.
                 Track platform = (Track)signal.ActingFrom;
                 time.Time25();
-                Assert.True(GameFixture.Frames(() => spawn.WaitingTrains.Any(t => t.FirstScheduled.Station == platform.Platform.Station), 3000));
-                Train.Train train = spawn.WaitingTrains.First(t => t.FirstScheduled.Station == platform.Platform.Station);
-                Ctx.Deps.CommandController.SendCommand(new Multiplayer.Commands.Game.Trains.AcceptTrainCommand { Train = train, Track = platform });
-                Assert.True(GameFixture.Frames(() => train.HeadsTowards == signal && train.CurrentSpeed < 0.01f, 600));
+                Assert.True(GameFixture.Frames(() => platform.Trains.Any(t => t.HeadsTowards == signal && t.CurrentSpeed < 0.01f), 3000));
+                Train.Train train = platform.Trains.Single();
                 time.TimeNormal();
                 int vehicles = train.Vehicles.Count;
 
@@ -145,13 +147,12 @@ namespace Game.Tests
                 Train.Train loco = spawn.TrainsOnBoard.Single(t => t.DetachmentOf == train);
                 Assert.IsType<Train.Locomotive>(loco.Vehicles.Single());
 
-                Shunt(loco, p => p is Shunting.GoToSignal.GoToSignalShuntingCommandPlaceable g && g.ShuntingCommand.SignalToGoTo.GridPoint == new Vector2(52, 32));
-                Shunt(train, p => p is Shunting.Reverse.ReverseShuntingCommandPlaceable);
+                Shunt(loco, p => p is Shunting.GoToSignal.GoToSignalShuntingCommandPlaceable g && g.ShuntingCommand.SignalToGoTo.GridPoint == new Vector2(46, 32));
                 time.Time25();
-                Assert.True(GameFixture.Frames(() => loco.HeadsTowards.GridPoint == new Vector2(52, 32) && loco.CurrentSpeed < 0.01f, 3000));
+                Assert.True(GameFixture.Frames(() => loco.HeadsTowards.GridPoint == new Vector2(46, 32) && loco.CurrentSpeed < 0.01f, 3000));
                 loco.BoardTrain.OnSecondaryAction();
                 Assert.True(GameFixture.Frames(() => loco.HeadsTowards == back && loco.CurrentSpeed < 0.01f && train.CurrentSpeed == 0f && train.TargetSpeed == 0f, 3000));
-                Assert.Equal(platform.EndPoints.Single(p => p != signal), train.HeadsTowards);
+                Assert.Equal(signal, train.HeadsTowards);
                 Shunt(loco, p => p is Shunting.AttachLoco.AttachLocoShuntingCommandPlaceable a && a.ShuntingCommand.AttachTo == train);
                 time.Time25();
                 GameFixture.Frames(() => loco.Disposed || time.Stopped, 3000);

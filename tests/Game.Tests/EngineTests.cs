@@ -66,8 +66,9 @@ namespace Game.Tests
             });
         }
 
-        // Signalling safety off: a train at Bubny sent west at 47:32 and one at Dejvice sent east at 31:32 meet on the
-        // main line; their vehicles' colliders start to overlap, the game is over and the crash is recorded.
+        // Signalling safety off: a train at Bubny (in from its east sink, heading west) sent west at 47:32 and one at
+        // Dejvice sent east at 31:32 over the junction at 43:32 set towards Bubny's platform meet on the main line; their
+        // vehicles' colliders start to overlap, the game is over and the crash is recorded.
         [Fact]
         public void HeadOnTrainsCrashAndEndTheGame()
         {
@@ -78,9 +79,13 @@ namespace Game.Tests
                 var time = Ctx.Deps.GameControllers.TimeController;
                 Train.Train east = AcceptAtDejvice(t => t.ScheduledVisits[1].Station.Name == "Bubny");
                 Train.Train west = Accept(t => t.FirstScheduled.Station.Name == "Bubny" && t.ScheduledVisits[1].Station.Name == "Dejvice", 47, 32);
-                Ctx.Deps.CommandController.SendCommand(new ReverseTrainCommand { Train = west, State = true });
-                GameFixture.Frames(5);
                 Assert.Equal(Signal(47, 32), west.HeadsTowards);
+                Switch junction = (Switch)Ctx.Deps.NodeRepository.GetNodeByName("Node:Switch:43:32");
+                if (!junction.Connected.Any(c => c.EndPointGridPoints.Contains(new Vector2(47, 32))))
+                {
+                    junction.BoardSwitch.OnPrimaryAction();
+                }
+                Assert.Contains(junction.Connected, c => c.EndPointGridPoints.Contains(new Vector2(47, 32)));
                 string crash = null;
                 IEventManager.TrainCrashedHandler crashed = (a, b) => crash = a + "," + b;
                 Ctx.Deps.EventManager.TrainCrashed += crashed;

@@ -214,7 +214,9 @@ namespace Game.Tests
 
                 IMapSettings settings = new DefaultSettings();
                 Ctx.Deps.SceneController.StartNewGameWithoutReloadingScene(Ctx.Deps.StorageController.GetLevelDefinition(Storage.Main, "prague"), settings);
-                Assert.True(GameFixture.Frames(() => Ctx.Deps.LevelController.StartSettings == settings && gameController.Loaded, 3000));
+                // A saved map started with default settings keeps the ones it was saved with: the load itself is waited for.
+                Assert.True(GameFixture.Frames(() => !gameController.Loaded, 600));
+                Assert.True(GameFixture.Frames(() => gameController.Loaded, 3000));
             });
         }
     }

@@ -53,12 +53,15 @@ namespace Game.Tests
         [Fact]
         public void J7_EditorOptionOpensACommunityMapInTheEditor()
         {
-            // A map of the player's own: the shipped level saved under a new uuid in the community levels.
+            // A map of the player's own: the shipped level (an editor-saved map) saved under a new uuid in the community
+            // levels.
             string data = NewData();
             string uuid = Guid.NewGuid().ToString();
-            string level = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Resources", "Levels", "main", "prague", "level.txt"));
+            string shipped = Path.Combine(AppContext.BaseDirectory, "Resources", "Levels", "main", "prague");
+            string level = File.ReadAllText(Path.Combine(shipped, "level.txt"));
             Directory.CreateDirectory(Path.Combine(data, "community levels", uuid));
             File.WriteAllText(Path.Combine(data, "community levels", uuid, "level.txt"), level.Replace("\"prague\"", "\"" + uuid + "\""));
+            File.Copy(Path.Combine(shipped, "savedMap.bytes"), Path.Combine(data, "community levels", uuid, "savedMap.bytes"));
             var (exit, log) = StartIn(data, "--map", uuid, "--editor");
             Assert.Contains("mode Editor, level loaded: False, level: " + uuid + "; 0 exceptions logged.", Last(log));
             Assert.Equal(0, exit);

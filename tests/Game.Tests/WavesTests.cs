@@ -170,7 +170,9 @@ namespace Game.Tests
                 settings.ModeDropdown.SetValueWithoutNotify(mode);
                 IMapSettings prague = new DefaultSettings();
                 Ctx.Deps.SceneController.StartNewGameWithoutReloadingScene(Ctx.Deps.StorageController.GetLevelDefinition(Storage.Main, "prague"), prague);
-                Assert.True(GameFixture.Frames(() => Ctx.Deps.LevelController.StartSettings == prague && Ctx.Deps.GameController.Loaded, 3000));
+                // A saved map started with default settings keeps the ones it was saved with: the load itself is waited for.
+                Assert.True(GameFixture.Frames(() => !Ctx.Deps.GameController.Loaded, 600));
+                Assert.True(GameFixture.Frames(() => Ctx.Deps.GameController.Loaded, 3000));
             });
         }
     }
