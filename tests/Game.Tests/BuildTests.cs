@@ -93,9 +93,10 @@ namespace Game.Tests
 
         // Dejvice's signal replaced by an automatic one with a shunting circuit: a train standing before it gets "detach
         // the loco" from its shunting queue view, and on closing the view the loco leaves the train as a train of its own.
-        // Then the loco is sent through its own view to 46:32 on the main line (an eastward automatic signal), turned back
-        // there to 44:32 (a westward automatic signal with a circuit) and given "attach" to the train, which waits behind
-        // Dejvice's signal: it runs back and couples on, one train again, with no crash.
+        // The train is stopped from its bottom bar (its stop at the platform is over, and the loco's route back to it sets
+        // Dejvice's signal, which would let it go). Then the loco is sent through its own view to 46:32 on the main line (an
+        // eastward automatic signal), turned back there to 44:32 (a westward automatic signal with a circuit) and given
+        // "attach" to the train: it runs back and couples on, one train again, with no crash.
         [Fact]
         public void DetachLocoQueuedThroughTheShuntingQueueSplitsTheTrain()
         {
@@ -145,6 +146,10 @@ namespace Game.Tests
                 Assert.Equal(vehicles - 1, train.Vehicles.Count);
                 Train.Train loco = spawn.TrainsOnBoard.Single(t => t.DetachmentOf == train);
                 Assert.IsType<Train.Locomotive>(loco.Vehicles.Single());
+                train.BoardTrain.OnPrimaryAction();
+                GameFixture.Frames(5);
+                Object.FindObjectOfType<Hud.InGame.BottomBar.Variants.TrainBottomBarView>().StopTrainClicked();
+                Ctx.Deps.SelectionController.DeselectAllTrains();
 
                 Shunt(loco, p => p is Shunting.GoToSignal.GoToSignalShuntingCommandPlaceable g && g.ShuntingCommand.SignalToGoTo.GridPoint == new Vector2(46, 32));
                 time.Time25();
