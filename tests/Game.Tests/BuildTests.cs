@@ -91,7 +91,7 @@ namespace Game.Tests
             });
         }
 
-        // Dejvice's signal replaced by an automatic one with a shunting circuit: a train standing before it gets "detach
+        // Dejvice's signal turned automatic, with a shunting circuit: a train standing before it gets "detach
         // the loco" from its shunting queue view, and on closing the view the loco leaves the train as a train of its own.
         // The train is stopped from its bottom bar (its stop at the platform is over, and the loco's route back to it sets
         // Dejvice's signal, which would let it go). Then the loco is sent through its own view to 46:32 on the main line (an
@@ -108,18 +108,19 @@ namespace Game.Tests
                 var time = Ctx.Deps.GameControllers.TimeController;
                 var construction = (ConstructionController)Ctx.Deps.ConstructionController;
                 Ctx.Deps.GameController.CurrentGameMode = GameController.GameMode.Building;
-                construction.ActivateBulldozing();
-                Assert.True(BuildAt(new Vector2(31, 32)).Executable);
-                construction.DeactivateBulldozing();
                 foreach (Vector2 point in new[] { new Vector2(31, 32), new Vector2(46, 32), new Vector2(44, 32) })
                 {
                     Choose<Building.Signal.AutoSignalItem>();
+                    construction.OnPointerMovedTo(new Vector3(point.x * 96f, point.y * 96f, 0f));
+                    GameFixture.Frames(5);
                     if (point.x == 44)
                     {
-                        construction.OnPointerMovedTo(new Vector3(point.x * 96f, point.y * 96f, 0f));
                         construction.ConstructionTool.ConstructionActions.Single(a => a.ActionType == ConstructionAction.Type.Rotate).Execute();
                     }
-                    Assert.True(BuildAt(point).Executable);
+                    // Dejvice's own signal is turned automatic in place (the held item's amendment); the others are built.
+                    Assert.True(point.x == 31
+                        ? construction.ConstructionTool.ConstructionActions.Single(a => a.ActionType == ConstructionAction.Type.NextType).Execute().Executable
+                        : BuildAt(point).Executable);
                     if (point.x != 46)
                     {
                         Choose<Building.ShuntingCircuit.ShuntingCircuitItem>();
