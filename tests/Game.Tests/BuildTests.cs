@@ -91,11 +91,12 @@ namespace Game.Tests
             });
         }
 
-        // Dejvice's signal replaced by an automatic one with a shunting circuit: a train standing before it gets "detach
+        // Dejvice's signal turned automatic, with a shunting circuit: a train standing before it gets "detach
         // the loco" from its shunting queue view, and on closing the view the loco leaves the train as a train of its own.
-        // Then the loco is sent through its own view to 46:32 on the main line (an eastward automatic signal), turned back
-        // there to 44:32 (a westward automatic signal with a circuit) and given "attach" to the train, which waits behind
-        // Dejvice's signal: it runs back and couples on, one train again, with no crash.
+        // The train is stopped from its bottom bar (its stop at the platform is over, and the loco's route back to it sets
+        // Dejvice's signal, which would let it go). Then the loco is sent through its own view to 46:32 on the main line (an
+        // eastward automatic signal), turned back there to 44:32 (a westward automatic signal with a circuit) and given
+        // "attach" to the train: it runs back and couples on, one train again, with no crash.
         [Fact]
         public void DetachLocoQueuedThroughTheShuntingQueueSplitsTheTrain()
         {
@@ -107,18 +108,19 @@ namespace Game.Tests
                 var time = Ctx.Deps.GameControllers.TimeController;
                 var construction = (ConstructionController)Ctx.Deps.ConstructionController;
                 Ctx.Deps.GameController.CurrentGameMode = GameController.GameMode.Building;
-                construction.ActivateBulldozing();
-                Assert.True(BuildAt(new Vector2(31, 32)).Executable);
-                construction.DeactivateBulldozing();
                 foreach (Vector2 point in new[] { new Vector2(31, 32), new Vector2(46, 32), new Vector2(44, 32) })
                 {
                     Choose<Building.Signal.AutoSignalItem>();
+                    construction.OnPointerMovedTo(new Vector3(point.x * 96f, point.y * 96f, 0f));
+                    GameFixture.Frames(5);
                     if (point.x == 44)
                     {
-                        construction.OnPointerMovedTo(new Vector3(point.x * 96f, point.y * 96f, 0f));
                         construction.ConstructionTool.ConstructionActions.Single(a => a.ActionType == ConstructionAction.Type.Rotate).Execute();
                     }
-                    Assert.True(BuildAt(point).Executable);
+                    // Dejvice's own signal is turned automatic in place (the held item's amendment); the others are built.
+                    Assert.True(point.x == 31
+                        ? construction.ConstructionTool.ConstructionActions.Single(a => a.ActionType == ConstructionAction.Type.NextType).Execute().Executable
+                        : BuildAt(point).Executable);
                     if (point.x != 46)
                     {
                         Choose<Building.ShuntingCircuit.ShuntingCircuitItem>();
@@ -145,6 +147,10 @@ namespace Game.Tests
                 Assert.Equal(vehicles - 1, train.Vehicles.Count);
                 Train.Train loco = spawn.TrainsOnBoard.Single(t => t.DetachmentOf == train);
                 Assert.IsType<Train.Locomotive>(loco.Vehicles.Single());
+                train.BoardTrain.OnPrimaryAction();
+                GameFixture.Frames(5);
+                Object.FindObjectOfType<Hud.InGame.BottomBar.Variants.TrainBottomBarView>().StopTrainClicked();
+                Ctx.Deps.SelectionController.DeselectAllTrains();
 
                 Shunt(loco, p => p is Shunting.GoToSignal.GoToSignalShuntingCommandPlaceable g && g.ShuntingCommand.SignalToGoTo.GridPoint == new Vector2(46, 32));
                 time.Time25();
