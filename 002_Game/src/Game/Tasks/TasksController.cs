@@ -34,6 +34,7 @@ namespace Game.Tasks
                 if (!task.Active)
                 {
                     task.OnActivate();
+                    Deps.UI.InfoPanelsController.ShowInfoPanel(new Hud.InGame.InfoPanel.Variants.TasksInfoPanelModel(Hud.InGame.InfoPanel.InfoPanelModel.PanelLocation.Left, task));
                 }
 
                 if (!task.Fulfilled)
@@ -61,6 +62,7 @@ namespace Game.Tasks
         {
             yield return new UnityEngine.WaitForSeconds(1.0f);
             tasks.Remove(task);
+            Deps.UI.InfoPanelsController.GetInfoPanelModels<Hud.InGame.InfoPanel.Variants.TasksInfoPanelModel>().Where(model => model.ShownTask == task).ToList().ForEach(model => model.RemovePanel());
             task.OnDestroy();
             yield return null;
         }
