@@ -118,7 +118,6 @@ namespace Launcher
                 Set(c, "gameBoardGroup", c.gameObject.AddComponent<CanvasGroup>());
                 ((GameBoard)c).PathDecoration = (PathDecoration)PrefabFor(typeof(PathDecoration));
             }),
-            (typeof(Game.Hud.TrackSelector), c => Children(c, 11, typeof(UIElements.MultiTargetButton), typeof(Game.Hud.Tooltip))),
             // The editor's share panel: its share and copy buttons and its two store toggles carry a tooltip beside them.
             (typeof(Game.Hud.MainMenu.ShareLevelPanel), c =>
             {
@@ -727,6 +726,13 @@ namespace Launcher
             Child(root.GetComponentInChildren<InputControl.PlayerInputController>().gameObject, typeof(Canvas));
             Child(root, typeof(Game.Hud.Detail.DetailPanel));
             Child(root, typeof(Game.Hud.Detail.DetailPanel)).GetComponent<Game.Hud.Detail.DetailPanel>().EditModeDetail = true;
+            // Each train enter panel (the train detail's, the overview's train item's) has its own track selector with its
+            // eleven track buttons.
+            foreach (Game.Hud.Detail.DetailPanel panel in root.GetComponentsInChildren<Game.Hud.Detail.DetailPanel>(true))
+            {
+                TrackSelector(Part(panel, "TrainDetail"));
+                TrackSelector(Part(Part(Part(Part(panel, "OverviewPanel"), "OverviewTrainList"), "TrainItem"), "TrainOverviewEnterGroup"));
+            }
             foreach (Component c in root.GetComponentsInChildren<Component>(true))
             {
                 SetPrefabFields(c);
@@ -829,6 +835,20 @@ namespace Launcher
         private static Material[] Materials(int count)
         {
             return Enumerable.Range(0, count).Select(i => new Material((Shader)null)).ToArray();
+        }
+
+        // A part of the owner held by the field: an object of its own under the owner.
+        private static Component Part(Component owner, string field)
+        {
+            Type type = owner.GetType().GetField(field).FieldType;
+            Component part = Child(owner.gameObject, type).GetComponent(type);
+            Set(owner, field, part);
+            return part;
+        }
+
+        private static void TrackSelector(Component owner)
+        {
+            Children(Part(Part(owner, "TrainEnterPanel"), "TrackSelector"), 11, typeof(UIElements.MultiTargetButton), typeof(Game.Hud.Tooltip));
         }
 
         private static void Children(Component parent, int count, params Type[] components)
