@@ -548,7 +548,9 @@ namespace Launcher
             ("Placeables/Game Icons/Train Reward Icon.prefab", new[] { typeof(Game.GameIcons.TrainReward.TrainRewardIcon), typeof(Game.Hud.ScaleWithZoom), typeof(Game.Hud.Tooltip), typeof(Game.Hud.ButtonJuice) }),
             ("Placeables/Game Icons/Demand Icon.prefab", new[] { typeof(Game.GameIcons.Demand.DemandIcon) }),
             ("Placeables/Game Icons/Incident Marker.prefab", new[] { typeof(Game.GameIcons.GameIcon) }),
-            ("Placeables/Task Icon.prefab", new[] { typeof(Game.Tasks.Visuals.TaskBoardIcon) }),
+            // The task icon on the board: its hover collider beside it (the icon takes it in Awake and turns it on and off
+            // as it shows and hides its panel).
+            ("Placeables/Task Icon.prefab", new[] { typeof(Game.Tasks.Visuals.TaskBoardIcon), typeof(BoxCollider2D) }),
             ("Placeables/Context Actions Hint.prefab", new[] { typeof(Game.Hud.ContextActions.ContextActionsHintView) }),
             ("Assets/Prefabs/Placeables/Building/Track To Build View.prefab", new[] { typeof(Game.Building.Track.TrackToBuildView) }),
             ("Assets/Prefabs/Placeables/Building/Tunnel To Build View.prefab", new[] { typeof(Game.Building.Tunnel.TunnelToBuildView) }),
