@@ -460,6 +460,12 @@ namespace Launcher
                 vehicle.ClickCollider.size = new Vector2(TrainMetrics.PieceLength, 16f);
                 (vehicle.SpriteLoco, vehicle.SpriteLocoShunting, vehicle.SpritePassenger, vehicle.SpriteCargo) = (new Sprite[3], new Sprite[3], new Sprite[3], new Sprite[3]);
             }),
+            // A task's list of subtasks makes its rows from a row prefab (an asset, not a row of its own).
+            (typeof(Game.Tasks.Visuals.SubTaskPanel), c =>
+            {
+                Object.DestroyImmediate(((Component)Get(c, "SubTaskPanelItem")).gameObject);
+                Set(c, "SubTaskPanelItem", PrefabFor(typeof(Game.Tasks.Visuals.SubTaskPanelItem)));
+            }),
             // A picker's selection calls its view back, as the event saved on the picker does.
             (typeof(Game.Building.RoutingSensor.FocusView.RoutingSensorConfigurationView), c => OnSelection(c, "signalSelector", ((Game.Building.RoutingSensor.FocusView.RoutingSensorConfigurationView)c).SignalSelected)),
             (typeof(Game.Building.RelaySensor.FocusView.RelaySensorConfigurationView), c => OnSelection(c, "signalSelector", ((Game.Building.RelaySensor.FocusView.RelaySensorConfigurationView)c).SignalSelected)),
@@ -703,7 +709,8 @@ namespace Launcher
         private static void BuildMain()
         {
             new GameObject("EventSystem", typeof(UnityEngine.EventSystems.EventSystem));
-            GameObject root = new GameObject("Controllers", typeof(RectTransform), typeof(Controllers));
+            // The scene's interface sits under a canvas.
+            GameObject root = new GameObject("Controllers", typeof(RectTransform), typeof(Controllers), typeof(Canvas));
             GameController game = Child(root, typeof(GameController), typeof(CryptoCurrencyWallet), typeof(UnlimitedWallet)).GetComponent<GameController>();
             game.PlayWalletInternal = game.GetComponent<CryptoCurrencyWallet>();
             game.EditorWalletInternal = game.GetComponent<UnlimitedWallet>();
