@@ -137,8 +137,16 @@ namespace Launcher
                 // Its texts are entries of the UI table (the dialog it opens waits for them).
                 UiTexts(c);
             }),
-            // The main menu's texts are entries of the UI table (the quit question waits for them).
-            (typeof(Game.Hud.MainMenu.GameMenu), UiTexts),
+            // The main menu's texts are entries of the UI table (the quit question waits for them); the saves lists of its
+            // saves page and map detail page make their items from an item prefab asset.
+            (typeof(Game.Hud.MainMenu.GameMenu), c =>
+            {
+                UiTexts(c);
+                foreach (var (page, list) in new[] { ("savesPage", "savesList"), ("mapDetailsPage", "mapListSaves") })
+                {
+                    Set(Part(Part(c, page), list), "mapItemSavePrefab", PrefabFor(typeof(Game.Hud.MainMenu.MapItemSave)));
+                }
+            }),
             // The editor's start time: the minute of the hour.
             (typeof(Game.Time.TimeSlider), c => Set(c, "timeMinutesSlider", Slider(c, 0f, 59f, true))),
             // The main menu's tabs: 0 the maps list, 1 the current game, 2 the options, 3 add game.
@@ -442,6 +450,8 @@ namespace Launcher
                 Set(c, "stationSelector", station);
                 Fill(c.transform.root.gameObject);
             }),
+            // An arrival platform's entry carries the platform's indicator view.
+            (typeof(Game.FocusViews.ArrivalSensor.ArrivalPlatformConfigurationView), c => FilledChildren<Game.Placeables.Items.PlatformIndicatorView>(c, 1)),
             // A sprite slot for each level of detail; the art is missing, so the slots stay empty.
             (typeof(Game.BoardPoint), c => ((Game.BoardPoint)c).Sprites = new Sprite[3]),
             (typeof(Game.Placeables.ILodSpriteHolder), c => SerializedFields(c.GetType()).FirstOrDefault(f => f.Name == "sprites")?.SetValue(c, new Sprite[3])),
@@ -476,6 +486,17 @@ namespace Launcher
                 OnSelection(c, "stationSelector", ((Game.FocusViews.ArrivalSensor.ArrivalSensorConfigurationView)c).StationSelected);
             }),
             (typeof(Game.Hud.InGame.ConfigurationPanel.AutomatedContractsManagerPanelView), c => OnSelection(c, "mandatoryStationSelector", ((Game.Hud.InGame.ConfigurationPanel.AutomatedContractsManagerPanelView)c).MandatoryStationSelected)),
+            // A modal's buttons call it back, as the events saved on them do.
+            (typeof(Game.Hud.Modals.GenericModal), c =>
+            {
+                OnClick(c, "firstButton", ((Game.Hud.Modals.GenericModal)c).FirstButtonClicked);
+                OnClick(c, "secondButton", ((Game.Hud.Modals.GenericModal)c).SecondButtonClicked);
+            }),
+            (typeof(Game.Hud.Modals.GameOverModal), c =>
+            {
+                OnClick(c, "restartButton", ((Game.Hud.Modals.GameOverModal)c).RestartClicked);
+                OnClick(c, "loadLastSaveButton", ((Game.Hud.Modals.GameOverModal)c).LoadLastSaveClicked);
+            }),
         };
 
         // Prefabs served by address: address, then the game's components on the prefab's root (board view, builder,
@@ -652,6 +673,8 @@ namespace Launcher
         private static readonly (Type View, Type[] Beside)[] NestedParts =
         {
             (typeof(Game.FocusViews.Placeables.TrainStopView), new[] { typeof(TrainStop), typeof(Game.Hud.StationSignUi) }),
+            // A subtask row's UI task icon is the board task icon's prefab with the UI part beside it.
+            (typeof(Game.Tasks.Visuals.TaskUiIcon), new[] { typeof(Game.Tasks.Visuals.TaskBoardIcon), typeof(BoxCollider2D) }),
             (typeof(Game.Hud.InGame.InfoPanel.Variants.StationInfoPanelView), new[] { typeof(Game.Hud.InGame.InfoPanel.InfoPanelWithTitlebarView) }),
             (typeof(Game.Hud.InGame.InfoPanel.Variants.ExpectDelaysInfoPanelView), new[] { typeof(Game.Hud.InGame.InfoPanel.InfoPanelWithTitlebarView) }),
             (typeof(Game.Hud.InGame.InfoPanel.Variants.NotificationInfoPanelView), new[] { typeof(Game.Hud.InGame.InfoPanel.InfoPanelWithTitlebarView) }),
@@ -810,6 +833,11 @@ namespace Launcher
             ((Game.Automation.SelectObject)Get(c, selector)).OnSelection.AddListener(call);
         }
 
+        private static void OnClick(Component c, string button, UnityEngine.Events.UnityAction call)
+        {
+            ((UIElements.CustomButton)Get(c, button)).OnClick.AddListener(call);
+        }
+
         private static T[] Children<T>(Component parent, int count) where T : Component
         {
             return Enumerable.Range(0, count).Select(i => Child(parent.gameObject, typeof(T)).GetComponent<T>()).ToArray();
@@ -849,7 +877,7 @@ namespace Launcher
         // A part of the owner held by the field: an object of its own under the owner.
         private static Component Part(Component owner, string field)
         {
-            Type type = owner.GetType().GetField(field).FieldType;
+            Type type = owner.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).FieldType;
             Component part = Child(owner.gameObject, type).GetComponent(type);
             Set(owner, field, part);
             return part;
@@ -922,7 +950,7 @@ namespace Launcher
         {
             if (!prefabsByType.TryGetValue(type, out GameObject go) && !madePrefabs.TryGetValue(type, out go))
             {
-                go = Prefab(type.Name, false, type == typeof(GameObject) ? new Type[0] : new[] { type });
+                go = Prefab(type.Name, false, type == typeof(GameObject) ? new Type[0] : (NestedParts.FirstOrDefault(p => p.View.IsAssignableFrom(type)).Beside ?? Type.EmptyTypes).Prepend(type).ToArray());
                 madePrefabs[type] = go;
             }
             return type == typeof(GameObject) ? go : go.GetComponent(type);
@@ -959,22 +987,25 @@ namespace Launcher
         }
 
         // Fills the null serialized references of the game's components inside a prefab: prefab fields with prefabs,
-        // a component type with the prefab's own component of that type or a new child carrying it, a GameObject or
-        // Transform with a new child; plain values (strings, lists, arrays, serializable classes) with empty ones.
+        // a component type with the part beside or above the owner, else the one part of that type that the prefab
+        // really has (its root component, a view it carries), else a new child of its own under the owner (a widget
+        // field: each its own text, button, image), a GameObject or Transform with a new child; plain values (strings,
+        // lists, arrays, serializable classes) with empty ones.
         private static void Fill(GameObject prefab)
         {
             HashSet<Component> done = new HashSet<Component>();
+            // The objects made for a field: each is that field's own, never another field's.
+            HashSet<Component> made = new HashSet<Component>();
             List<Component> todo;
             while ((todo = prefab.GetComponentsInChildren<Component>(true).Where(c => !done.Contains(c) && Own(c.GetType())).ToList()).Count > 0)
             {
                 foreach (Component c in todo)
                 {
                     done.Add(c);
-                    // A reference to a component type that the prefab carries is its own one.
                     foreach (FieldInfo f in SerializedFields(c.GetType()).Where(f => typeof(Component).IsAssignableFrom(f.FieldType) && !typeof(Transform).IsAssignableFrom(f.FieldType) && f.GetValue(c) as Object == null))
                     {
-                        Component own = prefab.GetComponentInChildren(f.FieldType, true);
-                        if (own != null && own != c)
+                        Component own = PrefabPart(prefab, c, f.FieldType, made);
+                        if (own != null)
                         {
                             f.SetValue(c, own);
                         }
@@ -982,17 +1013,37 @@ namespace Launcher
                     SetPrefabFields(c);
                     foreach (FieldInfo f in SerializedFields(c.GetType()).Where(f => f.GetValue(c) == null || f.GetValue(c) is Object o && o == null))
                     {
-                        f.SetValue(c, Blank(f, c, prefab));
+                        object value = Blank(f, c);
+                        if (value is Component part)
+                        {
+                            made.Add(part);
+                        }
+                        f.SetValue(c, value);
                     }
                 }
             }
         }
 
-        private static object Blank(FieldInfo f, Component owner, GameObject prefab)
+        private static Component PrefabPart(GameObject prefab, Component owner, Type t, HashSet<Component> made)
+        {
+            for (Transform up = owner.transform; up != null; up = up.parent)
+            {
+                Component near = up.gameObject.GetComponent(t);
+                if (near != null && near != owner)
+                {
+                    return near;
+                }
+            }
+            Component[] parts = prefab.GetComponentsInChildren<Component>(true).Where(p => t.IsInstanceOfType(p) && p != owner && !made.Contains(p)).ToArray();
+            return parts.Length == 1 ? parts[0] : null;
+        }
+
+        private static object Blank(FieldInfo f, Component owner)
         {
             // A field of an abstract widget type holds a plain one of its own: a text (a board view's world-space text),
-            // an image.
-            Type t = f.FieldType == typeof(TMPro.TMP_Text) ? typeof(TMPro.TextMeshPro) : f.FieldType == typeof(UnityEngine.UI.Graphic) ? typeof(UnityEngine.UI.Image) : f.FieldType;
+            // an image, a button that clicks (the base button raises no click).
+            Type t = f.FieldType == typeof(TMPro.TMP_Text) ? typeof(TMPro.TextMeshPro) : f.FieldType == typeof(UnityEngine.UI.Graphic) ? typeof(UnityEngine.UI.Image)
+                : f.FieldType == typeof(UIElements.CustomButton) ? typeof(UIElements.NormalButton) : f.FieldType;
             // A reference to a component of the owner's own kind (a linked icon, a parent item) is another object that
             // the placeholder does not have: it stays empty.
             if (t.IsInstanceOfType(owner))
@@ -1001,10 +1052,9 @@ namespace Launcher
             }
             if (t == typeof(GameObject) || typeof(Transform).IsAssignableFrom(t) || typeof(Component).IsAssignableFrom(t) && !t.IsAbstract)
             {
-                Component existing = typeof(Transform).IsAssignableFrom(t) || t == typeof(GameObject) ? null : prefab.GetComponentInChildren(t, true);
-                if (existing != null || IsSceneObject(t))
+                if (IsSceneObject(t))
                 {
-                    return existing;
+                    return null;
                 }
                 GameObject child = new GameObject(f.Name, typeof(RectTransform));
                 child.transform.SetParent(owner.transform, false);

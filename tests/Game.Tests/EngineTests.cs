@@ -68,44 +68,84 @@ namespace Game.Tests
 
         // Signalling safety off: a train at Bubny (in from its east sink, heading west) sent west at 47:32 and one at
         // Dejvice sent east at 31:32 over the junction at 43:32 set towards Bubny's platform meet on the main line; their
-        // vehicles' colliders start to overlap, the game is over and the crash is recorded.
+        // vehicles' colliders start to overlap, the game is over and the crash is recorded. With no save of the game the
+        // game-over modal offers its restart button, which starts prague again; after a save it offers its load-last-save
+        // button, which loads that save.
         [Fact]
         public void HeadOnTrainsCrashAndEndTheGame()
         {
             game.Run(() =>
             {
                 NewGame();
-                Assert.False(Ctx.Deps.InterfaceController.SignallingSafety);
-                var time = Ctx.Deps.GameControllers.TimeController;
-                Train.Train east = AcceptAtDejvice(t => t.ScheduledVisits[1].Station.Name == "Bubny");
-                Train.Train west = Accept(t => t.FirstScheduled.Station.Name == "Bubny" && t.ScheduledVisits[1].Station.Name == "Dejvice", 47, 32);
-                Assert.Equal(Signal(47, 32), west.HeadsTowards);
-                Switch junction = (Switch)Ctx.Deps.NodeRepository.GetNodeByName("Node:Switch:43:32");
-                if (!junction.Connected.Any(c => c.EndPointGridPoints.Contains(new Vector2(47, 32))))
-                {
-                    junction.BoardSwitch.OnPrimaryAction();
-                }
-                Assert.Contains(junction.Connected, c => c.EndPointGridPoints.Contains(new Vector2(47, 32)));
-                string crash = null;
-                IEventManager.TrainCrashedHandler crashed = (a, b) => crash = a + "," + b;
-                Ctx.Deps.EventManager.TrainCrashed += crashed;
-                try
-                {
-                    Signal(47, 32).BoardSemaphore.OnPrimaryAction();
-                    time.Time25();
-                    Assert.True(GameFixture.Frames(() => west.CurrentSpeed > 0, 3000));
-                    Signal(31, 32).BoardSemaphore.OnPrimaryAction();
-                    Assert.True(GameFixture.Frames(() => crash != null, 3000), "no crash");
-                }
-                finally
-                {
-                    Ctx.Deps.EventManager.TrainCrashed -= crashed;
-                }
-                Assert.Equal(new[] { east.ReportingNumber, west.ReportingNumber }.OrderBy(n => n), crash.Split(',').OrderBy(n => n));
-                Assert.True(time.Stopped);
+                Crash(false);
                 Assert.True(Ctx.Deps.AchievementController.IsAchievementUnlocked(Achievements.AchievementController.AchievementIdentifier.TrainCrash));
+                ClickGameOver("restartButton", "loadLastSaveButton");
+                Assert.False(Ctx.Deps.GameControllers.TimeController.Stopped);
+                Assert.Equal("prague", Ctx.Deps.LevelController.CurrentLevel.LevelDefinition.Uuid);
+                Assert.DoesNotContain(Ctx.Deps.TrainRepository.Trains, t => t.OnBoard);
+
+                GameFixture.StartLevel();
+                Ctx.Deps.GameController.SaveGame("before the crash");
+                Assert.True(GameFixture.Frames(() => !Ctx.Deps.GameController.Saving, 600));
+                Crash(true);
+                ClickGameOver("loadLastSaveButton", "restartButton");
+                Assert.Equal("prague", Ctx.Deps.GameController.LoadedSave.LevelUuid);
                 NewGame();
             });
+        }
+
+        // The game autosaves a game it replaces and at each cycle: a game with no save is one whose saves the player
+        // deleted.
+        private void Crash(bool keepSaves)
+        {
+            Assert.False(Ctx.Deps.InterfaceController.SignallingSafety);
+            var time = Ctx.Deps.GameControllers.TimeController;
+            Train.Train east = AcceptAtDejvice(t => t.ScheduledVisits[1].Station.Name == "Bubny");
+            Train.Train west = Accept(t => t.FirstScheduled.Station.Name == "Bubny" && t.ScheduledVisits[1].Station.Name == "Dejvice", 47, 32);
+            Assert.Equal(Signal(47, 32), west.HeadsTowards);
+            Switch junction = (Switch)Ctx.Deps.NodeRepository.GetNodeByName("Node:Switch:43:32");
+            if (!junction.Connected.Any(c => c.EndPointGridPoints.Contains(new Vector2(47, 32))))
+            {
+                junction.BoardSwitch.OnPrimaryAction();
+            }
+            Assert.Contains(junction.Connected, c => c.EndPointGridPoints.Contains(new Vector2(47, 32)));
+            string crash = null;
+            IEventManager.TrainCrashedHandler crashed = (a, b) => crash = a + "," + b;
+            Ctx.Deps.EventManager.TrainCrashed += crashed;
+            try
+            {
+                Signal(47, 32).BoardSemaphore.OnPrimaryAction();
+                time.Time25();
+                Assert.True(GameFixture.Frames(() => west.CurrentSpeed > 0, 3000));
+                foreach (Level.StorageController.SaveFile save in Ctx.Deps.StorageController.GetSaves().Where(s => s.LevelUuid == "prague" && !keepSaves).ToList())
+                {
+                    Ctx.Deps.StorageController.DeleteSave(save);
+                }
+                Signal(31, 32).BoardSemaphore.OnPrimaryAction();
+                Assert.True(GameFixture.Frames(() => crash != null, 3000), "no crash");
+            }
+            finally
+            {
+                Ctx.Deps.EventManager.TrainCrashed -= crashed;
+            }
+            Assert.Equal(new[] { east.ReportingNumber, west.ReportingNumber }.OrderBy(n => n), crash.Split(',').OrderBy(n => n));
+            Assert.True(time.Stopped);
+        }
+
+        // The game-over modal, once shown, offers the one button and not the other; clicking it loads a game.
+        private static void ClickGameOver(string shown, string hidden)
+        {
+            Hud.Modals.GameOverModal modal = null;
+            Assert.True(GameFixture.Frames(() => (modal = UnityEngine.Object.FindObjectOfType<Hud.Modals.GameOverModal>())?.IsShown() == true, 600));
+            UIElements.NormalButton button = MenuTests.Get<UIElements.NormalButton>(modal, shown);
+            Console.WriteLine($"DEBUG shown {button.gameObject.activeSelf} hidden {MenuTests.Get<UIElements.NormalButton>(modal, hidden).gameObject.activeSelf} saves {string.Join(";", Ctx.Deps.StorageController.GetSaves().Select(s => s.FileName))}");
+            Assert.True(button.gameObject.activeSelf);
+            Assert.False(MenuTests.Get<UIElements.NormalButton>(modal, hidden).gameObject.activeSelf);
+            Console.WriteLine($"DEBUG state {button.ButtonState} interactable {button.Interactable}");
+            button.OnPointerClick(null);
+            Console.WriteLine($"DEBUG after state {button.ButtonState} loaded {Ctx.Deps.GameController.Loaded}");
+            Assert.True(GameFixture.Frames(() => !Ctx.Deps.GameController.Loaded, 600));
+            Assert.True(GameFixture.Frames(() => Ctx.Deps.GameController.Loaded, 3000));
         }
 
         // prague started again as the new-game page starts it, the story off; time runs at normal speed.

@@ -24,7 +24,7 @@ namespace Game.Tests
             this.game = game;
         }
 
-        private static T Get<T>(object owner, string field)
+        internal static T Get<T>(object owner, string field)
         {
             return (T)owner.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
         }
@@ -58,7 +58,7 @@ namespace Game.Tests
             foreach (string answer in new[] { "yes", "no" })
             {
                 var (exit, log, saves) = QuitAnswering(answer);
-                Assert.Contains("Quitting player: playing True, asked True", log);
+                Assert.Contains("Quitting player: playing True, asked True, 4 texts", log);
                 string last = log.Last(l => l.StartsWith("Launcher: stopped after"));
                 Assert.True(int.Parse(last.Split(' ')[3]) < 3000, last);
                 Assert.Equal(0, exit);
@@ -134,15 +134,11 @@ namespace Game.Tests
             Ctx.Deps.MenuController.GameMenu.QuitGameClicked();
             yield return new WaitForSeconds(1f);
             GenericModal question = FindObjectOfType<GenericModal>();
-            UnityEngine.Debug.Log($"Quitting player: playing {playing}, asked {question?.IsShown() == true}");
-            if (Environment.GetEnvironmentVariable(AnswerVariable) == "yes")
-            {
-                question.FirstButtonClicked();
-            }
-            else
-            {
-                question.SecondButtonClicked();
-            }
+            // Its title, its text and its two labels each in a slot of its own.
+            string[] texts = { question.TitleText.text, question.ContentText.text, MenuTests.Get<TMPro.TextMeshProUGUI>(question, "firstButtonText").text, MenuTests.Get<TMPro.TextMeshProUGUI>(question, "secondButtonText").text };
+            UnityEngine.Debug.Log($"Quitting player: playing {playing}, asked {question?.IsShown() == true}, {texts.Distinct().Count()} texts");
+            string button = Environment.GetEnvironmentVariable(AnswerVariable) == "yes" ? "firstButton" : "secondButton";
+            MenuTests.Get<UIElements.NormalButton>(question, button).OnPointerClick(null);
         }
     }
 }
