@@ -145,6 +145,31 @@ namespace Launcher
             (typeof(Game.Hud.MainMenu.Pages.TabController), c => Set(c, "tabConfiguration",
                 new Game.Hud.MainMenu.MainTabLayer { Tabs = new[] { typeof(Game.Hud.MainMenu.Pages.MapsMenu), typeof(Game.Hud.MainMenu.Pages.CurrentGamePage), typeof(Game.Hud.MainMenu.Pages.OptionsPage), typeof(Game.Hud.MainMenu.Pages.EditorPage) }
                     .Select(t => new Game.Hud.MainMenu.TabConfig { MenuPage = (Game.Hud.MainMenu.Pages.MenuPage)Child(c.gameObject, t).GetComponent(t) }).ToArray() })),
+            // The maps menu's four lists are its sub tabs: 0 the rush hour maps, 1 the endless ones, 2 the timetable ones,
+            // each map list showing the maps of its category, and 3 the tutorials. Each list's items sit in its scroll
+            // view: Scroll View (ScrollRect) > Viewport (mask) > the items.
+            (typeof(Game.Hud.MainMenu.Pages.MapsMenu), c =>
+            {
+                List<Component> pages = new List<Component>();
+                foreach (var (field, category) in new[] { ("rushHourMapList", Game.Level.LevelCategory.Waves), ("endlessMapList", Game.Level.LevelCategory.Endless), ("timetableMapList", Game.Level.LevelCategory.Timetable) })
+                {
+                    Game.Hud.MainMenu.MapList list = Child(c.gameObject, typeof(Game.Hud.MainMenu.MapList)).GetComponent<Game.Hud.MainMenu.MapList>();
+                    UnityEngine.UI.ScrollRect view = Child(list.gameObject, typeof(UnityEngine.UI.ScrollRect)).GetComponent<UnityEngine.UI.ScrollRect>();
+                    view.content = Holder(Child(view.gameObject, typeof(UnityEngine.UI.RectMask2D)), "Items");
+                    list.ItemList = view.content;
+                    Set(list, "displayedCategory", category);
+                    Set(c, field, list);
+                    pages.Add(list);
+                }
+                Component tutorials = Child(c.gameObject, typeof(Game.Hud.MainMenu.Pages.TutorialList)).GetComponent<Game.Hud.MainMenu.Pages.TutorialList>();
+                UnityEngine.UI.ScrollRect tutorialsView = Child(tutorials.gameObject, typeof(UnityEngine.UI.ScrollRect)).GetComponent<UnityEngine.UI.ScrollRect>();
+                tutorialsView.content = Holder(Child(tutorialsView.gameObject, typeof(UnityEngine.UI.RectMask2D)), "Tutorials");
+                Set(tutorials, "scrollRect", tutorialsView);
+                Set(tutorials, "itemList", tutorialsView.content);
+                Set(c, "tutorialList", tutorials);
+                pages.Add(tutorials);
+                ((Game.Hud.MainMenu.Pages.MenuPage)c).SubTabConfiguration = SubTabs(c, pages);
+            }),
             // The upgrades menu's three pages, one a research type, each listing its upgrades from the item prefab; the
             // pages are its sub tabs (green, red, blue).
             (typeof(Game.Hud.SystemUpgrades.SystemUpgradesMenu), c =>

@@ -4,6 +4,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Game.Context;
@@ -87,6 +88,17 @@ namespace Game.Tests
             {
                 PlayerLoop.RunFrame();
             }
+        }
+
+        // A map's item as the player finds it: the main menu shown, its maps tab on the sub tab given (0 rush hour,
+        // 1 endless, 2 timetable), the map listed there and its item in the shown list.
+        public static Hud.MainMenu.MapItem MapItem(int subTab, string uuid)
+        {
+            Ctx.Deps.MenuController.ShowMainMenu();
+            Ctx.Deps.MenuController.GameMenu.TabController.ShowTabAndSubTab(0, subTab);
+            Assert.True(Frames(() => Ctx.Deps.MenuController.GameMenu.GetShownMaps()?.Any(m => m.Uuid == uuid) == true, 300), uuid + " is not listed on sub tab " + subTab);
+            Component maps = Ctx.Deps.MenuController.GameMenu.TabController.TabConfiguration.Tabs[0].MenuPage;
+            return maps.GetComponentsInChildren<Hud.MainMenu.MapItem>().Single(i => i.Item?.Uuid == uuid && i.GetComponentInParent<Hud.MainMenu.MapList>().Canvas.enabled);
         }
 
         // The level the jobs run on, running: prague as the main menu's new game starts it with the narrated story

@@ -93,10 +93,10 @@ namespace Game.Tests
             });
         }
 
-        // Wakefield, a timetable (Score) map, starts from a map item; each of its trains is accepted by a click on its
-        // station's platform and sent on by a click on the platform's signal and its destination. When the last one
-        // has left, the timetable victory screen shows, the score is stored under score_Wakefield and the map is
-        // flagged finished.
+        // Wakefield, a timetable (Score) map, starts from its item on the maps menu's timetable tab; each of its trains
+        // is accepted by a click on its station's platform and sent on by a click on the platform's signal and its
+        // destination. When the last one has left, the timetable victory screen shows, the score is stored under
+        // score_Wakefield and the map is flagged finished.
         [Fact]
         public void Wakefield_AllTrainsDispatched_TimetableVictory()
         {
@@ -104,12 +104,7 @@ namespace Game.Tests
             {
                 GameFixture.StartLevel();
                 PlayerPrefs.DeleteKey("score_Wakefield");
-                Ctx.Deps.MenuController.ShowMainMenu();
-                GameFixture.Frames(30);
-                LevelDefinition wakefield = UnityEngine.Object.FindObjectsOfType<Hud.MainMenu.MapsCache>(true).First().GetLevelDefinitions(LevelCategory.Timetable).Single(d => d.Uuid == "Wakefield");
-                Hud.MainMenu.MapItem item = UnityEngine.Object.FindObjectsOfType<Hud.MainMenu.MapItem>(true).First();
-                item.SetItem(wakefield);
-                item.PlayNewClicked();
+                GameFixture.MapItem(2, "Wakefield").PlayNewClicked();
                 GameFixture.Frames(30);
                 UnityEngine.Object.FindObjectsOfType<Hud.MainMenu.Pages.NewGameSettingsPage>(true).Single().NewGameClicked();
                 Assert.True(GameFixture.Frames(() => Ctx.Deps.LevelController.CurrentLevel?.LevelDefinition.Uuid == "Wakefield" && Ctx.Deps.GameController.Loaded

@@ -1,5 +1,5 @@
-// The main menu's jobs: quitting (run in the built Launcher, as it ends the program) and saving from the current game page
-// (on the shared booted game).
+// The main menu's jobs: quitting (run in the built Launcher, as it ends the program), saving from the current game page
+// and starting a map from the maps tab's lists (on the shared booted game).
 using System;
 using System.Collections;
 using System.Diagnostics;
@@ -112,6 +112,37 @@ namespace Game.Tests
                 page.ContinueClicked();
                 Assert.True(GameFixture.Frames(() => !Ctx.Deps.MenuController.MainMenuShown, 300));
                 Assert.True(Ctx.Deps.LevelController.CurrentLevel.LevelScript.Running);
+            });
+        }
+
+        // The maps tab's sub tabs (0 rush hour, 1 endless, 2 timetable, 3 the tutorials) each show their own list and
+        // hide the others (the one left is hidden by the maps menu itself, not only drawn no more); prague's item on the
+        // endless tab (Play new, then the new game page's New game) starts prague.
+        [Fact]
+        public void MapsTabSubTabsShowTheirListsAndPragueStartsFromTheEndlessTab()
+        {
+            game.Run(() =>
+            {
+                GameFixture.StartLevel();
+                Ctx.Deps.MenuController.ShowMainMenu();
+                TabController tabs = Ctx.Deps.MenuController.GameMenu.TabController;
+                MapsMenu maps = (MapsMenu)tabs.TabConfiguration.Tabs[0].MenuPage;
+                Game.Controller.AbstractUiView[] lists = new[] { "rushHourMapList", "endlessMapList", "timetableMapList", "tutorialList" }.Select(f => Get<Game.Controller.AbstractUiView>(maps, f)).ToArray();
+                for (int tab = 0; tab < lists.Length; tab++)
+                {
+                    tabs.ShowTabAndSubTab(0, tab);
+                    GameFixture.Frames(30);
+                    Assert.Equal(lists.Select((l, i) => i == tab), lists.Select(l => l.IsShown() && l.Canvas.enabled));
+                    Assert.False(tab > 0 && lists[tab - 1].IsShown());
+                }
+
+                Game.Level.IMapSettings before = Ctx.Deps.LevelController.StartSettings;
+                GameFixture.MapItem(1, "prague").PlayNewClicked();
+                GameFixture.Frames(30);
+                UnityEngine.Object.FindObjectOfType<NewGameSettingsPage>().NewGameClicked();
+                Assert.True(GameFixture.Frames(() => Ctx.Deps.LevelController.StartSettings != before && Ctx.Deps.LevelController.CurrentLevel.LevelDefinition.Uuid == "prague"
+                    && Ctx.Deps.GameController.Loaded && Ctx.Deps.LevelController.CurrentLevel.LevelScript.Running, 3000), "prague did not start");
+                GameFixture.StartLevel();
             });
         }
     }

@@ -28,7 +28,8 @@ namespace Game.Hud.MainMenu.Pages
                 throw new System.IndexOutOfRangeException();
             }
 
-            if (tabConfiguration.ActiveTabIndex != tabIndex)
+            bool sameTab = tabConfiguration.ActiveTabIndex == tabIndex;
+            if (!sameTab)
             {
                 HideActiveTab();
                 tabConfiguration.ActiveTabIndex = tabIndex;
@@ -39,6 +40,11 @@ namespace Game.Hud.MainMenu.Pages
             if (subTabIndex >= 0 && tab.MenuPage.SubTabConfiguration.SubTabs != null &&
                 subTabIndex < tab.MenuPage.SubTabConfiguration.SubTabs.Length)
             {
+                // Another sub tab of the shown tab: its sub page shown until now is hidden first.
+                if (sameTab && subTabIndex != tab.MenuPage.SubTabConfiguration.ActiveSubTabIndex)
+                {
+                    tab.MenuPage.HideSubPage(tab.MenuPage.SubTabConfiguration.ActiveSubTabIndex);
+                }
                 tab.MenuPage.SubTabConfiguration.ActiveSubTabIndex = subTabIndex;
             }
 
