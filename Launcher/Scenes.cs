@@ -174,6 +174,15 @@ namespace Launcher
                 // It shows and hides by its canvas: it stays active, as the jump to an upgrade scrolls it while it opens.
                 ((Game.Controller.AbstractUiView)c).ControlVisibilityByCanvas = true;
             }),
+            // The upgrades menu's context panel view makes an upgrade's additional content from the prefabs of the elements
+            // that it names (a tutorial button, a video).
+            (typeof(Game.Hud.SystemUpgrades.SystemUpgradesMenu), c =>
+            {
+                Component view = Child(c.gameObject, typeof(Game.Hud.InGame.ContextPanel.SystemUpgradeContextPanelView)).GetComponent<Game.Hud.InGame.ContextPanel.SystemUpgradeContextPanelView>();
+                Set(view, "elementPrefabs", new[] { typeof(Game.Hud.Elements.PlayTutorialButton), typeof(Game.Hud.Elements.Video) }
+                    .Select(t => (Game.Hud.Elements.AbstractElement)Prefab(t.Name, t).GetComponent(t)).ToList());
+                Set(c, "systemUpgradeContextPanelView", view);
+            }),
             // The contracts menu's two pages under its pages object (0 the active contracts, 1 the offered ones) are its sub
             // tabs; the tab selector's object is the one it shows and hides.
             (typeof(Game.Hud.Contracts.ContractsMenu), c =>

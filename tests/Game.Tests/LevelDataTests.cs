@@ -20,20 +20,31 @@ namespace Game.Tests
             this.game = game;
         }
 
-        // The shunting sensor tutorial starts from its upgrade's tutorial button through the tutorial offer; its train is
-        // brought to Damascus, the sensor is built on (8,12) and given its three commands through the board's handlers,
-        // and its closing dialog returns to the save made before it (which is then deleted).
+        // The shunting sensor tutorial starts from the tutorial button in its upgrade's context panel on the upgrades page (an
+        // upgrade without a tutorial shows only its video) through the tutorial offer; its train is brought to Damascus, the
+        // sensor is built on (8,12) and given its three commands through the board's handlers, and its closing dialog returns
+        // to the save made before it (which is then deleted).
         [Fact]
         public void ShuntingSensorTutorial_FromItsUpgradeButtonBackToTheSave()
         {
             game.Run(() =>
             {
                 GameFixture.StartLevel();
-                ResearchController.ResearchItem upgrade = Ctx.Deps.ResearchController.ResearchItems.Single(i => i.AdditionalContent?.Contains("PlayTutorialButton,shuntingSensorTutorial") == true);
-                Hud.Elements.PlayTutorialButton button = new GameObject("Play Tutorial Button").AddComponent<Hud.Elements.PlayTutorialButton>();
-                typeof(Hud.Elements.PlayTutorialButton).GetField("finishedContent", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(button, new GameObject("Finished"));
-                button.InitElement(upgrade.AdditionalContent[0].Split(',').Skip(1).ToArray());
-                button.OnButtonClick();
+                Ctx.Deps.UI.MenuButtonsController.SystemUpgradesClicked();
+                GameFixture.Frames(30);
+                Ctx.Deps.MenuController.SystemUpgradesMenu.ShowRedUpgrades();
+                GameFixture.Frames(60);
+                Hud.InGame.ContextPanel.SystemUpgradeContextPanelView panel = Ctx.Deps.MenuController.SystemUpgradesMenu.SystemUpgradeContextPanelView;
+                Type[] Content(string upgrade)
+                {
+                    UnityEngine.Object.FindObjectsOfType<Hud.SystemUpgrades.SystemUpgradeButton>().Single(b => b.ShownUpgrade.Id == upgrade)
+                        .OnPointerClick(new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current) { button = UnityEngine.EventSystems.PointerEventData.InputButton.Left });
+                    GameFixture.Frames(5);
+                    return panel.GetComponentsInChildren<Hud.Elements.AbstractElement>().Select(e => e.GetType()).ToArray();
+                }
+                Assert.Equal(new[] { typeof(Hud.Elements.Video) }, Content("shunting_track"));
+                Assert.Equal(new[] { typeof(Hud.Elements.PlayTutorialButton), typeof(Hud.Elements.Video) }, Content("shunting_sensor"));
+                panel.GetComponentInChildren<Hud.Elements.PlayTutorialButton>().OnButtonClick();
                 GameFixture.Frames(5);
                 UnityEngine.Object.FindObjectOfType<Hud.Modals.PlayTutorialModal>().YesClicked();
                 Assert.True(GameFixture.Frames(() => Ctx.Deps.LevelController.CurrentLevel?.LevelDefinition.Uuid == "shuntingSensorTutorial" && Ctx.Deps.GameController.Loaded

@@ -106,6 +106,7 @@ namespace Game.Hud.SystemUpgrades
             closeButton.ClearHighlight();
             // Unsubscribed again in OnHide; showing twice without hiding would subscribe twice.
             Deps.InputActions.GameControls.SecondaryAction.performed += SecondaryActionPerformed;
+            Deps.InputActions.GameControls.PlayUpgradeTutorial.performed += systemUpgradeContextPanelView.PlayUpgradeTutorialPerformed;
             // Pause is skipped when the level start or the main menu already controls time; OnHide
             // checks the same conditions before resuming.
             if (!inEditor && 
@@ -135,6 +136,7 @@ namespace Game.Hud.SystemUpgrades
             base.OnHide();
             closeButton.ClearHighlight();
             Deps.InputActions.GameControls.SecondaryAction.performed -= SecondaryActionPerformed;
+            Deps.InputActions.GameControls.PlayUpgradeTutorial.performed -= systemUpgradeContextPanelView.PlayUpgradeTutorialPerformed;
             if (inEditor || 
                 Deps.GameController.PauseLevelStart || 
                 Deps.MenuController.MainMenuShown)
