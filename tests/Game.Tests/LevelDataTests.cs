@@ -158,6 +158,49 @@ namespace Game.Tests
             });
         }
 
+        // The story's offer of Wakefield (reached by the story's own skip to FirstTimetableMapChapter in prague with the
+        // story on): the offer's No declines it and prague goes on; its Yes saves "Before Wakefield" and loads Wakefield.
+        [Fact]
+        public void WakefieldOffer_NoDeclinesAndYesSavesAndLoadsWakefield()
+        {
+            game.Run(() =>
+            {
+                foreach (string answer in new[] { "noButton", "yesButton" })
+                {
+                    GameFixture.StartLevel();
+                    IMapSettings story = new MapStartSettings.MapSettingsBuilder().EnableNarratedStory(true).Build();
+                    Ctx.Deps.SceneController.StartNewGameWithoutReloadingScene(Ctx.Deps.StorageController.GetLevelDefinition(Storage.Main, "prague"), story);
+                    Assert.True(GameFixture.Frames(() => Ctx.Deps.LevelController.StartSettings == story && Ctx.Deps.GameController.Loaded, 3000));
+                    Ctx.Deps.SceneController.ResumeCurrentlyLoadedGame();
+                    GameFixture.Frames(120);
+                    Ctx.Deps.StoryController.SkipToChapter(typeof(Story.Tutorial.FirstTimetableMapChapter));
+                    Hud.Modals.PlayMapModal offer = null;
+                    Assert.True(GameFixture.Frames(() => (offer = UnityEngine.Object.FindObjectOfType<Hud.Modals.PlayMapModal>())?.IsShown() == true, 3000), "no offer");
+                    string narration = null;
+                    IEventManager.NarrationStartedHandler started = n => narration = n.Voiceover;
+                    Ctx.Deps.EventManager.NarrationStarted += started;
+                    MenuTests.Get<UIElements.CustomButton>(offer, answer).OnPointerClick(null);
+                    GameFixture.Frames(() => narration != null, 600);
+                    Ctx.Deps.EventManager.NarrationStarted -= started;
+                    if (answer == "noButton")
+                    {
+                        Assert.Equal("play_timetable_decline", narration);
+                        GameFixture.Frames(300);
+                        Assert.Equal("prague", Ctx.Deps.LevelController.CurrentLevel.LevelDefinition.Uuid);
+                        continue;
+                    }
+                    Assert.Equal("play_timetable_end", narration);
+                    Assert.True(GameFixture.Frames(() => Ctx.Deps.LevelController.CurrentLevel?.LevelDefinition.Uuid == "Wakefield" && Ctx.Deps.GameController.Loaded, 3000), "Wakefield not loaded");
+                    Level.StorageController.SaveFile before = Ctx.Deps.StorageController.GetSaves().Single(s => s.SaveName == "Before Wakefield");
+                    Assert.Equal(before.FileName, Ctx.Deps.LevelController.StartSettings.PreviousSave);
+                    Ctx.Deps.StorageController.DeleteSave(before);
+                }
+                IMapSettings settings = new MapStartSettings.MapSettingsBuilder().EnableNarratedStory(false).Build();
+                Ctx.Deps.SceneController.StartNewGameWithoutReloadingScene(Ctx.Deps.StorageController.GetLevelDefinition(Storage.Main, "prague"), settings);
+                Assert.True(GameFixture.Frames(() => Ctx.Deps.LevelController.StartSettings == settings && Ctx.Deps.GameController.Loaded, 3000));
+            });
+        }
+
         private static Station Station(string name) => Ctx.Deps.StationRepository.GetStationByName(name);
 
         private static Semaphore Signal(float x, float y) => Ctx.Deps.GameBoard.GetObject<BoardSemaphore>(new Vector2(x, y)).Semaphore;
