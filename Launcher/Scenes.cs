@@ -514,6 +514,8 @@ namespace Launcher
             (typeof(Game.Building.RoutingSensor.FocusView.RoutingSensorConfigurationView), c => OnSelection(c, "signalSelector", ((Game.Building.RoutingSensor.FocusView.RoutingSensorConfigurationView)c).SignalSelected)),
             (typeof(Game.Building.RelaySensor.FocusView.RelaySensorConfigurationView), c => OnSelection(c, "signalSelector", ((Game.Building.RelaySensor.FocusView.RelaySensorConfigurationView)c).SignalSelected)),
             (typeof(Game.Building.Office.FocusView.ContractOfficeConfigurationViewBase), c => OnSelection(c, "stationSelector", ((Game.Building.Office.FocusView.ContractOfficeConfigurationViewBase)c).StationSelected)),
+            // The contract editor's accept button (its contract detail's) accepts the edited contract, as the event saved on it does.
+            (typeof(Game.Hud.InGame.InfoPanel.Variants.ContractEditorView), c => OnClick((Component)Get(c, "contractDetailView"), "acceptButton", ((Game.Hud.InGame.InfoPanel.Variants.ContractEditorView)c).AcceptedClicked)),
             (typeof(Game.FocusViews.ArrivalSensor.ArrivalSensorConfigurationView), c =>
             {
                 OnSelection(c, "signalSelector", ((Game.FocusViews.ArrivalSensor.ArrivalSensorConfigurationView)c).SignalSelected);

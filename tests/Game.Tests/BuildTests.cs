@@ -1,5 +1,6 @@
-// Building through the build bar, configuring a built sensor through its focus view and queueing a shunting command,
-// each in prague as the new-game page starts it with infinite money and all upgrades (story off).
+// Building through the build bar, configuring a built sensor through its focus view, making a custom contract at a built
+// scheduler office and queueing a shunting command, each in prague as the new-game page starts it with infinite money
+// and all upgrades (story off).
 using System.Linq;
 using Game.Building;
 using Game.Context;
@@ -40,6 +41,48 @@ namespace Game.Tests
                 Assert.Equal(offices + 1, built.Count);
                 Assert.Contains(built, p => p.Office.GridPoint == new Vector2(29, 29) && p.Office.Station != null);
                 Assert.Equal(money - item.BuyPrice.Value, Ctx.Deps.GameControllers.Wallet.MoneyAmount);
+                Assert.Empty(game.Exceptions.Skip(exceptions));
+                Restore();
+            });
+        }
+
+        // A scheduler office built from the build bar and clicked on the board: its first slot's add button (its handler)
+        // opens the contract editor on a contract from the office's station; a second stop (Bubny) added from the stop's
+        // insert button and the station's sign (the accept button takes two stops), 42 and 80 typed in the number and max
+        // speed fields (each field's end of edit calling its handler) and the accept button pressed, the contract in the
+        // slot is number 42 at 80.
+        [Fact]
+        public void CustomContractKeepsItsNumberAndMaxSpeed()
+        {
+            game.Run(() =>
+            {
+                StartWithAllUpgrades();
+                int exceptions = game.Exceptions.Count;
+                Ctx.Deps.GameController.CurrentGameMode = GameController.GameMode.Building;
+                Choose<Building.SchedulerOffice.SchedulerOfficeItem>();
+                Assert.True(BuildAt(new Vector2(29, 29)).Executable);
+                Ctx.Deps.GameController.CurrentGameMode = GameController.GameMode.Routing;
+                GameFixture.Frames(60);
+                var office = Ctx.Deps.PlaceableController.GetPlaceablesOfType<Building.SchedulerOffice.SchedulerOfficePlaceable>().Single();
+                office.GetBoardObject<Building.SchedulerOffice.BoardSchedulerOffice>().OnPrimaryAction();
+                GameFixture.Frames(30);
+                Object.FindObjectOfType<Building.SchedulerOffice.FocusView.SchedulerOfficeConfigurationView>().AddContractClicked(0);
+                GameFixture.Frames(30);
+                Assert.True(Ctx.Deps.FocusViewController.IsFocusViewActive<FocusViews.EditorContractFocusView>());
+                Object.FindObjectsOfType<TrainStop>().Single(s => s.gameObject.activeInHierarchy).OnInsertClicked();
+                GameFixture.Frames(10);
+                Ctx.Deps.StationRepository.GetStations().Single(s => s.Name == "Bubny").StationSign.OnPrimaryAction();
+                GameFixture.Frames(30);
+
+                var editor = Object.FindObjectOfType<Hud.InGame.InfoPanel.Variants.ContractEditorView>();
+                MenuTests.Get<UIElements.CustomInputField>(editor, "contractNumberInputField").InputField.text = "42";
+                editor.SetContractNumber();
+                MenuTests.Get<UIElements.CustomInputField>(editor, "maxSpeedInputField").InputField.text = "80";
+                editor.SetMaxSpeed();
+                MenuTests.Get<Hud.InGame.InfoPanel.Variants.ContractDetailView>(editor, "contractDetailView").AcceptButton.OnPointerClick(null);
+                GameFixture.Frames(30);
+                Assert.False(Ctx.Deps.FocusViewController.IsFocusViewActive<FocusViews.EditorContractFocusView>());
+                Assert.Equal(("42", 80), (office.Office.Contracts[0]?.ContractNumber, office.Office.Contracts[0]?.MaxSpeed));
                 Assert.Empty(game.Exceptions.Skip(exceptions));
                 Restore();
             });
