@@ -476,14 +476,8 @@ namespace Launcher
                 BoardTrackAccessory accessory = (BoardTrackAccessory)c;
                 (accessory.Collider.offset, accessory.Collider.size) = (new Vector2(0f, -accessory.SensorYOffset / 2f), new Vector2(32f, Mathf.Abs(accessory.SensorYOffset) + 32f));
             }),
-            // The arrival sensor's view picks a signal and a station with two pickers of its own.
-            (typeof(Game.FocusViews.ArrivalSensor.ArrivalSensorConfigurationView), c =>
-            {
-                Game.Automation.SelectObject station = Child(c.gameObject, typeof(Game.Automation.SelectObject)).GetComponent<Game.Automation.SelectObject>();
-                station.Type = Game.Automation.SelectObject.SelectType.Station;
-                Set(c, "stationSelector", station);
-                Fill(c.transform.root.gameObject);
-            }),
+            // The arrival sensor's view picks a signal and a station with two pickers of its own (each field has its own).
+            (typeof(Game.FocusViews.ArrivalSensor.ArrivalSensorConfigurationView), c => ((Game.Automation.SelectObject)Get(c, "stationSelector")).Type = Game.Automation.SelectObject.SelectType.Station),
             // An arrival platform's entry carries the platform's indicator view.
             (typeof(Game.FocusViews.ArrivalSensor.ArrivalPlatformConfigurationView), c => FilledChildren<Game.Placeables.Items.PlatformIndicatorView>(c, 1)),
             // A sprite slot for each level of detail; the art is missing, so the slots stay empty.

@@ -91,6 +91,42 @@ namespace Game.Tests
             });
         }
 
+        // An arrival sensor built on the main line is clicked on the board: its focus view starts picking a signal, Dejvice's
+        // signal is clicked, then its station picker starts and Dejvice's sign is clicked; both are the sensor's.
+        [Fact]
+        public void ArrivalSensorIsConfiguredThroughItsFocusView()
+        {
+            game.Run(() =>
+            {
+                StartWithAllUpgrades();
+                int exceptions = game.Exceptions.Count;
+                Ctx.Deps.GameController.CurrentGameMode = GameController.GameMode.Building;
+                Choose<Building.Sensor.ArrivalSensorItem>();
+                Assert.True(BuildAt(new Vector2(35, 32)).Executable);
+                Ctx.Deps.GameController.CurrentGameMode = GameController.GameMode.Routing;
+                GameFixture.Frames(30);
+                var sensor = Ctx.Deps.GameBoard.GetObject<Board.Sensor.BoardArrivalSensor>(new Vector2(35, 32));
+
+                sensor.OnPrimaryAction();
+                GameFixture.Frames(30);
+                var view = Object.FindObjectOfType<FocusViews.ArrivalSensor.ArrivalSensorConfigurationView>();
+                Assert.True(view.SignalSelector.IsSelecting());
+                Semaphore signal = Ctx.Deps.NodeRepository.GetSemaphores().Single(s => s.GridPoint == new Vector2(31, 32));
+                ((BoardNode)signal.BoardNode).OnPrimaryAction();
+                GameFixture.Frames(30);
+                Assert.True(view.StationSelector.IsSelecting());
+                Station dejvice = Ctx.Deps.StationRepository.GetStationByName("Dejvice");
+                dejvice.StationSign.OnPrimaryAction();
+                GameFixture.Frames(30);
+                Assert.Equal(signal, sensor.ArrivalSensor.Semaphore);
+                Assert.Equal(dejvice, sensor.ArrivalSensor.Station);
+                Ctx.Deps.FocusViewController.AttemptHideView();
+                GameFixture.Frames(30);
+                Assert.Empty(game.Exceptions.Skip(exceptions));
+                Restore();
+            });
+        }
+
         // Dejvice's signal turned automatic, with a shunting circuit: a train standing before it gets "detach
         // the loco" from its shunting queue view, and on closing the view the loco leaves the train as a train of its own.
         // The train is stopped from its bottom bar (its stop at the platform is over, and the loco's route back to it sets
