@@ -563,7 +563,8 @@ namespace Launcher
             ("Assets/Prefabs/Building/ConductorOffice/Conductor Office Prefab.prefab", new[] { typeof(BoardConductorOffice), typeof(ConductorOfficeBuilder), typeof(ConductorOfficeBulldozer) }),
             ("Assets/Prefabs/Building/SchedulerOffice/Scheduler Office Prefab.prefab", new[] { typeof(BoardSchedulerOffice), typeof(SchedulerOfficeBuilder), typeof(SchedulerOfficeBulldozer) }),
             ("Assets/Prefabs/Train Prefab.prefab", new[] { typeof(BoardTrain), typeof(BoardTrainSounds) }),
-            ("Assets/Prefabs/UI/New Blocks/In Game/Bottom Bars/General Bottom Bar.prefab", new[] { typeof(Game.Placeables.Items.BoardPlaceable) }),
+            // The general bottom bar lists the upcoming trains (each entry made from its item prefab).
+            ("Assets/Prefabs/UI/New Blocks/In Game/Bottom Bars/General Bottom Bar.prefab", new[] { typeof(Game.Placeables.Items.BoardPlaceable), typeof(Game.Hud.Schedule.UpcomingTrains) }),
             ("Assets/Prefabs/UI/New Blocks/In Game/Bottom Bars/Train Bottom Bar.prefab", new[] { typeof(Game.Hud.InGame.BottomBar.Variants.TrainBottomBarView) }),
             ("Assets/Prefabs/Placeables/Game Icons/Offered Contracts View.prefab", new[] { typeof(Game.Placeables.Items.Contracts.OfferedContractsView) }),
             ("Placeables/Context Actions Cursor.prefab", new[] { typeof(Game.Hud.ContextActions.ContextActionsCursorView) }),
@@ -711,6 +712,8 @@ namespace Launcher
             (typeof(Game.Hud.InGame.InfoPanel.Variants.MaintenanceConditionView), new[] { typeof(Game.Hud.InGame.InfoPanel.InfoPanelWithTitlebarView) }),
             (typeof(Game.Hud.InGame.InfoPanel.Variants.TasksInfoPanelView), new[] { typeof(Game.Hud.InGame.InfoPanel.InfoPanelWithTitlebarView) }),
             (typeof(Mods.MusicPlayer.MusicPlayerPanelView), new[] { typeof(Game.Hud.InGame.InfoPanel.InfoPanelWithTitlebarView) }),
+            // A contract's visit panel carries its visit view (with the visit's platform toggles) beside it.
+            (typeof(Game.FocusViews.Placeables.StationVisitWithTimelineView), new[] { typeof(Game.FocusViews.Placeables.StationVisitView), typeof(Game.Hud.InGame.InfoPanel.DraggableInfoPanelView) }),
             (typeof(Game.Hud.InGame.InfoPanel.InfoPanelView), new[] { typeof(Game.Hud.InGame.InfoPanel.DraggableInfoPanelView) }),
         };
 
@@ -811,7 +814,10 @@ namespace Launcher
                 canvas.enabled = i == 0;
                 return new Game.Hud.MainMenu.SubTabConfig { TabRect = (RectTransform)page.transform, TabGroup = page.gameObject.AddComponent<CanvasGroup>(), TabCanvas = canvas };
             }).ToArray();
-            return new Game.Hud.MainMenu.SubTabLayer { SubTabs = tabs, SubTabSelector = Child(menu.gameObject, typeof(Game.Hud.MainMenu.Pages.TabSelector)).GetComponent<Game.Hud.MainMenu.Pages.TabSelector>() };
+            Game.Hud.MainMenu.Pages.TabSelector selector = Child(menu.gameObject, typeof(Game.Hud.MainMenu.Pages.TabSelector)).GetComponent<Game.Hud.MainMenu.Pages.TabSelector>();
+            // The selector holds a tab button for each sub tab.
+            Set(selector, "tabNames", Children<UIElements.TextButton>(selector, tabs.Length).ToList());
+            return new Game.Hud.MainMenu.SubTabLayer { SubTabs = tabs, SubTabSelector = selector };
         }
 
         // A contracts page and its list panel, whose items sit in the page's scroll view: Scroll View (ScrollRect) >

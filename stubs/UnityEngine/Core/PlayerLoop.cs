@@ -327,6 +327,12 @@ namespace UnityEngine
             }
             foreach (GameObject g in subtree)
             {
+                // An object that an OnDestroy above it has moved out of the hierarchy (a pool taking its items back)
+                // is not destroyed with it.
+                if (!Under(g.transform, go.transform))
+                {
+                    continue;
+                }
                 foreach (Component c in g.components.ToList())
                 {
                     if (!c.destroyed)
@@ -338,6 +344,18 @@ namespace UnityEngine
             }
             go.transform.DetachFromParentSilently();
             gameObjects.RemoveAll(g => g.destroyed);
+        }
+
+        private static bool Under(Transform t, Transform root)
+        {
+            for (; !ReferenceEquals(t, null); t = t.parent)
+            {
+                if (ReferenceEquals(t, root))
+                {
+                    return true;
+                }
+            }
+            return false;
         }
 
         internal static void CallMessage(Object target, string message)

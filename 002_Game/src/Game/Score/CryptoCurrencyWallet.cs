@@ -550,7 +550,8 @@ namespace Game.Score
         
         private void RewardAfterContractConditionsAccepted(Contract.Contract contract)
         {
-            foreach (ContractLeg contractLeg in contract.Legs)
+            // Only a prototype that has run (its trial) has a run to pay.
+            foreach (ContractLeg contractLeg in contract.Legs.Where(leg => leg.Prototype.LastVisited != null))
             {
                 AddRewardWithAnimation(contractLeg.Prototype);
             }

@@ -68,9 +68,9 @@ namespace Game.Tasks
             {
                 if (points[i] is Switch pivot)
                 {
-                    // Each insert at index 2 pushes earlier ones back, so switches end up in
+                    // Each insert at index 0 pushes earlier ones back, so switches end up in
                     // reverse route order and the signal step, inserted last, comes before them.
-                    InsertSubTask(2, new SetSwitchSubTask(pivot, points[i - 1] as Connection, points[i + 1] as Connection, narrationKey + "_switch", true));
+                    InsertSubTask(0, new SetSwitchSubTask(pivot, points[i - 1] as Connection, points[i + 1] as Connection, narrationKey + "_switch", true));
                     // The origin signal is released while switches remain to be set, so the player
                     // sets it again in the signal step.
                     if (path.Origin.AllocationState == Node.State.Allocated)
@@ -78,7 +78,7 @@ namespace Game.Tasks
                 }
                     
             }
-            InsertSubTask(2, new SignalChangeStateSubTask(path.Origin, Node.State.Allocated, narrationKey + "_signal", true, true, hasSubSignal));
+            InsertSubTask(0, new SignalChangeStateSubTask(path.Origin, Node.State.Allocated, narrationKey + "_signal", true, true, hasSubSignal));
             
             // Base activation runs only after the inserts, so the new sub-tasks are in place when
             // it starts.

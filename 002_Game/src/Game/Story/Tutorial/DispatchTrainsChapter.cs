@@ -456,7 +456,7 @@ namespace Game.Story.Tutorial
 					paymentPerTrain: 4000,
 					delayPenalization: 400,
 					wrongPlatformPenalization: 100,
-					expectedAverageSpeed: 33);
+					expectedAverageSpeed: 33, status: ContractStatus.OFFERED);
 				Ctx.Deps.ContractController.AcceptContract(contract1);
 				Ctx.Deps.ContractController.AcceptContractConditions(contract1);
 
@@ -473,7 +473,7 @@ namespace Game.Story.Tutorial
 					paymentPerTrain: 2000,
 					delayPenalization: 100,
 					wrongPlatformPenalization: 100,
-					expectedAverageSpeed: 33);
+					expectedAverageSpeed: 33, status: ContractStatus.OFFERED);
 				Ctx.Deps.ContractController.AcceptContract(contract2);
 				Ctx.Deps.ContractController.AcceptContractConditions(contract2);
 			}

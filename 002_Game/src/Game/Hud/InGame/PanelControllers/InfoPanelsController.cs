@@ -311,11 +311,14 @@ namespace Game.Hud.InGame.PanelControllers
 
             public void Load(InfoPanelsController infoPanelsController)
             {
+                // A task panel holds no task of its own: each comes back with the next shown task, in the order the
+                // tasks were shown (the tasks are loaded before the panels).
+                var shownTasks = new Queue<Tasks.Task>(Game.Context.Ctx.Deps.GameControllers.TasksController.DisplayedTasks.Where(task => task.Active));
                 foreach (var model in infoPanelModels)
                 {
                     // Null entries are skipped. Loading goes through ShowInfoPanel, so overflow
                     // redirection is applied again against the current containers.
-                    var loadedModel = model?.Load();
+                    var loadedModel = model is TasksInfoPanelModel.SavedTasksInfoPanelModel tasksPanel ? (shownTasks.Count > 0 ? tasksPanel.Load(shownTasks.Dequeue()) : null) : model?.Load();
                     if (loadedModel != null)
                         infoPanelsController.ShowInfoPanel(loadedModel);
                 }
