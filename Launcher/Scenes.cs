@@ -508,7 +508,14 @@ namespace Launcher
             (typeof(Game.Building.RoutingSensor.FocusView.RoutingSensorConfigurationView), c => OnSelection(c, "signalSelector", ((Game.Building.RoutingSensor.FocusView.RoutingSensorConfigurationView)c).SignalSelected)),
             (typeof(Game.Building.RelaySensor.FocusView.RelaySensorConfigurationView), c => OnSelection(c, "signalSelector", ((Game.Building.RelaySensor.FocusView.RelaySensorConfigurationView)c).SignalSelected)),
             (typeof(Game.Building.Office.FocusView.ContractOfficeConfigurationViewBase), c => OnSelection(c, "stationSelector", ((Game.Building.Office.FocusView.ContractOfficeConfigurationViewBase)c).StationSelected)),
-            // The contract editor's accept button (its contract detail's) accepts the edited contract, as the event saved on it does.
+            // A contract's accept button accepts it; the contract editor's (its contract detail's) accepts the edited contract, as the events saved on them do.
+            (typeof(Game.Hud.InGame.InfoPanel.Variants.ContractDetailView), c =>
+            {
+                if (c.GetComponentInParent<Game.Hud.InGame.InfoPanel.Variants.ContractEditorView>() == null)
+                {
+                    OnClick(c, "acceptButton", ((Game.Hud.InGame.InfoPanel.Variants.ContractDetailView)c).AcceptClicked);
+                }
+            }),
             (typeof(Game.Hud.InGame.InfoPanel.Variants.ContractEditorView), c => OnClick((Component)Get(c, "contractDetailView"), "acceptButton", ((Game.Hud.InGame.InfoPanel.Variants.ContractEditorView)c).AcceptedClicked)),
             (typeof(Game.FocusViews.ArrivalSensor.ArrivalSensorConfigurationView), c =>
             {

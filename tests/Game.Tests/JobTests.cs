@@ -89,7 +89,8 @@ namespace Game.Tests
             });
         }
 
-        // J11: accepting an offered contract schedules its trains in the timetable; rejecting it takes them out.
+        // J11: accepting an offered contract (its board icon, then its detail's accept button) schedules its trains in
+        // the timetable; rejecting it takes them out.
         [Fact]
         public void J11_AcceptedContractSchedulesTrains()
         {
@@ -102,7 +103,14 @@ namespace Game.Tests
                 Assert.Contains(offered, contracts.OfferedContracts);
                 Assert.DoesNotContain(Ctx.Deps.Timetable.GetScheduledTrainsNoCopy(), t => t.ContractLeg?.Contract == offered);
 
-                contracts.AcceptContract(offered);
+                // Offered at a conductor office, as the game offers one: its icon on the board.
+                _ = Ctx.Deps.PlaceableController.GetPlaceablesOfType<Building.ConductorOffice.ConductorOfficeOfferedContractsPlaceable>().First().AddOfferedContract(offered);
+                Assert.True(GameFixture.Frames(() => Ctx.Deps.PlaceableController.GetPlaceablesOfType<GameIcons.OfferedContract.OfferedContractIconPlaceable>().Any(p => Equals(p.Contract, offered)), 100));
+                Ctx.Deps.PlaceableController.GetPlaceablesOfType<GameIcons.OfferedContract.OfferedContractIconPlaceable>().Single(p => Equals(p.Contract, offered)).OnPointerClick();
+                GameFixture.Frames(5);
+                Hud.InGame.InfoPanel.Variants.ContractDetailModel detail = Ctx.Deps.UI.InfoPanelsController.GetInfoPanelModels<Hud.InGame.InfoPanel.Variants.ContractDetailModel>().Single(m => Equals(m.Contract, offered));
+                Ctx.Deps.UI.InfoPanelsController.GetInfoPanel<Hud.InGame.InfoPanel.Variants.ContractDetailView>(detail).AcceptButton
+                    .OnPointerClick(new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current) { button = UnityEngine.EventSystems.PointerEventData.InputButton.Left });
                 Assert.True(offered.IsActive);
                 Assert.Contains(Ctx.Deps.Timetable.GetScheduledTrainsNoCopy(), t => t.ContractLeg?.Contract == offered);
 
