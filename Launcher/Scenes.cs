@@ -336,8 +336,13 @@ namespace Launcher
                 c.gameObject.AddComponent<BoxCollider2D>();
             }),
             // A train's stop list inside a prefab sits in a scroll view: Scroll View (ScrollRect) > Viewport (mask) > the list.
+            // The parts the list orders among its stops sit in the stops' holder.
             (typeof(Game.Hud.Schedule.TrainStops), c =>
             {
+                foreach (string part in new[] { "previousInstanceSection", "finishToSinkIcon", "finishToCoachYardIcon", "nextInstanceSection" })
+                {
+                    (Get(c, part) is GameObject go ? go.transform : ((Component)Get(c, part)).transform).SetParent((Transform)Get(c, "trainStopsHolder"), false);
+                }
                 if (c.transform.parent == null)
                 {
                     return;

@@ -182,6 +182,7 @@ namespace Game.Tests
                 construction.ExecutePrimaryAction();
                 GameFixture.Frames(5);
                 construction.ExitConstructionMode();
+                Ctx.Deps.GameController.CurrentGameMode = GameController.GameMode.Routing;
                 GameFixture.Frames(5);
                 Assert.Empty(game.Exceptions.Skip(exceptions));
                 Assert.True(Ctx.Deps.NodeRepository.GetNodes().Count > nodes);
