@@ -2,7 +2,6 @@
 // tasks done through the camera's handlers and board clicks.
 using System;
 using System.Linq;
-using System.Reflection;
 using Game.Board;
 using Game.Context;
 using Game.Hud.InGame.InfoPanel.Variants;
@@ -23,19 +22,6 @@ namespace Game.Tests
         public StoryTests(GameFixture game)
         {
             this.game = game;
-        }
-
-        private static T Get<T>(object owner, string field)
-        {
-            for (Type t = owner.GetType(); t != null; t = t.BaseType)
-            {
-                FieldInfo f = t.GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
-                if (f != null)
-                {
-                    return (T)f.GetValue(owner);
-                }
-            }
-            throw new MissingFieldException(owner.GetType().Name, field);
         }
 
         private static void Click(Node node, bool primary = true)
@@ -74,20 +60,20 @@ namespace Game.Tests
                     Click(Ctx.Deps.NodeRepository.GetNodeByName("Node:Semaphore:31:33"));
                     break;
                 case SetSwitchSubTask s:
-                    Click(Get<Switch>(s, "swic"));
+                    Click(SettingsTests.Get<Switch>(s, "swic"));
                     break;
                 case SignalChangeStateSubTask s when wrongSwitch != null:
-                    Click(Get<Switch>(wrongSwitch, "swic"));
+                    Click(SettingsTests.Get<Switch>(wrongSwitch, "swic"));
                     break;
                 case SignalChangeStateSubTask s:
-                    Click(Get<Semaphore>(s, "semaphore"), Get<Node.State>(s, "requiredState") == Node.State.Allocated);
+                    Click(SettingsTests.Get<Semaphore>(s, "semaphore"), SettingsTests.Get<Node.State>(s, "requiredState") == Node.State.Allocated);
                     break;
                 case PracticeRoutingIndependentlySubtask s:
-                    Switch toDocks = Get<Switch>(s, "targetSwitch");
-                    Click(toDocks.Connected.Any(Get<Semaphore>(s, "docksSignal").Connections.Contains) ? Get<Semaphore>(s, "bubnySignal") : toDocks);
+                    Switch toDocks = SettingsTests.Get<Switch>(s, "targetSwitch");
+                    Click(toDocks.Connected.Any(SettingsTests.Get<Semaphore>(s, "docksSignal").Connections.Contains) ? SettingsTests.Get<Semaphore>(s, "bubnySignal") : toDocks);
                     break;
                 case SelectPlatformSubTask:
-                    Train.Train train = Get<Train.Train>(task, "train");
+                    Train.Train train = SettingsTests.Get<Train.Train>(task, "train");
                     if (Ctx.Deps.GameControllers.TrainSpawnController.WaitingTrains.Contains(train))
                     {
                         Ctx.Deps.PlaceableController.GetPlaceablesOfType<GameIcons.WaitingTrain.WaitingTrainIconPlaceable>().Single(p => p.Train == train).OnPointerClick();
@@ -95,8 +81,8 @@ namespace Game.Tests
                         Click(train.FirstScheduled.Platform.PlatformConnection);
                     }
                     break;
-                case ReverseTrainSubTask s when !Get<Train.Train>(s, "train").ReverseOnceStopped:
-                    Get<Train.Train>(s, "train").BoardTrain.OnSecondaryAction();
+                case ReverseTrainSubTask s when !SettingsTests.Get<Train.Train>(s, "train").ReverseOnceStopped:
+                    SettingsTests.Get<Train.Train>(s, "train").BoardTrain.OnSecondaryAction();
                     break;
                 default:
                     // Nothing to do but wait: the clock's fastest speed, where the story allows it.
@@ -135,7 +121,7 @@ namespace Game.Tests
                 Ctx.Deps.MenuController.GameMenu.ShowMapDetail(prague, Ctx.Deps.LevelController.StartSettings);
                 Ctx.Deps.MenuController.GameMenu.ShowNewGameSettings(prague, Ctx.Deps.LevelController.StartSettings);
                 Assert.True(GameFixture.Frames(() => page.IsShown(), 300));
-                UIElements.CustomCheckbox story = Get<UIElements.CustomCheckbox>(page, "enableNarratedStoryCheckbox");
+                UIElements.CustomCheckbox story = SettingsTests.Get<UIElements.CustomCheckbox>(page, "enableNarratedStoryCheckbox");
                 if (!story.IsOn)
                 {
                     story.OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left });
