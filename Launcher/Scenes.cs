@@ -166,6 +166,8 @@ namespace Launcher
                     view.content = Holder(Child(view.gameObject, typeof(UnityEngine.UI.RectMask2D)), "Items");
                     list.ItemList = view.content;
                     Set(list, "displayedCategory", category);
+                    // It shows and hides by its canvas: it stays active, as the maps menu activates it before showing it.
+                    list.ControlVisibilityByCanvas = true;
                     Set(c, field, list);
                     pages.Add(list);
                 }
@@ -539,6 +541,12 @@ namespace Launcher
                 OnClick(c, "restartButton", ((Game.Hud.Modals.GameOverModal)c).RestartClicked);
                 OnClick(c, "loadLastSaveButton", ((Game.Hud.Modals.GameOverModal)c).LoadLastSaveClicked);
             }),
+            // The map offer's answers close it (and resume the clock) before the answers that its Show adds.
+            (typeof(Game.Hud.Modals.PlayMapModal), c =>
+            {
+                OnClick(c, "yesButton", ((Game.Hud.Modals.PlayMapModal)c).Hide);
+                OnClick(c, "noButton", ((Game.Hud.Modals.PlayMapModal)c).Hide);
+            }),
         };
 
         // Prefabs served by address: address, then the game's components on the prefab's root (board view, builder,
@@ -737,6 +745,17 @@ namespace Launcher
         // scene's PlayerInput and the prefabs' action references point at.
         private static UnityEngine.InputSystem.InputActionAsset InputActionsAsset => inputActionsAsset ??= new InputControl.InputActions().asset;
 
+        // The videos that the upgrades and the build items name (Sprites/upgrades/<name>.webm): no art ships, each is a blank clip.
+        private static readonly string[] Videos =
+        {
+            "advanced-arrival-sensor", "advanced-routing-sensor", "auto-accept", "auto-block", "auto-contract-manager-financial", "auto-contract-manager-regional",
+            "auto-contract-manager-structural", "auto-reverse", "auto-routing", "coach-yard", "conductor-office", "custom-contracts", "departure-sensor",
+            "dispatcher-office", "faster-switch", "freights", "intercity", "loco-coupling", "manual-route-preview", "more-contracts", "more-contracts-2",
+            "more-contracts-3", "perpetual-circuit", "platform-management", "platform-sensor", "relay-sensor", "routing-sensor", "shunting-commands",
+            "shunting-sensor", "shunting-tracks", "signal-safety", "stabling-sensor", "station-limit-1", "station-limit-2", "station-limit-3",
+            "timetable-management", "track-120", "track-200", "track-80", "train-alerts", "tunnel", "urban-transit",
+        };
+
         // A prefab made for a prefab field (an item a list instantiates) serves the prefab fields of its type only: a
         // widget field of that type elsewhere (a checkbox, a toggle) is the object's own.
         private static readonly Dictionary<Type, GameObject> madePrefabs = new Dictionary<Type, GameObject>();
@@ -753,6 +772,10 @@ namespace Launcher
             foreach (var (address, components) in ViewPrefabs)
             {
                 Addressables.RegisterAsset(address, Prefab(System.IO.Path.GetFileNameWithoutExtension(address), false, components));
+            }
+            foreach (string video in Videos)
+            {
+                Addressables.RegisterAsset("Sprites/upgrades/" + video + ".webm", new UnityEngine.Video.VideoClip());
             }
             SceneManager.RegisterScene(First, () =>
             {

@@ -40,6 +40,7 @@ namespace Game.Tests
                     UnityEngine.Object.FindObjectsOfType<Hud.SystemUpgrades.SystemUpgradeButton>().Single(b => b.ShownUpgrade.Id == upgrade)
                         .OnPointerClick(new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current) { button = UnityEngine.EventSystems.PointerEventData.InputButton.Left });
                     GameFixture.Frames(5);
+                    Assert.All(panel.GetComponentsInChildren<Hud.Elements.Video>(), video => Assert.NotNull(video.VideoPlayer.clip));
                     return panel.GetComponentsInChildren<Hud.Elements.AbstractElement>().Select(e => e.GetType()).ToArray();
                 }
                 Assert.Equal(new[] { typeof(Hud.Elements.Video) }, Content("shunting_track"));
@@ -159,7 +160,8 @@ namespace Game.Tests
         }
 
         // The story's offer of Wakefield (reached by the story's own skip to FirstTimetableMapChapter in prague with the
-        // story on): the offer's No declines it and prague goes on; its Yes saves "Before Wakefield" and loads Wakefield.
+        // story on, by way of BeforeFirstTrainChapter, which starts the clock that the introduction stops): the offer's No
+        // declines it, closes it and prague goes on, clock and story; its Yes saves "Before Wakefield" and loads Wakefield.
         [Fact]
         public void WakefieldOffer_NoDeclinesAndYesSavesAndLoadsWakefield()
         {
@@ -173,6 +175,7 @@ namespace Game.Tests
                     Assert.True(GameFixture.Frames(() => Ctx.Deps.LevelController.StartSettings == story && Ctx.Deps.GameController.Loaded, 3000));
                     Ctx.Deps.SceneController.ResumeCurrentlyLoadedGame();
                     GameFixture.Frames(120);
+                    Ctx.Deps.StoryController.SkipToChapter(typeof(Story.Tutorial.BeforeFirstTrainChapter));
                     Ctx.Deps.StoryController.SkipToChapter(typeof(Story.Tutorial.FirstTimetableMapChapter));
                     Hud.Modals.PlayMapModal offer = null;
                     Assert.True(GameFixture.Frames(() => (offer = UnityEngine.Object.FindObjectOfType<Hud.Modals.PlayMapModal>())?.IsShown() == true, 3000), "no offer");
@@ -185,7 +188,10 @@ namespace Game.Tests
                     if (answer == "noButton")
                     {
                         Assert.Equal("play_timetable_decline", narration);
-                        GameFixture.Frames(300);
+                        Assert.False(offer.IsShown());
+                        TimeSpan declined = Ctx.Deps.GameControllers.TimeController.CurrentTime;
+                        Assert.True(GameFixture.Frames(() => Ctx.Deps.StoryController.ActiveChapter == null, 600), "the story did not go on");
+                        Assert.True(Ctx.Deps.GameControllers.TimeController.CurrentTime > declined);
                         Assert.Equal("prague", Ctx.Deps.LevelController.CurrentLevel.LevelDefinition.Uuid);
                         continue;
                     }

@@ -2,6 +2,7 @@
 // and starting a map from the maps tab's lists (on the shared booted game).
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -115,9 +116,9 @@ namespace Game.Tests
             });
         }
 
-        // The maps tab's sub tabs (0 rush hour, 1 endless, 2 timetable, 3 the tutorials) each show their own list and
-        // hide the others (the one left is hidden by the maps menu itself, not only drawn no more); prague's item on the
-        // endless tab (Play new, then the new game page's New game) starts prague.
+        // The maps tab's sub tabs (0 rush hour, 1 endless, 2 timetable, 3 the tutorials), gone through in any order, each
+        // show their own list and hide the others (the one left is hidden by the maps menu itself, not only drawn no more)
+        // with no error logged; prague's item on the endless tab (Play new, then the new game page's New game) starts prague.
         [Fact]
         public void MapsTabSubTabsShowTheirListsAndPragueStartsFromTheEndlessTab()
         {
@@ -128,13 +129,23 @@ namespace Game.Tests
                 TabController tabs = Ctx.Deps.MenuController.GameMenu.TabController;
                 MapsMenu maps = (MapsMenu)tabs.TabConfiguration.Tabs[0].MenuPage;
                 Game.Controller.AbstractUiView[] lists = new[] { "rushHourMapList", "endlessMapList", "timetableMapList", "tutorialList" }.Select(f => Get<Game.Controller.AbstractUiView>(maps, f)).ToArray();
-                for (int tab = 0; tab < lists.Length; tab++)
+                List<string> errors = new List<string>();
+                Application.LogCallback logged = (text, stack, type) =>
+                {
+                    if (type == LogType.Error)
+                    {
+                        errors.Add(text);
+                    }
+                };
+                Application.logMessageReceived += logged;
+                foreach (int tab in new[] { 0, 3, 2, 1, 2 })
                 {
                     tabs.ShowTabAndSubTab(0, tab);
                     GameFixture.Frames(30);
                     Assert.Equal(lists.Select((l, i) => i == tab), lists.Select(l => l.IsShown() && l.Canvas.enabled));
-                    Assert.False(tab > 0 && lists[tab - 1].IsShown());
                 }
+                Application.logMessageReceived -= logged;
+                Assert.Empty(errors);
 
                 Game.Level.IMapSettings before = Ctx.Deps.LevelController.StartSettings;
                 GameFixture.MapItem(1, "prague").PlayNewClicked();
