@@ -149,10 +149,11 @@ namespace Launcher
             }),
             // The editor's start time: the minute of the hour.
             (typeof(Game.Time.TimeSlider), c => Set(c, "timeMinutesSlider", Slider(c, 0f, 59f, true))),
-            // The main menu's tabs: 0 the maps list, 1 the current game, 2 the options, 3 add game.
+            // The main menu's tabs: 0 the maps list, 1 the current game, 2 the options, 3 add game; a tab's page is its rect,
+            // active while the tab is shown.
             (typeof(Game.Hud.MainMenu.Pages.TabController), c => Set(c, "tabConfiguration",
                 new Game.Hud.MainMenu.MainTabLayer { Tabs = new[] { typeof(Game.Hud.MainMenu.Pages.MapsMenu), typeof(Game.Hud.MainMenu.Pages.CurrentGamePage), typeof(Game.Hud.MainMenu.Pages.OptionsPage), typeof(Game.Hud.MainMenu.Pages.EditorPage) }
-                    .Select(t => new Game.Hud.MainMenu.TabConfig { MenuPage = (Game.Hud.MainMenu.Pages.MenuPage)Child(c.gameObject, t).GetComponent(t) }).ToArray() })),
+                    .Select(t => Child(c.gameObject, t).GetComponent(t)).Select(p => new Game.Hud.MainMenu.TabConfig { MenuPage = (Game.Hud.MainMenu.Pages.MenuPage)p, TabRect = (RectTransform)p.transform }).ToArray() })),
             // The maps menu's four lists are its sub tabs: 0 the rush hour maps, 1 the endless ones, 2 the timetable ones,
             // each map list showing the maps of its category, and 3 the tutorials. Each list's items sit in its scroll
             // view: Scroll View (ScrollRect) > Viewport (mask) > the items.
