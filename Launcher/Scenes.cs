@@ -118,18 +118,21 @@ namespace Launcher
                 Set(c, "gameBoardGroup", c.gameObject.AddComponent<CanvasGroup>());
                 ((GameBoard)c).PathDecoration = (PathDecoration)PrefabFor(typeof(PathDecoration));
             }),
-            // The editor's share panel: its share and copy buttons and its two store toggles carry a tooltip beside them.
+            // The editor's share panel: a left panel (closed with the others); its share and copy buttons and its two store
+            // toggles carry a tooltip beside them.
             (typeof(Game.Hud.MainMenu.ShareLevelPanel), c =>
             {
+                c.gameObject.AddComponent<Game.Hud.Menu.LeftPanel>();
                 foreach (var (field, type) in new[] { ("ShareButton", typeof(UnityEngine.UI.Button)), ("CopyButton", typeof(UnityEngine.UI.Button)), ("WorkshopToggle", typeof(UIElements.MultiTargetToggle)), ("ModioToggle", typeof(UIElements.MultiTargetToggle)) })
                 {
                     Set(c, field, Child(c.gameObject, type, typeof(Game.Hud.Tooltip)).GetComponent(type));
                 }
             }),
-            // The editor's map settings: the error message's text; the modes in the order of its Mode (timetable, endless,
-            // rush hour) and the difficulties by their value (0 to 5 pips).
+            // The editor's map settings: a left panel (closed with the others); the error message's text; the modes in the
+            // order of its Mode (timetable, endless, rush hour) and the difficulties by their value (0 to 5 pips).
             (typeof(Game.LevelEditor.SettingsPanel), c =>
             {
+                c.gameObject.AddComponent<Game.Hud.Menu.LeftPanel>();
                 Game.LevelEditor.SettingsPanel panel = (Game.LevelEditor.SettingsPanel)c;
                 panel.ErrorMessage = Child(c.gameObject, typeof(TMPro.TextMeshProUGUI));
                 panel.ModeDropdown = Dropdown(c, "Timetable", "Endless", "Rush Hour");
@@ -548,6 +551,8 @@ namespace Launcher
                 OnClick(c, "yesButton", ((Game.Hud.Modals.PlayMapModal)c).Hide);
                 OnClick(c, "noButton", ((Game.Hud.Modals.PlayMapModal)c).Hide);
             }),
+            // A build button's click activates its item, as the event saved on the button does.
+            (typeof(UIElements.BuildButton), c => ((UIElements.BuildButton)c).OnClick.AddListener(((UIElements.BuildButton)c).ButtonClicked)),
         };
 
         // Prefabs served by address: address, then the game's components on the prefab's root (board view, builder,

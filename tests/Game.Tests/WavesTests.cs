@@ -119,7 +119,15 @@ namespace Game.Tests
 
                 LevelDefinition map = Ctx.Deps.StorageController.GetLevelDefinitions(LevelCategory.Waves).Single(d => d.Uuid == uuid);
                 Assert.Equal((TimeSpan.FromMinutes(2), 2), (map.TrainEnterTimeout.Value, Ctx.Deps.LevelController.CurrentLevel.RushHourConfiguration.waveOnsetPhases.Count));
-                Ctx.Deps.MenuController.ShowMainMenu();
+                // Esc closes the open settings panel, the next Esc opens the main menu.
+                Assert.True(settings.IsShown());
+                var input = UnityEngine.Object.FindObjectOfType<InputControl.InputController>();
+                MethodInfo esc = input.GetType().GetMethod("OnClosePanel", BindingFlags.Instance | BindingFlags.NonPublic);
+                esc.Invoke(input, new object[] { default(UnityEngine.InputSystem.InputAction.CallbackContext) });
+                GameFixture.Frames(5);
+                Assert.False(settings.IsShown() || Ctx.Deps.MenuController.MainMenuShown);
+                esc.Invoke(input, new object[] { default(UnityEngine.InputSystem.InputAction.CallbackContext) });
+                Assert.True(GameFixture.Frames(() => Ctx.Deps.MenuController.MainMenuShown, 60));
                 detail.BackClicked();
                 GameFixture.Frames(60);
                 GameFixture.MapItem(0, uuid).DetailsClicked();
