@@ -20,7 +20,8 @@ namespace Game.Tests
             this.game = game;
         }
 
-        // An office chosen on the build bar by the pointer is built on a free cell, charged, and placed with its model.
+        // An office chosen on the build bar by the pointer, then the manual signal, then the office again, is built on a
+        // free cell, charged, and placed with its model.
         [Fact]
         public void OfficeIsBuiltFromTheBuildBar()
         {
@@ -32,7 +33,9 @@ namespace Game.Tests
                 int offices = Ctx.Deps.PlaceableController.GetPlaceablesOfType<Building.ConductorOffice.ConductorOfficePlaceable>().Count();
 
                 Ctx.Deps.GameController.CurrentGameMode = GameController.GameMode.Building;
-                IBuildingItem item = Choose<Building.ConductorOffice.ConductorOfficeItem>(true);
+                Choose<Building.ConductorOffice.ConductorOfficeItem>();
+                Choose<Building.Signal.ManualSignalItem>();
+                IBuildingItem item = Choose<Building.ConductorOffice.ConductorOfficeItem>();
                 Assert.True(BuildAt(new Vector2(29, 29)).Executable);
                 Ctx.Deps.GameController.CurrentGameMode = GameController.GameMode.Routing;
                 GameFixture.Frames(60);
@@ -288,20 +291,12 @@ namespace Game.Tests
             Assert.True(GameFixture.Frames(() => Ctx.Deps.LevelController.StartSettings == settings && Ctx.Deps.GameController.Loaded, 3000));
         }
 
-        // The build bar's button for the item, clicked by the pointer or by its handler (a build button stays pressed once
-        // clicked and then ignores the pointer, so the other tests choose an item again by the handler).
-        private static IBuildingItem Choose<TItem>(bool byPointer = false) where TItem : IBuildingItem
+        // The build bar's button for the item, clicked by the pointer.
+        private static IBuildingItem Choose<TItem>() where TItem : IBuildingItem
         {
             GameFixture.Frames(10);
             UIElements.BuildButton button = Object.FindObjectsOfType<UIElements.BuildButton>().Single(b => b.BuildingItem is TItem && b.BeShown);
-            if (byPointer)
-            {
-                button.OnPointerClick(null);
-            }
-            else
-            {
-                button.ButtonClicked();
-            }
+            button.OnPointerClick(null);
             Assert.True(GameFixture.Frames(() => Ctx.Deps.ConstructionController.BuildingItem is TItem, 60));
             return button.BuildingItem;
         }

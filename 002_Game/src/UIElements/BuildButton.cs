@@ -337,14 +337,14 @@ namespace UIElements
 
             if (ButtonState == CustomButtonState.Pressed)
             {
-                // After the press animation the state returns to PressedHighlighted or Pressed
-                // depending on hover. notify is false for refreshes that come from state restores,
-                // so they do not fire OnClick.
+                // Pressed is a passing state: after the press animation it settles to Highlighted
+                // while hovered or kept highlighted, otherwise Default. notify is false for refreshes
+                // that come from state restores, so they do not fire OnClick.
                 buttonAnimation.AppendCallback(() =>
                 {
                     ButtonState = MouseOnButton || KeepHighlighted
-                        ? CustomButtonState.PressedHighlighted
-                        : CustomButtonState.Pressed;
+                        ? CustomButtonState.Highlighted
+                        : CustomButtonState.Default;
                 });
 
                 if (notify)
