@@ -10,6 +10,8 @@ public static class DelegateExtension
     {
         // Each subscriber is invoked on its own, so one throwing subscriber does not stop the
         // rest; the exception is only logged.
+        if (action == null)
+            return;
         foreach (var d in action.GetInvocationList())
             try
             {
