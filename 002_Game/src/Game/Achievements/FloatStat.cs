@@ -61,10 +61,10 @@ namespace Game.Achievements {
         }
 
         /// <summary>
-        /// Mutates CurrentValue in place. IncreaseStat clamps it to MaxValue afterwards.
+        /// Replaces CurrentValue with a new value holding the sum. IncreaseStat clamps the sum to MaxValue afterwards.
         /// </summary>
         protected override void IncreaseValueOfStat(IStatValue<float> increment) {
-            CurrentValue.Add(increment.Value);
+            CurrentValue = FloatStatVal.Of(CurrentValue.Value + increment.Value);
         }
 
         /// <summary>

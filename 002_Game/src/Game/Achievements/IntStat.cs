@@ -27,10 +27,10 @@ namespace Game.Achievements {
         }
 
         /// <summary>
-        /// Changes CurrentValue through Add. IncreaseStat clamps the sum to MaxValue afterwards.
+        /// Replaces CurrentValue with a new value holding the sum. IncreaseStat clamps the sum to MaxValue afterwards.
         /// </summary>
         protected override void IncreaseValueOfStat(IStatValue<int> increment) {
-            CurrentValue.Add(increment.Value);
+            CurrentValue = IntStatVal.Of(CurrentValue.Value + increment.Value);
         }
 
         /// <summary>
