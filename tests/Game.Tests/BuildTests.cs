@@ -92,7 +92,8 @@ namespace Game.Tests
         }
 
         // A relay sensor built before an automatic signal is clicked on the board: its focus view opens, the signal is
-        // picked on the board, a route chosen in the view is the sensor's, and the view's clear removes it.
+        // picked on the board (and kept when the picker is clicked again and then empty board), a route chosen in the view
+        // is the sensor's, and the view's clear removes it.
         [Fact]
         public void RelaySensorIsConfiguredThroughItsFocusView()
         {
@@ -118,6 +119,15 @@ namespace Game.Tests
                 Assert.True(view.SignalSelector.IsSelecting());
                 ((BoardNode)signal.BoardNode).OnPrimaryAction();
                 GameFixture.Frames(30);
+                Assert.Equal(signal, sensor.Semaphore);
+                // The picker clicked again, then empty board clicked (the input controller's primary click handler): the
+                // picker stops selecting and the chosen signal stays the sensor's.
+                view.SignalSelector.OnPointerClick(new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current) { button = UnityEngine.EventSystems.PointerEventData.InputButton.Left });
+                Assert.True(view.SignalSelector.IsSelecting());
+                var input = Object.FindObjectOfType<InputControl.InputController>();
+                input.GetType().GetMethod("OnPrimaryClick", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(input, new object[] { default(UnityEngine.InputSystem.InputAction.CallbackContext) });
+                GameFixture.Frames(30);
+                Assert.False(view.SignalSelector.IsSelecting());
                 Assert.Equal(signal, sensor.Semaphore);
 
                 var route = Object.FindObjectsOfType<Building.RelaySensor.FocusView.ConfigurableRouteView>().First();

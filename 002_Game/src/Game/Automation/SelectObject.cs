@@ -95,7 +95,7 @@ namespace Game.Automation
             if (selecting && Type != SelectType.Station)
             {
                 
-                ClearSelection();
+                Deselect();
             }
         }
 
