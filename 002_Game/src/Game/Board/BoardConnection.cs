@@ -152,6 +152,8 @@ namespace Game.Board
                     {
                         result.Add(to);
                         started = true;
+                        remainingOffset = 0;
+                        continue;
                     }
 
                     if (remainingOffset < magnitude)
