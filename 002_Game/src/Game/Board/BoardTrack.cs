@@ -89,6 +89,9 @@ namespace Game.Board
             TrackPoints = trackPoints.Select(vector2 => GameBoard.ScalePoint(vector2)).ToList();
             // Track may be null at this point, so the null-conditional avoids an exception before
             // the geometry is set.
+            if (Track != null)
+                foreach (var c in Track.ConflictingTracks)
+                    c.ConflictingTracks.Remove(Track);
             Track?.ConflictingTracks.Clear();
             BoardTrackLine.SetPositions(TrackPoints.ToArray());
 
