@@ -124,7 +124,7 @@ namespace Game.Board
 
         private void SetElevation(float elevation)
         {
-            var pos = transform.position;
+            var pos = transform.localPosition;
             // Negative z brings higher elevations toward the camera.
             pos.z = -elevation;
             transform.localPosition = pos;
