@@ -49,7 +49,7 @@ namespace Game.Board.Build
         public int Row => dir[0];
         public int Column => dir[1];
         public Vector2 AsVector => new Vector2(Column, Row);
-        public GridDirection UnMirrored => IsEast ? W : IsNorthEast ? Nw : IsSouthEast ? Nw : IsSouth ? N : this;
+        public GridDirection UnMirrored => IsEast ? W : IsNorthEast ? Nw : IsSouthEast ? Sw : IsSouth ? N : this;
         public bool IsEast => AreEqual(dir, DirE);
         public bool IsNorthEast => AreEqual(dir, DirNe);
         public bool IsSouthEast => AreEqual(dir, DirSe);
