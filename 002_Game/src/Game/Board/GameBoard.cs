@@ -1001,6 +1001,10 @@ namespace Game.Board
                 RemoveSwitch(sw.BoardSwitch);
                 isRemoved = true;
                 connection = Context.Ctx.Deps.GameBoard.GetObject<BoardTrack>(sw.GridPoint)?.Track;
+                if (connection == null)
+                {
+                    return isRemoved;
+                }
             }
         }
         
