@@ -20,7 +20,7 @@ namespace Game.Board
             if (colliders.Count > 0 || bendingWorldPoints.Count <= 1) return;
 
             List<Collider2D> conflicts = new List<Collider2D>();
-            var contactFilter = new ContactFilter2D { layerMask = LayerMask.NameToLayer("Tracks") };
+            var contactFilter = new ContactFilter2D { layerMask = LayerMask.GetMask("Tracks"), useLayerMask = true };
 
             for (int i = 0; i < bendingWorldPoints.Count - 1; i++)
             {
