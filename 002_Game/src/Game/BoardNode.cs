@@ -366,6 +366,7 @@ namespace Game
 
         public virtual void PossibleToBuy()
         {
+            State = VisualState.PossibleToBuy;
             Refresh();
         }
 
