@@ -359,6 +359,7 @@ namespace Game {
         private void PlayGhostMoveAnimation(Vector2 destination, float duration) {
             // Moves the whole animator's transform, not ObjectToAnimate. Auto-kill is off so
             // OnBulldozingFinished can still kill it by reference.
+            ghostMoveToCellTween?.Kill(false);
             ghostMoveToCellTween = transform.DOMove(GameBoard.ScalePoint(destination), duration)
                 .SetEase(Ease.OutSine)
                 .SetAutoKill(false)
