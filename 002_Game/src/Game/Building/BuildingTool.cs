@@ -281,7 +281,7 @@ namespace Game.Building {
              {
                 var executed = false;
                 var grabbedFrom = Grabbed.GrabbedFrom;
-                var constructionAction = grabbedFrom != null 
+                var constructionAction = grabbedFrom != null && grabbedObjectBuilder != null
                     ? grabbedObjectBuilder.EvaluateConstructionActions(grabbedFrom.Value).FirstOrDefault(action => action.ActionType == ConstructionAction.Type.Build) 
                     : null;
                 
