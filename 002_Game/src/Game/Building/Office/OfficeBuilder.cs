@@ -42,6 +42,7 @@ namespace Game.Building.Office
             // wins. On a tie the later station is kept, because the comparison is strict.
             nearestStation = Ctx.Deps.StationRepository.GetStations()
                 .Where(station => station.Active && station.GridPoint.HasValue)
+                .DefaultIfEmpty()
                 .Aggregate((s1, s2) => DistanceToStation(s1) < DistanceToStation(s2) ? s1 : s2);
 
             // Both ends of the connector are scaled by the same 0.5 factor used for the placing
