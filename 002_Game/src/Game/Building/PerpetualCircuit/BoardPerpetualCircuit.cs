@@ -71,6 +71,7 @@ namespace Game.Building.PerpetualCircuit
             
             // The tween is kept rather than auto-killed so Update can ask whether it is still
             // playing; OnKill drops the reference.
+            positionTween?.Kill();
             positionTween = transform.DOMove(PerpetualCircuitPlaceable.PlacingPosition, 0.2f).SetEase(Ease.OutQuad)
                 .SetAutoKill(false).OnKill(() => { positionTween = null; }).Play();
         }
