@@ -73,9 +73,9 @@ namespace Game.Building.Platform
 		protected override void EvaluateTopology(out bool canBuildByTopology, out Utils.CachedLocalizedString buildingMessageByTopology)
 		{
 			base.EvaluateTopology(out canBuildByTopology, out buildingMessageByTopology);
-			// Without any station there is nothing to link the platform to, so building is refused
-			// before GetNearestStation could run on an empty sequence.
-			if (!Deps.StationRepository.GetStations().Any())
+			// Without any station (for a new platform, any station with a grid point) there is nothing
+			// to link the platform to, so building is refused before GetNearestStation could run on an empty sequence.
+			if (!Deps.StationRepository.GetStations().Any(s => platformToRelocate != null || s.GridPoint.HasValue))
 			{
 				canBuildByTopology = false;
 				buildingMessageByTopology = LsNoStationFound;
