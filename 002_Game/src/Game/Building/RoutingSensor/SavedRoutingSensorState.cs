@@ -22,8 +22,8 @@ namespace Game.Building.RoutingSensor
 		[Obsolete("Replaced by AdvancedRoutingSensorConfig")]
 		public readonly SavedNodeNameReference OthersRoute;
 		/// <summary>
-		/// Keyed by train type; an empty or missing dictionary makes Load fall back to the older
-		/// fields.
+		/// Keyed by train type; an empty or missing dictionary together with a missing base
+		/// configuration makes Load fall back to the older fields.
 		/// </summary>
 		public readonly Dictionary<Contract.TrainType, SavedAdvancedRoutingSensorConfig>
 			SavedOverrideConfiguration;
@@ -73,10 +73,10 @@ namespace Game.Building.RoutingSensor
 			routingSensor.OverrideConfiguration =
 				new Dictionary<Contract.TrainType, RoutingSensor.AdvancedRoutingSensorConfig>();
 			
-			// Older saves have no override table, so the obsolete single table is read into the
-			// base configuration instead.
-			if (SavedOverrideConfiguration == null ||
-			    SavedOverrideConfiguration.Count == 0)
+			// Older saves have no base configuration or override table, so the obsolete single
+			// table is read into the base configuration instead.
+			if (SavedBaseConfiguration == null &&
+			    (SavedOverrideConfiguration == null || SavedOverrideConfiguration.Count == 0))
 			{
 				var loadedRoutingTable = new Dictionary<Station, Connection>();
 
@@ -89,11 +89,12 @@ namespace Game.Building.RoutingSensor
 						{
 							var stationForName =
 								Context.Ctx.Deps.StationRepository.GetStationByName(routingTableKey);
-							// Unlike the newer loader, a missing station or a node that is not a
-							// Connection is not skipped here; a cast failure throws, and two names
-							// resolving to the same station make Add throw.
+							// A missing station is skipped, and a node that is not a Connection is
+							// dropped with the null routes below; two names resolving to the same
+							// station make Add throw.
+							if (stationForName == null) continue;
 							loadedRoutingTable.Add(stationForName,
-								(Connection) routingTableEntry.Value.GetNode());
+								routingTableEntry.Value.GetNode() as Connection);
 						}
 					}
 
