@@ -79,7 +79,8 @@ public abstract class TrackAccessoryBuilder<TTrackAccessory, TBoardTrackAccessor
         }
 
         // Blocks a second sensor of the same exclusion group in one container.
-        if (container != null && container.TrackAccessories.Any(t =>(GetBuildingItem()
+        if (container != null && GetBuildingItem().ExclusionGroup != null &&
+            container.TrackAccessories.Any(t =>(GetBuildingItem()
                 .ExclusionGroup ==
                 Context.Ctx.Deps.BuildingItemRepository.GetItem(t).ExclusionGroup))) {
             buildingMessage = LsPointImpossible;
