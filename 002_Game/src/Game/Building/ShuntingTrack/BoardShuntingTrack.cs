@@ -28,13 +28,13 @@ namespace Game.Building.ShuntingTrack
         {
             base.Refresh();
 
-            // Ghost previews skip this. Placed tracks first show the group that a newly built
-            // track would receive, and the model's own group replaces it below once one exists.
+            // Ghost previews keep the ghost display's colour. Every view first shows the group that a
+            // newly built track would receive, and the model's own group replaces it below once one exists.
             if (State != VisualState.Ghost)
             {
                 SpriteRenderer.color = CurrentColor;
-                shuntingGroup.text = Building.ShuntingTrack.ShuntingTrack.NextShuntingGroup;
             }
+            shuntingGroup.text = Building.ShuntingTrack.ShuntingTrack.NextShuntingGroup;
 
             if (ShuntingTrack == null) 
                 return;
