@@ -147,6 +147,38 @@ namespace Game.Tests
             });
         }
 
+        // A relay sensor built at 34:32 on the main line's track 33:32-38:32, then the bulldoze tool clicked on the building
+        // bottom bar and the section 36:32-37:32 of that track bulldozed (its section action, then the board's primary action
+        // at its other end): the sensor stays on the board and the refund is the section's one cell of track, not the sensor.
+        [Fact]
+        public void BulldozedSectionRefundsOnlyItsOwnSensors()
+        {
+            game.Run(() =>
+            {
+                StartWithAllUpgrades();
+                int exceptions = game.Exceptions.Count;
+                var construction = (ConstructionController)Ctx.Deps.ConstructionController;
+                Railroad.Track track = Ctx.Deps.GameBoard.GetObject<Board.BoardTrack>(new Vector2(35, 32)).Track;
+                long trackPrice = Ctx.Deps.BuildingItemRepository.GetItem(track).BuyPrice.Value;
+                Ctx.Deps.GameController.CurrentGameMode = GameController.GameMode.Building;
+                Choose<Building.RelaySensor.RelaySensorItem>();
+                Assert.True(BuildAt(new Vector2(34, 32)).Executable);
+                Object.FindObjectOfType<Hud.InGame.BottomBar.Variants.BuildingBottomBarView>().BulldozeToolClicked();
+                construction.OnPointerMovedTo(new Vector3(36 * 96f, 32 * 96f, 0f));
+                GameFixture.Frames(5);
+                Assert.True(construction.ConstructionTool.ConstructionActions.Single(a => a.ActionType == ConstructionAction.Type.SectionBulldoze).Execute().Executable);
+                long money = Ctx.Deps.GameControllers.Wallet.MoneyAmount;
+                Assert.True(BuildAt(new Vector2(37, 32)).Executable);
+                Ctx.Deps.GameController.CurrentGameMode = GameController.GameMode.Routing;
+
+                // The sensor outside the section is still on the board and was not refunded.
+                Assert.NotNull(Ctx.Deps.GameBoard.GetObject<Building.RelaySensor.BoardRelaySensor>(new Vector2(34, 32)));
+                Assert.Equal(money + trackPrice, Ctx.Deps.GameControllers.Wallet.MoneyAmount);
+                Assert.Empty(game.Exceptions.Skip(exceptions));
+                Restore();
+            });
+        }
+
         // An arrival sensor built on the main line is clicked on the board: its focus view starts picking a signal, Dejvice's
         // signal is clicked, then its station picker starts and Dejvice's sign is clicked; both are the sensor's.
         [Fact]

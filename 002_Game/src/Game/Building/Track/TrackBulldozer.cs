@@ -330,9 +330,9 @@ namespace Game.Building.Track
                     Node.Connect(trackBulldozer.GameBoard.CreateTrackEnd(toFragment.FreeEndGridPoint), toFragment);
                 }
 
-                // Read after splitting, from the cached trackToRemove rather than from the removed
-                // fragment.
-                var sensorsToRemove = trackBulldozer.GetSensorsToRemove();
+                // Read after splitting, from the removed fragment rather than from the cached
+                // trackToRemove.
+                var sensorsToRemove = removedTrack.TrackAccessoryContainers.SelectMany(pair => pair.Value.TrackAccessories).ToList();
 
                 // Sanitize the leftover pieces first, otherwise sanitizing the track being removed will screw
                 // it up with sanitizing intents
