@@ -301,6 +301,7 @@ namespace Game.Building.Tunnel
 
             // Clearing the origin makes the next click start a new tunnel.
             tunnelOrigin = null;
+            tunnelOriginTrack = null;
             tunnelToBuild.Hide();
 
             tunnel.TunnelPortals.ForEach(portal => portal.BoardTunnelPortal.PlayBuildingAnimation());
@@ -529,9 +530,10 @@ namespace Game.Building.Tunnel
 
             public override ExecutionResult ExecuteInternal()
             {
-                // Only the origin is cleared; the preview stays until Deselect or
+                // Only the origin and its track are cleared; the preview stays until Deselect or
                 // OnBuildingFinished.
                 tunnelBuilder.tunnelOrigin = null;
+                tunnelBuilder.tunnelOriginTrack = null;
                 return EventualResult;
             }
         }
