@@ -353,8 +353,8 @@ namespace Game
         }
 
         /// <summary>
-        /// Rebuilds both lookups from scratch each call. A yard enters the station map if any of
-        /// its types can be auto-dispatched.
+        /// Rebuilds both lookups from scratch each call. A yard with a station enters the station
+        /// map if any of its types can be auto-dispatched.
         /// </summary>
         public static void FillInspectedCoachYards(IEnumerable<CoachYard> sourceCoachYards, Dictionary<TrainType, HashSet<CoachYard>> inspectedCoachYardsByTrainType, Dictionary<global::Game.Railroad.Station, CoachYard> stationToCoachYard)
         {
@@ -368,23 +368,23 @@ namespace Game
                 if (coachYard.IsAutoDispatchingPossible(TrainType.COMMUTER))
                 {
                     inspectedCoachYardsByTrainType[TrainType.COMMUTER].Add(coachYard);
-                    stationToCoachYard[coachYard.Station] = coachYard;
+                    if (coachYard.Station != null) stationToCoachYard[coachYard.Station] = coachYard;
 
                 }
                 if (coachYard.IsAutoDispatchingPossible(TrainType.URBAN))
                 {
                     inspectedCoachYardsByTrainType[TrainType.URBAN].Add(coachYard);
-                    stationToCoachYard[coachYard.Station] = coachYard;
+                    if (coachYard.Station != null) stationToCoachYard[coachYard.Station] = coachYard;
                 }
                 if (coachYard.IsAutoDispatchingPossible(TrainType.IC))
                 {
                     inspectedCoachYardsByTrainType[TrainType.IC].Add(coachYard);
-                    stationToCoachYard[coachYard.Station] = coachYard;
+                    if (coachYard.Station != null) stationToCoachYard[coachYard.Station] = coachYard;
                 }
                 if (coachYard.IsAutoDispatchingPossible(TrainType.REG))
                 {
                     inspectedCoachYardsByTrainType[TrainType.REG].Add(coachYard);
-                    stationToCoachYard[coachYard.Station] = coachYard;
+                    if (coachYard.Station != null) stationToCoachYard[coachYard.Station] = coachYard;
                 }
             }
         }

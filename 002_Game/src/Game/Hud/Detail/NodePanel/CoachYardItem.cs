@@ -74,7 +74,7 @@ namespace Game.Hud.Detail.NodePanel
         private void UpdateBalanceIcons()
         {
             // REG trains have no stabling balance and always show the balanced icon.
-            var balance = trainType != TrainType.REG ? coachYard.Station.ContractBalances.Stabling[trainType] : 0;
+            var balance = trainType != TrainType.REG ? coachYard.Station?.ContractBalances.Stabling[trainType] ?? 0 : 0;
             if (balance == oldBalance)
                 return;
             
