@@ -155,7 +155,7 @@ namespace Game.Contract
         /// </summary>
         public IEnumerable<Station> Stations => this.Schedule.Any() ? this.Schedule.Select(stationVisit => stationVisit.Station) : Legs.SelectMany(contractLeg => contractLeg.Contracted).Distinct();
 
-        public float LegsDistance => Legs.Sum(leg => leg.RoutingResult.Distance);
+        public float LegsDistance => Legs.Sum(leg => leg.RoutingResult?.Distance ?? 0);
 
         public Color Color => SecondaryResearchAward > 0
                 ? Ctx.Deps.Colors.Upgrade2AlternativeColor
@@ -225,8 +225,9 @@ namespace Game.Contract
                 return expectedAverageSpeed;
             }
             
-            var duration = Legs.Sum(leg => Mathf.CeilToInt((60 * leg.RoutingResult.Distance) / expectedAverageSpeed));
-            return Mathf.RoundToInt((60 * LegsDistance) / duration);
+            var routedLegs = Legs.Where(leg => leg.RoutingResult != null).ToList();
+            var duration = routedLegs.Sum(leg => Mathf.CeilToInt((60 * leg.RoutingResult.Distance) / expectedAverageSpeed));
+            return Mathf.RoundToInt((60 * routedLegs.Sum(leg => leg.RoutingResult.Distance)) / duration);
         }
         
         public int GetPossibleRewardImprovement()
