@@ -537,7 +537,7 @@ namespace Game.Contract {
 
             // For recurring contracts, only a disposed trial prototype is checked. Single-instance
             // contracts are checked on every disposal.
-            if (contractLeg.Contract.MaxCount > 1)
+            if (contractLeg.Contract.MaxCount != 1)
             {
                 if (contractLeg.Contract.Status != ContractStatus.TRIAL) return;
                 if (!train.IsPrototype) return;
@@ -1008,6 +1008,7 @@ namespace Game.Contract {
             if(contract.Status == ContractStatus.OFFERED) Remove(contract);
             ContractStatus previousStatus = contract.Status;
             contract.Status = ContractStatus.REJECTED;
+            UpdateBalances(contract);
 
             Deps.Timetable.RemoveTrainsByContract(contract);
             if (contract.TrainType == TrainType.URBAN) {
