@@ -270,6 +270,10 @@ namespace Game.Contract
             ContractLeg contractLeg = new (null, contractNumber.Value.ToString(), contract, reuseMode, origin, mandatoryStop, destination, TimeSpan.Zero);
             contract.Legs.Add(contractLeg);
             contractLeg.RoutingResult = contractController.DetermineRouting(contractLeg);
+            if (contractLeg.RoutingResult == null)
+            {
+                return null;
+            }
 
             // Pay is centred on 2000 per distance unit with spread 1000. For example, distance 3
             // gives a mean of 6000.
@@ -455,6 +459,10 @@ namespace Game.Contract
                                 mandatoryStop, destination, TimeSpan.Zero);
                             commuterContract.Legs.Add(contractLeg);
                             contractLeg.RoutingResult = contractController.DetermineRouting(contractLeg);
+                            if (contractLeg.RoutingResult == null)
+                            {
+                                return null;
+                            }
 
                             // IC pay is 2600 per distance unit times the multiplier. For example,
                             // distance 3 with multiplier 2 gives a mean of 15600.
@@ -504,18 +512,25 @@ namespace Game.Contract
                                 StationPosition.Destination => owningStation,
                                 _ => RandomStation(true, TrainType.COMMUTER)
                             };
-                            // The station can be null when no border station qualifies. Unlike the
-                            // other branches, no null check is made here before the visit is
-                            // built.
+                            // The station can be null when no border station qualifies, and the
+                            // attempt is then rejected before the visit is built.
+                            if (station == null)
+                            {
+                                return null;
+                            }
                             origin = new ContractedStationVisit(station, false, false);
                             destination = new ContractedStationVisit(station, false, false);
                         }
                         else
                         {
-                            origin = new ContractedStationVisit(
-                                owningStationPosition == StationPosition.Origin ? owningStation : RandomStation(true, TrainType.COMMUTER), false, false);
-                            destination = new ContractedStationVisit(
-                                owningStationPosition == StationPosition.Destination ? owningStation : RandomStation(true, TrainType.COMMUTER), false, false);
+                            var originStation = owningStationPosition == StationPosition.Origin ? owningStation : RandomStation(true, TrainType.COMMUTER);
+                            var destinationStation = owningStationPosition == StationPosition.Destination ? owningStation : RandomStation(true, TrainType.COMMUTER);
+                            if (originStation == null || destinationStation == null)
+                            {
+                                return null;
+                            }
+                            origin = new ContractedStationVisit(originStation, false, false);
+                            destination = new ContractedStationVisit(destinationStation, false, false);
                         }
 
                         var mandatoryStopStation = owningStationPosition == StationPosition.MandatoryStop ? owningStation : RandomStation(false, TrainType.COMMUTER);
@@ -739,9 +754,8 @@ namespace Game.Contract
                             return null;
                         }
 
-                        // This indexer throws KeyNotFoundException if the station has no URBAN
-                        // key.
-                        if (owningStation.Weights[TrainType.URBAN] == 0)
+                        // A station without an URBAN key is treated like a zero weight.
+                        if (!owningStation.Weights.ContainsKey(TrainType.URBAN) || owningStation.Weights[TrainType.URBAN] == 0)
                         {
                             return null;
                         }

@@ -122,7 +122,7 @@ namespace Game.TransportDemand
 		/// </summary>
 		private static int StationWeight(Station station, bool longHaul)
 		{
-			int weight = !longHaul ? station.Weights[TrainType.COMMUTER] + station.Weights[TrainType.URBAN] : station.Weights[TrainType.IC] + station.Weights[TrainType.REG];
+			int weight = !longHaul ? station.Weights[TrainType.COMMUTER] + station.Weights.GetValueOrDefault(TrainType.URBAN) : station.Weights[TrainType.IC] + station.Weights[TrainType.REG];
 			return weight;
 		}
 

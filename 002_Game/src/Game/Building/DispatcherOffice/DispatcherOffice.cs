@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Game.Building.Office;
 using Game.Context;
 using MessagePack;
@@ -21,7 +22,7 @@ namespace Game.Building.DispatcherOffice
                     Ctx.Deps.ResearchController.HasResearched(ResearchController.Research.OneTimeContractsFr) &&
                     Station?.Weights[global::Game.Contract.TrainType.FREIGHT] > 0 ||
                     Ctx.Deps.ResearchController.HasResearched(ResearchController.Research.UrbanContracts) &&
-                    Station?.Weights[global::Game.Contract.TrainType.URBAN] > 0
+                    Station?.Weights.GetValueOrDefault(global::Game.Contract.TrainType.URBAN) > 0
                 )
                     return true;
 
