@@ -674,7 +674,7 @@ namespace Game.Contract
                 // Uses the raw field so only a missing stored value is derived. A control post at
                 // both ends or at neither gives null. Only at the front gives the inverse of
                 // VehiclesInOriginalOrder, and only at the rear gives it as is.
-                if (leg.IsReuseType && leg.dispatchReversed == null)
+                if (leg.IsReuseType && leg.dispatchReversed == null && leg.Prototype != null)
                     leg.DispatchReversed =
                         leg.Prototype.Vehicles.First().HasControlPost && leg.Prototype.Vehicles.Last().HasControlPost ? null
                         : leg.Prototype.Vehicles.First().HasControlPost ? !leg.Prototype.VehiclesInOriginalOrder
