@@ -170,13 +170,16 @@ namespace Game
         public void ShowView<T>(IFocusView<T> focusView, T model) where T : IFocusViewModel
         {
             // Remember the game mode that was active before the focus view opens
-            gameModeBeforeActivating = Deps.GameController.CurrentGameMode;
+            if (currentFocusView == null)
+                gameModeBeforeActivating = Deps.GameController.CurrentGameMode;
 
             if (currentFocusView != null)
             {
                 // Hides without changing game mode or running the close callback; cameraState is
-                // also cleared there, so the camera to restore becomes the current one.
+                // cleared there, so it is kept here to restore the camera from before the chain.
+                var previousCameraState = cameraState;
                 HideView(false, true); //hide the previous focus view silently
+                cameraState = previousCameraState;
             }
 
             // Restored on hide, because closing panels and selection may drop the current
