@@ -305,7 +305,7 @@ namespace Game.Contract
         /// </summary>
         private void RecalculateScheduleWithWaypoints(List<StationVisit> currentWaypoints)
         {
-            TimeSpan interval = Next?.Schedule.FirstOrDefault()?.To - Schedule.LastOrDefault()?.From ?? Intermission;
+            TimeSpan interval = Next?.Schedule.FirstOrDefault()?.From - Schedule.LastOrDefault()?.To ?? Intermission;
             if (Ctx.Deps.ContractController.RecalculateSchedule(this, currentWaypoints)) {
                 Ctx.Deps.ContractController.SetWaypointsPreset(this, currentWaypoints);
             }

@@ -142,7 +142,7 @@ namespace Game.FocusViews {
             ContractLeg next = waypointModificationLeg.Next;
             // This is the gap between this leg and the next leg before the rebuild. A null result,
             // which happens when there is no next leg, falls back to the leg's intermission.
-            TimeSpan interval = next?.Schedule.FirstOrDefault()?.To - waypointModificationLeg.Schedule.LastOrDefault()?.From
+            TimeSpan interval = next?.Schedule.FirstOrDefault()?.From - waypointModificationLeg.Schedule.LastOrDefault()?.To
                                 ?? waypointModificationLeg.Intermission;
             // The preset is saved only when the rebuild reports success. A failed route keeps the
             // previous preset.
