@@ -48,6 +48,7 @@ namespace Game.FocusViews
         private Bounds boundingBox;
         private bool cleared;
         private Coroutine placingCoroutine;
+        private int placeRun;
 
         private const float YieldingTime = 0.1f;
 
@@ -231,11 +232,15 @@ namespace Game.FocusViews
                 this.boundingBox = boundingBox.Value;
             }
 
+            // A newer Place walks everything still in order, so an older pass stops at its next item.
+            var run = ++placeRun;
+            var pass = order.ToList();
+
             // Items are placed one after another and each is awaited, so every panel sees the
             // rectangles of those placed before it.
-            foreach (var placeable in order)
+            foreach (var placeable in pass)
             {
-                if (cleared)
+                if (cleared || run != placeRun)
                 {
                     break;
                 }
@@ -243,7 +248,11 @@ namespace Game.FocusViews
                 await PlacePlaceable(placeable);
             }
 
-            order.Clear();
+            // Items added during this pass stay queued for the next Place.
+            if (run == placeRun)
+            {
+                order.RemoveAll(pass.Contains);
+            }
         }
 
         private async Task PlacePlaceable(IPlaceable placeable)
