@@ -277,7 +277,8 @@ namespace Game.FocusViews.RoutingSensor
         public void AddStation(Station station)
         {
             this.routingSensor.UpdateRoute(station, Connection, TrainType);
-            RebuildStations();
+            RebuildAllStations();
+            RefreshAll();
             this.Refresh();            
         }
 
