@@ -16,6 +16,7 @@ namespace Game.FocusViews.StablingSensor
         [SerializeField] private GameObject commandQueueHolder;
 
         private bool commandReplicationInProgress;
+        private int replicationRun;
         private CommandQueuePlaceable trainCommandQueuePlaceable;
 
         public override void SetPlaceable(IPlaceable placeable)
@@ -31,6 +32,7 @@ namespace Game.FocusViews.StablingSensor
             // rejected by the in-progress guard.
             this.StopAllCoroutines();
             this.commandReplicationInProgress = false;
+            this.replicationRun++;
             this.StartCoroutine(this.ReplicateCommands().AsIEnumerator());
         }
         
@@ -46,6 +48,7 @@ namespace Game.FocusViews.StablingSensor
             if(this.commandReplicationInProgress)
                 return;
             this.commandReplicationInProgress = true;
+            var run = this.replicationRun;
             // Previously placed command views are cleared before placing the current list.
             if (this.commandQueueHolder.transform.childCount > 0)
             {
@@ -54,15 +57,16 @@ namespace Game.FocusViews.StablingSensor
 
             for (var i = 0; i < this.trainCommandQueuePlaceable.CommandPlaceables.Count; i++)
             {
-                // Stops between awaits once the flag is cleared by Refresh or Destroy, so
-                // placement does not continue for a replaced or destroyed view.
-                if (!this.commandReplicationInProgress)
+                // Stops between awaits once the flag is cleared by Destroy or a newer run was
+                // started by Refresh, so placement does not continue for a replaced or destroyed view.
+                if (!this.commandReplicationInProgress || run != this.replicationRun)
                     return;
                 // Commands are placed one at a time, in queue order.
                 await Ctx.Deps.PlaceableController.PlaceTask(this.trainCommandQueuePlaceable.CommandPlaceables[i],
                     Vector3.zero, this.commandQueueHolder);
             }
-            this.commandReplicationInProgress = false;
+            if (run == this.replicationRun)
+                this.commandReplicationInProgress = false;
         }
     }
 }
