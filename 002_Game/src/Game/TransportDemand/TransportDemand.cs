@@ -212,7 +212,7 @@ namespace Game.TransportDemand
 		public void OnContractAccepted()
 		{
 			if (Status == TransportDemandStatus.NonDisclosed) return;
-			if (!Origin.Active) return;
+			if (Origin?.Active != true) return;
 			if (!Destination.Active) return;
 
 			// Status is recomputed only when the itinerary flips between possible and impossible.
@@ -230,7 +230,7 @@ namespace Game.TransportDemand
 		public void OnTrainScheduleChanged(Train.Train train, IEnumerable<StationVisit> updatedVisits)
 		{
 			if (Status == TransportDemandStatus.NonDisclosed) return;
-			if (!Origin.Active) return;
+			if (Origin?.Active != true) return;
 			if (!Destination.Active) return;
 
 			bool wasPossible = Itinerary.Possible;
@@ -245,7 +245,7 @@ namespace Game.TransportDemand
 		public void OnContractRejected()
 		{
 			if (Status == TransportDemandStatus.NonDisclosed) return;
-			if (!Origin.Active) return;
+			if (Origin?.Active != true) return;
 			if (!Destination.Active) return;
 
 			bool wasPossible = Itinerary.Possible;

@@ -230,7 +230,7 @@ namespace Game.GameIcons.Demand {
 		    // Uses the cached field, not the lazy property, so no lookup happens just for the
 		    // highlight.
 		    cachedTravelPlaceable?.OnDemandHighlighted();
-		    if (TransportDemand.Destination != null) {
+		    if (TransportDemand.Destination != null && TransportDemand.Origin != null) {
 			    if (destinationStationLine == null) {
 				    destinationStationLine = new ConnectorPlaceable(originStationSignModel, destinationStationSignModel, null, null, false) {
 					    Visible = false
