@@ -250,10 +250,11 @@ namespace Game.GameIcons.OfferedContract
         /// </summary>
         public override void Destroy()
         {
-            // The detail panel is not cleared here; it is only cleared by pointer exit or click.
+            // The detail panel is cleared here as well as by pointer exit or click.
             base.Destroy();
             Ctx.Deps.EventManager.InterfaceConfigurationChanged -= OnStackingStateChanged;
             HideTimeline();
+            DestroyContractDetailPanel();
         }
     }
 }
