@@ -129,6 +129,7 @@ namespace Game.Hud
             {
                 StopCoroutine(updateCoroutine);
                 updateCoroutine = null;
+                refreshingItems = false;
             }
 
             if (ClearOnDisable)
@@ -163,8 +164,7 @@ namespace Game.Hud
             var scrollbarVisibilityChanged = false;
             if (scrollRect != null)
             {
-                // The horizontal check uses ?. but the assignment below does not, so a missing
-                // horizontal scrollbar can only pass here while its visibility is Permanent.
+                // A missing horizontal scrollbar counts as inactive.
                 if (scrollRect.verticalScrollbarVisibility != ScrollRect.ScrollbarVisibility.Permanent &&
                     scrollRect.verticalScrollbar.isActiveAndEnabled != verticalScrollBarActive)
                 {
@@ -173,10 +173,10 @@ namespace Game.Hud
                 }
 
                 if (scrollRect.horizontalScrollbarVisibility != ScrollRect.ScrollbarVisibility.Permanent &&
-                    scrollRect.horizontalScrollbar?.isActiveAndEnabled != horizontalScrollBarActive)
+                    (scrollRect.horizontalScrollbar?.isActiveAndEnabled ?? false) != horizontalScrollBarActive)
                 {
                     scrollbarVisibilityChanged = true;
-                    horizontalScrollBarActive = scrollRect.horizontalScrollbar.isActiveAndEnabled;
+                    horizontalScrollBarActive = scrollRect.horizontalScrollbar?.isActiveAndEnabled ?? false;
                 }
             }
 
@@ -487,6 +487,8 @@ namespace Game.Hud
         protected virtual void Clear()
         {
             StopAllCoroutines();
+            updateCoroutine = null;
+            refreshingItems = false;
 
             if (ItemList == null)
             {
