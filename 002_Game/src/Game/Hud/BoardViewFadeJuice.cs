@@ -33,6 +33,7 @@ namespace Game.Hud
             {
                 // Built once and kept (no auto kill) so Restart can replay it; the OnKill callback
                 // clears the field so a killed tween is rebuilt.
+                canvasGroup.alpha = 0;
                 onShowAnimation = canvasGroup.DOFade(1, 0.7f)
                     .SetEase(Ease.InQuart)
                     .SetAutoKill(false)
