@@ -61,6 +61,7 @@ namespace Game.Hud.ContextActions
                     
                 // Deactivating the object runs OnDisable, which can only unsubscribe the new
                 // action, and the old one was detached above for that reason.
+                bool wasEnabled = isActiveAndEnabled;
                 gameObject.SetActiveWithCheck(shouldBeActive);
 
                 if (constructionAction == null)
@@ -89,7 +90,8 @@ namespace Game.Hud.ContextActions
                 
                 // While the object is active, OnEnable has already run with the previous action,
                 // so the subscription for the new one is added here.
-                constructionAction.InputAction.performed += Execute;
+                if (wasEnabled)
+                    constructionAction.InputAction.performed += Execute;
                 keyBindIcon.ShownInputAction = InputActionReference.Create(constructionAction.InputAction);
             }
         }
