@@ -1,5 +1,5 @@
 // The main menu's jobs: quitting (run in the built Launcher, as it ends the program), saving from the current game page
-// and starting a map from the maps tab's lists (on the shared booted game).
+// and starting a map from the maps tab's lists (on the shared booted game); and closing the in-game contracts menu.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -113,6 +113,24 @@ namespace Game.Tests
                 page.ContinueClicked();
                 Assert.True(GameFixture.Frames(() => !Ctx.Deps.MenuController.MainMenuShown, 300));
                 Assert.True(Ctx.Deps.LevelController.CurrentLevel.LevelScript.Running);
+            });
+        }
+
+        // The contracts menu opened by its menu toggle (its handler) closes on the secondary action (right click / back;
+        // the handler its performed event reaches, as the input stand-in raises no device input).
+        [Fact]
+        public void ContractsMenuClosesOnTheSecondaryAction()
+        {
+            game.Run(() =>
+            {
+                GameFixture.StartLevel();
+                ((Game.Hud.InGame.PanelControllers.MenuButtonsController)Ctx.Deps.UI.MenuButtonsController).ContractsPanelToggled();
+                GameFixture.Frames(30);
+                Assert.True(Ctx.Deps.MenuController.ContractsShown);
+                Game.Hud.Contracts.ContractsMenu menu = UnityEngine.Object.FindObjectOfType<Game.Hud.Contracts.ContractsMenu>();
+                menu.GetType().GetMethod("SecondaryActionPerformed", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(menu, new object[] { default(UnityEngine.InputSystem.InputAction.CallbackContext) });
+                GameFixture.Frames(30);
+                Assert.False(Ctx.Deps.MenuController.ContractsShown);
             });
         }
 

@@ -147,7 +147,7 @@ namespace Game.Hud.Contracts
 
         private void SecondaryActionPerformed(UnityEngine.InputSystem.InputAction.CallbackContext context)
         {
-            Deps.MenuController.HideSystemUpgrades();
+            Deps.MenuController.HideContracts();
         }
 
         public void ClosedClicked()
