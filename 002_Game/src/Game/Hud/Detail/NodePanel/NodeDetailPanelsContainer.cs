@@ -183,8 +183,8 @@ namespace Game.Hud.Detail.NodePanel
             var copyState = Ctx.Deps.DetailPanelController.GetDetailPanel<NodeDetailPanel>(shownNode).DoesNeedCopyPasteButtons();
 
             var copySupported = copyState[0];
-            var pasteSupported = copyState[0];
-            var pasteAllSupported = copyState[0];
+            var pasteSupported = copyState[1];
+            var pasteAllSupported = copyState[2];
             
             CopyButton.gameObject.SetActive(copySupported);
             PasteButton.gameObject.SetActive(pasteSupported);
