@@ -27,6 +27,7 @@ namespace Game.Hud.Detail.NodePanel
         public void SetNode(Node node)
         {
             semaphore = (Semaphore)node;
+            ClearQueueButton.interactable = semaphore.AutoRouteQueue.Count > 0;
             RecreateEntries();
         }
 
