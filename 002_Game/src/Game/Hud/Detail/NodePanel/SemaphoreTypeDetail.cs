@@ -44,6 +44,7 @@ namespace Game.Hud.Detail.NodePanel
             {
                 UpgradeButton.gameObject.SetActiveWithCheck(false);
                 DowngradeButton.gameObject.SetActiveWithCheck(false);
+                return;
             }
 
             if (semaphore.Type == Semaphore.SemaphoreType.Manual)
