@@ -113,8 +113,9 @@ namespace Game.Hud.Detail
 
         private bool WorldXToParentLocalX(float worldX, Camera cam, out float localX)
         {
-            // A null camera maps world to screen directly, which matches the overlay canvas case.
-            Vector2 screenPoint = RectTransformUtility.WorldToScreenPoint(null, new Vector3(worldX, 0f, 0f));
+            // A null camera maps world to screen directly, which matches the overlay canvas case; otherwise the canvas camera projects it.
+            Vector3 parentPos = parentRt.position;
+            Vector2 screenPoint = RectTransformUtility.WorldToScreenPoint(cam, new Vector3(worldX, parentPos.y, parentPos.z));
             bool ok = RectTransformUtility.ScreenPointToLocalPointInRectangle(parentRt, screenPoint, cam, out Vector2 localPoint);
             localX = localPoint.x;
             return ok;
