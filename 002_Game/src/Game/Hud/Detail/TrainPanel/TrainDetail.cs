@@ -427,9 +427,8 @@ namespace Game.Hud.Detail.TrainPanel
                 return;
             }
 
-            // The check uses the last scheduled station, but the panel opened is for the last
-            // visited station's coach yard.
-            Ctx.Deps.DetailPanelController.ShowDetailPanel(Train!.LastVisited.Station.CoachYard);
+            // The check and the panel opened both use the last scheduled station's coach yard.
+            Ctx.Deps.DetailPanelController.ShowDetailPanel(Train!.LastScheduled.Station.CoachYard);
         }
 
         [Obsolete("Replaced by train bottom bar")]
