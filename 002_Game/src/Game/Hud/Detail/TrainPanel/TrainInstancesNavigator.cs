@@ -105,9 +105,15 @@ namespace Game.Hud.Detail.TrainPanel
                 return;
             }
 
-            // Relies on every ordinal between runs existing; First throws if the neighbouring
-            // ordinal is missing.
-            var train = ContractTrain(displayedTrain.OrdinalInContract.Value - 1);
+            // The nearest lower ordinal, as ordinals between runs may be missing.
+            var train = Deps.TrainRepository.GetTrainsByContractLeg(displayedTrain.ContractLeg)
+                .Where(t => t.OrdinalInContract < displayedTrain.OrdinalInContract)
+                .OrderByDescending(t => t.OrdinalInContract)
+                .FirstOrDefault();
+            if (train == null)
+            {
+                return;
+            }
 
             DisplayTrain(train);
         }
@@ -124,7 +130,10 @@ namespace Game.Hud.Detail.TrainPanel
                 return;
             }
 
-            var train = ContractTrain(displayedTrain.OrdinalInContract.Value + 1);
+            var train = Deps.TrainRepository.GetTrainsByContractLeg(displayedTrain.ContractLeg)
+                .Where(t => t.OrdinalInContract > displayedTrain.OrdinalInContract)
+                .OrderBy(t => t.OrdinalInContract)
+                .First();
 
             DisplayTrain(train);
         }
