@@ -10,7 +10,7 @@ namespace Game.Hud.Elements {
     /// </summary>
     [RequireComponent(typeof(TextMeshProUGUI))]
     public class TextTooltips : MonoBehaviour, IPointerMoveHandler, IPointerClickHandler, IPointerExitHandler {
-        [SerializeReference]
+        [SerializeField]
         private Tooltip[] tooltips;
        
         [SerializeReference]
