@@ -40,11 +40,11 @@ namespace Game.Hud.InGame.BottomBar.Variants
             get
             {
                 // The first leg can be removed only if the second leg starts at the required
-                // station, or no station is required and the second leg's start is also null. With
+                // station, or no station is required. With
                 // one leg it is always blocked.
                 if (legIdx == 0)
                 {
-                    return Contract.Legs.Count == 1 || Contract.Legs[1].Schedule.FirstOrDefault()?.Station != RequiredFirstStation;
+                    return Contract.Legs.Count == 1 || (RequiredFirstStation != null && Contract.Legs[1].Schedule.FirstOrDefault()?.Station != RequiredFirstStation);
                 }
 
                 return false;
