@@ -57,6 +57,10 @@ namespace Game.Hud.InGame.BottomBar.Variants
                 // Destroy is deferred to the end of the frame, so the old chips linger until then.
                 for (int i = chipContainer.childCount - 1; i >= 0; i--)
                 {
+                    if (chipTemplate != null && chipContainer.GetChild(i) == chipTemplate.transform)
+                    {
+                        continue;
+                    }
                     Destroy(chipContainer.GetChild(i).gameObject);
                 }
             }
