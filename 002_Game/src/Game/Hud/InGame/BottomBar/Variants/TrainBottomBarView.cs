@@ -466,10 +466,10 @@ namespace Game.Hud.InGame.BottomBar.Variants
                 return;
             }
             
-            // activeInHierarchy is false once the number has been hidden, and the show call below
-            // can never turn it back on. A train without an ordinal leaves the previous text in
-            // place. The ordinal is zero-based, so 0 of a 3-train contract displays "1/3".
-            if (trainCallNumber.gameObject.activeInHierarchy && trainBottomBarPlaceable.Train.OrdinalInContract.HasValue)
+            // The show call below turns the number back on after it has been hidden. A train
+            // without an ordinal leaves the previous text in place. The ordinal is zero-based,
+            // so 0 of a 3-train contract displays "1/3".
+            if (trainBottomBarPlaceable.Train.OrdinalInContract.HasValue)
             {
                 trainCallNumber.gameObject.SetActiveWithCheck(true);
                 trainCallNumber.text = $"{trainBottomBarPlaceable.Train.OrdinalInContract.Value + 1}/{trainBottomBarPlaceable.Train.ContractLeg.Contract.MandatoryCount}";
