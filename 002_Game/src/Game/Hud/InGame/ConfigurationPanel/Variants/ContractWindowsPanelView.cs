@@ -51,7 +51,6 @@ namespace Game.Hud.InGame.ConfigurationPanel.Variants {
             base.OnHide();
             Deps.EventManager.ResearchCompleted -= OnResearchCompleted;
             Deps.EventManager.ExpectDelaysEnabledChanged -= OnAvailabilityChanged;
-            windowsModel = null;
         }
 
         private void OnResearchCompleted(ResearchController.ResearchItem researchItem) {
