@@ -59,8 +59,8 @@ namespace Game.Hud.InGame.ConfigurationPanel.Variants
         private NormalButton MusicMixerButton;
 
         /// <summary>
-        /// Init subscribes, and OnHide unsubscribes, so after the panel has been hidden once these
-        /// events no longer reach it even when shown again.
+        /// Init subscribes, OnHide unsubscribes and OnShow subscribes again, so these events reach
+        /// the panel whenever it is shown.
         /// </summary>
         public override void Init(ConfigurationPanelModel model)
         {
@@ -70,8 +70,11 @@ namespace Game.Hud.InGame.ConfigurationPanel.Variants
             UpdateSettingsVisibility();
 
             // Push all callbacks.
+            Deps.EventManager.InterfaceConfigurationChanged -= Refresh;
             Deps.EventManager.InterfaceConfigurationChanged += Refresh;
+            Deps.EventManager.BoardCleared -= UpdateSettingsVisibility;
             Deps.EventManager.BoardCleared += UpdateSettingsVisibility;
+            Deps.EventManager.StopListening(Deps.EventManager.LevelStarted, OnLevelStarted);
             Deps.EventManager.StartListening(Deps.EventManager.LevelStarted, OnLevelStarted);
             
             // The lock label only reflects ownership at Init and is not refreshed if ownership
@@ -83,6 +86,15 @@ namespace Game.Hud.InGame.ConfigurationPanel.Variants
         protected override void OnShow()
         {
             base.OnShow();
+
+            Deps.EventManager.InterfaceConfigurationChanged -= Refresh;
+            Deps.EventManager.InterfaceConfigurationChanged += Refresh;
+            Deps.EventManager.BoardCleared -= UpdateSettingsVisibility;
+            Deps.EventManager.BoardCleared += UpdateSettingsVisibility;
+            Deps.EventManager.StopListening(Deps.EventManager.LevelStarted, OnLevelStarted);
+            Deps.EventManager.StartListening(Deps.EventManager.LevelStarted, OnLevelStarted);
+            Refresh();
+            UpdateSettingsVisibility();
             
             Deps.InputController.AllowNavigationInGame(firstSelected);
         }
