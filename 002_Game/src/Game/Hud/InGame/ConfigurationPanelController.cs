@@ -82,7 +82,7 @@ namespace Game.Hud.InGame
                 return false;
             }
             // Any running slide is finished first so the hide starts from a settled state.
-            panelAnimation?.Complete();
+            panelAnimation?.Kill(true);
             configurationPanel.anchoredPosition = new Vector2(0, panelBottomBarClearance/2);
             // Slides right by panel width plus 10 so it ends fully off-screen, and is only
             // deactivated after the slide ends. Auto-kill is off so the sequence can still be
@@ -187,7 +187,7 @@ namespace Game.Hud.InGame
             // where it is.
             if (activeView == null)
             {
-                panelAnimation?.Complete();
+                panelAnimation?.Kill(true);
                 configurationPanel.anchoredPosition = new Vector2(configurationPanel.sizeDelta.x + 10, panelBottomBarClearance/2);
                 configurationPanel.gameObject.SetActive(true);
                 panelAnimation = DOTween.Sequence().Join(configurationPanel.DOAnchorPos(new Vector2(0f, panelBottomBarClearance/2), .5f).SetEase(Ease.InOutSine)).OnKill(() => { panelAnimation = null; }).SetAutoKill(false).Play();
