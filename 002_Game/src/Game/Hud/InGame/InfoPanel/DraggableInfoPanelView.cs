@@ -34,6 +34,11 @@ namespace Game.Hud.InGame.InfoPanel
 			InputSystem.onActionChange += OnActionChange;
 		}
 
+		protected virtual void OnDestroy()
+		{
+			InputSystem.onActionChange -= OnActionChange;
+		}
+
 		private void OnActionChange(object arg1, InputActionChange arg2)
 		{
 			if ((arg1 is InputAction action) == false) return;

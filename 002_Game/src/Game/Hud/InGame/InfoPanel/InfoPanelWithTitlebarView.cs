@@ -169,8 +169,9 @@ namespace Game.Hud.InGame.InfoPanel
              SetContrastedActionButtons(ColorNeedsContrastedText(defaultTitleBarColor));
         }
 
-        private void OnDestroy()
+        protected override void OnDestroy()
         {
+            base.OnDestroy();
             showSettingsAnimation?.Kill();
             hideSettingsAnimation?.Kill();
             PanelExpansionTween?.Kill();
