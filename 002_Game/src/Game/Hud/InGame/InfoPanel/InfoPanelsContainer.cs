@@ -277,7 +277,7 @@ namespace Game.Hud.InGame.InfoPanel
 				}
 				else if(screenPositionY < lowestPosition)
 				{
-					foundIndex = infoPanelsList.Count - 1;
+					foundIndex = infoPanelsList.Contains(panelToMove) ? infoPanelsList.Count - 1 : infoPanelsList.Count;
 				}
 				else
 				{
