@@ -63,9 +63,9 @@ namespace Game.Hud.InGame.InfoPanel.Variants
 
             public override InfoPanelModel Load()
             {
-                // Loads as a ContractDetailModel, so a restored panel comes back with the plain
-                // detail view type, not the adjustments view.
-                InfoPanelModel model = new ContractDetailModel(contract.Load(), CurrentPanelLocation, Ownership);
+                // Loads as a ContractAdjustmentsModel, so a restored panel comes back with the
+                // adjustments view type.
+                InfoPanelModel model = new ContractAdjustmentsModel(contract.Load(), CurrentPanelLocation, Ownership);
                 LoadBase(model);
                 return model;
             }
