@@ -39,7 +39,7 @@ namespace Game.Hud.InGame.InfoPanel.Variants
             // opens on the body with the confirmation hidden, whatever state a reused view was
             // left in.
             hideRejectContractContent.Restart(true);
-            hideRejectContractContent.Complete();
+            hideRejectContractContent.Complete(true);
 
             contractAdjustmentsModel = model as ContractAdjustmentsModel;
             contractDetailView.Init(model);
