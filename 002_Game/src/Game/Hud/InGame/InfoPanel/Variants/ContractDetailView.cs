@@ -207,17 +207,16 @@ namespace Game.Hud.InGame.InfoPanel.Variants {
 		}
 
 		public void RefreshStationBased() {
-			// The station count is cached, so the accept button and hint are refreshed only when
-			// the count changes. Between changes, OnUiUpdate does not re-evaluate acceptance for
-			// station-based contracts.
-			if (displayedNumberOfStations == contractDetailModel!.NumberOfStations) {
+			// The station count is cached, so the count text and hint are refreshed only when
+			// the count changes. The accept button is re-evaluated on every call.
+			acceptButton.Interactable = contractDetailModel!.AcceptButtonInteractable;
+			if (displayedNumberOfStations == contractDetailModel.NumberOfStations) {
 				return;
 			}
 
 			displayedNumberOfStations = contractDetailModel.NumberOfStations;
 			lsNumberOfStations.FillLocalizedStringOnce(s => numberOfStations.text = s.ReplaceHighlight(), contractDetailModel.NumberOfStations);
 			
-			acceptButton.Interactable = contractDetailModel.AcceptButtonInteractable;
 			moreUniqueStationsNeeded.SetActiveWithCheck(!contractDetailModel.EnoughUniqueStations);
 		}
 
