@@ -80,8 +80,13 @@ namespace Game.Tests
                 var editor = Object.FindObjectOfType<Hud.InGame.InfoPanel.Variants.ContractEditorView>();
                 MenuTests.Get<UIElements.CustomInputField>(editor, "contractNumberInputField").InputField.text = "42";
                 editor.SetContractNumber();
-                MenuTests.Get<UIElements.CustomInputField>(editor, "maxSpeedInputField").InputField.text = "80";
+                var maxSpeed = MenuTests.Get<UIElements.CustomInputField>(editor, "maxSpeedInputField").InputField;
+                maxSpeed.text = "80";
                 editor.SetMaxSpeed();
+                // The field emptied and confirmed shows the contract's speed again, which it keeps.
+                maxSpeed.text = "";
+                editor.SetMaxSpeed();
+                Assert.Equal("80", maxSpeed.text);
                 MenuTests.Get<Hud.InGame.InfoPanel.Variants.ContractDetailView>(editor, "contractDetailView").AcceptButton.OnPointerClick(null);
                 GameFixture.Frames(30);
                 Assert.False(Ctx.Deps.FocusViewController.IsFocusViewActive<FocusViews.EditorContractFocusView>());

@@ -238,9 +238,13 @@ namespace Game.Hud.InGame.InfoPanel.Variants
 
 		public void SetMaxSpeed()
 		{
-			// int.Parse throws on empty or non-numeric text, so the field must only allow digits.
+			// Text that does not parse as an int keeps the model's speed and shows it again in the field.
 			// The result is clamped to 40..255, for example 300 becomes 255 and 10 becomes 40.
-			var maxSpeed = int.Parse(this.maxSpeedInputField.InputField.text);
+			if (!int.TryParse(this.maxSpeedInputField.InputField.text, out var maxSpeed))
+			{
+				this.maxSpeedInputField.InputField.text = contractEditorModel.Contract.MaxSpeed.ToString();
+				return;
+			}
 			
 			if (maxSpeed > 255)
 			{
