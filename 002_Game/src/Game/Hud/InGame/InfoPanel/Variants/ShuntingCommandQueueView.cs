@@ -64,10 +64,11 @@ namespace Game.Hud.InGame.InfoPanel.Variants
         /// </summary>
         private async void ReplicateCommands()
         {
-            // A second rebuild is dropped while one is running; if Dirty was already cleared, that
-            // change is not redrawn until the next change.
+            // A second rebuild is deferred while one is running; Dirty is set again so the change
+            // is redrawn on a later update.
             if (commandReplicationInProgress)
             {
+                shuntingCommandQueueModel.Dirty = true;
                 return;
             }
             commandReplicationInProgress = true;
