@@ -182,7 +182,7 @@ namespace Game.Hud.InGame.PanelControllers
             GameObject targetView = null;
             // With several children, the view whose placeable type matches the current bar is
             // reused; with a single child it is taken whatever its type.
-            if (viewsLocation.childCount > 1)
+            if (viewsLocation.childCount > 1 && ActiveBottomBar != null)
             {
                 for (var i = 0; i < viewsLocation.childCount; i++)
                 {
