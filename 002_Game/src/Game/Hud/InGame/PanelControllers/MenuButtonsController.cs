@@ -178,7 +178,7 @@ namespace Game.Hud.InGame.PanelControllers
 					}
 					
 				}
-				else
+				else if (!Deps.EditorController.SavingInProgress)
 				{
 					playButtonSavingTooltip.TooltipAppender = null;
 				}
