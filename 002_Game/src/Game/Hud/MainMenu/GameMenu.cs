@@ -153,6 +153,7 @@ namespace Game.Hud.MainMenu
 				shownOverlayPage = value;
 				if (shownOverlayPage == OverlayPageType.None)
 				{
+					selectedMenuAnimation?.Complete(true);
 					shownMap = null;
 					shownMapSettings = null;
 					customMapListForDetails = null;
@@ -307,6 +308,7 @@ namespace Game.Hud.MainMenu
 		{
 			// Credits need no map. Clearing these fields keeps a later Show call with the same map
 			// from being skipped as a duplicate.
+			selectedMenuAnimation?.Complete(true);
 			shownMap = null;
 			shownMapSettings = null;
 			ShownOverlayPage = OverlayPageType.Credits;
