@@ -351,6 +351,7 @@ namespace Game.Hud.MainMenu
             if (EventSystem.current.currentSelectedGameObject != null &&
                 EventSystem.current.currentSelectedGameObject != continueSaveButton.gameObject &&
                 EventSystem.current.currentSelectedGameObject != deleteSaveButton.gameObject &&
+                EventSystem.current.currentSelectedGameObject != overwriteSaveButton.gameObject &&
                 EventSystem.current.currentSelectedGameObject != deleteConfirmationButton.gameObject &&
                 EventSystem.current.currentSelectedGameObject != deleteCancelButton.gameObject &&
                 EventSystem.current.currentSelectedGameObject != renameSaveButton.gameObject)
