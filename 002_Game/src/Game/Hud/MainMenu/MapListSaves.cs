@@ -295,7 +295,10 @@ namespace Game.Hud.MainMenu
             // Focuses the first save only once per ShowForMap request, and only if there is a
             // save.
             if (!navigateToFirstSave || saves.Count == 0)
+            {
+                base.ItemsUpdated();
                 return;
+            }
             
             navigateToFirstSave = false;
             
@@ -305,12 +308,14 @@ namespace Game.Hud.MainMenu
                 firstSave = ItemList.GetChild(1).GetComponent<MapItemSave>();
 
             if (firstSave == null)
+            {
+                base.ItemsUpdated();
                 return;
+            }
             
             Deps.InputController.SetNavigationIfActive(firstSave.gameObject);
 
-            // Not reached on the early returns above, so the base handler runs only after a focus
-            // attempt.
+            // The early returns above also run the base handler, so it runs on every update.
             base.ItemsUpdated();
         }
 
@@ -318,8 +323,8 @@ namespace Game.Hud.MainMenu
         private void ShownSavesLimitChanged(int previousLimit)
         {
             // Only a switch between unlimited and limited changes the layout; moving from one
-            // positive limit to another falls through to the early return.
-            if (previousLimit < ShownSavesLimit && ShownSavesLimit > 0)
+            // positive limit to another only refreshes the list.
+            if (previousLimit <= 0 && ShownSavesLimit > 0)
             {
                 // Hugging enabled
                 saveList.anchorMin = new Vector2(0f, 0.5f);
@@ -337,7 +342,7 @@ namespace Game.Hud.MainMenu
                 savesGridLayout.padding.right = 0;
                 showAllSavesButton.gameObject.SetActive(false);
             }
-            else
+            else if (ShownSavesLimit <= 0)
                 return;
             
             // Skipped outside play mode so inspector edits do not start a refresh.
