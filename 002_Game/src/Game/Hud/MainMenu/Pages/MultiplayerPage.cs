@@ -201,7 +201,9 @@ namespace Game.Hud.MainMenu.Pages
         {
             // Only reachable while hosting or connected, since the copy button is hidden
             // otherwise.
-            GUIUtility.systemCopyBuffer = Transport.active.ServerUri().ToString();
+            GUIUtility.systemCopyBuffer = NetworkServer.active
+                ? Transport.active.ServerUri().ToString()
+                : NetworkManager.networkAddress;
         }
 
         private void ForceCloseConnection()
