@@ -178,7 +178,7 @@ namespace Game.Hud.MainMenu.Pages
 				enableNarratedStoryCheckbox.SetIsOnWithoutNotify(startSettings.NarratedStoryEnabled);
 				// An active narrated story blocks happy passengers.
 				enableHpInteractable &= !enableNarratedStoryCheckbox.IsOn;
-				enableNarratedStoryCheckbox.Interactable = !enableHpInteractable;
+				enableNarratedStoryCheckbox.Interactable = true;
 			}
 			
 			if (enableHappyPassengersSetting.activeSelf)
@@ -187,6 +187,7 @@ namespace Game.Hud.MainMenu.Pages
 				// first-timer, and it was saved as on.
 				enableHappyPassengersCheckbox.SetIsOnWithoutNotify(enableHpInteractable && !PlayerSettings.IsFirstTimePlayer() && PlayerSettings.GetHappyPassengersEnabledForNewGame());
 				enableHappyPassengersCheckbox.Interactable = enableHpInteractable;
+				enableNarratedStoryCheckbox.Interactable = !enableHappyPassengersCheckbox.IsOn;
 			}
 			
 			
