@@ -552,7 +552,7 @@ namespace Launcher
                 OnClick(c, "noButton", ((Game.Hud.Modals.PlayMapModal)c).Hide);
             }),
             // A build button's click activates its item, as the event saved on the button does.
-            (typeof(UIElements.BuildButton), c => ((UIElements.BuildButton)c).OnClick.AddListener(((UIElements.BuildButton)c).ButtonClicked)),
+            (typeof(UIElements.BuildButton), c => UnityEditor.Events.UnityEventTools.AddPersistentListener(((UIElements.BuildButton)c).OnClick, ((UIElements.BuildButton)c).ButtonClicked)),
         };
 
         // Prefabs served by address: address, then the game's components on the prefab's root (board view, builder,
@@ -907,12 +907,12 @@ namespace Launcher
 
         private static void OnSelection(Component c, string selector, UnityEngine.Events.UnityAction call)
         {
-            ((Game.Automation.SelectObject)Get(c, selector)).OnSelection.AddListener(call);
+            UnityEditor.Events.UnityEventTools.AddPersistentListener(((Game.Automation.SelectObject)Get(c, selector)).OnSelection, call);
         }
 
         private static void OnClick(Component c, string button, UnityEngine.Events.UnityAction call)
         {
-            ((UIElements.CustomButton)Get(c, button)).OnClick.AddListener(call);
+            UnityEditor.Events.UnityEventTools.AddPersistentListener(((UIElements.CustomButton)Get(c, button)).OnClick, call);
         }
 
         private static T[] Children<T>(Component parent, int count) where T : Component

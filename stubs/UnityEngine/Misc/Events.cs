@@ -1,6 +1,7 @@
 // Stand-in for Unity (UnityEngine.Events): UnityEvent with listeners that run in order, and the UnityAction delegates. Unity is not on these machines; see README.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace UnityEngine.Events
 {
@@ -18,8 +19,8 @@ namespace UnityEngine.Events
     [Serializable]
     public abstract class UnityEventBase
     {
-        // Listeners wired in the editor; the stand-in builds no scenes from files, so only code adds calls.
-        private readonly List<UnityEventCallState> persistentCalls = new List<UnityEventCallState>();
+        // Listeners wired in the editor (a saved scene's calls, added by UnityEventTools); a state per call.
+        private protected readonly List<UnityEventCallState> persistentCalls = new List<UnityEventCallState>();
 
         public void SetPersistentListenerState(int index, UnityEventCallState state)
         {
@@ -33,9 +34,19 @@ namespace UnityEngine.Events
     [Serializable]
     public abstract class UnityEventBase<TAction> : UnityEventBase where TAction : Delegate
     {
+        private readonly List<TAction> persistentListeners = new List<TAction>();
         private readonly List<TAction> listeners = new List<TAction>();
 
+        internal void AddPersistentListener(TAction call)
+        {
+            persistentListeners.Add(call);
+            persistentCalls.Add(UnityEventCallState.RuntimeOnly);
+        }
+
         public void AddListener(TAction call) => listeners.Add(call);
+
+        // Removes the listeners added in code; the saved ones stay.
+        public void RemoveAllListeners() => listeners.Clear();
 
         public void RemoveListener(TAction call)
         {
@@ -46,7 +57,9 @@ namespace UnityEngine.Events
             }
         }
 
-        protected TAction[] Calls() => listeners.ToArray();
+        // The saved calls that are on run first, then the ones added in code.
+        protected TAction[] Calls() =>
+            persistentListeners.Where((call, i) => persistentCalls[i] != UnityEventCallState.Off).Concat(listeners).ToArray();
     }
 
     [Serializable]
@@ -95,5 +108,18 @@ namespace UnityEngine.Events
                 call(arg0, arg1, arg2, arg3);
             }
         }
+    }
+}
+
+namespace UnityEditor.Events
+{
+    using UnityEngine.Events;
+
+    // Stand-in for the editor's UnityEventTools: what the editor saves in a scene as an event's calls.
+    public static class UnityEventTools
+    {
+        public static void AddPersistentListener(UnityEvent unityEvent, UnityAction call) => unityEvent.AddPersistentListener(call);
+
+        public static void AddPersistentListener<T0>(UnityEvent<T0> unityEvent, UnityAction<T0> call) => unityEvent.AddPersistentListener(call);
     }
 }

@@ -590,6 +590,7 @@ public class OptionsPage : MenuPage {
         resolutionsDropdown.ClearOptions();
         resolutionsDropdown.AddOptions(resolutions2str);
         resolutionsDropdown.SetValueWithoutNotify(resolutionIndex);
+        resolutionsDropdown.onValueChanged.RemoveAllListeners();
         resolutionsDropdown.onValueChanged.AddListener(a => UpdateVideoSettings());
         resolutionsDropdown.interactable = true;
 
@@ -1010,7 +1011,7 @@ public class OptionsPage : MenuPage {
             .OverMainMenu()
             .Show();
 
-        // The controls dropdowns are reloaded when the dialog opens, not after confirmation.
+        // The controls dropdowns are reloaded when the dialog opens and again after confirmation.
         LoadControlsSettings();
     }
 
@@ -1023,6 +1024,7 @@ public class OptionsPage : MenuPage {
         IsConfirmationModalShown = false;
 
         PlayerSettings.ClearControls();
+        LoadControlsSettings();
         UpdateControlsSettings();
         Deps.EventManager.TriggerKeybindUpdated();
     }
