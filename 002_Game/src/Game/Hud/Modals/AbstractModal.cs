@@ -78,7 +78,9 @@ namespace Game.Hud.Modals
 
         protected virtual void BoardCleared()
         {
-            // Clearing the board tears down any open modal the same way closing does.
+            // Clearing the board tears down any open modal the same way closing does. Every modal
+            // closes together, so time is resumed here rather than waiting for the others to hide.
+            Game.Context.Ctx.Deps.GameControllers?.TimeController.ResumeTime();
             StartCoroutine(DestroyLate());
         }
 
