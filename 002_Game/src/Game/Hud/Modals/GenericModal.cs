@@ -70,23 +70,21 @@ namespace Game.Hud.Modals
                 yield return builder.TextLocalized.WaitForString();
             }
 
-            // Button texts are filled from index 1 down to 0. Only as many entries as there are
-            // localized texts are filled; a DefaultButton adds a plain text with no localized
-            // entry.
-            if (builder.ButtonLocalizedTexts.Count > 1) {
+            // Button texts are filled from index 1 down to 0. Only entries with a localized text
+            // are filled; a DefaultButton adds an empty localized entry and keeps its plain text.
+            if (builder.ButtonLocalizedTexts.Count > 1 && builder.ButtonLocalizedTexts[1] != null) {
                 builder.ButtonLocalizedTexts[1].FillLocalizedString(
                     s => builder.ButtonTexts[1] = s);
                 
-                // Yields the string object, not a wait handle, so this costs one frame and does
-                // not await the lookup.
-                yield return builder.ButtonLocalizedTexts[1];
+                // Waits for the lookup before the buttons are built.
+                yield return builder.ButtonLocalizedTexts[1].WaitForString();
             }
 
-            if (builder.ButtonLocalizedTexts.Count > 0) {
+            if (builder.ButtonLocalizedTexts.Count > 0 && builder.ButtonLocalizedTexts[0] != null) {
                 builder.ButtonLocalizedTexts[0].FillLocalizedString(
                     s => builder.ButtonTexts[0] = s);
                 
-                yield return builder.ButtonLocalizedTexts[0];
+                yield return builder.ButtonLocalizedTexts[0].WaitForString();
             }
             
             BuildButtons(builder);
@@ -272,10 +270,11 @@ namespace Game.Hud.Modals
             }
             
             /// <summary>
-            /// Adds no localized entry, so "Continue" is shown untranslated. With no action the
+            /// Adds an empty localized entry, so "Continue" is shown untranslated. With no action the
             /// dialog also becomes closable, so it can still be dismissed.
             /// </summary>
             public ModalDialogBuilder DefaultButton(Action defaultAction = null) {
+                ButtonLocalizedTexts.Add(null);
                 ButtonTexts.Add("Continue");
                 ButtonActions.Add(defaultAction);
                 ButtonIconCodes.Add(string.Empty);
