@@ -41,8 +41,9 @@ namespace Game.Hud.Modals
             Show();
             Ctx.Deps.GameControllers.TimeController.PauseTime(false);
             MapItem.SetItem(Ctx.Deps.StorageController.GetLevelDefinition(Storage.Main, levelUuid), false);
-            // Listeners are added on every Show and never removed here, so each further Show adds
-            // another call per click.
+            // Listeners from any earlier Show are cleared so each click runs only the current actions.
+            yesButton.OnClick.RemoveAllListeners();
+            noButton.OnClick.RemoveAllListeners();
             yesButton.OnClick.AddListener(yesClickedAction.Invoke);
             noButton.OnClick.AddListener(noClickedAction.Invoke);
 
