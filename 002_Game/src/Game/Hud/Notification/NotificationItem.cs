@@ -39,7 +39,10 @@ namespace Game.Hud.Notification
             ClickButton.interactable = notification.Clickable;
 
             if (Notification.NotificationType != NotificationType.Central)
+            {
+                Notification.InitCallback?.Invoke();
                 return;
+            }
 
             DoFocus();
 
