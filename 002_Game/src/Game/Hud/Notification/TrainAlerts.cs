@@ -540,6 +540,7 @@ namespace Game.Hud.Notification{
                 
                 //Animate only when there is actual change in alert
                 if (oldAlertType != newAlertType) {
+                    hideAlertOffScreenSequence.Complete();
                     showAlertOffScreenSequence.Restart();
                     PlayAlertSound(newAlertType);
                     timeOfLastAlert = Time.time;
