@@ -19,9 +19,15 @@ namespace Game.Hud.Options
 
         public void StartRebind()
         {
-            InputAction.action.PerformInteractiveRebinding()
+            var action = InputAction.action;
+            // The Input System refuses to start an interactive rebind on an enabled action.
+            bool wasEnabled = action.enabled;
+            action.Disable();
+            action.PerformInteractiveRebinding()
                 .OnMatchWaitForAnother(0.1f)
-                .OnComplete(operation => RebindComplete());
+                .OnComplete(operation => { operation.Dispose(); if (wasEnabled) action.Enable(); RebindComplete(); })
+                .OnCancel(operation => { operation.Dispose(); if (wasEnabled) action.Enable(); })
+                .Start();
         }
 
         private void RebindComplete()
