@@ -2,6 +2,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using Newtonsoft.Json.Linq;
 using UnityEngine.InputSystem.Utilities;
 
@@ -134,6 +135,21 @@ namespace UnityEngine.InputSystem
 
     public struct InputControlScheme
     {
+        // The device layouts the scheme's device requirements name ("<Keyboard>" gives "Keyboard").
+        readonly string[] deviceLayouts;
+
+        internal InputControlScheme(string name, string[] deviceLayouts)
+        {
+            this.name = name;
+            this.deviceLayouts = deviceLayouts;
+        }
+
+        public string name { get; }
+
+        public bool SupportsDevice(InputDevice device)
+        {
+            return device != null && Array.Exists(deviceLayouts ?? Array.Empty<string>(), layout => InputSystem.IsFirstLayoutBasedOnSecond(device.layout, layout));
+        }
     }
 
     public interface IInputActionCollection : IEnumerable<InputAction>
@@ -491,7 +507,18 @@ namespace UnityEngine.InputSystem
                     });
                 }
             }
+            foreach (var savedScheme in root["controlSchemes"] ?? new JArray())
+            {
+                asset.schemes.Add(new InputControlScheme((string)savedScheme["name"],
+                    (savedScheme["devices"] ?? new JArray()).Select(device => ((string)device["devicePath"]).Trim('<', '>')).ToArray()));
+            }
             return asset;
+        }
+
+        public InputControlScheme? FindControlScheme(string name)
+        {
+            var index = schemes.FindIndex(scheme => string.Equals(scheme.name, name, StringComparison.OrdinalIgnoreCase));
+            return index >= 0 ? schemes[index] : (InputControlScheme?)null;
         }
 
         static Guid Id(JToken saved)

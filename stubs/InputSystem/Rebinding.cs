@@ -28,6 +28,9 @@ namespace UnityEngine.InputSystem
 
             public bool canceled { get; private set; }
 
+            // The best scored candidate: the control that is bound on completion.
+            public InputControl selectedControl => candidateList.Count > 0 ? candidateList[0].Control : null;
+
             // A control actuated while waiting; the best scored one is bound on completion.
             public RebindingOperation AddCandidate(InputControl control, float score, float magnitude = -1)
             {

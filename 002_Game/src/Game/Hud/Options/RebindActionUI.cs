@@ -342,6 +342,7 @@ namespace Game.Hud.Options
 
         protected void OnDisable()
         {
+            m_RebindOperation?.Cancel();
             m_RebindOperation?.Dispose();
             m_RebindOperation = null;
 
@@ -785,10 +786,14 @@ namespace Game.Hud.Options
                 .OnComplete(
                     operation =>
                     {
-                        // Exact string comparison against the slot's groups. A binding listed
-                        // under more than one group never equals "Keyboard" or "Gamepad". On a
-                        // mismatch the override is dropped and the same slot is rebound again.
-                        if (action.bindings[bindingIndex].groups != controlSchemeToRebind)
+                        // The pressed control's device has to be supported by the control scheme
+                        // being rebound. On a mismatch the override is dropped and the same slot
+                        // is rebound again.
+                        var schemeToRebind = string.IsNullOrEmpty(controlSchemeToRebind)
+                            ? null
+                            : Ctx.Deps.InputController.PlayerInput.actions.FindControlScheme(controlSchemeToRebind);
+                        if (operation.selectedControl != null && schemeToRebind.HasValue &&
+                            !schemeToRebind.Value.SupportsDevice(operation.selectedControl.device))
                         {
                             Debug.Log(
                                 $"Attempt to bind keybind {action.bindings[bindingIndex]} from unexpected control group");
@@ -804,24 +809,25 @@ namespace Game.Hud.Options
                             return;
                         }
 
-                        // action.controls holds resolved controls, not bindings. This only keeps
-                        // the index inside that list; when it is out of range, the type check is
-                        // skipped.
-                        if (action.controls.Count - 1 >= bindingIndex)
+                        // The type check uses the control that was pressed; when there is none, or
+                        // the action expects no type, the type check is skipped.
+                        if (operation.selectedControl != null &&
+                            !string.IsNullOrEmpty(m_RebindOperation.expectedControlType))
                         {
                             // Button and Key count as one type. Example: expecting "Button" and
                             // getting a "Key" control is accepted.
                             bool typesAreInterchangeable =
                                 (m_RebindOperation.expectedControlType == "Button" ||
                                  m_RebindOperation.expectedControlType == "Key") &&
-                                (action.controls[bindingIndex].layout == "Button" ||
-                                 action.controls[bindingIndex].layout == "Key");
+                                (operation.selectedControl.layout == "Button" ||
+                                 operation.selectedControl.layout == "Key");
 
-                            if (action.controls[bindingIndex].layout != m_RebindOperation.expectedControlType &&
+                            if (!InputSystem.IsFirstLayoutBasedOnSecond(operation.selectedControl.layout,
+                                    m_RebindOperation.expectedControlType) &&
                                 typesAreInterchangeable == false)
                             {
                                 Debug.Log(
-                                    $"Attempt to bind keybind {action.bindings[bindingIndex]} from unexpected control type {action.controls[bindingIndex].layout} instead of {m_RebindOperation.expectedControlType}");
+                                    $"Attempt to bind keybind {action.bindings[bindingIndex]} from unexpected control type {operation.selectedControl.layout} instead of {m_RebindOperation.expectedControlType}");
                                 if (m_IncorrectBindingTypeText != null)
                                 {
                                     // The expected type goes in lowercased as the message
