@@ -51,14 +51,14 @@ namespace Game.Hud
         {
             if (scaleInstantlyOnFirstTime && firstTimeScale)
             {
-                transform.localScale = toScale;
+                targetComponent.localScale = toScale;
                 firstTimeScale = false;
             }
             else
             {
                 // Exponential ease towards the target; speed 5 covers about 8% of the gap per
                 // frame at 60 fps.
-                transform.localScale = Vector3.Lerp(transform.localScale, toScale, scalingSpeed * Time.deltaTime);
+                targetComponent.localScale = Vector3.Lerp(targetComponent.localScale, toScale, scalingSpeed * Time.deltaTime);
             }
         }
         
@@ -94,6 +94,8 @@ namespace Game.Hud
 
         private void ZoomChanged(float zoom)
         {
+            if (paused)
+                return;
             // Screen pixels per world unit; dividing by it keeps the object at a constant
             // on-screen size while zooming.
             var scale = (Ctx.Deps.MainCamera.WorldToScreenPoint(Vector3.up) - 
@@ -113,7 +115,7 @@ namespace Game.Hud
             toScale = actualScale;
             if (scaleInstantlyOnFirstTime && firstTimeScale)
             {
-                transform.localScale = toScale;
+                targetComponent.localScale = toScale;
             }
         }
         
@@ -125,6 +127,7 @@ namespace Game.Hud
             // effect.
             transform.SetParent(null);
             ZoomChanged(Ctx.Deps.MainCamera.orthographicSize);
+            targetComponent.localScale = toScale;
             transform.SetParent(parent);
 
             // Disabling unsubscribes from zoom events and stops Update's lerp.
