@@ -104,7 +104,7 @@ namespace Game.Hud.Schedule {
 
       // Must run before the layout methods, because MiddleDestination toggles stationSign and the
       // colour copy below reads from it.
-      stationSign = timelineStopView.GetComponentInChildren<StationSignUi>();
+      stationSign = timelineStopView.GetComponentInChildren<StationSignUi>(true);
 
       // First wins over last, so a route with a single stop at index zero gets the first-stop
       // layout.
