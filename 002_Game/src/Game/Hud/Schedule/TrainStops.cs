@@ -113,8 +113,12 @@ namespace Game.Hud.Schedule
 
                 if (Highlighted != null && stopModels.Count != 0)
                 {
-                    stopModels.FirstOrDefault(stopModel => stopModel.StationVisit.Equals(Highlighted)).Highlighted =
-                        false;
+                    TrainStop.StationVisitStopModel previousStopModel =
+                        stopModels.FirstOrDefault(stopModel => stopModel.StationVisit.Equals(Highlighted));
+                    if (ObjectUtils.NotNull(previousStopModel))
+                    {
+                        previousStopModel.Highlighted = false;
+                    }
                 }
 
                 if (toHighlight != null)
@@ -432,10 +436,10 @@ namespace Game.Hud.Schedule
                         removeWaypointCallback == null ? null : () => removeWaypointCallback(visit)));
                 }
 
-                // The urban entry is put just before the last waypoint. This assumes at least one
-                // waypoint was listed.
+                // The urban entry is put just before the last waypoint, or first when no waypoint
+                // was listed.
                 if (contractLeg.Contract.TrainType == TrainType.URBAN)
-                    stopModels.Insert(stopModels.Count - 1, new TrainStop.ContractedMultipleStationVisitStopModel(contractLeg));
+                    stopModels.Insert(Math.Max(0, stopModels.Count - 1), new TrainStop.ContractedMultipleStationVisitStopModel(contractLeg));
 
                 // Nothing may be inserted after the final waypoint, which ends the leg.
                 if (stopModels.LastOrDefault() is TrainStop.ContractWaypointStopModel lastWaypoint)
@@ -558,10 +562,11 @@ namespace Game.Hud.Schedule
 
                 if (Highlighted != null && stopModels.Count != 0)
                 {
-                    stopModels.FirstOrDefault(stopModel =>
+                    var previousStopModel = stopModels.FirstOrDefault(stopModel =>
                             stopModel is TrainStop.StationVisitStopModel viewable &&
-                            viewable.StationVisit.Equals(Highlighted))
-                        .Highlighted = false;
+                            viewable.StationVisit.Equals(Highlighted));
+                    if (ObjectUtils.NotNull(previousStopModel))
+                        previousStopModel.Highlighted = false;
                 }
 
                 if (toHighlight != null)
@@ -951,6 +956,7 @@ namespace Game.Hud.Schedule
             // views only refresh their times.
             if (stopsModel is TrainStopsModel trainStopsModel2 && trainStopsModel2.train == train)
             {
+                stopsModel = new TrainStopsModel(train) { WholeHighlighted = trainStopsModel2.WholeHighlighted };
                 RecreateStops();
             }
             else if (stopsModel is ContractedStopsModel contractedStopsModel
