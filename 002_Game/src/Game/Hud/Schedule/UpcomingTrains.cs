@@ -154,7 +154,7 @@ namespace Game.Hud.Schedule
 
 		private void SelectFirstUpcomingTrain()
 		{
-			if (upcomingTrainsHolder.childCount == 0)
+			if (upcomingTrainsHolder.childCount == 0 || !upcomingTrainsHolder.GetChild(0).gameObject.activeSelf)
 			{
 				return;
 			}
