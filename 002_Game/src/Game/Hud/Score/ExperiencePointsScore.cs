@@ -23,16 +23,16 @@ namespace Game.Hud.Score {
 
             switch (trainWithNumber.ShownResearchType) {
                 case ResearchController.ResearchType.Green:
-                    // When the current potential maximum is null, the division is null and ??
-                    // falls back to the best per-cycle value reached so far. .Value throws if
+                    // When the current potential maximum is null, ?? falls back to the best
+                    // per-cycle value reached so far as the divisor. .Value throws if
                     // PrimaryPoints is null.
-                    progressBar.fillAmount = currencyWallet.PrimaryPointsPerCycleReachedMax != 0 ? (currencyWallet.CurrentCycleBalance.PrimaryPoints.Value / (float?)(currencyWallet.CurrentCycleBalance.PrimaryPointsPotentialMax))
-                        ?? currencyWallet.PrimaryPointsPerCycleReachedMax : 0;
+                    progressBar.fillAmount = currencyWallet.PrimaryPointsPerCycleReachedMax != 0 ? currencyWallet.CurrentCycleBalance.PrimaryPoints.Value / ((float?)(currencyWallet.CurrentCycleBalance.PrimaryPointsPotentialMax)
+                        ?? currencyWallet.PrimaryPointsPerCycleReachedMax) : 0;
                     break;
                 case ResearchController.ResearchType.Red:
                     // Same rule for secondary points; a best value of 0 gives an empty bar.
-                    progressBar.fillAmount = currencyWallet.SecondaryPointsPerCycleReachedMax != 0 ? (currencyWallet.CurrentCycleBalance.SecondaryPoints.Value / (float?)(currencyWallet.CurrentCycleBalance.SecondaryPointsPotentialMax))
-                        ?? currencyWallet.SecondaryPointsPerCycleReachedMax : 0;
+                    progressBar.fillAmount = currencyWallet.SecondaryPointsPerCycleReachedMax != 0 ? currencyWallet.CurrentCycleBalance.SecondaryPoints.Value / ((float?)(currencyWallet.CurrentCycleBalance.SecondaryPointsPotentialMax)
+                        ?? currencyWallet.SecondaryPointsPerCycleReachedMax) : 0;
                     break;
             }
         }
