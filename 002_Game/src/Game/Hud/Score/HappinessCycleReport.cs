@@ -74,14 +74,14 @@ namespace Game.Hud.Score {
             lsStatusText.FillLocalizedStringOnce((string s) => statusText.text = s, fulfilled, total);
 
             // Dividing by a zero total gives infinity or NaN in float math rather than throwing,
-            // so the slider and gem position are undefined while there are no demands.
-            slider.sizeDelta = new Vector2(Context.Ctx.Deps.TransportDemandsController.NumberOfFulfilledDemands / (float)total * width, slider.sizeDelta.y);
+            // so the slider and gem position fall back to zero while there are no demands.
+            slider.sizeDelta = new Vector2(total > 0 ? Context.Ctx.Deps.TransportDemandsController.NumberOfFulfilledDemands / (float)total * width : 0f, slider.sizeDelta.y);
             sliderValue.text = Context.Ctx.Deps.TransportDemandsController.NumberOfFulfilledDemands.ToString();
 
             int diamondThreshold = Context.Ctx.Deps.TransportDemandsController.DiamondThreshold;
             // The gem marks the diamond threshold at the same scale as the slider, e.g. a
             // threshold of 40 out of 80 sits at half the width.
-            gemIcon.anchoredPosition = new Vector2(diamondThreshold / (float)total * width, gemIcon.anchoredPosition.y);
+            gemIcon.anchoredPosition = new Vector2(total > 0 ? diamondThreshold / (float)total * width : 0f, gemIcon.anchoredPosition.y);
             gemIconValue.text = diamondThreshold.ToString();
 
             happyNumber.text = Context.Ctx.Deps.TransportDemandsController.NumberOfFulfilledDemands.ToString();
