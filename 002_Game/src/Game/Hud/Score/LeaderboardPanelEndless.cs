@@ -44,6 +44,7 @@ namespace Game.Hud.Score
         private Steamworks.Data.Leaderboard? loadedLeaderboard;
         private Task<Steamworks.Data.Leaderboard?> leaderboardLoadingOperation;
         private Task<List<ISteamController.EndlessLeaderboardEntry>> leaderboardEntryLoadingOperation;
+        private int fetchGeneration;
 
         private float loadedLeaderboardAge;
 
@@ -255,6 +256,7 @@ namespace Game.Hud.Score
 
         private async void FetchEndlessLeaderBoard()
         {
+            int generation = ++fetchGeneration;
             // Clearing the lists first means GetItems shows the empty state while the new data
             // loads, instead of rows from the previous level.
             leaderboardGlobal = null;
@@ -272,15 +274,23 @@ namespace Game.Hud.Score
                 return;
             }
 
-            leaderboardLoadingOperation = Deps.SteamController.GetLeaderboard(leaderboardLevelDefinition, leaderboardLevelDiscriminator);
+            Task<Steamworks.Data.Leaderboard?> leaderboardTask = Deps.SteamController.GetLeaderboard(leaderboardLevelDefinition, leaderboardLevelDiscriminator);
+            leaderboardLoadingOperation = leaderboardTask;
             // The age is stamped when the request starts, not when it finishes.
             loadedLeaderboardAge = Time.time;
 
-            WaitUntilWithTimeout waitForLeaderboard = new WaitUntilWithTimeout(() => leaderboardLoadingOperation.IsCompleted, 30);
+            WaitUntilWithTimeout waitForLeaderboard = new WaitUntilWithTimeout(() => leaderboardTask.IsCompleted, 30);
             await waitForLeaderboard;
+            if (generation != fetchGeneration)
+            {
+                return;
+            }
             if (waitForLeaderboard.TimedOut)
             {
                 Debug.LogWarning("Waiting for leaderboard timed out");
+                leaderboardLoadingOperation = null;
+                loading = false;
+                return;
             }
 
             loadedLeaderboard = leaderboardLoadingOperation.Result;
@@ -302,12 +312,21 @@ namespace Game.Hud.Score
                 // Waiting one frame lets layout give the list a real height before maxEntriesShown
                 // is read.
                 await new WaitForEndOfFrame();
+                if (generation != fetchGeneration)
+                {
+                    return;
+                }
             }
 
             int maxItems = maxEntriesShown;
 
 
-            leaderboardGlobal = await FetchEndlessEntryList(maxItems);
+            List<ISteamController.EndlessLeaderboardEntry> globalEntries = await FetchEndlessEntryList(maxItems);
+            if (generation != fetchGeneration)
+            {
+                return;
+            }
+            leaderboardGlobal = globalEntries;
             if (leaderboardGlobal.Any())
             {
                 // When the last fetched row is not the final rank, it is replaced by a gap marker
@@ -325,15 +344,20 @@ namespace Game.Hud.Score
             // in the Global view.
             lsLeaderboardEntryCount.FillLocalizedString((s) => { leaderboardEntryCountText.text = s; }, loadedLeaderboard.Value.EntryCount);
 
-            leaderboardEntryLoadingOperation = Deps.SteamController.FetchEndlessFriendsLeaderboard(loadedLeaderboard.Value);
-            waitForLeaderboard = new WaitUntilWithTimeout(() => leaderboardEntryLoadingOperation.IsCompleted, 30);
+            Task<List<ISteamController.EndlessLeaderboardEntry>> friendsTask = Deps.SteamController.FetchEndlessFriendsLeaderboard(loadedLeaderboard.Value);
+            leaderboardEntryLoadingOperation = friendsTask;
+            waitForLeaderboard = new WaitUntilWithTimeout(() => friendsTask.IsCompleted, 30);
             await waitForLeaderboard;
+            if (generation != fetchGeneration)
+            {
+                return;
+            }
             if (waitForLeaderboard.TimedOut)
             {
                 Debug.LogWarning("Waiting for leaderboard timed out");
             }
 
-            leaderboardFriends = leaderboardEntryLoadingOperation.Result;
+            leaderboardFriends = friendsTask.Status == TaskStatus.RanToCompletion ? friendsTask.Result : null;
             leaderboardEntryLoadingOperation = null;
 
             loading = false;
@@ -341,12 +365,23 @@ namespace Game.Hud.Score
 
         private async Task<List<ISteamController.EndlessLeaderboardEntry>> FetchEndlessEntryList(int maxItems)
         {
-            leaderboardEntryLoadingOperation = Deps.SteamController.FetchEndlessGlobalLeaderboard(loadedLeaderboard.Value, maxItems, 1);
-            WaitUntilWithTimeout waitForEntries = new WaitUntilWithTimeout(() => leaderboardEntryLoadingOperation.IsCompleted, 30);
+            int generation = fetchGeneration;
+            Task<List<ISteamController.EndlessLeaderboardEntry>> topTask = Deps.SteamController.FetchEndlessGlobalLeaderboard(loadedLeaderboard.Value, maxItems, 1);
+            leaderboardEntryLoadingOperation = topTask;
+            WaitUntilWithTimeout waitForEntries = new WaitUntilWithTimeout(() => topTask.IsCompleted, 30);
             await waitForEntries;
+            if (generation != fetchGeneration)
+            {
+                return null;
+            }
             if (waitForEntries.TimedOut)
             {
                 Debug.LogWarning("Waiting for leaderboard timed out");
+            }
+            if (topTask.Status != TaskStatus.RanToCompletion)
+            {
+                leaderboardEntryLoadingOperation = null;
+                return new List<ISteamController.EndlessLeaderboardEntry>();
             }
 
             List<ISteamController.EndlessLeaderboardEntry> topEntries = leaderboardEntryLoadingOperation.Result;
@@ -362,12 +397,22 @@ namespace Game.Hud.Score
             }
 
             // The player is not among the first entries, we need to fetch the entries around the player's position. -10 on maxItems to have space for the top entries
-            leaderboardEntryLoadingOperation = Deps.SteamController.FetchEndlessGlobalLeaderboardAroundUser(loadedLeaderboard.Value, maxItems - 10, 3);
-            waitForEntries = new WaitUntilWithTimeout(() => leaderboardEntryLoadingOperation.IsCompleted, 30);
+            Task<List<ISteamController.EndlessLeaderboardEntry>> aroundTask = Deps.SteamController.FetchEndlessGlobalLeaderboardAroundUser(loadedLeaderboard.Value, maxItems - 10, 3);
+            leaderboardEntryLoadingOperation = aroundTask;
+            waitForEntries = new WaitUntilWithTimeout(() => aroundTask.IsCompleted, 30);
             await waitForEntries;
+            if (generation != fetchGeneration)
+            {
+                return null;
+            }
             if (waitForEntries.TimedOut)
             {
                 Debug.LogWarning("Waiting for leaderboard timed out");
+            }
+            if (aroundTask.Status != TaskStatus.RanToCompletion)
+            {
+                leaderboardEntryLoadingOperation = null;
+                return topEntries;
             }
 
             List<ISteamController.EndlessLeaderboardEntry> playerEntries = leaderboardEntryLoadingOperation.Result;
