@@ -57,6 +57,7 @@ namespace Game.Hud.Score {
         private string leaderboardLevelDiscriminator = null;
         private bool showingContestLeaderboard = false;
         private bool loading = false;
+        private int fetchGeneration = 0;
 
         private Steamworks.Data.Leaderboard? loadedLeaderboard;
         private Task<Steamworks.Data.Leaderboard?> leaderboardLoadingOperation;
@@ -282,6 +283,7 @@ namespace Game.Hud.Score {
         {
             // Clears cached lists and sets loading first. ItemsLoaded then reports false and
             // GetItems shows the empty state until the new fetch finishes.
+            int generation = ++fetchGeneration;
             leaderboardGlobal = null;
             leaderboardFriends = null;
             loadedLeaderboard = null;
@@ -293,19 +295,28 @@ namespace Game.Hud.Score {
             }
             else
             {
-                leaderboardLoadingOperation = Deps.SteamController.GetLeaderboard(leaderboardLevelDefinition, leaderboardLevelDiscriminator);
+                Task<Steamworks.Data.Leaderboard?> loadingOperation = leaderboardLoadingOperation = Deps.SteamController.GetLeaderboard(leaderboardLevelDefinition, leaderboardLevelDiscriminator);
                 // The age is stamped when the request starts, not when it completes.
                 loadedLeaderboardAge = Time.time;
-                // Polls the task for up to 30 seconds. After a timeout, Result is still read,
-                // which blocks until the task finishes.
-                Utils.WaitUntilWithTimeout waitUntil = new Utils.WaitUntilWithTimeout(() => leaderboardLoadingOperation.IsCompleted, 30f);
+                // Polls the task for up to 30 seconds. A request that has not finished
+                // successfully by then ends the load without a leaderboard.
+                Utils.WaitUntilWithTimeout waitUntil = new Utils.WaitUntilWithTimeout(() => loadingOperation.IsCompleted, 30f);
                 await waitUntil;
+                if (generation != fetchGeneration)
+                {
+                    return;
+                }
                 if (waitUntil.TimedOut)
                 {
                     Debug.LogWarning("Waiting for leaderboard timed out");
                 }
                 waitUntil = null;
-                loadedLeaderboard = leaderboardLoadingOperation.Result;
+                if (loadingOperation.Status != TaskStatus.RanToCompletion)
+                {
+                    loading = false;
+                    return;
+                }
+                loadedLeaderboard = loadingOperation.Result;
                 leaderboardLoadingOperation = null;
                 if (!loadedLeaderboard.HasValue)
                 {
@@ -319,9 +330,18 @@ namespace Game.Hud.Score {
                 if (!listSizeCorrect)
                 {
                     await new WaitForEndOfFrame();
+                    if (generation != fetchGeneration)
+                    {
+                        return;
+                    }
                 }
                 int maxItems = maxEntriesShown;
-                List<ISteamController.RushHourLeaderboardEntry> result = leaderboardGlobal = await FetchGlobalLeaderboard(maxItems);
+                List<ISteamController.RushHourLeaderboardEntry> result = await FetchGlobalLeaderboard(maxItems);
+                if (generation != fetchGeneration)
+                {
+                    return;
+                }
+                leaderboardGlobal = result;
                 if (result.Any())
                 {
                     // The last shown entry is not the bottom of the leaderboard, so it is replaced
@@ -340,15 +360,19 @@ namespace Game.Hud.Score {
                 // The entry count comes from the leaderboard itself, not from the number of
                 // fetched rows.
                 lsLeaderboardEntryCount.FillLocalizedString(s => leaderboardEntryCountText.text = s, loadedLeaderboard.Value.EntryCount);
-                leaderboardEntryLoadingOperation = Deps.SteamController.FetchRushHourFriendsLeaderboard(loadedLeaderboard.Value);
-                waitUntil = new Utils.WaitUntilWithTimeout(() => leaderboardEntryLoadingOperation.IsCompleted, 30f);
+                Task<List<ISteamController.RushHourLeaderboardEntry>> friendsOperation = leaderboardEntryLoadingOperation = Deps.SteamController.FetchRushHourFriendsLeaderboard(loadedLeaderboard.Value);
+                waitUntil = new Utils.WaitUntilWithTimeout(() => friendsOperation.IsCompleted, 30f);
                 await waitUntil;
+                if (generation != fetchGeneration)
+                {
+                    return;
+                }
                 if (waitUntil.TimedOut)
                 {
                     Debug.LogWarning("Waiting for leaderboard timed out");
                 }
                 waitUntil = null;
-                leaderboardFriends = leaderboardEntryLoadingOperation.Result;
+                leaderboardFriends = friendsOperation.Status == TaskStatus.RanToCompletion ? friendsOperation.Result : null;
                 leaderboardEntryLoadingOperation = null;
                 loading = false;
             }
@@ -358,15 +382,21 @@ namespace Game.Hud.Score {
         {
             // The final argument 1 is passed straight to the controller. Its meaning is not
             // defined here.
-            leaderboardEntryLoadingOperation = Deps.SteamController.FetchRushHourGlobalLeaderboard(loadedLeaderboard.Value, maxItems, 1);
-            Utils.WaitUntilWithTimeout waitUntil = new Utils.WaitUntilWithTimeout(() => leaderboardEntryLoadingOperation.IsCompleted, 30f);
+            Steamworks.Data.Leaderboard leaderboard = loadedLeaderboard.Value;
+            Task<List<ISteamController.RushHourLeaderboardEntry>> topOperation = leaderboardEntryLoadingOperation = Deps.SteamController.FetchRushHourGlobalLeaderboard(leaderboard, maxItems, 1);
+            Utils.WaitUntilWithTimeout waitUntil = new Utils.WaitUntilWithTimeout(() => topOperation.IsCompleted, 30f);
             await waitUntil;
             if (waitUntil.TimedOut)
             {
                 Debug.LogWarning("Waiting for leaderboard timed out");
             }
             waitUntil = null;
-            List<ISteamController.RushHourLeaderboardEntry> topList = leaderboardEntryLoadingOperation.Result;
+            if (topOperation.Status != TaskStatus.RanToCompletion)
+            {
+                leaderboardEntryLoadingOperation = null;
+                return new List<ISteamController.RushHourLeaderboardEntry>();
+            }
+            List<ISteamController.RushHourLeaderboardEntry> topList = topOperation.Result;
             leaderboardEntryLoadingOperation = null;
             // Counts the entries before the player's own entry. If the player is absent from the
             // top list, this equals the list length, so a full top list also triggers the fetch
@@ -379,15 +409,17 @@ namespace Game.Hud.Score {
                 return topList;
             }
             // fetch leaderboard around the player
-            leaderboardEntryLoadingOperation = Deps.SteamController.FetchRushHourGlobalLeaderboardAroundUser(loadedLeaderboard.Value, maxItems - 10, 3);
-            waitUntil = new Utils.WaitUntilWithTimeout(() => leaderboardEntryLoadingOperation.IsCompleted, 30f);
+            Task<List<ISteamController.RushHourLeaderboardEntry>> nearbyOperation = leaderboardEntryLoadingOperation = Deps.SteamController.FetchRushHourGlobalLeaderboardAroundUser(leaderboard, maxItems - 10, 3);
+            waitUntil = new Utils.WaitUntilWithTimeout(() => nearbyOperation.IsCompleted, 30f);
             await waitUntil;
             if (waitUntil.TimedOut)
             {
                 Debug.LogWarning("Waiting for leaderboard timed out");
             }
             waitUntil = null;
-            IEnumerable<ISteamController.RushHourLeaderboardEntry> nearbyList = leaderboardEntryLoadingOperation.Result;
+            IEnumerable<ISteamController.RushHourLeaderboardEntry> nearbyList = nearbyOperation.Status == TaskStatus.RanToCompletion
+                ? nearbyOperation.Result
+                : new List<ISteamController.RushHourLeaderboardEntry>();
             leaderboardEntryLoadingOperation = null;
             // If nothing is returned around the player, the top list alone is shown.
             if (nearbyList.Count() == 0)
