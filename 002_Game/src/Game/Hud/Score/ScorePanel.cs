@@ -162,7 +162,7 @@ public class ScorePanel : Controller.AbstractUiView
 
         scorePanel.SetActive(Deps.LevelController.CurrentLevel?.LevelDefinition.ScoringModel == ScoringModel.Economy || increasingScore.ScoringEnabled || Deps.WavesScore.ScoringEnabled);
 
-        if (increasingScore.ScoringEnabled)
+        if (increasingScore.ScoringEnabled && scoreAmount.text != StringUtils.Score(increasingScore.Score))
         {
             UpdateScore(increasingScore.Score);
         }
@@ -171,21 +171,17 @@ public class ScorePanel : Controller.AbstractUiView
         {
             var score = StringUtils.Score(Deps.WavesScore.AnimationInProgress ? Deps.WavesScore.AnimatedScore : Deps.WavesScore.Score);
 
-            // Returning early when the text is unchanged skips the punch animation and the money
-            // update below; the money amount refreshes only on frames where the wave score changes
-            // or wave scoring is off.
-            if (scoreAmount.text == score)
+            // The text and the punch animation are updated only when the text changes.
+            if (scoreAmount.text != score)
             {
-                return;
-            }
+                scoreAmount.text = score;
 
-            scoreAmount.text = score;
-            
-            // Finishing the running tween and resetting the scale first keeps repeated punches
-            // from adding up and growing the icon.
-            scoreIcon.DOComplete();
-            scoreIcon.localScale = Vector3.one;
-            scoreIcon.DOPunchScale(scoreIcon.localScale * 0.2f, 0.1f, 2, 0f).Play();
+                // Finishing the running tween and resetting the scale first keeps repeated punches
+                // from adding up and growing the icon.
+                scoreIcon.DOComplete();
+                scoreIcon.localScale = Vector3.one;
+                scoreIcon.DOPunchScale(scoreIcon.localScale * 0.2f, 0.1f, 2, 0f).Play();
+            }
         }
 
         if (currencyWallet.EconomyEnabled)
