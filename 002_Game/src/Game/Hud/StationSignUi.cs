@@ -268,6 +268,7 @@ namespace Game.Hud
             this.station = station;
             InitializeMaterials();
             sizeUpToDate = false;
+            DestinationText.text = station?.LocalizedName ?? lsNoStation.GetLocalizedString();
             SetStationName();
             // Stations whose colour needs contrast get the contrast font. With no station, the
             // normal font is used.
