@@ -294,10 +294,10 @@ namespace Game.Hud.SystemUpgrades
                     progressionSliderTierThresholdValue.text = nextTierThreshold.ToString();
                 }
 
-                if (!isNextThresholdTargetCurrencyReward && !isNextThresholdTargetTierReward)
+                if (!isNextThresholdTargetCurrencyReward && !isNextThresholdTargetTierReward && tier <= 2)
                 {
-                    // Only reached for tiers 0 to 2 here, because the tier 3 threshold is the
-                    // maximum.
+                    // Only set for tiers 0 to 2; at tier 3 the threshold is the maximum and the
+                    // name text is left as it is.
                     progressionSliderNextTierName.text = pointsExplenationNextTierName.text = tier switch
                     {
                         0 => "T1",
