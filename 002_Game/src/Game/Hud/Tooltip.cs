@@ -180,10 +180,13 @@ namespace Game.Hud
         private IEnumerator ShowContentFromContentProvider()
         {
             var contentProviderTask = AsyncContentProvider();
-            // Waits with a timeout. If the timeout ends first, reading Result blocks until the
-            // task finishes.
+            // Waits with a timeout. If the timeout ends first, no content is shown.
             var waitUntil = new WaitUntilWithTimeout(() => contentProviderTask.IsCompleted);
             yield return waitUntil;
+            if (contentProviderTask.Status != TaskStatus.RanToCompletion)
+            {
+                yield break;
+            }
             if (contentProviderTask.Result != null)
             {
                 HoverPanel.ShowCustomContent(contentProviderTask.Result, this);
