@@ -17,6 +17,7 @@ namespace Game.Hud
 
         private Func<bool> masterProcessInProgress;
         private Coroutine activeCoroutine;
+        private List<string> progressDisplaysOriginalTexts;
 
         /// <summary>
         /// A second call is ignored while an update is running, so the first predicate stays in
@@ -40,6 +41,16 @@ namespace Game.Hud
                 StopCoroutine(activeCoroutine);
             }
 
+            if (progressDisplaysOriginalTexts != null)
+            {
+                for (var i = 0; i < progressDisplaysOriginalTexts.Count; i++)
+                {
+                    progressDisplays[i].text = progressDisplaysOriginalTexts[i];
+                }
+
+                progressDisplaysOriginalTexts = null;
+            }
+
             // Cleared so Init can start again after the object is enabled again.
             activeCoroutine = null;
         }
@@ -48,8 +59,8 @@ namespace Game.Hud
         {
             // Waits half a second first, so short searches never replace the labels.
             yield return new WaitForSeconds(.5f);
-            // The texts are captured after the delay and restored when the loop ends.
-            var progressDisplaysOriginalTexts = progressDisplays.Select(o => o.text).ToList();
+            // The texts are captured after the delay and restored when the loop ends or the object is disabled.
+            progressDisplaysOriginalTexts = progressDisplays.Select(o => o.text).ToList();
             bool inProgress;
             do
             {
@@ -73,6 +84,8 @@ namespace Game.Hud
             {
                 progressDisplays[i].text = progressDisplaysOriginalTexts[i];
             }
+
+            progressDisplaysOriginalTexts = null;
 
             // Allows a later Init to start a new run.
             activeCoroutine = null;
