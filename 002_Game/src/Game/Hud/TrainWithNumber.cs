@@ -48,6 +48,7 @@ namespace Game.Hud {
             }
 
             if (number == 0 && hideZeros) {
+                incrementAnimation?.Kill();
                 holder.gameObject.SetActiveWithCheck(false);
             } else {
                 holder.gameObject.SetActiveWithCheck(true);
@@ -68,6 +69,7 @@ namespace Game.Hud {
                             this.number.text = number.ToString();
                         }).Play();
                 } else {
+                    incrementAnimation?.Kill();
                     this.number.text = number.ToString();
                 }
             }
