@@ -110,7 +110,7 @@ namespace Game.Level {
             }
 
             public override LevelState Save() {
-                return new PragueState(dialogUp, freeLocomotiveNumbers);
+                return new PragueState(dialogUp, new HashSet<string>(freeLocomotiveNumbers));
             }
 
             public override void Load(LevelState state) {
