@@ -52,7 +52,7 @@ namespace Game.Level {
 
         private System.IO.FileInfo[] saveFilesFrameCached;
         private int saveFilesCacheFrame = -1;
-        private readonly Regex safeFilenamePattern = new Regex("[\t\r\n_:/<>\"\\|?*]");
+        private readonly Regex safeFilenamePattern = new Regex("[\t\r\n_:/<>\"\\\\|?*]");
 
         public static MessagePackSerializerOptions MessagePackOptions =>
             ContractlessStandardResolverAllowPrivate.Options.WithCompression(MessagePackCompression.Lz4BlockArray);
