@@ -221,6 +221,7 @@ namespace Game.Level.Waves
             {
                 IList<Station> unlockOrder = new List<Station>();
                 ISet<Station> unlockedSoFar = new HashSet<Station>();
+                contractIntroWave.Clear();
 
                 unlockOrder.Add(fromStation);
                 unlockedSoFar.Add(fromStation);
