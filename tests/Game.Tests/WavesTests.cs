@@ -93,6 +93,8 @@ namespace Game.Tests
                 GameFixture.Frames(60);
                 detail.EditMapClicked();
                 Assert.True(GameFixture.Frames(() => Ctx.Deps.CurrentMode == GameMode.Editor && Ctx.Deps.EditorController.Loaded, 3000));
+                // The opened map shows the editor's bottom panels, as a new empty grid does.
+                Assert.True(Field<GameObject>(Ctx.Deps.EditorController, "editorBottomPanels").activeInHierarchy);
 
                 EditorGameButtons buttons = Ctx.Deps.EditorController.EditorGameButtons;
                 SettingsPanel settings = Field<SettingsPanel>(buttons, "settingsPanel");

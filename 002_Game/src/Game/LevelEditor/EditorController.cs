@@ -76,7 +76,7 @@ namespace Game.LevelEditor
       {
         yield return Deps.LevelController.LoadLevelToEdit(levelDefinition, startSettings);
 
-        editorBottomPanels.SetActive(false);
+        editorBottomPanels.SetActive(true);
 
         // Editor clock time is remembered per map through PlayerPrefs keys built from the level
         // Uuid; both keys must exist before it is restored.
