@@ -109,7 +109,7 @@ namespace Game.LevelEditor.RushHour
 
 			// The presence entries are swapped the same way the phase moved. For example, moving
 			// index 2 up swaps entries 2 and 1, which keeps each contract aligned with its phase.
-			Deps.ContractController.Contracts.ForEach(contract => (contract.WaveOnsetPhasePresence[currentIndex], contract.WaveOnsetPhasePresence[currentIndex + direction]) = (contract.WaveOnsetPhasePresence[currentIndex + direction], contract.WaveOnsetPhasePresence[currentIndex]));
+			Deps.ContractController.Contracts.Where(contract => contract.WaveOnsetPhasePresence != null).ToList().ForEach(contract => (contract.WaveOnsetPhasePresence[currentIndex], contract.WaveOnsetPhasePresence[currentIndex + direction]) = (contract.WaveOnsetPhasePresence[currentIndex + direction], contract.WaveOnsetPhasePresence[currentIndex]));
 
 			TriggerWaveOnsetPhaseConfigurationChanged();
 		}
@@ -186,7 +186,7 @@ namespace Game.LevelEditor.RushHour
 			// at the next phase, or be -1.
 			var indexToRemove = waveOnsetPhases.IndexOf(phase);
 
-			Deps.ContractController.Contracts.ForEach(contract => contract.WaveOnsetPhasePresence.RemoveAt(indexToRemove));
+			Deps.ContractController.Contracts.ForEach(contract => contract.WaveOnsetPhasePresence?.RemoveAt(indexToRemove));
 
 			waveOnsetPhases.Remove(phase);
 
