@@ -694,7 +694,7 @@ namespace Game.LevelStorage
 					{
 						var scheduleString = string.Join(" ", leg.Schedule
 							.Where(visit => visit.Station != null)
-							.Select(visit => $"{visit.Station.LevelChar}#{visit.PlatformNumber.GetValueOrDefault()}#{visit.From}#{(visit.To.Subtract(visit.From)).TotalMinutes}"));
+							.Select(visit => $"{visit.Station.LevelChar}#{visit.PlatformNumber.GetValueOrDefault()}#{visit.From}#{(visit.To.Subtract(visit.From)).TotalMinutes.ToString(CultureInfo.InvariantCulture)}"));
 						if (!string.IsNullOrEmpty(scheduleString))
 						{
 							// The first field is "contract|service". Negating BrakingPenalization
