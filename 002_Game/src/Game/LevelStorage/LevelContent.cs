@@ -133,8 +133,9 @@ namespace Game.LevelStorage {
 
             protected bool Equals(InventoryState other) {
                 if (inventory == other.inventory) return true;
-                // Throws if only one side has a null list. A shared reference, including both
+                // A null list on only one side is not equal. A shared reference, including both
                 // null, counts as equal.
+                if (inventory == null || other.inventory == null) return false;
                 return inventory.SequenceEqual(other.inventory);
             }
 
