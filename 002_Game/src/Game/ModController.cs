@@ -58,7 +58,17 @@ namespace Game
                 var dllMain = Path.Combine(path, Path.GetFileName(path) + ".dll");
                 if (File.Exists(dllMain))
                 {
-                    var assembly = Assembly.LoadFrom(dllMain);
+                    Assembly assembly;
+                    try
+                    {
+                        assembly = Assembly.LoadFrom(dllMain);
+                    }
+                    catch (BadImageFormatException e)
+                    {
+                        Debug.LogWarning($"Skipping {dllMain}: not a valid managed assembly.");
+                        Debug.LogException(e);
+                        continue;
+                    }
                     LoadGameMod(assembly);
                 }
                 else
@@ -68,9 +78,19 @@ namespace Game
                     var allDlls = Directory.GetFiles(path, "*.dll");
                     foreach (var file in allDlls)
                     {
-                        // LoadFrom throws on a file that is not a valid assembly, and nothing here
-                        // catches it, so one bad DLL stops the rest of the loop.
-                        var assembly = Assembly.LoadFrom(file);
+                        // LoadFrom throws on a file that is not a valid assembly; such a file is
+                        // logged and skipped so the rest of the loop still runs.
+                        Assembly assembly;
+                        try
+                        {
+                            assembly = Assembly.LoadFrom(file);
+                        }
+                        catch (BadImageFormatException e)
+                        {
+                            Debug.LogWarning($"Skipping {file}: not a valid managed assembly.");
+                            Debug.LogException(e);
+                            continue;
+                        }
                         LoadGameMod(assembly);
                     }
                 }
