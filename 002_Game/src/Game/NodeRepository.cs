@@ -109,7 +109,7 @@ namespace Game
             }
             nodes.Remove(node.Name);
             
-            // Auto blocks are not removed from their list here, unlike in Clear.
+            // Each typed list drops the node, as in Clear.
             if (node is Semaphore semaphore)
             {
                 semaphores.Remove(semaphore);
@@ -117,6 +117,10 @@ namespace Game
             if (node is CoachYard coachYard)
             {
                 coachYards.Remove(coachYard);
+            }
+            if (node is AutoBlock autoBlock)
+            {
+                autoBlocks.Remove(autoBlock);
             }
             // Semaphores are told before the node is destroyed, so they can still read the
             // connection's data.
