@@ -363,9 +363,13 @@ namespace Game.Railroad.Sensor
                 return;
             }
 
-            // If the item is not in the list the index is -1, and moving it down inserts it at
-            // index 0.
+            // If the item is not in the list the index is -1, and nothing is moved.
             var currentPlatformPriority = AdvancedConfiguration.IndexOf(platformConfigurationItem);
+            if (currentPlatformPriority < 0)
+            {
+                return;
+            }
+
             switch (direction)
             {
                 case -1:
