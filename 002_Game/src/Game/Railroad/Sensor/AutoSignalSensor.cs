@@ -216,7 +216,7 @@ namespace Game.Railroad.Sensor {
 
         public List<Connection> GetPossibleDestinations() {
             List<Connection> destinations = new List<Connection>();
-            foreach(var semaphore in Semaphores) {
+            foreach(var semaphore in Semaphores ?? Array.Empty<Semaphore>()) {
                 if(semaphore?.Type == Semaphore.SemaphoreType.Auto) {
                     destinations.AddRange(Ctx.Deps.Interlocking.GetPossibleDestinations(semaphore, false, true, true));
                 }
