@@ -77,7 +77,8 @@ namespace Game.Railroad.Sensor {
             // means the list stays empty.
             if(SavedSensorConfiguration == null && !UsingAdvancedConfig) {
                 arrivalSensor.AdvancedConfiguration = new List<ArrivalSensor.AdvancedArrivalSensorConfig>();
-                if(DefaultPlatform != 0) {
+                if(DefaultPlatform != 0 && arrivalSensor.Station != null &&
+                   arrivalSensor.Station.Tracks.ContainsKey(DefaultPlatform)) {
                     arrivalSensor.AdvancedConfiguration.Add(new ArrivalSensor.AdvancedArrivalSensorConfig(true, true,
                                                                 arrivalSensor.Station.Tracks[DefaultPlatform]));
                 }
