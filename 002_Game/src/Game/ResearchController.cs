@@ -684,7 +684,7 @@ namespace Game {
 
         public bool CanResearch(Research research) {
             ResearchItem itemToCheck = GetNotResearchedItem(research);
-            return CanResearch(itemToCheck);
+            return itemToCheck != null && CanResearch(itemToCheck);
         }
 
         public bool CanResearch(ResearchItem item) {
