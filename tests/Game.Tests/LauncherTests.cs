@@ -68,6 +68,19 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void ReturningPlayerWithAnOldStyleSaveStartsPrague()
+        {
+            // A returning player's folder: played and saved on quit, the save renamed to the old name without the level uuid.
+            string data = NewData();
+            string save = MenuTests.QuitAnswering("yes", data).Saves.Single(s => s.EndsWith(".mp.lz4"));
+            File.Move(Path.Combine(data, "saves", save), Path.Combine(data, "saves", save.Substring(save.IndexOf('_') + 1)));
+            // The start looks up the latest save, finds no map for it and falls back to prague, loaded.
+            var (exit, log) = StartIn(data);
+            Assert.Contains("mode Play, level loaded: True, level: prague; 0 exceptions logged.", Last(log));
+            Assert.Equal(0, exit);
+        }
+
+        [Fact]
         public void J23_ModIsLoadedUnlessDisabled()
         {
             Assert.Contains(DefaultStart.Value.Log, l => l.StartsWith("Loaded MOD: EndlessHints"));

@@ -32,9 +32,9 @@ namespace Game.Tests
 
         // The built Launcher on a fresh data folder with the player below at the keys: Continue, play, then Quit in the
         // menu answered as given. The frames are capped: only quitting ends the program before them.
-        private static (int Exit, string[] Log, string[] Saves) QuitAnswering(string answer)
+        internal static (int Exit, string[] Log, string[] Saves) QuitAnswering(string answer, string data = null)
         {
-            string data = Path.Combine(Path.GetTempPath(), "railroute-quit-" + Guid.NewGuid().ToString("N"));
+            data ??= Path.Combine(Path.GetTempPath(), "railroute-quit-" + Guid.NewGuid().ToString("N"));
             ProcessStartInfo info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
             foreach (string arg in new[] { typeof(Launcher.Program).Assembly.Location, "--data", data, "--frames", "3000" })
             {

@@ -96,6 +96,11 @@ namespace Game
         /// </summary>
         private StorageController.SaveFile firstSaveToLoad;
 
+        /// <summary>
+        /// Whether the first level should be opened in the editor, as requested by arguments.
+        /// </summary>
+        private bool editFirstLevel;
+
         private string[] commandLineArgs;
 
         private void Awake()
@@ -291,9 +296,9 @@ namespace Game
                         break;
                 }
             }
-            else if (firstLevelToLoad.Editable)
+            else if (firstLevelToLoad.Editable || editFirstLevel)
             {
-                yield return EditLevelCoroutine(firstLevelToLoad, startSettings, false);
+                yield return EditLevelCoroutine(firstLevelToLoad, startSettings, editFirstLevel);
             }
             else
             {
@@ -309,6 +314,7 @@ namespace Game
             // the deleted map.
             firstLevelToLoad = null;
             firstSaveToLoad = null;
+            editFirstLevel = false;
 
             startSettings = new DefaultSettings();
 
@@ -339,7 +345,7 @@ namespace Game
             ).FirstOrDefault();
             // For saves whose level uuid is 10 characters long, give the Steam fetch up to 15
             // seconds. After that the lookup below runs anyway and may not find the map.
-            if (latestSave?.LevelUuid.Length == 10)
+            if (latestSave?.LevelUuid?.Length == 10)
             {
                 yield return new WaitUntilWithTimeout(() => Ctx.Deps.UgcStorageController.IsFetchFinished(Storage.Steam), 15f);
                 if (!Ctx.Deps.UgcStorageController.IsFetchFinished(Storage.Steam))
@@ -445,8 +451,8 @@ namespace Game
 
             if (editor)
             {
-                // Starts the editor right away. firstLevelToLoad is still set for the caller.
-                EditLevel(levelDefinition, null);
+                // The caller opens firstLevelToLoad in the editor.
+                editFirstLevel = true;
             }
             else if (save != null)
             {
