@@ -267,7 +267,7 @@ namespace Game.Schedule
         public StationVisit Clone()
         {
             return new StationVisit(From, To, Station, Platform, NonStop, Terminus, Departed, Exited)
-                {RoutingRole = RoutingRole};
+                {RoutingRole = RoutingRole, MinimalDuration = MinimalDuration, RelativeTimes = RelativeTimes};
             // Since TimeSpans are immutable, no need to deep copy
         }
 
