@@ -244,10 +244,8 @@ namespace Game.Score
             if (CurrentCycleBalance?.Cycle > 0)
             {
                 CycleBalancesHistory.Add(CurrentCycleBalance);
-                // This lookup assumes the history holds exactly one balance per cycle, starting at
-                // cycle 1. Under that rule, the balance just added for cycle N sits at index N-1.
-                // For cycle 3 the index is 2.
-                var prevCycleIndex = CurrentCycleBalance.Cycle - 1;
+                // The balance just added sits at the last index of the history.
+                var prevCycleIndex = CycleBalancesHistory.Count - 1;
                 if (CycleBalancesHistory[prevCycleIndex].OperationalTurnover >= 100000)
                     Ctx.Deps.AchievementController.UnlockAchievement(AchievementController.AchievementIdentifier.EndlessOperationalTurnover100K);
                 if (CycleBalancesHistory[prevCycleIndex].ScorePoints >= 100)
