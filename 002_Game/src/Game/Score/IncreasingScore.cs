@@ -1121,13 +1121,14 @@ namespace Game.Score
                         if (!leaderboard.HasValue)
                         {
                             Debug.Log("Leaderboard not returned for " + levelDefinition.Uuid);
-                            return;
                         }
-
-                        Debug.Log("Leaderboard found " + leaderboard.Value.Name);
-                        submitScoreToLeaderboardResult =
-                            await Deps.SteamController.SubmitEndlessScore(leaderboard.Value, score, greenTraffic,
-                                redTraffic);
+                        else
+                        {
+                            Debug.Log("Leaderboard found " + leaderboard.Value.Name);
+                            submitScoreToLeaderboardResult =
+                                await Deps.SteamController.SubmitEndlessScore(leaderboard.Value, score, greenTraffic,
+                                    redTraffic);
+                        }
                     }
 
                     // The local score is saved even when leaderboard submission is turned off in
@@ -1188,8 +1189,8 @@ namespace Game.Score
         }
 
         /// <summary>
-        /// The age is stamped when loading starts, not when it ends. After a timeout Result is read
-        /// on an unfinished task and blocks.
+        /// The age is stamped when loading starts, not when it ends. After a timeout no leaderboard
+        /// is taken from the unfinished task.
         /// </summary>
         private async Task LoadLeaderboard(LevelDefinition levelDefinition, string discriminator)
         {
@@ -1207,7 +1208,9 @@ namespace Game.Score
                 }
             }
 
-            loadedLeaderboard = leaderboardLoadingOperation?.Result;
+            loadedLeaderboard = leaderboardLoadingOperation is { Status: TaskStatus.RanToCompletion }
+                ? leaderboardLoadingOperation.Result
+                : null;
             leaderboardLoadingOperation = null;
             if (!loadedLeaderboard.HasValue)
             {

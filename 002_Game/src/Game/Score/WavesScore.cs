@@ -135,7 +135,7 @@ namespace Game.Score {
         
         /// <summary>
         /// Leaderboard upload is skipped when submission is disabled, but the local score and
-        /// finished flag are always saved. A missing leaderboard returns early and skips both.
+        /// finished flag are always saved, also when no leaderboard is returned.
         /// </summary>
         public async Task<LeaderboardUpdate?> SubmitScore(LevelDefinition levelDefinition, string discriminator) {
             LeaderboardUpdate? result = null;
@@ -143,12 +143,11 @@ namespace Game.Score {
                 Leaderboard? leaderboard = await Deps.SteamController.GetLeaderboard(levelDefinition, discriminator);
                 if (!leaderboard.HasValue) {
                     Debug.Log("Leaderboard not returned for " + levelDefinition.Uuid);
-                    return null;
+                } else {
+                    Debug.Log("Leaderboard found " + leaderboard.Value.Name);
+                    
+                    result = await Deps.SteamController.SubmitRushHourScore(leaderboard.Value, Score, currentGameWavesDuration);
                 }
-
-                Debug.Log("Leaderboard found " + leaderboard.Value.Name);
-                
-                result = await Deps.SteamController.SubmitRushHourScore(leaderboard.Value, Score, currentGameWavesDuration);
             }
             Deps.GameControllers.IncreasingScore.SubmitLocalScore(levelDefinition, discriminator, Score, currentGameWavesDuration);
             Deps.StorageController.FlagFinished(levelDefinition, discriminator);
