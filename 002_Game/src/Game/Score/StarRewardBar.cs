@@ -67,6 +67,11 @@ namespace Game.Score {
         private bool star2Achieved = false;
         private bool star3Achieved = false;
 
+        /// <summary>
+        /// Score shown in the value text, which can exceed the slider maximum.
+        /// </summary>
+        private int shownValue = 0;
+
         private Color notAchievedTextColor;
         private Color achievedTextColor;
         private Color notAchievedBackgroundColor;
@@ -158,6 +163,7 @@ namespace Game.Score {
             //Set bar to previous value
             progressionSlider.value = previousValue;
             currentValueText.text = currentValueTextShadow.text = previousValue.ToString();
+            shownValue = previousValue;
             // Sets the star state directly, with no animation, so the bar matches the previous
             // value before any animation runs.
             SetStarState(0, previousValue >= star1Threshold);
@@ -224,7 +230,7 @@ namespace Game.Score {
         {
             // Completing the old sequence snaps it to its end state and fires its callbacks, so
             // the stop sound and star reveals still run before the sequence is replaced.
-            barAnimation?.Complete();
+            barAnimation?.Complete(true);
 
             barAnimation = DOTween.Sequence()
                 .PrependCallback(() =>
@@ -242,6 +248,7 @@ namespace Game.Score {
                 });
 
             currentValueText.text = currentValueTextShadow.text = currentValue.ToString();
+            shownValue = currentValue;
 
             // Star flags are updated before the animation plays. Only stars that move from not
             // reached to reached are animated. Stars lost on a lower value are not reset here.
@@ -357,7 +364,7 @@ namespace Game.Score {
 
             // Passes 0 again when maxZero is set, so Initialize still takes the zero-threshold
             // branch. Previous and current values are equal, so the slider does not move.
-            Initialize((int)progressionSlider.value, (int)progressionSlider.value, star1Threshold, star2Threshold, maxZero ? 0 : star3Threshold, true);
+            Initialize(shownValue, shownValue, star1Threshold, star2Threshold, maxZero ? 0 : star3Threshold, true);
         }
     }
 }

@@ -147,7 +147,7 @@ namespace Game.TransportDemand
             // Completing the running sequence first snaps the slider to its last target, so the
             // new tween starts from a settled value and its OnKill clears the field before it is
             // reassigned below.
-            barAnimation?.Complete();
+            barAnimation?.Complete(true);
 
             //prebuild tween - stops sound if kill with complete is called
             barAnimation = DOTween.Sequence()
