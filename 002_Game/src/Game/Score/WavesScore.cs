@@ -228,7 +228,7 @@ namespace Game.Score {
 
         public TimeSpan? MaxWaveDuration(params IncreasingScore.BenchmarkDomain[] domains) {
             // Max over an empty sequence of nullable values returns null rather than throwing.
-            return domains.SelectMany(WavesDurations).Max();
+            return domains.SelectMany(domain => WavesDurations(domain) ?? new List<TimeSpan>()).Select(duration => (TimeSpan?) duration).Max();
         }
 
         public void Clear() {
