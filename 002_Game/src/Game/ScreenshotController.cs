@@ -70,7 +70,6 @@ namespace Game
             RenderTexture.active = null;
             rt.Release();
             Destroy(rt);
-            Destroy(screenShot);
             currentCamera.targetTexture = null;
 
             return sprite;
