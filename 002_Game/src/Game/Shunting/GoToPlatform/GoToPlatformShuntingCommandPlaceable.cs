@@ -122,6 +122,7 @@ namespace Game.Shunting.GoToPlatform
             {
                 var trackHighlight = new TrackPathPlaceable(new List<Node>() { platform.Connection.PlatformConnection }, 70, 10f);
                 highlightedTracks.Add(trackHighlight);
+                Ctx.Deps.PlaceableController.PlaceCoroutine(trackHighlight, PlacingPosition);
             }
             else
             {
