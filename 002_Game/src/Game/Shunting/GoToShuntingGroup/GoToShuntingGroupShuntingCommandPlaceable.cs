@@ -72,9 +72,10 @@ namespace Game.Shunting.GoToShuntingGroup
         public override void OnHighlight()
         {
             base.OnHighlight();
-            // This cast assumes the visualized point is a ShuntingTrack; a coach yard entry or a
-            // null point would throw here when highlighted.
-            var shuntingGroup = ((ShuntingTrack)visualizedOn).ShuntingGroup;
+            // Only a ShuntingTrack point names a group to highlight; a coach yard entry or a
+            // null point highlights no tracks.
+            if (visualizedOn is not ShuntingTrack visualizedTrack) return;
+            var shuntingGroup = visualizedTrack.ShuntingGroup;
             foreach (var path in Ctx.Deps.Interlocking.GetPossiblePaths(ExecutedOn, false))
             {
                 if (path.Destination is not Track track)
