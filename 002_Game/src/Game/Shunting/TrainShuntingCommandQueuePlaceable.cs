@@ -38,8 +38,7 @@ namespace Game.Shunting
             if (currentlyExecutedCommandPlaceable != null)
             {
                 currentlyExecutedCommandPlaceable.InLinearQueueView = true;
-                CommandPlaceables.Add(
-                    currentlyExecutedCommandPlaceable);
+                CurrentlyExecutedPlaceable = currentlyExecutedCommandPlaceable;
             }
             foreach (var queuedCommandPlaceables in shuntingCommandPlaceableFactory.QueuedPlaceables(train.ActingSignalAhead, train))
             {
