@@ -231,17 +231,17 @@ namespace Game.Steam
             Utils.StopwatchUtils.Restart($"{nameof(FetchHypotheticalRank)}.{nameof(Leaderboard.GetScoresAsync)}({linearSearchStart})");
             // One request fetches the whole remaining window between the brackets. The first entry
             // scoring below checkedScore is the rank the player would take.
-            LeaderboardEntry[] linearSearchResult = await leaderboard.GetScoresAsync(bottomRankEntry.GlobalRank - topRankEntry.GlobalRank, topRankEntry.GlobalRank);
+            LeaderboardEntry[] linearSearchResult = await leaderboard.GetScoresAsync(bottomRankEntry.GlobalRank - topRankEntry.GlobalRank, topRankEntry.GlobalRank) ?? Array.Empty<LeaderboardEntry>();
 
             LeaderboardEntry? rankEntry = linearSearchResult.FirstOrDefault(score => score.Score < checkedScore);
             Utils.StopwatchUtils.Stop($"{nameof(FetchHypotheticalRank)}.{nameof(Leaderboard.GetScoresAsync)}({linearSearchStart})");
             // back to the main thread
             await new WaitForUpdate();
             // When no entry in the window scores lower, or the rank is unset, the result falls
-            // back to the entry count, the same as the zero-score case.
+            // back to the bottom bracket's rank.
             if (rankEntry == null || rankEntry.Value.GlobalRank == 0)
             {
-                return leaderboard.EntryCount;
+                return bottomRankEntry.GlobalRank;
             }
 
             Utils.StopwatchUtils.Stop(nameof(FetchHypotheticalRank));
