@@ -224,16 +224,15 @@ namespace Game.Story
 
         public void MainMenuClicked()
         {
-            // The callback is appended to the shared hide sequence and never removed, so each
-            // click adds one more callback that runs on every later hide, including a plain Hide.
-            hideSequence.AppendCallback(() => { Ctx.Deps.MenuController.ShowMainMenu(); }).Restart();
+            // The completion callback clears itself when it runs, so it fires only for this hide.
+            hideSequence.OnComplete(() => { hideSequence.OnComplete(null); Ctx.Deps.MenuController.ShowMainMenu(); }).Restart();
         }
 
         public void RestartClicked()
         {
-            // Like MainMenuClicked, this permanently appends a callback to the reused hide
+            // Like MainMenuClicked, this sets a one-time completion callback on the reused hide
             // sequence before restarting it.
-            hideSequence.AppendCallback(Ctx.Deps.GameController.RestartLevel).Restart();
+            hideSequence.OnComplete(() => { hideSequence.OnComplete(null); Ctx.Deps.GameController.RestartLevel(); }).Restart();
         }
     }
 
@@ -413,8 +412,9 @@ namespace Game.Story
         {
             // The callback is added after the base.Hide callback, so the modal is already hidden
             // when the save starts, and the main menu opens only once the save reports back.
-            hideSequence.AppendCallback(() =>
+            hideSequence.OnComplete(() =>
             {
+                hideSequence.OnComplete(null);
                 Ctx.Deps.GameController.SaveGameAndWait(s => 
                     Ctx.Deps.MenuController.ShowMainMenu());
             }).Restart();
@@ -424,10 +424,12 @@ namespace Game.Story
         {
             // The level restarts only after the save callback fires, so the restart never races
             // the save.
-            hideSequence.AppendCallback(() =>
+            hideSequence.OnComplete(() =>
+            {
+                hideSequence.OnComplete(null);
                 Ctx.Deps.GameController.SaveGameAndWait(s =>
-                    Ctx.Deps.GameController.RestartLevel())
-            ).Restart();
+                    Ctx.Deps.GameController.RestartLevel());
+            }).Restart();
         }
     }
 
