@@ -14,6 +14,7 @@ public class AfterTryWocModeChapter : TriggerBasedChapter<object>
     public bool HasPlayedWocMode = false;
     private bool backNarrationWasPlayed = false;
     private bool jozicBackNarrationWasPlayed = false;
+    private bool jozicTimerWasReset = false;
 
     public override bool ShouldActivate => true;
 
@@ -85,8 +86,13 @@ public class AfterTryWocModeChapter : TriggerBasedChapter<object>
 
     private void PlayJozicNarrationAfterTime()
     {
-        // The timer is reset on every call before its finished state is checked.
-        trigger.ResetTimer();
+        // The timer is reset and started on the first call only, before its finished state is checked.
+        if (!jozicTimerWasReset)
+        {
+            trigger.ResetTimer();
+            trigger.ResumeTimer();
+            jozicTimerWasReset = true;
+        }
         if (trigger.Timer.FinishedWaitingTime)
         {
             jozicBackNarrationWasPlayed = true;
