@@ -39,7 +39,7 @@ namespace Game.Story.Tutorial.EventBasedChapters
             // On load before a choice is made, the last dialog is shown again from its saved keys.
             // Right after activation those keys can still be null, because OnActivate only starts
             // the narration.
-            if (!hasOfferFinished) {
+            if (!hasOfferFinished && dialogDescriptionKey != null) {
                 ShowDialog(dialogDescriptionKey, dialogButton1Text, dialogButton2Text);
             }
         }            
