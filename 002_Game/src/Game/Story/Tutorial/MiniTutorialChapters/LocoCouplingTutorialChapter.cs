@@ -147,18 +147,18 @@ namespace Game.Story.Tutorial.MiniTutorialChapters
                 .Create(shuntingSensor, new GoToSignalShuntingCommand(goToSignal1Signal), 1, false,
                     "task_add_turn_around_commands", "subtask_add_go_to_signal_command");
             Ctx.Deps.GameControllers.TasksController.AddTask(turnAroundCommands);
-            // Each subtask is inserted at position 0, so after all four inserts the subtask order
-            // is index 5, 4, 3, 2, then the task's own index 1 command.
-            turnAroundCommands.InsertSubTask(0, new AddShuntingSensorCommandSubTask<ReverseShuntingCommand>
+            // Create adds three subtasks (open the view, edit the queue, the index 1 command); each
+            // insert follows the previous one, so the commands run index 1, 2, 3, 4, 5.
+            turnAroundCommands.InsertSubTask(3, new AddShuntingSensorCommandSubTask<ReverseShuntingCommand>
             (shuntingSensor, new ReverseShuntingCommand(), 2, false,
                 "subtask_add_reverse_command"));
-            turnAroundCommands.InsertSubTask(0, new AddShuntingSensorCommandSubTask<GoToSignalShuntingCommand>
+            turnAroundCommands.InsertSubTask(4, new AddShuntingSensorCommandSubTask<GoToSignalShuntingCommand>
             (shuntingSensor, new GoToSignalShuntingCommand(goToSignal2Signal), 3, false,
                 "subtask_add_go_to_signal_command"));
-            turnAroundCommands.InsertSubTask(0, new AddShuntingSensorCommandSubTask<GoToSignalShuntingCommand>
+            turnAroundCommands.InsertSubTask(5, new AddShuntingSensorCommandSubTask<GoToSignalShuntingCommand>
             (shuntingSensor, new GoToSignalShuntingCommand(goToSignal3Signal), 4, false,
                 "subtask_add_go_to_signal_command"));
-            turnAroundCommands.InsertSubTask(0, new AddShuntingSensorCommandSubTask<ReverseShuntingCommand>
+            turnAroundCommands.InsertSubTask(6, new AddShuntingSensorCommandSubTask<ReverseShuntingCommand>
             (shuntingSensor, new ReverseShuntingCommand(), 5, false,
                 "subtask_add_reverse_command"));
             // Only the attach command passes true for the flag; the others pass false.
