@@ -278,9 +278,8 @@ namespace Game.Story.Tutorial.MiniTutorialChapters {
             base.OnDestroy();
             
             Ctx.Deps.EventManager.TaskFulfilled -= OnTaskFulfilled;
-            // This subscribes again rather than unsubscribing, so the TrainPassedPoint handler
-            // stays registered after the chapter is destroyed.
-            Ctx.Deps.EventManager.StartListening(Ctx.Deps.EventManager.TrainPassedPoint, OnOccupiedSegmentEntered);
+            // The TrainPassedPoint handler is removed so it does not outlive the chapter.
+            Ctx.Deps.EventManager.StopListening(Ctx.Deps.EventManager.TrainPassedPoint, OnOccupiedSegmentEntered);
         }
 
         public override SavedChapterState GetSavedState() {
