@@ -293,7 +293,7 @@ namespace Game.Story.Tutorial.MiniTutorialChapters
         {
             base.OnDestroy();
             Ctx.Deps.EventManager.TaskFulfilled -= OnTaskFulfilled;
-            Ctx.Deps.EventManager.StartListening(
+            Ctx.Deps.EventManager.StopListening(
                 Ctx.Deps.EventManager.TrainPassedPoint, OnOccupiedSegmentEntered);
         }
 
