@@ -175,11 +175,11 @@
                 if (Ctx.Deps.TrainRepository.Trains.Count(trains => trains.OnBoard && !trains.FinishedSchedule) > 0)
                 {
 
-                    // All() short-circuits on the first inactive or non-occupied track; the
-                    // station is recorded only when a track passes the check.
+                    // All() passes inactive tracks and short-circuits on the first active non-occupied
+                    // track; the station is recorded only when a track passes the check.
                     shouldActivate = station.Tracks.Values.All(track =>
                     {
-                        if (track.Active && track.AllocationState == Node.State.Occupied)
+                        if (!track.Active || track.AllocationState == Node.State.Occupied)
                         {
                             stationRunOutOfPlatforms = station;
                             return true;
@@ -202,7 +202,7 @@
                 // A station with no tracks passes All() and leaves the recorded station unchanged.
                 shouldActivate = station.WaitingTrains.Count > 0 && station.Tracks.Values.All(track =>
                 {
-                    if (track.Active && track.AllocationState == Node.State.Occupied)
+                    if (!track.Active || track.AllocationState == Node.State.Occupied)
                     {
                         stationRunOutOfPlatforms = station;
                         return true;
