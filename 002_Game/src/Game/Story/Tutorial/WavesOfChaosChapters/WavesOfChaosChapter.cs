@@ -129,6 +129,7 @@ namespace Game.Story.Tutorial.WavesOfChaosChapters {
 				.FirstOrDefault();
 			// Finishes without the auto-signal task instead of failing the chapter.
 			if (signal == null) {
+				this.hasToFinishWithoutTasks = true;
 				OnFinish();
 				return;
 			}
