@@ -168,12 +168,18 @@ namespace Game.Tasks.SubTasks
 
             public override SubTask Load()
             {
-                // On load, a station that resolves selects station mode; otherwise the saved
-                // contract, which may be null, is used.
+                // On load, a station that resolves selects station mode and keeps any contract it
+                // had already picked up; otherwise the saved contract, which may be null, is used.
                 var station = this.station?.Load();
+                var savedContract = contract?.Load();
                 var subTask = station != null
                     ? new AcceptContractSubTask(station, "contract_select", true, true, false, disableAcceptButtonIfSuspended)
-                    : new AcceptContractSubTask(contract?.Load(), "contract_select", true, true, false, disableAcceptButtonIfSuspended);
+                    : new AcceptContractSubTask(savedContract, "contract_select", true, true, false, disableAcceptButtonIfSuspended);
+                if (station != null && savedContract != null)
+                {
+                    subTask.contract = savedContract;
+                    Ctx.Deps.EventManager.ContractAccepted -= subTask.OnContractAccepted;
+                }
                 LoadBase(subTask);
                 return subTask;
             }
