@@ -44,8 +44,13 @@ namespace Game.Tasks.SubTasks
                     return null;
                 }
 
-                // Found once and cached; entries created later are not picked up.
+                // Found once and cached when not empty; entries created later are not picked up.
                 upcomingTrains ??= UnityEngine.Object.FindObjectsOfType<UpcomingTrain>();
+                if (!upcomingTrains.Any())
+                {
+                    upcomingTrains = null;
+                    return null;
+                }
                 // Min throws on an empty list, and First throws for a train with no scheduled
                 // visits.
                 TimeSpan firstUpcomingTrainTime = upcomingTrains.Min(u => u.Train.ScheduledVisits.First().From);
