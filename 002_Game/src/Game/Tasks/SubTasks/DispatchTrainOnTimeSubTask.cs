@@ -89,8 +89,7 @@ namespace Game.Tasks.SubTasks
             private readonly int totalCount;
             private readonly TimeSpan startTime;
             /// <summary>
-            /// Nullable so saves without this field can be told apart; waitForDeparture is not
-            /// written by the constructor, so it is null in saves made here.
+            /// Nullable so saves without this field can be told apart.
             /// </summary>
             private bool? waitForDeparture;
 
@@ -104,6 +103,7 @@ namespace Game.Tasks.SubTasks
                 this.ordinal = item.ordinal;
                 this.totalCount = item.totalCount;
                 this.startTime = item.startTime;
+                this.waitForDeparture = item.waitForDeparture;
             }
 
             public override SubTask Load()
