@@ -58,7 +58,7 @@ namespace Game.Tasks.SubTasks
 			// Both the panel content and its visibility have to match, because a hidden panel can
 			// still hold the last item it showed.
 			if (!Equals(Ctx.Deps.MenuController.SystemUpgradesMenu.SystemUpgradeContextPanelView.SystemUpgradeContextPanelModel?.ResearchItem,
-					GetResearchPanelItem()?.ShownUpgrade))
+					researchItem))
 			{
 				return SubTaskStatus.ToDo;
 			}
