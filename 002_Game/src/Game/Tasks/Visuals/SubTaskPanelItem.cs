@@ -240,6 +240,7 @@ namespace Game.Tasks.Visuals {
                         // If both board and UI targets are set, the UI highlight replaces the
                         // board one in the field.
                         if (Item.UiElementToTag != null && Item.UiElementToTag.activeInHierarchy) {
+                            ClearHighlighter();
                             highlighter = Ctx.Deps.HighlightController.Highlight(Item.UiElementToTag.RectTransform());
                         }
                     }
