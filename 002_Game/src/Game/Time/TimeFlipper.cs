@@ -53,6 +53,7 @@ namespace Game.Time
                 var singleFlip = FlipClockToTarget(customStartTime.Value, DigitFlipper.DigitAnimationStyle.SingleFlip,
                     false);
                 yield return new WaitUntil(() => singleFlip.IsCompleted);
+                shownTime = customStartTime.Value;
             }
             else
             {
