@@ -136,6 +136,7 @@ namespace Game.Time
             }
             else
             {
+                StopListeningForTimeControls();
                 ListenForTimeControls();
             }
         }
