@@ -58,18 +58,9 @@ namespace Game
                 var dllMain = Path.Combine(path, Path.GetFileName(path) + ".dll");
                 if (File.Exists(dllMain))
                 {
-                    Assembly assembly;
-                    try
-                    {
-                        assembly = Assembly.LoadFrom(dllMain);
-                    }
-                    catch (BadImageFormatException e)
-                    {
-                        Debug.LogWarning($"Skipping {dllMain}: not a valid managed assembly.");
-                        Debug.LogException(e);
-                        continue;
-                    }
-                    LoadGameMod(assembly);
+                    var assembly = LoadAssembly(dllMain);
+                    if (assembly != null)
+                        LoadGameMod(assembly);
                 }
                 else
                 {
@@ -78,22 +69,27 @@ namespace Game
                     var allDlls = Directory.GetFiles(path, "*.dll");
                     foreach (var file in allDlls)
                     {
-                        // LoadFrom throws on a file that is not a valid assembly; such a file is
-                        // logged and skipped so the rest of the loop still runs.
-                        Assembly assembly;
-                        try
-                        {
-                            assembly = Assembly.LoadFrom(file);
-                        }
-                        catch (BadImageFormatException e)
-                        {
-                            Debug.LogWarning($"Skipping {file}: not a valid managed assembly.");
-                            Debug.LogException(e);
-                            continue;
-                        }
-                        LoadGameMod(assembly);
+                        var assembly = LoadAssembly(file);
+                        if (assembly != null)
+                            LoadGameMod(assembly);
                     }
                 }
+            }
+        }
+
+        // LoadFrom throws on a file that is not a valid assembly; such a file is logged and
+        // skipped (null) so the rest of the mods still load.
+        private static Assembly LoadAssembly(string file)
+        {
+            try
+            {
+                return Assembly.LoadFrom(file);
+            }
+            catch (BadImageFormatException e)
+            {
+                Debug.LogWarning($"Skipping {file}: not a valid managed assembly.");
+                Debug.LogException(e);
+                return null;
             }
         }
 

@@ -70,12 +70,7 @@ namespace Game.Hud.InGame.ConfigurationPanel.Variants
             UpdateSettingsVisibility();
 
             // Push all callbacks.
-            Deps.EventManager.InterfaceConfigurationChanged -= Refresh;
-            Deps.EventManager.InterfaceConfigurationChanged += Refresh;
-            Deps.EventManager.BoardCleared -= UpdateSettingsVisibility;
-            Deps.EventManager.BoardCleared += UpdateSettingsVisibility;
-            Deps.EventManager.StopListening(Deps.EventManager.LevelStarted, OnLevelStarted);
-            Deps.EventManager.StartListening(Deps.EventManager.LevelStarted, OnLevelStarted);
+            PushCallbacks();
             
             // The lock label only reflects ownership at Init and is not refreshed if ownership
             // changes later.
@@ -83,16 +78,22 @@ namespace Game.Hud.InGame.ConfigurationPanel.Variants
             MusicMixerDlcLock.text = ownedMusicMixDlc ? "\uF3C1" : "\uF023";
         }
 
-        protected override void OnShow()
+        // Each callback is removed before it is added, so Init right after Show subscribes it once.
+        private void PushCallbacks()
         {
-            base.OnShow();
-
             Deps.EventManager.InterfaceConfigurationChanged -= Refresh;
             Deps.EventManager.InterfaceConfigurationChanged += Refresh;
             Deps.EventManager.BoardCleared -= UpdateSettingsVisibility;
             Deps.EventManager.BoardCleared += UpdateSettingsVisibility;
             Deps.EventManager.StopListening(Deps.EventManager.LevelStarted, OnLevelStarted);
             Deps.EventManager.StartListening(Deps.EventManager.LevelStarted, OnLevelStarted);
+        }
+
+        protected override void OnShow()
+        {
+            base.OnShow();
+
+            PushCallbacks();
             Refresh();
             UpdateSettingsVisibility();
             
