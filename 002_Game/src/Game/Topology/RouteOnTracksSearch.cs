@@ -173,14 +173,15 @@ namespace Game.Topology {
             // platform closes a segment.
             var currentPath = new List<Vector2>(destination.VisitedThrough.AllGridPoints);
             for (var current = destination.VisitedFrom; current != null; current = current.VisitedFrom) {
+                if (current.Point is Platform previousPlatform) {
+                    currentPath.Reverse();
+                    route.Add(new RouteSegment(null, previousPlatform, current.Distance, current.TravelTime, currentPath));
+                    currentPath = new List<Vector2>();
+                }
+
                 if (current.VisitedThrough != null) {
                     currentPath = BendingLine.JoinGridPoints(currentPath, current.VisitedThrough.AllGridPoints);
                 }
-
-                if (current.Point is not Platform previousPlatform) continue;
-                currentPath.Reverse();
-                route.Add(new RouteSegment(null, previousPlatform, current.Distance, current.TravelTime, currentPath));
-                currentPath = new List<Vector2>();
             }
             
             route.Reverse();
