@@ -85,7 +85,7 @@ namespace Game
             station.Tracks.Values.SelectMany(track => track.EndPoints)
                 .OfType<global::Game.Railroad.Semaphore>()
                 .SelectMany(semaphore => Deps.Interlocking.GetPossiblePaths(semaphore, false, true, true))
-                .ForEach(path => toDo.Add(new VisitedPath(path, null, new List<AutoBlock>(), 0f), 0));
+                .ForEach(path => toDo.Add(new VisitedPath(path, null, new List<AutoBlock>(), 0f), (int) (path.Length * 1000)));
             TopologyNode<Station> stationNode = StationsTopology.CreateNodeIfAbsent(station);
 
             while (!toDo.IsEmpty())
@@ -125,7 +125,7 @@ namespace Game
                     {
                         Deps.Interlocking.GetPossiblePaths(semaphore, false, true, true).ForEach(path => toDo.Add(
                             new VisitedPath(path, visitedPath, visitedPath.AutoBlocksEnRoute, visitedPath.DestinationDistance),
-                            (int) (visitedPath.DestinationDistance * 1000)));
+                            (int) ((visitedPath.DestinationDistance + path.Length) * 1000)));
                     }
                 }
             }
