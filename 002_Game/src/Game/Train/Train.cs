@@ -1620,6 +1620,7 @@ namespace Game.Train {
                 scheduledVisits.Remove(stationVisitToMove);
                 scheduledVisits.Insert(indexToMove + 1, stationVisitToMove);
             }
+            ScheduledVisitsUpdated();
         }
 
         /// <summary>
