@@ -91,9 +91,10 @@ namespace Game
         // The exception is trains that got an umm junction.
         if (train.BoardTrain == null)
           continue;
-        // Each train gets its own work item. Trains without a BoardTrain were skipped above, so
-        // the lambda always dereferences a non-null BoardTrain at the time it is queued.
-        backgroundThreadComputations.Add(() => { train.BoardTrain.RefreshOnBackgroundThread(); });
+        // Each train gets its own work item. Trains without a BoardTrain were skipped above, and
+        // the lambda uses the BoardTrain captured at the time it is queued.
+        BoardTrain boardTrain = train.BoardTrain;
+        backgroundThreadComputations.Add(() => { boardTrain.RefreshOnBackgroundThread(); });
       }
     }
 
