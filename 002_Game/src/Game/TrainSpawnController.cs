@@ -428,7 +428,7 @@ namespace Game
             public IEnumerable<Train.Train> RemoveWaitingByContract(Contract.Contract contract, Predicate<Train.Train> predicate)
             {
                 // A null predicate matches every train of the contract.
-                var trainsToRemove = Trains.Where(t => Equals(t.ContractLeg.Contract, contract) && predicate?.Invoke(t) != false).ToList();
+                var trainsToRemove = Trains.Where(t => Equals(t.ContractLeg?.Contract, contract) && predicate?.Invoke(t) != false).ToList();
                 Trains.RemoveAll(trainsToRemove.Contains);
                 trainsToRemove.ForEach(train =>
                 {
