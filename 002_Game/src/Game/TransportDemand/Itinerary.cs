@@ -111,7 +111,10 @@ namespace Game.TransportDemand {
                 var currentStation = current.Section.DisembarkAt.Station;
                 var lastArrival = current.Section.DisembarkAt.From;
 
-                if (ProcessDestination(current)) { return; }
+                if (ProcessDestination(current)) {
+                    ClearFilters();
+                    return;
+                }
 
                 if (current.Section.DisembarkAt.NonStop) { continue; }
 
@@ -151,8 +154,7 @@ namespace Game.TransportDemand {
                 }
             }
 
-            // Filters are made per station during the search and released here; an early return
-            // skips this, leaving them for the next run.
+            // Filters are made per station during the search and released once it ends.
             ClearFilters();
         }
 
