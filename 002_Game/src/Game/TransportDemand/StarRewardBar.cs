@@ -202,7 +202,7 @@ namespace Game.TransportDemand
         public void UpdateBar(int currentValue)
         {
             // Jumps any running sequence to its end before the new one replaces the reference.
-            barAnimation?.Complete();
+            barAnimation?.Complete(true);
 
             barAnimation = DOTween.Sequence().PrependCallback(() =>
 
