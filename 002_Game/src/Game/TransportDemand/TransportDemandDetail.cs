@@ -253,7 +253,7 @@ namespace Game.TransportDemand
 				{
 					atPlatformSection.SetActiveWithCheck(true); // Shows if the last travel is at an intermediate platform
 					verticalTravelLine.SetActiveWithCheck(true);
-					currentStation.SetStationVisit(transportDemandDetailPlaceable.TravelCurrentStationVisit);
+					if (transportDemandDetailPlaceable.TravelCurrentStationVisit is { } visit) currentStation.SetStationVisit(visit);
 					currentStationText.color = transportDemandDetailPlaceable.IntermediaryStationTextColor;
 				}
 

@@ -56,9 +56,9 @@ namespace Game.TransportDemand
         public Schedule.StationVisit TravelCurrentStationVisit =>
             TravelCurrentPlatform == null
                 ? null
-                : TravelCurrentPlatform.Station == CurrentTravel?.CurrentSection.Value.EmbarkAt.Station
-                    ? CurrentTravel?.CurrentSection.Value.EmbarkAt
-                    : CurrentTravel?.CurrentSection.Value.DisembarkAt;
+                : TravelCurrentPlatform.Station == CurrentTravel?.CurrentSection?.EmbarkAt.Station
+                    ? CurrentTravel?.CurrentSection?.EmbarkAt
+                    : CurrentTravel?.CurrentSection?.DisembarkAt;
 
         /// <summary>
         /// This is true only while no section has been completed, so a passenger who returns to the
