@@ -499,7 +499,7 @@ public class MenuController : AbstractController
         Deps.OverlayController.HideBlurOverlay();
         Deps.IllustrationController.ResumeIllustration();
         Deps.NarrationController.ResumePlaying();
-        Deps.SteamController?.PausePlaytimeTracking();
+        Deps.SteamController?.ResumePlaytimeTracking();
         Deps.EventManager.TriggerMainMenuVisibilityChanged(MainMenuShown);
         Deps.GameController.StateMayDifferFromSaved = true;
     }

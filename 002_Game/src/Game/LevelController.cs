@@ -638,6 +638,7 @@ namespace Game
             // The level script gets a chance to clean up before the reference is dropped; both may
             // be null.
             CurrentLevel?.LevelScript?.BeforeLevelCleared();
+            Deps.SteamController?.StopPlaytimeTracking();
             CurrentLevel = null;
         }
 
