@@ -60,9 +60,11 @@ namespace Mods.MusicPlayer
 
         public void Play()
         {
-            if (Paused)
+            // Stop keeps the paused flag but drops the track; then there is nothing to resume.
+            if (Paused && Playing)
             {
                 Context.Ctx.Deps.MusicController.ResumeMusic();
+                return;
             }
             Context.Ctx.Deps.MusicController.PlayByName(Context.Ctx.Deps.MusicController.GetRandomTrackName(), 0);
         }
