@@ -39,6 +39,7 @@ public class AcceptContractCommand : AbstractCommand
         Contract = reader.ReadContractReference();
         prototypeUuids = reader.ReadArray<string>();
         schedule = [];
+        if (Contract == null) return;
         foreach (var leg in Contract.Legs)
         {
             schedule.Add(reader.ReadSavedStationVisits().Select(v => v.Load()).ToList());
