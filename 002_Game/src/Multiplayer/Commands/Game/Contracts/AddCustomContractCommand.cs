@@ -45,12 +45,12 @@ public class AddCustomContractCommand : AbstractCommand
     {
         // Slot must lie in 0..Contracts.Count-1; with three slots, Slot 3 is rejected here before
         // the indexer below is reached.
-        if (Office != null && (Slot < 0 || Slot >= Office.Contracts.Count()))
+        if (Office == null || Slot < 0 || Slot >= Office.Contracts.Count())
         {
             return false;
         }
         // The target slot must be empty.
-        return Office?.Contracts[Slot] == null;
+        return Office.Contracts[Slot] == null;
     }
 
     public override void Run()
