@@ -47,14 +47,14 @@ public class AddVisitCommand : AbstractCommand
             // The received visit is a copy, so it is matched back to the leg's own visit by
             // station, From and To; no match or several matches leave After null, which takes the
             // first-visit path.
-            After = ContractLeg.Schedule.SingleOrDefault(v => v.Station.Equals(After.Station) && v.From.Equals(After.From) && v.To.Equals(After.To));
+            After = ContractLeg?.Schedule.SingleOrDefault(v => v.Station.Equals(After.Station) && v.From.Equals(After.From) && v.To.Equals(After.To));
         }
         AddedStation = reader.ReadStation();
     }
 
     public override bool Validate()
     {
-        return AddedStation != null;
+        return ContractLeg != null && AddedStation != null;
     }
 
     public override void Run()

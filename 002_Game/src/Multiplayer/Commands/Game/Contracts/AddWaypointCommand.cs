@@ -34,7 +34,7 @@ public class AddWaypointCommand : AbstractCommand
         After = reader.ReadSavedStationVisits().First().Load();
         // The deserialized copy is swapped for the leg's own matching visit; Validate rejects the
         // command when none matches.
-        After = ContractLeg.Schedule.SingleOrDefault(v => v.Station.Equals(After.Station) && v.From.Equals(After.From) && v.To.Equals(After.To));
+        After = ContractLeg?.Schedule.SingleOrDefault(v => v.Station.Equals(After.Station) && v.From.Equals(After.From) && v.To.Equals(After.To));
         AddedWaypoint = reader.ReadStation();
     }
 

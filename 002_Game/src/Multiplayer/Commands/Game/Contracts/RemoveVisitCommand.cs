@@ -30,7 +30,7 @@ public class RemoveVisitCommand : AbstractCommand
         // knowing index (station is checked for security)
         get
         {
-            if (waypointIndex < 0 || waypointIndex >= ContractLeg.Schedule.Count ||
+            if (ContractLeg == null || waypointIndex < 0 || waypointIndex >= ContractLeg.Schedule.Count ||
                 ContractLeg.Schedule[waypointIndex].Station != station)
             {
                 return null;

@@ -22,7 +22,7 @@ namespace Multiplayer.Commands.Game.Contracts
         private Station station;
         public StationVisit Waypoint
         {
-            get => waypointIndex >= 0 && waypointIndex < ContractLeg.Schedule.Count &&
+            get => ContractLeg != null && waypointIndex >= 0 && waypointIndex < ContractLeg.Schedule.Count &&
                    ContractLeg.Schedule[waypointIndex].Station == station ? ContractLeg.Schedule[waypointIndex] : null;
             set
             {
