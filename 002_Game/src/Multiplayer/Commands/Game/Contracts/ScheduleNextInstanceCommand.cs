@@ -51,7 +51,7 @@ namespace Multiplayer.Commands.Game.Contracts
             }
         }
 
-        public override bool Validate() => Contract?.Status is not ContractStatus.REJECTED;
+        public override bool Validate() => Contract != null && Contract.Status is not ContractStatus.REJECTED;
 
         public override void Run()
         {
