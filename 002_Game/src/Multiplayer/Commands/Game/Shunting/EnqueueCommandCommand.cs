@@ -25,6 +25,11 @@ namespace Multiplayer.Commands.Game.Shunting
             ShuntingCommand = reader.ReadShuntingCommand();
         }
 
+        public override bool Validate()
+        {
+            return Train != null;
+        }
+
         public override void Run()
         {
             var shuntingQueueEditor = Ctx.Deps.FocusViewController.GetView<TrainShuntingQueueFocusView>();

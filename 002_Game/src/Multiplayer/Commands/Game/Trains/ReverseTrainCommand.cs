@@ -26,8 +26,10 @@ namespace Multiplayer.Commands.Game.Trains
             State = reader.ReadBool();
         }
 
+        public override bool Validate() => Train != null;
+
         /// <summary>
-        /// Runs with no check, so the train must resolve on every peer.
+        /// Validate has checked that the train resolved on this peer.
         /// </summary>
         public override void Run()
         {
@@ -36,7 +38,7 @@ namespace Multiplayer.Commands.Game.Trains
 
         public override string ToString()
         {
-            return $"{nameof(ReverseTrainCommand)} train={Train.ReportingNumber} state={State}";
+            return $"{nameof(ReverseTrainCommand)} train={Train?.ReportingNumber} state={State}";
         }
     }
 }

@@ -23,8 +23,10 @@ namespace Multiplayer.Commands.Game.Trains
             Train = reader.ReadTrain();
         }
 
+        public override bool Validate() => Train != null;
+
         /// <summary>
-        /// No check is made, so the train must exist wherever this runs.
+        /// Validate has checked that the train resolved on this peer.
         /// </summary>
         public override void Run()
         {
@@ -33,7 +35,7 @@ namespace Multiplayer.Commands.Game.Trains
 
         public override string ToString()
         {
-            return $"{nameof(StartTrainCommand)} train={Train.ReportingNumber}";
+            return $"{nameof(StartTrainCommand)} train={Train?.ReportingNumber}";
         }
     }
 }

@@ -24,6 +24,8 @@ namespace Multiplayer.Commands.Game.Trains
             Train = reader.ReadTrain();
         }
 
+        public override bool Validate() => Train != null;
+
         public override void Run()
         {
             var previousStopReasons = Train.StopReasons.ToHashSet();
@@ -39,7 +41,7 @@ namespace Multiplayer.Commands.Game.Trains
 
         public override string ToString()
         {
-            return $"{nameof(StopTrainCommand)} train={Train.ReportingNumber}";
+            return $"{nameof(StopTrainCommand)} train={Train?.ReportingNumber}";
         }
     }
 }
