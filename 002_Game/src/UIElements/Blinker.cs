@@ -80,7 +80,6 @@ namespace UIElements
         public void EnsureBlinking(Color highlightColor)
         {
             if (isBlinking) return;
-            defaultColor = TargetGraphic.color;
             this.highlightColor = highlightColor;
             EnsureBlinking();
         }
@@ -89,14 +88,14 @@ namespace UIElements
         {
             // StartCoroutine cannot run on an inactive object, so the call is skipped when the
             // object is inactive.
-            if (isBlinking || !gameObject.activeSelf) return;
+            if (isBlinking || !gameObject.activeInHierarchy) return;
 
             StopAllCoroutines();
 
             // Captured before blinking starts so EnsureNotBlinking can restore it. Calling this
             // again while the highlight colour is showing would capture the highlight as the
             // default.
-            defaultColor = TargetGraphic.color;
+            if (TargetGraphic != null) defaultColor = TargetGraphic.color;
             // A legacy Colorable takes precedence over TargetGraphic when both are set.
             if (Colorable != null)
             {
