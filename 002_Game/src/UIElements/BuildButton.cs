@@ -248,6 +248,11 @@ namespace UIElements
         protected override void OnDisable()
         {
             base.OnDisable();
+
+            // A pointer exit may never arrive once the button is disabled or destroyed.
+            if (Application.isPlaying)
+                Deps.InputActions.GameControls.BuildButtonShortcuts.performed -= BuildButtonShortcutPressed;
+            shortcutJustBounded = false;
         }
 
         public void UpdateButtonVisibility()
