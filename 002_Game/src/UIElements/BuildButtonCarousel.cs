@@ -214,7 +214,7 @@ namespace UIElements
                 {
                     nonConstructionMenuItemSelected = true;
                 }
-                else
+                else if (selectedButton != null)
                 {
                     nonConstructionMenuItemSelected = false;
                     selectedButton.Highlight();
@@ -235,19 +235,21 @@ namespace UIElements
                 if (inLastSelectedMode)
                 {
                     itemIndicator.HideItemName = true;
-                    if (lastSelected != null)
+                    BuildButton lastSelectedButton = lastSelected != null ? GetButtonFor(lastSelected) : null;
+                    if (lastSelectedButton != null)
                     {
-                        // lastSelected is only set together with selectedButtonIndex, so the index
-                        // is valid while the shown set is unchanged.
-                        ShownButtons[selectedButtonIndex].ShowAsLastSelected = true;
+                        // The button is looked up by item, since the shown set can change without
+                        // a rebuild.
+                        lastSelectedButton.ShowAsLastSelected = true;
                     }
                 }
                 else
                 {
                     itemIndicator.HideItemName = false;
-                    if (lastSelected != null)
+                    BuildButton lastSelectedButton = lastSelected != null ? GetButtonFor(lastSelected) : null;
+                    if (lastSelectedButton != null)
                     {
-                        ShownButtons[selectedButtonIndex].ShowAsLastSelected = false;
+                        lastSelectedButton.ShowAsLastSelected = false;
                     }
                 }
             }
@@ -298,6 +300,10 @@ namespace UIElements
         /// </summary>
         public void SelectNextItem()
         {
+            if (!ShownButtons.Any(button => button.Interactable))
+            {
+                return;
+            }
             if (ShownButtons[selectedButtonIndex].ShowAsLastSelected)
             {
                 if (!ShownButtons[selectedButtonIndex].Interactable)
@@ -325,7 +331,7 @@ namespace UIElements
             }
 
             // Unusable buttons are skipped by moving the index and recursing; with no usable
-            // button this never ends.
+            // button the method returns at its start.
             if (!ShownButtons[newIndex].Interactable)
             {
                 selectedButtonIndex = newIndex;
@@ -340,6 +346,10 @@ namespace UIElements
         /// </summary>
         public void SelectPreviousItem()
         {
+            if (!ShownButtons.Any(button => button.Interactable))
+            {
+                return;
+            }
             if (ShownButtons[selectedButtonIndex].ShowAsLastSelected)
             {
                 if (!ShownButtons[selectedButtonIndex].Interactable)
