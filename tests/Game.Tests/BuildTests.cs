@@ -33,6 +33,9 @@ namespace Game.Tests
                 int offices = Ctx.Deps.PlaceableController.GetPlaceablesOfType<Building.ConductorOffice.ConductorOfficePlaceable>().Count();
 
                 Ctx.Deps.GameController.CurrentGameMode = GameController.GameMode.Building;
+                // Page down (the bar's next item) as the bar opens, before it marks an item, does nothing.
+                GameFixture.Frames(() => Object.FindObjectOfType<UIElements.BuildingButtonsView>() != null, 10);
+                Object.FindObjectOfType<UIElements.BuildingButtonsView>().SelectNextItem();
                 Choose<Building.ConductorOffice.ConductorOfficeItem>();
                 Choose<Building.Signal.ManualSignalItem>();
                 IBuildingItem item = Choose<Building.ConductorOffice.ConductorOfficeItem>();

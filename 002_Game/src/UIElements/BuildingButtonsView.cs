@@ -267,9 +267,9 @@ namespace UIElements
                         button.ShowAsLastSelected = false;
                     }
                 });
-                if (selectedButton == null && !activeBuildingItem.IsConstructionMenuItem)
+                if (selectedButton == null)
                 {
-                    nonConstructionMenuItemSelected = true;
+                    nonConstructionMenuItemSelected = !activeBuildingItem.IsConstructionMenuItem;
                 }
                 else
                 {
@@ -290,16 +290,17 @@ namespace UIElements
             if (shouldBeInLastSelectedMode != inLastSelectedMode)
             {
                 inLastSelectedMode = shouldBeInLastSelectedMode;
+                selectedButtonIndex = shownButtons.FindIndex(button => button.BuildingItem.Equals(LastSelected));
                 if (inLastSelectedMode)
                 {
-                    if (LastSelected != null)
+                    if (LastSelected != null && selectedButtonIndex >= 0)
                     {
                         shownButtons[selectedButtonIndex].ShowAsLastSelected = true;
                     }
                 }
                 else
                 {
-                    if (LastSelected != null)
+                    if (LastSelected != null && selectedButtonIndex >= 0)
                     {
                         shownButtons[selectedButtonIndex].ShowAsLastSelected = false;
                     }
@@ -319,11 +320,15 @@ namespace UIElements
         }
         
         /// <summary>
-        /// Requires selectedButtonIndex to be valid; -1 before any selection throws.
+        /// Does nothing while selectedButtonIndex is not valid, e.g. -1 before any selection.
         /// </summary>
         public void SelectNextItem()
         {
             List<BuildButton> shownButtons = this.shownButtons;
+            if (selectedButtonIndex < 0 || selectedButtonIndex >= shownButtons.Count || !shownButtons.Any(button => button.Interactable))
+            {
+                return;
+            }
             if (shownButtons[selectedButtonIndex].ShowAsLastSelected)
             {
                 if (!shownButtons[selectedButtonIndex].Interactable)
@@ -348,7 +353,7 @@ namespace UIElements
                 newIndex++;
             }
 
-            // Recurses past unusable buttons; loops forever if none is usable.
+            // Recurses past unusable buttons; at least one is usable here.
             if (!shownButtons[newIndex].Interactable)
             {
                 selectedButtonIndex = newIndex;
@@ -361,6 +366,10 @@ namespace UIElements
         public void SelectPreviousItem()
         {
             List<BuildButton> shownButtons = this.shownButtons;
+            if (selectedButtonIndex < 0 || selectedButtonIndex >= shownButtons.Count || !shownButtons.Any(button => button.Interactable))
+            {
+                return;
+            }
             if (shownButtons[selectedButtonIndex].ShowAsLastSelected)
             {
                 if (!shownButtons[selectedButtonIndex].Interactable)
