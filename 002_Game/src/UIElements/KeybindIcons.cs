@@ -91,13 +91,14 @@ namespace UIElements
             /// Removes all whitespace and upper-cases only the first character. For example, "left
             /// stick press" becomes "Leftstickpress", which matches no case, while "leftStickPress"
             /// becomes "LeftStickPress". Matching is otherwise case-sensitive. An empty string
-            /// throws at chars[0] because the array is empty, and a null throws inside
+            /// stays empty, and a null throws inside
             /// Regex.Replace.
             /// </summary>
             private string ControlPathCapitalizedWithoutSpaces(string controlPath)
             {
                 char[] chars = Regex.Replace(controlPath, @"\s+", "").ToCharArray();
-                chars[0] = char.ToUpper(chars[0]);
+                if (chars.Length > 0)
+                    chars[0] = char.ToUpper(chars[0]);
                 
                 return new string(chars);
             }
@@ -374,7 +375,8 @@ namespace UIElements
                 // "PressN" cases exist. A "Press" with no whitespace after it in the middle of a
                 // name is also kept.
                 char[] chars = Regex.Replace(controlPath, @"(\s+|Press\s+)", "").ToCharArray();
-                chars[0] = char.ToUpper(chars[0]);
+                if (chars.Length > 0)
+                    chars[0] = char.ToUpper(chars[0]);
                 
                 return new string(chars);
             }
