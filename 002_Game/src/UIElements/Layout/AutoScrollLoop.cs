@@ -74,6 +74,7 @@ namespace UIElements.Layout
         {
             // Any previous sequence is killed first, so two loops never drive the same ScrollRect.
             scrollingAnimation?.Kill();
+            initialized = false;
             if (autoScrollDirection == SliderDirection.Horizontal)
             {
                 scrollingAnimation = DOTween.Sequence()
