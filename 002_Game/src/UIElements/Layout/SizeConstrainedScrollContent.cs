@@ -220,7 +220,7 @@ namespace UIElements.Layout
                 // 0.5 or 1 gives 0, so the width becomes negative padding at most.
                 float parentSizeWithoutPadding =
                     (parent.anchorMin.x == 0 ? parent.rect.width :
-                     parent.anchorMin.x == 0.5f ? parent.rect.width * canvas.scaleFactor :
+                     parent.anchorMin.x == 0.5f ? parent.rect.width :
                      parent.anchorMin.x == 1 ? Screen.width - parent.rect.xMax : 0) - stretchPadding;
 
                 if (size > parentSizeWithoutPadding)
@@ -270,7 +270,7 @@ namespace UIElements.Layout
                 // Same rules as in SetWidth, using anchorMin.y and the screen height.
                 float parentSizeWithoutPadding =
                     (parent.anchorMin.y == 0 ? parent.rect.height :
-                     parent.anchorMin.y == 0.5f ? parent.rect.height * canvas.scaleFactor :
+                     parent.anchorMin.y == 0.5f ? parent.rect.height :
                      parent.anchorMin.y == 1 ? Screen.height - parent.rect.yMax : 0) - stretchPadding;
 
                 if (size > parentSizeWithoutPadding)
