@@ -18,7 +18,8 @@ namespace UIElements.Layout
         [SerializeField] private UnityEvent onComplete;
 
         private RectTransform rect;
-        private float currentSizeTarget;
+        private readonly float[] currentSizeTarget = { float.NaN, float.NaN };
+        private readonly Tween[] sizeTweens = new Tween[2];
 
         private RectTransform rectTransform
         {
@@ -65,21 +66,23 @@ namespace UIElements.Layout
 
             // Skips repeated layout passes with the same target, so a running tween is not
             // restarted on every rebuild.
-            if (currentSizeTarget == size)
+            if (currentSizeTarget[axis] == size)
                 return;
 
-            currentSizeTarget = size;
+            currentSizeTarget[axis] = size;
 
-            // Kills any tween on this rect, including one for the other axis, before starting the
-            // new one.
+            // Kills the running size tween for this axis, and any tween targeting this rect,
+            // before starting the new one.
+            sizeTweens[axis]?.Kill();
             rectTransform.DOKill();
             if (transitionTime > 0)
             {
-                DOTween.To(() => axis == 0 ? rectTransform.sizeDelta.x : rectTransform.sizeDelta.y,
+                sizeTweens[axis] = DOTween.To(() => axis == 0 ? rectTransform.sizeDelta.x : rectTransform.sizeDelta.y,
                             (size) => { rectTransform.SetSizeWithCurrentAnchors((RectTransform.Axis)axis, size); },
                             size,
                             transitionTime)
                         .OnComplete(() => { onComplete?.Invoke(); })
+                        .OnKill(() => { sizeTweens[axis] = null; }) // tweens are recycled, so a killed one is let go
                         .SetEase(Ease.OutQuint)
                         .SetLink(gameObject)
                         .Play();
