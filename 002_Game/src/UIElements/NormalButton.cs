@@ -29,8 +29,7 @@ namespace UIElements
 
 				grabAttention = value;
 
-				if (grabAttention)
-					grabAttentionPaused = false;
+				grabAttentionPaused = false;
 
 				GrabAttentionChanged();
 			}
@@ -130,8 +129,8 @@ namespace UIElements
 	        // Leaving Default pauses the pulse and marks it paused, so that it can resume later.
 	        if (GrabAttention && oldState == CustomButtonState.Default && oldState != ButtonState)
 	        {
-		        grabAttentionPaused = true;
 		        GrabAttention = false;
+		        grabAttentionPaused = true;
 	        }
 
 	        // Once the state animation finishes, the pulse comes back only if the button is at
