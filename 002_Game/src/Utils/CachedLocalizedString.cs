@@ -158,8 +158,7 @@ namespace Utils
                     GetLocalizedStringAsync(pair.Value.Length == 0 ? Arguments : pair.Value).Completed +=
                         result =>
                         {
-                            Cached = result.Result;
-                            pair.Key.Invoke(Cached);
+                            pair.Key.Invoke(result.Result);
                         };
                 }
             }
