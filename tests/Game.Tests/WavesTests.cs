@@ -156,6 +156,8 @@ namespace Game.Tests
                 Assert.True(Field<GameObject>(Screen, "startNextWaveButton").activeSelf);
                 int score = Ctx.Deps.WavesScore.Score;
                 Assert.True(score > 0);
+                // The time-to-score floaters are sized by their chunk: 60 up to 100.
+                Assert.Contains(Field<System.Collections.Generic.List<FloatingText>>(Ctx.Deps.WavesScore, "scoreFloaters"), f => f.Text.fontSize > 60);
                 Ctx.Deps.CommandController.SendCommand(new Multiplayer.Commands.Game.RushHour.NextWaveCommand());
                 Assert.True(GameFixture.Frames(() => Screen == null && Ctx.Deps.GameControllers.TimeController.IsTimeRunning(), 600));
                 Assert.Equal(2, waves.WaveOrdinal);

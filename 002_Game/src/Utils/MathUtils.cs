@@ -56,9 +56,9 @@ namespace Utils
         }
         public static int Map(this int value, int from1, int to1, int from2, int to2)
         {
-            // Integer division happens before the multiplication, so the result only moves in
-            // whole steps: 5 mapped from 0–10 to 0–100 gives 0.
-            return (value - from1) / Mathf.Clamp(to1 - from1, 1, to1 - from1) * (to2 - from2) + from2;
+            // Multiplication happens before the integer division, so the result is truncated
+            // only once: 5 mapped from 0–10 to 0–100 gives 50.
+            return (value - from1) * (to2 - from2) / Mathf.Clamp(to1 - from1, 1, to1 - from1) + from2;
         }
 
         public static float GetAngleFromVectorFloat(Vector2 direction) {
