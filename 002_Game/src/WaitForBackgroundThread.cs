@@ -36,8 +36,11 @@ public class WaitForBackgroundThread
 
         public void OnCompleted(Action continuation) {
             ThreadPool.QueueUserWorkItem(_ => {
-                // A cancelled token throws here on the pool thread, before the continuation runs.
-                cancellationToken.ThrowIfCancellationRequested();
+                // A cancelled token is reported by GetResult once the continuation runs.
+                if (cancellationToken.IsCancellationRequested) {
+                    continuation();
+                    return;
+                }
                 isBackgroundThread.Value = true;
                 continuation();
                 isBackgroundThread.Value = false;

@@ -261,10 +261,10 @@ namespace Game
         private async Task RandomizeBasicTransportDemandsTask(List<TransportDemandsPlaceable> transportDemandPlaceables, int stride, CancellationToken cancellationToken)
         {
             // Switches to a background thread; the randomization below runs off the main thread.
-            await new WaitForBackgroundThread(cancellationToken);
-            Debug.Log($"Starting RandomizeBasicTransportDemandsTask #{stride} for {Context.Ctx.Deps.LevelController.CurrentLevel.LevelDefinition.Uuid}");
             try
             {
+                await new WaitForBackgroundThread(cancellationToken);
+                Debug.Log($"Starting RandomizeBasicTransportDemandsTask #{stride} for {Context.Ctx.Deps.LevelController.CurrentLevel.LevelDefinition.Uuid}");
                 for (var i = stride; i < transportDemandPlaceables.Count; i += 4)
                 {
                     transportDemandPlaceables[i].RandomizeBasicTransportDemands();
