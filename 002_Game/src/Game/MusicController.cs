@@ -601,6 +601,7 @@ namespace Game
         {
             currentTrack?.StopAll();
             StopPlaying();
+            paused = false;
             nextCheckForTrack = NextCheckForTrack();
         }
 

@@ -60,8 +60,7 @@ namespace Mods.MusicPlayer
 
         public void Play()
         {
-            // Stop keeps the paused flag but drops the track; then there is nothing to resume.
-            if (Paused && Playing)
+            if (Paused)
             {
                 Context.Ctx.Deps.MusicController.ResumeMusic();
                 return;
