@@ -58,4 +58,12 @@ namespace Game.Placeables.Items
             return modelObject as T1;
         }
     }
+
+    public interface ModelObjectPlaceable
+    {
+        /// <summary>
+        /// Constrained to classes; the caller names the expected model type.
+        /// </summary>
+        T ModelObject<T>() where T : class;
+    }
 }
