@@ -26,10 +26,10 @@ namespace Game.Tests
             this.game = game;
         }
 
-        // J16, J23: on an Economy level start the EndlessHints mod registers its hints; the DLC hint stays out,
+        // On an Economy level start the EndlessHints mod registers its hints; the DLC hint stays out,
         // as the DLC is not owned.
         [Fact]
-        public void J16_EndlessHintsRegisteredOnEconomyLevelStart()
+        public void EndlessHintsRegisteredOnEconomyLevelStart()
         {
             game.Run(() =>
             {
@@ -43,10 +43,10 @@ namespace Game.Tests
             });
         }
 
-        // J10: once the level runs, a timetable train comes due and waits at its station (no auto-accept); the
+        // Once the level runs, a timetable train comes due and waits at its station (no auto-accept); the
         // waiting icon's accept command puts it onto a free platform track of that station.
         [Fact]
-        public void J10_TimetableTrainComesAndIsAccepted()
+        public void TimetableTrainComesAndIsAccepted()
         {
             game.Run(() =>
             {
@@ -66,10 +66,10 @@ namespace Game.Tests
             });
         }
 
-        // J9: clicking an acting signal and then one of its offered destinations sets a route: the path's nodes are
+        // Clicking an acting signal and then one of its offered destinations sets a route: the path's nodes are
         // allocated and the signal routes to it; deleting the path frees them again.
         [Fact]
-        public void J9_RouteFromSignalAllocatesPath()
+        public void RouteFromSignalAllocatesPath()
         {
             game.Run(() =>
             {
@@ -89,10 +89,10 @@ namespace Game.Tests
             });
         }
 
-        // J11: accepting an offered contract (its board icon, then its detail's accept button) schedules its trains in
+        // Accepting an offered contract (its board icon, then its detail's accept button) schedules its trains in
         // the timetable; rejecting it takes them out.
         [Fact]
-        public void J11_AcceptedContractSchedulesTrains()
+        public void AcceptedContractSchedulesTrains()
         {
             game.Run(() =>
             {
@@ -119,10 +119,10 @@ namespace Game.Tests
             });
         }
 
-        // J12: the unlock command pays a system upgrade from the wallet's research points; without enough points it
+        // The unlock command pays a system upgrade from the wallet's research points; without enough points it
         // is refused and nothing changes.
         [Fact]
-        public void J12_ResearchIsPaidFromResearchPoints()
+        public void ResearchIsPaidFromResearchPoints()
         {
             game.Run(() =>
             {
@@ -143,10 +143,10 @@ namespace Game.Tests
             });
         }
 
-        // J20: a game command in its envelope, written and read by the serializers GeneratedNetworkCode registers,
+        // A game command in its envelope, written and read by the serializers GeneratedNetworkCode registers,
         // comes back as the same command.
         [Fact]
-        public void J20_CommandEnvelopeRoundTrip()
+        public void CommandEnvelopeRoundTrip()
         {
             game.Run(() =>
             {
@@ -160,10 +160,10 @@ namespace Game.Tests
             });
         }
 
-        // J8: in build mode the manual signal item, pointed at the middle of a free plain track, builds a signal there
+        // In build mode the manual signal item, pointed at the middle of a free plain track, builds a signal there
         // and the network gains a node.
         [Fact]
-        public void J8_BuildSignalOnTrack()
+        public void BuildSignalOnTrack()
         {
             game.Run(() =>
             {
@@ -190,10 +190,10 @@ namespace Game.Tests
             });
         }
 
-        // J14: a save is written to <persistentDataPath>/saves, listed, and loading it brings back the level with the
+        // A save is written to <persistentDataPath>/saves, listed, and loading it brings back the level with the
         // same trains. A save that needs the Happy Passengers DLC is refused while the DLC is not owned.
         [Fact]
-        public void J14_SaveListAndLoadRestoresTheLevel()
+        public void SaveListAndLoadRestoresTheLevel()
         {
             game.Run(() =>
             {

@@ -43,7 +43,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void J1_BootLoadsPragueBehindTheMenuAndExitsCleanly()
+        public void BootLoadsPragueBehindTheMenuAndExitsCleanly()
         {
             var (exit, log) = DefaultStart.Value;
             Assert.Contains("mode Play, level loaded: True, level: prague; 0 exceptions logged.", Last(log));
@@ -51,7 +51,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void J7_EditorOptionOpensACommunityMapInTheEditor()
+        public void EditorOptionOpensACommunityMapInTheEditor()
         {
             // A map of the player's own: the shipped level (an editor-saved map) saved under a new uuid in the community
             // levels.
@@ -81,7 +81,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void J23_ModIsLoadedUnlessDisabled()
+        public void ModIsLoadedUnlessDisabled()
         {
             Assert.Contains(DefaultStart.Value.Log, l => l.StartsWith("Loaded MOD: EndlessHints"));
             var (exit, log) = Start("--disableMods");

@@ -212,7 +212,7 @@ namespace Game.Tests
             });
         }
 
-        // Sharing (J7): a map string is either "=" + a saved game's bytes, or gzip-compressed level text, both in
+        // Sharing: a map string is either "=" + a saved game's bytes, or gzip-compressed level text, both in
         // base64; text that is neither gives no level.
         [Fact]
         public void MapStrings_SavedMapAndLevelTextBothReadBack()

@@ -15,10 +15,10 @@ namespace Game.Tests
             this.game = game;
         }
 
-        // J13: the time buttons: normal speed runs the clock with the frames, pause holds it, a faster speed runs it
+        // The time buttons: normal speed runs the clock with the frames, pause holds it, a faster speed runs it
         // that many times faster, and a speed constraint caps it.
         [Fact]
-        public void J13_TimeControlDrivesTheGameClock()
+        public void TimeControlDrivesTheGameClock()
         {
             game.Run(() =>
             {

@@ -69,12 +69,12 @@ namespace Game.Tests
 
         private static VictoryScreenRushHour Screen => UnityEngine.Object.FindObjectOfType<VictoryScreenRushHour>();
 
-        // J5: the scoring model changed to rush hour (confirmed) and the waves set up through the editor's panels, the
+        // The scoring model changed to rush hour (confirmed) and the waves set up through the editor's panels, the
         // map saved and started from its item on the maps menu's rush hour tab; wave 1 dispatched to its victory
         // screen, whose next-wave command starts wave 2; there a train left waiting past the map's timeout fails the
         // wave and the score is stored.
         [Fact]
-        public void J5_RushHourMapMadeInEditorPlaysWavesUntilATrainTimesOut()
+        public void RushHourMapMadeInEditorPlaysWavesUntilATrainTimesOut()
         {
             game.Run(() =>
             {
