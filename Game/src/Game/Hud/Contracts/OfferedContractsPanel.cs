@@ -46,7 +46,7 @@ namespace Game.Hud.Contracts
         /// </summary>
         private Dictionary<OfferedContractColumns, Func<Contract.Contract, string, bool>> filterDictionary = new()
         {
-            { OfferedContractColumns.Number, (contract, value) => ((object)contract.ContractNumber).ToString().StartsWith(value) },
+            { OfferedContractColumns.Number, (contract, value) => contract.ContractNumber.ToString().StartsWith(value) },
             { OfferedContractColumns.Origin, (contract, value) => contract.Legs.First().Origin.Station.LocalizedName.Contains(value, StringComparison.OrdinalIgnoreCase) },
             { OfferedContractColumns.Mandatory, (contract, value) => contract.Legs.Select(leg => leg.MandatoryStop)
                                                                              .Any(visit => visit != null && visit.Station.LocalizedName.Contains(value, StringComparison.OrdinalIgnoreCase)) },

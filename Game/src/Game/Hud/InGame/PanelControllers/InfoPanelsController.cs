@@ -108,10 +108,10 @@ namespace Game.Hud.InGame.PanelControllers
                     // When the preferred side overflows, the panel moves to that side's
                     // notification area. For example, a full Left sends it to NotificationLeft;
                     // anything other than Left goes to NotificationRight.
-                    model.PanelMoved((InfoPanelModel.PanelLocation)(model.PreferredInstantiateLocation ==
+                    model.PanelMoved(model.PreferredInstantiateLocation ==
                                      InfoPanelModel.PanelLocation.Left
                                         ? InfoPanelModel.PanelLocation.Left
-                                        : InfoPanelModel.PanelLocation.Right));
+                                        : InfoPanelModel.PanelLocation.Right);
                 }
             }
 

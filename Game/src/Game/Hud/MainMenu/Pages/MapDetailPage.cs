@@ -189,8 +189,8 @@ namespace Game.Hud.MainMenu.Pages
             previousMapButton.ButtonState = nextMapButton.ButtonState = maps.Count > 1 ? CustomButtonState.Default : CustomButtonState.Disabled;
             
             // Wraps around the list. With 5 maps at index 4, next is 0 and previous is 3.
-            nextMapIndex = (int)MathUtils.ModularAddition(shownMapIndex.Value, 1, maps.Count);
-            previousMapIndex = (int)MathUtils.ModularAddition(shownMapIndex.Value, -1, maps.Count);
+            nextMapIndex = MathUtils.ModularAddition(shownMapIndex.Value, 1, maps.Count);
+            previousMapIndex = MathUtils.ModularAddition(shownMapIndex.Value, -1, maps.Count);
 
             previousMapName.text = maps[previousMapIndex].Name;
             nextMapName.text = maps[nextMapIndex].Name;
