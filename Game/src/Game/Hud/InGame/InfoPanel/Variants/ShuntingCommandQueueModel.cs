@@ -79,9 +79,9 @@ namespace Game.Hud.InGame.InfoPanel.Variants
             {
                 CurrentlyExecutedPlaceable.InLinearQueueView = true;
             }
-            // Despite its name, this becomes true once an issue has been found; only the first
+            // This becomes true once an issue has been found; only the first
             // issue in queue order is recorded.
-            bool noLogicalIssueFound = false;
+            bool logicalIssueFound = false;
             NoShuntingCircuitOccured = false;
             NoPathToSignal = false;
             NoShuntingCircuitAhead = false;
@@ -91,19 +91,19 @@ namespace Game.Hud.InGame.InfoPanel.Variants
                 CommandPlaceables.Add(placeable);
                 // The factory flags are read after each placeable is yielded, so an issue is tied
                 // to the point in the queue where it shows up.
-                if (!noLogicalIssueFound && model.NoShuntingCircuitOccured)
+                if (!logicalIssueFound && model.NoShuntingCircuitOccured)
                 {
                     NoShuntingCircuitOccured = true;
-                    noLogicalIssueFound = true;
+                    logicalIssueFound = true;
                 }
-                if (!noLogicalIssueFound && model.NoPathToSignalOccured)
+                if (!logicalIssueFound && model.NoPathToSignalOccured)
                 {
-                    noLogicalIssueFound = true;
+                    logicalIssueFound = true;
                     NoPathToSignal = true;
                 }
             }
             // No circuit ahead is checked only when no earlier issue was found.
-            if (!noLogicalIssueFound)
+            if (!logicalIssueFound)
             {
                 NoShuntingCircuitAhead = model.NoShuntingCircuitAhead;
             }
