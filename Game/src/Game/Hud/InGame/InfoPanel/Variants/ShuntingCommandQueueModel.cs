@@ -19,7 +19,7 @@ namespace Game.Hud.InGame.InfoPanel.Variants
         public IShuntingCommandPlaceable CurrentlyExecutedPlaceable;
         private readonly Action clearCommandsCallback;
         private readonly Action removeLastCommandCallback;
-        private readonly ShuntingCommandPlaceableFactory model;
+        private readonly ShuntingCommandPlaceableFactory placeableFactory;
         private readonly Train.Train train;
         private readonly Semaphore startingPoint;
 
@@ -55,7 +55,7 @@ namespace Game.Hud.InGame.InfoPanel.Variants
             clearCommandsCallback, removeLastCommandCallback, panelLocation, panelOwnership)
         {
             this.train = train;
-            model = new ShuntingCommandPlaceableFactory(train.ShuntingQueue);
+            placeableFactory = new ShuntingCommandPlaceableFactory(train.ShuntingQueue);
             CreateCommandPlaceableList();
         }
 
@@ -66,7 +66,7 @@ namespace Game.Hud.InGame.InfoPanel.Variants
             PanelLocation panelLocation, PanelOwnership panelOwnership) : this(startingPoint, clearCommandsCallback, removeLastCommandCallback, panelLocation,
             panelOwnership)
         {
-            model = new ShuntingCommandPlaceableFactory(queue);
+            placeableFactory = new ShuntingCommandPlaceableFactory(queue);
             CreateCommandPlaceableList();
         }
 
@@ -74,7 +74,7 @@ namespace Game.Hud.InGame.InfoPanel.Variants
         {
             // Earlier placeables are destroyed first so rebuilding does not leave old ones behind.
             DestroyPlaceables();
-            CurrentlyExecutedPlaceable = model.CurrentlyExecutedPlaceable(train);
+            CurrentlyExecutedPlaceable = placeableFactory.CurrentlyExecutedPlaceable(train);
             if (CurrentlyExecutedPlaceable != null)
             {
                 CurrentlyExecutedPlaceable.InLinearQueueView = true;
@@ -85,18 +85,18 @@ namespace Game.Hud.InGame.InfoPanel.Variants
             NoShuntingCircuitOccured = false;
             NoPathToSignal = false;
             NoShuntingCircuitAhead = false;
-            foreach (var placeable in model.QueuedPlaceables(startingPoint, train))
+            foreach (var placeable in placeableFactory.QueuedPlaceables(startingPoint, train))
             {
                 placeable.InLinearQueueView = true;
                 CommandPlaceables.Add(placeable);
                 // The factory flags are read after each placeable is yielded, so an issue is tied
                 // to the point in the queue where it shows up.
-                if (!logicalIssueFound && model.NoShuntingCircuitOccured)
+                if (!logicalIssueFound && placeableFactory.NoShuntingCircuitOccured)
                 {
                     NoShuntingCircuitOccured = true;
                     logicalIssueFound = true;
                 }
-                if (!logicalIssueFound && model.NoPathToSignalOccured)
+                if (!logicalIssueFound && placeableFactory.NoPathToSignalOccured)
                 {
                     logicalIssueFound = true;
                     NoPathToSignal = true;
@@ -105,7 +105,7 @@ namespace Game.Hud.InGame.InfoPanel.Variants
             // No circuit ahead is checked only when no earlier issue was found.
             if (!logicalIssueFound)
             {
-                NoShuntingCircuitAhead = model.NoShuntingCircuitAhead;
+                NoShuntingCircuitAhead = placeableFactory.NoShuntingCircuitAhead;
             }
         }
 
@@ -113,7 +113,7 @@ namespace Game.Hud.InGame.InfoPanel.Variants
         {
             foreach (var placeable in CommandPlaceables)
             {
-                model.Clean(placeable);
+                placeableFactory.Clean(placeable);
                 placeable.Destroy();
             }
 
