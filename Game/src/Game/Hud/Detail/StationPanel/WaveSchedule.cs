@@ -37,7 +37,7 @@ namespace Game.Hud.Detail.StationPanel
             waveDestinations.DisplayContract(train.ContractLeg.Contract);
 
             ObjectUtils.DestroyChildren(buttonsHolder);
-            trainsWithSchedule.ForEach(a => Instantiate(trainButtonPrefab, buttonsHolder).SetupButton(a));
+            trainsWithSchedule.ForEach(scheduledTrain => Instantiate(trainButtonPrefab, buttonsHolder).SetupButton(scheduledTrain));
         }
 
         protected override void OnUiUpdate()
