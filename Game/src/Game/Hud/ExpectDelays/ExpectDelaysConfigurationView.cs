@@ -127,9 +127,9 @@ namespace Game.Hud.ExpectDelays
             if (notify) { EnabledChanged?.Invoke(); Changed?.Invoke(); }
         }
 
-        public void SetEnableInteractable(bool v)
+        public void SetEnableInteractable(bool interactable)
         {
-            if (enableCheckbox != null) enableCheckbox.Interactable = v;
+            if (enableCheckbox != null) enableCheckbox.Interactable = interactable;
         }
 
         public void SetEnableRowVisible(bool visible)
