@@ -14,8 +14,8 @@ namespace Game.Hud {
         public void Refresh(List<DatasetMetaData> datasetMetaData) {
             // Every earlier entry is destroyed before rebuilding, so entries never accumulate
             // across refreshes; an empty list leaves the legend empty.
-            foreach (GameObject obj in datasetIdentifiers) {
-                Destroy(obj);
+            foreach (GameObject datasetIdentifier in datasetIdentifiers) {
+                Destroy(datasetIdentifier);
             }
             datasetIdentifiers.Clear();
 
