@@ -39,9 +39,9 @@ namespace Game.Hud.InGame.InfoPanel
 			InputSystem.onActionChange -= OnActionChange;
 		}
 
-		private void OnActionChange(object arg1, InputActionChange arg2)
+		private void OnActionChange(object changedObject, InputActionChange change)
 		{
-			if ((arg1 is InputAction action) == false) return;
+			if ((changedObject is InputAction action) == false) return;
 			// Only actions whose active control belongs to a keyboard end the drag; other devices
 			// and actions with no active control are ignored.
 			if ((action.activeControl?.parent.device is Keyboard) == false) return;
