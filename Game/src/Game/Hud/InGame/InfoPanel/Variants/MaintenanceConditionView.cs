@@ -340,16 +340,16 @@ namespace Game.Hud.InGame.InfoPanel.Variants {
             swatchImage.color = swatchColor;
             swatchImage.raycastTarget = false;
 
-            RectTransform label_ = NewChild(name + " Label", parent);
-            label_.anchorMin = new Vector2(0f, 1f);
-            label_.anchorMax = new Vector2(0f, 1f);
-            label_.pivot = new Vector2(0f, 0.5f);
-            label_.sizeDelta = new Vector2(380f, SwatchSize);
+            RectTransform labelRect = NewChild(name + " Label", parent);
+            labelRect.anchorMin = new Vector2(0f, 1f);
+            labelRect.anchorMax = new Vector2(0f, 1f);
+            labelRect.pivot = new Vector2(0f, 0.5f);
+            labelRect.sizeDelta = new Vector2(380f, SwatchSize);
             // The label's pivot is at middle-left, so rowTop - RowGap (14, which is half of
             // SwatchSize 28) centres the text on the swatch. That only holds while RowGap equals
             // SwatchSize / 2.
-            label_.anchoredPosition = new Vector2(64f, rowTop - RowGap);
-            AddLabelComponent(label_, label, MalfunctionFontSize, FontStyles.Normal,
+            labelRect.anchoredPosition = new Vector2(64f, rowTop - RowGap);
+            AddLabelComponent(labelRect, label, MalfunctionFontSize, FontStyles.Normal,
                 TextAlignmentOptions.Left, Color.white);
         }
 
@@ -440,12 +440,12 @@ namespace Game.Hud.InGame.InfoPanel.Variants {
 
             int pct = Mathf.RoundToInt(node.Condition * 100f);
             string status = StatusName(node.MaintenanceStatus);
-            var sb = new CachedLocalizedString(
+            var readoutFormat = new CachedLocalizedString(
                 Ctx.Deps.LocalizationController.UiTableReference,
                 "maintenance_condition_hover_readout");
             // Condition is shown as a whole percent, so 0.666 gives 67. The localized format
             // receives that integer as its argument.
-            string readout = sb.GetLocalizedString(pct);
+            string readout = readoutFormat.GetLocalizedString(pct);
             string effect = MaintenanceEffectText.GetEffectText(node);
             // The effect line is dropped when it is empty, leaving a two-line readout.
             string message = string.IsNullOrEmpty(effect)
