@@ -151,11 +151,11 @@ namespace Game.Hud.MainMenu.Pages
         public void AddressFieldValueChanged()
         {
             // detect the type of connection automatically from the typed connection string
-            string cs = ConnectionAddress.InputField.text;
+            string typedConnectionString = ConnectionAddress.InputField.text;
             
             // Returns false while the typed text is not yet a recognised address, so partial
             // typing never triggers a connection attempt.
-            bool found = NetworkManager.SetTransportFor(cs);
+            bool found = NetworkManager.SetTransportFor(typedConnectionString);
             if (!found)
             {
                 // no valid connection string was entered
