@@ -51,9 +51,9 @@ namespace Game.Hud.Schedule {
 
 
     void InterfaceConfigurationChanged() {
-      var be = coloredBackground;
+      var previousColoredBackground = coloredBackground;
       coloredBackground = Context.Ctx.Deps.InterfaceController.ColoredStationSigns;
-      if (be != coloredBackground)
+      if (previousColoredBackground != coloredBackground)
       {
         dirty = true;
       }
