@@ -255,8 +255,7 @@ namespace Game.Hud.MainMenu
 					// Rush-hour completion is banded on waves survived: all 10 gives 3, 6 to 9
 					// give 2, 3 to 5 give 1, fewer than 3 give 0. For example, 7 saved wave
 					// durations sort as 2.
-					var stars2 = wavesAchieved == 10 ? 3 : wavesAchieved >= 6 ? 2 : wavesAchieved >= 3 ? 1 : 0;
-					return stars2;
+					return wavesAchieved == 10 ? 3 : wavesAchieved >= 6 ? 2 : wavesAchieved >= 3 ? 1 : 0;
 				default:
 					return 0;
 			}
