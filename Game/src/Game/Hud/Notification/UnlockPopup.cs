@@ -63,7 +63,7 @@ namespace Game.Hud.Notification
                 .Join(popupRect.DOAnchorPosY(EndPosition, 0.5f).SetEase(Ease.OutQuart))
                 .Join(popupRect.DOPunchScale(new Vector3(0.3f, 0.3f, 0.3f), 0.3f))
                 .Append(shineRect.DOAnchorPosX(ShineMoveDistance, 0.5f).SetDelay(1f))
-                .Append(popupRect.DOAnchorPosY(StartPosition, 0.5f).SetEase(Ease.OutQuart).SetDelay(2f))
+                .Append(popupRect.DOAnchorPosY(StartPosition, 0.5f).SetEase(Ease.OutQuart).SetDelay(ShowTime))
                 .Append(popupGroup.DOFade(0f, 0.5f))
                 .AppendCallback(Hide)
                 .SetAutoKill(false)
