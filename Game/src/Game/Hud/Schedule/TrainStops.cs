@@ -954,9 +954,9 @@ namespace Game.Hud.Schedule
                 return;
             // A rebuild happens only when the change concerns the train or leg being shown; other
             // views only refresh their times.
-            if (stopsModel is TrainStopsModel trainStopsModel2 && trainStopsModel2.train == train)
+            if (stopsModel is TrainStopsModel trainStopsModel && trainStopsModel.train == train)
             {
-                stopsModel = new TrainStopsModel(train) { WholeHighlighted = trainStopsModel2.WholeHighlighted };
+                stopsModel = new TrainStopsModel(train) { WholeHighlighted = trainStopsModel.WholeHighlighted };
                 RecreateStops();
             }
             else if (stopsModel is ContractedStopsModel contractedStopsModel
