@@ -73,7 +73,7 @@ namespace Game.Narrations {
                         // is left as is and no programmer sound is supplied.
                         if(RuntimeManager.StudioSystem.getSoundInfo(key, out var soundInfo) == FMOD.RESULT.OK) {
                             if(RuntimeManager.CoreSystem.createSound(soundInfo.name_or_data,
-                                                                     (FMOD.MODE)createFlags | soundInfo.mode,
+                                                                     createFlags | soundInfo.mode,
                                                                      ref soundInfo.exinfo,
                                                                      out FMOD.Sound sound) == FMOD.RESULT.OK) {
                                 parameter.sound = sound.handle;
