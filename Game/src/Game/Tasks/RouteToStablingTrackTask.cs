@@ -2,7 +2,7 @@ using Game.Context;
 using Game.Narrations;
 using Game.Railroad;
 using Game.Tasks.SubTasks;
-using SubTaskData = Game.Tasks.SubTasks.SubTask.TaskIconPlacement;
+using TaskIconPlacement = Game.Tasks.SubTasks.SubTask.TaskIconPlacement;
 
 
 namespace Game.Tasks
@@ -22,8 +22,8 @@ namespace Game.Tasks
             // Subtask flags and the narration key are positional; their order must match the
             // RouteUsingAutoSignalSubTask constructor.
             task.AddSubTask(new RouteUsingAutoSignalSubTask(autoSignal, destination, null, false, false, false, "route_using_auto_signal_automatic_routing", false));
-            task.SubTaskIconPosition(0, SubTaskData.Above);
-            task.SubTaskIconPosition(1, SubTaskData.Below);
+            task.SubTaskIconPosition(0, TaskIconPlacement.Above);
+            task.SubTaskIconPosition(1, TaskIconPlacement.Below);
             return task;
         }
         
