@@ -219,15 +219,15 @@ namespace Game.Story.Tutorial.MiniTutorialChapters {
         /// competes with the regional train at Homs.
         /// </summary>
         private void GenerateAcceptedContract() {
-            var tr = new TrainBuilder("123", Ctx.Deps.GameControllers.TimeController.CurrentTime)
+            var trainPrototype = new TrainBuilder("123", Ctx.Deps.GameControllers.TimeController.CurrentTime)
                 .WithStop(stationDamascus,  1)
                 .WithTransit(TimeSpan.FromMinutes(3))
                 .WithStop(stationHoms, 1, TimeSpan.FromMinutes(1))
                 .WithTransit(TimeSpan.FromMinutes(1))
                 .WithStop(stationLatakia, 1)
                 .HavingMaxSpeed(100).HavingLocomotive().HavingPassengerCars(2).HavingLocomotive().Build();
-            this.acceptedContract = Ctx.Deps.ContractController.CreateContractFromPrototype(tr,
-                TrainType.COMMUTER, tr.ScheduledVisits.First().Station, ReuseMode.ARRIVE_EXIT, "101",
+            this.acceptedContract = Ctx.Deps.ContractController.CreateContractFromPrototype(trainPrototype,
+                TrainType.COMMUTER, trainPrototype.ScheduledVisits.First().Station, ReuseMode.ARRIVE_EXIT, "101",
                 true, TimeSpan.FromHours(1), 1, 1, 4000, 400, 100, null, status: ContractStatus.ACCEPTED);
             Ctx.Deps.GameControllers.TrainSpawnController.SpawnFromTimetable();
         }
@@ -248,25 +248,25 @@ namespace Game.Story.Tutorial.MiniTutorialChapters {
                 WrongPlatformPenalization = 500
             };
 
-            ContractLeg ro1 = new ContractLeg(null, "1/I", regContract, ReuseMode.ARRIVE_KEEP,
+            ContractLeg leg1 = new ContractLeg(null, "1/I", regContract, ReuseMode.ARRIVE_KEEP,
                 new ContractedStationVisit(stationAleppo, true, false), null,
                 new ContractedStationVisit(stationHama, false, false), TimeSpan.FromMinutes(7), false
             );
             // Routing must be determined after the leg's stations are set and before the leg is
             // added to the contract.
-            ro1.RoutingResult = Ctx.Deps.ContractController.DetermineRouting(ro1);
-            ro1.PaymentPerTrainFixed = 1000;
-            ro1.PaymentPerTrainBySpeed = 2000;
-            this.regContract.Legs.Add(ro1);
+            leg1.RoutingResult = Ctx.Deps.ContractController.DetermineRouting(leg1);
+            leg1.PaymentPerTrainFixed = 1000;
+            leg1.PaymentPerTrainBySpeed = 2000;
+            this.regContract.Legs.Add(leg1);
             
-            ContractLeg ro2 = new ContractLeg(null, "1/II", regContract, ReuseMode.REUSE_EXIT,
+            ContractLeg leg2 = new ContractLeg(null, "1/II", regContract, ReuseMode.REUSE_EXIT,
                 new ContractedStationVisit(stationHoms, false, false), null,
                 new ContractedStationVisit(stationLatakia, true, true), TimeSpan.Zero, false
             );
-            ro2.RoutingResult = Ctx.Deps.ContractController.DetermineRouting(ro2);
-            ro2.PaymentPerTrainFixed = 1000;
-            ro2.PaymentPerTrainBySpeed = 2000;
-            this.regContract.Legs.Add(ro2);
+            leg2.RoutingResult = Ctx.Deps.ContractController.DetermineRouting(leg2);
+            leg2.PaymentPerTrainFixed = 1000;
+            leg2.PaymentPerTrainBySpeed = 2000;
+            this.regContract.Legs.Add(leg2);
             (Ctx.Deps.ContractController as ContractController)?.AddContract(regContract);
             var officePlaceable = Ctx.Deps.PlaceableController.GetPlaceablesOfType<DispatcherOfficeOfferedContractsPlaceable>()
                 .Single(placeable => placeable.Office == dispatcherOffice);
