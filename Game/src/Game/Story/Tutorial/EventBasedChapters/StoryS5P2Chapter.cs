@@ -23,10 +23,10 @@ namespace Game.Story.Tutorial.EventBasedChapters
             base.OnFinish();
 
             // The third argument is passed as true. Researched decides the branch.
-            var s1117Research = Ctx.Deps.ResearchController.GetResearchItem(ResearchController.Research.OfferedContracts, 2, true);
+            var offeredContractsResearch = Ctx.Deps.ResearchController.GetResearchItem(ResearchController.Research.OfferedContracts, 2, true);
             // If the level-2 offered-contracts research is not done, the unlock chapter is queued.
             // Otherwise it goes straight to S5P3C2.
-            if (!s1117Research.Researched)
+            if (!offeredContractsResearch.Researched)
                 Ctx.Deps.StoryController.RegisterChapter(new UnlockMoreOfferedContractsChapter());
             else
                 Ctx.Deps.StoryController.RegisterChapter(new StoryS5P3C2Chapter());
