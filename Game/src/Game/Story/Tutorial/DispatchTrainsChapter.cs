@@ -395,18 +395,18 @@ namespace Game.Story.Tutorial
 			Ctx.Deps.NarrationController.PlayIfSilence(new NarrationDefinition("reverse_reminder"));
 		}
 
-		private void NodeClicked(object[] arg0)
+		private void NodeClicked(object[] args)
 		{
 			// Clicks on allocated switches, or on home signals that are allocated or not acting,
 			// reset time to normal and explain why the click had no effect.
-			if (arg0[0] is Switch && (arg0[1] as Node.State?) == Node.State.Allocated) 
+			if (args[0] is Switch && (args[1] as Node.State?) == Node.State.Allocated) 
 			{
 				Ctx.Deps.GameControllers.TimeController.TimeNormal();
 				Ctx.Deps.NarrationController.PlayIfSilence(new NarrationDefinition("switch_locked_note"));
 			}
-			else if (arg0[0] is Semaphore semaphore && semaphore.Type == Semaphore.SemaphoreType.Manual)
+			else if (args[0] is Semaphore semaphore && semaphore.Type == Semaphore.SemaphoreType.Manual)
 			{
-				if ((arg0[1] as Node.State?) == Node.State.Allocated)
+				if ((args[1] as Node.State?) == Node.State.Allocated)
 				{
 					Ctx.Deps.GameControllers.TimeController.TimeNormal();
 					Ctx.Deps.NarrationController.PlayIfSilence(new NarrationDefinition("signal_stop_reminder"));

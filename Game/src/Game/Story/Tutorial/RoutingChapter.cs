@@ -62,16 +62,16 @@ namespace Game.Story.Tutorial {
     }
 
     /// <summary>
-    /// arg0 is expected to hold the clicked node first and its state second; a shorter array would
+    /// args is expected to hold the clicked node first and its state second; a shorter array would
     /// throw.
     /// </summary>
-    private void NodeClicked(params object[] arg0) {
-      if (arg0[0] is Switch) {
+    private void NodeClicked(params object[] args) {
+      if (args[0] is Switch) {
         // A switch in the Allocated state only gets a note; the click is not handled here.
-        if ((arg0[1] as Node.State?) == Node.State.Allocated) {
+        if ((args[1] as Node.State?) == Node.State.Allocated) {
           Ctx.Deps.NarrationController.PlayIfSilence(new NarrationDefinition("switch_locked_note"));
         }
-      } else if (arg0[0] is Semaphore semaphore && semaphore.Type == Semaphore.SemaphoreType.Manual) {
+      } else if (args[0] is Semaphore semaphore && semaphore.Type == Semaphore.SemaphoreType.Manual) {
         // Acting main signals only comment on one specific node; clicking a non-acting one resumes
         // time and plays a note.
         if (semaphore.IsActing) {
