@@ -480,9 +480,9 @@ namespace Game.Story.Tutorial
 
 			// upcomingTrain is the scheduled train with the earliest first visit; if several share
 			// that time, the first in the list wins.
-			var contracts = Ctx.Deps.Timetable.GetScheduledTrains();
-			var minFrom = contracts.Min(train => train.FirstScheduled.From);
-			upcomingTrain = contracts.First(train => train.FirstScheduled.From == minFrom);
+			var scheduledTrains = Ctx.Deps.Timetable.GetScheduledTrains();
+			var minFrom = scheduledTrains.Min(train => train.FirstScheduled.From);
+			upcomingTrain = scheduledTrains.First(train => train.FirstScheduled.From == minFrom);
 		}
 
 		public override SavedChapterState GetSavedState() => new DispatchTrainChapterState(this);
