@@ -18,10 +18,10 @@ namespace Game.Tasks {
         /// <summary>
         /// The sensor is shown through the routing sensor focus view type.
         /// </summary>
-        public static ConfigureDepartureSensorOthersToTask Create(DepartureSensor routingSensor, Track track) {
+        public static ConfigureDepartureSensorOthersToTask Create(DepartureSensor departureSensor, Track track) {
             ConfigureDepartureSensorOthersToTask task = new ConfigureDepartureSensorOthersToTask();
 
-            task.AddSubTask(new ShowConfigurationPanelSubtask<RoutingSensorConfigurationFocusView>(routingSensor));
+            task.AddSubTask(new ShowConfigurationPanelSubtask<RoutingSensorConfigurationFocusView>(departureSensor));
             task.AddSubTask(new ClickRouteDestinationViewSubtask(track, "subtask_click_route_destination_view"));
             task.AddSubTask(new ToggleRouteOthers(track));
 
