@@ -12,11 +12,11 @@ namespace Game.Tasks
         /// switches are set from connection 0 to connection 2, so each must have at least three
         /// connections.
         /// </summary>
-        public static LearnRoutingTask Create(Switch devijceSwitch, Switch bubnySwitch, Semaphore signal, string switchNarration, string signalNarration, string localizationString = "task_learn_routing1", SubTask.TaskIconPlacement taskIconPlacement = SubTask.TaskIconPlacement.Above)
+        public static LearnRoutingTask Create(Switch dejviceSwitch, Switch bubnySwitch, Semaphore signal, string switchNarration, string signalNarration, string localizationString = "task_learn_routing1", SubTask.TaskIconPlacement taskIconPlacement = SubTask.TaskIconPlacement.Above)
         {
             var task = new LearnRoutingTask(localizationString);
             
-            task.AddSubTask(new SetSwitchSubTask(devijceSwitch, devijceSwitch.Connections[0], devijceSwitch.Connections[2], switchNarration, localizationString.Equals("task_learn_routing1")));
+            task.AddSubTask(new SetSwitchSubTask(dejviceSwitch, dejviceSwitch.Connections[0], dejviceSwitch.Connections[2], switchNarration, localizationString.Equals("task_learn_routing1")));
             task.AddSubTask(new SetSwitchSubTask(bubnySwitch, bubnySwitch.Connections[0], bubnySwitch.Connections[2], switchNarration, false));
             task.AddSubTask(new SignalChangeStateSubTask(signal, Node.State.Allocated, signalNarration));
             
