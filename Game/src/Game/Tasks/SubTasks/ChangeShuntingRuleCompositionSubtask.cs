@@ -13,7 +13,7 @@ namespace Game.Tasks.SubTasks
     {
         private readonly Semaphore semaphore;
         private GameObject compositionFrontToggle;
-        private ShuntingRulePlaceable routeDestinationPlaceable;
+        private ShuntingRulePlaceable shuntingRulePlaceable;
 
         protected override string LsKey => "subtask_change_shunting_rule_composition";
 
@@ -29,8 +29,8 @@ namespace Game.Tasks.SubTasks
             {
                 // The placeable is cached only when UiElementToTag is read; EvaluateState relies
                 // on that cache.
-                routeDestinationPlaceable = Ctx.Deps.PlaceableController.GetPlaceablesOfType<ShuntingRulePlaceable>().FirstOrDefault(placeable => placeable.Signal == semaphore);
-                compositionFrontToggle = routeDestinationPlaceable?.GameObject
+                shuntingRulePlaceable = Ctx.Deps.PlaceableController.GetPlaceablesOfType<ShuntingRulePlaceable>().FirstOrDefault(placeable => placeable.Signal == semaphore);
+                compositionFrontToggle = shuntingRulePlaceable?.GameObject
                     .GetComponent<ShuntingRuleView>()
                     .CompositionFront
                     .gameObject;
@@ -52,7 +52,7 @@ namespace Game.Tasks.SubTasks
 
         protected override SubTaskStatus EvaluateState(bool anyPreviousToDo)
         {
-            if (!(routeDestinationPlaceable?.CompositionFront ?? false))
+            if (!(shuntingRulePlaceable?.CompositionFront ?? false))
             {
                 return SubTaskStatus.ToDo;
             }

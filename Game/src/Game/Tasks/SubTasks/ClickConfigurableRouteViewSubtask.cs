@@ -16,8 +16,8 @@ namespace Game.Tasks.SubTasks
     public class ClickConfigurableRouteViewSubtask : SubTask
     {
         private readonly Track connection;
-        private ConfigurableRouteView routeDestinationView;
-        private ConfigurableRoutePlaceable routeDestinationPlaceable;
+        private ConfigurableRouteView configurableRouteView;
+        private ConfigurableRoutePlaceable configurableRoutePlaceable;
 
         protected override string LsKey => "subtask_click_route_destination_view";
 
@@ -29,12 +29,12 @@ namespace Game.Tasks.SubTasks
         {
             get
             {
-                routeDestinationPlaceable =
+                configurableRoutePlaceable =
                     Ctx.Deps.PlaceableController.GetPlaceablesOfType<ConfigurableRoutePlaceable>()
                         .FirstOrDefault(placeable => placeable.Connection == connection);
-                routeDestinationView = routeDestinationPlaceable
+                configurableRouteView = configurableRoutePlaceable
                     ?.GameObject.GetComponent<ConfigurableRouteView>();
-                return (routeDestinationView == null) ? null : routeDestinationView.gameObject;
+                return (configurableRouteView == null) ? null : configurableRouteView.gameObject;
             }
         }
 
@@ -47,7 +47,7 @@ namespace Game.Tasks.SubTasks
         protected override SubTaskStatus EvaluateState(bool anyPreviousToDo)
         {
             // A missing placeable counts as not chosen.
-            if (routeDestinationPlaceable?.Chosen ?? false)
+            if (configurableRoutePlaceable?.Chosen ?? false)
                 return SubTaskStatus.Fulfilled;
             return SubTaskStatus.ToDo;
         }

@@ -16,7 +16,7 @@ namespace Game.Tasks.SubTasks
         private readonly Semaphore semaphore;
         private readonly Station station;
         private GameObject addStationButton;
-        private ShuntingRulePlaceable routeDestinationPlaceable;
+        private ShuntingRulePlaceable shuntingRulePlaceable;
 
         protected override string LsKey => "subtask_shunting_rule_add_station";
 
@@ -39,10 +39,10 @@ namespace Game.Tasks.SubTasks
                 // Returns before the placeable is refreshed, so EvaluateState keeps using the
                 // placeable found on an earlier read.
                 if (Ctx.Deps.SelectionController.SelectionActive) return null;
-                routeDestinationPlaceable =
+                shuntingRulePlaceable =
                     Ctx.Deps.PlaceableController.GetPlaceablesOfType<ShuntingRulePlaceable>()
                         .FirstOrDefault(placeable => placeable.Signal == semaphore);
-                addStationButton = routeDestinationPlaceable
+                addStationButton = shuntingRulePlaceable
                     ?.GameObject.GetComponent<ShuntingRuleView>().AddStationsButton.gameObject;
                 return (addStationButton == null) ? null : addStationButton;
             }
@@ -57,7 +57,7 @@ namespace Game.Tasks.SubTasks
 
         protected override SubTaskStatus EvaluateState(bool anyPreviousToDo)
         {
-            if (routeDestinationPlaceable?.Stations.Contains(station) ?? false)
+            if (shuntingRulePlaceable?.Stations.Contains(station) ?? false)
                 return SubTaskStatus.Fulfilled;
             return SubTaskStatus.ToDo;
         }

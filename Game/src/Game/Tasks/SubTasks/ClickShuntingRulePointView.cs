@@ -16,8 +16,8 @@ namespace Game.Tasks.SubTasks
     public class ClickShuntingRulePointView : SubTask
     {
         private readonly Semaphore semaphore;
-        private ShuntingRulePointView routeDestinationView;
-        private ShuntingRulePointPlaceable routeDestinationPlaceable;
+        private ShuntingRulePointView shuntingRulePointView;
+        private ShuntingRulePointPlaceable shuntingRulePointPlaceable;
 
         /// <summary>
         /// Text key comes from the caller.
@@ -33,12 +33,12 @@ namespace Game.Tasks.SubTasks
         {
             get
             {
-                routeDestinationPlaceable =
+                shuntingRulePointPlaceable =
                     Ctx.Deps.PlaceableController.GetPlaceablesOfType<ShuntingRulePointPlaceable>()
                         .FirstOrDefault(placeable => placeable.Point == semaphore);
-                routeDestinationView = routeDestinationPlaceable
+                shuntingRulePointView = shuntingRulePointPlaceable
                     ?.GameObject.GetComponent<ShuntingRulePointView>();
-                return (routeDestinationView == null) ? null : routeDestinationView.gameObject;
+                return (shuntingRulePointView == null) ? null : shuntingRulePointView.gameObject;
             }
         }
 

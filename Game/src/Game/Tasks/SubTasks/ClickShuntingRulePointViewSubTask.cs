@@ -17,8 +17,8 @@ namespace Game.Tasks.SubTasks
     {
         private readonly Semaphore semaphore;
         
-        private ShuntingRulePointView routeDestinationView;
-        private ShuntingRulePointPlaceable routeDestinationPlaceable;
+        private ShuntingRulePointView shuntingRulePointView;
+        private ShuntingRulePointPlaceable shuntingRulePointPlaceable;
 
         protected override string LsKey { get; }
         public override bool SuspendedByPreceding => true;
@@ -34,10 +34,10 @@ namespace Game.Tasks.SubTasks
         {
             get
             {
-                routeDestinationPlaceable = Ctx.Deps.PlaceableController.GetPlaceablesOfType<ShuntingRulePointPlaceable>()
+                shuntingRulePointPlaceable = Ctx.Deps.PlaceableController.GetPlaceablesOfType<ShuntingRulePointPlaceable>()
                     .FirstOrDefault(placeable => placeable.Point == semaphore);
-                routeDestinationView = routeDestinationPlaceable?.GameObject.GetComponent<ShuntingRulePointView>();
-                return routeDestinationView != null ? routeDestinationView.gameObject : null;
+                shuntingRulePointView = shuntingRulePointPlaceable?.GameObject.GetComponent<ShuntingRulePointView>();
+                return shuntingRulePointView != null ? shuntingRulePointView.gameObject : null;
             }
         }
             
