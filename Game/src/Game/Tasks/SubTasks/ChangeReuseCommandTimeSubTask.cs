@@ -81,9 +81,9 @@ namespace Game.Tasks.SubTasks
             public override SubTask Load()
             {
                 // The saved command must load back as a ReuseShuntingCommand, or the cast throws.
-                var o = new ChangeReuseCommandTimeSubTask(train.Load(), (Shunting.Reuse.ReuseShuntingCommand)command.Load());
-                LoadBase(o);
-                return o;
+                var subTask = new ChangeReuseCommandTimeSubTask(train.Load(), (Shunting.Reuse.ReuseShuntingCommand)command.Load());
+                LoadBase(subTask);
+                return subTask;
             }
         }
     }

@@ -73,9 +73,9 @@ namespace Game.Tasks.SubTasks
 
             public override SubTask Load()
             {
-                var state = new ClickBuyPlatformButtonSubTask(station.Load());
-                LoadBase(state);
-                return state;
+                var subTask = new ClickBuyPlatformButtonSubTask(station.Load());
+                LoadBase(subTask);
+                return subTask;
             }
         }
     }

@@ -93,9 +93,9 @@ namespace Game.Tasks.SubTasks
 
             public override SubTask Load()
             {
-                var state = new ClickOfferedContractIconSubTask(contract?.Load());
-                LoadBase(state);
-                return state;
+                var subTask = new ClickOfferedContractIconSubTask(contract?.Load());
+                LoadBase(subTask);
+                return subTask;
             }
         }
     }

@@ -95,9 +95,9 @@ namespace Game.Tasks.SubTasks
 
             public override SubTask Load()
             {
-                var state = new ClickShopButtonSubTask(station?.Load());
-                LoadBase(state);
-                return state;
+                var subTask = new ClickShopButtonSubTask(station?.Load());
+                LoadBase(subTask);
+                return subTask;
             }
         }
     }

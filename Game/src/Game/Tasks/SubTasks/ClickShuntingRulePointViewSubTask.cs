@@ -89,9 +89,9 @@ namespace Game.Tasks.SubTasks
             {
                 // The cast throws if the named node now resolves to something other than a
                 // Semaphore.
-                var o = new ClickShuntingRulePointViewSubTask((Semaphore)semaphore.GetNode(), lsKey);
-                LoadBase(o);
-                return o;
+                var subTask = new ClickShuntingRulePointViewSubTask((Semaphore)semaphore.GetNode(), lsKey);
+                LoadBase(subTask);
+                return subTask;
             }
         }
     }
