@@ -76,22 +76,22 @@ namespace Game.Tasks.SubTasks
         protected override SubTaskStatus EvaluateState(bool anyPreviousToDo)
         {
             // Only the first stabling rule is checked; without one the step stays to do.
-            var shuntingRule = stablingSensor.StablingRules.FirstOrDefault();
-            if (shuntingRule == null)
+            var stablingRule = stablingSensor.StablingRules.FirstOrDefault();
+            if (stablingRule == null)
             {
                 return SubTaskStatus.ToDo;
             }
 
             // An index past the end of that rule's queue, including an empty queue, keeps the step
             // to do.
-            if (commandIndex > shuntingRule.ShuntingQueue.Queue.Count - 1)
+            if (commandIndex > stablingRule.ShuntingQueue.Queue.Count - 1)
             {
                 return SubTaskStatus.ToDo;
             }
 
             if (checkByTypeOnly)
             {
-                if (shuntingRule.ShuntingQueue.Queue.ToArray()[commandIndex].GetType() != shuntingCommand.GetType())
+                if (stablingRule.ShuntingQueue.Queue.ToArray()[commandIndex].GetType() != shuntingCommand.GetType())
                 {
                     return SubTaskStatus.ToDo;
                 }
@@ -99,7 +99,7 @@ namespace Game.Tasks.SubTasks
                 return SubTaskStatus.Fulfilled;
             }
 
-            if (!shuntingRule.ShuntingQueue.Queue.ToArray()[commandIndex].Equals(shuntingCommand))
+            if (!stablingRule.ShuntingQueue.Queue.ToArray()[commandIndex].Equals(shuntingCommand))
             {
                 return SubTaskStatus.ToDo;
             }

@@ -21,9 +21,9 @@ namespace Game.Tasks.SubTasks
             get
             {
                 // Only the first stabling rule placeable is used.
-                var shuntingRuleView = Ctx.Deps.PlaceableController.GetPlaceablesOfType<StablingRulePlaceable>()
+                var stablingRuleView = Ctx.Deps.PlaceableController.GetPlaceablesOfType<StablingRulePlaceable>()
                     .FirstOrDefault()?.GameObject.GetComponent<StablingRuleView>();
-                return (shuntingRuleView == null) ? null : shuntingRuleView.EditQueueButton;
+                return (stablingRuleView == null) ? null : stablingRuleView.EditQueueButton;
             }
         }
 
