@@ -63,9 +63,9 @@ namespace Game.Tasks.SubTasks
 			{
 				// Rebuilt through the constructor so the description and action text are generated
 				// again before the base state is applied.
-				AcceptContractsSubTask task = new AcceptContractsSubTask( numOfContracts );
-				LoadBase( task );
-				return task;
+				AcceptContractsSubTask subTask = new AcceptContractsSubTask( numOfContracts );
+				LoadBase( subTask );
+				return subTask;
 			}
 		}
 	}

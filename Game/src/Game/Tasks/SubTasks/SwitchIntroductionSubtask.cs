@@ -58,9 +58,9 @@ namespace Game.Tasks.SubTasks
 
 			public override SubTask Load()
 			{
-				var task = new SwitchIntroductionSubtask();
-				LoadBase(task);
-				return task;
+				var subTask = new SwitchIntroductionSubtask();
+				LoadBase(subTask);
+				return subTask;
 			}
 		}
 

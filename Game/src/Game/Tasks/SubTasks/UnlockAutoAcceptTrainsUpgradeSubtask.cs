@@ -124,9 +124,9 @@ namespace Game.Tasks.SubTasks
 
 			public override SubTask Load()
 			{
-				var task = new UnlockAutoAcceptTrainsUpgradeSubtask();
-				LoadBase(task);
-				return task;
+				var subTask = new UnlockAutoAcceptTrainsUpgradeSubtask();
+				LoadBase(subTask);
+				return subTask;
 			}
 		}
 	}
