@@ -50,9 +50,9 @@ namespace Game.Tasks.SubTasks
             // subscribed.
             Ctx.Deps.EventManager.TrainArrivedToStation += OnTrainArrivedToStation;
         }
-        private void OnTrainArrivedToStation(Train.Train t, StationVisit scheduledVisit)
+        private void OnTrainArrivedToStation(Train.Train arrivedTrain, StationVisit scheduledVisit)
         {
-            if (t != train)
+            if (arrivedTrain != train)
                 return;
             
             // Once Done, the index is frozen so later arrivals cannot move it past the visit
@@ -61,9 +61,9 @@ namespace Game.Tasks.SubTasks
                 return;
             
             // When a new action is added, indexes shift by one
-            if (train.ScheduledVisits.All(visit => visit.Station != t.LastVisited.Station) 
-                || train.ActualVisits.Count(visit => visit.Station == t.LastVisited.Station) >
-                train.ScheduledVisits.Count(visit => visit.Station == t.LastVisited.Station)    
+            if (train.ScheduledVisits.All(visit => visit.Station != arrivedTrain.LastVisited.Station) 
+                || train.ActualVisits.Count(visit => visit.Station == arrivedTrain.LastVisited.Station) >
+                train.ScheduledVisits.Count(visit => visit.Station == arrivedTrain.LastVisited.Station)    
             )
                 departFromVisitIndex += 1;
         }
