@@ -34,18 +34,18 @@ namespace Game.Story.Triggers
 			if (!(args[0] is Switch))
 				return;
 			
-			Switch switchy = (Switch) args[0];
+			Switch clickedSwitch = (Switch) args[0];
 
 			// Clicks on switches with no allocation are ignored and do not reset the count for the
 			// last switch.
-			if (switchy.AllocationState == Switch.State.Free) 
+			if (clickedSwitch.AllocationState == Switch.State.Free) 
 				return;
 
 			// A different switch resets the streak, so with a target of 3, clicks on A, A, B, B, B
 			// fire on the last B.
-			if (switchy != lastSwitchClicked)
+			if (clickedSwitch != lastSwitchClicked)
 			{
-				lastSwitchClicked = switchy;
+				lastSwitchClicked = clickedSwitch;
 				numOfClicks = 0;
 			}
 
