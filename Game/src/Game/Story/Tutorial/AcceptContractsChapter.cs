@@ -86,14 +86,14 @@ namespace Game.Story.Tutorial
         void OnTrainReachedSwitch(object[] args)
         {
             Game.Train.Train train = args[0] as Game.Train.Train;
-            Switch _switch = args[1] as Switch;
+            Switch reachedSwitch = args[1] as Switch;
             // The hint is tied to this specific switch and plays only before the trial train's
             // second visit.
             Switch switch33_32 = (Switch)Ctx.Deps.NodeRepository.GetNodeByName("Node:Switch:33:32");
-            if (train == null || _switch == null || contractToAccept == null) { return; }
+            if (train == null || reachedSwitch == null || contractToAccept == null) { return; }
             if (Equals(train.ContractLeg.Contract, contractToAccept)
             && train.IsPrototype
-            && _switch == switch33_32
+            && reachedSwitch == switch33_32
             && train.ActualVisits.Count <= 1)
             {
                 Ctx.Deps.NarrationController.Play(new NarrationDefinition("contracts_hint1"));

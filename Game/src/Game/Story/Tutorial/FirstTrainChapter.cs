@@ -98,14 +98,14 @@ namespace Game.Story.Tutorial
             // Event arguments are positional: train first, then the switch it passed; anything
             // else is ignored by the null check below.
             var train = args[0] as Train.Train;
-            var sw = args[1] as Switch;
+            var reachedSwitch = args[1] as Switch;
             var switch33 = (Switch)Ctx.Deps.NodeRepository.GetNodeByName("Node:Switch:33:32");
 
-            if (train == null || sw == null) return;
+            if (train == null || reachedSwitch == null) return;
 
             // Plays the note only while the train has made at most one visit, so it fires on the
             // first approach and not after reversing.
-            if (sw.Equals(switch33) && train.ActualVisits.Count <= 1)
+            if (reachedSwitch.Equals(switch33) && train.ActualVisits.Count <= 1)
                 Ctx.Deps.NarrationController.Play(new NarrationDefinition("route_occupied_note", false)
                     .Immediately());
         }
