@@ -59,41 +59,41 @@ namespace Game.Shunting
             public TrainSpan(Shunting shunting, Train.Train train)
             {
                 Train = train;
-                var os = Train.OccupiedSegments;
+                var occupiedSegments = Train.OccupiedSegments;
                 // Get train occupancy on the given track 
                 int trackIndex = -1;
-                for (int i = 0; i < os.Count; i++)
+                for (int i = 0; i < occupiedSegments.Count; i++)
                 {
-                    if (os.Nodes[i] == shunting.Track)
+                    if (occupiedSegments.Nodes[i] == shunting.Track)
                     {
                         trackIndex = i;
                         break;
                     }
                 }
-                Start = os.Starts[trackIndex];
-                End = os.Ends[trackIndex];
+                Start = occupiedSegments.Starts[trackIndex];
+                End = occupiedSegments.Ends[trackIndex];
                 // Determine end/ssems of the track and train's directions.
                 // This tells us whether the train is in the primary or secondary lane in relation to track allocation.
-                Point tawards;
+                Point towards;
                 // A train whose head is elsewhere is oriented by the first occupied node that is
                 // one of this track's endpoints.
                 if (train.Head == shunting.Track)
-                    tawards = Train.HeadsTowards;
+                    towards = Train.HeadsTowards;
                 else
                 {
                     int operatingSegmentsIndex = -1;
-                    for (int i = 0; i < os.Count; i++)
+                    for (int i = 0; i < occupiedSegments.Count; i++)
                     {
-                        if (shunting.Track.EndPoints.Contains(os.Nodes[i]))
+                        if (shunting.Track.EndPoints.Contains(occupiedSegments.Nodes[i]))
                         {
                             operatingSegmentsIndex = i;
                             break;
                         }
                     }
-                    tawards = os.Nodes[operatingSegmentsIndex] as Point;
+                    towards = occupiedSegments.Nodes[operatingSegmentsIndex] as Point;
                 }
                 // Record speed towards end
-                if (tawards == shunting.Track.EndPoints[1])
+                if (towards == shunting.Track.EndPoints[1])
                     SpeedTowardsEnd = train.CurrentSpeed;
                 else
                     SpeedTowardsEnd = -train.CurrentSpeed;
@@ -134,17 +134,17 @@ namespace Game.Shunting
             var trackAllocation = Trains.ToList().Select(train => new TrainSpan(this, train)).OrderBy(span => span.Start).ToList();
 
             // Null when nothing lies ahead, which means no stop is needed.
-            var nt = ResolveNextTrain(runningTrain, trackAllocation);
+            var nextTrain = ResolveNextTrain(runningTrain, trackAllocation);
             
-            if (nt == null)
+            if (nextTrain == null)
                 return StopMode.NONE;
             
             // 2. Resolve next train
-            if (nt.distance < SafetyMargin)
+            if (nextTrain.distance < SafetyMargin)
                 return StopMode.COLISION;
             // Braking starts once the two trains' lookaheads together exceed the gap, e.g. 40 + 30
             // > 60.
-            if (runningTrain.NecessaryLookahead + nt.trainSpan.Train.NecessaryLookahead > nt.distance)
+            if (runningTrain.NecessaryLookahead + nextTrain.trainSpan.Train.NecessaryLookahead > nextTrain.distance)
             {
                 return StopMode.BRAKING;
             }
@@ -240,13 +240,13 @@ namespace Game.Shunting
                 }
                 // Otherwise the distance is summed over lookahead segments up to the first
                 // endpoint of this track.
-                var os = runningTrain.SegmentsInLookahead;
+                var lookaheadSegments = runningTrain.SegmentsInLookahead;
                 int endIndex = -1;
                 float travelledUntilTrack = 0;
-                for (int i = 0; i < os.Count; i++)
+                for (int i = 0; i < lookaheadSegments.Count; i++)
                 {
-                    travelledUntilTrack += os.Length(i);
-                    if (Track.EndPoints.Contains(os.Nodes[i]))
+                    travelledUntilTrack += lookaheadSegments.Length(i);
+                    if (Track.EndPoints.Contains(lookaheadSegments.Nodes[i]))
                     {
                         endIndex = i;
                         break;
@@ -261,7 +261,7 @@ namespace Game.Shunting
                 
                 // Entering at EndPoints[0], the first train is met after its Start; entering at
                 // EndPoints[1], the last train is met after Track.Length minus its End.
-                if (os.Nodes[endIndex] as Point == Track.EndPoints[0])
+                if (lookaheadSegments.Nodes[endIndex] as Point == Track.EndPoints[0])
                 {
                     next = trackAllocation.First();
                     travelledUntilTrack += next.Start;
