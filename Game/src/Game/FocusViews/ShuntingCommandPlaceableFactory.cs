@@ -147,10 +147,10 @@ namespace Game.FocusViews
         {
             if (queue.Queue.Count > 0)
             {
-                List<IShuntingCommand> arr = new List<IShuntingCommand>(queue.Queue);
-                arr.RemoveAt(arr.Count - 1);
+                List<IShuntingCommand> queuedCommands = new List<IShuntingCommand>(queue.Queue);
+                queuedCommands.RemoveAt(queuedCommands.Count - 1);
                 queue.Queue.Clear();
-                foreach (var element in arr)
+                foreach (var element in queuedCommands)
                 {
                     queue.Queue.Enqueue(element);
                 }
@@ -232,17 +232,17 @@ namespace Game.FocusViews
         }
 
         /// <summary>
-        /// Removes all commands from <see cref="shuntinCcommand"/> to last
+        /// Removes all commands from <see cref="shuntingCommand"/> to last
         /// </summary>
-        public void ClearUntil(IShuntingCommand shuntinCcommand)
+        public void ClearUntil(IShuntingCommand shuntingCommand)
         {
             if (queue.Queue.Count > 0)
             {
-                List<IShuntingCommand> arr = new List<IShuntingCommand>(queue.Queue);
-                // TakeWhile runs lazily over arr, a copy, so clearing the live queue first does
+                List<IShuntingCommand> queuedCommands = new List<IShuntingCommand>(queue.Queue);
+                // TakeWhile runs lazily over queuedCommands, a copy, so clearing the live queue first does
                 // not affect it.
                 queue.Queue.Clear();
-                IEnumerable<IShuntingCommand> elementsToAdd = arr.TakeWhile(command => command != shuntinCcommand);
+                IEnumerable<IShuntingCommand> elementsToAdd = queuedCommands.TakeWhile(command => command != shuntingCommand);
                 foreach (var elementToAdd in elementsToAdd)
                 {
                     queue.Queue.Enqueue(elementToAdd);
