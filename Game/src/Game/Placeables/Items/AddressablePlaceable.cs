@@ -50,9 +50,8 @@ namespace Game.Placeables.Items
             var asyncCreate =
                 new Task<GameObject>(() => UnityEngine.Object.Instantiate(prefab, parent));
             asyncCreate.Start(TaskScheduler.FromCurrentSynchronizationContext());
-            var instantiated = await asyncCreate;
 
-            return instantiated;
+            return await asyncCreate;
         }
 
         public override SavedPlaceableState GetSavedState()

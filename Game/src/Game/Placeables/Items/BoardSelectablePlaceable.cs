@@ -95,8 +95,7 @@ namespace Game.Placeables.Items
             Bounds bounds = RectTransformUtility.CalculateRelativeRectTransformBounds(rectTransform);
             Vector3 pos = rectTransform.TransformPoint(bounds.center);
             Vector3 size = rectTransform.TransformVector(bounds.extents);
-            Bounds bounds2 = new Bounds(pos, size * 2);
-            return bounds2;
+            return new Bounds(pos, size * 2);
         }
 
         protected virtual RectTransform TransformToHighlight()
