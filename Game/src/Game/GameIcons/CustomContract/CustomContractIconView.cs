@@ -64,8 +64,8 @@ namespace Game.GameIcons.CustomContract {
                 return;
             }
             if (Mathf.Abs((int)transform.position.x - (int)CustomContractIconPlaceable.PlacingPosition.x) > 1) {
-                Vector3 position2 = transform.position;
-                transform.position = new Vector3(Mathf.Lerp(position2.x, CustomContractIconPlaceable.PlacingPosition.x, 15f * Time.deltaTime), position2.y, position2.z);
+                Vector3 position = transform.position;
+                transform.position = new Vector3(Mathf.Lerp(position.x, CustomContractIconPlaceable.PlacingPosition.x, 15f * Time.deltaTime), position.y, position.z);
                 collider.enabled = false;
                 // Collapsed icons sort by negative index so lower indexes draw on top.
                 SortingGroup.sortingOrder = -CustomContractIconPlaceable.SortingOrderByIndexInGroup;
