@@ -49,7 +49,7 @@ namespace Game.FocusViews.Placeables.Configuration
             // The depot end is captured once here; if the depot moves later, the connector keeps
             // its old start point.
             connectorPoints = depot != null
-                ? new[] { depot.Position, (Vector3)transform.position }
+                ? new[] { depot.Position, transform.position }
                 : null;
 
             Rebuild();
