@@ -69,8 +69,8 @@ namespace Game.FocusViews
                 {
                     placeable.SecondaryAction -= OnCommandSecondaryAction;
                     placeable.PrimaryAction -= OnCandidateCommandClicked;
-                    placeable.OnPointerEnter -= OnCadidateHighlighted;
-                    placeable.OnPointerExit -= OnCadidateHighlightedClear;
+                    placeable.OnPointerEnter -= OnCandidateHighlighted;
+                    placeable.OnPointerExit -= OnCandidateHighlightedClear;
                 }
 
                 ownGroup.Clear();
@@ -167,13 +167,13 @@ namespace Game.FocusViews
             commandCandidates.ForEach(placeable =>
             {
                 placeable.PrimaryAction += OnCandidateCommandClicked;
-                placeable.OnPointerEnter += OnCadidateHighlighted;
-                placeable.OnPointerExit += OnCadidateHighlightedClear;
+                placeable.OnPointerEnter += OnCandidateHighlighted;
+                placeable.OnPointerExit += OnCandidateHighlightedClear;
                 ownGroup.Add(placeable);
             });
         }
 
-        private void OnCadidateHighlighted(int ordinalnumber, ShuntingCommandPlaceable placeable)
+        private void OnCandidateHighlighted(int ordinalnumber, ShuntingCommandPlaceable placeable)
         {
             // Only one hover path exists at a time, and only for candidates still at their
             // starting point.
@@ -187,7 +187,7 @@ namespace Game.FocusViews
             Ctx.Deps.PlaceableController.PlaceCoroutine(hoverTrack);
         }
 
-        private void OnCadidateHighlightedClear(ShuntingCommandPlaceable placeable)
+        private void OnCandidateHighlightedClear(ShuntingCommandPlaceable placeable)
         {
             ClearHoverTrack();
         }
