@@ -36,7 +36,7 @@ namespace Game.GameIcons.WaitingTrain
         /// </summary>
         private readonly float[] pulseThresholds = new float[] { 0.01f, 0.1f, 0.2f, 0.3f, 0.4f, 0.5f, 0.6f, 0.7f, 0.8f, 0.85f, 0.9f, 0.92f, 0.94f, 0.96f, 0.98f, 1f };
 
-        private Vector3 initialTimoutImageSize;
+        private Vector3 initialTimeoutImageSize;
         private Color titleColor;
         private Sequence pulseAnimation;
         private Sequence hoverAnimation;
@@ -75,7 +75,7 @@ namespace Game.GameIcons.WaitingTrain
         {
             base.Awake();
 
-            initialTimoutImageSize = timeoutCircle.transform.localScale;
+            initialTimeoutImageSize = timeoutCircle.transform.localScale;
             newWaitingTrainAudio.Play();
 
             Color color = new Color(0, 0, 0, 0);
@@ -83,7 +83,7 @@ namespace Game.GameIcons.WaitingTrain
                 .Append(timeoutCircle.transform.DOScale(new Vector3(1.4f, 1.4f, 1.4f), 0.4f).SetEase(Ease.InExpo))
                 .Append(alertCircle.transform.DOScale(new Vector3(5, 5, 5), 1.5f).SetEase(Ease.OutQuint))
                 .Join(alertCircle.DOColor(color, 1.5f).SetEase(Ease.OutQuint))
-                .Join(timeoutCircle.transform.DOScale(initialTimoutImageSize, 0.5f).SetEase(Ease.OutBack))
+                .Join(timeoutCircle.transform.DOScale(initialTimeoutImageSize, 0.5f).SetEase(Ease.OutBack))
                 .SetAutoKill(false)
                 .OnKill(() => pulseAnimation = null);
 
