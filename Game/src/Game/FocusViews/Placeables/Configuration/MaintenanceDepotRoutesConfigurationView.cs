@@ -603,22 +603,22 @@ namespace Game.FocusViews.Placeables.Configuration
         /// assignment of an already-localized final string isn't re-resolved (or replaced) on the
         /// component's next refresh.
         /// </summary>
-        private static void SetText(TextMeshProUGUI t, string s)
+        private static void SetText(TextMeshProUGUI label, string text)
         {
-            if (t == null)
+            if (label == null)
             {
                 return;
             }
 
-            var lse = t.GetComponent<UnityEngine.Localization.Components.LocalizeStringEvent>();
-            if (lse != null)
+            var localizeStringEvent = label.GetComponent<UnityEngine.Localization.Components.LocalizeStringEvent>();
+            if (localizeStringEvent != null)
             {
                 // Left off for good: once disabled, the component does not relocalize this label
                 // when the locale changes.
-                lse.enabled = false;
+                localizeStringEvent.enabled = false;
             }
 
-            t.text = s;
+            label.text = text;
         }
     }
 }
