@@ -240,7 +240,7 @@ namespace Game.GameIcons.WaitingTrain
         {
             get
             {
-                var vector3 = new Vector3(1, 0, 0);
+                var normal = new Vector3(1, 0, 0);
                 Vector2? gridPoint = null;
                 Track track = null;
 
@@ -256,22 +256,22 @@ namespace Game.GameIcons.WaitingTrain
                 }
 
                 if (!gridPoint.HasValue)
-                    return vector3;
+                    return normal;
 
                 int index = track.BendingGridPoints.IndexOf(gridPoint.Value);
 
                 // When the sink sits at the first bend point, the direction is taken away from the
                 // second point, so it still points outward from the track.
-                vector3 = index > 0 ?
+                normal = index > 0 ?
                     (track.BendingGridPoints[index] - track.BendingGridPoints[index - 1]).normalized :
                     (track.BendingGridPoints[0] - track.BendingGridPoints[1]).normalized;
 
                 // Rounding snaps small angles to axis or diagonal steps, and IsGroupedDiagonally
                 // and IsGroupedVertically rely on exact zero comparisons.
-                vector3.x = Mathf.RoundToInt(vector3.x);
-                vector3.y = Mathf.RoundToInt(vector3.y);
+                normal.x = Mathf.RoundToInt(normal.x);
+                normal.y = Mathf.RoundToInt(normal.y);
 
-                return vector3;
+                return normal;
             }
         }
 
