@@ -28,8 +28,8 @@ namespace Game.FocusViews.Placeables
 
             // Stored points are in grid scale and are converted to board scale here, on every
             // load.
-            boardPlaceable.GetComponent<PathDecoration>().Decorate(path.Select(vector2 =>
-                GameBoard.ScalePoint(vector2)), color);
+            boardPlaceable.GetComponent<PathDecoration>().Decorate(path.Select(point =>
+                GameBoard.ScalePoint(point)), color);
         }
     }
 }

@@ -45,8 +45,8 @@ namespace Game.FocusViews.Placeables
         public PointsPathPlaceable(List<Vector2> path, Color color, int sortOrder = DefaultSortOrder, float width = 18,
             bool animate = false, string prefabAddress = null)
             : this(path
-                .Select(vector2 =>
-                    GameBoard.ScalePoint(vector2)).ToArray(), color, sortOrder, width, animate, prefabAddress)
+                .Select(point =>
+                    GameBoard.ScalePoint(point)).ToArray(), color, sortOrder, width, animate, prefabAddress)
         {
         }
 

@@ -15,7 +15,7 @@ namespace Game.FocusViews.Placeables
         /// empty path.
         /// </summary>
         private IEnumerable<Vector3> RealPath =>
-            path.Select(vector2 => GameBoard.ScalePoint(vector2)); // Paths are stored in a different scale
+            path.Select(point => GameBoard.ScalePoint(point)); // Paths are stored in a different scale
 
         public Vector3 PlacingPosition => RealPath.First();
 

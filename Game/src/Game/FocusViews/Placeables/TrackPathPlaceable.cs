@@ -33,7 +33,7 @@ namespace Game.FocusViews.Placeables {
 		/// every access.
 		/// </summary>
 		public Vector3[] ScaledGridPoints => Railroad.BendingLine.JoinBendingConnections(path?.OfType<IBendingConnection>().ToArray())
-			.Select(vector2 => GameBoard.ScalePoint(vector2)).ToArray();
+			.Select(point => GameBoard.ScalePoint(point)).ToArray();
 
 		public Vector2[] GridPoints => Railroad.BendingLine.JoinBendingConnections(path?.OfType<IBendingConnection>().ToArray()).ToArray();
 
