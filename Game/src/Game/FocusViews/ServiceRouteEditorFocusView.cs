@@ -401,7 +401,7 @@ namespace Game.FocusViews
             if (!highlightedSignals.Add(signal)) {
                 return;
             }
-            PlaceableGroup.Add(new Placeables.NodePointSpritePlaceable((IModelObject)signal, SignalHighlightColor));
+            PlaceableGroup.Add(new Placeables.NodePointSpritePlaceable(signal, SignalHighlightColor));
         }
         
         void DriveFrontierSelection() {

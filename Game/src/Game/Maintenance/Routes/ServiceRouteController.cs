@@ -139,7 +139,7 @@ namespace Game.Maintenance.Routes {
                     // destination, is the lap goal itself or lies off the lap. Only a contiguous
                     // run of on-lap steps is skipped.
                     if (candidate.Kind != EServiceRouteStepKind.RouteTo || candidate.Destination == null
-                        || candidate.Destination == signal.PerpetualAutoRouteTo || !lapNodes.Contains((Node)candidate.Destination)) {
+                        || candidate.Destination == signal.PerpetualAutoRouteTo || !lapNodes.Contains(candidate.Destination)) {
                         break;
                     }
                     skip++;
@@ -244,7 +244,7 @@ namespace Game.Maintenance.Routes {
 
         private static bool HasReached(Train loco, Connection destination) {
             // Reached when the loco occupies the destination, or stands at a coach yard's entry.
-            return loco.OccupiedNodes.Contains((Node)destination)
+            return loco.OccupiedNodes.Contains(destination)
                 || IsStoppedAtCoachYardDestination(loco, destination);
         }
 
@@ -275,7 +275,7 @@ namespace Game.Maintenance.Routes {
                 }
                 // Start-occupancy nodes are excluded because the loco stood on them at dispatch.
                 // Counting them would let a later step look reached before the loco ever moved.
-                if (!run.StartOccupancy.Contains((Node)s.Destination) && HasReached(loco, s.Destination)) {
+                if (!run.StartOccupancy.Contains(s.Destination) && HasReached(loco, s.Destination)) {
                     target = i;
                     break;
                 }
@@ -336,7 +336,7 @@ namespace Game.Maintenance.Routes {
                     break; // only contiguous routable-destination steps are worth scanning
                 }
                 // Never on a start-occupancy node: the loco stood there at dispatch.
-                if (!run.StartOccupancy.Contains((Node)s.Destination)
+                if (!run.StartOccupancy.Contains(s.Destination)
                     && Ctx.Deps.Interlocking.GetPossiblePaths(signal, s.Destination, false, true, false).Any()) {
                     Debug.Log(
                         $"[ServiceRoute] Run for loco '{loco.ReportingNumber}': step cursor on step " +

@@ -33,7 +33,7 @@ namespace Game.Shunting.Reverse
         {
             // Visualization is only the node the signal acts from, since reversing does not travel
             // along a path.
-            return new List<Node> { (Node)ExecutedOn.ActingFrom };
+            return new List<Node> { ExecutedOn.ActingFrom };
         }
     }
 }
