@@ -115,9 +115,9 @@ namespace Game.Placeables
 
         public void CheckExpansion()
         {
-            foreach (var t in placeablesInGroup)
+            foreach (var placeable in placeablesInGroup)
             {
-                if (t.RequiresGroupToBeExpanded)
+                if (placeable.RequiresGroupToBeExpanded)
                 {
                     Expand();
                     return;

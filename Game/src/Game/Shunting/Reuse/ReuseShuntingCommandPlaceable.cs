@@ -83,14 +83,14 @@ namespace Game.Shunting.Reuse
         {
             // Only the sign of the input is used, so every step changes the advance by exactly one
             // minute.
-            int d = Math.Sign(ctx.ReadValue<float>());
+            int direction = Math.Sign(ctx.ReadValue<float>());
             // The advance never drops below zero; a decrease at zero is ignored and nothing is
             // saved.
-            if (ShuntingCommand.Advance == TimeSpan.Zero && d < 0)
+            if (ShuntingCommand.Advance == TimeSpan.Zero && direction < 0)
             {
                 return;
             }
-            ShuntingCommand.Advance += TimeSpan.FromMinutes(d);
+            ShuntingCommand.Advance += TimeSpan.FromMinutes(direction);
             // Saved on each change so the next reuse candidate starts from this advance.
             PlayerSettings.SetLastUsedShuntingAdvanceTime(ShuntingCommand.Advance);
         }
