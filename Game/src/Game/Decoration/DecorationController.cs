@@ -45,31 +45,31 @@ namespace Game.Decoration {
 			if (DiamondParent == null) {
 				return;
 			}
-			foreach (Game.Train.Train item in TrainSpawnController.TrainsOnBoard) {
+			foreach (Game.Train.Train train in TrainSpawnController.TrainsOnBoard) {
 				// Only moving trains that have a board object right of x = 0 scatter diamonds.
-				if (item.CurrentSpeed>0 && item.BoardTrain != null && item.BoardTrain.transform.position.x > 0) {
-					double num = Math.Exp(-(double)(item.StepLength / MEAN_PLACEMENT_DISTANCE));
-					if (!(UnityEngine.Random.value < num)) {
-						PlaceDiamond(item.BoardTrain.transform.position);
+				if (train.CurrentSpeed>0 && train.BoardTrain != null && train.BoardTrain.transform.position.x > 0) {
+					double skipProbability = Math.Exp(-(double)(train.StepLength / MEAN_PLACEMENT_DISTANCE));
+					if (!(UnityEngine.Random.value < skipProbability)) {
+						PlaceDiamond(train.BoardTrain.transform.position);
 					}
 				}
 			}
 		}
 
 		private void PlaceDiamond(Vector3 position) {
-			int num = UnityEngine.Random.Range(0, 3);
+			int sizeIndex = UnityEngine.Random.Range(0, 3);
 			// Smaller index means wider spread: index 0, 1, 2 gives a spread of 90, 70 or 50
 			// units.
-			float num2 = (3.5f - (float)num + 1f) * PlacementOffsetUnit;
-			float num3 = NextGaussianDouble() * num2;
-			float num4 = NextGaussianDouble() * num2;
+			float spread = (3.5f - (float)sizeIndex + 1f) * PlacementOffsetUnit;
+			float offsetX = NextGaussianDouble() * spread;
+			float offsetY = NextGaussianDouble() * spread;
 			// Z varies between 2 and about 1.67 so overlapping diamonds don't share a depth.
-			position = new Vector3(position.x + num3, position.y + num4, 2f - UnityEngine.Random.value / 3f);
-			Collider2D[] array = Physics2D.OverlapCircleAll(position, PlacementOffsetUnit*6, diamondsLayer);
+			position = new Vector3(position.x + offsetX, position.y + offsetY, 2f - UnityEngine.Random.value / 3f);
+			Collider2D[] nearbyDiamonds = Physics2D.OverlapCircleAll(position, PlacementOffsetUnit*6, diamondsLayer);
 			// Once more than four diamonds lie within 120 units, a random one grows instead of
 			// adding another.
-			if (array.Length > 4) {
-				Collider2D randomCollider = array[UnityEngine.Random.Range(0, array.Length)];
+			if (nearbyDiamonds.Length > 4) {
+				Collider2D randomCollider = nearbyDiamonds[UnityEngine.Random.Range(0, nearbyDiamonds.Length)];
 				var diamond = randomCollider.GetComponentInParent<Diamond>();
 				int newSize = ((diamond.Size + 1 >= MaxSize) ? MaxSize : diamond.Size + 1);
 				// The clamp is applied before the +1, so the request can exceed MaxSize; SetSize
@@ -77,7 +77,7 @@ namespace Game.Decoration {
 				diamond.SetSize(newSize+1);
 				diamond.gameObject.transform.SetAsFirstSibling();
 			} else {
-				PlaceDiamond(position, num);
+				PlaceDiamond(position, sizeIndex);
 			}
 		}
 
@@ -112,14 +112,14 @@ namespace Game.Decoration {
 		private static float NextGaussianDouble() {
 			double a;
 			double b;
-			double num;
+			double radiusSquared;
 			do {
 				a = 2.0 * UnityEngine.Random.value - 1.0;
 				b = 2.0 * UnityEngine.Random.value - 1.0;
-				num = a * a + b * b;
-			} while (num >= 1.0);
-			double num2 = Math.Sqrt(-2.0 * Math.Log(num) / num);
-			return (float)(a * num2);
+				radiusSquared = a * a + b * b;
+			} while (radiusSquared >= 1.0);
+			double scale = Math.Sqrt(-2.0 * Math.Log(radiusSquared) / radiusSquared);
+			return (float)(a * scale);
 		}
 
 		public void Clear() {
