@@ -125,7 +125,7 @@ namespace Game {
                     return null;
                 }
                 
-                ((Highlightable)boardObject).HighlightForSelection();
+                boardObject.HighlightForSelection();
 
                 if (GhostText == null) {
                     GhostText = ObjectToAnimate.transform.GetComponentInChildren<TextMeshPro>();
@@ -300,7 +300,7 @@ namespace Game {
                 FadeGhost(0.6f);
             }
             
-            ((Highlightable)boardObject).Refresh();
+            boardObject.Refresh();
 
             if (spriteRenderer != null) {
                 UpdateGhostColor(lodLevel);
@@ -340,7 +340,7 @@ namespace Game {
         }
 
         public void HideGhost(Vector2? currentGridPosition, bool hasToFadeInstantly = false) {
-            ((Highlightable)boardObject).Hide();
+            boardObject.Hide();
 
             if (currentGridPosition != null) {
                 PlayGhostMoveAnimation(currentGridPosition.Value, 0.2f);
@@ -353,7 +353,7 @@ namespace Game {
             // The next ShowAsGhost snaps to the cursor again.
             moveInstantly = true;
 
-            ((Highlightable)boardObject).Refresh();
+            boardObject.Refresh();
         }
 
         private void PlayGhostMoveAnimation(Vector2 destination, float duration) {
@@ -445,7 +445,7 @@ namespace Game {
             ActiveRotationAnimation = null;
             globalGrabAnimation = null;
             
-            ((Highlightable)boardObject).Clear();
+            boardObject.Clear();
         }
 
         private void OnDestroy() {

@@ -151,7 +151,7 @@ namespace Game
             }
         }
         
-        public Vector3 Position => ((Node)this).BoardNode.Position;
+        public Vector3 Position => BoardNode.Position;
         
         public void WholeTrainArrived(Train.Train train)
         {

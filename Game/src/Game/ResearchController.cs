@@ -944,7 +944,7 @@ namespace Game {
                     }
                     else {
                         string command = Ctx.Deps.StorageController.LevelDiscriminator(Ctx.Deps.LevelController.StartSettings);
-                        StorageController.SubmitStar(Ctx.Deps.LevelController.CurrentLevel.LevelDefinition, command, (ResearchType?) reward.RewardedStarType);
+                        StorageController.SubmitStar(Ctx.Deps.LevelController.CurrentLevel.LevelDefinition, command, reward.RewardedStarType);
 
                         if (reward.RewardedStarType.HasValue) {
                             string program;

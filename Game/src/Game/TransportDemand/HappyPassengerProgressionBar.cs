@@ -139,7 +139,7 @@ namespace Game.TransportDemand
             // Duration scales with the share of the bar travelled, capped at the maximum; e.g. 4s
             // * |min(30, 40) - 10| / 40 = 2s. A zero maximum avoids dividing by zero and falls
             // back to the full 4s.
-            return maxValue == 0 ? sliderAnimationMaxDuration :  sliderAnimationMaxDuration * (float)System.Math.Abs((System.Math.Min(currentValue, maxValue) - originalValue)) / (float)maxValue;
+            return maxValue == 0 ? sliderAnimationMaxDuration :  sliderAnimationMaxDuration * System.Math.Abs((System.Math.Min(currentValue, maxValue) - originalValue)) / (float)maxValue;
         }
 
         public void UpdateBar(int currentValue)
