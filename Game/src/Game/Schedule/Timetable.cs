@@ -320,7 +320,7 @@ namespace Game.Schedule
         {
             if (platform == null)
             {
-                // A bug in ticket 6810, can't easily find out why so put in a quick fix
+                // A bug, can't easily find out why so put in a quick fix
                 return;
             }
             foreach (var contract in Deps.ContractController.Contracts)
@@ -350,7 +350,7 @@ namespace Game.Schedule
         {
             if (platform == null)
             {
-                // A bug in ticket 6810, can't easily find out why so put in a quick fix
+                // A bug, can't easily find out why so put in a quick fix
                 return;
             }
             foreach (var contractLeg in Deps.ContractController.Contracts.SelectMany(contract => contract.Legs))
