@@ -382,9 +382,9 @@ namespace Game
             }
         }
 
-        private void OnLevelStarted(object[] arg0)
+        private void OnLevelStarted(object[] args)
         {
-            LocalizeStationNames(arg0[0] as Level.Level);
+            LocalizeStationNames(args[0] as Level.Level);
         }
         
         /// <summary>

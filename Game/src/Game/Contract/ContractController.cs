@@ -182,8 +182,8 @@ namespace Game.Contract {
                 contractLeg.RefreshReuseType();
         }
 
-        private void LevelStarted(object[] arg0) {
-            Level.Level level = (Level.Level)(arg0[0]);
+        private void LevelStarted(object[] args) {
+            Level.Level level = (Level.Level)(args[0]);
             // A level without contracts sets state 2. Nothing in FixedUpdate clears state 2.
             disabledReason = level.LevelDefinition.ContractsEnabled ? 0 : 2;
         }

@@ -510,7 +510,7 @@ namespace Game.TransportDemand
             DemandHighlighted = false;
         }
 
-        private void OnTrainDisposed(object[] arg0)
+        private void OnTrainDisposed(object[] args)
         {
             if (Travel.CurrentTrain == null)
             {
@@ -518,7 +518,7 @@ namespace Game.TransportDemand
             }
 
             // Reference comparison: the event payload's first element is the disposed train.
-            if(arg0[0] != Travel.CurrentTrain)
+            if(args[0] != Travel.CurrentTrain)
             {
                 return;
             }
