@@ -34,11 +34,11 @@ namespace Game
     string GetRandomReportingNumber();
 
     ITrainsFilter ProvideTrainsFilter();
-    void AddTrain(Train.Train obj);
+    void AddTrain(Train.Train train);
     /// <summary>
     /// Kept apart from AddTrain so that trains restored from a save can be handled differently.
     /// </summary>
-    void AddLoadedTrain(Train.Train obj);
+    void AddLoadedTrain(Train.Train train);
     /// <summary>
     /// Runs the action for the train with this UUID once loading is done.
     /// </summary>

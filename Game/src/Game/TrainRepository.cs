@@ -222,18 +222,18 @@ namespace Game {
         /// The train is added before the callbacks run, so a callback can already find it through
         /// the repository.
         /// </summary>
-        public void AddLoadedTrain(Train.Train obj) {
-            AddTrain(obj);
-            if (!afterLoadActions.ContainsKey(obj.Uuid)) {
+        public void AddLoadedTrain(Train.Train train) {
+            AddTrain(train);
+            if (!afterLoadActions.ContainsKey(train.Uuid)) {
                 return;
             }
 
-            foreach (var action in afterLoadActions[obj.Uuid]) {
-                action.Invoke(obj);
+            foreach (var action in afterLoadActions[train.Uuid]) {
+                action.Invoke(train);
             }
 
             // Given this is a one-shot callback, remove it for an already-invoked Train after
-            afterLoadActions.Remove(obj.Uuid);
+            afterLoadActions.Remove(train.Uuid);
         }
 
         /// <summary>
