@@ -135,18 +135,18 @@ namespace Game
             // always include the world origin.
             bool init = false;
 
-            foreach (Node obj in objs)
+            foreach (Node node in objs)
             {
-                if (obj.BoardNode == null) continue;
+                if (node.BoardNode == null) continue;
             
                 if (!init)
                 {
-                    bounds = obj.BoardNode.GetBounds();
+                    bounds = node.BoardNode.GetBounds();
                     init = true;
                     continue;
                 }
 
-                bounds.Encapsulate(obj.BoardNode.GetBounds());
+                bounds.Encapsulate(node.BoardNode.GetBounds());
             }
 
             // If no node has a board object the camera is left where it is.

@@ -115,14 +115,14 @@ namespace Game.Schedule
         public IEnumerable<Train.Train> GetNextTrainToPrepare(int num = 3, TimeSpan? fromTime = null)
         {
             EnsureSorted();
-            IEnumerable<Train.Train> enumerable = scheduledTrains.AsEnumerable();
+            IEnumerable<Train.Train> trains = scheduledTrains.AsEnumerable();
             if (!fromTime.HasValue)
             {
                 // The list is reversed so the earliest trains come first. With a start time,
                 // trains with no first stop or no station are skipped.
-                return enumerable.Reverse().Take(num);
+                return trains.Reverse().Take(num);
             }
-            return enumerable
+            return trains
                 .Where(train => train.FirstScheduled?.Station != null && train.FirstScheduled.From >= fromTime)
                 .Reverse()
                 .Take(num);

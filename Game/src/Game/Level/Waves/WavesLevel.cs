@@ -373,17 +373,17 @@ namespace Game.Level.Waves
                         train.OrdinalInContract = TrafficGeneratorRandom.Next(from, MaxWaveOrdinal + 1);
                     }
                     
-                    var num = StringUtils.NumberFromReportingNumber(train.ReportingNumber);
-                    if (num == null)
+                    var contractNumber = StringUtils.NumberFromReportingNumber(train.ReportingNumber);
+                    if (contractNumber == null)
                     {
-                        Debug.LogWarning($"Can not convert train reporting number {train.ReportingNumber} to number even after using only digits of it ({num})");
+                        Debug.LogWarning($"Can not convert train reporting number {train.ReportingNumber} to number even after using only digits of it ({contractNumber})");
                         continue;
                     }
                     // Offered, as the editor's contracts are here: the waves schedule its trains (StartWaveChapter), so
                     // the contract neither schedules its own nor resets the wave ordinal chosen above.
                     var contract = Ctx.Deps.ContractController.CreateContractFromPrototype(train, train.TrainType,
                         train.ScheduledVisits.First().Station,
-                        train.ReuseMode, num.Value.ToString(),
+                        train.ReuseMode, contractNumber.Value.ToString(),
                         train.TrainType == TrainType.COMMUTER,
                         TimeSpan.FromHours(1), MaxWaveOrdinal, null,
                         2000, 50, 50,
