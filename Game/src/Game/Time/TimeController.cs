@@ -61,7 +61,7 @@ namespace Game.Time
             }
         }
 
-        private float timeMultiplier = 1f;
+        private float timeMultiplier = TimeNormalMultiplier;
 
         public TimeSpan CurrentTime { get; private set; }
         public TimeSpan RealPlayTime { get; private set; }
@@ -279,7 +279,7 @@ namespace Game.Time
         public void ToggleTimeZero()
         {
             // The exact float compare works because TimeZero stores the literal PauseMultiplier.
-            if (timeMultiplier == 0f)
+            if (timeMultiplier == PauseMultiplier)
             {
                 timeMultiplier = previousMultiplier;
             }
