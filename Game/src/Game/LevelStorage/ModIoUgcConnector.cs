@@ -57,12 +57,12 @@ namespace Game.LevelStorage
 
 		public async Task<UserVote> GetUserVote(LevelDefinition levelDefinition)
 		{
-			var item = await ModIOUnityAsync.GetCurrentUserRatingFor(GetModId(levelDefinition));
-			if (!item.result.Succeeded())
+			var rating = await ModIOUnityAsync.GetCurrentUserRatingFor(GetModId(levelDefinition));
+			if (!rating.result.Succeeded())
 			{
 				return UserVote.None;
 			}
-			switch (item.value)
+			switch (rating.value)
 			{
 				case ModRating.Negative:
 					return UserVote.Down;
