@@ -572,36 +572,36 @@ namespace Game {
         private void LoadStrings(StringTable stringTable) {
             foreach (var item in ResearchItems) {
                 int? value = item.Value;
-                object sv = null;
+                object shownValue = null;
                 if (value.HasValue) {
                     // Track speed values are shown converted with Kmph. Other values are passed to
                     // the string format unchanged, for example a station limit of 7.
                     if (item.Id.StartsWith("track_speed")) {
-                        sv = value.Value.Kmph();
+                        shownValue = value.Value.Kmph();
                     } else {
-                        sv = value.Value;
+                        shownValue = value.Value;
                     }
                 }
 
                 if (item.Id.StartsWith("contracts_advfreight")) {
-                    sv = 5;
+                    shownValue = 5;
                 }
 
                 if (item.AdditionalContent != null) {
                     if (item.AdditionalContent.Any(content => content.Split(',')[0] == "PlayTutorialButton")) {
                         StartCoroutine(SetLocalization(stringTable, "research_item_" + item.Id + "_tutorial_description", (s) => { item.TutorialDescription = s;},
-                            new object[] { sv }));
+                            new object[] { shownValue }));
                     }
                 }
 
                 StartCoroutine(SetLocalization(stringTable, "research_item_" + item.Id + "_title", s => {
                         item.Title = s;
                     },
-                    sv));
+                    shownValue));
                 StartCoroutine(SetLocalization(stringTable, "research_item_" + item.Id + "_description_long", s => {
                         item.DescriptionLong = s;
                     },
-                    sv));
+                    shownValue));
             }
         }
 
