@@ -1556,10 +1556,9 @@ namespace Game.Train {
                 return;
             }
 
-            var ch = newTime;
             // Every visit is shifted by the same offset and its stop duration is kept. The old
             // terminus time is passed to each change event.
-            var offset = ch.Subtract(FirstScheduled.From);
+            var offset = newTime.Subtract(FirstScheduled.From);
             var oldTerminus = ScheduledVisits.LastOrDefault()?.To;
             foreach (var visit in ScheduledVisits) {
                 var currentDuration = visit.StopDuration;
