@@ -723,10 +723,10 @@ namespace Game
             {
                 if (mainLayer != null)
                 {
-                    var x = InitialForSolo + intensity / 10;
+                    var layerIntensity = InitialForSolo + intensity / 10;
                     for (int l = 0; l < mainLayer.Length; l++)
                     {
-                        SetLayerIntensity(mainLayer[l], Math.Min(0.8f, x));
+                        SetLayerIntensity(mainLayer[l], Math.Min(0.8f, layerIntensity));
                     }
                 }
             }

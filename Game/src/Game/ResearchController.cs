@@ -844,9 +844,9 @@ namespace Game {
         /// </summary>
         private ResearchItem GetNotResearchedItem(Research research) {
             if (binaryResearchDict.ContainsKey(research)) {
-                var r = binaryResearchDict[research];
-                if (!r.Researched) {
-                    return r;
+                var researchItem = binaryResearchDict[research];
+                if (!researchItem.Researched) {
+                    return researchItem;
                 }
 
                 return null;

@@ -80,18 +80,18 @@ namespace Game.Level {
             /// and this listener is removed.
             /// </summary>
             private void TrainDirectionChanged(object[] attributes) {
-                Train.Train t = (Train.Train)attributes[0];
-                if (t.Vehicles.First().HasControlPost) {
+                Train.Train train = (Train.Train)attributes[0];
+                if (train.Vehicles.First().HasControlPost) {
                     return;
                 }
 
-                if (t.Head is not Track head) {
+                if (train.Head is not Track head) {
                     return;
                 }
 
                 // East-bound trains look at end point 1 of the head track, all others at end point
                 // 0.
-                if ((t.BoardTrain.Direction == RailroadDirection.East
+                if ((train.BoardTrain.Direction == RailroadDirection.East
                         ? head.EndPoints[1]
                         : head.EndPoints[0]) is not Semaphore semaphore) {
                     return;
@@ -104,7 +104,7 @@ namespace Game.Level {
                 }
 
                 dialogUp = true;
-                t.ReverseAsap();
+                train.ReverseAsap();
                 Ctx.Deps.EventManager.StopListening(Ctx.Deps.EventManager.TrainDirectionChanged,
                                                     TrainDirectionChanged);
             }
