@@ -56,15 +56,15 @@ namespace Multiplayer.Commands.Game.Construction
 		{
 			BuildingItemId = reader.ReadString();
 			Connector = reader.ReadList<Vector2>();
-			var num = reader.ReadInt();
+			var connectionsCount = reader.ReadInt();
 
 			ConnectionsToBuild = new List<List<Vector2>>();
-			for (var i = 0; i < num; i++)
+			for (var i = 0; i < connectionsCount; i++)
 				ConnectionsToBuild.Add(reader.ReadList<Vector2>());
 			
-			var num2 = reader.ReadInt();
+			var preexistingPointsCount = reader.ReadInt();
 			PreexistingConnectionPoints = new List<Tuple<Vector2, GridDirection>>();
-			for (var i = 0; i < num2; i++)
+			for (var i = 0; i < preexistingPointsCount; i++)
 			{
 				var gridPoint = reader.ReadVector2();
 				var connectedDirection = GridDirection.AzimuthToDirection(reader.ReadFloatNullable());
