@@ -378,7 +378,7 @@ namespace UIElements
             {
                 if (inputController == null)
                 {
-                    inputController = (InputController)(object)Ctx.Deps.InputController;
+                    inputController = (InputController)Ctx.Deps.InputController;
                 }
 
                 // Uses the device override when set, otherwise the player's current control
