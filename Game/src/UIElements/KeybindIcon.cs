@@ -254,17 +254,17 @@ namespace UIElements
                     inputAction = new InputControl.InputActions().FindAction(ShownInputAction.action.id.ToString());
                 }
 
-                InputController inputControllerInditor = FindObjectOfType<InputController>();
+                InputController inputControllerInEditor = FindObjectOfType<InputController>();
                 // Must run before GetKeybindIconForAction, because it sets
                 // ShownCompositeBindingIndex, which that call reads.
-                HandleCompositeBinding(inputAction, inputControllerInditor);
+                HandleCompositeBinding(inputAction, inputControllerInEditor);
 
                 // With no controller in the scene, sprites stay empty and IsBound stays false, so
                 // the unbound branch runs.
-                if (inputControllerInditor != null)
+                if (inputControllerInEditor != null)
                 {
                     //If controller in editor
-                    sprites = inputControllerInditor.GetKeybindIconForAction(inputAction, out IsBound, out boundControl, overrideShownInputDevice ? inputDevice : "", ShownCompositeBindingIndex,
+                    sprites = inputControllerInEditor.GetKeybindIconForAction(inputAction, out IsBound, out boundControl, overrideShownInputDevice ? inputDevice : "", ShownCompositeBindingIndex,
                         tryFallbackToGamepadIfUnbound, tryFallbackToKeyboardIfUnbound);
                 }
             }
