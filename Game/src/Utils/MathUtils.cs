@@ -103,8 +103,7 @@ namespace Utils
                 }
             }
             if (BitConverter.IsLittleEndian) Array.Reverse(bytes);
-            var result = BitConverter.ToInt32(bytes, 0);
-            return result;
+            return BitConverter.ToInt32(bytes, 0);
         }
     
         public static byte[] IntToBytes(int number)
