@@ -106,8 +106,8 @@ namespace Multiplayer.Controllers {
                 
                 if (commandEnvelope.Validate()) {
                     switch (commandEnvelope.Command) {
-                        case IServerOnlyCommand imp: {
-                            imp.RunOnServer(commandEnvelope.Sender.connectionToClient);
+                        case IServerOnlyCommand serverOnlyCommand: {
+                            serverOnlyCommand.RunOnServer(commandEnvelope.Sender.connectionToClient);
                             break;
                         }
                         case ITargetCommand cmd:
