@@ -332,29 +332,29 @@ public class BoardCamera : AbstractController
         }
     }
 
-    private void OnCameraZoomPerformed(InputAction.CallbackContext obj)
+    private void OnCameraZoomPerformed(InputAction.CallbackContext callbackContext)
     {
         if (Deps.MenuController != null && Deps.MenuController.DisableCameraControls)
         {
             return;
         }
 
-        float v = obj.ReadValue<float>();
+        float zoomValue = callbackContext.ReadValue<float>();
 
         // A zero value always clears the velocity, even when the scroll is then ignored below.
-        if (v == 0)
+        if (zoomValue == 0)
         {
             zoomingVelocity = 0;
         }
 
         // An "Axis" layout is the scroll wheel. It is ignored over UI or while blocked, but other
         // zoom controls still work.
-        if (obj.control.layout == "Axis" && (Ctx.Deps.InputController.IsMouseOverUI() || MouseZoomingBlocked))
+        if (callbackContext.control.layout == "Axis" && (Ctx.Deps.InputController.IsMouseOverUI() || MouseZoomingBlocked))
         {
             return;
         }
 
-        zoomingVelocity = v;
+        zoomingVelocity = zoomValue;
         userInteractionZoom = true;
     }
 
