@@ -270,7 +270,7 @@ namespace InputControl
             }
         }
 
-        void OnActionChange(object arg1, InputActionChange arg2)
+        void OnActionChange(object sender, InputActionChange change)
         {
             if (!Deps.SceneController.Bootstrapped)
             {
@@ -279,7 +279,7 @@ namespace InputControl
 
             // onActionChange also reports action maps and assets as the sender. Only individual
             // actions can carry a device to switch schemes on.
-            if (!(arg1 is InputAction inputAction))
+            if (!(sender is InputAction inputAction))
             {
                 return;
             }
@@ -306,7 +306,7 @@ namespace InputControl
                     return;
                 default:
                 {
-                    if (arg2 != InputActionChange.ActionPerformed)
+                    if (change != InputActionChange.ActionPerformed)
                     {
                         return;
                     }
