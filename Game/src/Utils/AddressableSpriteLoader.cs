@@ -37,9 +37,9 @@ namespace Utils
                 spriteLoading = true;
                 // If the load fails, spriteLoading stays true, so no later load is attempted.
                 spriteToLoad
-                    .LoadAssetAsync().Completed += AsyncUtils.CompletedCallback<Sprite>(obj =>
+                    .LoadAssetAsync().Completed += AsyncUtils.CompletedCallback<Sprite>(operationHandle =>
                 {
-                    spriteRenderer.sprite = obj.Result;
+                    spriteRenderer.sprite = operationHandle.Result;
                     spriteRenderer.size = originalSize;
                     spriteLoading = false;
                 });
