@@ -58,7 +58,7 @@ public class ElectricalOutageStartCommand : AbstractCommand
         }
 
         // Select the area
-        var area = AreaSelector.Select(Seed, 8, 12, 288f, ElectricalIncidentModule.ElectricalAreaEligible);
+        var area = AreaSelector.Select(Seed, ElectricalIncidentModule.ElectricalMaxRadiusHops, ElectricalIncidentModule.ElectricalMinAreaElements, ElectricalIncidentModule.ElectricalSeedRadiusWorld, ElectricalIncidentModule.ElectricalAreaEligible);
         if (area == null)
         {
             return;
