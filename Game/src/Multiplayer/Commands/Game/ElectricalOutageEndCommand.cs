@@ -25,13 +25,13 @@ public class ElectricalOutageEndCommand : AbstractCommand
 
     public override void Run()
     {
-        var dc = Context.Ctx.Deps.DisruptionSystem as DisruptionsController;
-        if (dc == null)
+        var disruptions = Context.Ctx.Deps.DisruptionSystem as DisruptionsController;
+        if (disruptions == null)
         {
             return;
         }
 
-        var entry = dc.GetSensorOutage(IncidentId);
+        var entry = disruptions.GetSensorOutage(IncidentId);
         if (entry == null)
         {
             return; // already expired locally on this peer
@@ -48,7 +48,7 @@ public class ElectricalOutageEndCommand : AbstractCommand
         }
 
         // Removed only after the sensors are restored, since the snapshots belong to the entry.
-        dc.RemoveSensorOutage(IncidentId);
+        disruptions.RemoveSensorOutage(IncidentId);
         IncidentNotifier.ShowCleared(entry.ActivePanel, IncidentStrings.ElectricalCleared());
     }
 

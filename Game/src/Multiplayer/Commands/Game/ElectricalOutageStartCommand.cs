@@ -45,14 +45,14 @@ public class ElectricalOutageStartCommand : AbstractCommand
     public override void Run()
     {
         // Get the Controller
-        var dc = Context.Ctx.Deps.DisruptionSystem as DisruptionsController;
-        if (dc == null)
+        var disruptions = Context.Ctx.Deps.DisruptionSystem as DisruptionsController;
+        if (disruptions == null)
         {
             return;
         }
 
         // Check if duplicate incident message
-        if (dc.GetSensorOutage(IncidentId) != null)
+        if (disruptions.GetSensorOutage(IncidentId) != null)
         {
             return; // duplicate delivery
         }
@@ -94,7 +94,7 @@ public class ElectricalOutageStartCommand : AbstractCommand
         };
 
         // Registered before the sensors are flipped so the end command can find and restore them.
-        dc.RegisterSensorOutage(entry);
+        disruptions.RegisterSensorOutage(entry);
 
         // Make all sensors malfunction and send an event out
         foreach (var s in affected)
