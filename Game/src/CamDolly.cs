@@ -16,9 +16,9 @@ public class CamDolly : MonoBehaviour
     private void SpawnTrain(int column, int row)
     {
         // The cell at (39, 32) must hold a board track, because the result is used unchecked.
-        Game.Board.BoardTrack test = GetBoardTrackFromGrid(column, row);
+        Game.Board.BoardTrack boardTrack = GetBoardTrackFromGrid(column, row);
 
-        Ctx.Deps.GameControllers.TrainController.SpawnDebugTrain(test.Track);
+        Ctx.Deps.GameControllers.TrainController.SpawnDebugTrain(boardTrack.Track);
     }
 
     public void PlayCamAnimation()
