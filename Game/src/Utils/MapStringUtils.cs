@@ -42,9 +42,9 @@ namespace Utils
                     gzipStream.CopyTo(levelStringMemoryStream);
                 }
                 var levelString = UTF8.GetString(levelStringMemoryStream.ToArray());
-                var level2 = Game.LevelStorage.Codec.ParseLevel(levelString);
-                level2.MapString = levelString;
-                return level2;
+                var parsedLevel = Game.LevelStorage.Codec.ParseLevel(levelString);
+                parsedLevel.MapString = levelString;
+                return parsedLevel;
             }
             catch (Exception exception) when (exception is IOException or FormatException)
             {
