@@ -327,7 +327,7 @@ namespace InputControl
                         return;
                     }
 
-                    var current = String.Empty;
+                    var newControlScheme = String.Empty;
 
                     // Case order matters: Mouse derives from Pointer, so Mouse must be matched
                     // before the Pointer case or it would be classified as Touch.
@@ -335,21 +335,21 @@ namespace InputControl
                     {
                         case Mouse _:
                         case Keyboard _:
-                            current = "Keyboard";
+                            newControlScheme = "Keyboard";
                             break;
                         case Gamepad _:
                         case Joystick _:
-                            current = "Gamepad";
+                            newControlScheme = "Gamepad";
                             break;
                         case Pointer _:
-                            current = "Touch";
+                            newControlScheme = "Touch";
                             break;
                         default:
                             Debug.Log("Unimplemented control scheme " + device.name);
                             break;
                     }
 
-                    if (String.IsNullOrWhiteSpace(current))
+                    if (String.IsNullOrWhiteSpace(newControlScheme))
                     {
                         return;
                     }
@@ -357,23 +357,23 @@ namespace InputControl
                     // No switch happens when the scheme already matches and the device is the
                     // first paired one, or when nothing is paired. Same-scheme input from a second
                     // device, such as another gamepad, still re-pairs.
-                    if (current == CurrentControlScheme && (playerInput.devices.Count == 0 || playerInput.devices[0].Equals(device)))
+                    if (newControlScheme == CurrentControlScheme && (playerInput.devices.Count == 0 || playerInput.devices[0].Equals(device)))
                     {
                         return;
                     }
 
-                    playerInput.SwitchCurrentControlScheme(current, device);
-                    Debug.Log($"Control scheme changed: {current} ({device.name})");
+                    playerInput.SwitchCurrentControlScheme(newControlScheme, device);
+                    Debug.Log($"Control scheme changed: {newControlScheme} ({device.name})");
 
                     // The event receives the new scheme and the previous one, so it must fire
                     // before CurrentControlScheme is overwritten.
-                    Deps.EventManager.TriggerCurrentControlSchemeChanged(current, CurrentControlScheme);
-                    CurrentControlScheme = current;
+                    Deps.EventManager.TriggerCurrentControlSchemeChanged(newControlScheme, CurrentControlScheme);
+                    CurrentControlScheme = newControlScheme;
 
                     /*
                      * If just connected, we also show the bindings hint
                      */
-                    if (current != "Keyboard" && !KeybindsShown)
+                    if (newControlScheme != "Keyboard" && !KeybindsShown)
                     {
                         KeybindsShown = true;
                         Deps.EventManager.TriggerBindingVisibilityChanged(true);
