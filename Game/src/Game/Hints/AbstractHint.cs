@@ -44,9 +44,9 @@ namespace Game.Hints
         /// Instantiates the hint content from its addressable key under the given parent; the
         /// caller owns the handle and must release it.
         /// </summary>
-        public virtual AsyncOperationHandle<GameObject> ContentObject( Transform pos)
+        public virtual AsyncOperationHandle<GameObject> ContentObject( Transform parent)
         {
-            return Addressables.InstantiateAsync(MessageAddress, pos);
+            return Addressables.InstantiateAsync(MessageAddress, parent);
         }
     }
 }

@@ -32,8 +32,8 @@ namespace Game.Hints
         /// </summary>
         void OnControllerInitialized();
         /// <summary>
-        /// Loads the hint content under pos as an addressable; release the handle when done.
+        /// Loads the hint content under parent as an addressable; release the handle when done.
         /// </summary>
-        AsyncOperationHandle<GameObject> ContentObject(Transform pos);
+        AsyncOperationHandle<GameObject> ContentObject(Transform parent);
     }
 }
