@@ -32,7 +32,7 @@ namespace Game.Building.ShuntingSensor
 
       public override Node Create()
       {
-        return (Node) new Game.Building.ShuntingSensor.ShuntingSensor(this.gridPoint);
+        return new Game.Building.ShuntingSensor.ShuntingSensor(this.gridPoint);
       }
     }
 
@@ -49,12 +49,12 @@ namespace Game.Building.ShuntingSensor
 
     public override ISavedRailNetworkData GetSavedRailNetworkData()
     {
-      return (ISavedRailNetworkData) new Game.Building.ShuntingSensor.ShuntingSensor.SavedRailNetworkData(this);
+      return new Game.Building.ShuntingSensor.ShuntingSensor.SavedRailNetworkData(this);
     }
 
     public override ISavedNodeState GetSavedState()
     {
-      return (ISavedNodeState) new SavedShuntingSensorState(this);
+      return new SavedShuntingSensorState(this);
     }
 
     public override int ExecutionOrder => 32;
@@ -64,7 +64,7 @@ namespace Game.Building.ShuntingSensor
     public ShuntingSensor(Vector2 gridPoint, BoardShuntingSensor boardShuntingSensor = null)
       : base(gridPoint)
     {
-      this.BoardNode = (BoardNode) boardShuntingSensor;
+      this.BoardNode = boardShuntingSensor;
     }
 
     public override bool IsTrainEligible(Train.Train train)
@@ -76,7 +76,7 @@ namespace Game.Building.ShuntingSensor
 
     public bool TriggerContactAutomation(Train.Train train)
     {
-      return !(this.Station != (Station) null) || !(train.NextStationVisit()?.Station == this.Station) ? this.TriggerAutomation(train) : false;
+      return !(this.Station != null) || !(train.NextStationVisit()?.Station == this.Station) ? this.TriggerAutomation(train) : false;
     }
 
     public bool TriggerArrivalAutomation(Train.Train train)
@@ -85,10 +85,10 @@ namespace Game.Building.ShuntingSensor
         return false;
       if ((double) train.CurrentSpeed > 0.0)
         return true;
-      if (!(train.ShuntingQueue.Queue.Peek() is DetachLocoShuntingCommand peek) || !this.BelongsTo.Connection.EndPoints.Contains<Point>((Point) peek.DetachTowards))
+      if (!(train.ShuntingQueue.Queue.Peek() is DetachLocoShuntingCommand peek) || !this.BelongsTo.Connection.EndPoints.Contains<Point>(peek.DetachTowards))
         return true;
       train.ShuntingQueue.Queue.Dequeue();
-      train.ShuntingQueue.SetCurrentlyExecuted((IShuntingCommand) peek, null);
+      train.ShuntingQueue.SetCurrentlyExecuted(peek, null);
       peek.Trigger(ref train, null);
       return true;
     }
@@ -97,20 +97,20 @@ namespace Game.Building.ShuntingSensor
     {
       if (!this.IsTrainEligible(train))
         return false;
-      this.MatchingRule(train).ShuntingQueue.Queue.ForEach<IShuntingCommand>((Action<IShuntingCommand>) (command => train.ShuntingQueue.Queue.Enqueue(command.Clone())));
+      this.MatchingRule(train).ShuntingQueue.Queue.ForEach<IShuntingCommand>(command => train.ShuntingQueue.Queue.Enqueue(command.Clone()));
       return true;
     }
 
     private ShuntingSensor.ShuntingRule MatchingRule(Train.Train train)
     {
-      return this.ShuntingRules.Where<ShuntingSensor.ShuntingRule>((Func<ShuntingSensor.ShuntingRule, bool>) (rule =>
+      return this.ShuntingRules.Where<ShuntingSensor.ShuntingRule>(rule =>
       {
         if (rule.TriggeredByNextVisit)
           return rule.Stations.Contains(train.NextStationVisit()?.Station);
         if (rule.TriggeredByRemainingVisits)
-          return rule.Stations.Any<Station>((Func<Station, bool>) (station => train.NextStationVisits.Any<StationVisit>((Func<StationVisit, bool>) (visit => visit.Station == station))));
+          return rule.Stations.Any<Station>(station => train.NextStationVisits.Any<StationVisit>(visit => visit.Station == station));
         throw new ArgumentException("Sensor " + this.Name + " is not triggered by next visit nor any of the remaining visit! ");
-      })).Concat<ShuntingSensor.ShuntingRule>(this.ShuntingRules.Where<ShuntingSensor.ShuntingRule>((Func<ShuntingSensor.ShuntingRule, bool>) (rule => rule.Stations.Count == 0))).Where<ShuntingSensor.ShuntingRule>((Func<ShuntingSensor.ShuntingRule, bool>) (rule => object.ReferenceEquals((object) rule.TowardsPoint, (object) train.HeadsTowards))).Where<ShuntingSensor.ShuntingRule>((Func<ShuntingSensor.ShuntingRule, bool>) (rule =>
+      }).Concat<ShuntingSensor.ShuntingRule>(this.ShuntingRules.Where<ShuntingSensor.ShuntingRule>(rule => rule.Stations.Count == 0)).Where<ShuntingSensor.ShuntingRule>(rule => object.ReferenceEquals(rule.TowardsPoint, train.HeadsTowards)).Where<ShuntingSensor.ShuntingRule>(rule =>
       {
         switch (rule.Composition)
         {
@@ -123,9 +123,9 @@ namespace Game.Building.ShuntingSensor
           case ShuntingSensor.ShuntingRule.ShuntingRuleComposition.LocoBoth:
             return train.Vehicles.First<Vehicle>().HasControlPost && train.Vehicles.Last<Vehicle>().HasControlPost;
           default:
-            throw new NotImplementedException(string.Format("Unknown composition {0}", (object) rule.Composition));
+            throw new NotImplementedException(string.Format("Unknown composition {0}", rule.Composition));
         }
-      })).FirstOrDefault<ShuntingSensor.ShuntingRule>();
+      }).FirstOrDefault<ShuntingSensor.ShuntingRule>();
     }
 
     public override void ClearConfiguration() => this.ShuntingRules.Clear();
@@ -136,13 +136,13 @@ namespace Game.Building.ShuntingSensor
 
     public override bool IsConfigurationValid()
     {
-      return this.ShuntingRules.Any<ShuntingSensor.ShuntingRule>() && this.ShuntingRules.All<ShuntingSensor.ShuntingRule>((Func<ShuntingSensor.ShuntingRule, bool>) (rule => rule.IsValid));
+      return this.ShuntingRules.Any<ShuntingSensor.ShuntingRule>() && this.ShuntingRules.All<ShuntingSensor.ShuntingRule>(rule => rule.IsValid);
     }
 
     public override void PasteConfig(ISavedNodeState savedState)
     {
       this.ShuntingRules.Clear();
-      (savedState as SavedShuntingSensorState)?.Load((Node) this, Ctx.Deps.NodeRepository);
+      (savedState as SavedShuntingSensorState)?.Load(this, Ctx.Deps.NodeRepository);
       Connection stateHolderConnection = (savedState.StateHolder as ShuntingSensor)?.Connection;
       foreach (ShuntingSensor.ShuntingRule shuntingRule in this.ShuntingRules)
       {
@@ -160,7 +160,7 @@ namespace Game.Building.ShuntingSensor
 
     public override IEnumerable<IConfigTransferable> NeighboursForConfigPaste()
     {
-      return this.Station?.Tracks.Values.SelectMany<Track, IConfigTransferable>((Func<Track, IEnumerable<IConfigTransferable>>) (track => track.Platform.BelongsTo.TrackAccessories.OfType<IConfigTransferable>()));
+      return this.Station?.Tracks.Values.SelectMany<Track, IConfigTransferable>(track => track.Platform.BelongsTo.TrackAccessories.OfType<IConfigTransferable>());
     }
 
     public class ShuntingRule : IShuntingRule
@@ -181,7 +181,7 @@ namespace Game.Building.ShuntingSensor
       {
         get
         {
-          return this.ShuntingQueue.Queue.Count <= 0 || this.ShuntingQueue.Simulate(this.TowardsPoint as Semaphore).All<ShuntingQueue.SimulationStep>((Func<ShuntingQueue.SimulationStep, bool>) (step => !step.errorOccured));
+          return this.ShuntingQueue.Queue.Count <= 0 || this.ShuntingQueue.Simulate(this.TowardsPoint as Semaphore).All<ShuntingQueue.SimulationStep>(step => !step.errorOccured);
         }
       }
 
@@ -240,9 +240,9 @@ namespace Game.Building.ShuntingSensor
     }
 
     public SavedShuntingSensorState(Game.Building.ShuntingSensor.ShuntingSensor shuntingSensor)
-      : base((Node) shuntingSensor)
+      : base(shuntingSensor)
     {
-      this.rules = shuntingSensor.ShuntingRules.Select<ShuntingSensor.ShuntingRule, SavedShuntingSensorState.SavedShuntingRule>((Func<ShuntingSensor.ShuntingRule, SavedShuntingSensorState.SavedShuntingRule>) (rule => new SavedShuntingSensorState.SavedShuntingRule(rule))).ToList<SavedShuntingSensorState.SavedShuntingRule>();
+      this.rules = shuntingSensor.ShuntingRules.Select<ShuntingSensor.ShuntingRule, SavedShuntingSensorState.SavedShuntingRule>(rule => new SavedShuntingSensorState.SavedShuntingRule(rule)).ToList<SavedShuntingSensorState.SavedShuntingRule>();
     }
 
     public override void Load(Node toNode, INodeRepository nodeRepository)
@@ -250,7 +250,7 @@ namespace Game.Building.ShuntingSensor
       base.Load(toNode, nodeRepository);
       if (!(toNode is Game.Building.ShuntingSensor.ShuntingSensor shuntingSensor))
         return;
-      this.rules.Select<SavedShuntingSensorState.SavedShuntingRule, ShuntingSensor.ShuntingRule>((Func<SavedShuntingSensorState.SavedShuntingRule, ShuntingSensor.ShuntingRule>) (rule => rule.Load())).ForEach<ShuntingSensor.ShuntingRule>((Action<ShuntingSensor.ShuntingRule>) (rule => shuntingSensor.ShuntingRules.Add(rule)));
+      this.rules.Select<SavedShuntingSensorState.SavedShuntingRule, ShuntingSensor.ShuntingRule>(rule => rule.Load()).ForEach<ShuntingSensor.ShuntingRule>(rule => shuntingSensor.ShuntingRules.Add(rule));
     }
 
     [Serializable]
@@ -270,9 +270,9 @@ namespace Game.Building.ShuntingSensor
 
       public SavedShuntingRule(ShuntingSensor.ShuntingRule shuntingRule)
       {
-        this.resultLocoHeading = new SavedNodeNameReference((Node) shuntingRule.TowardsPoint);
-        this.stations = shuntingRule.Stations.Select<Station, SavedStationReference>((Func<Station, SavedStationReference>) (station => new SavedStationReference(station))).ToList<SavedStationReference>();
-        this.shuntingCommands = shuntingRule.ShuntingQueue.Queue.Select<IShuntingCommand, IShuntingCommand.SavedShuntingCommand>((Func<IShuntingCommand, IShuntingCommand.SavedShuntingCommand>) (shuntingCommand => shuntingCommand.GetSavedShuntingCommand())).ToList<IShuntingCommand.SavedShuntingCommand>();
+        this.resultLocoHeading = new SavedNodeNameReference(shuntingRule.TowardsPoint);
+        this.stations = shuntingRule.Stations.Select<Station, SavedStationReference>(station => new SavedStationReference(station)).ToList<SavedStationReference>();
+        this.shuntingCommands = shuntingRule.ShuntingQueue.Queue.Select<IShuntingCommand, IShuntingCommand.SavedShuntingCommand>(shuntingCommand => shuntingCommand.GetSavedShuntingCommand()).ToList<IShuntingCommand.SavedShuntingCommand>();
         this.uuid = shuntingRule.Uuid;
         this.composition = shuntingRule.Composition;
         this.triggeredByNextVisit = shuntingRule.TriggeredByNextVisit;
@@ -288,8 +288,8 @@ namespace Game.Building.ShuntingSensor
           TriggeredByNextVisit = this.triggeredByNextVisit,
           TriggeredByRemainingVisits = this.triggeredByRemainingVisits
         };
-        this.stations.Select<SavedStationReference, Station>((Func<SavedStationReference, Station>) (savedStationReference => savedStationReference.Load())).ForEach<Station>((Action<Station>) (station => shuntingRule.Stations.Add(station)));
-        this.shuntingCommands.Select<IShuntingCommand.SavedShuntingCommand, IShuntingCommand>((Func<IShuntingCommand.SavedShuntingCommand, IShuntingCommand>) (savedShuntingCommand => savedShuntingCommand.Load())).Where<IShuntingCommand>(new Func<IShuntingCommand, bool>(ObjectUtils.NotNull)).ForEach<IShuntingCommand>((Action<IShuntingCommand>) (command => shuntingRule.ShuntingQueue.Queue.Enqueue(command)));
+        this.stations.Select<SavedStationReference, Station>(savedStationReference => savedStationReference.Load()).ForEach<Station>(station => shuntingRule.Stations.Add(station));
+        this.shuntingCommands.Select<IShuntingCommand.SavedShuntingCommand, IShuntingCommand>(savedShuntingCommand => savedShuntingCommand.Load()).Where<IShuntingCommand>(new Func<IShuntingCommand, bool>(ObjectUtils.NotNull)).ForEach<IShuntingCommand>(command => shuntingRule.ShuntingQueue.Queue.Enqueue(command));
         return shuntingRule;
       }
     }
@@ -333,7 +333,7 @@ namespace Game.Building.ShuntingSensor
 
     public override string ContextVideo => "Sprites/upgrades/shunting-sensor.webm";
 
-    public override string ContextImage => (string) null;
+    public override string ContextImage => null;
 
     public override int? BuyPrice => new int?(10000);
 
