@@ -85,11 +85,11 @@ namespace Game.Building.ShuntingSensor
         return false;
       if ((double) train.CurrentSpeed > 0.0)
         return true;
-      if (!(train.ShuntingQueue.Queue.Peek() is DetachLocoShuntingCommand peek) || !this.BelongsTo.Connection.EndPoints.Contains<Point>(peek.DetachTowards))
+      if (!(train.ShuntingQueue.Queue.Peek() is DetachLocoShuntingCommand detachLocoCommand) || !this.BelongsTo.Connection.EndPoints.Contains<Point>(detachLocoCommand.DetachTowards))
         return true;
       train.ShuntingQueue.Queue.Dequeue();
-      train.ShuntingQueue.SetCurrentlyExecuted(peek, null);
-      peek.Trigger(ref train, null);
+      train.ShuntingQueue.SetCurrentlyExecuted(detachLocoCommand, null);
+      detachLocoCommand.Trigger(ref train, null);
       return true;
     }
 
