@@ -281,8 +281,7 @@ namespace Game.Building.ShuntingSensor
 
       public Game.Building.ShuntingSensor.ShuntingSensor.ShuntingRule Load()
       {
-        SavedNodeNameReference savedNodeNameReference = this.resultLocoHeading;
-        ShuntingSensor.ShuntingRule shuntingRule = new ShuntingSensor.ShuntingRule(savedNodeNameReference.GetNode() as Point, this.uuid)
+        ShuntingSensor.ShuntingRule shuntingRule = new ShuntingSensor.ShuntingRule(this.resultLocoHeading.GetNode() as Point, this.uuid)
         {
           Composition = this.composition,
           TriggeredByNextVisit = this.triggeredByNextVisit,
