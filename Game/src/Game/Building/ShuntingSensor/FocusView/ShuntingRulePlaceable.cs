@@ -32,7 +32,7 @@ namespace Game.Building.ShuntingSensor.FocusView
       get => this.NodeForPositionCache.Name + "rule" + this.rule.Uuid;
     }
 
-    public Node NodeForPositionCache => (Node) this.sensor;
+    public Node NodeForPositionCache => this.sensor;
 
     public Vector2 ConnectorPoint => this.rule.TowardsPoint.GridPoint;
 
@@ -143,7 +143,7 @@ namespace Game.Building.ShuntingSensor.FocusView
     {
       if (this.AddingStations)
       {
-        Ctx.Deps.SelectionController.SetSelectingStation((Action<Station, bool>) null, true);
+        Ctx.Deps.SelectionController.SetSelectingStation(null, true);
         this.AddingStations = false;
         this.Refresh();
       }
@@ -157,13 +157,13 @@ namespace Game.Building.ShuntingSensor.FocusView
 
     private IEnumerator SelectStationAgain()
     {
-      yield return (object) null;
+      yield return null;
       this.StartAddingStations();
     }
 
     private void OnStationSelected(Station selectedStation, bool useNull)
     {
-      if (selectedStation == (Station) null)
+      if (selectedStation == null)
       {
         this.AddingStations = false;
         this.Refresh();

@@ -22,8 +22,8 @@ namespace Game.Building.ShuntingSensor.FocusView
     {
       base.SetPlaceable(placeable);
       this.placeable = (ShuntingRulePointPlaceable)placeable;
-      ((Component) this.AddButton).gameObject.SetActive(!this.placeable.RemoveOnly);
-      ((Component) this.RemoveButton).gameObject.SetActive(this.placeable.RemoveOnly);
+      this.AddButton.gameObject.SetActive(!this.placeable.RemoveOnly);
+      this.RemoveButton.gameObject.SetActive(this.placeable.RemoveOnly);
     }
 
     public void AddClicked() => this.placeable.AddClicked();
