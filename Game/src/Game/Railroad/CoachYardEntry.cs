@@ -79,7 +79,7 @@ namespace Game.Railroad
         {
             // The node is removed before its grid point changes and added again afterwards, so the
             // repository never keeps it under its old position.
-            if (Ctx.Deps.NodeRepository.Contains((Node)this))
+            if (Ctx.Deps.NodeRepository.Contains(this))
             {
                 Ctx.Deps.NodeRepository.RemoveNode(this);
             }
