@@ -21,14 +21,14 @@ namespace Game.Board
         public void CreateColliders(BoardAutoBlock boardAutoBlock)
         {
             var points = boardAutoBlock.AutoBlock.BendingGridPoints.Select(
-                (Func<Vector2, Vector3>) (v =>
+                v =>
                 {
                     // Points are scaled with 0 and then set to a depth of 5 so all colliders share
                     // one plane.
                     var gridPoint = GameBoard.ScalePoint(v, 0f);
                     gridPoint.z = 5f;
                     return gridPoint;
-                })).ToList();
+                }).ToList();
 
             // Lines are 8 wide.
             CreateColliders(boardAutoBlock, points, 8f, tracksLayer);
