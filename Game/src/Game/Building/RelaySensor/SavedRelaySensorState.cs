@@ -16,7 +16,7 @@ namespace Game.Building.RelaySensor
 		{
 		}
 
-		public SavedRelaySensorState(RelaySensor relaySensor) : base((AutoSignalSensor) relaySensor) => relayTo = new SavedNodeNameReference(relaySensor.RelayTo as Connection);
+		public SavedRelaySensorState(RelaySensor relaySensor) : base(relaySensor) => relayTo = new SavedNodeNameReference(relaySensor.RelayTo as Connection);
 
 		public override void Load(Node toNode, INodeRepository nodeRepository)
 		{
