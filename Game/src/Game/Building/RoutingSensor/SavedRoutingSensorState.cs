@@ -100,11 +100,11 @@ namespace Game.Building.RoutingSensor
 
 				var loadedFinishedScheduleRoute = FinishedScheduleRoute != null
 					? (Connection) FinishedScheduleRoute.GetNode()
-					: (Connection) null;
+					: null;
 
 				var loadedOthersRoute = OthersRoute != null
 					? (Connection) OthersRoute.GetNode()
-					: (Connection) null;
+					: null;
 
 				// Cleared before the routes are reapplied so that only the saved routes remain.
 				routingSensor.ClearConfiguration();
@@ -190,11 +190,11 @@ namespace Game.Building.RoutingSensor
 
 				var loadedFinishedScheduleRoute = FinishedScheduleRoute != null
 					? (Connection) FinishedScheduleRoute.GetNode()
-					: (Connection) null;
+					: null;
 
 				var loadedOthersRoute = OthersRoute != null
 					? (Connection) OthersRoute.GetNode()
-					: (Connection) null;
+					: null;
 
 				return new RoutingSensor.AdvancedRoutingSensorConfig(loadedRoutingTable,
 					loadedFinishedScheduleRoute, loadedOthersRoute);
