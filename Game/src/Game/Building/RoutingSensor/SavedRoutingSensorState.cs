@@ -180,10 +180,10 @@ namespace Game.Building.RoutingSensor
 							// instead of failing the whole load.
 							if (station == null) continue;
 
-							var station2 = routingTableEntry.Value.GetNode() as Connection;
-							if (station2 == null) continue;
+							var route = routingTableEntry.Value.GetNode() as Connection;
+							if (route == null) continue;
 							
-							loadedRoutingTable.Add(station, station2);
+							loadedRoutingTable.Add(station, route);
 						}
 					}
 				}
