@@ -86,7 +86,7 @@ namespace Game.Board
         {
             // Track points are scaled from grid to board space; the conflicting-track list is
             // reset because it depends on the geometry.
-            TrackPoints = trackPoints.Select(vector2 => GameBoard.ScalePoint(vector2)).ToList();
+            TrackPoints = trackPoints.Select(gridPoint => GameBoard.ScalePoint(gridPoint)).ToList();
             // Track may be null at this point, so the null-conditional avoids an exception before
             // the geometry is set.
             if (Track != null)

@@ -41,7 +41,7 @@ namespace Game.Board
 
         public void UpdateConnector(List<Vector2> bendingGridPoints)
         {
-            var positions = bendingGridPoints.Select(vector2 => GameBoard.ScalePoint(vector2, 0.15f)).ToArray();
+            var positions = bendingGridPoints.Select(gridPoint => GameBoard.ScalePoint(gridPoint, 0.15f)).ToArray();
             PortalsConnector.UpdatePositions(positions);
         }
 

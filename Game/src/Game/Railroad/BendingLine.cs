@@ -27,7 +27,7 @@ namespace Game.Railroad
                 bendingGridPoints = value;
                 Length = BendingGridPoints.Count > 1
                     ? BendingGridPoints
-                        .Select(vector2 => GameBoard.ScalePoint(vector2))
+                        .Select(gridPoint => GameBoard.ScalePoint(gridPoint))
                         .Length()
                     : 0f;
 
