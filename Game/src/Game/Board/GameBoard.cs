@@ -198,7 +198,7 @@ namespace Game.Board
             Track track2 = null;
             var semaphore =
                 (Semaphore) SplitTrack(gridPoint, track,
-                    vector =>
+                    splitPoint =>
                     {
                         // The azimuth is taken from a new segment when one exists, and from the
                         // original track otherwise; the facing is then reversed.
@@ -206,7 +206,7 @@ namespace Game.Board
                                 track1?.AzimuthAt(gridPoint) ??
                                 track2?.AzimuthAt(gridPoint) ?? track.AzimuthAt(gridPoint))
                             .Opposite(); // Semaphore should face opposite direction of building approach
-                        return CreateSemaphore(vector, type, dir, isTemporary);
+                        return CreateSemaphore(splitPoint, type, dir, isTemporary);
                     }, out track1, out track2);
 
             // Splitting can leave a switch that links only two equal tracks. Those are merged away
@@ -222,11 +222,11 @@ namespace Game.Board
         {
             Track track1 = null;
             Track track2 = null;
-            SplitTrack(semaphore.GridPoint, track, vector =>
+            SplitTrack(semaphore.GridPoint, track, splitPoint =>
                 {
                     var dir = GridDirection.AzimuthToDirection(
-                            track1?.AzimuthAt(vector) ??
-                            track2?.AzimuthAt(vector) ?? track.AzimuthAt(vector))
+                            track1?.AzimuthAt(splitPoint) ??
+                            track2?.AzimuthAt(splitPoint) ?? track.AzimuthAt(splitPoint))
                         .Opposite(); // Semaphore should face opposite direction of building approach
                     semaphore.GridDirection = dir;
                     return semaphore;
