@@ -231,15 +231,15 @@ namespace Game.Board
             RefreshCollidersSize();
         }
 
-        private void SetColliderElevation(float f)
+        private void SetColliderElevation(float elevation)
         {
             foreach (var trackPointsMouseCollider in TrackCollider.MouseColliders)
             {
-                var v3 = trackPointsMouseCollider.transform.position;
+                var position = trackPointsMouseCollider.transform.position;
                 // Elevation is stored as a negated z, so a higher elevation moves the collider
                 // towards the camera.
-                v3.z = -f;
-                trackPointsMouseCollider.transform.position = v3;
+                position.z = -elevation;
+                trackPointsMouseCollider.transform.position = position;
             }
         }
 
