@@ -52,12 +52,12 @@ namespace Game.Building.ShuntingTrack
         /// Leaves the edit when a keyboard action is cancelled, typically on key release, and then
         /// unsubscribes. The virtual mouse and other devices are ignored.
         /// </summary>
-        private void OnActionChange(object arg1, InputActionChange change)
+        private void OnActionChange(object actionOrMapOrAsset, InputActionChange change)
         {
             if (change != InputActionChange.ActionCanceled)
                 return;
 
-            if (arg1 is not InputAction action)
+            if (actionOrMapOrAsset is not InputAction action)
                 return;
             
             if (action?.activeControl == null)
