@@ -61,17 +61,17 @@ namespace Game.Board
                 return true;
             }
 
-            var t = Connection;
+            var connection = Connection;
 
             // A free connection is left unhandled so the click can go on elsewhere.
-            if (t.AllocationState == Railroad.Node.State.Free)
+            if (connection.AllocationState == Railroad.Node.State.Free)
             {
                 return false;
             }
 
-            if (t.CanDeallocate())
+            if (connection.CanDeallocate())
             {
-                t.Deallocate();
+                connection.Deallocate();
             }
             else
             {
