@@ -99,8 +99,8 @@ namespace Game.Board
             .Where(boardObject => !boardObject.IsCleared)
             .Select(boardObject => boardObject.GetBounds())
             .Where(bounds => bounds.extents != Vector3.zero)
-            .ToList() is { Count: > 0 } l
-            ? l.Aggregate((b1, b2) =>
+            .ToList() is { Count: > 0 } allBounds
+            ? allBounds.Aggregate((b1, b2) =>
             {
                 b1.Encapsulate(b2);
                 return b1;
@@ -364,9 +364,9 @@ namespace Game.Board
 
             // connect original end points to tracks
             Node.Connect(originalEndPoints[0], track1);
-            if (track1 == null && originalEndPoints[0] is TrackEnd _o0e)
+            if (track1 == null && originalEndPoints[0] is TrackEnd originalTrackEnd0)
             {
-                RemoveTrackEnd(_o0e);
+                RemoveTrackEnd(originalTrackEnd0);
             }
             else if (point != null)
             {
@@ -383,9 +383,9 @@ namespace Game.Board
             }
 
             Node.Connect(originalEndPoints[1], track2);
-            if (track2 == null && originalEndPoints[1] is TrackEnd _o1e)
+            if (track2 == null && originalEndPoints[1] is TrackEnd originalTrackEnd1)
             {
-                RemoveTrackEnd(_o1e);
+                RemoveTrackEnd(originalTrackEnd1);
             }
             else if (point != null)
             {
