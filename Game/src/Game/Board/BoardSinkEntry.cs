@@ -37,8 +37,8 @@ namespace Game.Board {
 
             // Positioning waits until a connection other than the sink exists; OnPlaced may run
             // before then.
-            var sinkEntry = SinkEntry.Connections.FirstOrDefault(node1 => node1 is not Sink);
-            if (sinkEntry == null)
+            var regularConnection = SinkEntry.Connections.FirstOrDefault(connection => connection is not Sink);
+            if (regularConnection == null)
                 return;
 
             // The regular connection is assumed to be a track; another type would throw here.
