@@ -40,7 +40,7 @@ namespace Game.Building.Wall
             Vector2 point = GridCell.GetPoint();
             List<Game.Building.Wall.Wall> neighbourWalls = Ctx.Deps.GameBoard.GetObjects<BoardWall>(point)
                     .Select(boardWall => boardWall.Wall)
-                    .Where(wall1 => wall1 != wall)
+                    .Where(otherWall => otherWall != wall)
                     .ToList();
             // With zero or several other walls here, which one to join is ambiguous, so no merge
             // happens.
