@@ -112,8 +112,7 @@ namespace Game.Building
         /// </summary>
         public async Task<IBuilder> GetBuilder<TBuildingItem>() where TBuildingItem : IBuildingItem
         {
-            var builder = await GetItem<TBuildingItem>().CreateBuilder(gameObject.transform);
-            return builder;
+            return await GetItem<TBuildingItem>().CreateBuilder(gameObject.transform);
         }
     }
 }
