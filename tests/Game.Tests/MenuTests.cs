@@ -116,6 +116,29 @@ namespace Game.Tests
             });
         }
 
+        // The current game page's buttons follow the map it shows: a map without save/load disables load, and a map
+        // with it enables load again.
+        [Fact]
+        public void CurrentGamePageButtonsFollowTheShownMap()
+        {
+            game.Run(() =>
+            {
+                GameFixture.StartLevel();
+                Ctx.Deps.MenuController.ShowMainMenu();
+                CurrentGamePage page = (CurrentGamePage)Ctx.Deps.MenuController.GameMenu.TabController.TabConfiguration.ActiveTab.MenuPage;
+                GameFixture.Frames(30);
+                Level.LevelDefinition map = Get<Level.LevelDefinition>(page, "shownMap");
+                UIElements.NormalButton load = Get<UIElements.NormalButton>(page, "loadButton");
+                Assert.True(map.SaveLoadPossible);
+                map.SaveLoadPossible = false;
+                GameFixture.Frames(5);
+                Assert.Equal(UIElements.CustomButtonState.Disabled, load.ButtonState);
+                map.SaveLoadPossible = true;
+                GameFixture.Frames(5);
+                Assert.Equal(UIElements.CustomButtonState.Default, load.ButtonState);
+            });
+        }
+
         // The contracts menu opened by its menu toggle (its handler) closes on the secondary action (right click / back;
         // the handler its performed event reaches, as the input stand-in raises no device input).
         [Fact]

@@ -112,13 +112,13 @@ namespace Game.Hud.MainMenu.Pages {
             if(shownMap == null) return;
 
             if (shownMap.SaveLoadPossible) {
-                // Only a button in the Default state is changed here; a button already marked
-                // Normal or Disabled keeps that state.
+                // Save is changed only from the Default state; load, disabled while a map without
+                // save/load was shown, is enabled again.
                 if (saveButton.ButtonState == CustomButtonState.Default) {
                     saveButton.ButtonState = canSave ? CustomButtonState.Default : CustomButtonState.Disabled;
                 }
 
-                if (loadButton.ButtonState == CustomButtonState.Default) {
+                if (loadButton.ButtonState == CustomButtonState.Disabled) {
                     loadButton.ButtonState = CustomButtonState.Default;
                 }
             } else {
