@@ -116,8 +116,8 @@ namespace Game.Tests
             });
         }
 
-        // The current game page's buttons follow the map it shows: a map without save/load disables load, and a map
-        // with it enables load again.
+        // The current game page's buttons follow the map it shows: a map without save/load disables load and one of
+        // unknown storage restart, and a map with save/load and a known storage enables them again.
         [Fact]
         public void CurrentGamePageButtonsFollowTheShownMap()
         {
@@ -136,6 +136,15 @@ namespace Game.Tests
                 map.SaveLoadPossible = true;
                 GameFixture.Frames(5);
                 Assert.Equal(UIElements.CustomButtonState.Default, load.ButtonState);
+
+                UIElements.NormalButton restart = Get<UIElements.NormalButton>(page, "restartButton");
+                Level.Storage storage = map.Storage;
+                map.Storage = Level.Storage.Unknown;
+                GameFixture.Frames(5);
+                Assert.Equal(UIElements.CustomButtonState.Disabled, restart.ButtonState);
+                map.Storage = storage;
+                GameFixture.Frames(5);
+                Assert.Equal(UIElements.CustomButtonState.Default, restart.ButtonState);
             });
         }
 

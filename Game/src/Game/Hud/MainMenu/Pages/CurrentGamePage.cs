@@ -130,7 +130,7 @@ namespace Game.Hud.MainMenu.Pages {
             // which is true for every storage except Unknown.
             if (shownMap.Storage is not Storage.Unknown or Storage.Community)
             {
-                if (restartButton.ButtonState == CustomButtonState.Default)
+                if (restartButton.ButtonState == CustomButtonState.Disabled)
                 {
                     restartButton.ButtonState = CustomButtonState.Default;
                 }
