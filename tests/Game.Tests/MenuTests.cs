@@ -116,8 +116,8 @@ namespace Game.Tests
             });
         }
 
-        // The current game page's buttons follow the map it shows: a map without save/load disables load and one of
-        // unknown storage restart, and a map with save/load and a known storage enables them again.
+        // The current game page's buttons follow the map it shows: a map without save/load disables save and load and
+        // one of unknown storage restart, and a map with save/load and a known storage enables them again.
         [Fact]
         public void CurrentGamePageButtonsFollowTheShownMap()
         {
@@ -129,13 +129,14 @@ namespace Game.Tests
                 GameFixture.Frames(30);
                 Level.LevelDefinition map = Get<Level.LevelDefinition>(page, "shownMap");
                 UIElements.NormalButton load = Get<UIElements.NormalButton>(page, "loadButton");
+                UIElements.NormalButton save = Get<UIElements.NormalButton>(page, "saveButton");
                 Assert.True(map.SaveLoadPossible);
                 map.SaveLoadPossible = false;
                 GameFixture.Frames(5);
-                Assert.Equal(UIElements.CustomButtonState.Disabled, load.ButtonState);
+                Assert.Equal((UIElements.CustomButtonState.Disabled, UIElements.CustomButtonState.Disabled), (save.ButtonState, load.ButtonState));
                 map.SaveLoadPossible = true;
                 GameFixture.Frames(5);
-                Assert.Equal(UIElements.CustomButtonState.Default, load.ButtonState);
+                Assert.Equal((UIElements.CustomButtonState.Default, UIElements.CustomButtonState.Default), (save.ButtonState, load.ButtonState));
 
                 UIElements.NormalButton restart = Get<UIElements.NormalButton>(page, "restartButton");
                 Level.Storage storage = map.Storage;

@@ -112,9 +112,9 @@ namespace Game.Hud.MainMenu.Pages {
             if(shownMap == null) return;
 
             if (shownMap.SaveLoadPossible) {
-                // Save is changed only from the Default state; load, disabled while a map without
-                // save/load was shown, is enabled again.
-                if (saveButton.ButtonState == CustomButtonState.Default) {
+                // Save is disabled while saving is not allowed and enabled again once it is; load,
+                // disabled while a map without save/load was shown, is enabled again.
+                if (saveButton.ButtonState == CustomButtonState.Disabled || !canSave) {
                     saveButton.ButtonState = canSave ? CustomButtonState.Default : CustomButtonState.Disabled;
                 }
 
