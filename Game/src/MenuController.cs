@@ -405,11 +405,11 @@ public class MenuController : AbstractController
 
     private void OnGameModeChanged()
     {
-        // In the editor both bottom panel sets are hidden.
+        // In the editor the edit-mode bottom panels replace the play-mode ones.
         if (Ctx.Deps.CurrentMode == GameMode.Editor)
         {
             playModeBottomPanels.SetActiveWithCheck(false);
-            editModeBottomPanels.SetActiveWithCheck(false);
+            editModeBottomPanels.SetActiveWithCheck(true);
             
             return;
         }

@@ -149,6 +149,33 @@ namespace Game.Tests
             });
         }
 
+        // The editor page's editor shows the edit-mode bottom panels instead of the play-mode ones; prague started from
+        // the maps tab brings the play-mode ones back.
+        [Fact]
+        public void EditorShowsTheEditModeBottomPanels()
+        {
+            game.Run(() =>
+            {
+                GameFixture.StartLevel();
+                GameObject play = Get<GameObject>(Ctx.Deps.MenuController, "playModeBottomPanels");
+                GameObject edit = Get<GameObject>(Ctx.Deps.MenuController, "editModeBottomPanels");
+                Ctx.Deps.MenuController.ShowMainMenu();
+                Ctx.Deps.MenuController.GameMenu.TabController.ShowTabAndSubTab(3, 0);
+                GameFixture.Frames(30);
+                UnityEngine.Object.FindObjectOfType<EditorPage>().EditorClicked();
+                Assert.True(GameFixture.Frames(() => Ctx.Deps.CurrentMode == Game.Context.GameMode.Editor && Ctx.Deps.EditorController.Loaded, 3000));
+                Assert.Equal((false, true), (play.activeSelf, edit.activeSelf));
+
+                GameFixture.MapItem(1, "prague").PlayNewClicked();
+                GameFixture.Frames(30);
+                UnityEngine.Object.FindObjectOfType<NewGameSettingsPage>().NewGameClicked();
+                Assert.True(GameFixture.Frames(() => Ctx.Deps.CurrentMode == Game.Context.GameMode.Play && Ctx.Deps.GameController.Loaded
+                    && Ctx.Deps.LevelController.CurrentLevel?.LevelScript.Running == true, 3000), "prague did not start");
+                Assert.Equal((true, false), (play.activeSelf, edit.activeSelf));
+                GameFixture.StartLevel();
+            });
+        }
+
         // The contracts menu opened by its menu toggle (its handler) closes on the secondary action (right click / back;
         // the handler its performed event reaches, as the input stand-in raises no device input).
         [Fact]
