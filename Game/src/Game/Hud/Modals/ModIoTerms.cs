@@ -87,8 +87,9 @@ namespace Game.Hud.Modals
         /// </summary>
         private Action<string, string> callback;
 
-        private void Awake()
+        protected override void Awake()
         {
+            base.Awake();
         }
 
         /// <summary>

@@ -26,8 +26,9 @@ namespace Game.Hud.Modals
 
         private Coroutine countDownCoroutine;
 
-        private void Awake()
+        protected override void Awake()
         {
+            base.Awake();
             // The reminder names the key currently bound to resetting the interface scale, read
             // once when the modal awakes.
             LsKeybindReminder.FillLocalizedString(s => KeybindReminderText.text = StringUtils.ReplaceHighlight(s), InputActionRebindingExtensions.GetBindingDisplayString(Ctx.Deps.InputActions.UiControls.ResetUIScale));
