@@ -159,9 +159,10 @@ namespace Game.Hud.Modals
 			
 			// The score is shown only for the manual scoring model; otherwise its whole row is
 			// hidden.
-			if (Ctx.Deps.LevelController.CurrentLevel.LevelDefinition.ScoringModel == ScoringModel.Score)
+			if (Ctx.Deps.LevelController.CurrentLevel.LevelDefinition.ScoringModel == ScoringModel.Score) {
 				LsScoreText.FillLocalizedString(s => scoreText.text = s, Ctx.Deps.GameControllers.IncreasingScore.Score.ToString());
-			else
+				scoreRect.gameObject.SetActive(true);
+			} else
 				scoreRect.gameObject.SetActive(false);
 
 			restartButton.gameObject.SetActive(!loadSaveInsteadOfRestart);
