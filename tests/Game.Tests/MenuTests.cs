@@ -176,6 +176,27 @@ namespace Game.Tests
             });
         }
 
+        // The message log stops time while open; a narration played meanwhile refreshes it, and closing it resumes time.
+        [Fact]
+        public void MessageLogResumesTimeAfterANarrationPlayedWhileOpen()
+        {
+            game.Run(() =>
+            {
+                GameFixture.StartLevel();
+                Game.Hud.MessageLogPanel log = Get<Game.Hud.MessageLogPanel>(Ctx.Deps.MenuController, "messageLogMenu");
+                int subtitles = Ctx.Deps.NarrationController.GetPlayedNarrationSubtitles().Count;
+                Ctx.Deps.MenuController.ShowMessagesLog();
+                GameFixture.Frames(5);
+                Assert.True(Ctx.Deps.GameControllers.TimeController.Paused);
+                Ctx.Deps.NarrationController.Play(new Narrations.NarrationDefinition("coffee1"));
+                Assert.True(GameFixture.Frames(() => Ctx.Deps.NarrationController.GetPlayedNarrationSubtitles().Count > subtitles, 600));
+                GameFixture.Frames(5);
+                log.HidePanel();
+                Assert.False(Ctx.Deps.MenuController.MessageLogShown);
+                Assert.False(Ctx.Deps.GameControllers.TimeController.Paused);
+            });
+        }
+
         // The contracts menu opened by its menu toggle (its handler) closes on the secondary action (right click / back;
         // the handler its performed event reaches, as the input stand-in raises no device input).
         [Fact]

@@ -15,6 +15,10 @@ namespace Game.Hud {
 
 		protected override void OnShow() {
 			base.OnShow();
+			// The pause state is recorded before pausing, so HidePanel resumes time only if it was
+			// running when the log opened.
+			wasTimePaused = Ctx.Deps.GameControllers.TimeController.Paused;
+			Ctx.Deps.GameControllers.TimeController.PauseTime(false);
 			RefreshSubtitles();
 		}
 
@@ -31,11 +35,6 @@ namespace Game.Hud {
 		}
 
 		void RefreshSubtitles() {
-			// The pause state is recorded before pausing, so HidePanel resumes time only if it was
-			// running when the log opened.
-			wasTimePaused = Ctx.Deps.GameControllers.TimeController.Paused;
-			Ctx.Deps.GameControllers.TimeController.PauseTime(false);
-
 			lastShownSubtitles = Ctx.Deps.NarrationController.GetPlayedNarrationSubtitles().ToList();
 			// Newest subtitles come first.
 			lastShownSubtitles.Reverse();
