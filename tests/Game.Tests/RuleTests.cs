@@ -212,6 +212,36 @@ namespace Game.Tests
             });
         }
 
+        // Survey offices: on a level whose scoring model is not Economy none are built, and the demands controller is
+        // not left initializing.
+        [Fact]
+        public void SurveyOffices_NonEconomyLevelEndsInitializing()
+        {
+            game.Run(() =>
+            {
+                GameFixture.StartLevel();
+                LevelDefinition wakefield = Ctx.Deps.StorageController.GetLevelDefinition(Storage.Main, "Wakefield");
+                IMapSettings settings = new MapStartSettings.MapSettingsBuilder().EnableNarratedStory(false).Build();
+                try
+                {
+                    Ctx.Deps.SceneController.StartNewGameWithoutReloadingScene(wakefield, settings);
+                    Assert.True(GameFixture.Frames(() => Ctx.Deps.LevelController.StartSettings == settings && Ctx.Deps.GameController.Loaded, 3000));
+                    var build = Ctx.Deps.TransportDemandsController.BuildSurveyOffices();
+                    while (build.MoveNext())
+                    {
+                    }
+                    Assert.False(Ctx.Deps.TransportDemandsController.Initializing);
+                }
+                finally
+                {
+                    LevelDefinition prague = Ctx.Deps.StorageController.GetLevelDefinition(Storage.Main, "prague");
+                    IMapSettings play = new MapStartSettings.MapSettingsBuilder().EnableNarratedStory(false).Build();
+                    Ctx.Deps.SceneController.StartNewGameWithoutReloadingScene(prague, play);
+                    Assert.True(GameFixture.Frames(() => Ctx.Deps.LevelController.StartSettings == play && Ctx.Deps.GameController.Loaded, 3000));
+                }
+            });
+        }
+
         // Sharing: a map string is either "=" + a saved game's bytes, or gzip-compressed level text, both in
         // base64; text that is neither gives no level.
         [Fact]

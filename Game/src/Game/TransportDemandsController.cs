@@ -108,12 +108,12 @@ namespace Game
 
         public IEnumerator BuildSurveyOffices()
         {
-            // Incremented on entry; the early break for non-Economy levels skips the matching
-            // decrement, so Initializing stays true for those levels.
+            // Incremented on entry; the early break for non-Economy levels releases it again.
             this.coroutinesActive++;
 
             if (Deps.LevelController.CurrentLevel.LevelDefinition.ScoringModel != ScoringModel.Economy)
             {
+                this.coroutinesActive--;
                 yield break;
             }
 
