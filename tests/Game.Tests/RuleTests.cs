@@ -212,6 +212,30 @@ namespace Game.Tests
             });
         }
 
+        // Stars: each of the four star kinds submitted for a map adds one to its count, up to all four.
+        [Fact]
+        public void Stars_AllFourKindsCounted()
+        {
+            game.Run(() =>
+            {
+                LevelDefinition level = new LevelDefinition("Rules", "rulesmap");
+                ResearchController.ResearchType?[] kinds = { ResearchController.ResearchType.Green, ResearchController.ResearchType.Red, ResearchController.ResearchType.Blue, null };
+                try
+                {
+                    for (int i = 0; i < kinds.Length; i++)
+                    {
+                        Assert.True(StorageController.SubmitStar(level, "rules", kinds[i]));
+                        Assert.Equal(i + 1, Ctx.Deps.StorageController.GetStars(level, "rules"));
+                    }
+                }
+                finally
+                {
+                    StorageController.DeleteScore(level, "rules");
+                    PlayerPrefs.DeleteKey("EndlessStarUnlockOrder" + StorageController.GetScoreKey(level.Uuid, "rules"));
+                }
+            });
+        }
+
         // Survey offices: on a level whose scoring model is not Economy none are built, and the demands controller is
         // not left initializing.
         [Fact]
