@@ -109,11 +109,11 @@ namespace Game
         public IEnumerator BuildSurveyOffices()
         {
             // Incremented on entry; the early break for non-Economy levels releases it again.
-            this.coroutinesActive++;
+            Interlocked.Increment(ref this.coroutinesActive);
 
             if (Deps.LevelController.CurrentLevel.LevelDefinition.ScoringModel != ScoringModel.Economy)
             {
-                this.coroutinesActive--;
+                Interlocked.Decrement(ref this.coroutinesActive);
                 yield break;
             }
 
@@ -160,7 +160,7 @@ namespace Game
             Debug.Log("Starting coroutines of RandomizeBasicTransportDemandsTask for " + Context.Ctx.Deps.LevelController.CurrentLevel.LevelDefinition.Uuid);
             // Added before starting the tasks so Initializing cannot briefly read zero between
             // them.
-            this.coroutinesActive += 4;
+            Interlocked.Add(ref this.coroutinesActive, 4);
             this.StartCoroutine(this.RandomizeBasicTransportDemandsTask(transportDemandPlaceables, 0,
                 this.transportDemandsCancellation.Token).AsIEnumerator());
             this.StartCoroutine(this.RandomizeBasicTransportDemandsTask(transportDemandPlaceables, 1,
@@ -172,7 +172,7 @@ namespace Game
 
             // Releases this coroutine's own count from the increment at entry; only the four tasks
             // remain counted.
-            this.coroutinesActive--;
+            Interlocked.Decrement(ref this.coroutinesActive);
         }
 
         [CanBeNull]
@@ -278,7 +278,7 @@ namespace Game
             {
                 Debug.Log($"Finished RandomizeBasicTransportDemandsTask #{stride} for {Context.Ctx.Deps.LevelController.CurrentLevel.LevelDefinition.Uuid}");
                 this.transportDemandsFinished[stride] = true;
-                this.coroutinesActive--;
+                Interlocked.Decrement(ref this.coroutinesActive);
             }
         }
 
