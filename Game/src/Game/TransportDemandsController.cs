@@ -426,9 +426,13 @@ namespace Game
         public void RecalculateOnBackgroundThread(Action recalculation)
         {
             // Only the enqueue that finds the queue empty starts a processor; later enqueues rely
-            // on the running loop.
-            bool wasEmpty = this.backgroundThreadRecalculations.IsEmpty;
-            this.backgroundThreadRecalculations.Enqueue(recalculation);
+            // on the running loop. The check and the enqueue are one step under the queue's lock.
+            bool wasEmpty;
+            lock (this.backgroundThreadRecalculations)
+            {
+                wasEmpty = this.backgroundThreadRecalculations.IsEmpty;
+                this.backgroundThreadRecalculations.Enqueue(recalculation);
+            }
             if (wasEmpty)
             {
                 this.StartCoroutine(this.ProcessBackgroundThreadActions().AsIEnumerator());
@@ -448,14 +452,23 @@ namespace Game
             await new WaitForBackgroundThread();
             while (true)
             {
-                // The loop ends at the first empty dequeue, so the next enqueue starts a new
-                // processor.
-                if (!this.backgroundThreadRecalculations.TryDequeue(out var recalculation))
+                // An item leaves the queue only after it has run, so the queue stays non-empty
+                // while this processor works; the loop ends when that removal leaves the queue
+                // empty, so the next enqueue starts a new processor.
+                if (!this.backgroundThreadRecalculations.TryPeek(out var recalculation))
                 {
                     break;
                 }
 
                 recalculation();
+                lock (this.backgroundThreadRecalculations)
+                {
+                    this.backgroundThreadRecalculations.TryDequeue(out _);
+                    if (this.backgroundThreadRecalculations.IsEmpty)
+                    {
+                        break;
+                    }
+                }
             }
         }
 
