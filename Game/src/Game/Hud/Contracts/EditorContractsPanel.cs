@@ -74,6 +74,10 @@ public class EditorContractsPanel : AbstractSortedListPanel<Contract.Contract, E
             contract => contract.Period
         },
         {
+            EditorContractColumns.Occurrence,
+            contract => contract.WaveOccurrenceFactor
+        },
+        {
             EditorContractColumns.MoneyReward,
             contract => contract.Legs.Sum(leg => leg.PaymentPerTrainMaximum)
         },
