@@ -1090,7 +1090,9 @@ namespace Game.Contract {
                 new TrainBottomBarPlaceable(firstLeg.Prototype));
             UpdateBalances(contract);
 
-            if (contract.TrainType == TrainType.URBAN) {
+            // A generated contract got its empty-stock train when it was offered (AddWithManagerCheck);
+            // a custom one is added without it.
+            if (contract.TrainType == TrainType.URBAN && contract.IsCustom) {
                 Ctx.Deps.ContractController.EnsureECSTrainWhenNeeded(contract);
             }
 
