@@ -94,6 +94,20 @@ namespace Game.Tests
             });
         }
 
+        // An incident's one-shot notification (the severe weather banner) is not cleared by anything: it closes itself.
+        [Fact]
+        public void IncidentOneShotNotificationClosesItself()
+        {
+            game.Run(() =>
+            {
+                GameFixture.StartLevel();
+                var panels = Ctx.Deps.UI.InfoPanelsController;
+                Maintenance.Incidents.IncidentNotifier.ShowOneShot("Severe weather", "one-shot banner", null);
+                Assert.Contains(panels.GetInfoPanelModels<Hud.InGame.InfoPanel.Variants.NotificationInfoPanelModel>(), m => m.NotificationText == "one-shot banner");
+                Assert.True(GameFixture.Frames(() => !panels.GetInfoPanelModels<Hud.InGame.InfoPanel.Variants.NotificationInfoPanelModel>().Any(m => m.NotificationText == "one-shot banner"), 3000), "still shown");
+            });
+        }
+
         // The game autosaves a game it replaces and at each cycle: a game with no save is one whose saves the player
         // deleted.
         private void Crash(bool keepSaves)

@@ -224,7 +224,7 @@ namespace Game.Maintenance.Incidents
                 title,
                 body,
                 focusLocation: focus,
-                autoCloseTime: -1f);
+                autoCloseTime: ClearedAutoCloseTime);
             if (highlightNodes != null && highlightNodes.Count > 0)
             {
                 WireHighlightHover(data, highlightNodes);
