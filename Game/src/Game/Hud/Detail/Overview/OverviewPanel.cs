@@ -17,8 +17,8 @@ namespace Game.Hud.Detail.Overview
 
         public void OnEnable()
         {
-            InitSettingsState();
             SortToggle.gameObject.SetActive(true);
+            InitSettingsState();
         }
 
         private void InitSettingsState()
