@@ -127,10 +127,6 @@ namespace Game.Hud.MainMenu
 
              StartCoroutine(CheckSteamBackendAvailable().AsIEnumerator());
              StartCoroutine(CheckModIoBackend().AsIEnumerator());
-
-             // Reset on every show; an upload still running from an earlier show will set its flag
-             // to false again when it finishes.
-             modIoUploadInProgress = steamWorkshopIoUploadInProgress = false; 
         }
 
         protected override void OnUiUpdate()
