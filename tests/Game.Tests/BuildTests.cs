@@ -302,6 +302,20 @@ namespace Game.Tests
             });
         }
 
+        // Dejvice's manual signal's preview route (as hovering it shows) ends at the last connection it reaches.
+        [Fact]
+        public void ManualSignalPreviewEndsAtItsLastConnection()
+        {
+            game.Run(() =>
+            {
+                GameFixture.StartLevel();
+                Semaphore signal = Ctx.Deps.NodeRepository.GetSemaphores().Single(s => s.GridPoint == new Vector2(31, 32));
+                Path preview = Ctx.Deps.GameControllers.ManualRoutingController.GetPreviewRoute(signal);
+                Assert.True(preview.Route.OfType<Connection>().Count() > 1);
+                Assert.Equal(preview.Route.OfType<Connection>().Last(), preview.Destination);
+            });
+        }
+
         // The train clicked on the board, its shunting queue view opened from the train's bottom bar, the picked command
         // offered there clicked, and the view closed (which sets the queue going).
         private static void Shunt(Train.Train train, System.Func<Shunting.IShuntingCommandPlaceable, bool> pick)

@@ -137,7 +137,7 @@ namespace Game
 
         /// <summary>
         /// Collects the path up to the first switch not set toward the previous node. It returns a
-        /// path to the first connection in that list, or null if there is none.
+        /// path to the last connection in that list, or null if there is none.
         /// </summary>
         public Path GetPreviewRoute(Semaphore semaphore)
         {
@@ -159,13 +159,14 @@ namespace Game
             
             Path nextPath = null;
 
-            // Walking backwards overwrites nextPath each time, so the lowest-index connection is
+            // Walking backwards, the first connection found is the highest-index one, which is
             // the one kept.
             for (int i = nodesToAllocate.Count - 1; i >= 0; i--)
             {
                 if (nodesToAllocate[i] is Connection destinationConnection)
                 {
                     nextPath = new Path(semaphore, destinationConnection, nodesToAllocate, null);
+                    break;
                 }
             }
 
