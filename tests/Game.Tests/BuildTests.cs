@@ -302,6 +302,40 @@ namespace Game.Tests
             });
         }
 
+        // A track built from 34:27 to 38:27, one from its middle (a switch at 36:27) to 34:29 at 45 degrees to it, and the
+        // track's part east of the switch bulldozed: the switch left has no setting, and a click on it (primary and
+        // secondary) throws nothing.
+        [Fact]
+        public void SwitchWithNoSettingIsClickedWithoutFault()
+        {
+            game.Run(() =>
+            {
+                StartWithAllUpgrades();
+                int exceptions = game.Exceptions.Count;
+                var construction = (ConstructionController)Ctx.Deps.ConstructionController;
+                Ctx.Deps.GameController.CurrentGameMode = GameController.GameMode.Building;
+                Choose<Building.Track.TrackItem>(item => item.TrackSpeedIdx == 0);
+                foreach (Vector2[] ends in new[] { new[] { new Vector2(34, 27), new Vector2(38, 27) }, new[] { new Vector2(36, 27), new Vector2(34, 29) } })
+                {
+                    Assert.True(BuildAt(ends[0]).Executable);
+                    Assert.True(BuildAt(ends[1]).Executable);
+                    // The builder goes on from the track's free end; cancelled, the next track starts afresh.
+                    Assert.True(construction.ConstructionTool.ConstructionActions.Single(a => a.ActionType == ConstructionAction.Type.Cancel).Execute().Executable);
+                }
+                Object.FindObjectOfType<Hud.InGame.BottomBar.Variants.BuildingBottomBarView>().BulldozeToolClicked();
+                Assert.True(BuildAt(new Vector2(37, 27)).Executable);
+                Ctx.Deps.GameController.CurrentGameMode = GameController.GameMode.Routing;
+                GameFixture.Frames(30);
+
+                Switch junction = (Switch)Ctx.Deps.NodeRepository.GetNodeByName("Node:Switch:36:27");
+                Assert.True(junction.Incomplete);
+                junction.BoardSwitch.OnPrimaryAction();
+                junction.BoardSwitch.OnSecondaryAction();
+                Assert.Empty(game.Exceptions.Skip(exceptions));
+                Restore();
+            });
+        }
+
         // Dejvice's manual signal's preview route (as hovering it shows) ends at the last connection it reaches.
         [Fact]
         public void ManualSignalPreviewEndsAtItsLastConnection()
@@ -355,11 +389,11 @@ namespace Game.Tests
             Assert.True(GameFixture.Frames(() => Ctx.Deps.LevelController.StartSettings == settings && Ctx.Deps.GameController.Loaded, 3000));
         }
 
-        // The build bar's button for the item, clicked by the pointer.
-        private static IBuildingItem Choose<TItem>() where TItem : IBuildingItem
+        // The build bar's button for the item (the one picked, where several are shown), clicked by the pointer.
+        private static IBuildingItem Choose<TItem>(System.Func<TItem, bool> pick = null) where TItem : IBuildingItem
         {
             GameFixture.Frames(10);
-            UIElements.BuildButton button = Object.FindObjectsOfType<UIElements.BuildButton>().Single(b => b.BuildingItem is TItem && b.BeShown);
+            UIElements.BuildButton button = Object.FindObjectsOfType<UIElements.BuildButton>().Single(b => b.BuildingItem is TItem item && b.BeShown && (pick == null || pick(item)));
             button.OnPointerClick(null);
             Assert.True(GameFixture.Frames(() => Ctx.Deps.ConstructionController.BuildingItem is TItem, 60));
             return button.BuildingItem;

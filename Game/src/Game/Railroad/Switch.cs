@@ -300,12 +300,12 @@ namespace Game.Railroad
 
         public bool ChangeConnectionForward()
         {
-            // The setting can only be changed while no train holds the switch.
-            if (AllocationState != Node.State.Free) return false;
+            // The setting can only be changed while no train holds the switch and it has a link
+            // to change to.
+            if (AllocationState != Node.State.Free || possibleLinks.Count == 0) return false;
 
             // If the current link is not in the list IndexOf gives -1, so forward stepping lands
-            // on index 0. Both methods divide by possibleLinks.Count, which is zero when the list
-            // is empty.
+            // on index 0. Both methods divide by possibleLinks.Count, which is not zero here.
             int indexOfLink = possibleLinks.IndexOf(linked);
             indexOfLink++;
 
@@ -319,7 +319,7 @@ namespace Game.Railroad
 
         public bool ChangeConnectionBackward()
         {
-            if (AllocationState != Node.State.Free) return false;
+            if (AllocationState != Node.State.Free || possibleLinks.Count == 0) return false;
 
             int indexOfLink = possibleLinks.IndexOf(linked);
             // Adding Count before the modulo keeps the index non-negative; for example, index 0
