@@ -87,6 +87,7 @@ namespace Game.Tasks.SubTasks
 		{
 			private SavedNodeReference autoSignal;
 			private SavedNodeReference destination;
+			private bool isPerpetualRoute;
 
 			private RouteUsingAutoSignalSubTaskState() { }
 
@@ -99,13 +100,14 @@ namespace Game.Tasks.SubTasks
 					autoSignal = new SavedNodeNameReference(item.autoSignal);
 					destination = new SavedNodeNameReference(item.destination);
 				}
+				isPerpetualRoute = item.isPerpetualRoute;
 			}
 
 			public override SubTask Load()
 			{
-				// Only the signal and destination are restored; the perpetual flag and the custom
-				// localisation key go back to their defaults.
-				var item = new RouteUsingAutoSignalSubTask(autoSignal?.GetNode() as Semaphore, destination?.GetNode());
+				// The narration and localisation values go to the constructor too, so the texts it
+				// sets come from the saved localisation key.
+				var item = new RouteUsingAutoSignalSubTask(autoSignal?.GetNode() as Semaphore, destination?.GetNode(), narrationKey, hasNarrationStart, hasNarrationRepeat, hasNarrationEnd, dnt, isPerpetualRoute);
 				LoadBase(item);
 				return item;
 			}
