@@ -61,8 +61,8 @@ namespace Game.Tasks.SubTasks
             // A time already past at the first evaluation completes the subtask at once.
             if (Ctx.Deps.GameControllers.TimeController.CurrentTime < timeToWaitFor)
                 return SubTaskStatus.ToDo;
-            // Single throws unless exactly one task is displayed.
-            Ctx.Deps.GameControllers.TasksController.DisplayedTasks.Single().OnPrincipalGoalFulfilled();
+            // The displayed task that owns this subtask is notified.
+            Ctx.Deps.GameControllers.TasksController.DisplayedTasks.First(task => task.SubTasks.Contains(this)).OnPrincipalGoalFulfilled();
             return SubTaskStatus.Done;
         }
 
