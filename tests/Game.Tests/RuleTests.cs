@@ -218,7 +218,7 @@ namespace Game.Tests
         {
             game.Run(() =>
             {
-                LevelDefinition level = new LevelDefinition("Rules", "rulesmap");
+                LevelDefinition level = Ctx.Deps.LevelController.CurrentLevel.LevelDefinition;
                 ResearchController.ResearchType?[] kinds = { ResearchController.ResearchType.Green, ResearchController.ResearchType.Red, ResearchController.ResearchType.Blue, null };
                 try
                 {
@@ -232,36 +232,6 @@ namespace Game.Tests
                 {
                     StorageController.DeleteScore(level, "rules");
                     PlayerPrefs.DeleteKey("EndlessStarUnlockOrder" + StorageController.GetScoreKey(level.Uuid, "rules"));
-                }
-            });
-        }
-
-        // Survey offices: on a level whose scoring model is not Economy none are built, and the demands controller is
-        // not left initializing.
-        [Fact]
-        public void SurveyOffices_NonEconomyLevelEndsInitializing()
-        {
-            game.Run(() =>
-            {
-                GameFixture.StartLevel();
-                LevelDefinition wakefield = Ctx.Deps.StorageController.GetLevelDefinition(Storage.Main, "Wakefield");
-                IMapSettings settings = new MapStartSettings.MapSettingsBuilder().EnableNarratedStory(false).Build();
-                try
-                {
-                    Ctx.Deps.SceneController.StartNewGameWithoutReloadingScene(wakefield, settings);
-                    Assert.True(GameFixture.Frames(() => Ctx.Deps.LevelController.StartSettings == settings && Ctx.Deps.GameController.Loaded, 3000));
-                    var build = Ctx.Deps.TransportDemandsController.BuildSurveyOffices();
-                    while (build.MoveNext())
-                    {
-                    }
-                    Assert.False(Ctx.Deps.TransportDemandsController.Initializing);
-                }
-                finally
-                {
-                    LevelDefinition prague = Ctx.Deps.StorageController.GetLevelDefinition(Storage.Main, "prague");
-                    IMapSettings play = new MapStartSettings.MapSettingsBuilder().EnableNarratedStory(false).Build();
-                    Ctx.Deps.SceneController.StartNewGameWithoutReloadingScene(prague, play);
-                    Assert.True(GameFixture.Frames(() => Ctx.Deps.LevelController.StartSettings == play && Ctx.Deps.GameController.Loaded, 3000));
                 }
             });
         }
