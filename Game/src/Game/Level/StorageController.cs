@@ -911,7 +911,7 @@ namespace Game.Level {
 
         public int GetStars(LevelDefinition level, string discriminator) {
             var allStars = PlayerPrefs.GetInt(GetScoreKey(level.Uuid, discriminator), defaultValue: 0);
-            if (allStars < 0 || allStars > 15) allStars = 0; // packs adding an extra star, so e.g. a Sandbox Railroad moundt having 8 stars
+            if (allStars < 0 || allStars > 7 && allStars != 15) allStars = 0; // packs adding an extra star, so e.g. a Sandbox Railroad moundt having 8 stars
             int count = 0;
             while (allStars > 0) {
                 if ((allStars & 1) == 1) {
