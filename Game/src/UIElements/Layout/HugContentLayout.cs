@@ -69,8 +69,8 @@ namespace UIElements.Layout
                     continue;
                 }
 
-                // Handles a bottom pivot explicitly. Every other pivot is treated as a top pivot,
-                // extending downward from anchoredPosition.
+                // Handles a bottom and a centred pivot explicitly. Every other pivot is treated as a
+                // top pivot, extending downward from anchoredPosition.
                 if (child.pivot.y == 0f)
                 {
                     if (child.anchoredPosition.y < lowestY)
@@ -80,6 +80,19 @@ namespace UIElements.Layout
                     if (child.anchoredPosition.y + child.sizeDelta.y > highestY)
                     {
                         highestY = child.anchoredPosition.y + child.sizeDelta.y;
+                    }
+                }
+                else if (child.pivot.y == 0.5f)
+                {
+                    // A centred pivot is shifted by half its height to find the top edge.
+                    var referenceY = child.anchoredPosition.y + child.rect.height / 2f;
+                    if (referenceY > highestY)
+                    {
+                        highestY = referenceY;
+                    }
+                    if (referenceY - child.rect.height < lowestY)
+                    {
+                        lowestY = referenceY - child.rect.height;
                     }
                 }
                 else
