@@ -175,7 +175,7 @@ namespace Game.Hud.MainMenu.Pages {
             startSettings = Deps.LevelController.StartSettings;
 
             LevelDefinition activeLevel = Deps.LevelController.CurrentLevel?.LevelDefinition;
-            SaveFile activeSavedGame = Deps.GameController.LoadedSave;
+            SaveFile activeSavedGame = Deps.GameController?.LoadedSave;
 
             // With no level running, the map comes from the loaded save. The save itself is
             // dropped so the page does not offer it as a game that can be continued.
